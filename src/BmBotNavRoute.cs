@@ -364,7 +364,7 @@ public static class BmBotNavRoute
         if (bombPos.sqrMagnitude < 0.01f)
             return false;
 
-        int s = botPlayerId != 0 ? BotNavVariety.EffectiveSlot(botPlayerId, slot, role: 2) : slot;
+        int s = botPlayerId != 0 ? BotNavVariety.EffectiveSlot(botPlayerId, slot, 2) : slot;
         EnsureFresh();
         // 4.84 is 2.2 squared, the furthest a snapped point may drift from the bomb.
         float maxDroppedSq = 4.84f;
@@ -415,7 +415,7 @@ public static class BmBotNavRoute
     public static bool TryGetBombCoverPoint(Vector3 bombPos, int botPlayerId, int slot, out Vector3 point)
     {
         point = bombPos;
-        int s = botPlayerId != 0 ? BotNavVariety.EffectiveSlot(botPlayerId, slot, role: 4) : slot;
+        int s = botPlayerId != 0 ? BotNavVariety.EffectiveSlot(botPlayerId, slot, 4) : slot;
         EnsureFresh();
         for (int i = 0; i < _plantZones.Count; i++)
         {

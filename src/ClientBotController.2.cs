@@ -170,7 +170,7 @@ public partial class ClientBotController : MonoBehaviour
             return;
 
         var attacker = MultiplayerNetwork.FindPlayer(attackerPhotonId);
-        if (attacker == null || attacker.GetTeam() == Team.None || attacker.GetTeam() == BotTeam)
+        if (attacker == null || attacker.GetTeam() == MultiplayerTeams.Team.None || attacker.GetTeam() == BotTeam)
             return;
 
         var t = ResolvePlayerTransform(attacker);

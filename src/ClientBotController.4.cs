@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using KinematicCharacterController;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;

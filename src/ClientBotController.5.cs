@@ -1,7 +1,6 @@
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
-using TallaFen.TS.Weapon.Data;
 using System;
 using UnityEngine;
 using UnityEngine.AI;

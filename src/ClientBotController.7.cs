@@ -1,30 +1,10 @@
 using UnityEngine;
 using Unity.AI.Navigation;
-using RandomExtensions;
 using System.Collections.Generic;
-using TallaFen.TS.General;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.BattleRoyale;
-using TallaFen.TS.Sandbox;
-using TallaFen.TS.Survival;
-using TallaFen.TS.BitBoi.World;
-using TallaFen.TS.BitBoi.World.Pawns;
-using static TallaFen.TS.BitBoi.World.TSName;
-using TallaFen.TS.BitBoi.World.Pawns.Teammates.AI;
-using TallaFen.TS.BitBoi.World.MathStuff;
-using TallaFen.TS.RangeFinder;
-using TallaFen.TS.BitBoi.World.Agression;
-using TallaFen.TS.SandBox;
-using TallaFen.TS.FutureFPS.Multiplayer;
-using TallaFen.TS.Explosion;
-using TallaFen.TS.Modding;
-using TallaFen.TS.BitCollection;
-using TallaFen.TS.Cart;
 using ExitGames.Client.Photon;
-using Photon.Pun;
 
-[DefaultExecutionOrder(-200)]
 public partial class ClientBotController : MonoBehaviour
 {
     public struct BotMoveIntent

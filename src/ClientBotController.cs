@@ -5,8 +5,6 @@ using TallaFen.TS;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
-using TallaFen.TS.Simulation;
-using TallaFen.TS.Simulation.Missions;
 using TallaFen.TS.UI;
 using Unity.AI.Navigation;
 using UnityEngine;

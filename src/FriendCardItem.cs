@@ -1,5 +1,4 @@
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Settings;
 using TallaFen.TS.UI;
 using System.Collections;
 using UnityEngine;

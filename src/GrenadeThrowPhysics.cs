@@ -1,4 +1,5 @@
 using UnityEngine;
+using TallaFen.TS.Player;
 
 /// <summary>
 /// Shared grenade throw math.

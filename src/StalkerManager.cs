@@ -284,7 +284,7 @@ public class StalkerManager : MonoBehaviour
         var applyStage = ShouldKeepDoorsClosed() ? 0 : doorStage;
         Debug.Log($"[Stalker] doorStage apply {applyStage} (phase {phase}, srv={doorStage})");
 
-        map?.ApplyDoorStage(applyStage, forceOpen: true);
+        map?.ApplyDoorStage(applyStage, true);
         ApplyStageAreasForPhase(phase);
 
         if (IsStage3Prep())
@@ -386,7 +386,7 @@ public class StalkerManager : MonoBehaviour
         if (ShouldKeepDoorsClosed())
             map.ForceAllDoorsClosed();
         else
-            map.ApplyDoorStage(DoorStage, forceOpen: true);
+            map.ApplyDoorStage(DoorStage, true);
         ApplyStageAreasForPhase(ServerPhase);
     }
 
@@ -451,7 +451,7 @@ public class StalkerManager : MonoBehaviour
         // If a non-zero stage was applied, stage 0 is applied again. Otherwise all doors are
         // forced closed.
         if (map.LastAppliedDoorStage != 0)
-            map.ApplyDoorStage(0, forceOpen: true);
+            map.ApplyDoorStage(0, true);
         else
             map.ForceAllDoorsClosed();
     }
@@ -735,7 +735,7 @@ public class StalkerManager : MonoBehaviour
         if (phaseChanged && !deferredPhaseMapApply)
             ApplyPhaseMapChangesOnClient(phase, doorStage);
         else if (!phaseChanged && doorStageChanged && !ShouldKeepDoorsClosed())
-            map?.ApplyDoorStage(doorStage, forceOpen: true);
+            map?.ApplyDoorStage(doorStage, true);
         else if (ShouldKeepDoorsClosed())
             map?.ForceAllDoorsClosed();
 

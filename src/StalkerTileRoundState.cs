@@ -184,7 +184,7 @@ public static class StalkerTileRoundState
         RefreshAllTileColors();
         if (_phantomMode)
         {
-            int triggers = StalkerStage4TilePlatform.ApplyAllPhantomColliderModes(armRestoreDeadline: true);
+            int triggers = StalkerStage4TilePlatform.ApplyAllPhantomColliderModes(true);
             Debug.Log($"[Stalker] stage4 phantoms={_phantomTileIndices.Count} revealed={_revealedPhantomIndices.Count} triggers={triggers}");
         }
         else
@@ -442,7 +442,7 @@ public static class StalkerTileRoundState
         _revealedPhantomIndices.Add(globalTileIndex);
         RefreshAllTileColors();
         // Синхронно обновляем коллайдеры, не ждём LateUpdate/сервер.
-        StalkerStage4TilePlatform.ApplyAllPhantomColliderModes(armRestoreDeadline: false);
+        StalkerStage4TilePlatform.ApplyAllPhantomColliderModes(false);
     }
 
     public static void RefreshAllTileColors()

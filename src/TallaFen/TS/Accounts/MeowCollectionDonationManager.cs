@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using LeTai.Asset.TranslucentImage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Controls;
@@ -612,16 +611,17 @@ namespace TallaFen.TS.Accounts
         private void ApplyCollectionConfigMessage(Dictionary<string, object> messageData)
         {
             if (messageData == null || !messageData.ContainsKey("products")) return;
-            // Nested products must already be a Dictionary<string, object>. Any other shape fails
-            // the cast, and the whole config is ignored. Prices that are zero, negative or
+            // Products come as a Dictionary<string, object> or as the JSON text the message
+            // routers flatten them to. Prices that are zero, negative or
             // unparseable are skipped. Entries are never removed, so a received price stays until
             // the component is destroyed.
-            var products = messageData["products"] as Dictionary<string, object>;
+            var products = messageData["products"] as Dictionary<string, object>
+                ?? JsonConvert.DeserializeObject<Dictionary<string, object>>(messageData["products"] as string ?? "");
             if (products != null)
             {
                 foreach (var pair in products)
                 {
-                    var productData = pair.Value as Dictionary<string, object>;
+                    var productData = pair.Value as Dictionary<string, object> ?? (pair.Value as JObject)?.ToObject<Dictionary<string, object>>();
                     if (productData != null && productData.ContainsKey("priceRubles"))
                     {
                         int p = 0;

@@ -1,4 +1,3 @@
-using LeTai.Asset.TranslucentImage;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
 using UnityEngine;

@@ -220,6 +220,9 @@ namespace TallaFen.TS.Gameplay
 
         public virtual void MasterHandleLoadoutRequest(int playerId)
         {
+            // The master answers with the default pistol; knife -1 lets the player keep its own knife.
+            GameManager.instance.GameManagerPhotonView.RPC("RPC_BM_ApplyServerLoadout", NetworkTargets.All,
+                playerId, -1, ResolveDefaultPistolWeaponId());
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace TallaFen.TS.Gameplay
 			GameManager.instance.Teambased = true;
 			PlayerInputManager.instance.FreezePlayerControls = false;
 			GameManager.instance.HasTeam = false;
-			GameManager.instance.SetCursorLock(locked: false);
+			GameManager.instance.SetCursorLock(false);
 			GameManager.instance.CanSpawn = true;
 			GameManager.instance.InVehicle = false;
 			// int.Parse throws if the "sl" room property is missing or not numeric.
@@ -112,10 +112,10 @@ namespace TallaFen.TS.Gameplay
 			{
 				InGameUI.instance.ResumeGame();
 			}
-			InGameUI.instance.EnableChatInputfield(value: false);
+			InGameUI.instance.EnableChatInputfield(false);
 			InGameUI.instance.DMSpawnMenu.SetActive(value: true);
 			InGameUI.instance.ServerInfoPanel.SetActive(value: true);
-			GameManager.instance.SetCursorLock(locked: false);
+			GameManager.instance.SetCursorLock(false);
 			GameManager.instance.ReconcileAudioListeners();
 		}
 
@@ -151,7 +151,7 @@ namespace TallaFen.TS.Gameplay
 			GameManager.instance.CurrentTeam = MultiplayerNetwork.player.GetTeam();
 			if (!InGameUI.instance.Paused)
 			{
-				GameManager.instance.SetCursorLock(locked: true);
+				GameManager.instance.SetCursorLock(true);
 				PlayerInputManager.instance.FreezePlayerControls = false;
 			}
 			// Re-gives the weapon at the current index, so a respawn doesn't set progress back.

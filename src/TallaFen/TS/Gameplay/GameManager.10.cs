@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Controls;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Sounds;
 using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.AI;
@@ -20,65 +19,6 @@ namespace TallaFen.TS.Gameplay
 
     public partial class GameManager : MultiplayerBehaviour
     {
-        public static GameManager instance;
-
-        public MapSettings CurrentMap;                                                     // Хранит текущую карту
-        public GameType CurrentGameType;                                                     // Хранит текущий тип игры
-
-        [Tooltip("UI-заглушка Reklama на LoadingPanel (Editor/fallback). Пусто — ищется дочерний объект Reklama.")]
-        public GameObject LoadingBannerPlaceholder;
-
-        public GameObject LoadingPanel;                                                      // Хранит панель загрузки
-        public Image LoadImage;                                                              // Хранит изображение под панелью загрузки
-
-        private Coroutine _loadingTransitionFreezeRoutine;
-        
-        public MultiplayerTeams.Team CurrentTeam;                                            // Хранит код команды игрока
-        public bool IsAlive;                                                                 // Хранит статус жизни игрока
-        public bool MatchActive;                                                             // Хранит состояние матча
-        public bool MatchEnded;
-        public bool CanSpawn;                                                                // Хранит состояние возможности спавна
-        public bool HasTeam;                                                                 // Хранит статус выбора команды
-
-        public GameObject SceneCamera;                                                       // Хранит камеру сцены (Fallback камера для момента загрузки)
-        public string EndGameReason;                                                         //Хранит причину конца игры
-
-        private bool _serverGameOverHandled;                                                 // Уже показали экран конца матча по сигналу сервера (таймаут команд TDM / TDM свои)
-        private bool _loadingNextMap;                                                        // Идёт смена карты / миграция комнаты (GG между играми)
-        private bool _roomMigrateInProgress;                                                 // Смена комнаты: ждём выхода со старой комнаты перед join новой
-        private JObject _pendingRoomMigrate;                                                 // Сообщение gn_room_migrate после выхода со старой комнаты
-       
-        
-        // --------------- Круги боя NEW 2027 / Bomb → StalkerDeathmatch ---------------
-        private JObject _pendingBombModeState;
-        private JObject _pendingBombState;
-        private JObject _pendingGnBmState;
-        private Transform _detachedLocalFpCameraRig;
-
-
-
-
-        public GameObject LoadingScreenPanel;
-        public Slider ProgressBar;
-
-        public Text LoadingStatusText;
-
-        private float _loadingDisplayProgress;
-        private float _loadingStartTimeUnscaled;
-
-        public AdPosition LoadingBannerPosition = AdPosition.TopCenter;
-        [Tooltip("В Editor/PC показать цветную полоску вместо Yandex (реклама только Android/iOS).")]
-        public bool ShowEditorLoadingBannerPlaceholder = false;
-
-        private int _cachedMapVoteWinnerIndex;
-
-        private int _lastGnLoadNextMapIndex;
-
-        [Tooltip("Когда экран загрузки/чёрный экран показывается — фризим управление на это время (сек).")]
-        [SerializeField] private float LoadingTransitionFreezeSec = 2.0f;
-
-        public float LoadingScreenDelay;
-
         public void ReconcileAudioListeners()
         {
             // Unity's overloaded bool is false on a destroyed component, so a late call after
@@ -474,7 +414,7 @@ namespace TallaFen.TS.Gameplay
                         bool top = LoadingBannerPosition == AdPosition.TopCenter
                                 || LoadingBannerPosition == AdPosition.TopLeft
                                 || LoadingBannerPosition == AdPosition.TopRight;
-                        MobileSafeArea.Apply(ph, reserveTop: top, reserveBottom: !top, parentToParentSafeArea: true);
+                        MobileSafeArea.Apply(ph, applyTop: top, applyBottom: !top);
                     }
                 }
             }

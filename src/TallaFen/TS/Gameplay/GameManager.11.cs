@@ -280,7 +280,7 @@ namespace TallaFen.TS.Gameplay
         }
         
         [NetworkRpc]
-        private void RPC_ApplyAdminSkin(string team, int userId, int modelIndex)
+        public void RPC_ApplyAdminSkin(string team, int userId, int modelIndex)
         {
             GameObject player = FindSpawnedPlayerByUserId(userId);
             if (player != null)

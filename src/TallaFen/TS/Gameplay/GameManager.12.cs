@@ -52,7 +52,7 @@ namespace TallaFen.TS.Gameplay
             try
             {
                 // A failed reset is logged and does not stop the join.
-                ResetPlaySessionState(resetServerPlayerStats: false);
+                ResetPlaySessionState(false);
             }
             catch (Exception resetEx)
             {

@@ -1,6 +1,5 @@
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
-using TallaFen.TS.Enums;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
 using System;

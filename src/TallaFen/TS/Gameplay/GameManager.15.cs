@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using FMODUnity;
-using LeTai.Asset.TranslucentImage;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
@@ -152,7 +151,7 @@ namespace TallaFen.TS.Gameplay {
         /// finally block always ends in the Loading scene. The wait loop sits outside every inner
         /// try/catch because C# forbids yield inside a try that has a catch.
         /// </summary>
-        IEnumerator LeaveMatchAndGoToLoadingScene()
+        IEnumerator LeaveMatchAndGoToLoadingSceneCoroutine()
         {
             // Set before any step runs. Only LoadLoadingSceneAfterLeave clears it, after the scene
             // load has been attempted.

@@ -3,19 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using TallaFen.TS.Multiplayer;
 using ExitGames.Client.Photon;
-using LeTai.Asset.TranslucentImage;
 using Newtonsoft.Json.Linq;
-using SFB;
 using TallaFen.TS.Items;
-using TallaFen.TS.ScriptableObjects;
 using TallaFen.TS.UI;
-using TallaFen.TS.UI.Weapon_Info;
-using TallaFen.Translate;
 using TallaFen.TS.Effects;
-using TallaFen.TS.State;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Profiling;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Button = UnityEngine.UI.Button;
@@ -88,7 +81,7 @@ namespace TallaFen.TS.Gameplay
                         // Clearing this flag lets the next gn_game_over parse rewards and send
                         // EndGame again, as the first of the new match.
                         _serverGameOverHandled = false;
-                        InGameUI.instance?.ResetMatchEndFlow(broadcastNetwork: false);
+                        InGameUI.instance?.ResetMatchEndFlow(false);
                         if (InGameUI.instance?.endGameResultsPanel != null)
                         {
                             InGameUI.instance.endGameResultsPanel.ResetForNewMatch();

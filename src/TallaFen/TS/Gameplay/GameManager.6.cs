@@ -1,4 +1,3 @@
-using TallaFen.TS.Interactables;
 using TallaFen.TS.Items;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
@@ -449,7 +448,7 @@ namespace TallaFen.TS.Gameplay
             _serverGameOverHandled = false;
             DevModMenu.ClearRuntimeEffects(true);
             UI.InGameUI.instance?.ResetSpawnTeamPickState();
-            UI.InGameUI.instance?.ResetMatchEndFlow(restorePlayerControls: true);
+            UI.InGameUI.instance?.ResetMatchEndFlow(true);
             // Немедленно закрыть панель результатов
             if (UI.InGameUI.instance?.endGameResultsPanel != null)
                 UI.InGameUI.instance.endGameResultsPanel.ResetForNewMatch();

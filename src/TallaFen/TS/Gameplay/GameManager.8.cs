@@ -4,12 +4,9 @@ using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Photon.Realtime;
 using TallaFen.TS.Controls;
-using TallaFen.TS.Monsters;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
-using TallaFen.TS.Gameplay.OldGame;
 using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.AI;
@@ -38,7 +35,7 @@ namespace TallaFen.TS.Gameplay
 			}
 			// The handle is cleared so a later not-ready call can start a new retry.
 			_initGameTypeRetryRoutine = null;
-			ResetPlaySessionState(clearMatchFlags: true);
+			ResetPlaySessionState(true);
 			// The team is kept while the local avatar is alive in the world or a bomb round is
 			// known to be mid-combat, so a re-init does not pull a fighting player off their team.
 			if (!IsLocalPlayerSpawnedInWorld() && !IsKnownBmMidRoundCombatPhase())
@@ -295,7 +292,7 @@ namespace TallaFen.TS.Gameplay
 									InGameUI.instance.ResumeGame();
 								}
 								InGameUI.instance.PrepareUiForTeamSelection();
-								InGameUI.instance.EnableChatInputfield(state: false);
+								InGameUI.instance.EnableChatInputfield(false);
 								if (InGameUI.instance.TDMSpawnMenu != null)
 								{
 									InGameUI.instance.TDMSpawnMenu.SetActive(value: true);
@@ -308,7 +305,7 @@ namespace TallaFen.TS.Gameplay
 								{
 									InGameUI.instance.ServerInfoPanel.SetActive(value: false);
 								}
-								SetCursorLock(locked: false);
+								SetCursorLock(false);
 								InGameUI.instance.InitializeTDMSpawnMenu();
 								// Audio listeners are reconciled last, after SceneCamera may have
 								// been switched on.
@@ -385,7 +382,7 @@ namespace TallaFen.TS.Gameplay
 									InGameUI.instance.ResumeGame();
 								}
 								InGameUI.instance.PrepareUiForTeamSelection();
-								InGameUI.instance.EnableChatInputfield(state: false);
+								InGameUI.instance.EnableChatInputfield(false);
 								if (InGameUI.instance.TDMSpawnMenu != null)
 								{
 									InGameUI.instance.TDMSpawnMenu.SetActive(value: true);
@@ -398,7 +395,7 @@ namespace TallaFen.TS.Gameplay
 								{
 									InGameUI.instance.ServerInfoPanel.SetActive(value: false);
 								}
-								SetCursorLock(locked: false);
+								SetCursorLock(false);
 								InGameUI.instance.InitializeTDMSpawnMenu();
 								ReconcileAudioListeners();
 								Debug.Log("[GameManager] ✅ BMNO: TDMSpawnMenu открыто (как TDM)");
@@ -503,7 +500,7 @@ namespace TallaFen.TS.Gameplay
 			// already playing.
 			if (CurrentMap != null && !(CurrentMap.MainAudioClip == null))
 			{
-				StartMapLoadingMusic(force: true);
+				StartMapLoadingMusic(true);
 			}
 		}
 
@@ -622,8 +619,8 @@ namespace TallaFen.TS.Gameplay
 			_requestedRoomName = null;
 			PurgeOrphanNetworkAvatarsBeforeJoin();
 			MultiplayerHandler.ResetLateJoinQueue();
-			CancelMapSceneLoad(hideUi: true);
-			SetLoadingScreenActive(active: false, sceneSprite: null);
+			CancelMapSceneLoad(true);
+			SetLoadingScreenActive(false, null);
 			RestoreAmbientAfterRoomJoinCancel();
 			PlayerStatusManager.Instance?.HideWaitOverlay();
 		}

@@ -8,14 +8,8 @@ using TMPro;
 using TallaFen.TS.UI;
 using TallaFen.TS.Player;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Multiplayer.NetworkVariable;
-using TallaFen.TS.Networking;
-using TallaFen.TS.Weapons;
 using Newtonsoft.Json;
-using Photon.Chat.UtilityScripts;
 using ExitGames.Client.Photon;
-using MultiTeamLobby.Fight;
-using TeamsMenu = TallaFen.TS.UI.TeamsMenu;
 
 namespace TallaFen.TS.Gameplay
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
-using TallaFen.TS.Utils;
 using UnityEngine;
 using UnityEngine.Serialization;
 

@@ -3,14 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking; // Не забыть про это!
-using UI;
 using Newtonsoft.Json.Linq;
-using TallaFen.TransLang;
 using Newtonsoft.Json;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
-using TallaFen.TS.Globals;
-using TallaFen.TS.Offline;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Controls;
 
@@ -1786,11 +1782,11 @@ namespace TallaFen.TS.Items
                                     Debug.Log($"[Knife Swap] 🔍 Инвентарь до смены: {playerWeaponManager.PlayerInventory.Count} оружий");
 
                                     // Удаляем старый нож
-                                    playerWeaponManager.RemoveWeapon(currentWeaponID, inventory: true);
+                                    playerWeaponManager.RemoveWeapon(currentWeaponID, autoEquip: true);
                                     Debug.Log($"[Knife Swap] ✓ Удален M9: {GameManager.instance.AllGameWeapons[currentWeaponID].WeaponName}");
 
                                     // Даём новый нож в slot=0
-                                    playerWeaponManager.GiveWeapon(skinWeaponID, slot: true);
+                                    playerWeaponManager.GiveWeapon(skinWeaponID, autoEquipIfFirst: true);
                                     Debug.Log($"[Knife Swap] ✓ Выдана Бабочка: {GameManager.instance.AllGameWeapons[skinWeaponID].WeaponName}");
                                     Debug.Log($"[Knife Swap] 🔍 Инвентарь после выдачи: {playerWeaponManager.PlayerInventory.Count} оружий");
 
@@ -1850,7 +1846,7 @@ namespace TallaFen.TS.Items
                         {
                             // Нож не в инвентаре — даём его
                             Debug.Log($"[Knife Spawn] Нож ID={skinWeaponID} не в инвентаре, выдаём...");
-                            playerWeaponManager.GiveWeapon(skinWeaponID, slot: true);
+                            playerWeaponManager.GiveWeapon(skinWeaponID, autoEquipIfFirst: true);
                             yield return null;
                         }
                         

@@ -4,17 +4,11 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;
-using LeTai.Asset.TranslucentImage;
 using UnityEngine.Networking;
-using SimpleFileBrowser;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Accounts;
-using TallaFen.TS.Core;
 using TallaFen.TS.UI;
-using TallaFen.TS.Saves;
-using TallaFen.TS.Shop;
 using TallaFen.TS.Trading;
-using TallaFen.TS.Gift;
 
 namespace TallaFen.TS.Items
 {

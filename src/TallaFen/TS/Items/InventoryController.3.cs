@@ -24,7 +24,7 @@ public partial class InventoryController : MonoBehaviour
     /// </summary>
     private IEnumerator CheckFundsViaWebSocketCoroutine(int requiredAmount, string currency, System.Action<bool, int, string> callback)
     {
-        MultiplayerTestServer testServer = Menu.Instance.testServer;
+        UdpGameTransport testServer = Menu.Instance.testServer;
         if (testServer == null || !testServer.IsReadyToSend)
         {
             callback?.Invoke(false, 0, "WebSocket not ready");
@@ -228,7 +228,7 @@ public partial class InventoryController : MonoBehaviour
                     {
                         // The forced inventory reload is awaited so that UpdateInventoryDisplay
                         // below already sees the bought skin.
-                        yield return StartInventoryCoroutine(Inventory.instance.LoadInventoryFromServerCoroutine_Public(force: true, forceSkinIcons: false));
+                        yield return StartInventoryCoroutine(Inventory.instance.LoadInventoryFromServerCoroutine_Public(force: true, clearFirst: false));
                     }
 
                     UpdateInventoryDisplay();
@@ -547,7 +547,7 @@ public partial class InventoryController : MonoBehaviour
                     if (currentTradeDialogItem != null)
                     {
                         // The seller offers are reloaded even when the skin could not be restored.
-                        yield return StartInventoryCoroutine(LoadAndDisplaySellerOffers(currentTradeDialogItem, forceReload: true));
+                        yield return StartInventoryCoroutine(LoadAndDisplaySellerOffers(currentTradeDialogItem, reset: true));
                     }
                 }
                 else if (response != null)
@@ -606,11 +606,11 @@ public partial class InventoryController : MonoBehaviour
                     // Перезагружаем список товаров
                     Debug.Log("[MARKET] 🔄 Перезагружаем список товаров");
                     // The marketplace reload finishes before the trade dialog offers are reloaded.
-                    yield return StartInventoryCoroutine(LoadAndDisplayMarketplaceItems(forceReload: true));
+                    yield return StartInventoryCoroutine(LoadAndDisplayMarketplaceItems(reset: true));
 
                     if (currentTradeDialogItem != null && marketplaceTradeDialog != null && marketplaceTradeDialog.activeSelf)
                     {
-                        yield return StartInventoryCoroutine(LoadAndDisplaySellerOffers(currentTradeDialogItem, forceReload: true));
+                        yield return StartInventoryCoroutine(LoadAndDisplaySellerOffers(currentTradeDialogItem, reset: true));
                     }
                 }
                 else
@@ -651,7 +651,7 @@ public partial class InventoryController : MonoBehaviour
             if (inventory.casesInInventory == null || inventory.casesInInventory.Count == 0)
             {
                 Debug.Log("[Menu] 📥 Инвентарь пуст в кеше, загружаем с сервера...");
-                yield return StartInventoryCoroutine(inventory.LoadInventoryFromServerCoroutine_Public(force: true, forceSkinIcons: false));
+                yield return StartInventoryCoroutine(inventory.LoadInventoryFromServerCoroutine_Public(force: true, clearFirst: false));
             }
         }
 

@@ -69,7 +69,7 @@ namespace TallaFen.TS.Items
                         {
                             // A non-success reply on reset shows an empty list. On later pages it
                             // leaves the rows already shown.
-                            DisplayOpenRequests(new PlayerListing[0], reset: true);
+                            DisplayOpenRequests(new PlayerListing[0], resetList: true);
                         }
                     }
                     catch (System.Exception e)
@@ -129,7 +129,7 @@ namespace TallaFen.TS.Items
                         else if (reset)
                         {
                             // A non-success reply on reset shows an empty history.
-                            DisplayPurchaseHistory(new PurchaseHistoryItem[0], reset: true);
+                            DisplayPurchaseHistory(new PurchaseHistoryItem[0], resetList: true);
                         }
                     }
                     catch (System.Exception e)
@@ -140,7 +140,7 @@ namespace TallaFen.TS.Items
             }
 
             purchaseHistoryFetchLoading = false;
-            HookScrollNearBottom(closedRequestsItemsContent, ref salesHistoryScrollHooked, () => StartCoroutine(FetchSalesHistoryPage(false)));
+            HookScrollNearBottom(closedRequestsItemsContent, ref purchaseHistoryScrollHooked, () => StartCoroutine(FetchPurchaseHistoryPage(false)));
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace TallaFen.TS.Items
                         else if (reset)
                         {
                             // A non-success reply on reset shows an empty history.
-                            DisplaySalesHistory(new SalesHistoryItem[0], reset: true);
+                            DisplaySalesHistory(new SalesHistoryItem[0], resetList: true);
                         }
                     }
                     catch (System.Exception e)

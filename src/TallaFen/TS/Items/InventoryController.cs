@@ -1,8 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Photon.Pun;
-using TallaFen.TS.Audio;
-using TallaFen.TS.Collectables;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Notifications;
@@ -151,6 +148,7 @@ namespace TallaFen.TS.Items
         private bool salesHistoryScrollHooked;
         private int purchaseHistoryFetchOffset;
         private bool purchaseHistoryFetchLoading;
+        private bool purchaseHistoryScrollHooked;
         private int openRequestsFetchOffset;
         private bool openRequestsFetchLoading;
         private bool openRequestsScrollHooked;
@@ -407,7 +405,7 @@ namespace TallaFen.TS.Items
         /// <param name="reset">true — первая порция (список очищается); false — подгрузка следующей страницы</param>
         private IEnumerator LoadAndDisplayPlayerOpenRequests(bool reset = true)
         {
-            int requestUserId = MarketplaceNetworkController.ResolveRequestUserId();
+            int requestUserId = SessionManager.ResolveUserId();
             int offset = reset ? 0 : openRequestsFetchOffset;
             string listingsUrl = $"{IsUrl.Http}://{MarketplaceApiConstants.BaseUrl}/api/listings/my?user_id={requestUserId}&status=active&limit={ListPageSize}&offset={offset}&_t={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
 
@@ -415,13 +413,13 @@ namespace TallaFen.TS.Items
 
             using (UnityWebRequest request = CreateMarketApiRequest(listingsUrl, "GET"))
             {
-                yield return request.SendWebRequestCompat();
+                yield return request.SendWebRequest();
 
                 if (request.result == UnityWebRequest.Result.Success)
                 {
                     try
                     {
-                        UserListingsResponse response = JsonConvert.DeserializeObject<UserListingsResponse>(request.downloadHandler.text);
+                        PlayerListingsResponse response = JsonConvert.DeserializeObject<PlayerListingsResponse>(request.downloadHandler.text);
                         DisplayOpenRequests(response.listings ?? Array.Empty<PlayerListing>(), resetList: reset);
                         openRequestsFetchOffset = offset + (response.listings?.Length ?? 0);
                         Debug.Log($"[Menu] ✅ Выставления получены OK, {response.listings?.Length ?? 0} записей");
@@ -524,7 +522,7 @@ namespace TallaFen.TS.Items
         /// </summary>
         private IEnumerator LoadAndDisplaySalesHistory(bool reset = true)
         {
-            int requestUserId = MarketplaceNetworkController.ResolveRequestUserId();
+            int requestUserId = SessionManager.ResolveUserId();
             if (requestUserId == 0)
             {
 #if UNITY_EDITOR
@@ -544,7 +542,7 @@ namespace TallaFen.TS.Items
             using (UnityWebRequest request = CreateMarketApiRequest(url, "GET"))
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                yield return request.SendWebRequestCompat();
+                yield return request.SendWebRequest();
                 sw.Stop();
                 if (sw.ElapsedMilliseconds > 1000L)
                     Debug.LogWarning($"[Menu] Slow API: History Sales HTTP {sw.ElapsedMilliseconds}ms");
@@ -575,7 +573,7 @@ namespace TallaFen.TS.Items
                 }
                 else
                 {
-                    string msg = GameLocalization.T("loadSalesHistoryFailed", "Не удалось загрузить историю продаж");
+                    string msg = GameLocalization.Translate("Не удалось загрузить историю продаж");
                     Debug.LogError($"[Menu] ❌ Ошибка загрузки истории продаж: {request.result}, {request.error}");
                     ErrorHandler.HandleError(ErrorType.NetworkError, msg,
                         new System.Exception($"{request.result}: {request.error}"),
@@ -638,7 +636,7 @@ namespace TallaFen.TS.Items
         /// </summary>
         private IEnumerator LoadAndDisplayPurchaseHistory(bool reset = true)
         {
-            int requestUserId = MarketplaceNetworkController.ResolveRequestUserId();
+            int requestUserId = SessionManager.ResolveUserId();
             if (requestUserId == 0)
             {
 #if UNITY_EDITOR
@@ -656,7 +654,7 @@ namespace TallaFen.TS.Items
 
             using (UnityWebRequest request = CreateMarketApiRequest(url, "GET"))
             {
-                yield return request.SendWebRequestCompat();
+                yield return request.SendWebRequest();
 
                 if (request.result == UnityWebRequest.Result.Success)
                 {

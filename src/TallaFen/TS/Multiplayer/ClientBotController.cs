@@ -2,19 +2,13 @@ using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using TallaFen.TS.Gameplay;
-using TallaFen.TS.LoadingBalls;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
-using TallaFen.TS.Terrains;
-using TallaFen.TS.Utils.Player;
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using Random = UnityEngine.Random;
 
-namespace TallaFen.TS.Multiplayer
-{
     public partial class ClientBotController : MonoBehaviour
     {
         /// <summary>
@@ -733,7 +727,7 @@ namespace TallaFen.TS.Multiplayer
             int ammo = ammoLeft > 0 ? ammoLeft : GetWeaponClipSize(weaponId);
             int clipCount = clips >= 0 ? clips : GetWeaponClipCount(weaponId);
 
-            _weaponManager.GiveWeaponWithState(weaponId, ammo, clipCount, -1, instantEquip: true);
+            _weaponManager.GiveWeaponWithState(weaponId, ammo, clipCount, -1, autoEquipIfFirst: true);
             if (_weaponManager.PlayerInventory != null)
             {
                 for (int i = 0; i < _weaponManager.PlayerInventory.Count; i++)
@@ -742,11 +736,10 @@ namespace TallaFen.TS.Multiplayer
                     var pw = obj != null ? obj.GetComponent<PlayerWeapon>() : null;
                     // Only the first inventory entry with this id gets the skin step.
                     if (pw == null || pw.WeaponID != weaponId) continue;
-                    _weaponManager.ApplySkinToWeapon(obj);
+                    _weaponManager.ApplySkinToWeapon(obj, -1);
                     pw.CurrentWeaponSkinID = -1;
                     break;
                 }
             }
         }
     }
-}

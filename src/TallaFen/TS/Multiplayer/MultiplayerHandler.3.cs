@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json.Linq;
-using TallaFen.TS.Enums;
-using TallaFen.TS.Data;
 using UnityEngine;
 
 namespace TallaFen.TS.Multiplayer {

@@ -258,7 +258,7 @@ namespace TallaFen.TS.Multiplayer
                     continue;
                 if (view.ObservedComponents == null || view.ObservedComponents.Count == 0)
                     continue;
-                if (view.synchronization == NetworkStateSynchronization.Off)
+                if (view.synchronization == ViewSynchronization.Off)
                     continue;
                 // View с отрицательным ownerId синкаются только в чётные тики.
                 if (view.ownerId < 0 && !offPhase)

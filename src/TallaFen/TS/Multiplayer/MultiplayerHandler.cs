@@ -448,7 +448,7 @@ namespace TallaFen.TS.Multiplayer
                     && GameManager.instance.AllGameWeapons[weaponId] != null)
                 {
                     // Prefab optional — applier may still no-op; do not block the queue forever.
-                    WeaponController wc = GameManager.instance.AllGameWeapons[weaponId];
+                    Weapon wc = GameManager.instance.AllGameWeapons[weaponId];
                     _ = wc.ThirdPersonPrefab == null;
                 }
 

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TallaFen.TS.Core;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Player;
-using UI.Leaderboard;
-using UI.Quest;
 
 namespace TallaFen.TS.Multiplayer
 {

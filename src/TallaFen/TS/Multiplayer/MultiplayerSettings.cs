@@ -81,6 +81,13 @@ namespace TallaFen.TS.Multiplayer
 
         // ReSharper disable InconsistentNaming
 
+        /// <summary>The socket servers' host: TS_SERVER_HOST when set, else the given default.</summary>
+        public static string ServerHost(string defaultHost)
+        {
+            string host = System.Environment.GetEnvironmentVariable("TS_SERVER_HOST");
+            return string.IsNullOrEmpty(host) ? defaultHost : host;
+        }
+
         /// <summary>Загружает ассет PhotonServerSettings из Resources.</summary>
         public static MultiplayerSettings LoadFromResources() => Resources.Load<MultiplayerSettings>("PhotonServerSettings");
 
@@ -97,7 +104,7 @@ namespace TallaFen.TS.Multiplayer
         /// IP или домен VPS.
         /// </summary>
         [Tooltip("IP или домен VPS. Реальный URL собирается в Menu (wss://…:8891 или ws://…:8889). Это справочное поле для ApplyToPhotonNetwork.")]
-        public string ServerAddress = "203.0.113.10";
+        public string ServerAddress = ServerHost("203.0.113.10");
 
         /// <summary>
         /// Порт PUN на game-server: WS=8889, WSS=8891.
@@ -109,7 +116,7 @@ namespace TallaFen.TS.Multiplayer
         /// IPv4-адрес тестового VPS с Unity Dedicated Server.
         /// </summary>
         [Tooltip("IPv4-адрес тестового VPS (UDP-клиент не поддерживает DNS-имена).")]
-        public string TestServerAddress = "203.0.113.10";
+        public string TestServerAddress = ServerHost("203.0.113.10");
 
         /// <summary>UDP-порт тестового транспорта Unity Transport на тестовом сервере.</summary>
         [Tooltip("UDP-порт тестового Unity Dedicated Server.")]

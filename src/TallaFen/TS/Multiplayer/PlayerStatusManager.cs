@@ -535,14 +535,14 @@ public class PlayerStatusManager : MonoBehaviour
 
     private void ApplyFixedServerEndpoints()
     {
-        webSocketServerUrl = "wss://vps.game-backend.example:8888";
-        legacyWebSocketServerUrl = "wss://203.0.113.10:8888";
-        legacyWebSocketPlainUrl = "ws://203.0.113.10:8888";
+        webSocketServerUrl = "wss://" + MultiplayerSettings.ServerHost("vps.game-backend.example") + ":8888";
+        legacyWebSocketServerUrl = "wss://" + MultiplayerSettings.ServerHost("203.0.113.10") + ":8888";
+        legacyWebSocketPlainUrl = "ws://" + MultiplayerSettings.ServerHost("203.0.113.10") + ":8888";
         gameServerUrl = "wss://vps.game-backend.example:8891";
         legacyGameServerUrl = "wss://203.0.113.10:8891";
-        gameUdpHost = "203.0.113.10";
+        gameUdpHost = MultiplayerSettings.ServerHost("203.0.113.10");
         gameUdpPort = 8882;
-        donationServerUrl = "ws://203.0.113.10:8890";
+        donationServerUrl = "ws://" + MultiplayerSettings.ServerHost("203.0.113.10") + ":8890";
     }
 
     private void InitializeAudioSources()

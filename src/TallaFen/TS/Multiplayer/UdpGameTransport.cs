@@ -582,7 +582,7 @@ namespace TallaFen.TS.Multiplayer
         /// UDP mode skips the ready check and reports only whether the datagram reached the socket,
         /// not whether it was delivered.
         /// </summary>
-        public void SendServerMessage(JObject message, Action<bool> isComplited)
+        public void SendServerMessage(JObject message, Action<bool> isComplited = null)
         {
             string serverMessage = JsonConvert.SerializeObject(message);
             

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
-using TallaFen.TS.Bots;
 using TallaFen.TS.Gameplay;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AI;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Multiplayer.Legacy;
 
 namespace TallaFen.TS.Multiplayer
 {

@@ -389,13 +389,13 @@ namespace TallaFen.TS.Multiplayer
             room.Bots.Clear();
         }
 
-        private void Broadcast(Room room, JObject message, Client except)
+        private void Broadcast(Room room, JObject message, Client exclude = null)
         {
             // The message is serialized once and the same string is sent to every recipient.
             string json = message.ToString(Newtonsoft.Json.Formatting.None);
             foreach (var client in RoomClients(room))
             {
-                if (client != except) SendJson(client, json);
+                if (client != exclude) SendJson(client, json);
             }
         }
 
@@ -467,7 +467,7 @@ namespace TallaFen.TS.Multiplayer
                 var packet = new byte[8 + data.Length];
                 // The header is 'S', 'T', version 1 and the packet type. After it come 4 bytes of
                 // payload length in host byte order.
-                packet[0] = (byte)'S'; packet[1] = (byte)'T'; packet[2] = 1; packet[3] = (byte)PacketType.Json;
+                packet[0] = (byte)'S'; packet[1] = (byte)'T'; packet[2] = 1; packet[3] = UdpJson;
                 Buffer.BlockCopy(BitConverter.GetBytes((uint)data.Length), 0, packet, 4, 4);
                 Buffer.BlockCopy(data, 0, packet, 8, data.Length);
                 SendRaw(client, packet);
@@ -483,7 +483,7 @@ namespace TallaFen.TS.Multiplayer
                 int offset = chunkIndex * FragmentPayloadSize;
                 int length = Math.Min(FragmentPayloadSize, data.Length - offset);
                 var packet = new byte[FragmentHeaderSize + length];
-                packet[0] = (byte)'S'; packet[1] = (byte)'T'; packet[2] = 1; packet[3] = (byte)PacketType.JsonFragment;
+                packet[0] = (byte)'S'; packet[1] = (byte)'T'; packet[2] = 1; packet[3] = UdpJsonFragment;
                 // Each fragment carries its message id at byte 4, its chunk index at byte 8 and
                 // the chunk count at byte 10. All fragments of one message share the same id.
                 Buffer.BlockCopy(BitConverter.GetBytes(fragmentId), 0, packet, 4, 4);

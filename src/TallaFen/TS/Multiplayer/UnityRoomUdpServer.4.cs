@@ -5,11 +5,6 @@ using System.Collections;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Gameplay;
-using TallaFen.TS.Guns;
-using TallaFen.TS.Sound;
-using TallaFen.TS.Unit;
-using TS_UI.MainMenu;
-using UI.Messages;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -23,7 +18,7 @@ namespace TallaFen.TS.Multiplayer
             foreach (Room bombModeRoom in values)
             {
                 Room room = bombModeRoom;
-                if (!this.IsBombMode(room) || room.BmEnded) continue;
+                if (!IsBombMode(room) || room.BmEnded) continue;
                 BmBotNavRoute.SetServerRoundOverride(room.BmRound);
                 if (room.Players.Count == 0)
                 {
@@ -32,7 +27,7 @@ namespace TallaFen.TS.Multiplayer
                         room.BmPhase = "warmup";
                         room.BmPhaseEndsAt = 0f;
                         ++room.BmPhaseSequence;
-                        this.BroadcastBombModeState(room, force: false, null, null);
+                        this.BroadcastBombModeState(room, roundStart: false, null, null);
                     }
                     continue;
                 }
@@ -40,7 +35,7 @@ namespace TallaFen.TS.Multiplayer
                 {
                     room.BmPhaseEndsAt = Time.unscaledTime + 8f;
                     ++room.BmPhaseSequence;
-                    this.BroadcastBombModeState(room, force: false, null, null);
+                    this.BroadcastBombModeState(room, roundStart: false, null, null);
                 }
                 if ((double)room.BmPhaseEndsAt > 0.0 && (double)Time.unscaledTime >= (double)room.BmPhaseEndsAt)
                 {
@@ -49,7 +44,7 @@ namespace TallaFen.TS.Multiplayer
                         room.BmPhase = "freeze";
                         room.BmPhaseEndsAt = Time.unscaledTime + 12f;
                         ++room.BmPhaseSequence;
-                        this.BroadcastBombModeState(room, force: true, null, null);
+                        this.BroadcastBombModeState(room, roundStart: true, null, null);
                         this.BroadcastBombModeRespawn(room, "freeze");
                     }
                     else if (string.Equals(room.BmPhase, "freeze", StringComparison.Ordinal))
@@ -58,14 +53,14 @@ namespace TallaFen.TS.Multiplayer
                         room.BmPhaseEndsAt = Time.unscaledTime + 115f;
                         ++room.BmPhaseSequence;
                         this.AssignBombModeCarrier(room);
-                        this.BroadcastBombModeState(room, force: true, null, null);
+                        this.BroadcastBombModeState(room, roundStart: true, null, null);
                     }
                     else if (string.Equals(room.BmPhase, "round_end", StringComparison.Ordinal))
                     {
                         room.BmPhase = "freeze";
                         room.BmPhaseEndsAt = Time.unscaledTime + 12f;
                         ++room.BmPhaseSequence;
-                        this.BroadcastBombModeState(room, force: true, room.BmPendingWinner, room.BmPendingReason);
+                        this.BroadcastBombModeState(room, roundStart: true, room.BmPendingWinner, room.BmPendingReason);
                         this.ResetBombModeRoundActors(room);
                         this.BroadcastBombModeRespawn(room, "freeze");
                     }
@@ -78,13 +73,13 @@ namespace TallaFen.TS.Multiplayer
                     }
                 }
                 if ((double)Time.unscaledTime >= (double)room.BmNextStateAt)
-                    this.BroadcastBombModeState(room, force: false, null, null);
+                    this.BroadcastBombModeState(room, roundStart: false, null, null);
             }
         }
 
         private void ResolveBombModeRound(Room room, string winner, string reason, int mvpPlayerId = 0)
         {
-            if (!this.IsBombMode(room) || room.BmEnded) return;
+            if (!IsBombMode(room) || room.BmEnded) return;
             if (string.Equals(winner, "t", StringComparison.Ordinal))
                 ++room.BmRedScore;
             else if (string.Equals(winner, "ct", StringComparison.Ordinal))
@@ -100,7 +95,7 @@ namespace TallaFen.TS.Multiplayer
             room.BmPhase = "round_end";
             room.BmPhaseEndsAt = Time.unscaledTime + 9f;
             ++room.BmPhaseSequence;
-            this.BroadcastBombModeState(room, force: true, winner, reason);
+            this.BroadcastBombModeState(room, roundStart: true, winner, reason);
             this.AwardBombModeRoundMoney(room, winner, reason);
         }
 
@@ -217,8 +212,8 @@ namespace TallaFen.TS.Multiplayer
             this.Broadcast(room, new JObject() { ["type"] = "gn_weapon_drops_cleared" }, null);
             foreach (Player player in room.Players.Values)
             {
-                this.ResetServerPlayerInputState(player);
-                this.ResetServerPlayerAmmo(player);
+                ResetServerPlayerInputState(player);
+                ResetServerPlayerAmmo(player);
                 player.IsAlive = true;
                 player.ServerHealth = 100;
                 player.ServerArmor = 100;
@@ -264,7 +259,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void HandleBombPlantRequest(Room room, Player player, JObject message)
         {
-            if (!this.IsBombMode(room) || !string.Equals(room.BmPhase, "active", StringComparison.Ordinal) || room.BombPlanted || player == null || !player.IsAlive || !string.Equals(player.Team, "red", StringComparison.Ordinal) || !string.Equals(room.BombCarrier, player.UserId, StringComparison.OrdinalIgnoreCase))
+            if (!IsBombMode(room) || !string.Equals(room.BmPhase, "active", StringComparison.Ordinal) || room.BombPlanted || player == null || !player.IsAlive || !string.Equals(player.Team, "red", StringComparison.Ordinal) || !string.Equals(room.BombCarrier, player.UserId, StringComparison.OrdinalIgnoreCase))
                 return;
             Vector3 plantPos = ReadVector3(message["worldPos"], player.Position);
             if ((plantPos - player.Position).sqrMagnitude > 36f)
@@ -295,7 +290,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void HandleBombDefuseStart(Room room, Player player, JObject message)
         {
-            if (!this.IsBombMode(room) || !string.Equals(room.BmPhase, "active", StringComparison.Ordinal) || !room.BombPlanted || player == null || !player.IsAlive || player.ServerHealth <= 0 || !(player.ServerActor != null) || !string.Equals(player.Team, "blue", StringComparison.Ordinal) || ((double) room.BombDefusingAt > 0.0))
+            if (!IsBombMode(room) || !string.Equals(room.BmPhase, "active", StringComparison.Ordinal) || !room.BombPlanted || player == null || !player.IsAlive || player.ServerHealth <= 0 || !(player.ServerActor != null) || !string.Equals(player.Team, "blue", StringComparison.Ordinal) || ((double) room.BombDefusingAt > 0.0))
                 return;
             room.BombDefusingAt = Time.unscaledTime + 5f;
             room.BombDefuserPlayerId = player.Id;
@@ -308,7 +303,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void HandleBombDefuseRequest(Room room, Player player, JObject message)
         {
-            if (!this.IsBombMode(room) || !string.Equals(room.BmPhase, "active", StringComparison.Ordinal) || !room.BombPlanted || player == null || !player.IsAlive || player.ServerHealth <= 0 || !(player.ServerActor != null) || !string.Equals(player.Team, "blue", StringComparison.Ordinal) || room.BombDefuserPlayerId != player.Id || (double) room.BombDefusingAt <= 0.0 || (double) Time.unscaledTime < (double) room.BombDefusingAt)
+            if (!IsBombMode(room) || !string.Equals(room.BmPhase, "active", StringComparison.Ordinal) || !room.BombPlanted || player == null || !player.IsAlive || player.ServerHealth <= 0 || !(player.ServerActor != null) || !string.Equals(player.Team, "blue", StringComparison.Ordinal) || room.BombDefuserPlayerId != player.Id || (double) room.BombDefusingAt <= 0.0 || (double) Time.unscaledTime < (double) room.BombDefusingAt)
                 return;
             room.BombPlanted = false;
             room.BombDefusingAt = 0f;
@@ -323,7 +318,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void HandleBombPickup(Room room, Player player, JObject message)
         {
-            if (!this.IsBombMode(room) || room.BombPlanted || player == null || !player.IsAlive || !string.Equals(player.Team, "red", StringComparison.Ordinal) || !room.BombOnGround || !string.IsNullOrEmpty(room.BombCarrier))
+            if (!IsBombMode(room) || room.BombPlanted || player == null || !player.IsAlive || !string.Equals(player.Team, "red", StringComparison.Ordinal) || !room.BombOnGround || !string.IsNullOrEmpty(room.BombCarrier))
                 return;
             room.BombCarrier = player.UserId;
             room.BombOnGround = false;
@@ -337,7 +332,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void HandleBombDrop(Room room, Player player, JObject message)
         {
-            if (!this.IsBombMode(room) || room.BombPlanted || player == null || !string.Equals(room.BombCarrier, player.UserId, StringComparison.OrdinalIgnoreCase))
+            if (!IsBombMode(room) || room.BombPlanted || player == null || !string.Equals(room.BombCarrier, player.UserId, StringComparison.OrdinalIgnoreCase))
                 return;
             room.BombCarrier = null;
             room.BombOnGround = true;
@@ -352,7 +347,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void DropBombForPlayer(Room room, Player player)
         {
-            if (!this.IsBombMode(room) || player == null || !string.Equals(room.BombCarrier, player.UserId, StringComparison.OrdinalIgnoreCase) || room.BombPlanted)
+            if (!IsBombMode(room) || player == null || !string.Equals(room.BombCarrier, player.UserId, StringComparison.OrdinalIgnoreCase) || room.BombPlanted)
                 return;
             room.BombCarrier = null;
             room.BombOnGround = true;
@@ -367,7 +362,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void ServerBotPickBomb(Room room, ServerBot bot)
         {
-            if (!this.IsBombMode(room) || bot == null || !string.Equals(bot.Team, "red", StringComparison.Ordinal) || !room.BombOnGround || !string.IsNullOrEmpty(room.BombCarrier))
+            if (!IsBombMode(room) || bot == null || !string.Equals(bot.Team, "red", StringComparison.Ordinal) || !room.BombOnGround || !string.IsNullOrEmpty(room.BombCarrier))
                 return;
             bot.HasBomb = true;
             room.BombOnGround = false;
@@ -382,7 +377,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void ServerBotPlantBomb(Room room, ServerBot bot, Vector3 position)
         {
-            if (!this.IsBombMode(room) || bot == null || !bot.HasBomb || room.BombPlanted || !string.Equals(room.BombCarrier, bot.UserId, StringComparison.OrdinalIgnoreCase))
+            if (!IsBombMode(room) || bot == null || !bot.HasBomb || room.BombPlanted || !string.Equals(room.BombCarrier, bot.UserId, StringComparison.OrdinalIgnoreCase))
                 return;
             bot.HasBomb = false;
             room.BombCarrier = null;
@@ -411,7 +406,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void ServerBotDefuseBomb(Room room, ServerBot bot)
         {
-            if (!this.IsBombMode(room) || bot == null || !string.Equals(bot.Team, "blue", StringComparison.Ordinal) || bot.Root == null || !bot.Root.activeInHierarchy || bot.Health <= 0 || (double) bot.RespawnAt > 0.0 || !room.BombPlanted || (double) room.BombDefusingAt > 0.0)
+            if (!IsBombMode(room) || bot == null || !string.Equals(bot.Team, "blue", StringComparison.Ordinal) || bot.Root == null || !bot.Root.activeInHierarchy || bot.Health <= 0 || (double) bot.RespawnAt > 0.0 || !room.BombPlanted || (double) room.BombDefusingAt > 0.0)
                 return;
             room.BombDefusingAt = Time.unscaledTime + 5f;
             room.BombDefuserPlayerId = bot.PlayerId;
@@ -424,7 +419,7 @@ namespace TallaFen.TS.Multiplayer
 
         private void HandleWeaponDrop(Room room, Player player, JObject message)
         {
-            if (player == null || !this.IsTdmServerBotRoom(room) && !this.IsBombMode(room))
+            if (player == null || !IsTdmServerBotRoom(room) && !IsBombMode(room))
                 return;
             Vector3 pos = ReadVector3(message["worldPos"], player.Position);
             if ((pos - player.Position).sqrMagnitude > 36f)

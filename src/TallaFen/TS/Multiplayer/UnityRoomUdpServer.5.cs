@@ -238,7 +238,7 @@ namespace TallaFen.TS.Multiplayer
                     continue;
 
                 Vector3 targetPoint = candidate.ServerController.ClosestPoint(explosionOrigin);
-                if (!TryGetServerGrenadeDamage(Vector3.Distance(explosionOrigin, targetPoint), profile, out int rawDamage))
+                if (!TryGetBombExplosionDamage(Vector3.Distance(explosionOrigin, targetPoint), profile, out int rawDamage))
                     continue;
                 // hitCount counts every target in range, even one blocked by cover. damagedCount
                 // counts only targets actually damaged.
@@ -300,7 +300,7 @@ namespace TallaFen.TS.Multiplayer
                 Vector3 targetPoint = bot.Hitbox != null
                     ? bot.Hitbox.ClosestPoint(explosionOrigin)
                     : bot.Root.transform.position;
-                if (!TryGetServerGrenadeDamage(Vector3.Distance(explosionOrigin, targetPoint), profile, out int damage))
+                if (!TryGetBombExplosionDamage(Vector3.Distance(explosionOrigin, targetPoint), profile, out int damage))
                     continue;
                 hitCount++;
                 if (!HasServerGrenadeLineOfSight(explosionOrigin, targetPoint))

@@ -56,6 +56,11 @@ namespace TallaFen.TS.Multiplayer
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void StartDedicatedRoomServer()
         {
+            // Only the headless dedicated build (batch mode) hosts rooms; a scene may already hold one.
+            if (!Application.isBatchMode || FindAnyObjectByType<UnityRoomUdpServer>() != null) return;
+            var serverObject = new GameObject("UnityRoomUdpServer");
+            DontDestroyOnLoad(serverObject);
+            serverObject.AddComponent<UnityRoomUdpServer>();
         }
 
         private void Start()

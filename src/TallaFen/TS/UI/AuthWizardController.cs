@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Controls;
-using TallaFen.TS.Network.CustomServer;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -3289,7 +3289,7 @@ namespace TallaFen.TS.UI
         }
 
         /// <summary>
-        /// The purchase goes to the server without spending stored balance (autoUseBalance is
+        /// The purchase goes to the server as a real payment, not a YooKassa test one (editorYooKassaTest is
         /// false). When the request is sent the modal is hidden; confirmation, the payment link and
         /// errors all arrive later in HandleDonationMessage.
         /// </summary>
@@ -3312,8 +3312,8 @@ namespace TallaFen.TS.UI
                 return;
             }
 
-            bool autoUseBalance = false;
-            manager.CreateBattlePassPayment(productId, autoUseBalance, sent =>
+            bool editorYooKassaTest = false;
+            manager.CreateBattlePassPayment(productId, editorYooKassaTest, sent =>
             {
                 if (sent)
                 {

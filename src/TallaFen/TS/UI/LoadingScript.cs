@@ -1738,7 +1738,7 @@ namespace TallaFen.TS.UI
                     if (parts.Length > 2)
                         token = parts[2];
 
-                    SessionManager.SaveSession(userId, token, "register", "");
+                    SessionManager.SaveSession(userId, token, "manual", "");
                     PlayerStatusManager.Instance?.HandleAccountChanged(userId);
                     SetInfoText("Аккаунт создан! Загрузка меню...");
                     yield return StartCoroutine(CheckBanCoroutine(userId));

@@ -571,9 +571,9 @@ namespace TallaFen.TS.UI
             serverRowCache.Clear();
 
             AnimatePanelTransition(gameModesCanvas, serversPanelList, false, false);
-            // An empty-list fallback is shown only on this first display. The periodic refreshes
+            // The list is scrolled to the top only on this first display. The periodic refreshes
             // pass false.
-            DisplayServersList(showFallbackWhenEmpty: true);
+            DisplayServersList(scrollToTop: true);
 
             // Any running refresh loop is stopped first, so reopening the list never leaves two
             // loops running.
@@ -595,7 +595,7 @@ namespace TallaFen.TS.UI
             {
                 if (serversPanelList != null && serversPanelList.activeSelf)
                 {
-                    DisplayServersList(showFallbackWhenEmpty: false);
+                    DisplayServersList(scrollToTop: false);
                 }
                 else
                 {

@@ -14,46 +14,8 @@ namespace TallaFen.TS.UI
     /// find-friend search and the friend-request flow. Settings tab clicks are ignored while a
     /// slide runs.
     /// </summary>
-    public class Menu : MonoBehaviour
+    public partial class Menu : MonoBehaviour
     {
-        [SerializeField]
-        private FriendsController friendsPanelController;
-        /// <summary>
-        /// Friend requests go over this connection when IsReadyToSend is true. Otherwise they fall
-        /// back to HTTP.
-        /// </summary>
-        public Multiplayer.UdpGameTransport testServer;
-    public GameObject settingsController;
-
-    // Settings Panel Tab System
-    public GameObject gameSettingsPanel;
-    public GameObject videoSettingsPanel;
-    public GameObject controlsSettingsPanel;
-    public GameObject audioSettingsPanel;
-
-    public Text gameSettingsTabText;
-    public Text videoSettingsTabText;
-    public Text controlsSettingsTabText;
-    public Text audioSettingsTabText;
-
-    public Image gameSettingsTabImage;
-    public Image videoSettingsTabImage;
-    public Image controlsSettingsTabImage;
-    public Image audioSettingsTabImage;
-
-    private int currentSettingsTabIndex = 0; // 0 = Game, 1 = Video, 2 = Controls, 3 = Audio
-
-        // Friends Panel Tab System
-        public GameObject friendsTabController { get; }
-        public GameObject findFriendsTabController { get; }
-        public GameObject requestsTabController { get; }
-        public GameObject blockedTabController { get; }
-        public Text friendsTabText { get; }
-        public Text findFriendsTabText { get; }
-        public Image friendsTabImage { get; }
-        public Image findFriendsTabImage { get; }
-        private int currentFriendsTabIndex = 0; // 0 = Friends, 1 = Find Friends, 2 = Requests, 3 = Blocked
-
         /// <summary>
         /// Закрывает панель выбора карты, когда пользователь переходит на вкладку «Друзья».
         /// </summary>
@@ -66,29 +28,6 @@ namespace TallaFen.TS.UI
                 lobbyPanelSelectMap.SetActive(false);
             }
         }
-
-        // Find Friends tab components
-        public InputField findFriendSearchInputField { get; }
-        public Transform findFriendsListContent { get; }
-        public GameObject findFriendRowViewPrefab { get; }
-        public GameObject lobbyPanelSelectMap;
-
-        private bool isAnimating = false;
-        private Coroutine currentAnimationCoroutine = null;
-        public RectMask2D panelsMaskRect2D;
-        private GameObject currentPanel;
-        /// <summary>
-        /// Seconds of unscaled time. Zero or less skips the animation and snaps the panels into
-        /// place.
-        /// </summary>
-        public float tabAnimationDuration = 0.25f;
-        /// <summary>
-        /// In flight means a request was started and not yet resolved. Sent ids stay blocked until
-        /// ClearFriendRequestPending removes them. MarkFriendRequestSent moves an id from the first
-        /// set to the second.
-        /// </summary>
-        private readonly HashSet<int> _friendRequestInFlight = new HashSet<int>();
-        private readonly HashSet<int> _sentFriendRequestUserIds = new HashSet<int>();
 
         private System.Collections.IEnumerator SlideAnimationUniversal(GameObject fromPanel, GameObject toPanel, bool slideRight, bool deferIncomingRaycasts = false)
         {

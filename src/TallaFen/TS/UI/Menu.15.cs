@@ -6,33 +6,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-using LeTai.Asset.TranslucentImage;
 
-using TallaFen.TS.Account;
 using TallaFen.TS.Accounts;
-using TallaFen.TS.Account.Notices;
-using TallaFen.TS.Account.Shops;
-using TallaFen.TS.Career;
-using TallaFen.TS.MatchResults;
 using TallaFen.TS.Clan;
-using TallaFen.TS.Challenges;
 using TallaFen.TS.Gameplay;
-using TallaFen.TS.Gameplay.Mobile;
-using TallaFen.TS.Level;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.PlayerIO;
-using TallaFen.TS.RoomConcepts;
-using TallaFen.TS.Security;
-using TallaFen.TS.Tank.Mods;
-using TallaFen.TS.UI.Gameplay;
-using TallaFen.TS.UI.Popups;
-using TallaFen.TS.UI.Settings;
-using TallaFen.TS.VehicleLogic;
-using TallaFen.TS.Ad;
-using TallaFen.TS.Sound;
-using TallaFen.TS.Loader;
 
-using Skins;
 
 using TMPro;
 
@@ -44,7 +23,6 @@ using UnityEngine.UI;
 
 using FMODUnity;
 
-using UserSettings = TallaFen.TS.UI.Settings.UserSettings;
 
 namespace TallaFen.TS.UI
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Accounts;
-using TallaFen.TS.Network;
 using TallaFen.TS.Clan;
 using TallaFen.TS.Items;
 using TallaFen.TS.Multiplayer;
@@ -10,7 +9,6 @@ using TallaFen.TS.Notifications;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
-using TallaFen.TS.Trade.Behaviours;
 
 namespace TallaFen.TS.UI
 {

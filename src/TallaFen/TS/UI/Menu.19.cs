@@ -495,7 +495,7 @@ namespace TallaFen.TS.UI
                 GameManager.instance?.SetRequestedRoomName(roomNameForPhoton);
 
                 // A false return lowers the flag so Play can start the transition again.
-                if (!MultiplayerNetwork.JoinOrCreateRoom(roomNameForPhoton, roomOptions))
+                if (!MultiplayerNetwork.JoinOrCreateRoom(roomNameForPhoton, roomOptions, null))
                 {
                     Debug.LogError("❌ JoinOrCreateRoom вернул false");
                     isMatchTransitionStarted = false;

@@ -5,7 +5,6 @@ using UnityEngine.Networking;
 using System.Collections;
 using Newtonsoft.Json.Linq;
 using System;
-using AppMetrica;
 using System.Linq;
 using TallaFen.TS.Accounts;
 using TallaFen.TS.Multiplayer;
@@ -133,7 +132,7 @@ namespace TallaFen.TS.UI
             }
             ClearMessageContainer();
 
-            SetChatHeader(null, "Чаты");
+            SetChatHeader(null, "Чаты", false);
             SyncPrivateChatHighlightState();
 
             StartCoroutine(WaitAndLoadPrivateChatCards());

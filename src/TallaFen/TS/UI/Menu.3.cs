@@ -1,16 +1,11 @@
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Accounts;
-using TallaFen.TS.Analytics;
 using TallaFen.TS.Clan;
 using TallaFen.TS.Controls;
-using TallaFen.TS.InfoCore;
 using TallaFen.TS.Items;
-using TallaFen.TS.Maps;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Profile;
-using TallaFen.TS.UI.Friends;
-using TallaFen.TS.Social;
 
 using System;
 using System.Collections;
@@ -622,7 +617,7 @@ namespace TallaFen.TS.UI
                             originalGameModesCanvasPosition = rect.anchoredPosition;
                         }
                     }
-                    AnimatePanelTransition(serverPanelCreateController, gameModesCanvas, slideFromRight: true, forward: false);
+                    AnimatePanelTransition(serverPanelCreateController, gameModesCanvas, slideRight: true, deferIncomingRaycasts: false);
                 }
                 return;
             }
@@ -647,7 +642,7 @@ namespace TallaFen.TS.UI
                 }
                 if (mainPanel != null)
                 {
-                    AnimatePanelTransition(gameModesCanvas, mainPanel, slideFromRight: true, forward: false);
+                    AnimatePanelTransition(gameModesCanvas, mainPanel, slideRight: true, deferIncomingRaycasts: false);
                 }
                 return;
             }

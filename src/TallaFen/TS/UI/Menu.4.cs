@@ -114,7 +114,7 @@ public partial class Menu : MonoBehaviour
             uiEditor?.CloseEditorPanel();
         });
         
-        sidebarBindings.SettingsControllerButton.onClick.AddListener(cta);
+        sidebarBindings.SettingsControllerButton.onClick.AddListener(OpenSettingsController);
 
         messagesButton.onClick.AddListener(() =>
         {

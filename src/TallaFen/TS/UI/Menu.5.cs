@@ -8,16 +8,12 @@ using UnityEngine.SceneManagement;
 using TMPro;
 using TallaFen.TS;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Skilling;
 using TallaFen.TS.Accounts;
 using TallaFen.TS.Items;
-using TallaFen.TS.Multitool;
-using TallaFen.TS.World;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using YandexMobileAds;
 using YandexMobileAds.Base;
-using UnityEngine.TextCore;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;
 

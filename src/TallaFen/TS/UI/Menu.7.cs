@@ -7,13 +7,11 @@ using UnityEngine.Networking;
 using UnityEngine.InputSystem.UI;
 using System;
 using TallaFen.TS.Accounts;
-using LeTai.Asset.TranslucentImage;
 using Newtonsoft.Json;
 using TMPro;
 using SimpleFileBrowser;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Items;
-using TallaFen.TS.Multiplayer.Matchmaking;
 
 namespace TallaFen.TS.UI
 {
@@ -34,7 +32,7 @@ public partial class Menu : MonoBehaviour
         if (profileController != null)
         {
             profileController.SetContentVisible(true);
-            StartCoroutine(profileController.RunPanelLoadAsync(restorePlayerPortraitFromAccount: true));
+            StartCoroutine(profileController.RunPanelLoadAsync(showWaitOverlay: true));
         }
 
         // Waits for the nested transition to finish before the cleanup below.

@@ -315,7 +315,7 @@ namespace TallaFen.TS.UI
                     // anchoredPosition is a Vector2, so the stored value always has z = 0.
                     if (rt != null) originalGameModesCanvasPosition = rt.anchoredPosition;
                 }
-                AnimatePanelTransition(currentPanel, gameModesCanvas, slideRight: true, acrossTime: false);
+                AnimatePanelTransition(currentPanel, gameModesCanvas, slideRight: true, deferIncomingRaycasts: false);
             }
         }
 
@@ -330,13 +330,13 @@ namespace TallaFen.TS.UI
             }
             if (serverPanelCreateController != null && serverPanelCreateController.activeSelf)
             {
-                AnimatePanelTransition(serverPanelCreateController, gameModesCanvas, slideRight: true, acrossTime: false);
+                AnimatePanelTransition(serverPanelCreateController, gameModesCanvas, slideRight: true, deferIncomingRaycasts: false);
                 return;
             }
             if (gameModesCanvas != null && gameModesCanvas.activeSelf && mainPanel != null)
             {
                 Debug.Log("[GameModes] 🎮 Закрываем GameModesCanvas, переходим на mainPanel");
-                AnimatePanelTransition(gameModesCanvas, mainPanel, slideRight: true, acrossTime: false);
+                AnimatePanelTransition(gameModesCanvas, mainPanel, slideRight: true, deferIncomingRaycasts: false);
             }
         }
 

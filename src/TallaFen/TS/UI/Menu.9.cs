@@ -739,7 +739,7 @@ namespace TallaFen.TS.UI
             options.CustomRoomProperties.Add("creator_id", ProfileManager.instance?.userId.ToString() ?? "0");
             
             GameManager.instance?.SetRequestedRoomName(roomName);
-            MultiplayerNetwork.CreateRoom(roomName, options);
+            MultiplayerNetwork.CreateRoom(roomName, options, null);
 
             Debug.Log($"[Matchmaking] 🎮 Создана комната: {roomName} (Режим: {gameMode}, Карта: {mapName})");
         }

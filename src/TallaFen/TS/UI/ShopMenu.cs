@@ -904,8 +904,8 @@ namespace TallaFen.TS.UI
             }
 
             var kind = GrenadeUtil.GetKind(weapon);
-            weaponManager.RemoveGrenadesOfKind(kind, giveSelectedSlot: false);
-            weaponManager.GiveGrenade(weaponID, autoEquip: true);
+            weaponManager.RemoveGrenadesOfKind(kind, switchIfEquipped: false);
+            weaponManager.GiveGrenade(weaponID, autoEquipIfFirst: true);
             for (int i = 0; i < weaponManager.PlayerInventory.Count; i++)
             {
                 var pw = weaponManager.PlayerInventory[i].GetComponent<PlayerWeapon>();
@@ -1188,7 +1188,7 @@ namespace TallaFen.TS.UI
 
                 // The removal itself creates no pickup object; the only drop is the payload sent
                 // above.
-                weaponManager.RemoveWeapon(pw.WeaponID, recreatePickupObject: false);
+                weaponManager.RemoveWeapon(pw.WeaponID, autoEquip: false);
             }
         }
 
@@ -1249,7 +1249,7 @@ namespace TallaFen.TS.UI
 
             weaponManager.GiveWeaponFull(weaponID);
             if (GameManager.instance != null && GameManager.instance.IsBombGameModeActive())
-                BombManager.Instance?.SyncLoadoutMemoryFromInventory(syncProfile: false);
+                BombManager.Instance?.SyncLoadoutMemoryFromInventory(serverConfirmedInventoryChange: false);
 
             // Equips the first inventory slot holding this id.
             for (int i = 0; i < weaponManager.PlayerInventory.Count; i++)

@@ -1,0 +1,9 @@
+namespace TallaFen.TS.Multiplayer
+{
+    public enum ClientState
+    {
+        Disconnected,
+        ConnectedToMaster,
+        Joined
+    }
+}

@@ -1,0 +1,6 @@
+namespace TallaFen.TS.Multiplayer
+{
+    public enum DisconnectCause
+    {
+    }
+}

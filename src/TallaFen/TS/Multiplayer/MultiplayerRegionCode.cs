@@ -1,0 +1,7 @@
+namespace TallaFen.TS.Multiplayer
+{
+    public enum MultiplayerRegionCode
+    {
+        none
+    }
+}

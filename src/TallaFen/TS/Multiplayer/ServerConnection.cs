@@ -1,0 +1,8 @@
+namespace TallaFen.TS.Multiplayer
+{
+    public enum ServerConnection
+    {
+        MasterServer,
+        GameServer
+    }
+}

@@ -1,0 +1,6 @@
+namespace TallaFen.TS.Multiplayer
+{
+    public class TypedLobbyInfo : TypedLobby
+    {
+    }
+}

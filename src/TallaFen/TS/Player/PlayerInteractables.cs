@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace TallaFen.TS.Player
+{
+    public class PlayerInteractables : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TallaFen.TS.Player
+{
+    public enum WalkingState
+    {
+        Idle,
+        Walking,
+        Running
+    }
+}

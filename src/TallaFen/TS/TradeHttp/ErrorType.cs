@@ -1,0 +1,8 @@
+namespace TallaFen.TS.TradeHttp
+{
+    public enum ErrorType
+    {
+        NetworkError,
+        SerializationError
+    }
+}

@@ -1,0 +1,11 @@
+namespace TallaFen.TS.UI
+{
+    public enum BattlePassRewardType
+    {
+        Gold,
+        Rubles,
+        Skin,
+        SkinCollection,
+        Case
+    }
+}

@@ -1,0 +1,8 @@
+namespace TallaFen.TS.UI
+{
+    public enum BattlePassTrack
+    {
+        Free,
+        Gold
+    }
+}

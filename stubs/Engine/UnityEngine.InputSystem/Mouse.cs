@@ -1,0 +1,12 @@
+// Stand-in of the Input System package: Mouse. No device is present: Mouse.current is null.
+using UnityEngine.InputSystem.Controls;
+
+namespace UnityEngine.InputSystem
+{
+    public class Mouse
+    {
+        public static Mouse current => null;
+
+        public Vector2Control position { get; } = new Vector2Control();
+    }
+}

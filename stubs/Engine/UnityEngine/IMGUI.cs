@@ -1,0 +1,347 @@
+// Stand-in of the Unity engine's immediate-mode GUI (GUI, GUILayout, GUILayoutUtility, GUIStyle,
+// GUIStyleState, GUIContent, GUISkin, GUILayoutOption, Event, EventType, ScaleMode, TextClipping).
+// Nothing is drawn and nothing is clicked: buttons return false, text fields return their input
+// unchanged, scroll views keep their position. Styles, colour and matrix hold their values.
+namespace UnityEngine
+{
+    public enum ScaleMode
+    {
+        StretchToFill = 0,
+        ScaleAndCrop = 1,
+        ScaleToFit = 2
+    }
+
+    public enum TextClipping
+    {
+        Overflow = 0,
+        Clip = 1
+    }
+
+    public enum EventType
+    {
+        MouseDown = 0,
+        MouseUp = 1,
+        MouseDrag = 3,
+        KeyUp = 5,
+        ScrollWheel = 6,
+        Repaint = 7,
+        Layout = 8
+    }
+
+    public sealed class Event
+    {
+        /// <summary>Stand-in: the event being processed is always a layout pass (no input arrives).</summary>
+        public static Event current { get; set; } = new Event { type = EventType.Layout };
+
+        public EventType type { get; set; }
+    }
+
+    public sealed class GUIContent
+    {
+        public static GUIContent none => new GUIContent();
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal GUILayoutOption(string kind, object value)
+        {
+            Kind = kind;
+            Value = value;
+        }
+
+        internal string Kind { get; }
+
+        internal object Value { get; }
+    }
+
+    public class GUIStyleState
+    {
+        public Texture2D background { get; set; }
+
+        public Color textColor { get; set; } = Color.black;
+
+        internal void CopyFrom(GUIStyleState other)
+        {
+            if (other != null)
+            {
+                background = other.background;
+                textColor = other.textColor;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A style. As in the engine, assigning a state copies its values into the style's own state,
+    /// and the copy constructor copies every setting.
+    /// </summary>
+    public sealed class GUIStyle
+    {
+        private readonly GUIStyleState m_Normal = new GUIStyleState();
+        private readonly GUIStyleState m_Hover = new GUIStyleState();
+        private readonly GUIStyleState m_Active = new GUIStyleState();
+        private readonly GUIStyleState m_Focused = new GUIStyleState();
+        private readonly GUIStyleState m_OnNormal = new GUIStyleState();
+        private readonly GUIStyleState m_OnHover = new GUIStyleState();
+        private readonly GUIStyleState m_OnActive = new GUIStyleState();
+        private readonly GUIStyleState m_OnFocused = new GUIStyleState();
+
+        public GUIStyle()
+        {
+        }
+
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null)
+            {
+                return;
+            }
+            m_Normal.CopyFrom(other.m_Normal);
+            m_Hover.CopyFrom(other.m_Hover);
+            m_Active.CopyFrom(other.m_Active);
+            m_Focused.CopyFrom(other.m_Focused);
+            m_OnNormal.CopyFrom(other.m_OnNormal);
+            m_OnHover.CopyFrom(other.m_OnHover);
+            m_OnActive.CopyFrom(other.m_OnActive);
+            m_OnFocused.CopyFrom(other.m_OnFocused);
+            font = other.font;
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            wordWrap = other.wordWrap;
+            richText = other.richText;
+            clipping = other.clipping;
+            fixedWidth = other.fixedWidth;
+            fixedHeight = other.fixedHeight;
+            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
+        }
+
+        public GUIStyleState normal
+        {
+            get { return m_Normal; }
+            set { m_Normal.CopyFrom(value); }
+        }
+
+        public GUIStyleState hover
+        {
+            get { return m_Hover; }
+            set { m_Hover.CopyFrom(value); }
+        }
+
+        public GUIStyleState active
+        {
+            get { return m_Active; }
+            set { m_Active.CopyFrom(value); }
+        }
+
+        public GUIStyleState focused
+        {
+            get { return m_Focused; }
+            set { m_Focused.CopyFrom(value); }
+        }
+
+        public GUIStyleState onNormal
+        {
+            get { return m_OnNormal; }
+            set { m_OnNormal.CopyFrom(value); }
+        }
+
+        public GUIStyleState onHover
+        {
+            get { return m_OnHover; }
+            set { m_OnHover.CopyFrom(value); }
+        }
+
+        public GUIStyleState onActive
+        {
+            get { return m_OnActive; }
+            set { m_OnActive.CopyFrom(value); }
+        }
+
+        public GUIStyleState onFocused
+        {
+            get { return m_OnFocused; }
+            set { m_OnFocused.CopyFrom(value); }
+        }
+
+        public Font font { get; set; }
+
+        public int fontSize { get; set; }
+
+        public FontStyle fontStyle { get; set; }
+
+        public TextAnchor alignment { get; set; }
+
+        public bool wordWrap { get; set; }
+
+        public bool richText { get; set; } = true;
+
+        public TextClipping clipping { get; set; }
+
+        public float fixedWidth { get; set; }
+
+        public float fixedHeight { get; set; }
+
+        public RectOffset padding { get; set; } = new RectOffset();
+
+        public RectOffset margin { get; set; } = new RectOffset();
+    }
+
+    public sealed class GUISkin
+    {
+        public GUIStyle box { get; set; } = new GUIStyle();
+
+        public GUIStyle label { get; set; } = new GUIStyle();
+
+        public GUIStyle button { get; set; } = new GUIStyle();
+
+        public GUIStyle window { get; set; } = new GUIStyle();
+
+        public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
+
+        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle();
+
+        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
+
+        public GUIStyle verticalScrollbarThumb { get; set; } = new GUIStyle();
+    }
+
+    public static class GUI
+    {
+        private static GUISkin s_Skin = new GUISkin();
+
+        public static GUISkin skin
+        {
+            get { return s_Skin; }
+            set { s_Skin = value ?? new GUISkin(); }
+        }
+
+        public static Color color { get; set; } = Color.white;
+
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+        public static bool changed { get; set; }
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+        }
+
+        public static void Box(Rect position, GUIContent content, GUIStyle style)
+        {
+        }
+
+        /// <summary>Stand-in: nothing is clicked.</summary>
+        public static bool Button(Rect position, string text, GUIStyle style) => false;
+
+        /// <summary>Stand-in: nothing is clicked.</summary>
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => false;
+
+        public static void DrawTexture(Rect position, Texture image)
+        {
+        }
+
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode)
+        {
+        }
+
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
+        {
+        }
+
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
+        {
+        }
+
+        /// <summary>Stand-in: the view does not scroll; the position comes back unchanged.</summary>
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
+
+        public static void EndScrollView()
+        {
+        }
+    }
+
+    public static class GUILayout
+    {
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+        }
+
+        /// <summary>Stand-in: nothing is clicked.</summary>
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
+
+        /// <summary>Stand-in: nothing is typed; the text comes back unchanged.</summary>
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
+
+        public static void Space(float pixels)
+        {
+        }
+
+        public static void FlexibleSpace()
+        {
+        }
+
+        public static void BeginHorizontal(params GUILayoutOption[] options)
+        {
+        }
+
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options)
+        {
+        }
+
+        public static void EndHorizontal()
+        {
+        }
+
+        public static void BeginVertical(params GUILayoutOption[] options)
+        {
+        }
+
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options)
+        {
+        }
+
+        public static void EndVertical()
+        {
+        }
+
+        public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
+
+        public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
+
+        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
+
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand);
+
+        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand);
+    }
+
+    public static class GUILayoutUtility
+    {
+        /// <summary>
+        /// Stand-in: no layout pass runs, so the rectangle is placed at the origin with the asked
+        /// size (or the fixed Width/Height the options give).
+        /// </summary>
+        public static Rect GetRect(float width, float height, params GUILayoutOption[] options)
+        {
+            if (options != null)
+            {
+                foreach (GUILayoutOption option in options)
+                {
+                    if (option == null)
+                    {
+                        continue;
+                    }
+                    if (option.Kind == "Width")
+                    {
+                        width = (float)option.Value;
+                    }
+                    else if (option.Kind == "Height")
+                    {
+                        height = (float)option.Value;
+                    }
+                }
+            }
+            return new Rect(0f, 0f, width, height);
+        }
+    }
+}

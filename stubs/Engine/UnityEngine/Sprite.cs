@@ -1,0 +1,55 @@
+// Stand-in of the Unity engine: Sprite, a rectangle of a texture with a pivot (held; nothing is
+// drawn).
+namespace UnityEngine
+{
+    public sealed class Sprite : Object
+    {
+        internal Sprite()
+        {
+        }
+
+        public Texture2D texture { get; private set; }
+
+        public Rect rect { get; private set; }
+
+        public Rect textureRect => rect;
+
+        /// <summary>The pivot in pixels, relative to the rect's corner (as in the engine).</summary>
+        public Vector2 pivot { get; private set; }
+
+        public float pixelsPerUnit { get; private set; } = 100f;
+
+        public Bounds bounds
+        {
+            get
+            {
+                Vector2 size = rect.size / pixelsPerUnit;
+                Vector2 center = (rect.size * 0.5f - pivot) / pixelsPerUnit;
+                return new Bounds(new Vector3(center.x, center.y, 0f), new Vector3(size.x, size.y, 0f));
+            }
+        }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        {
+            if (texture == null)
+            {
+                Debug.LogError("Sprite.Create: texture is null");
+                return null;
+            }
+            if (rect.xMin < 0f || rect.yMin < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
+            {
+                Debug.LogError("Could not create sprite (" + rect.x + ", " + rect.y + ", " + rect.width + ", " + rect.height + ") from a " + texture.width + "x" + texture.height + " texture.");
+                return null;
+            }
+            return new Sprite
+            {
+                texture = texture,
+                rect = rect,
+                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit > 0f ? pixelsPerUnit : 100f
+            };
+        }
+    }
+}

@@ -1,0 +1,387 @@
+// Stand-in of the game's servers: the rooms of the UDP game server (create, join, join-or-create,
+// leave, list) and the relay of network objects, RPCs, snapshots and properties to the other players.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace TallaFen.StandIn.Servers
+{
+    internal sealed partial class GameUdp
+    {
+        private readonly Dictionary<string, Room> _rooms = new Dictionary<string, Room>();
+
+        private sealed class Room
+        {
+            public string Name;
+            public int MaxPlayers = 20;
+            public bool IsVisible = true;
+            public bool IsOpen = true;
+            public bool IsPersistent;
+            public int MasterUserId;
+            public int NextActorNumber;
+            public readonly JObject Properties = new JObject();
+            public readonly HashSet<string> LobbyProperties = new HashSet<string> { "map", "mapIndex", "mid", "gm" };
+            public readonly List<Player> Players = new List<Player>();
+            public readonly Dictionary<int, JObject> Objects = new Dictionary<int, JObject>();
+            public readonly List<JObject> BufferedRpcs = new List<JObject>();
+        }
+
+        private sealed class Player
+        {
+            public int UserId;
+            public int ActorNumber;
+            public string Nickname;
+            public readonly JObject Properties = new JObject();
+        }
+
+        /// <summary>Names of the rooms that are open now (for tests and the log).</summary>
+        public string[] RoomNames()
+        {
+            lock (_store.Sync)
+                return _rooms.Keys.ToArray();
+        }
+
+        private void HandleRoomMessage(Client client, User user, string type, JObject m)
+        {
+            EnsurePublicRooms();
+            switch (type)
+            {
+                case "gn_create_room":
+                    CreateRoom(client, m);
+                    return;
+                case "gn_join_room":
+                    JoinRoom(client, m);
+                    return;
+                case "gn_join_or_create_room":
+                    if (_rooms.ContainsKey(m["roomName"]?.ToString() ?? ""))
+                        JoinRoom(client, m);
+                    else
+                        CreateRoom(client, m);
+                    return;
+                case "gn_leave_room":
+                    LeaveRoom(client, true);
+                    return;
+                case "gn_get_room_list":
+                    SendRoomList(client);
+                    return;
+            }
+            Room room = client.Room;
+            Player sender = room?.Players.FirstOrDefault(p => p.UserId == client.UserId);
+            if (sender == null)
+                return;
+            var relayed = (JObject)m.DeepClone();
+            relayed["senderId"] = sender.UserId;
+            switch (type)
+            {
+                case "gn_instantiate":
+                {
+                    if (relayed["ownerId"] == null)
+                        relayed["ownerId"] = sender.UserId;
+                    int viewId = relayed["viewId"]?.Value<int>() ?? 0;
+                    if (viewId > 0)
+                        room.Objects[viewId] = (JObject)relayed.DeepClone();
+                    Broadcast(room, relayed, client);
+                    return;
+                }
+                case "gn_destroy":
+                {
+                    int viewId = relayed["viewId"]?.Value<int>() ?? 0;
+                    room.Objects.Remove(viewId);
+                    room.BufferedRpcs.RemoveAll(r => (r["viewId"]?.Value<int>() ?? 0) == viewId);
+                    Broadcast(room, relayed, client);
+                    return;
+                }
+                case "gn_serialize":
+                    relayed["serverTs"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    Broadcast(room, relayed, client);
+                    return;
+                case "gn_rpc":
+                    RelayRpc(room, sender, client, relayed);
+                    return;
+                case "gn_set_room_props":
+                    if (relayed["props"] is JObject roomProps)
+                    {
+                        room.Properties.Merge(roomProps, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+                        Broadcast(room, new JObject { ["type"] = "gn_room_props_changed", ["props"] = roomProps.DeepClone() }, null);
+                    }
+                    return;
+                case "gn_set_player_props":
+                    SetPlayerProperties(room, relayed);
+                    return;
+                case "gn_set_master":
+                {
+                    int newMaster = relayed["newMasterId"]?.Value<int>() ?? 0;
+                    if (room.Players.Any(p => p.UserId == newMaster))
+                    {
+                        room.MasterUserId = newMaster;
+                        Broadcast(room, new JObject { ["type"] = "gn_master_changed", ["newMasterId"] = newMaster }, null);
+                    }
+                    return;
+                }
+                case "gn_request_existing_objects":
+                    foreach (JObject item in room.Objects.Values)
+                        Send(client, item);
+                    return;
+                case "gn_existing_objects_ack":
+                    return;
+                case "gn_player_kill":
+                    CountKill(relayed);
+                    Broadcast(room, relayed, client);
+                    return;
+                case "dev_mod_action":
+                {
+                    bool allowed = user.AdminLevel >= 1;
+                    Send(client, new JObject
+                    {
+                        ["type"] = "dev_mod_response", ["ok"] = allowed, ["action"] = relayed["action"],
+                        ["error"] = allowed ? null : "forbidden",
+                    });
+                    if (allowed)
+                        Broadcast(room, relayed, client);
+                    return;
+                }
+                default:
+                    Broadcast(room, relayed, client);
+                    return;
+            }
+        }
+
+        private void EnsurePublicRooms()
+        {
+            foreach (JObject definition in _store.PublicRooms)
+            {
+                string name = definition["roomName"]?.ToString() ?? "";
+                if (name.Length == 0 || _rooms.ContainsKey(name))
+                    continue;
+                _rooms[name] = NewRoom(name, definition, 0);
+                _rooms[name].IsPersistent = true;
+            }
+        }
+
+        private static Room NewRoom(string name, JObject m, int masterUserId)
+        {
+            var room = new Room
+            {
+                Name = name, MaxPlayers = Math.Clamp(m["maxPlayers"]?.Value<int>() ?? 20, 1, 64),
+                IsVisible = m["isVisible"]?.Value<bool>() ?? true, IsOpen = m["isOpen"]?.Value<bool>() ?? true,
+                MasterUserId = masterUserId,
+            };
+            if (m["customProperties"] is JObject props)
+                room.Properties.Merge(props);
+            foreach (JToken key in m["lobbyProperties"] as JArray ?? new JArray())
+                room.LobbyProperties.Add(key.ToString());
+            return room;
+        }
+
+        private void CreateRoom(Client client, JObject m)
+        {
+            string name = m["roomName"]?.ToString();
+            if (string.IsNullOrWhiteSpace(name))
+                name = "room_" + _store.NextId();
+            if (_rooms.ContainsKey(name))
+            {
+                Send(client, new JObject { ["type"] = "gn_create_room_failed", ["message"] = "Room exists" });
+                return;
+            }
+            LeaveRoom(client, false);
+            Room room = NewRoom(name, m, client.UserId);
+            _rooms[name] = room;
+            AddPlayer(room, client, m);
+            SendJoined(client, room, true);
+        }
+
+        private void JoinRoom(Client client, JObject m)
+        {
+            string name = m["roomName"]?.ToString() ?? "";
+            if (!_rooms.TryGetValue(name, out Room room))
+            {
+                Send(client, new JObject { ["type"] = "gn_join_room_failed", ["message"] = "Room not found", ["roomName"] = name });
+                return;
+            }
+            if (client.Room == room)
+            {
+                SendJoined(client, room, false);
+                return;
+            }
+            string refusal = !room.IsOpen ? "Room closed" : room.Players.Count >= room.MaxPlayers ? "Room full" : null;
+            if (refusal != null)
+            {
+                Send(client, new JObject { ["type"] = "gn_join_room_failed", ["message"] = refusal, ["roomName"] = name });
+                return;
+            }
+            LeaveRoom(client, false);
+            if (room.MasterUserId == 0)
+                room.MasterUserId = client.UserId;
+            Player joining = AddPlayer(room, client, m);
+            Broadcast(room, new JObject
+            {
+                ["type"] = "gn_player_joined", ["playerId"] = joining.UserId, ["userId"] = joining.UserId.ToString(),
+                ["nickname"] = joining.Nickname, ["actorNumber"] = joining.ActorNumber,
+            }, client);
+            SendJoined(client, room, false);
+            foreach (JObject item in room.Objects.Values)
+                Send(client, item);
+            if (room.BufferedRpcs.Count > 0)
+                Send(client, new JObject { ["type"] = "gn_buffered_rpcs", ["rpcs"] = new JArray(room.BufferedRpcs.Select(r => r.DeepClone())) });
+        }
+
+        private Player AddPlayer(Room room, Client client, JObject m)
+        {
+            string nickname = m["nickname"]?.ToString();
+            var player = new Player
+            {
+                UserId = client.UserId, ActorNumber = ++room.NextActorNumber,
+                Nickname = string.IsNullOrWhiteSpace(nickname) ? client.Nickname : nickname,
+            };
+            User user = _store.UserOrNull(client.UserId);
+            player.Properties["userId"] = client.UserId.ToString();
+            player.Properties["kills"] = 0;
+            player.Properties["deaths"] = 0;
+            player.Properties["assists"] = 0;
+            player.Properties["adminLevel"] = Math.Clamp(user?.AdminLevel ?? 0, 0, 5);
+            player.Properties["dev"] = (user?.AdminLevel ?? 0) >= 1 ? "1" : "0";
+            room.Players.Add(player);
+            client.Room = room;
+            return player;
+        }
+
+        private void SendJoined(Client client, Room room, bool creator)
+        {
+            var players = new JArray(room.Players.Select(p => new JObject
+            {
+                ["id"] = p.UserId, ["userId"] = p.UserId.ToString(), ["actorNumber"] = p.ActorNumber,
+                ["nickname"] = p.Nickname, ["isMasterClient"] = p.UserId == room.MasterUserId,
+                ["properties"] = p.Properties.DeepClone(),
+            }));
+            Send(client, new JObject
+            {
+                ["type"] = "gn_joined_room", ["roomName"] = room.Name,
+                ["actorNumber"] = room.Players.First(p => p.UserId == client.UserId).ActorNumber,
+                ["maxPlayers"] = room.MaxPlayers, ["isOpen"] = room.IsOpen, ["isVisible"] = room.IsVisible,
+                ["isCreator"] = creator, ["roomProperties"] = room.Properties.DeepClone(), ["playerList"] = players,
+                ["botPlayerList"] = new JArray(), ["gameState"] = "waiting",
+                ["timeLimit"] = room.Properties["tl"]?.Value<int>() ?? 0,
+                ["scoreLimit"] = room.Properties["sl"]?.Value<int>() ?? 0, ["scoreboard"] = new JArray(),
+                ["timestamp"] = DateTime.UtcNow.ToString("o"),
+            });
+        }
+
+        private void SendRoomList(Client client)
+        {
+            var rooms = new JArray();
+            foreach (Room room in _rooms.Values.Where(r => r.IsVisible && r.IsOpen))
+            {
+                var props = new JObject();
+                foreach (string key in room.LobbyProperties)
+                {
+                    if (room.Properties.TryGetValue(key, out JToken value))
+                        props[key] = value.DeepClone();
+                }
+                rooms.Add(new JObject
+                {
+                    ["name"] = room.Name, ["playerCount"] = room.Players.Count, ["maxPlayers"] = room.MaxPlayers,
+                    ["isOpen"] = room.IsOpen, ["customProperties"] = props,
+                });
+            }
+            Send(client, new JObject { ["type"] = "gn_room_list", ["rooms"] = rooms });
+        }
+
+        /// <summary>Takes the client out of its room: its objects go, the master passes on, an empty room closes.</summary>
+        private void LeaveRoom(Client client, bool notify)
+        {
+            Room room = client.Room;
+            if (room == null)
+                return;
+            client.Room = null;
+            room.Players.RemoveAll(p => p.UserId == client.UserId);
+            foreach (int viewId in room.Objects.Where(o => (o.Value["ownerId"]?.Value<int>() ?? 0) == client.UserId).Select(o => o.Key).ToList())
+            {
+                room.Objects.Remove(viewId);
+                room.BufferedRpcs.RemoveAll(r => (r["viewId"]?.Value<int>() ?? 0) == viewId);
+                Broadcast(room, new JObject { ["type"] = "gn_destroy", ["viewId"] = viewId, ["ownerId"] = client.UserId }, null);
+            }
+            if (notify)
+                Send(client, new JObject { ["type"] = "gn_left_room", ["roomName"] = room.Name, ["timestamp"] = DateTime.UtcNow.ToString("o") });
+            Broadcast(room, new JObject { ["type"] = "gn_player_left", ["playerId"] = client.UserId, ["userId"] = client.UserId.ToString() }, null);
+            if (room.Players.Count == 0)
+            {
+                room.MasterUserId = 0;
+                if (!room.IsPersistent)
+                    _rooms.Remove(room.Name);
+                return;
+            }
+            if (room.MasterUserId == client.UserId)
+            {
+                room.MasterUserId = room.Players[0].UserId;
+                Broadcast(room, new JObject { ["type"] = "gn_master_changed", ["newMasterId"] = room.MasterUserId }, null);
+            }
+        }
+
+        /// <summary>All* and Others* go to the others (the sender ran it already), MasterClient to the master, Player to one.</summary>
+        private void RelayRpc(Room room, Player sender, Client from, JObject rpc)
+        {
+            string target = rpc["target"]?.ToString() ?? "Others";
+            if (rpc["buffered"]?.Value<bool>() == true)
+                room.BufferedRpcs.Add((JObject)rpc.DeepClone());
+            if (target == "Player")
+            {
+                int to = rpc["targetPlayerId"]?.Value<int>() ?? 0;
+                if (_byUser.TryGetValue(to, out Client client) && client.Room == room)
+                    Send(client, rpc);
+                return;
+            }
+            if (target == "MasterClient")
+            {
+                if (room.MasterUserId != sender.UserId && _byUser.TryGetValue(room.MasterUserId, out Client master))
+                    Send(master, rpc);
+                return;
+            }
+            Broadcast(room, rpc, from);
+        }
+
+        private void SetPlayerProperties(Room room, JObject m)
+        {
+            int target = m["targetPlayerId"]?.Value<int>() ?? 0;
+            Player player = room.Players.FirstOrDefault(p => p.UserId == target);
+            if (!(m["props"] is JObject props) || player == null)
+                return;
+            props.Remove("adminLevel");
+            props.Remove("dev");
+            player.Properties.Merge(props, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+            Broadcast(room, new JObject { ["type"] = "gn_player_props_changed", ["playerId"] = target, ["props"] = props.DeepClone() }, null);
+        }
+
+        /// <summary>Kills reported by the players count into the stored stats and the kill quests.</summary>
+        private void CountKill(JObject kill)
+        {
+            if (kill["collectWeaponStats"]?.Value<bool>() == false)
+                return;
+            User killer = _store.UserOrNull(kill["killerId"]?.ToString());
+            User victim = _store.UserOrNull(kill["victimId"]?.ToString());
+            if (victim != null)
+                victim.Deaths++;
+            if (killer == null || killer == victim)
+                return;
+            killer.Kills++;
+            int weaponId = kill["killerWeaponId"]?.Value<int>() ?? -1;
+            if (weaponId >= 0)
+            {
+                if (!killer.WeaponStats.TryGetValue(weaponId, out int[] stats))
+                    killer.WeaponStats[weaponId] = stats = new int[2];
+                stats[0]++;
+            }
+            _store.AddQuestProgress(killer.Id, "kills", 1);
+        }
+
+        private void Broadcast(Room room, JObject message, Client except)
+        {
+            string json = message.ToString(Newtonsoft.Json.Formatting.None);
+            foreach (Player player in room.Players.ToList())
+            {
+                if (_byUser.TryGetValue(player.UserId, out Client client) && client != except && client.Room == room)
+                    SendJson(client, json);
+            }
+        }
+    }
+}
