@@ -53,12 +53,49 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.Items.MoneyManager" },
                 new[] { "TallaFen.TS.UI.BattlePassPreviewPanelUI" },
                 new[] { "TallaFen.TS.UI.BattlePassPanelController" },
+                new[] { "TallaFen.TS.UI.MenuSidebarBindings" },
+                new[] { "TallaFen.TS.UI.FriendsPanelBindings" },
+                new[] { "TallaFen.TS.Clan.ClanController" },
+                new[] { "TallaFen.TS.UI.PlayController", "TallaFen.TS.UI.PlayPanelBindings" },
+                new[] { "TallaFen.TS.UI.ServerCreationPanelBindings" },
+                new[] { "TallaFen.TS.UI.NotificationView" },
+                new[] { "TallaFen.TS.Controls.MobileUIButtonEditor" },
+                new[] { "TallaFen.TS.UI.CrosshairSettingsPanel" },
+                new[] { "ChangeMouseSensivety" },
+                new[] { "ClanListManager" },
             }),
+            // The in-match HUD, loaded additively by the map scene; its bridge loads "Markers".
             ("InGameUICanvas", new[]
             {
                 new[] { "TallaFen.TS.UI.InGameUI" },
+                new[] { "TallaFen.TS.UI.PlayerHUDPanelUI" },
+                new[] { "TallaFen.TS.UI.RadarViewUI", "TallaFen.TS.UI.RadarManager" },
+                new[] { "TallaFen.TS.UI.PlayerVitalsUI" },
+                new[] { "TallaFen.TS.UI.PlayerCrosshairUI" },
+                new[] { "TallaFen.TS.UI.TimerScoreHolderUI" },
+                new[] { "TallaFen.TS.UI.WeaponAmmoPanelUI" },
+                new[] { "TallaFen.TS.UI.WeaponsSwipePanelUI" },
+                new[] { "TallaFen.TS.UI.ChangeWeaponRollUI" },
+                new[] { "TallaFen.TS.UI.GrenadeSelectAreaUI" },
+                new[] { "TallaFen.TS.UI.GrenadeSwipePanelUI" },
+                new[] { "TallaFen.TS.UI.ProgressViewUI" },
+                new[] { "TallaFen.TS.UI.KillerPanelUI" },
+                new[] { "TallaFen.TS.UI.MvpPanelUI" },
+                new[] { "TallaFen.TS.UI.PlayerPreviewCard" },
+                new[] { "TallaFen.TS.UI.EndGameResultsPanel" },
+                new[] { "TallaFen.TS.UI.BombModeUIController" },
+                new[] { "TallaFen.TS.UI.SpectatorPlayerPanel" },
+                new[] { "TallaFen.TS.UI.PlayerListPanelController" },
+                new[] { "TallaFen.TS.UI.MarkersSceneBridge" },
             }),
-            ("Controls", new string[0][]),
+            // The in-match controls, loaded additively: the input hub with the on-screen controls.
+            ("Controls", new[]
+            {
+                new[] { "TallaFen.TS.Controls.PlayerInputManager", "TallaFen.TS.Controls.InputMobile" },
+                new[] { "TallaFen.TS.UI.ControlsSceneUIBridge" },
+                new[] { "FixedJoystick" },
+                new[] { "TallaFen.TS.Controls.FixedTouchField" },
+            }),
             ("Markers", new[]
             {
                 new[] { "TallaFen.TS.UI.WorldMarkersManager" },
@@ -89,12 +126,23 @@ namespace TallaFen.Host
             ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedSkinItemPrefab", new[] { "TallaFen.TS.UI.AnimatedSkinItemUI" }),
             ("TallaFen.TS.Accounts.GoldPurchaseManager", "caseSkinItemPrefab", new[] { "CaseSkinItemUI" }),
             ("ReviewPanelController", "starPrefab", new[] { "UnityEngine.UI.Image", "UnityEngine.UI.Button" }),
+            ("TallaFen.TS.UI.Menu", "chatPlayerCardPrefab", new[] { "TallaFen.TS.Accounts.PlayerCardItem" }),
+            ("TallaFen.TS.UI.Menu", "chatMessagePrefab", new[] { "TallaFen.TS.Accounts.MessageItem" }),
+            ("TallaFen.TS.UI.InGameUI", "KillfeedEntryPrefab", new[] { "TallaFen.TS.UI.KillfeedEntry" }),
+            ("TallaFen.TS.UI.EndGameResultsPanel", "rewardItemPrefab", new[] { "TallaFen.TS.UI.RewardItemView" }),
+            ("TallaFen.TS.UI.EndGameResultsPanel", "mapVoteRowTemplate", new[] { "TallaFen.TS.UI.NextLevelView" }),
         };
 
         public static void Register()
         {
+            RegisterResources();
             foreach ((string scene, string[][] objects) in Table)
             {
+                // The dedicated server build holds only its gameplay scene.
+                if (Application.isBatchMode && scene != GameScene)
+                {
+                    continue;
+                }
                 // An object whose first name is a path "Parent/Child" is a child of that root.
                 var specs = objects.Select(o => (Path: PathOf(o), Types: o.Skip(PathOf(o) != null ? 1 : 0).Select(Resolve).Where(t => t != null).ToArray()))
                     .Where(o => o.Types.Length > 0).ToArray();
@@ -114,11 +162,31 @@ namespace TallaFen.Host
             }
         }
 
+        /// <summary>Assets the scripts load by name (Resources/...): the rank catalog, 50 ranks.</summary>
+        private static void RegisterResources()
+        {
+            Type catalogType = Resolve("PlayerLevelCatalog");
+            Type rankType = Resolve("PlayerLevelRank");
+            if (catalogType == null || rankType == null)
+            {
+                return;
+            }
+            ScriptableObject catalog = ScriptableObject.CreateInstance(catalogType);
+            var ranks = (System.Collections.IList)catalogType.GetField("ranks").GetValue(catalog);
+            for (int level = 1; level <= 50; level++)
+            {
+                object rank = Activator.CreateInstance(rankType);
+                rankType.GetField("levelNumber").SetValue(rank, level);
+                ranks.Add(rank);
+            }
+            Resources.Register("PlayerLevelCatalog", catalog);
+        }
+
         private static void GivePrefabs(System.Collections.Generic.IList<Component> scene)
         {
             foreach ((string owner, string field, string[] scripts) in Prefabs)
             {
-                foreach (Component c in scene.Where(c => c.GetType().FullName == owner).ToArray())
+                foreach (Component c in scene.Where(x => x.GetType().FullName == owner).ToArray())
                 {
                     FieldInfo f = c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     GameObject prefab = SceneBuilder.Prefab(field, scripts.Select(Resolve).Where(t => t != null).ToArray());

@@ -141,10 +141,56 @@ public class ClanListManager : MonoBehaviour
     private void OnSearchButtonClicked()
     {
         string tag = searchInputField.text.Trim();
+        StartCoroutine(LoadAndDisplayClans(tag));
     }
 
     private void OnRefreshButtonClicked()
     {
+        StartCoroutine(LoadAndDisplayClans(searchInputField.text.Trim()));
+    }
+
+    /// <summary>
+    /// Loads the clan list (the server is given the search text) and shows the clans whose tag or
+    /// name contains the text, ignoring case; an empty text shows every clan.
+    /// </summary>
+    private IEnumerator LoadAndDisplayClans(string search)
+    {
+        string url = "https://vps.tallafen.ru:8888/api/clans";
+        if (!string.IsNullOrEmpty(search))
+            url += "?search=" + UnityEngine.Networking.UnityWebRequest.EscapeURL(search);
+        UnityEngine.Networking.UnityWebRequest www = UnityEngine.Networking.UnityWebRequest.Get(url);
+        yield return www.SendWebRequest();
+
+        if (www.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
+        {
+            feedbackText.text = GameLocalization.Translate("Ошибка подключения к серверу.");
+            Debug.LogError("Ошибка запроса: " + www.error);
+            yield break;
+        }
+
+        string json = www.downloadHandler.text.Trim();
+        // A leading byte-order mark would stop JsonUtility from parsing.
+        if (json.Length > 0 && json[0] == '\uFEFF')
+            json = json.Substring(1);
+        ClanListResponse response = null;
+        try
+        {
+            response = JsonUtility.FromJson<ClanListResponse>(json);
+        }
+        catch (Exception ex)
+        {
+            Debug.LogError("Ошибка парсинга JSON: " + ex.Message);
+        }
+        if (response == null || response.status != "success")
+        {
+            feedbackText.text = GameLocalization.Translate("Ошибка обработки данных.");
+            yield break;
+        }
+
+        string lower = search.ToLowerInvariant();
+        DisplayClans((response.clans ?? new ClanData[0]).Where(c => c != null && (lower.Length == 0
+            || (c.clan_tag ?? "").ToLowerInvariant().Contains(lower)
+            || (c.clan_name ?? "").ToLowerInvariant().Contains(lower))).ToList());
     }
 
     // --- Отображение списка кланов ---

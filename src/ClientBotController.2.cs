@@ -19,7 +19,7 @@ public partial class ClientBotController : MonoBehaviour
         for (int i = 0; i < _weaponManager.PlayerInventory.Count; i++)
         {
             var w = _weaponManager.PlayerInventory[i]?.GetComponent<PlayerWeapon>();
-            if (w == null || w.WeaponType1 == PlayerWeapon.WeaponType.NoWeapon || GrenadeUtil.IsGrenadeWeapon(w))
+            if (w == null || w.CurrentMode == PlayerWeapon.WeaponType.NoWeapon || GrenadeUtil.IsGrenadeWeapon(w))
                 continue;
 
             if (w.Ammoleft <= 0)

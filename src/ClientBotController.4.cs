@@ -138,7 +138,7 @@ public partial class ClientBotController : MonoBehaviour
 
         // 9 is 3 squared: a melee weapon stays equipped only while the target is within 3 m.
         bool meleeCloseCombat = cur != null &&
-                                cur.WeaponType1 == WeaponClass.melee &&
+                                cur.WeaponType1 == WeaponClass.Melee &&
                                 target != null &&
                                 (transform.position - target.position).sqrMagnitude <= 9f;
 
@@ -157,10 +157,10 @@ public partial class ClientBotController : MonoBehaviour
         if (pw == null) return;
 
         // The swap may have failed. If so, anything that is neither ranged nor melee is not fired.
-        if (!IsBotRangedWeapon(pw) && pw.WeaponType1 != WeaponClass.melee)
+        if (!IsBotRangedWeapon(pw) && pw.WeaponType1 != WeaponClass.Melee)
             return;
 
-        if (pw.WeaponType1 != WeaponClass.melee && pw.Ammoleft <= 0)
+        if (pw.WeaponType1 != WeaponClass.Melee && pw.Ammoleft <= 0)
         {
             if (pw.BotCanReload)
             {

@@ -110,7 +110,7 @@ public static class DevModAccess
 
     public static void OnAccessRevoked()
     {
-        DevModMenu.ClearRuntimeEffects(clearDrops: true);
+        DevModMenu.ClearRuntimeEffects(closeMenu: true);
         GameManager.instance?.ClearLocalAdminSkinVisual();
         SyncLocalAdminLevelToPhoton();
     }
@@ -126,7 +126,7 @@ public static class DevModAccess
         }
         else
         {
-            DevModMenu.ClearRuntimeEffects(clearDrops: false);
+            DevModMenu.ClearRuntimeEffects(closeMenu: false);
             SyncLocalAdminLevelToPhoton();
         }
     }

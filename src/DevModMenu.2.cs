@@ -1,17 +1,13 @@
 using System;
 using System.IO;
 using Newtonsoft.Json.Linq;
-using TallaFen.TS.Audio;
 using TallaFen.TS.Controls;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Items;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Network;
 using TallaFen.TS.Player;
-using TallaFen.TS.Items.Data;
 using TallaFen.TS.Services;
 using TallaFen.TS.UI;
-using TallaFen.TS.UI.Controls;
 using UnityEngine;
 
 public partial class DevModMenu : MultiplayerBehaviour {

@@ -530,7 +530,7 @@ public static class DevModMenuActions
         InGameUI.instance?.ShowFlashBlindEffect(peak, duration, 0);
     }
 
-    private static bool TryGetLocalStats(out PlayerStats stats, out PlayerMovementController pmc)
+    internal static bool TryGetLocalStats(out PlayerStats stats, out PlayerMovementController pmc)
     {
         stats = null;
         pmc = null;

@@ -87,7 +87,7 @@ public static class GameRestarter
         if (Menu.Instance != null)
             DestroyObject(Menu.Instance.gameObject);
 
-        var multiplayer = Object.FindAnyObjectByType<MultiplayerManager>();
+        var multiplayer = Object.FindAnyObjectByType<MultiplayerHandler>();
         if (multiplayer != null)
             DestroyObject(multiplayer.gameObject);
 

@@ -17,6 +17,13 @@ namespace UnityEngine
             GUI.matrix = rotation * mat;
         }
 
+        /// <summary>The point in screen coordinates, taken through the GUI matrix.</summary>
+        public static Vector2 GUIToScreenPoint(Vector2 guiPoint)
+        {
+            Vector3 p = GUI.matrix.MultiplyPoint(new Vector3(guiPoint.x, guiPoint.y, 0f));
+            return new Vector2(p.x, p.y);
+        }
+
         /// <summary>
         /// The rectangle in screen coordinates: its position is taken through the GUI matrix (the
         /// stand-in has no clip or window offset); its size is kept, as in the engine.

@@ -25,7 +25,8 @@ namespace UnityEngine
         KeyUp = 5,
         ScrollWheel = 6,
         Repaint = 7,
-        Layout = 8
+        Layout = 8,
+        Used = 12
     }
 
     public sealed class Event
@@ -34,6 +35,18 @@ namespace UnityEngine
         public static Event current { get; set; } = new Event { type = EventType.Layout };
 
         public EventType type { get; set; }
+
+        public Vector2 mousePosition { get; set; }
+
+        public Vector2 delta { get; set; }
+
+        public int button { get; set; }
+
+        /// <summary>Marks the event as used, as in the engine (its type becomes Used).</summary>
+        public void Use()
+        {
+            type = EventType.Used;
+        }
     }
 
     public sealed class GUIContent
@@ -222,6 +235,26 @@ namespace UnityEngine
 
         public static bool changed { get; set; }
 
+        public delegate void WindowFunction(int id);
+
+        /// <summary>Stand-in: the window's function runs once with its id; the window stays where it is.</summary>
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
+        {
+            func?.Invoke(id);
+            return clientRect;
+        }
+
+        public static void DragWindow()
+        {
+        }
+
+        public static void DragWindow(Rect position)
+        {
+        }
+
+        /// <summary>Stand-in: nothing is dragged; the value comes back unchanged.</summary>
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) => value;
+
         public static void Label(Rect position, string text, GUIStyle style)
         {
         }
@@ -276,6 +309,14 @@ namespace UnityEngine
         {
         }
 
+        public static void BeginArea(Rect screenRect)
+        {
+        }
+
+        public static void EndArea()
+        {
+        }
+
         public static void FlexibleSpace()
         {
         }
@@ -317,6 +358,11 @@ namespace UnityEngine
 
     public static class GUILayoutUtility
     {
+        private static Rect s_LastRect;
+
+        /// <summary>Stand-in: the rectangle GetRect last handed out.</summary>
+        public static Rect GetLastRect() => s_LastRect;
+
         /// <summary>
         /// Stand-in: no layout pass runs, so the rectangle is placed at the origin with the asked
         /// size (or the fixed Width/Height the options give).
@@ -341,7 +387,8 @@ namespace UnityEngine
                     }
                 }
             }
-            return new Rect(0f, 0f, width, height);
+            s_LastRect = new Rect(0f, 0f, width, height);
+            return s_LastRect;
         }
     }
 }

@@ -15,6 +15,12 @@ namespace UnityEngine
         /// <summary>The renderer whose own copy this is (stand-in internal; see Renderer.material).</summary>
         internal Renderer InstanceOwner;
 
+        /// <summary>A blank material asset, as a scene or Resources gives one (stand-in internal).</summary>
+        internal Material()
+            : this((Shader)null)
+        {
+        }
+
         public Material(Shader shader)
         {
             this.shader = shader;

@@ -10,14 +10,6 @@ namespace UnityEngine
         StopEmitting = 1
     }
 
-    public enum ParticleSystemCurveMode
-    {
-        Constant = 0,
-        Curve = 1,
-        TwoCurves = 2,
-        TwoConstants = 3
-    }
-
     public class ParticleSystemRenderer : Renderer
     {
     }
@@ -28,12 +20,9 @@ namespace UnityEngine
         {
             public MinMaxCurve(float constant)
             {
-                mode = ParticleSystemCurveMode.Constant;
                 constantMin = constant;
                 constantMax = constant;
             }
-
-            public ParticleSystemCurveMode mode { get; set; }
 
             public float constantMin { get; set; }
 

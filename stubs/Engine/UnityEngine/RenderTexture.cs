@@ -36,6 +36,12 @@ namespace UnityEngine
     {
         private static readonly List<RenderTexture> temporaryPool = new List<RenderTexture>();
 
+        /// <summary>A render texture asset, as a scene gives one (stand-in internal; the engine's default size).</summary>
+        internal RenderTexture()
+            : this(256, 256, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default)
+        {
+        }
+
         public RenderTexture(int width, int height, int depth)
             : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default)
         {

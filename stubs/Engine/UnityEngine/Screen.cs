@@ -92,6 +92,7 @@ namespace UnityEngine
     {
         None = 0, Tab = 9, Return = 13, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54,
         B = 98, E = 101, G = 103, M = 109, O = 111, P = 112, Q = 113, T = 116, F6 = 287, F10 = 291, Mouse0 = 323,
-        Space = 32, R = 114, LeftShift = 304, LeftControl = 306
+        Space = 32, R = 114, LeftShift = 304, LeftControl = 306,
+        Escape = 27, Alpha0 = 48, Alpha9 = 57, A = 97, Z = 122, F1 = 282, F12 = 293
     }
 }

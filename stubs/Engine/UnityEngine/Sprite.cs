@@ -4,8 +4,18 @@ namespace UnityEngine
 {
     public sealed class Sprite : Object
     {
+        /// <summary>A blank sprite asset, as a scene or Resources gives one: all of a small blank texture (stand-in internal).</summary>
         internal Sprite()
+            : this(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), new Vector2(1f, 1f), 100f)
         {
+        }
+
+        private Sprite(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        {
+            this.texture = texture;
+            this.rect = rect;
+            this.pivot = pivot;
+            this.pixelsPerUnit = pixelsPerUnit;
         }
 
         public Texture2D texture { get; private set; }
@@ -17,7 +27,7 @@ namespace UnityEngine
         /// <summary>The pivot in pixels, relative to the rect's corner (as in the engine).</summary>
         public Vector2 pivot { get; private set; }
 
-        public float pixelsPerUnit { get; private set; } = 100f;
+        public float pixelsPerUnit { get; private set; }
 
         public Bounds bounds
         {
@@ -43,13 +53,7 @@ namespace UnityEngine
                 Debug.LogError("Could not create sprite (" + rect.x + ", " + rect.y + ", " + rect.width + ", " + rect.height + ") from a " + texture.width + "x" + texture.height + " texture.");
                 return null;
             }
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit > 0f ? pixelsPerUnit : 100f
-            };
+            return new Sprite(texture, rect, new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit > 0f ? pixelsPerUnit : 100f);
         }
     }
 }

@@ -1,14 +1,22 @@
 // Stand-in of the Unity engine: Texture2D. The pixels are held (GetPixel(s)/SetPixel(s)/Apply,
 // ReadPixels from the active RenderTexture); LoadImage keeps the bytes and takes the size from a
-// PNG or JPEG header without decoding the image; EncodeToJPG encodes the held pixels as a real
-// baseline JPEG.
+// PNG or JPEG header without decoding the image; EncodeToJPG / EncodeToPNG encode the held pixels
+// as a real baseline JPEG / RGBA PNG.
 using System;
+using System.IO;
+using System.IO.Compression;
 
 namespace UnityEngine
 {
     public class Texture2D : Texture
     {
         private static Texture2D white;
+
+        /// <summary>A blank texture asset, as a scene or Resources gives one (stand-in internal).</summary>
+        internal Texture2D()
+            : this(2, 2)
+        {
+        }
 
         public Texture2D(int width, int height)
             : this(width, height, TextureFormat.RGBA32, true, false)
@@ -60,7 +68,7 @@ namespace UnityEngine
         {
             if (!isReadable)
             {
-                throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
+                throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
             }
         }
 
@@ -200,6 +208,75 @@ namespace UnityEngine
         {
             CheckReadable();
             return JpegEncoder.Encode(Pixels, width, height, quality);
+        }
+
+        public byte[] EncodeToPNG()
+        {
+            CheckReadable();
+            Color[] p = Pixels;
+            int stride = width * 4 + 1;
+            byte[] raw = new byte[height * stride];
+            for (int y = 0; y < height; y++)
+            {
+                // PNG rows run top to bottom; texture rows bottom to top. Filter byte 0 (none).
+                for (int x = 0; x < width; x++)
+                {
+                    Color32 c = p[(height - 1 - y) * width + x];
+                    int o = y * stride + 1 + x * 4;
+                    raw[o] = c.r;
+                    raw[o + 1] = c.g;
+                    raw[o + 2] = c.b;
+                    raw[o + 3] = c.a;
+                }
+            }
+            var z = new MemoryStream();
+            using (var zlib = new ZLibStream(z, CompressionLevel.Optimal, true))
+            {
+                zlib.Write(raw, 0, raw.Length);
+            }
+            var png = new MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
+            byte[] header = new byte[13];
+            WriteBigEndian(header, 0, (uint)width);
+            WriteBigEndian(header, 4, (uint)height);
+            header[8] = 8;
+            header[9] = 6;
+            WritePngChunk(png, "IHDR", header);
+            WritePngChunk(png, "IDAT", z.ToArray());
+            WritePngChunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        private static void WritePngChunk(Stream s, string type, byte[] data)
+        {
+            byte[] head = new byte[8];
+            WriteBigEndian(head, 0, (uint)data.Length);
+            for (int i = 0; i < 4; i++)
+            {
+                head[4 + i] = (byte)type[i];
+            }
+            uint crc = 0xFFFFFFFF;
+            for (int i = 4; i < 8 + data.Length; i++)
+            {
+                crc ^= i < 8 ? head[i] : data[i - 8];
+                for (int k = 0; k < 8; k++)
+                {
+                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+                }
+            }
+            byte[] tail = new byte[4];
+            WriteBigEndian(tail, 0, ~crc);
+            s.Write(head, 0, 8);
+            s.Write(data, 0, data.Length);
+            s.Write(tail, 0, 4);
+        }
+
+        private static void WriteBigEndian(byte[] b, int at, uint v)
+        {
+            b[at] = (byte)(v >> 24);
+            b[at + 1] = (byte)(v >> 16);
+            b[at + 2] = (byte)(v >> 8);
+            b[at + 3] = (byte)v;
         }
 
         internal static bool ReadImageSize(byte[] data, out int w, out int h, out bool png)

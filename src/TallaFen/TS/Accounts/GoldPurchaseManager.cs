@@ -1059,7 +1059,7 @@ namespace TallaFen.TS.Accounts
             InspectController inspectController = FindFirstObjectByType<InspectController>();
             if (inspectController != null)
             {
-                inspectController.SetupSkin(skinID, isFromCase: true);
+                inspectController.SetupSkin(skinID, fromCase: true);
                 Debug.Log($"[GoldPurchaseManager] ✅ Скин #{skinID} загружен для осмотра из кейса");
             }
             else
@@ -1133,7 +1133,7 @@ namespace TallaFen.TS.Accounts
             if (serverResult.instanceId > 0 && serverResult.skinTemplateId >= 0 && selectedCase != null)
             {
                 Inventory.instance.RemoveCaseLocalOnly(selectedCase.instanceId > 0 ? selectedCase.instanceId : selectedCase.id);
-                Inventory.instance.AddSkinWithInstanceID(serverResult.skinTemplateId, serverResult.instanceId, persistToServer: false);
+                Inventory.instance.AddSkinWithInstanceID(serverResult.skinTemplateId, serverResult.instanceId);
                 Inventory.instance.SetNewSkinFlag(serverResult.instanceId);
             }
 
@@ -1792,7 +1792,7 @@ namespace TallaFen.TS.Accounts
                     {
                         foreach (int instanceId in serverResult.newInstanceIds)
                         {
-                            Inventory.instance.AddCaseWithInstanceId(caseId, instanceId, persist: true, playAddAnimation: false);
+                            Inventory.instance.AddCaseWithInstanceId(caseId, instanceId);
                             Debug.Log($"[GoldPurchaseManager] 🎁 Кейс добавлен: {currentShopCase.DisplayName} (template={caseId}, instance={instanceId})");
                         }
                     }

@@ -2202,7 +2202,6 @@ public class ClanController : MonoBehaviour
             arrived = true;
         };
 
-        JObject message = null;
         JObject request = new JObject
         {
             ["type"] = "clan_create",

@@ -332,7 +332,7 @@ namespace TallaFen.TS.Clan
         {
             // ProfileManager.instance and clanData must be set, so SetClanData has to run before
             // this.
-            string userId = ProfileManager.instance.userId;
+            int userId = ProfileManager.instance.userId;
             string url = $"https://game-backend.example/TS/check_clan_application_status.php?user_id={userId}&clan_id={clanData.id}";
             UnityWebRequest www = UnityWebRequest.Get(url);
             yield return www.SendWebRequest();

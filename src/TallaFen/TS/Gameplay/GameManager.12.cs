@@ -308,7 +308,7 @@ namespace TallaFen.TS.Gameplay
             bool isCasual = InGameUI.IsCasualMatchmakingRoom();
             string placeholderPlayerName = null;
 
-            udp.SendPhotonRoomJoin(roomId, matchId, playerId, mapListIndex, gmPhoton, isCasual, placeholderPlayerName);
+            udp.SendPhotonRoomJoin(roomId, matchId, playerId, mapListIndex, gmPhoton, isCasual);
         }
 
         public void ShowJoinLoadingPanel(string mapName, Sprite backgroundSprite, Sprite sceneSprite, bool playLoadingMusic = false)

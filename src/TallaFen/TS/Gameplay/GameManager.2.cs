@@ -335,7 +335,7 @@ namespace TallaFen.TS.Gameplay
         {
             if (!MultiplayerNetwork.connected)
             {
-                MultiplayerNetwork.ConnectUsingSettings(MultiplayerManager.instance.GameVersion);
+                MultiplayerNetwork.ConnectUsingSettings(MultiplayerNetwork.gameVersion);
             }
         }
         

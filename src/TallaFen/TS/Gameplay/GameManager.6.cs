@@ -145,7 +145,7 @@ namespace TallaFen.TS.Gameplay
                 // with the manager's game version.
                 CancelMapSceneLoad(true);
                 StopMapAmbient();
-                MultiplayerNetwork.ConnectUsingSettings(MultiplayerManager.instance.GameVersion);
+                MultiplayerNetwork.ConnectUsingSettings(MultiplayerNetwork.gameVersion);
                 if (GameTypeList != null && GameTypeList.Length > 0)
                 {
                     // The menu defaults to the first game type and its first allowed map, with the

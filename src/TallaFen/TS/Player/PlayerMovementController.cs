@@ -44,7 +44,7 @@ namespace TallaFen.TS.Player
         public float BotMoveInputX;
         public float BotMoveInputY;
         public bool BotJumpRequested;
-        public Vector3 BotAimWorldPoint;
+        public Vector3? BotAimWorldPoint;
         public bool BotCombatAim;
         public bool BotWantsCrouch;
         public bool BotWalkOnly;
@@ -203,8 +203,10 @@ namespace TallaFen.TS.Player
         /// <summary>A bot turns its body toward its aim point (faster in combat) and tilts the camera to it.</summary>
         void AimBot(float dt)
         {
-            Vector3 to = BotAimWorldPoint - (PlayerCamera != null ? PlayerCamera.position : transform.position + Vector3.up * 1.6f);
-            if (BotAimWorldPoint == Vector3.zero || to.sqrMagnitude < 0.01f)
+            if (BotAimWorldPoint == null || BotAimWorldPoint.Value == Vector3.zero)
+                return;
+            Vector3 to = BotAimWorldPoint.Value - (PlayerCamera != null ? PlayerCamera.position : transform.position + Vector3.up * 1.6f);
+            if (to.sqrMagnitude < 0.01f)
                 return;
             Vector3 flat = new Vector3(to.x, 0f, to.z);
             if (flat.sqrMagnitude > 0.0001f)
@@ -242,7 +244,7 @@ namespace TallaFen.TS.Player
             InPlantZoneB = b;
         }
 
-        /// <summary>Keeps the first-person rig (camera, weapon holder) under this player and its camera on for the local human only.</summary>
+        /// <summary>Keeps the first-person camera under this player, switched on (with the look) for the local human only.</summary>
         public void EnsurePlayerCameraHierarchy()
         {
             if (PlayerCamera == null)
@@ -260,13 +262,12 @@ namespace TallaFen.TS.Player
                 _cameraBase = PlayerCamera.localPosition;
                 _cameraBaseKnown = true;
             }
-            if (PlayerWeaponHolder != null && !PlayerWeaponHolder.IsChildOf(PlayerCamera))
-                PlayerWeaponHolder.SetParent(PlayerCamera, false);
             bool local = PlayerPhotonView != null && PlayerPhotonView.isMine && !IsBot;
             Camera cam = PlayerCamera.GetComponent<Camera>();
             if (cam != null)
                 cam.enabled = local;
-            PlayerCamera.gameObject.SetActive(local || IsBot);
+            if (local)
+                PlayerCamera.gameObject.SetActive(true);
             if (PlayerMouseLook != null)
                 PlayerMouseLook.enabled = local;
         }

@@ -333,7 +333,10 @@ namespace TallaFen.TS.Player
                 killerBotUserId: attackerId < 0 ? BombBotSync.GetBotUserId(attackerId) : null,
                 victimWorldPos: transform.position);
             if (IsClientBot && GameManager.instance.IsBombGameMode())
+            {
+                BombBotBrain.OnBotDied(GetComponent<ClientBotController>());
                 GameManager.instance.ReportBotDeadToGameServer(botUserId, victim != null ? victim.NickName : name);
+            }
         }
 
         IEnumerator RespawnAfterDelay(float delay)

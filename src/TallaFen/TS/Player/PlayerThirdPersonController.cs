@@ -157,6 +157,7 @@ namespace TallaFen.TS.Player
 
         public void FinishReload() => SetAnimBool("Reloading", false);
 
+        [NetworkRpc]
         public void ThirdPersonReload()
         {
             LastThirdPersonReloadUnscaledTime = Time.unscaledTime;

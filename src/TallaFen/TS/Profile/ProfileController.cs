@@ -1106,7 +1106,7 @@ namespace TallaFen.TS.Profile
             if (rankManager != null)
             {
                 // Одиночный и дуо ранги загружаются параллельно.
-                Coroutine soloLoad = StartProfileCoroutine(rankManager.LoadUserMMR(ProfileManager.instance.userId));
+                Coroutine soloLoad = StartProfileCoroutine(rankManager.LoadUserMMR(ProfileManager.instance.userId, false));
                 Coroutine duoLoad = StartProfileCoroutine(rankManager.LoadUserMMR(ProfileManager.instance.userId, true));
                 yield return soloLoad;
                 yield return duoLoad;
@@ -1307,7 +1307,7 @@ namespace TallaFen.TS.Profile
                 var weapon = weapons != null && sourceStat.weaponId < weapons.Length
                     ? weapons[sourceStat.weaponId]
                     : null;
-                if (weapon != null && weapon.WeaponType == TallaFen.TS.Gameplay.WeaponType.Melee)
+                if (weapon != null && weapon.WeaponType == TallaFen.TS.Gameplay.WeaponClass.Melee)
                 {
                     hasMeleeStats = true;
                     // The merged entry is a new object, so the source stats are never changed. For
@@ -1335,7 +1335,7 @@ namespace TallaFen.TS.Profile
                     TallaFen.TS.Gameplay.Weapon weapon = weapons[authoredId];
                     if (weapon == null) continue;
                     if (!TallaFen.TS.Gameplay.GameManager.instance.ShouldCollectWeaponStats(authoredId)) continue;
-                    if (weapon.WeaponType == TallaFen.TS.Gameplay.WeaponType.Melee)
+                    if (weapon.WeaponType == TallaFen.TS.Gameplay.WeaponClass.Melee)
                     {
                         hasMeleeStats = true;
                         continue;
@@ -1428,17 +1428,17 @@ namespace TallaFen.TS.Profile
         {
             if (weapons == null) return DefaultKnifeWeaponId;
             if (DefaultKnifeWeaponId < weapons.Length && weapons[DefaultKnifeWeaponId] != null
-                && weapons[DefaultKnifeWeaponId].WeaponType == TallaFen.TS.Gameplay.WeaponType.Melee)
+                && weapons[DefaultKnifeWeaponId].WeaponType == TallaFen.TS.Gameplay.WeaponClass.Melee)
                 return DefaultKnifeWeaponId;
             if (TallaFen.TS.Gameplay.GameManager.instance != null)
             {
                 int configured = TallaFen.TS.Gameplay.GameManager.instance.DefaultKnifeWeaponId;
                 if (configured >= 0 && configured < weapons.Length && weapons[configured] != null
-                    && weapons[configured].WeaponType == TallaFen.TS.Gameplay.WeaponType.Melee)
+                    && weapons[configured].WeaponType == TallaFen.TS.Gameplay.WeaponClass.Melee)
                     return configured;
             }
             for (int i = 0; i < weapons.Length; i++)
-                if (weapons[i] != null && weapons[i].WeaponType == TallaFen.TS.Gameplay.WeaponType.Melee) return i;
+                if (weapons[i] != null && weapons[i].WeaponType == TallaFen.TS.Gameplay.WeaponClass.Melee) return i;
             return DefaultKnifeWeaponId;
         }
 

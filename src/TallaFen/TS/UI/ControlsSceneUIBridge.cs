@@ -600,7 +600,7 @@ namespace TallaFen.TS.UI
                 {
                     // An empty weapon slot returns false here and skips the bomb-carrier check
                     // below.
-                    if (weapon.WeaponType1 == TallaFen.TS.Gameplay.WeaponClass.empty)
+                    if (weapon.WeaponType1 == TallaFen.TS.Gameplay.WeaponClass.None)
                         return false;
                     if (weapon.WeaponType1 == TallaFen.TS.Gameplay.WeaponClass.Bomb || weapon.IsBombWeaponForPlantMode())
                         return true;

@@ -143,7 +143,7 @@ namespace TallaFen.TS.UI
             }
 
             // Melee / knife: no ammo or clips HUD — clear labels and hide ammo icon container.
-            if (hudWeaponSource.WeaponType1 == WeaponType.melee) {
+            if (hudWeaponSource.WeaponType1 == WeaponClass.Melee) {
                 // For melee weapons the ammo text shows ∞ and the pips are hidden. Each value is
                 // only written when it differs.
                 if (AmmoCountText != null && AmmoCountText.text != "∞")

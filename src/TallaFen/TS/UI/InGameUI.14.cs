@@ -1,8 +1,8 @@
-using LeTai.Asset.TranslucentImage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Notifications;
 using TallaFen.TS.Player;
 using TallaFen.TS.UI;
 using System;
@@ -16,7 +16,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using UnityEngine.Networking;
-using static ControlsSettingsLoader;
 using static TallaFen.TS.Gameplay.TDM;
 using static TallaFen.TS.Multiplayer.MultiplayerTeams;
 

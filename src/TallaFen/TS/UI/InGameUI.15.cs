@@ -1,13 +1,7 @@
 using System.Collections.Generic;
 using TallaFen.TS.Gameplay;
-using TallaFen.TS.Helpers;
-using TallaFen.TS.Mobile;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Missions;
 using TallaFen.TS.Player;
-using TallaFen.TS.SO;
-using TallaFen.TS.Shop;
-using MobileTPSShooter;
 using SimpleFileBrowser;
 using UnityEngine;
 using UnityEngine.UI;

@@ -9,7 +9,6 @@ using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using TallaFen.TS.UI;
-using LeTai.Asset.TranslucentImage;
 using UnityEngine.Networking;
 using FMODUnity;
 using UnityStandardAssets.ImageEffects;
@@ -424,41 +423,6 @@ namespace TallaFen.TS.UI
                     yield return LoadAvatarToUIImage(avatarImage, player, avatarUrl, userId, 0);
                 }
             }
-        }
-
-        /// <summary>
-        /// Returns null when the property is missing, not a string, blank, or the literal that
-        /// counts as no clan. Otherwise the tag is returned trimmed.
-        /// </summary>
-        static string GetClanTagFromPhotonPlayer(TallaFen.TS.Multiplayer.MultiplayerPlayer player)
-        {
-            if (player != null && player.CustomProperties != null &&
-                player.CustomProperties.TryGetValue("clanTag", out object rawClan))
-            {
-                string clanTag = rawClan as string;
-                if (!string.IsNullOrWhiteSpace(clanTag) &&
-                    !clanTag.Equals("Без клана", StringComparison.OrdinalIgnoreCase))
-                {
-                    return clanTag.Trim();
-                }
-            }
-
-            return null;
-        }
-
-        /// <summary>
-        /// Only a non-empty string is returned, and it is not trimmed.
-        /// </summary>
-        static string GetAvatarUrlFromPhotonPlayer(TallaFen.TS.Multiplayer.MultiplayerPlayer player)
-        {
-            if (player != null && player.CustomProperties != null &&
-                player.CustomProperties.TryGetValue("avatarUrl", out object rawAvatar))
-            {
-                if (rawAvatar is string avatar && !string.IsNullOrEmpty(avatar))
-                    return avatar;
-            }
-
-            return null;
         }
         #endregion
     }

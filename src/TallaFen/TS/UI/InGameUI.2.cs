@@ -165,7 +165,7 @@ namespace TallaFen.TS.UI
             }
 
             if (FlashBlindBlendImage != null)
-                EnsureFlashBlindOverlayReady(startFading: true);
+                EnsureFlashBlindOverlayReady(hidden: true);
 
             if (New2027SantaFreezeOverlay != null)
             {

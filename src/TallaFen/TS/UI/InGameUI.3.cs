@@ -373,7 +373,7 @@ namespace TallaFen.TS.UI {
 
 		private RadarManager GetRadarManagerCached()
 		{
-			PlayerHUDPanel hud = ResolvePlayerHUDPanel();
+			PlayerHUDPanelUI hud = ResolvePlayerHUDPanel();
 			return hud != null ? hud.RadarManager : null;
 		}
 

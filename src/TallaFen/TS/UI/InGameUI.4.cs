@@ -1,6 +1,5 @@
 using ExitGames.Client.Photon;
 using TallaFen.TS.Gameplay;
-using TallaFen.TS.Localization;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using System;

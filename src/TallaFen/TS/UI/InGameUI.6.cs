@@ -1,8 +1,7 @@
 using TallaFen.TS;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Multiplayer.Data;
-using TallaFen.TS.Multiplayer.Data.Database;
+using TallaFen.TS.Notifications;
 using System;
 using System.Collections;
 using System.Collections.Generic;

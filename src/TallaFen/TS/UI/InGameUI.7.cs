@@ -1,24 +1,13 @@
 using System.Collections.Generic;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using TallaFen.TS.Controls;
-using TallaFen.TS.AI;
-using Photon.Realtime;
 using TallaFen.TS.Gameplay;
-using TallaFen.TS.Networking.RPCs;
 using TallaFen.TS.Player;
-using TallaFen.TS.Gameplay.Statistics;
-using TallaFen.TS.Gameplay.AntiCheat;
-using TallaFen.TS.Gameplay.Vehicles;
 using System.Collections;
 using System.Collections.Generic;
-using TallaFen.TS.Gameplay.Weapons;
-using TallaFen.TS.Gameplay.Modes.HW;
 using TallaFen.TS.Multiplayer;
-using TallaFen.TS.Gameplay.Bots;
-using Battlehub.SplitControls;
 using TMPro;
 
 namespace TallaFen.TS.UI

@@ -108,9 +108,9 @@ namespace TallaFen.TS.UI
 
                 // Устанавливаем данные в карточку
                 cardScript.SetupCard(
-                    nick: nick,
-                    clanName: clanName,
-                    imageUrl: avatarUrl,
+                    nickname: nick,
+                    clanTag: clanName,
+                    avatarUrl: avatarUrl,
                     userId: userId,
                     kills: kills,
                     deaths: deaths,
@@ -123,7 +123,7 @@ namespace TallaFen.TS.UI
                 // The profile is fetched only for positive user IDs. The default 0 means no ID was
                 // found.
                 if (userId > 0)
-                    StartCoroutine(FetchScoreboardCardProfile(cardScript, userId, player));
+                    StartCoroutine(AvatarFlow(userId, cardScript, player));
 
                 // Дополнительно загружаем аватар если он есть
                 Image avatarImage = cardScript.GetAvatarImage();
@@ -263,7 +263,7 @@ namespace TallaFen.TS.UI
                     UpdateTDMScoreBoardRemake();
                 }
 
-                ControlsSceneUIBridge.Instance?.RefreshControlsForScoreboard(showing: true);
+                ControlsSceneUIBridge.Instance?.RefreshControlsForScoreboard(scoreboardOpen: true);
             }
         }
 
@@ -314,7 +314,7 @@ namespace TallaFen.TS.UI
                 return;
             if (TDMScoreBoard_Remake != null)
                 TDMScoreBoard_Remake.SetActive(false);
-            ControlsSceneUIBridge.Instance?.RefreshControlsForScoreboard(showing: false);
+            ControlsSceneUIBridge.Instance?.RefreshControlsForScoreboard(scoreboardOpen: false);
         }
 
         #region Методы чата
@@ -391,7 +391,7 @@ namespace TallaFen.TS.UI
             ignorePauseInputUntilRelease = true;
             pauseInputBlockedUntilTime = Time.unscaledTime + 0.15f;
             ApplyCanvasLayerStack(false);
-            ControlsSceneUIBridge.Instance?.RefreshControlsForChat(showing: false);
+            ControlsSceneUIBridge.Instance?.RefreshControlsForChat(chatOpen: false);
         }
 
         /// <summary>
@@ -451,7 +451,7 @@ namespace TallaFen.TS.UI
                 RefreshChatRowsRealtime();
                 WasTyping = true;
                 ApplyCanvasLayerStack(true);
-                ControlsSceneUIBridge.Instance?.RefreshControlsForChat(showing: true);
+                ControlsSceneUIBridge.Instance?.RefreshControlsForChat(chatOpen: true);
                 ControlsSceneUIBridge.Instance?.RefreshControlsInputBlock();
                 if (PlayerInputManager.instance != null)
                 {

@@ -2,14 +2,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Player;
-using TallaFen.TS.Modes;
-using LeTai.TrueShadow;
-using Photon.Pun;
-using Photon.Realtime;
 using TMPro;
 using System.Collections.Generic;
-using TeamHandler = TallaFen.TS.Gameplay.TeamHandler;
-using Tabak;
 using UnityEngine.Pool;
 using System.Collections;
 using UnityEngine.EventSystems;
@@ -17,14 +11,10 @@ using Newtonsoft.Json;
 using RectTransform = UnityEngine.RectTransform;
 using Cursor = UnityEngine.Cursor;
 using TallaFen.TS.Controls;
-using TallaFen.TS.Game;
 using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Notifications;
 using MultiplayerTeams = TallaFen.TS.Multiplayer.MultiplayerTeams;
-using CustomGameMode = TallaFen.TS.UI.CustomGameMode.CustomGameMode;
-using CustomMapMode = TallaFen.TS.UI.CustomGameMode.CustomMapMode;
-using ClockHandleKind = ElsaTra.SpectatorClockHandleKind;
 using UnityEngine.SceneManagement;
-using ElsaTra;
 
 namespace TallaFen.TS.UI
 {
@@ -360,18 +350,6 @@ namespace TallaFen.TS.UI
         #endregion
 
         #region --- Spawn Menu System ---
-        [System.Serializable]
-        public class PlayerSpawnTemplate
-        {
-            public Image headImage;           // HeadImage
-            public Text nicknameText;         // PlayerNicknameText
-            public Text teamInfoText;         // TeamInfoText
-            public Text kdText;               // KD
-            public Button joinButton;         // Button
-            public GameObject levelObj;       // LVL
-            public Text levelText;            // _LevelText
-            public Slider levelProgress;      // LevelProgress
-        }
         public Transform ContainerRedTeamSpawn;   // Content в RedTeamPanel
         public Transform ContainerBlueTeamSpawn;  // Content в BlueTeamPanel
         public Slider RedTeamSlider;              // RedTeamSlider
@@ -419,7 +397,6 @@ namespace TallaFen.TS.UI
         private const int PauseBlurIterations = 3;
         #endregion
         #region --- Chat System Enums and Variables ---
-        enum ChatChannel { Global, Team }
         ChatChannel activeChatChannel = ChatChannel.Global;
         #endregion
         ObjectPool<GameObject> redTeamEntriesPool;

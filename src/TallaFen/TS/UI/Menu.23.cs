@@ -12,6 +12,7 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using TallaFen.TS.Clan;
 using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Notifications;
 using UnityEngine.SceneManagement;
 using UnityEngine.Serialization;
 using Button = UnityEngine.UI.Button;

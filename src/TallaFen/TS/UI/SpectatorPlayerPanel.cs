@@ -2,7 +2,6 @@ using TMPro;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using TallaFen.TS.Audio;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
