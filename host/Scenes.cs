@@ -27,17 +27,24 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.LoadingScript" },
                 new[] { "TallaFen.TS.UI.LoadingSplashController" },
                 new[] { "TallaFen.TS.UI.AuthWizardController" },
-                new[] { "TallaFen.TS.UI.NoticeManager" },
+                // The notices live under the services object (kept across scenes), whose field names them.
+                new[] { "ServiceManager/NoticeManager", "TallaFen.TS.UI.NoticeManager" },
                 new[] { "TallaFen.TS.Services.ServiceManager" },
                 new[] { "TallaFen.TS.Services.DeepLinkHandler" },
                 new[] { "AccountManager" },
                 new[] { "ProfilerInitializer" },
+                // The match manager (DDOL) that the menu and the map scenes find; a map scene's own
+                // GameManager only hands it the map's overrides. "-" marks a script stored switched off.
+                new[] { "TallaFen.TS.Gameplay.GameManager", "TallaFen.TS.Multiplayer.NetworkView", "TallaFen.TS.Gameplay.EventManager" },
+                new[] { "GameManager/GameTypeHolder", "-TallaFen.TS.Gameplay.TDM", "-TallaFen.TS.Gameplay.GG", "-BombModeGameLogic",
+                    "-TallaFen.TS.Gameplay.BombExplosionDamageProfile", "-StalkerManager", "-TallaFen.TS.Gameplay.New2027MadSantaGameLogic" },
             }),
             ("MainMenu", new[]
             {
                 new[] { "TallaFen.TS.UI.Menu" },
                 new[] { "TallaFen.TS.Accounts.ProfileManager" },
-                new[] { "TallaFen.TS.Profile.ProfileController" },
+                // The profile panel is part of the menu's tree: Menu finds it among its children.
+                new[] { "Menu/ProfileController", "TallaFen.TS.Profile.ProfileController" },
                 new[] { "TallaFen.TS.UI.FriendsController" },
                 new[] { "TallaFen.TS.Ranks.RankManager" },
                 new[] { "TallaFen.TS.Accounts.GoldPurchaseManager" },
@@ -49,16 +56,18 @@ namespace TallaFen.Host
                 new[] { "LinkClickHandler" },
                 new[] { "EscapeBackHandler" },
                 new[] { "TallaFen.TS.Items.Inventory" },
-                new[] { "TallaFen.TS.Items.InventoryController" },
+                new[] { "TallaFen.TS.Items.InventoryController", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Items.MoneyManager" },
                 new[] { "TallaFen.TS.UI.BattlePassPreviewPanelUI" },
                 new[] { "TallaFen.TS.UI.BattlePassPanelController" },
+                new[] { "BattlePassPanelController/tasksPage", "TallaFen.TS.UI.BattlePassTasksPanelUI" },
+                new[] { "BattlePassPanelController/levelCurrencyDialog", "TallaFen.TS.UI.LevelCurrencyDialog" },
                 new[] { "TallaFen.TS.UI.MenuSidebarBindings" },
                 new[] { "TallaFen.TS.UI.FriendsPanelBindings" },
                 new[] { "TallaFen.TS.Clan.ClanController" },
                 new[] { "TallaFen.TS.UI.PlayController", "TallaFen.TS.UI.PlayPanelBindings" },
                 new[] { "TallaFen.TS.UI.ServerCreationPanelBindings" },
-                new[] { "TallaFen.TS.UI.NotificationView" },
+                new[] { "TallaFen.TS.UI.NotificationView", "UnityEngine.UI.Image" },
                 new[] { "TallaFen.TS.Controls.MobileUIButtonEditor" },
                 new[] { "TallaFen.TS.UI.CrosshairSettingsPanel" },
                 new[] { "ChangeMouseSensivety" },
@@ -71,7 +80,7 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.PlayerHUDPanelUI" },
                 new[] { "TallaFen.TS.UI.RadarViewUI", "TallaFen.TS.UI.RadarManager" },
                 new[] { "TallaFen.TS.UI.PlayerVitalsUI" },
-                new[] { "TallaFen.TS.UI.PlayerCrosshairUI" },
+                new[] { "TallaFen.TS.UI.PlayerCrosshairUI", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.UI.TimerScoreHolderUI" },
                 new[] { "TallaFen.TS.UI.WeaponAmmoPanelUI" },
                 new[] { "TallaFen.TS.UI.WeaponsSwipePanelUI" },
@@ -87,6 +96,7 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.SpectatorPlayerPanel" },
                 new[] { "TallaFen.TS.UI.PlayerListPanelController" },
                 new[] { "TallaFen.TS.UI.MarkersSceneBridge" },
+                new[] { "TallaFen.TS.UI.PauseMenuPanelBindings" },
             }),
             // The in-match controls, loaded additively: the input hub with the on-screen controls.
             ("Controls", new[]
@@ -108,11 +118,11 @@ namespace TallaFen.Host
             // behaviours GameManager switches on for the room's game type.
             ("Sand Yards", new[]
             {
-                new[] { "TallaFen.TS.Gameplay.GameManager", "TallaFen.TS.Multiplayer.NetworkView" },
-                new[] { "GameManager/GameTypeHolder", "TallaFen.TS.Gameplay.TDM", "TallaFen.TS.Gameplay.GG", "BombModeGameLogic",
-                    "TallaFen.TS.Gameplay.BombExplosionDamageProfile", "StalkerManager", "TallaFen.TS.Gameplay.New2027MadSantaGameLogic" },
-                new[] { "TallaFen.TS.Gameplay.EventManager" },
+                new[] { "TallaFen.TS.Gameplay.GameManager", "TallaFen.TS.Multiplayer.NetworkView", "TallaFen.TS.Gameplay.EventManager" },
+                new[] { "GameManager/GameTypeHolder", "-TallaFen.TS.Gameplay.TDM", "-TallaFen.TS.Gameplay.GG", "-BombModeGameLogic",
+                    "-TallaFen.TS.Gameplay.BombExplosionDamageProfile", "-StalkerManager", "-TallaFen.TS.Gameplay.New2027MadSantaGameLogic" },
                 new[] { "WeaponDropManager" },
+                new[] { "TallaFen.TS.UI.ShopMenu" },
                 new[] { "BmMapZoneRegistry" },
             }),
         };
@@ -120,17 +130,79 @@ namespace TallaFen.Host
         // Prefab fields whose prefab carries scripts, as the scene file gives them: (class, field, the prefab's scripts).
         private static readonly (string Owner, string Field, string[] Scripts)[] Prefabs =
         {
-            ("TallaFen.TS.UI.FriendsController", "friendCardPrefab", new[] { "TallaFen.TS.Accounts.FriendCard" }),
+            ("TallaFen.TS.UI.FriendsController", "friendCardPrefab", new[] { "TallaFen.TS.Accounts.FriendCard", "UnityEngine.UI.Image" }),
+            ("TallaFen.TS.UI.FriendsPanelBindings", "findFriendRowViewPrefab", new[] { "TallaFen.TS.UI.FindFriendRowView" }),
+            ("TallaFen.TS.UI.Menu", "clanItemPrefab", new[] { "TallaFen.TS.Clan.ClanItem" }),
+            ("TallaFen.TS.UI.PlayPanelBindings", "serverListItemPrefab", new[] { "TallaFen.TS.UI.ServerRow" }),
+            ("TallaFen.TS.UI.Menu", "lobbyChatMessagePrefab", new[] { "UnityEngine.UI.Text" }),
+            ("TallaFen.TS.Clan.ClanController", "requestItemPrefab", new[] { "TallaFen.TS.Clan.ApplicationItem" }),
+            ("TallaFen.TS.Clan.ClanController", "memberItemPrefab", new[] { "TallaFen.TS.Clan.ClanMemberItem" }),
+            ("TallaFen.TS.Clan.ClanController", "profileMemberItemPrefab", new[] { "TallaFen.TS.Clan.ClanMemberItem" }),
+            ("TallaFen.TS.Clan.ClanController", "adminMemberItemPrefab", new[] { "TallaFen.TS.Clan.AdminPanelMemberItem" }),
             ("TallaFen.TS.Profile.ProfileController", "weaponStatisticPrefab", new[] { "TallaFen.TS.Profile.WeaponStatisticRow" }),
             ("TallaFen.TS.Items.InventoryController", "inventoryItemPopupMenuPrefab", new[] { "TallaFen.TS.UI.InventoryItemPopupMenu" }),
+            ("TallaFen.TS.Items.InventoryController", "inventoryItemPrefab", new[] { "TallaFen.TS.Items.InventoryItemUI", "UnityEngine.UI.Button" }),
+            ("TallaFen.TS.Items.InventoryController", "tradeItemViewPrefab", new[] { "TallaFen.TS.Trading.TradeItemView" }),
+            ("TallaFen.TS.Items.InventoryController", "saleRequestPrefab", new[] { "TallaFen.TS.Trading.SaleRequest" }),
+            ("TallaFen.TS.Items.InventoryController", "closedRequestItemPrefab", new[] { "TallaFen.TS.Trading.ClosedRequestItem" }),
+            ("TallaFen.TS.Items.InventoryController", "tradeLogPrefab", new[] { "TallaFen.TS.Trading.TradeLogEntry" }),
+            ("TallaFen.TS.Items.InventoryController", "caseShopItemPrefab", new[] { "CaseShopItemUI", "UnityEngine.UI.Button" }),
+            ("TallaFen.TS.UI.BattlePassPanelController", "levelItemPrefab", new[] { "TallaFen.TS.UI.BattlePassItemUI" }),
+            ("TallaFen.TS.UI.BattlePassTasksPanelUI", "questItemTemplate", new[] { "TallaFen.TS.UI.BattlePassTaskItemUI" }),
             ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedSkinItemPrefab", new[] { "TallaFen.TS.UI.AnimatedSkinItemUI" }),
             ("TallaFen.TS.Accounts.GoldPurchaseManager", "caseSkinItemPrefab", new[] { "CaseSkinItemUI" }),
             ("ReviewPanelController", "starPrefab", new[] { "UnityEngine.UI.Image", "UnityEngine.UI.Button" }),
             ("TallaFen.TS.UI.Menu", "chatPlayerCardPrefab", new[] { "TallaFen.TS.Accounts.PlayerCardItem" }),
             ("TallaFen.TS.UI.Menu", "chatMessagePrefab", new[] { "TallaFen.TS.Accounts.MessageItem" }),
+            ("TallaFen.TS.UI.Menu", "lobbyMemberPrefab", new[] { "TallaFen.TS.Multiplayer.LobbyMember" }),
+            ("TallaFen.TS.UI.ShopMenu", "WeaponCategoryButtonPrefab", new[] { "UnityEngine.UI.Image", "UnityEngine.UI.Button", "UnityEngine.UI.Text" }),
+            ("TallaFen.TS.UI.ShopMenu", "WeaponItemCardPrefab", new[] { "UnityEngine.UI.Image", "UnityEngine.UI.Button", "UnityEngine.UI.Text" }),
             ("TallaFen.TS.UI.InGameUI", "KillfeedEntryPrefab", new[] { "TallaFen.TS.UI.KillfeedEntry" }),
+            ("TallaFen.TS.UI.InGameUI", "battlePassQuestTemplate", new[] { "TallaFen.TS.UI.BattlePassTaskItemUI" }),
+            ("TallaFen.TS.UI.InGameUI", "ChatRowViewPrefab", new[] { "TallaFen.TS.UI.ChatRowView" }),
+            ("TallaFen.TS.UI.WeaponAmmoPanelUI", "ammoPrefab", new[] { "UnityEngine.UI.Image" }),
             ("TallaFen.TS.UI.EndGameResultsPanel", "rewardItemPrefab", new[] { "TallaFen.TS.UI.RewardItemView" }),
             ("TallaFen.TS.UI.EndGameResultsPanel", "mapVoteRowTemplate", new[] { "TallaFen.TS.UI.NextLevelView" }),
+        };
+
+        private static readonly string[] CrosshairImages = { "TopAccuracyPoint:UnityEngine.UI.Image", "BottomAccuracyPoint:UnityEngine.UI.Image",
+            "LeftAccuracyPoint:UnityEngine.UI.Image", "RightAccuracyPoint:UnityEngine.UI.Image", "CenterPoint:UnityEngine.UI.Image" };
+
+        // What the scene file lays out around a script's field: (class, field, place, parts). The field's
+        // object sits under the owner, or under the object of the field that place names, or is the
+        // object that "=class.field" names (or the object of the script "=class" names); parts are scripts on it ("Type") or children ("Name:Type+Type").
+        private static readonly (string Owner, string Field, string Place, string[] Parts)[] Layout =
+        {
+            ("TallaFen.TS.UI.BattlePassPanelController", "tasksPage", "=TallaFen.TS.UI.BattlePassTasksPanelUI", null),
+            ("TallaFen.TS.UI.PlayPanelBindings", "gameModesCanvas", "/", null),
+            ("TallaFen.TS.UI.PlayPanelBindings", "serversPanelList", "/", null),
+            ("TallaFen.TS.UI.PlayPanelBindings", "serversListContent", "serversPanelList", null),
+            ("TallaFen.TS.UI.Menu", "gameSettingsPanel", "settingsController", null),
+            ("TallaFen.TS.UI.Menu", "videoSettingsPanel", "settingsController", null),
+            ("TallaFen.TS.UI.Menu", "controlsSettingsPanel", "settingsController", null),
+            ("TallaFen.TS.UI.Menu", "audioSettingsPanel", "settingsController", null),
+            ("TallaFen.TS.Controls.MobileUIButtonEditor", "masterVolumeSlider", "=TallaFen.TS.UI.Menu.masterVolumeSlider", null),
+            ("TallaFen.TS.Controls.MobileUIButtonEditor", "musicVolumeSlider", "=TallaFen.TS.UI.Menu.musicVolumeSlider", null),
+            ("TallaFen.TS.UI.CrosshairSettingsPanel", "colorPaletteRoot", null, new[] { "UnityEngine.UI.RawImage" }),
+            ("TallaFen.TS.UI.CrosshairSettingsPanel", "dynamicToggleObject", null, new[] { "Button:UnityEngine.UI.Image+UnityEngine.UI.Button", "Label:UnityEngine.UI.Text" }),
+            ("TallaFen.TS.UI.CrosshairSettingsPanel", "typePreviewRoot", null, CrosshairImages),
+            ("TallaFen.TS.UI.CrosshairSettingsPanel", "colorPreviewRoot", null, CrosshairImages),
+            ("TallaFen.TS.UI.NoticeManager", "error_content", null, new[] { "Ok:UnityEngine.UI.Image+UnityEngine.UI.Button", "verImg:UnityEngine.UI.Image",
+                "verImgParam:UnityEngine.UI.Image", "verBodyTxt:TMPro.TextMeshProUGUI", "verAddTxt:TMPro.TextMeshProUGUI", "verCodeTxt:TMPro.TextMeshProUGUI" }),
+            ("TallaFen.TS.Controls.InputMobile", "fire", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            ("TallaFen.TS.Controls.InputMobile", "aim", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            ("TallaFen.TS.Controls.InputMobile", "pause", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            ("TallaFen.TS.Controls.InputMobile", "jump", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            ("TallaFen.TS.Controls.InputMobile", "down", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            ("TallaFen.TS.Controls.InputMobile", "scoreboardButton", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "fireButton", "=TallaFen.TS.Controls.InputMobile.fire", null),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "aimButton", "=TallaFen.TS.Controls.InputMobile.aim", null),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "pauseButton", "=TallaFen.TS.Controls.InputMobile.pause", null),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "jumpButton", "=TallaFen.TS.Controls.InputMobile.jump", null),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "crouchButton", "=TallaFen.TS.Controls.InputMobile.down", null),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "scoreboardButton", "=TallaFen.TS.Controls.InputMobile.scoreboardButton", null),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "radarFullMapButton", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            ("TallaFen.TS.UI.ControlsSceneUIBridge", "defuseButton", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
         };
 
         public static void Register()
@@ -144,21 +216,30 @@ namespace TallaFen.Host
                     continue;
                 }
                 // An object whose first name is a path "Parent/Child" is a child of that root.
-                var specs = objects.Select(o => (Path: PathOf(o), Types: o.Skip(PathOf(o) != null ? 1 : 0).Select(Resolve).Where(t => t != null).ToArray()))
+                var specs = objects.Select(o => (Path: PathOf(o), Names: o.Skip(PathOf(o) != null ? 1 : 0).ToArray()))
+                    .Select(o => (o.Path, Types: o.Names.Select(n => Resolve(n.TrimStart('-'))).Where(t => t != null).ToArray(),
+                        Off: o.Names.Where(n => n.StartsWith("-")).Select(n => Resolve(n.Substring(1))).Where(t => t != null).ToArray()))
                     .Where(o => o.Types.Length > 0).ToArray();
-                SceneTable.Register(scene, () =>
+                // As in a scene file, children sit under their parent and switched-off scripts are off before anything wakes.
+                SceneTable.Register(scene, () => SceneBuilder.Build(list =>
                 {
-                    GameObject[] roots = SceneBuilder.Build(GivePrefabs, specs.Select(o => o.Types).ToArray());
+                    GameObject[] roots = list.Select(c => c.gameObject).Distinct().ToArray();
                     for (int i = 0; i < specs.Length; i++)
                     {
-                        GameObject parent = specs[i].Path != null ? roots.FirstOrDefault(r => r != null && r.name == specs[i].Path[0]) : null;
-                        if (parent != null && roots[i] != null)
+                        foreach (Type off in specs[i].Off)
+                        {
+                            ((Behaviour)roots[i].GetComponent(off)).enabled = false;
+                        }
+                        GameObject parent = specs[i].Path != null ? roots.FirstOrDefault(r => r.name == specs[i].Path[0]) : null;
+                        if (parent != null)
                         {
                             roots[i].name = specs[i].Path[1];
                             roots[i].transform.SetParent(parent.transform, false);
                         }
                     }
-                });
+                    GivePrefabs(list);
+                    Lay(list);
+                }, specs.Select(o => o.Types).ToArray()));
             }
         }
 
@@ -193,6 +274,68 @@ namespace TallaFen.Host
                     f?.SetValue(c, f.FieldType == typeof(GameObject) ? (object)prefab : prefab.GetComponent(f.FieldType));
                 }
             }
+        }
+
+        private static void Lay(System.Collections.Generic.IList<Component> scene)
+        {
+            foreach ((string owner, string field, string place, string[] parts) in Layout)
+            {
+                foreach (Component c in scene.Where(x => x.GetType().FullName == owner).ToArray())
+                {
+                    if (place != null && place.StartsWith("="))
+                    {
+                        Component whole = scene.FirstOrDefault(x => x.GetType().FullName == place.Substring(1));
+                        if (whole != null)
+                        {
+                            c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(c, whole.gameObject);
+                            continue;
+                        }
+                        int dot = place.LastIndexOf('.');
+                        Component other = scene.FirstOrDefault(x => x.GetType().FullName == place.Substring(1, dot - 1));
+                        FieldInfo f = c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        FieldObject(other, place.Substring(dot + 1), null);
+                        f.SetValue(c, other.GetType().GetField(place.Substring(dot + 1)).GetValue(other));
+                        continue;
+                    }
+                    Transform t = FieldObject(c, field, parts?.FirstOrDefault(p => !p.Contains(":")));
+                    if (place != null)
+                    {
+                        t.SetParent(place == "/" ? null : FieldObject(c, place, null), false);
+                    }
+                    foreach (string part in parts?.Where(p => p.Contains(":")) ?? Enumerable.Empty<string>())
+                    {
+                        var child = new GameObject(part.Split(':')[0], typeof(RectTransform));
+                        child.transform.SetParent(t, false);
+                        foreach (string type in part.Split(':')[1].Split('+'))
+                        {
+                            child.AddComponent(Resolve(type));
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>The object a field names, made as the scene file holds it (with that script, if given) when the field is empty.</summary>
+        private static Transform FieldObject(Component owner, string field, string script)
+        {
+            FieldInfo f = owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            switch (f.GetValue(owner))
+            {
+                case GameObject go when go != null:
+                    return go.transform;
+                case Component c when c != null:
+                    return c.transform;
+            }
+            var made = new GameObject(field, typeof(RectTransform));
+            made.transform.SetParent(owner.transform, false);
+            if (script != null)
+            {
+                made.AddComponent(Resolve(script));
+            }
+            Type type = f.FieldType;
+            f.SetValue(owner, type == typeof(GameObject) ? made : typeof(Transform).IsAssignableFrom(type) ? made.transform
+                : (object)(made.GetComponent(type) ?? made.AddComponent(type)));
+            return made.transform;
         }
 
         private static string[] PathOf(string[] spec)

@@ -128,15 +128,15 @@ public class BanChecker : MonoBehaviour
 
     private void DisplayBanPanel(BanResponse banResponse, bool isPermanent)
     {
-        banStatusText.text = isPermanent ? "Ôàêò äîáàâëåíèÿ áëîêèðîâêè:" : "Âû çàáëîêèðîâàíû íà ñåðâåðå.";
+        banStatusText.text = isPermanent ? "Факт добавления блокировки:" : "Вы заблокированы на сервере.";
 
-        banReasonText.text = "Ïðè÷èíà: " + banResponse.reason;
+        banReasonText.text = "Причина: " + banResponse.reason;
 
-        banDateText.text = "Äàòà áàíà: " + banResponse.ban_date;
+        banDateText.text = "Дата бана: " + banResponse.ban_date;
 
         banDurationText.text = isPermanent
-            ? "Âðåìÿ äî ðàçáàíà: âå÷íàÿ áëîêèðîâêà"
-            : "Âðåìÿ äî ðàçáàíà: " + FormatBanDuration(banResponse.ban_duration);
+            ? "Время до разбана: вечная блокировка"
+            : "Время до разбана: " + FormatBanDuration(banResponse.ban_duration);
 
         banPanel.SetActive(true); // Show the panel
         isBanned = true; // User is banned

@@ -126,9 +126,15 @@ namespace TallaFen.StandIn.Servers
                 case "gn_existing_objects_ack":
                     return;
                 case "gn_player_kill":
+                {
                     CountKill(relayed);
                     Broadcast(room, relayed, client);
+                    // Every player of the room, the killer's reporter too, shows the kill in its killfeed.
+                    var feed = (JObject)relayed.DeepClone();
+                    feed["type"] = "gn_killfeed";
+                    Broadcast(room, feed, null);
                     return;
+                }
                 case "dev_mod_action":
                 {
                     bool allowed = user.AdminLevel >= 1;
@@ -138,11 +144,44 @@ namespace TallaFen.StandIn.Servers
                         ["error"] = allowed ? null : "forbidden",
                     });
                     if (allowed)
+                    {
+                        ApplyDevAction(relayed);
                         Broadcast(room, relayed, client);
+                    }
                     return;
                 }
                 default:
                     Broadcast(room, relayed, client);
+                    return;
+            }
+        }
+
+        /// <summary>What a moderator's action changes on the target account: bans and grants of gold, rubles and XP.</summary>
+        private void ApplyDevAction(JObject m)
+        {
+            User target = _store.UserOrNull(m["targetUserId"]?.Value<int>() ?? 0);
+            if (target == null)
+                return;
+            int delta = m["delta"]?.Value<int>() ?? 0;
+            switch (m["action"]?.ToString())
+            {
+                case "ban_user":
+                    _store.SetBan(target.Id, 1, m["reason"]?.ToString());
+                    return;
+                case "temp_ban_user":
+                    _store.SetBan(target.Id, 2, m["reason"]?.ToString(), m["durationMinutes"]?.Value<int>() ?? 0);
+                    return;
+                case "unban_user":
+                    _store.SetBan(target.Id, 0);
+                    return;
+                case "add_gold":
+                    target.Gold = Math.Max(0, target.Gold + delta);
+                    return;
+                case "add_rubles":
+                    target.Rubles = Math.Max(0, target.Rubles + delta);
+                    return;
+                case "add_xp":
+                    target.Xp = Math.Max(0, target.Xp + delta);
                     return;
             }
         }
@@ -371,7 +410,7 @@ namespace TallaFen.StandIn.Servers
                     killer.WeaponStats[weaponId] = stats = new int[2];
                 stats[0]++;
             }
-            _store.AddQuestProgress(killer.Id, "kills", 1);
+            _store.AddQuestProgress(killer.Id, "kill", 1);
         }
 
         private void Broadcast(Room room, JObject message, Client except)

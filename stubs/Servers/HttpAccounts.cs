@@ -47,6 +47,8 @@ namespace TallaFen.StandIn.Servers
             });
             _php["activate_promo_code.php"] = ActivatePromoCode;
             _php["spend_gold.php"] = SpendGold;
+            _php["rewarded_ad_status.php"] = r => RewardedAd(r, false);
+            _php["rewarded_ad_claim.php"] = r => RewardedAd(r, true);
         }
 
         private static JObject Status(string status, string message)
@@ -278,6 +280,33 @@ namespace TallaFen.StandIn.Servers
             if (ok)
                 user.Gold -= amount;
             return HttpReply.Json(new JObject { ["success"] = ok, ["gold"] = user?.Gold ?? 0, ["message"] = ok ? "" : "Insufficient gold" });
+        }
+
+        /// <summary>The daily rewarded-ad limit, counted per Moscow day (UTC+3); a claim pays RewardedAdGold.</summary>
+        private HttpReply RewardedAd(HttpRequestData r, bool claim)
+        {
+            User user = FormUser(r);
+            if (user == null)
+                return Unauthorized();
+            DateTime today = DateTime.UtcNow.AddHours(3).Date;
+            int remaining = _store.RewardedAdDailyLimit - user.RewardedAdClaims.Count(t => t.AddHours(3).Date == today);
+            bool paid = claim && remaining > 0;
+            if (paid)
+            {
+                user.RewardedAdClaims.Add(DateTime.UtcNow);
+                user.Gold += _store.RewardedAdGold;
+                remaining--;
+            }
+            var json = Status(claim && !paid ? "error" : "success", claim && !paid ? "Daily limit reached" : "");
+            json["remaining"] = remaining;
+            json["daily_limit"] = _store.RewardedAdDailyLimit;
+            json["reset_at_msk"] = today.AddDays(1).ToString("dd.MM.yyyy HH:mm");
+            if (paid)
+            {
+                json["added_gold"] = _store.RewardedAdGold;
+                json["new_gold"] = user.Gold;
+            }
+            return HttpReply.Json(json);
         }
 
         // ----------------------------------------------------------------- /api/users, /api/profile-background

@@ -108,7 +108,11 @@ namespace TallaFen.StandIn.Servers
                     return HttpReply.Json(new JObject { ["status"] = error == null ? "success" : "error", ["message"] = error ?? "", ["listing_id"] = created?.Id ?? 0 });
                 case "cancel_listing":
                     error = _store.CancelListing(me, r.Int("listing_id"));
-                    return HttpReply.Json(new JObject { ["status"] = error == null ? "success" : "error", ["message"] = error ?? "" });
+                    return HttpReply.Json(new JObject
+                    {
+                        ["status"] = error == null ? "success" : "error", ["message"] = error ?? "",
+                        ["instance_id"] = error == null ? _store.Listings[r.Int("listing_id")].InstanceId : 0,
+                    });
                 case "get_player_listings":
                     var mine = _store.Listings.Values.Where(l => l.SellerId == me.Id && l.Status == "active").OrderByDescending(l => l.Id).ToList();
                     var listings = mine.Skip(offset).Take(limit).ToList();

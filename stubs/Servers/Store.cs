@@ -28,6 +28,9 @@ namespace TallaFen.StandIn.Servers
             },
         };
 
+        /// <summary>Rewarded ads paid per user and Moscow day, and the gold each one pays.</summary>
+        public int RewardedAdDailyLimit = 5, RewardedAdGold = 10;
+
         public readonly Dictionary<int, User> Users = new Dictionary<int, User>();
         public readonly Dictionary<string, int> Sessions = new Dictionary<string, int>();
         public readonly List<Mail> Outbox = new List<Mail>();

@@ -32,10 +32,10 @@ namespace TallaFen.StandIn.Servers
             'freeRewardRules': [ { 'type': 'gold', 'amount': 10, 'every': 1 } ],
             'goldRewardRules': [ { 'type': 'gold', 'amount': 25, 'every': 1 } ],
             'skinTemplateIds': [],
-            'dailyQuests': [ { 'id': 'daily_kills', 'title': 'Kills', 'metric': 'kills', 'goal': 10, 'stars': 5 } ],
+            'dailyQuests': [ { 'id': 'daily_kills', 'title': 'Kills', 'metric': 'kill', 'goal': 10, 'stars': 5 } ],
             'eventQuests': [
-                { 'id': 'event_matches', 'title': 'Matches', 'metric': 'matches', 'goal': 5, 'stars': 10 },
-                { 'id': 'event_gold_kills', 'title': 'Kills', 'metric': 'kills', 'goal': 50, 'stars': 20, 'goldPassOnly': true } ]
+                { 'id': 'event_matches', 'title': 'Matches', 'metric': 'match', 'goal': 5, 'stars': 10 },
+                { 'id': 'event_gold_kills', 'title': 'Kills', 'metric': 'kill', 'goal': 50, 'stars': 20, 'goldPassOnly': true } ]
         }");
 
         /// <summary>Products of each donation collection, by collection key then order type.</summary>

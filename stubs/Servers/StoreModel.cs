@@ -44,6 +44,9 @@ namespace TallaFen.StandIn.Servers
         public readonly Dictionary<string, int> CollectionTiers = new Dictionary<string, int>();
         public string Status = "offline";
         public string ActiveMatchRoom = "";
+
+        /// <summary>When the user was paid gold for a watched rewarded ad (UTC).</summary>
+        public readonly List<DateTime> RewardedAdClaims = new List<DateTime>();
     }
 
     /// <summary>A skin or case instance in an inventory.</summary>

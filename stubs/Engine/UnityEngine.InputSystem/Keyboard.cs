@@ -1,14 +1,23 @@
 // Stand-in of the Input System package: Keyboard and Key (the Input System's key numbering). No
-// device is present: Keyboard.current is null.
+// device is present: Keyboard.current is null unless a test attaches one and presses its keys.
+using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
     public class Keyboard
     {
-        public static Keyboard current => null;
+        private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
 
-        public KeyControl this[Key key] => new KeyControl();
+        public static Keyboard current { get; set; }
+
+        public KeyControl this[Key key] => keys.TryGetValue(key, out KeyControl control) ? control : keys[key] = new KeyControl();
+
+        /// <summary>Stand-in: the user presses the key during the next frame.</summary>
+        public void Press(Key key)
+        {
+            this[key].pressedFrame = Time.frameCount + 1;
+        }
     }
 
     public enum Key

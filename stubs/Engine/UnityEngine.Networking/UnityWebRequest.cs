@@ -2,7 +2,7 @@
 // shared HttpClient) on a worker task; the script reads the results on the main thread once
 // isDone. When BackendOverride (by default the environment variable TS_BACKEND_URL, read per
 // request) is set, an http(s) request keeps its path and query and goes to the override's scheme,
-// host and port instead of the host that the script names.
+// host and port instead of the host that the script names (a loopback address is kept).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -357,7 +357,8 @@ namespace UnityEngine.Networking
                 text = "http://" + text;
             }
             Uri uri = new Uri(text, UriKind.Absolute);
-            if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
+            // A request already addressed to this machine (TS_DEV_AUTH_URL) keeps its address.
+            if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps || uri.IsLoopback)
             {
                 return uri;
             }

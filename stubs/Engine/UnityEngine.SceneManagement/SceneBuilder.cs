@@ -84,17 +84,28 @@ namespace UnityEngine.SceneManagement
             !f.IsStatic && !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
 
         /// <summary>Fills the serialized fields of a script as a scene file would.</summary>
-        public static void Fill(Component target, IList<Component> scene, int depth)
+        public static void Fill(Component target, IList<Component> scene, int depth) => FillFields(target, target, scene, depth, 0);
+
+        /// <summary>The fields of a script or of a serializable object nested in it (its objects go under the owner).</summary>
+        private static void FillFields(object target, Component owner, IList<Component> scene, int depth, int nesting)
         {
             for (Type t = target.GetType(); t != null && t.Assembly != EngineAssembly; t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    // A saved array of serializable objects holds no empty slots: each element is an object.
+                    if (IsSerialized(f) && f.GetValue(target) is Array items && items.Length > 0 && !typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
+                    {
+                        for (int i = 0; i < items.Length; i++)
+                        {
+                            items.SetValue(items.GetValue(i) ?? ValueFor(f.FieldType.GetElementType(), f.Name, owner, scene, depth, nesting), i);
+                        }
+                    }
                     if (!IsSerialized(f) || f.GetValue(target) != null && !(f.GetValue(target) is Object o && Object.IsNull(o)))
                     {
                         continue;
                     }
-                    object value = ValueFor(f.FieldType, f.Name, target, scene, depth);
+                    object value = ValueFor(f.FieldType, f.Name, owner, scene, depth, nesting);
                     if (value != null)
                     {
                         f.SetValue(target, value);
@@ -103,7 +114,7 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        private static object ValueFor(Type type, string fieldName, Component owner, IList<Component> scene, int depth)
+        private static object ValueFor(Type type, string fieldName, Component owner, IList<Component> scene, int depth, int nesting)
         {
             if (type == typeof(string))
             {
@@ -170,7 +181,12 @@ namespace UnityEngine.SceneManagement
             if (type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false)
                 && type.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(type) && !typeof(IEnumerable).IsAssignableFrom(type))
             {
-                return Activator.CreateInstance(type);
+                object nested = Activator.CreateInstance(type);
+                if (nesting < 2)
+                {
+                    FillFields(nested, owner, scene, depth, nesting + 1);
+                }
+                return nested;
             }
             return null;
         }

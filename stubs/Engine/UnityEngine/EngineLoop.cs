@@ -124,7 +124,9 @@ namespace UnityEngine
         /// <summary>Runs one frame that lasts deltaTime seconds of game time.</summary>
         public static void Step(float deltaTime)
         {
-            if (Thread.CurrentThread.ManagedThreadId != mainThreadId)
+            // As in the engine, the main thread's scripts always run under the loop's context
+            // (a test runner may have put its own around the test body).
+            if (Thread.CurrentThread.ManagedThreadId != mainThreadId || SynchronizationContext.Current != syncContext)
             {
                 BindMainThread();
             }

@@ -1,12 +1,13 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TallaFen.TS.Accounts;
+using TallaFen.TS.UI;
 
 namespace TallaFen.TS.Items
 {
     /// <summary>
-    /// One cell of the inventory grid. A skin cell equips its skin on click (or takes it off when it is
-    /// the equipped one); a case cell opens the case dialog. Either click clears the item's "new" flag.
+    /// One cell of the inventory grid. A skin cell opens the inventory popup (equip or take off, sell,
+    /// inspect); a case cell opens the case dialog. Either click clears the item's "new" flag.
     /// </summary>
     public class InventoryItemUI : MonoBehaviour
     {
@@ -26,20 +27,24 @@ namespace TallaFen.TS.Items
         private int itemId;
         private ItemType itemType;
         private Case caseData;
+        private Skin skin;
+        private InventoryController panel;
 
         public void Initialize(int id, InventoryController owner, Skin skinData, ItemType type)
         {
-            Setup(id, type);
+            skin = skinData;
+            Setup(id, owner, type);
         }
 
         public void Initialize(int id, InventoryController owner, Case caseItem, ItemType type)
         {
             caseData = caseItem;
-            Setup(id, type);
+            Setup(id, owner, type);
         }
 
-        private void Setup(int id, ItemType type)
+        private void Setup(int id, InventoryController owner, ItemType type)
         {
+            panel = owner;
             itemId = id;
             itemType = type;
             if (ItemButton == null)
@@ -72,10 +77,7 @@ namespace TallaFen.TS.Items
             if (itemType == ItemType.Skin)
             {
                 inventory.ClearNewSkinFlag(itemId);
-                if (inventory.IsCurrentEquippedSkin(itemId))
-                    inventory.RemoveEquippedSkinById(itemId);
-                else
-                    inventory.StartCoroutine(inventory.ApplySkin(itemId));
+                ShowSkinPopup(inventory);
             }
             else
             {
@@ -85,6 +87,28 @@ namespace TallaFen.TS.Items
                     gpm.ShowOpenCaseDialog(caseData);
             }
             RefreshEquippedMarker();
+        }
+
+        private void ShowSkinPopup(Inventory inventory)
+        {
+            if (panel == null || panel.inventoryItemPopupMenuPrefab == null || panel.inventoryPopupCanvas == null)
+            {
+                Debug.LogError("[InventoryItemUI] inventoryItemPopupMenuPrefab / inventoryPopupCanvas не назначены!");
+                return;
+            }
+
+            InventoryItemPopupMenu popupMenu = Instantiate(panel.inventoryItemPopupMenuPrefab, panel.inventoryPopupCanvas.transform)
+                .GetComponent<InventoryItemPopupMenu>();
+            popupMenu.SetMenuReference(Menu.Instance);
+            int instanceId = itemId;
+            if (inventory.IsCurrentEquippedSkin(instanceId))
+                popupMenu.AddButton("Снять", () => inventory.RemoveEquippedSkinById(instanceId));
+            else
+                popupMenu.AddButton("Применить", () => inventory.StartCoroutine(inventory.ApplySkin(instanceId)));
+            if (skin.canBeSold)
+                popupMenu.AddButton("Продать", () => Menu.Instance.OpenMarketplaceSellFromInventoryPopup(skin, instanceId));
+            popupMenu.AddButton("Осмотреть", () => InspectController.ShowSkin(skin.id));
+            popupMenu.SetPosition(InputSystemCompat.pointerPosition, panel.inventoryPopupCanvas.GetComponent<RectTransform>(), null);
         }
     }
 }

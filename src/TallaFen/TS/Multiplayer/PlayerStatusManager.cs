@@ -1475,7 +1475,7 @@ public class PlayerStatusManager : MonoBehaviour
 
         if (messageType != "payment_created" && messageType != "payment_success" &&
             messageType != "payment_failed" && messageType != "payment_error" &&
-            messageType != "collection_progress_response")
+            messageType != "collection_progress_response" && messageType != "collection_config_response")
             return;
 
         // Конвертируем JObject в Dictionary<string, object>

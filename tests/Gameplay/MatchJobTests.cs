@@ -1,0 +1,129 @@
+using System.Linq;
+using TallaFen.TS.Controls;
+using TallaFen.TS.Gameplay;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Player;
+using TallaFen.TS.UI;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace TallaFen.Tests.Gameplay
+{
+    using Hud = TallaFen.TS.UI.InGameUI;
+
+    [Collection("Game")]
+    public class MatchJobTests : System.IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+        private readonly GameFixture _fixture;
+
+        public MatchJobTests(GameFixture fixture, ITestOutputHelper output)
+        {
+            fixture.Reset();
+            _fixture = fixture;
+            _out = output;
+        }
+
+        public void Dispose()
+        {
+            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
+            Match.Leave();
+        }
+
+        [Fact]
+        public void JoinMatch_LoadsTheRoomsMapAndSwitchesOnItsMode()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM");
+
+            Assert.Equal("Sand Yards", SceneManager.GetActiveScene().name);
+            Assert.False(gm.IsMapLoadingScreenActive());
+            Assert.True(MultiplayerNetwork.isMasterClient);
+            Assert.NotNull(Hud.instance);
+            Transform holder = gm.transform.Find("GameTypeHolder");
+            Assert.True(holder.GetComponent<TDM>().enabled);
+            Assert.False(holder.GetComponent<GG>().enabled);
+            Assert.False(holder.GetComponent<BombModeGameLogic>().enabled);
+        }
+
+        [Fact]
+        public void ChooseTeam_SpawnsThePlayerOnItsTeamWithTheKnife()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM");
+
+            PlayerStats me = Match.ChooseTeam(red: false);
+
+            Assert.NotNull(me);
+            Assert.Equal(MultiplayerTeams.Team.blue, me.PlayerTeam);
+            Assert.Equal(MultiplayerTeams.Team.blue, MultiplayerNetwork.player.GetTeam());
+            Assert.True(me.isAlive && gm.IsAlive);
+            Assert.Equal(30f, me.transform.position.z, 1);
+            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
+            Assert.Equal(WeaponClass.Knife, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponType1);
+        }
+
+        [Fact]
+        public void MoveLookJump_WalksTurnsAndJumpsTheLocalPlayer()
+        {
+            Match.Join(_fixture, "TDM");
+            Transform me = Match.ChooseTeam(red: true).transform;
+            Vector3 start = me.position;
+            Keyboard.current = new Keyboard();
+            try
+            {
+                for (int i = 0; i < 30; i++)
+                {
+                    Keyboard.current.Press(Key.W);
+                    EngineLoop.RunFrames(1);
+                }
+                Assert.True(me.position.z > start.z + 3f, "walked " + (me.position.z - start.z));
+                Keyboard.current.Press(Key.Space);
+                EngineLoop.RunFrames(6);
+                Assert.True(me.position.y > start.y + 0.5f, "rose " + (me.position.y - start.y));
+            }
+            finally
+            {
+                Keyboard.current = null;
+            }
+            EngineLoop.RunFrames(60);
+            Assert.Equal(start.y, me.position.y, 1);
+
+            // Dragging on the on-screen look field turns the body.
+            PlayerInputManager input = PlayerInputManager.instance;
+            input.testMobileUI = true;
+            FixedTouchField look = input.inputMobile.rotate;
+            look.OnPointerDown(new PointerEventData(null) { pointerId = 3, position = new Vector2(1200f, 600f) });
+            for (int i = 1; i <= 10; i++)
+            {
+                look.OnDrag(new PointerEventData(null) { pointerId = 3, position = new Vector2(1200f + 30f * i, 600f) });
+                EngineLoop.RunFrames(1);
+            }
+            Assert.InRange(me.eulerAngles.y, 5f, 180f);
+        }
+
+        [Fact]
+        public void Fire_HitsAndKillsAnEnemyBotAndTheKillfeedShowsIt()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM", bots: 1);
+            PlayerStats me = Match.ChooseTeam(red: true);
+            PlayerStats bot = Match.TargetInFront(6f);
+            Assert.NotEqual(me.PlayerTeam, bot.PlayerTeam);
+            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
+            wm.GiveWeaponFull(Match.Rifle);
+            wm.SwitchToWeapon(WeaponClass.Rifle);
+            EngineLoop.RunFrames(15);
+
+            Match.HoldFire(1f);
+
+            Assert.False(bot.isAlive);
+            Assert.Equal(0, bot.PlayerHealth);
+            Assert.InRange(me.Hits, 4, 5);
+            Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<KillfeedEntry>(FindObjectsSortMode.None)
+                .Any(k => k.VictimNicknameText.text == bot.name), 3f));
+            Assert.Equal(1, _fixture.Store.Users.Values.Single(u => u.Nickname == MultiplayerNetwork.player.NickName).Kills);
+        }
+    }
+}

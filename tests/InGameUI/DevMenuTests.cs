@@ -1,0 +1,135 @@
+using System.IO;
+using System.Linq;
+using TallaFen.TS.Multiplayer;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+
+namespace TallaFen.Tests.InGameUI
+{
+    /// <summary>
+    /// The developer menu in a match. The admin level is the one the stand-in game server answers to
+    /// check_dev from the store (fixture.Store.SetAdminLevel); nothing here sets it on the client.
+    /// </summary>
+    [Collection("Game")]
+    public class DevMenuTests
+    {
+        private readonly GameFixture fixture;
+
+        public DevMenuTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+            DevModMenu.ForceDisableAllCheats();
+        }
+
+        private static void PressF6()
+        {
+            Keyboard.current = new Keyboard();
+            Keyboard.current.Press(Key.F1 + 5);
+            EngineLoop.RunFrames(3);
+            Keyboard.current = null;
+        }
+
+        [Theory]
+        [InlineData(0, false)]
+        [InlineData(1, true)]
+        public void F6OpensTheMenuOnlyForALevelTheServerVerified(int level, bool opens)
+        {
+            InMatch.Join(fixture, level);
+
+            PressF6();
+
+            Assert.Equal(opens, DevModMenu.IsMenuOpen);
+            Assert.Empty(EngineLoop.Exceptions.Where(e => e.StackTrace?.Contains("DevModMenu") == true));
+        }
+
+        [Fact]
+        public void TheMenuClosesWhenTheServerTakesTheLevelAway()
+        {
+            var user = InMatch.Join(fixture, 1);
+            PressF6();
+            Assert.True(DevModMenu.IsMenuOpen);
+
+            fixture.Store.SetAdminLevel(user.Id, 0);
+
+            Assert.True(EngineLoop.RunUntil(() => !DevModMenu.IsMenuOpen, 4f, 0.1f));
+            Assert.Equal(0, DevModAccess.AdminLevel);
+        }
+
+        [Theory]
+        [InlineData(5, 1)]
+        [InlineData(4, 0)]
+        public void BanReachesTheAccountOnlyFromLevelFive(int level, int banState)
+        {
+            InMatch.Join(fixture, level);
+            var target = fixture.Store.AddUser("t" + level + System.Guid.NewGuid().ToString("N").Substring(0, 6) + "@test.example", "pw", "Target");
+
+            DevModMenuActions.BanUserPermanent(target.Id, target.Nickname, "cheating");
+            DevModMenuActions.SendDevAction("add_gold", target.Id, 100);
+            EngineLoop.RunUntil(() => fixture.Store.GetUser(target.Id).BanState != 0, 1f);
+
+            Assert.Equal(banState, fixture.Store.GetUser(target.Id).BanState);
+            Assert.Equal(banState * 100, fixture.Store.GetUser(target.Id).Gold);
+        }
+
+        [Fact]
+        public void MatchControlReachesTheRoom()
+        {
+            InMatch.Join(fixture, 5);
+            var other = new Peer(fixture, "blue");
+
+            DevModMenuActions.BmForceFreezePhase();
+
+            Assert.Equal("freeze", (string)other.WaitFor("dev_mod_action", m => (string)m["action"] == "bm_set_phase")["phase"]);
+        }
+
+        [Fact]
+        public void ForceKillAndRoomChatReachTheOtherPlayer()
+        {
+            InMatch.Join(fixture, 5);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            var body = other.SpawnBody(new Vector3(0f, 0f, 5f));
+
+            DevModMenuActions.ForceKillPlayer(body);
+            DevModMenuActions.SendRoomChat("stop camping", "gold", false);
+
+            other.WaitFor("gn_rpc", m => (string)m["method"] == "DevMod_ForceKillRpc" && (int)m["targetPlayerId"] == other.User.Id);
+            Assert.Equal("stop camping", (string)other.WaitFor("dev_mod_action", m => (string)m["action"] == "room_chat")["text"]);
+        }
+
+        [Fact]
+        public void SpeedBoostWorksOnlyWhileTheServerGrantsTheLevel()
+        {
+            var user = InMatch.Join(fixture, 4);
+            var move = InMatch.Spawn().PlayerMovementController;
+            float walk = move.walkSpeed;
+            PressF6();
+
+            DevModMenu.SpeedBoost = true;
+            EngineLoop.RunFrames(2);
+            Assert.Equal(walk * DevModMenu.SpeedMultiplier, move.walkSpeed, 3);
+
+            fixture.Store.SetAdminLevel(user.Id, 3);
+            Assert.True(EngineLoop.RunUntil(() => DevModAccess.AdminLevel == 3, 4f, 0.1f));
+            EngineLoop.RunFrames(2);
+            Assert.Equal(walk, move.walkSpeed, 3);
+        }
+
+        [Fact]
+        public void SavedNickColourIsPublishedAndTheMenuShowsTheOwnBackdrop()
+        {
+            PlayerPrefs.SetString("DevModMenuConfig", "{\"nickColor\":\"FF0000\"}");
+            var png = new Texture2D(3, 3);
+            Directory.CreateDirectory(DevModExternalAssets.DevModFolderPath);
+            File.WriteAllBytes(Path.Combine(DevModExternalAssets.DevModFolderPath, "modmenu_overlay.png"), png.EncodeToPNG());
+            InMatch.Join(fixture, 3);
+
+            Assert.True(EngineLoop.RunUntil(() => DevModAppearance.TryGetNickColor(MultiplayerNetwork.player, out Color c) && c == Color.red, 3f));
+            PressF6();
+            Assert.Contains(Object.FindObjectsByType<RawImage>(FindObjectsSortMode.None), r => r.texture != null && r.texture.width == 3);
+        }
+    }
+}

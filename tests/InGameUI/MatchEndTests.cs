@@ -1,0 +1,79 @@
+using System;
+using Newtonsoft.Json.Linq;
+using TallaFen.TS.Gameplay;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.UI;
+using UnityEngine;
+using Xunit;
+using Ui = TallaFen.TS.UI.InGameUI;
+
+namespace TallaFen.Tests.InGameUI
+{
+    /// <summary>The end of a match: the host's end button, MVP and victory, the results with rewards, XP and the map vote.</summary>
+    [Collection("Game")]
+    public class MatchEndTests
+    {
+        private readonly GameFixture fixture;
+
+        public MatchEndTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        [Fact]
+        public void TheHostsEndButtonEndsTheMatchForTheRoom()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+
+            Ui.instance.endMatchButton.onClick.Invoke();
+
+            Assert.True(GameManager.instance.MatchEnded);
+            Assert.Equal("Ended by host (server)", GameManager.instance.EndGameReason);
+            other.WaitFor("gn_force_end_game");
+            other.WaitFor("gn_rpc", m => (string)m["method"] == "EndGame");
+            Assert.StartsWith("MVP: ", Ui.instance.MVPPlayerText.text);
+        }
+
+        [Fact]
+        public void GameOverNamesTheWinningTeamAndItsBestPlayer()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_game_over", ["reason"] = "win_t" });
+
+            Assert.Equal("ТЕРРОРИСТЫ ПОБЕДИЛИ!", Ui.instance.MVPWinnerTeamText.text);
+            Assert.Contains("MVP: " + MultiplayerNetwork.player.NickName, Ui.instance.MVPPlayerText.text);
+        }
+
+        [Fact]
+        public void ResultsShowTheRewardsSaveTheEarnedXpAndSendTheMapVote()
+        {
+            var user = InMatch.Join(fixture);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+            InMatch.FromGameServer(new JObject
+            {
+                ["type"] = "gn_game_over", ["reason"] = "win_t",
+                ["xpAwards"] = new JArray(new JObject { ["userId"] = user.Id, ["nickname"] = user.Nickname, ["earnedXp"] = 150 }),
+                ["rewards"] = new JArray(new JObject { ["userId"] = user.Id, ["nickname"] = user.Nickname, ["rewardType"] = "gold", ["nameText"] = "Gold", ["amount"] = 25 }),
+            });
+            EndGameResultsPanel panel = Ui.instance.endGameResultsPanel;
+            Assert.True(EngineLoop.RunUntil(() => Ui.instance.IsEndGamePanelVisible(), 5f, 0.1f), "no results");
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.GetUser(user.Id).Xp == 150, 5f, 0.1f), "XP not saved");
+            Assert.Single(panel.rewardCardsContainer.GetComponentsInChildren<RewardItemView>());
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_map_vote_start", ["mapIndices"] = new JArray(0), ["mapNames"] = new JArray("Sand Yards"),
+                ["secondsLeft"] = 20, ["voteStartsAt"] = now - 1000 });
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_map_vote_update", ["votingOpen"] = true });
+
+            panel.CastMapVoteByIndex(0);
+
+            Assert.Equal(0, (int)other.WaitFor("gn_map_vote")["mapIndex"]);
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using System.Linq;
+using TallaFen.TS.Gameplay;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.UI;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Ui = TallaFen.TS.UI.InGameUI;
+
+namespace TallaFen.Tests.InGameUI
+{
+    /// <summary>The in-match HUD jobs, in a room of the stand-in game server on the map scene.</summary>
+    [Collection("Game")]
+    public class MatchHudTests
+    {
+        private readonly GameFixture fixture;
+
+        public MatchHudTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        [Fact]
+        public void TheMapLoadBringsTheInMatchUiAndTheMarkers()
+        {
+            InMatch.Join(fixture);
+
+            Assert.Equal("InGameUICanvas", Ui.instance.gameObject.scene.name);
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetSceneByName("Markers").isLoaded, 2f));
+            Assert.NotNull(WorldMarkersManager.FindInMarkersScene());
+            Assert.True(Ui.instance.TDMSpawnMenu.activeSelf);
+        }
+
+        [Fact]
+        public void PickingATeamOnTheSpawnMenuSpawnsThePlayerInIt()
+        {
+            InMatch.Join(fixture);
+            var stats = InMatch.Spawn();
+
+            Assert.Equal(MultiplayerTeams.Team.red, MultiplayerNetwork.player.GetTeam());
+            Assert.Equal(MultiplayerTeams.Team.red, stats.PlayerTeam);
+            Assert.False(Ui.instance.TDMSpawnMenu.activeSelf);
+            Assert.Equal(100, stats.PlayerHealth);
+        }
+
+        [Fact]
+        public void WeaponHudShowsTheRifleInHandAndItsAmmo()
+        {
+            InMatch.Join(fixture);
+            var weapons = InMatch.Spawn().PlayerWeaponManager;
+            var rifle = weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>();
+            Assert.Equal("30", Ui.instance.AmmoCountText.text);
+
+            rifle.Ammoleft = 3;
+            EngineLoop.RunFrames(20);
+
+            Assert.Equal("3", Ui.instance.AmmoCountText.text);
+            Assert.Equal(3, Ui.instance.AmmoContainer.GetComponentsInChildren<Image>().Length);
+        }
+
+        [Fact]
+        public void ChatButtonOfTheOnScreenControlsOpensTheMatchChat()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+
+            InMatch.Find<ControlsSceneUIBridge>().transform.Find("openChatButton").GetComponent<Button>().onClick.Invoke();
+
+            Assert.True(Ui.instance.IsChatInputOpen);
+            Assert.True(TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls);
+        }
+
+        [Fact]
+        public void DamageLowersTheHudHealthAndTheCrosshairKeepsItsSavedColour()
+        {
+            CrosshairStylePreferences.Save(new CrosshairStyle { HexColor = "#FF0000FF" });
+            InMatch.Join(fixture);
+            var stats = InMatch.Spawn();
+            EngineLoop.RunFrames(100); // spawn protection ends after 3 s
+
+            stats.ApplyPlayerDamage(30, "AK-47", 0, 1f, false, 0, "", 0);
+
+            Assert.Contains("|70|", "|" + InMatch.Texts(InMatch.Find<PlayerVitalsUI>()) + "|");
+            Image center = InMatch.Find<PlayerCrosshairUI>().GetComponentsInChildren<Image>(true).First(i => i.name == "CenterPoint");
+            Assert.Equal(Color.red, center.color);
+        }
+
+        [Fact]
+        public void HitMarkerTintsForAHeadshotAndFadesOut()
+        {
+            InMatch.Join(fixture);
+
+            Ui.instance.DoHitMarker(true, false);
+            Assert.Equal(new Color(1.0f, 0.78f, 0.18f, 1f), Ui.instance.Hitmarker.color);
+            Assert.True(EngineLoop.RunUntil(() => Ui.instance.Hitmarker.color.a < 0.01f, 3f));
+        }
+
+        [Fact]
+        public void DeathByAnotherPlayerAddsAKillfeedRowAndShowsTheKiller()
+        {
+            InMatch.Join(fixture);
+            var stats = InMatch.Spawn();
+            var killer = new Peer(fixture, "blue");
+            fixture.Store.GetUser(killer.User.Id).IsMedia = 1;
+            EngineLoop.RunFrames(100);
+
+            stats.ApplyPlayerDamage(500, "AK-47", killer.User.Id, 1f, false, 0, "", 0);
+
+            Assert.False(GameManager.instance.IsAlive);
+            KillerPanelUI panel = InMatch.Find<KillerPanelUI>();
+            GameObject mediaBadge = panel.transform.Find("mediaBadgeImage").gameObject;
+            Assert.Contains(killer.User.Nickname, InMatch.Texts(panel));
+            Assert.False(mediaBadge.activeSelf);
+            Assert.True(EngineLoop.RunUntil(() => mediaBadge.activeSelf, 3f), "is_media from get_avatar_map.php");
+            Assert.Equal(1, fixture.Store.GetUser(killer.User.Id).Kills);
+        }
+
+        [Fact]
+        public void KillfeedRowNamesKillerAndVictim()
+        {
+            InMatch.Join(fixture);
+
+            GameManager.ShowKillfeedFromServer("Alpha", "Bravo", 0, 1, 2, true, false, null, 0, "AK-47", "k1");
+
+            KillfeedEntry row = Ui.instance.GetComponentsInChildren<KillfeedEntry>(true).Single(e => e.gameObject.activeSelf);
+            Assert.Contains("Alpha", InMatch.Texts(row));
+            Assert.Contains("Bravo", InMatch.Texts(row));
+        }
+
+        [Fact]
+        public void MatchChatGoesToEveryoneOrToTheTeam()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+            var mate = new Peer(fixture, "red");
+            Ui ui = Ui.instance;
+
+            ui.OpenChatInput();
+            ui.ChatInputField.text = "hello all";
+            ui.SendChatMessage();
+            ui.Controls_SelectTeamChat();
+            ui.OpenChatInput();
+            ui.ChatInputField.text = "rush B";
+            ui.Controls_SendChat();
+
+            Assert.Contains("hello all", string.Join("|", ui.GetGlobalChatHistoryLines()));
+            mate.WaitFor("gn_rpc", m => (string)m["method"] == "AddChatMessage" && m["params"].ToString().Contains("hello all"));
+            mate.WaitFor("gn_rpc", m => (string)m["method"] == "AddTeamChatMessageToTeam" && m["params"].ToString().Contains("rush B"));
+            Assert.True(EngineLoop.RunUntil(() => InMatch.Texts(ui.ChatHistoryContent).Contains("rush B"), 3f));
+        }
+
+        [Fact]
+        public void HoldingTabShowsTheScoreboardWithTheRoomsPlayers()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            Keyboard.current = new Keyboard();
+            try
+            {
+                for (int i = 0; i < 5; i++)
+                {
+                    Keyboard.current.Press(Key.Tab);
+                    EngineLoop.RunFrames(1);
+                }
+                Assert.True(Ui.instance.TDMScoreBoard_Remake.activeSelf);
+                string board = InMatch.Texts(Ui.instance.TDMScoreBoard_T_Container) + InMatch.Texts(Ui.instance.TDMScoreBoard_CT_Container);
+                Assert.Contains(MultiplayerNetwork.player.NickName, board);
+                Assert.Contains(other.User.Nickname, board);
+            }
+            finally
+            {
+                Keyboard.current = null;
+            }
+            EngineLoop.RunFrames(2);
+            Assert.False(Ui.instance.TDMScoreBoard_Remake.activeSelf);
+        }
+
+        [Fact]
+        public void PauseButtonPausesAndReturnToGameResumes()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+
+            Ui.instance.Controls_TogglePause();
+
+            Assert.True(Ui.instance.Paused);
+            Assert.True(InMatch.Find<PauseMenuPanelBindings>().SidebarRoot.activeSelf);
+            InMatch.Find<PauseMenuPanelBindings>().ReturnToGameButton.onClick.Invoke();
+            EngineLoop.RunFrames(30);
+            Assert.False(Ui.instance.Paused);
+        }
+
+        [Fact]
+        public void LeavingTheMatchLeavesTheRoomAndReturnsToLoading()
+        {
+            var user = InMatch.Join(fixture);
+            var other = new Peer(fixture, "blue");
+
+            Ui.instance.LeaveGame();
+
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Loading", 5f));
+            Assert.False(MultiplayerNetwork.inRoom);
+            other.WaitFor("gn_player_left");
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.UI;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Ui = TallaFen.TS.UI.InGameUI;
+
+namespace TallaFen.Tests.InGameUI
+{
+    /// <summary>What the HUD shows of the other players: team lists, world markers, radar, spectating and the bomb round.</summary>
+    [Collection("Game")]
+    public class TeamViewTests
+    {
+        private readonly GameFixture fixture;
+
+        public TeamViewTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        [Fact]
+        public void TeamListsShowEachPlayerUnderTheirTeam()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            other.SpawnBody(new Vector3(5f, 0f, 5f));
+
+            var lists = InMatch.Find<PlayerListPanelController>();
+            lists.Refresh();
+
+            // The first row of each list is its template (a serialized field of the panel).
+            string Row(string side) => InMatch.Texts((Component)typeof(PlayerListPanelController)
+                .GetField(side + "TeamTemplate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(lists));
+            Assert.Contains(MultiplayerNetwork.player.NickName, Row("red"));
+            Assert.Contains(other.User.Nickname, Row("blue"));
+        }
+
+        [Fact]
+        public void WorldMarkersFollowATeammateInView()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+            var mate = new Peer(fixture, "red");
+            mate.SpawnBody(new Vector3(0f, 0f, 8f));
+
+            var markers = WorldMarkersManager.FindInMarkersScene();
+            Assert.True(EngineLoop.RunUntil(() => markers.GetComponentsInChildren<PlayerMarkerView>().Any(m => InMatch.Texts(m).Contains(mate.User.Nickname)), 3f));
+        }
+
+        [Fact]
+        public void RadarTellsTheTeamAboutASpottedEnemyAndOpensTheFullMap()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+            var mate = new Peer(fixture, "red");
+            var enemy = new Peer(fixture, "blue");
+            enemy.SpawnBody(new Vector3(10f, 0f, 10f));
+            RadarManager radar = RadarManager.Resolve();
+
+            radar.ReportAllySpottedEnemy(enemy.User.Id, MultiplayerNetwork.player.ID, new Vector3(10f, 0f, 10f));
+            mate.WaitFor("gn_rpc", m => (string)m["method"] == "RPC_AllySeesEnemy");
+
+            // The full map shows while M is held and closes when it is let go.
+            Keyboard.current = new Keyboard();
+            Keyboard.current.Press(Key.A + 12);
+            EngineLoop.RunFrames(1);
+            Keyboard.current = null;
+            Assert.True(radar.IsFullMapMode);
+            EngineLoop.RunFrames(1);
+            Assert.False(radar.IsFullMapMode);
+        }
+
+        [Fact]
+        public void DeadPlayerInABombRoundSpectatesALivingTeammate()
+        {
+            InMatch.Join(fixture, 0, "BM");
+            var mate = new Peer(fixture, "red");
+            var body = mate.SpawnBody(new Vector3(0f, 0f, 6f));
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_bm_state", ["phase"] = "active", ["round"] = 1 });
+
+            Ui.instance.SendTeamSelection("red");
+
+            var panel = InMatch.Find<SpectatorPlayerPanel>();
+            Assert.True(EngineLoop.RunUntil(() => panel.gameObject.activeInHierarchy && InMatch.Texts(panel).Contains(mate.User.Nickname), 4f));
+        }
+
+        [Fact]
+        public void BombRoundHudShowsThePlantAndTheDefuse()
+        {
+            var user = InMatch.Join(fixture, 0, "BM");
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_bm_state", ["phase"] = "active", ["round"] = 1, ["tScore"] = 2, ["ctScore"] = 1 });
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var status = BombModeUIController.Resolve().transform.Find("BombStatusText").GetComponent<UnityEngine.UI.Text>();
+
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_bomb_planted", ["by"] = user.Id, ["site"] = "A",
+                ["worldPos"] = new JArray(1f, 0f, 1f), ["explodeAt"] = now + 40000, ["detonationSec"] = 40 });
+            EngineLoop.RunFrames(5);
+            string planted = status.text;
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_bomb_defused", ["by"] = user.Id });
+            EngineLoop.RunFrames(5);
+
+            Assert.Contains("💣", planted);
+            Assert.Contains("✓", status.text);
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using System.Linq;
+using TallaFen.StandIn.Servers;
+using TallaFen.TS.Accounts;
+using TallaFen.TS.Items;
+using TallaFen.TS.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace TallaFen.Tests.Items
+{
+    [Collection("Game")]
+    public class CaseTests
+    {
+        private readonly GameFixture fixture;
+
+        public CaseTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        [Fact]
+        public void A_case_bought_in_the_shop_tab_is_opened_from_the_grid_and_the_server_picks_the_skin()
+        {
+            User user = ItemsWorld.Start(fixture, 150);
+            InventoryController panel = ItemsWorld.Find<InventoryController>();
+            GoldPurchaseManager shop = ItemsWorld.Find<GoldPurchaseManager>();
+            InventoryTests.OpenInventory();
+            ItemsWorld.Click(panel.shopItemButton);
+            Object.FindObjectsByType<CaseShopItemUI>(FindObjectsSortMode.None).Single().GetComponent<Button>().onClick.Invoke();
+            ItemsWorld.Choose("Купить");
+            shop.buyDialogConfirmButton.onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.casesInInventory.Count == 1, 5));
+            Assert.Equal(50, user.Gold);
+            Assert.Equal(50, Inventory.instance.money);
+            Assert.Equal(user.Cases.Single().InstanceId, Inventory.instance.casesInInventory[0].instanceId);
+
+            ItemsWorld.Click(panel.inventoryItemButton);
+            EngineLoop.RunFrames(2);
+            Object.FindObjectsByType<InventoryItemUI>(FindObjectsSortMode.None).Single().ItemButton.onClick.Invoke();
+            shop.openCaseButton.onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 1, 5));
+            Assert.Empty(user.Cases);
+            Item dropped = user.Skins.Single();
+            Assert.Equal(dropped.TemplateId, Inventory.instance.skinsInInventory[dropped.InstanceId].id);
+            Assert.Empty(Inventory.instance.casesInInventory);
+        }
+    
+        [Fact]
+        public void A_case_the_server_no_longer_holds_stays_unopened()
+        {
+            User user = ItemsWorld.NewUser(fixture, 0);
+            fixture.Store.GiveCase(user.Id, 0);
+            ItemsWorld.StartAs(fixture, user);
+            GoldPurchaseManager shop = ItemsWorld.Find<GoldPurchaseManager>();
+            InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
+            user.Cases.Clear();
+            shop.openCaseButton.onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => shop.openCaseButton.interactable, 5));
+            Assert.Single(Inventory.instance.casesInInventory);
+            Assert.Empty(Inventory.instance.skinsInInventory);
+            Assert.Empty(user.Skins);
+        }
+    }
+}

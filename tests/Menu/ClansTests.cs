@@ -1,0 +1,127 @@
+// Clans from the main menu: create and rename for gold, find a clan and join or apply, the admin's
+// tools (applications, roles, kick, clan type, avatar, transfer) and leaving, against the clan scripts.
+using System.IO;
+using System.Linq;
+using SimpleFileBrowser;
+using TallaFen.StandIn.Servers;
+using TallaFen.TS.Clan;
+using TallaFen.TS.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using MenuUi = TallaFen.TS.UI.Menu;
+
+namespace TallaFen.Tests.MenuSocial
+{
+    [Collection("Game")]
+    public class ClansTests
+    {
+        private readonly GameFixture fixture;
+
+        public ClansTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        private static ClanController Clans => Object.FindFirstObjectByType<ClanController>(FindObjectsInactive.Include);
+
+        private static string Unique(string prefix, int length) => (prefix + System.Guid.NewGuid().ToString("N")).Substring(0, length);
+
+        [Fact]
+        public void ClanIsCreatedAndRenamedForGold()
+        {
+            User me = MenuClient.NewUser(fixture);
+            me.Gold = 1000;
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            ClanController clans = Clans;
+            clans.createClanButton.onClick.Invoke();
+            clans.tagField.text = Unique("A", 4);
+            clans.nameClanField.text = Unique("Clan", 12);
+            clans.actionClanButton.onClick.Invoke();
+            Clan clan = null;
+            MenuClient.Until(() => (clan = fixture.Store.Clans.Values.FirstOrDefault(c => c.OwnerId == me.Id)) != null
+                && menu.CurrentClanId == clan.Id.ToString(), "clan not created");
+            Assert.Equal(clans.tagField.text, clan.Tag);
+            Assert.Equal(500, me.Gold);
+            Assert.Equal("admin", menu.CurrentUserClanRole);
+
+            clans.CheckAdminRightsAndOpenRename();
+            MenuClient.Until(() => clans.clanCreateController.activeSelf && clans.actionClanButton.interactable, "rename panel not opened");
+            string name = Unique("Renamed", 12);
+            clans.nameClanField.text = name;
+            clans.actionClanButton.onClick.Invoke();
+            MenuClient.Until(() => clan.Name == name, "clan not renamed");
+            Assert.Equal(0, me.Gold);
+        }
+
+        [Theory]
+        [InlineData("open", "Вы в клане")]
+        [InlineData("application", "Заявка отправлена")]
+        [InlineData("closed", "Закрыто")]
+        public void FoundClanIsJoinedOrAppliedToByItsType(string type, string buttonText)
+        {
+            User owner = MenuClient.NewUser(fixture), me = MenuClient.NewUser(fixture);
+            Clan clan = MenuClient.AddClan(fixture, owner);
+            clan.Type = type;
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            menu.findClanTabButton.onClick.Invoke();
+            menu.searchFieldFindClan.text = clan.Tag;
+            menu.searchClanButton.onClick.Invoke();
+            ClanItem item = null;
+            MenuClient.Until(() => (item = menu.clanListContentTarget.GetComponentsInChildren<ClanItem>().SingleOrDefault()) != null
+                && item.clanNameText.text == clan.Name, "clan not found");
+
+            item.OnJoinOrApplyButtonClicked();
+            MenuClient.Until(() => item.joinOrApplyButtonText.text == buttonText && !item.joinOrApplyButton.interactable, "button not updated");
+            Assert.Equal(type == "open", clan.Members.Any(m => m.UserId == me.Id));
+            Assert.Equal(type == "application", fixture.Store.ClanApplications.Any(a => a.UserId == me.Id && a.ClanId == clan.Id && a.Status == "pending"));
+            if (type == "open")
+                MenuClient.Until(() => menu.CurrentClanId == clan.Id.ToString(), "membership not refreshed");
+        }
+
+        [Fact]
+        public void AdminAcceptsRanksKicksRetypesAndHandsOverTheClanThenLeaves()
+        {
+            User me = MenuClient.NewUser(fixture), a = MenuClient.NewUser(fixture), b = MenuClient.NewUser(fixture), c = MenuClient.NewUser(fixture);
+            Clan clan = MenuClient.AddClan(fixture, me, a, b);
+            lock (fixture.Store.Sync)
+                fixture.Store.ClanApplications.Add(new StandIn.Servers.ClanApplication { Id = clan.Id, ClanId = clan.Id, UserId = c.Id, Status = "pending" });
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            MenuClient.Until(() => menu.CurrentClanId == clan.Id.ToString() && menu.CurrentUserClanRole == "admin", "membership not loaded");
+            ClanController clans = Clans;
+
+            MenuClient.Get<Button>(clans, "requestsTabButton").onClick.Invoke();
+            ApplicationItem application = null;
+            MenuClient.Until(() => (application = Object.FindObjectsByType<ApplicationItem>(FindObjectsSortMode.None).FirstOrDefault()) != null, "application not shown");
+            application.acceptButton.onClick.Invoke();
+            MenuClient.Until(() => clan.Members.Any(m => m.UserId == c.Id), "application not accepted");
+
+            clans.SetSelectedMember(a.Id.ToString(), a.Nickname);
+            clans.promoteOfficerButton.onClick.Invoke();
+            MenuClient.Until(() => clan.Members.Single(m => m.UserId == a.Id).Role == "officer", "role not changed");
+            clans.SetSelectedMember(b.Id.ToString(), b.Nickname);
+            clans.kickMemberButton.onClick.Invoke();
+            MenuClient.Until(() => clan.Members.All(m => m.UserId != b.Id), "member not kicked");
+            clans.closedTypeButton.onClick.Invoke();
+            MenuClient.Until(() => clan.Type == "closed" && menu.CurrentClanType == "closed", "type not changed");
+
+            string image = Path.Combine(fixture.DataDir, "clan.png");
+            File.WriteAllBytes(image, new Texture2D(4, 4).EncodeToPNG());
+            clans.avatarChangeButton.onClick.Invoke();
+            MenuClient.Until(() => FileBrowser.IsOpen, "image picker not opened");
+            FileBrowser.Choose(image);
+            MenuClient.Until(() => clan.AvatarUrl.EndsWith(".png"), "avatar not uploaded");
+
+            clans.SetSelectedMember(a.Id.ToString(), a.Nickname);
+            clans.transferAdminButton.onClick.Invoke();
+            MenuClient.Until(() => clan.OwnerId == a.Id, "clan not handed over");
+            Assert.Equal("officer", clan.Members.Single(m => m.UserId == me.Id).Role);
+            // Opening the clan panel again reloads the membership with the new role.
+            Object.FindFirstObjectByType<MenuSidebarBindings>().ClanControllerButton.onClick.Invoke();
+            MenuClient.Until(() => menu.CurrentUserClanRole == "officer", "own role not refreshed");
+            clans.leaveClanButton.onClick.Invoke();
+            MenuClient.Until(() => clan.Members.All(m => m.UserId != me.Id) && string.IsNullOrEmpty(menu.CurrentClanId), "clan not left");
+        }
+    }
+}

@@ -1,0 +1,104 @@
+// Test support of the menu-social tests: a signed-in user in the main menu (the MainMenu scene as
+// the host loads it), other players on the social socket, and reads of fields a scene file sets.
+using System;
+using System.Reflection;
+using TallaFen.StandIn.Servers;
+using TallaFen.TS.Multiplayer;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using MenuUi = TallaFen.TS.UI.Menu;
+
+namespace TallaFen.Tests.MenuSocial
+{
+    internal static class MenuClient
+    {
+        public static User NewUser(GameFixture fixture)
+        {
+            string nick = "ms" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return fixture.Store.AddUser(nick + "@test.example", "pw", nick);
+        }
+
+        /// <summary>A new user signed in as the sign-in does, in the main menu with its sockets up.</summary>
+        public static MenuUi SignedIn(GameFixture fixture, out User user)
+        {
+            user = NewUser(fixture);
+            return SignedIn(fixture, user);
+        }
+
+        private static bool logging;
+
+        public static MenuUi SignedIn(GameFixture fixture, User user)
+        {
+            if (!logging && System.IO.File.Exists("/tmp/ms-log-on"))
+            {
+                logging = true;
+                Application.logMessageReceived += (c, s, t) => System.IO.File.AppendAllText("/tmp/ms-log.txt", t + ": " + c + "\n");
+            }
+            fixture.Reset();
+            MultiplayerNetwork.PrepareForReconnect();
+            SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual");
+            SceneManager.LoadSceneNow("MainMenu");
+            Assert.True(EngineLoop.RunUntil(() => MenuUi.Instance?.testServer?.IsReadyToSend == true
+                && MenuUi.Instance.gameServer?.IsReadyToSend == true, 8f), "menu sockets not ready");
+            EngineLoop.RunFrames(10);
+            return MenuUi.Instance;
+        }
+
+        /// <summary>A clan that the first user founded and the others joined.</summary>
+        public static Clan AddClan(GameFixture fixture, User owner, params User[] members)
+        {
+            var clan = new Clan { Id = 100000 + new System.Random().Next(900000), OwnerId = owner.Id, Name = "Clan" + owner.Id, Tag = "T" + owner.Id % 1000, Type = "open" };
+            clan.Members.Add(new ClanMember { UserId = owner.Id, Role = "admin" });
+            foreach (User member in members)
+                clan.Members.Add(new ClanMember { UserId = member.Id });
+            lock (fixture.Store.Sync)
+                fixture.Store.Clans[clan.Id] = clan;
+            return clan;
+        }
+
+        public static void Until(Func<bool> condition, string what, float seconds = 4f)
+        {
+            Assert.True(EngineLoop.RunUntil(condition, seconds), what);
+        }
+
+        public static T Get<T>(object owner, string name)
+        {
+            Member(owner.GetType(), name, out FieldInfo f, out PropertyInfo p);
+            return (T)(f != null ? f.GetValue(f.IsStatic ? null : owner) : p.GetValue(owner));
+        }
+
+        public static void Set(object owner, string name, object value)
+        {
+            Member(owner.GetType(), name, out FieldInfo f, out PropertyInfo _);
+            f.SetValue(f.IsStatic ? null : owner, value);
+        }
+
+        /// <summary>Calls a handler the scene wires to a button (private in the script).</summary>
+        public static object Call(object owner, string method, params object[] args)
+        {
+            for (Type t = owner.GetType(); t != null; t = t.BaseType)
+            {
+                foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (m.Name == method && m.GetParameters().Length == args.Length)
+                        return m.Invoke(m.IsStatic ? null : owner, args);
+                }
+            }
+            throw new MissingMethodException(owner.GetType().Name, method);
+        }
+
+        private static void Member(Type type, string name, out FieldInfo field, out PropertyInfo property)
+        {
+            const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                field = t.GetField(name, all);
+                property = t.GetProperty(name, all);
+                if (field != null || property != null)
+                    return;
+            }
+            throw new MissingMemberException(type.Name, name);
+        }
+    }
+}

@@ -1,0 +1,115 @@
+// Playing from the main menu: casual matchmaking on the game server (search, cancel, match, join),
+// leaving and rejoining a running match, the server browser with the public rooms, and creating a room.
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.StandIn.Servers;
+using TallaFen.Tests.Gameplay;
+using TallaFen.Tests.Multiplayer;
+using TallaFen.TS.Gameplay;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using MenuUi = TallaFen.TS.UI.Menu;
+
+namespace TallaFen.Tests.MenuSocial
+{
+    [Collection("Game")]
+    public class PlayTests
+    {
+        private readonly GameFixture fixture;
+
+        public PlayTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        /// <summary>The menu with the match manager's data, the game modes opened from Play and TDM picked on its button.</summary>
+        private MenuUi MenuWithTdmPicked(out User me)
+        {
+            MenuUi menu = MenuClient.SignedIn(fixture, out me);
+            GameManager gm = Match.Manager();
+            gm.GameTypeList[0].buttonName = "TdmButton";
+            var button = new GameObject("TdmButton").AddComponent<Button>();
+            button.transform.SetParent(menu.gameModesCanvas.transform, false);
+            menu.playButton.onClick.Invoke();
+            MenuClient.Until(() => menu.gameModesCanvas.activeSelf && !menu.IsUiAnimating, "game modes not opened");
+            button.onClick.Invoke();
+            Assert.Equal("TDM", gm.CurrentGameType.GameTypeLoadName);
+            return menu;
+        }
+
+        private static bool Searching(MenuUi menu) => MenuClient.Get<bool>(menu, "isSearching");
+
+        [Fact]
+        public void CasualSearchCancelsAndThenMatchesIntoTheMatchRoom()
+        {
+            MenuUi menu = MenuWithTdmPicked(out _);
+            menu.startMatchmakingButton.onClick.Invoke();
+            MenuClient.Until(() => Searching(menu) && menu.passTimeText.text == "0:01", "search not running");
+            menu.playButton.onClick.Invoke();
+            Assert.False(Searching(menu));
+
+            var pool = new JArray(new JObject { ["index"] = 0, ["name"] = "Sand Yards" });
+            Peer other = Peer.Game(fixture, MenuClient.NewUser(fixture));
+            other.Transport.StartMatchmaking("TDM", pool);
+            Assert.Equal(1, (int)other.WaitFor("matchmaking_response")["queueSize"]);
+            menu.startMatchmakingButton.onClick.Invoke();
+            string matchId = (string)other.WaitFor("mm_match_start")["matchId"];
+            MenuClient.Until(() => menu.matchConfirmationPanel.activeSelf, "match not shown");
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "match room not joined", 8f);
+            Assert.Equal(matchId, MultiplayerNetwork.room.Name);
+            Match.Leave();
+        }
+
+        [Fact]
+        public void CreatedServerCarriesTheChosenModeAndBots()
+        {
+            MenuUi menu = MenuWithTdmPicked(out User me);
+            menu.createServerButton.onClick.Invoke();
+            string name = "room " + me.Id;
+            menu.serverNameInputField.text = name;
+            menu.addBotsToggle.isOn = true;
+            menu.botCountInputField.text = "50";
+            menu.createServerConfirmButton.onClick.Invoke();
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "room not created", 6f);
+            var props = MultiplayerNetwork.room.CustomProperties;
+            Assert.Equal(name, MultiplayerNetwork.room.Name);
+            Assert.Equal(("TDM", true, 12, me.Id.ToString()), ((string)props["gm"], (bool)props["bots"], System.Convert.ToInt32(props["bot_count"]), (string)props["creator_id"]));
+            Match.Leave();
+        }
+
+        [Fact]
+        public void ServerListShowsThePublicRoomsAndJoinsOne()
+        {
+            MenuUi menu = MenuWithTdmPicked(out _);
+            menu.browseServersButton.onClick.Invoke();
+            ServerRow row = null;
+            MenuClient.Until(() => (row = menu.serversListContent.GetComponentsInChildren<ServerRow>().FirstOrDefault(r => r.roomNameText.text.Contains("tdm_public_sand_yards"))) != null, "public room not listed");
+            Assert.Contains(menu.serversListContent.GetComponentsInChildren<ServerRow>(), r => r.roomNameText.text.Contains("Bomb Mode - Sand Yards 2"));
+            row.joinButton.onClick.Invoke();
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "public room not joined", 6f);
+            Assert.Equal("tdm_public_sand_yards", MultiplayerNetwork.room.Name);
+            Match.Leave();
+        }
+
+        [Fact]
+        public void RunningMatchOffersReconnectAndIsAbandonedOnDisconnect()
+        {
+            User me = MenuClient.NewUser(fixture);
+            me.ActiveMatchRoom = "tdm_public_sand_yards";
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            Match.Manager();
+            MenuClient.Until(() => menu.reconnectButtonController.activeSelf && !menu.playButtonController.activeSelf, "reconnect not offered");
+            menu.reconnectMatchButton.onClick.Invoke();
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "match not rejoined", 6f);
+            Assert.Equal("tdm_public_sand_yards", MultiplayerNetwork.room.Name);
+
+            menu.disconnectMatchButton.onClick.Invoke();
+            MenuClient.Until(() => !MultiplayerNetwork.inRoom && me.ActiveMatchRoom == "", "match not abandoned");
+            Assert.True(menu.playButtonController.activeSelf);
+        }
+    }
+}

@@ -1,0 +1,104 @@
+// Test support of the multiplayer tests: a signed-in player whose PlayerStatusManager brings the
+// online services up, and a second player's client (the project's UdpGameTransport) that the test drives.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.StandIn.Servers;
+using TallaFen.TS.Multiplayer;
+using UnityEngine;
+using Xunit;
+
+namespace TallaFen.Tests.Multiplayer
+{
+    internal static class Net
+    {
+        public static User NewUser(GameFixture fixture, int adminLevel = 0)
+        {
+            string nick = "mp" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return fixture.Store.AddUser(nick + "@test.example", "pw", nick, adminLevel);
+        }
+
+        /// <summary>Signs a new user in as the sign-in screen does and lets the status manager connect everything.</summary>
+        public static PlayerStatusManager SignIn(GameFixture fixture, out User user, int adminLevel = 0)
+        {
+            MultiplayerNetwork.PrepareForReconnect();
+            user = NewUser(fixture, adminLevel);
+            SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "email", user.Nickname);
+            PlayerStatusManager psm = PlayerStatusManager.EnsureExists();
+            Assert.True(EngineLoop.RunUntil(() => psm.webSocketClient?.IsReadyToSend == true && psm.gameServerClient?.IsReadyToSend == true
+                && psm.donationServerClient?.IsReadyToSend == true && psm.IsGameServerDevKnown(), 5f), "services not connected");
+            return psm;
+        }
+
+        /// <summary>What GameManager does once the joined room's map is up: the room messages held back until then are applied.</summary>
+        public static void MapLoaded()
+        {
+            Type handler = typeof(MultiplayerNetwork).Assembly.GetType("TallaFen.TS.Multiplayer.MultiplayerHandler");
+            handler.GetMethod("FlushLateJoinQueue").Invoke(null, null);
+            Until(() => (bool)handler.GetProperty("IsLateJoinFlushed").GetValue(null), "late-join queue not flushed");
+        }
+
+        /// <summary>Runs frames, pumping the given clients, until the condition holds.</summary>
+        public static void Until(Func<bool> condition, string what, params Peer[] peers)
+        {
+            Assert.True(EngineLoop.RunUntil(() =>
+            {
+                foreach (Peer peer in peers)
+                    peer.Transport.PollUdpPing();
+                return condition();
+            }, 4f), what);
+        }
+    }
+
+    /// <summary>Another player's client: a UdpGameTransport on the game server (UDP) or the social socket.</summary>
+    internal sealed class Peer
+    {
+        public readonly UdpGameTransport Transport = new UdpGameTransport();
+        public readonly List<JObject> Received = new List<JObject>();
+        public readonly User User;
+        private readonly string _token;
+
+        private Peer(GameFixture fixture, User user)
+        {
+            User = user;
+            _token = fixture.Store.CreateSession(user.Id);
+            Transport.AddReceiveHandler((type, message) => Received.Add(message));
+        }
+
+        public static Peer Game(GameFixture fixture, User user, int port = GameFixture.GameUdpPort)
+        {
+            var peer = new Peer(fixture, user);
+            peer.Transport.StartUdpGame("127.0.0.1", port, (ok, _) => peer.Register());
+            peer.WaitFor("register_player_response");
+            return peer;
+        }
+
+        public static Peer Social(GameFixture fixture, User user)
+        {
+            var peer = new Peer(fixture, user);
+            peer.Transport.StartServer("ws://127.0.0.1:" + GameFixture.SocialPort, (ok, _) => peer.Register());
+            peer.WaitFor("register_player_response");
+            return peer;
+        }
+
+        private void Register()
+        {
+            Send(new JObject { ["type"] = "register_player", ["userId"] = User.Id, ["nickname"] = User.Nickname, ["token"] = _token });
+        }
+
+        public void Send(JObject message)
+        {
+            Transport.SendServerMessage(message);
+        }
+
+        /// <summary>The first message of that type (and match) received so far, waiting for it.</summary>
+        public JObject WaitFor(string type, Func<JObject, bool> match = null)
+        {
+            JObject found = null;
+            Net.Until(() => (found = Received.FirstOrDefault(m => (string)m["type"] == type && (match == null || match(m)))) != null,
+                "no " + type, this);
+            return found;
+        }
+    }
+}
