@@ -133,6 +133,7 @@ namespace TallaFen.Host
             ("TallaFen.TS.UI.FriendsController", "friendCardPrefab", new[] { "TallaFen.TS.Accounts.FriendCard", "UnityEngine.UI.Image" }),
             ("TallaFen.TS.UI.FriendsPanelBindings", "findFriendRowViewPrefab", new[] { "TallaFen.TS.UI.FindFriendRowView" }),
             ("TallaFen.TS.UI.Menu", "clanItemPrefab", new[] { "TallaFen.TS.Clan.ClanItem" }),
+            ("ClanListManager", "clanItemPrefab", new[] { "TallaFen.TS.Clan.ClanItem" }),
             ("TallaFen.TS.UI.PlayPanelBindings", "serverListItemPrefab", new[] { "TallaFen.TS.UI.ServerRow" }),
             ("TallaFen.TS.UI.Menu", "lobbyChatMessagePrefab", new[] { "UnityEngine.UI.Text" }),
             ("TallaFen.TS.Clan.ClanController", "requestItemPrefab", new[] { "TallaFen.TS.Clan.ApplicationItem" }),
@@ -203,11 +204,13 @@ namespace TallaFen.Host
             ("TallaFen.TS.UI.ControlsSceneUIBridge", "scoreboardButton", "=TallaFen.TS.Controls.InputMobile.scoreboardButton", null),
             ("TallaFen.TS.UI.ControlsSceneUIBridge", "radarFullMapButton", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
             ("TallaFen.TS.UI.ControlsSceneUIBridge", "defuseButton", null, new[] { "TallaFen.TS.Controls.FixedButton" }),
+            // The team spawn lists: child 0 is the player card that the menu copies for each player.
+            ("TallaFen.TS.UI.InGameUI", "ContainerRedTeamSpawn", null, new[] { "PlayerCard:UnityEngine.UI.Image" }),
+            ("TallaFen.TS.UI.InGameUI", "ContainerBlueTeamSpawn", null, new[] { "PlayerCard:UnityEngine.UI.Image" }),
         };
 
         public static void Register()
         {
-            RegisterResources();
             foreach ((string scene, string[][] objects) in Table)
             {
                 // The dedicated server build holds only its gameplay scene.
@@ -241,26 +244,6 @@ namespace TallaFen.Host
                     Lay(list);
                 }, specs.Select(o => o.Types).ToArray()));
             }
-        }
-
-        /// <summary>Assets the scripts load by name (Resources/...): the rank catalog, 50 ranks.</summary>
-        private static void RegisterResources()
-        {
-            Type catalogType = Resolve("PlayerLevelCatalog");
-            Type rankType = Resolve("PlayerLevelRank");
-            if (catalogType == null || rankType == null)
-            {
-                return;
-            }
-            ScriptableObject catalog = ScriptableObject.CreateInstance(catalogType);
-            var ranks = (System.Collections.IList)catalogType.GetField("ranks").GetValue(catalog);
-            for (int level = 1; level <= 50; level++)
-            {
-                object rank = Activator.CreateInstance(rankType);
-                rankType.GetField("levelNumber").SetValue(rank, level);
-                ranks.Add(rank);
-            }
-            Resources.Register("PlayerLevelCatalog", catalog);
         }
 
         private static void GivePrefabs(System.Collections.Generic.IList<Component> scene)

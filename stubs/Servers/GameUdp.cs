@@ -35,6 +35,7 @@ namespace TallaFen.StandIn.Servers
         private readonly Dictionary<string, Client> _clients = new Dictionary<string, Client>();
         private readonly Dictionary<int, Client> _byUser = new Dictionary<int, Client>();
         private readonly Dictionary<string, List<Client>> _queues = new Dictionary<string, List<Client>>();
+        private readonly Dictionary<string, RankedMatch> _ranked = new Dictionary<string, RankedMatch>();
 
         public int Port { get; }
 
@@ -48,6 +49,14 @@ namespace TallaFen.StandIn.Servers
             public Room Room;
             public JArray Pool = new JArray();
             public DateTime LastSeen = DateTime.UtcNow;
+        }
+
+        /// <summary>A ranked match waiting for its players' confirmations.</summary>
+        private sealed class RankedMatch
+        {
+            public List<Client> Players;
+            public readonly HashSet<Client> Accepted = new HashSet<Client>();
+            public JObject Start;
         }
 
         public GameUdp(Store store, int port)
@@ -203,6 +212,10 @@ namespace TallaFen.StandIn.Servers
                     LeaveQueue(client);
                     Send(client, new JObject { ["type"] = "cancel_matchmaking_response", ["status"] = "cancelled" });
                     return;
+                case "accept_match":
+                case "reject_match":
+                    AnswerRankedMatch(client, type, m["matchId"]?.ToString() ?? "");
+                    return;
             }
             // Match-room notes answer on the social socket, where the menu reads active_match_room.
             if (!_store.NoteMatchMessage(user, type, m))
@@ -267,12 +280,59 @@ namespace TallaFen.StandIn.Servers
                 ["mapName"] = map?["name"]?.ToString() ?? "", ["playerCount"] = players.Count, ["maxPlayers"] = 10,
                 ["startsInMs"] = 6000, ["players"] = new JArray(players.Select(p => p.UserId)),
             };
+            if (_store.RankedGameTypes.Contains(gameType))
+            {
+                OfferRankedMatch(players, start);
+                return;
+            }
             foreach (Client player in players)
             {
                 JObject matched = (JObject)start.DeepClone();
                 matched["type"] = "matchmaking_response";
                 Send(player, matched);
                 JObject go = (JObject)start.DeepClone();
+                go["type"] = "mm_match_start";
+                Send(player, go);
+            }
+        }
+
+        /// <summary>Ranked: every player gets match_found with an opponent; all accepting starts the match, one refusing ends it.</summary>
+        private void OfferRankedMatch(List<Client> players, JObject start)
+        {
+            start["casual"] = false;
+            _ranked[start["matchId"].ToString()] = new RankedMatch { Players = players, Start = start };
+            foreach (Client player in players)
+            {
+                User opponent = _store.UserOrNull(players.First(p => p != player).UserId) ?? new User();
+                Send(player, new JObject
+                {
+                    ["type"] = "match_found", ["matchId"] = start["matchId"], ["casual"] = false,
+                    ["opponent"] = new JObject { ["id"] = opponent.Id, ["username"] = opponent.Nickname, ["avatar_url"] = opponent.ProfileImage, ["rating"] = opponent.MmMmr },
+                });
+            }
+        }
+
+        private void AnswerRankedMatch(Client client, string type, string matchId)
+        {
+            if (!_ranked.TryGetValue(matchId, out RankedMatch match) || !match.Players.Contains(client))
+            {
+                Send(client, new JObject { ["type"] = type + "_response", ["status"] = "error", ["message"] = "Match not found" });
+                return;
+            }
+            bool accept = type == "accept_match";
+            if (accept)
+                match.Accepted.Add(client);
+            else
+                _ranked.Remove(matchId);
+            Send(client, new JObject { ["type"] = type + "_response", ["status"] = accept ? "accepted" : "rejected", ["matchId"] = matchId });
+            foreach (Client other in match.Players.Where(p => p != client))
+                Send(other, new JObject { ["type"] = accept ? "opponent_accepted" : "opponent_rejected", ["matchId"] = matchId });
+            if (!accept || match.Accepted.Count < match.Players.Count)
+                return;
+            _ranked.Remove(matchId);
+            foreach (Client player in match.Players)
+            {
+                JObject go = (JObject)match.Start.DeepClone();
                 go["type"] = "mm_match_start";
                 Send(player, go);
             }

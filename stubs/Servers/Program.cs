@@ -1,6 +1,7 @@
 // Stand-in of the game's servers: the console start. Ports come from arguments or environment
 // variables, with the scripts' ports as defaults; --user adds accounts to the empty store.
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace TallaFen.StandIn.Servers
@@ -58,7 +59,9 @@ namespace TallaFen.StandIn.Servers
                     e.Cancel = true;
                     done.Set();
                 };
-                done.Wait(seconds > 0 ? TimeSpan.FromSeconds(seconds) : Timeout.InfiniteTimeSpan);
+                // kill (SIGTERM) stops it too: the web hosts' own console handling would only swallow the signal.
+                using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, e => { e.Cancel = true; done.Set(); }))
+                    done.Wait(seconds > 0 ? TimeSpan.FromSeconds(seconds) : Timeout.InfiniteTimeSpan);
             }
             return 0;
         }

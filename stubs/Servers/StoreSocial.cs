@@ -16,6 +16,9 @@ namespace TallaFen.StandIn.Servers
         /// <summary>Players the game server's casual matchmaking puts in one match.</summary>
         public int CasualMatchSize = 2;
 
+        /// <summary>Game types the game server matches as ranked: each player confirms the found match first.</summary>
+        public readonly HashSet<string> RankedGameTypes = new HashSet<string>();
+
         /// <summary>Rooms the game server always keeps open (as the dedicated room server does).</summary>
         public readonly List<JObject> PublicRooms = new List<JObject>
         {

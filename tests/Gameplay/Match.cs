@@ -75,14 +75,18 @@ namespace TallaFen.Tests.Gameplay
             Resources.Register("TestPlayer", player);
             gm.RedTeamPlayerModels = gm.BlueTeamPlayerModels = gm.NoneTeamPlayerModels = new[] { new PlayerModelPair { gameModel = player } };
             gm.RedTeamModelChances = gm.BlueTeamModelChances = gm.NoneTeamModelChances = new[] { 1f };
-            AddWeapon(gm, Knife, "Knife", WeaponClass.Knife, w => { w.Damage = 50; w.WeaponRange = 2f; });
-            AddWeapon(gm, Rifle, "Rifle", WeaponClass.Rifle, w => { w.Damage = 30; w.ClipSize = w.Ammoleft = 30; w.baseInaccuracyhip = 0f; });
-            AddWeapon(gm, HeGrenade, "HE Grenade", WeaponClass.Grenade, null);
-            AddWeapon(gm, Bomb, "Bomb", WeaponClass.Bomb, null);
+            gm.weaponAssets = new[]
+            {
+                AddWeapon(Knife, "Knife", WeaponClass.Knife, w => { w.Damage = 50; w.WeaponRange = 2f; }),
+                AddWeapon(Rifle, "Rifle", WeaponClass.Rifle, w => { w.Damage = 30; w.ClipSize = w.Ammoleft = 30; w.baseInaccuracyhip = 0f; }),
+                AddWeapon(HeGrenade, "HE Grenade", WeaponClass.Grenade, null),
+                AddWeapon(Bomb, "Bomb", WeaponClass.Bomb, null),
+            };
+            gm.RebuildRuntimeWeaponTable();
             return gm;
         }
 
-        private static void AddWeapon(GameManager gm, int id, string name, WeaponClass type, Action<PlayerWeapon> setup)
+        private static WeaponDefinition AddWeapon(int id, string name, WeaponClass type, Action<PlayerWeapon> setup)
         {
             GameObject fp = SceneBuilder.Prefab(name, typeof(PlayerWeapon));
             PlayerWeapon w = fp.GetComponent<PlayerWeapon>();
@@ -92,7 +96,7 @@ namespace TallaFen.Tests.Gameplay
             WeaponDefinition def = ScriptableObject.CreateInstance<WeaponDefinition>();
             def.weaponId = id;
             def.weapon = new Weapon { WeaponName = name, WeaponType = type, FirstPersonPrefab = fp };
-            gm.RegisterWeaponDefinition(def);
+            return def;
         }
 
         /// <summary>Signs in, creates the room (as the menu's create-server coroutine fills it) and waits until the map is shown.</summary>

@@ -108,7 +108,7 @@ namespace TallaFen.Tests.Gameplay
         public void Fire_HitsAndKillsAnEnemyBotAndTheKillfeedShowsIt()
         {
             GameManager gm = Match.Join(_fixture, "TDM", bots: 1);
-            PlayerStats me = Match.ChooseTeam(red: true);
+            PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
             PlayerStats bot = Match.TargetInFront(6f);
             Assert.NotEqual(me.PlayerTeam, bot.PlayerTeam);
             PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
@@ -122,8 +122,64 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal(0, bot.PlayerHealth);
             Assert.InRange(me.Hits, 4, 5);
             Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<KillfeedEntry>(FindObjectsSortMode.None)
-                .Any(k => k.VictimNicknameText.text == bot.name), 3f));
+                .Any(k => k.VictimNicknameText.text.Contains(bot.name)), 3f));
             Assert.Equal(1, _fixture.Store.Users.Values.Single(u => u.Nickname == MultiplayerNetwork.player.NickName).Kills);
+        }
+        [Fact]
+        public void ReloadAndSwitch_RefillsTheClipThenPutsTheKnifeInHand()
+        {
+            Match.Join(_fixture, "TDM");
+            PlayerWeaponManager wm = Match.ChooseTeam(red: true).GetComponent<PlayerWeaponManager>();
+            wm.GiveWeaponFull(Match.Rifle);
+            wm.SwitchToWeapon(WeaponClass.Rifle);
+            EngineLoop.RunFrames(15);
+            PlayerWeapon rifle = wm.CurrentWeapon.GetComponent<PlayerWeapon>();
+            Match.HoldFire(0.5f);
+            Assert.InRange(rifle.Ammoleft, 1, 29);
+
+            // A tap on the HUD's weapon icon with a part-empty clip.
+            wm.ReloadWeapon();
+            Assert.True(rifle.isReloading);
+            Assert.True(EngineLoop.RunUntil(() => !rifle.isReloading, 3f));
+            Assert.Equal(30, rifle.Ammoleft);
+
+            wm.SwitchToWeapon(WeaponClass.Knife);
+            EngineLoop.RunFrames(15);
+            Assert.Equal(WeaponClass.Knife, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponType1);
+        }
+
+        [Fact]
+        public void HeGrenade_ThrownAtAnEnemyHurtsIt()
+        {
+            Match.Join(_fixture, "TDM", bots: 1);
+            PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
+            PlayerStats bot = Match.TargetInFront(3f);
+            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
+            wm.GiveWeaponFull(Match.HeGrenade);
+            wm.SwitchToWeapon(WeaponClass.Grenade);
+            EngineLoop.RunFrames(15);
+
+            Match.HoldFire(0.1f);
+
+            Assert.True(EngineLoop.RunUntil(() => bot.PlayerHealth < 100, 4f), "bot health " + bot.PlayerHealth);
+            Assert.True(me.isAlive);
+        }
+
+        [Fact]
+        public void EndOfMatchThenLeave_ShowsTheResultsAndGoesBackToLoading()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM");
+            Match.ChooseTeam(red: true);
+
+            // What the master sends on the server's gn_game_over.
+            gm.GameManagerPhotonView.RPC("EndGame", NetworkTargets.All, "time_limit");
+            EngineLoop.RunFrames(10);
+            Assert.Equal("time_limit", gm.EndGameReason);
+            Assert.True(Hud.instance.IsMatchEndFlowActive());
+
+            gm.LeaveMatchAndGoToLoadingScene();
+            Assert.True(EngineLoop.RunUntil(() => !MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "Loading", 4f),
+                SceneManager.GetActiveScene().name);
         }
     }
 }

@@ -68,7 +68,7 @@ namespace TallaFen.Tests.InGameUI
 
             DevModMenuActions.BanUserPermanent(target.Id, target.Nickname, "cheating");
             DevModMenuActions.SendDevAction("add_gold", target.Id, 100);
-            EngineLoop.RunUntil(() => fixture.Store.GetUser(target.Id).BanState != 0, 1f);
+            EngineLoop.RunUntil(() => fixture.Store.GetUser(target.Id).BanState != 0 && fixture.Store.GetUser(target.Id).Gold != 0, 1f);
 
             Assert.Equal(banState, fixture.Store.GetUser(target.Id).BanState);
             Assert.Equal(banState * 100, fixture.Store.GetUser(target.Id).Gold);

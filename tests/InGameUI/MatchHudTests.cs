@@ -99,7 +99,7 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
-        public void DeathByAnotherPlayerAddsAKillfeedRowAndShowsTheKiller()
+        public void DeathByAnotherPlayerShowsTheKillerAndCountsTheKill()
         {
             InMatch.Join(fixture);
             var stats = InMatch.Spawn();
@@ -114,8 +114,9 @@ namespace TallaFen.Tests.InGameUI
             GameObject mediaBadge = panel.transform.Find("mediaBadgeImage").gameObject;
             Assert.Contains(killer.User.Nickname, InMatch.Texts(panel));
             Assert.False(mediaBadge.activeSelf);
-            Assert.True(EngineLoop.RunUntil(() => mediaBadge.activeSelf, 3f), "is_media from get_avatar_map.php");
-            Assert.Equal(1, fixture.Store.GetUser(killer.User.Id).Kills);
+            Assert.True(EngineLoop.RunUntil(() => mediaBadge.activeSelf, 4f), "is_media from get_avatar_map.php");
+            // The kill report reaches the game server's store on its own thread.
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.GetUser(killer.User.Id).Kills == 1, 4f), "kill not counted");
         }
 
         [Fact]

@@ -123,5 +123,23 @@ namespace TallaFen.Tests.MenuSocial
             clans.leaveClanButton.onClick.Invoke();
             MenuClient.Until(() => clan.Members.All(m => m.UserId != me.Id) && string.IsNullOrEmpty(menu.CurrentClanId), "clan not left");
         }
+
+        [Fact]
+        public void ClanListPanelSearchesAndRefreshesFromTheServer()
+        {
+            User owner = MenuClient.NewUser(fixture);
+            Clan clan = MenuClient.AddClan(fixture, owner);
+            MenuClient.SignedIn(fixture, out _);
+            var list = Object.FindFirstObjectByType<ClanListManager>();
+            string[] Shown() => list.clanListContainer.GetComponentsInChildren<ClanItem>().Select(c => c.clanNameText.text).ToArray();
+            list.searchInputField.text = clan.Tag.ToLowerInvariant();
+            list.searchButton.onClick.Invoke();
+            MenuClient.Until(() => Shown().SequenceEqual(new[] { clan.Name }), "clan not found by its tag");
+
+            Clan later = MenuClient.AddClan(fixture, MenuClient.NewUser(fixture));
+            later.Name = "Also " + clan.Tag;
+            list.refreshButton.onClick.Invoke();
+            MenuClient.Until(() => Shown().Length == 2 && Shown().Contains(later.Name), "refresh did not show the new clan");
+        }
     }
 }

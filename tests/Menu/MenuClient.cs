@@ -26,15 +26,8 @@ namespace TallaFen.Tests.MenuSocial
             return SignedIn(fixture, user);
         }
 
-        private static bool logging;
-
         public static MenuUi SignedIn(GameFixture fixture, User user)
         {
-            if (!logging && System.IO.File.Exists("/tmp/ms-log-on"))
-            {
-                logging = true;
-                Application.logMessageReceived += (c, s, t) => System.IO.File.AppendAllText("/tmp/ms-log.txt", t + ": " + c + "\n");
-            }
             fixture.Reset();
             MultiplayerNetwork.PrepareForReconnect();
             SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual");
@@ -48,7 +41,7 @@ namespace TallaFen.Tests.MenuSocial
         /// <summary>A clan that the first user founded and the others joined.</summary>
         public static Clan AddClan(GameFixture fixture, User owner, params User[] members)
         {
-            var clan = new Clan { Id = 100000 + new System.Random().Next(900000), OwnerId = owner.Id, Name = "Clan" + owner.Id, Tag = "T" + owner.Id % 1000, Type = "open" };
+            var clan = new Clan { Id = 100000 + new System.Random().Next(900000), OwnerId = owner.Id, Name = "Clan" + owner.Id, Tag = "Z" + System.Guid.NewGuid().ToString("N").Substring(0, 3), Type = "open" };
             clan.Members.Add(new ClanMember { UserId = owner.Id, Role = "admin" });
             foreach (User member in members)
                 clan.Members.Add(new ClanMember { UserId = member.Id });

@@ -111,5 +111,41 @@ namespace TallaFen.Tests.MenuSocial
             MenuClient.Until(() => !MultiplayerNetwork.inRoom && me.ActiveMatchRoom == "", "match not abandoned");
             Assert.True(menu.playButtonController.activeSelf);
         }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void RankedMatchStartsOnlyWhenBothAccept(bool accept)
+        {
+            MenuUi menu = MenuWithTdmPicked(out User me);
+            fixture.Store.RankedGameTypes.Add("TDM");
+            try
+            {
+                Peer other = Peer.Game(fixture, MenuClient.NewUser(fixture));
+                other.Transport.StartMatchmaking("TDM", new JArray(new JObject { ["index"] = 0, ["name"] = "Sand Yards" }));
+                other.WaitFor("matchmaking_response");
+                menu.startMatchmakingButton.onClick.Invoke();
+                string matchId = (string)other.WaitFor("match_found")["matchId"];
+                MenuClient.Until(() => menu.matchConfirmationPanel.activeSelf && menu.acceptMatchButton.gameObject.activeInHierarchy, "confirmation not shown");
+                if (!accept)
+                {
+                    menu.RejectMatch();
+                    other.WaitFor("opponent_rejected");
+                    Assert.False(Searching(menu));
+                    return;
+                }
+                menu.acceptMatchButton.onClick.Invoke();
+                other.WaitFor("opponent_accepted");
+                other.Send(new JObject { ["type"] = "accept_match", ["matchId"] = matchId });
+                MenuClient.Until(() => MultiplayerNetwork.inRoom && me.ActiveMatchRoom == matchId, "ranked match not joined", 8f);
+                Assert.Equal(matchId, MultiplayerNetwork.room.Name);
+                Assert.True(menu.reconnectButtonController.activeSelf);
+            }
+            finally
+            {
+                fixture.Store.RankedGameTypes.Remove("TDM");
+                Match.Leave();
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 // The settings of the main menu: audio volumes, touch and mouse sensitivity, the extra toggles and
 // the crosshair editor, applied together by the settings' Apply button or kept from leaving unapplied.
 using TallaFen.TS.Controls;
+using TallaFen.TS.Player;
 using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -50,6 +51,13 @@ namespace TallaFen.Tests.MenuSocial
             Assert.Equal(6f, CrosshairStylePreferences.Load().LineThickness);
             sidebar.MainControllerButton.onClick.Invoke();
             MenuClient.Until(() => menu.CurrentPanel == menu.mainPanel && !menu.IsUiAnimating, "main panel not opened after apply");
+
+            // The mouse sensitivity slider (its scene range above 4) keeps both keys and the look multiplier, at most 4.
+            var mouse = Object.FindFirstObjectByType<ChangeMouseSensivety>();
+            mouse.slider.maxValue = 10f;
+            mouse.slider.value = 6f;
+            mouse.ChangeSensivaty();
+            Assert.Equal((4f, 4f, 4f), (PlayerPrefs.GetFloat("sensevity"), PlayerPrefs.GetFloat("ControlsTouchSensitivity"), MouseLook.SensitivityMultiplier));
         }
     }
 }

@@ -298,6 +298,8 @@ namespace TallaFen.TS.UI
                     if (!string.IsNullOrEmpty(roomName))
                     {
                         currentMatchRoomName = roomName;
+                        // Only non-casual matches are reported, so the next refresh keeps the prompt.
+                        isCasualMatchmakingFlow = false;
                         // The status manager is optional; the reconnect prompt is shown even when
                         // it is absent.
                         if (TallaFen.TS.Multiplayer.PlayerStatusManager.Instance != null)
