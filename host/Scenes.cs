@@ -72,11 +72,13 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.CrosshairSettingsPanel" },
                 new[] { "ChangeMouseSensivety" },
                 new[] { "ClanListManager" },
+                new[] { "TallaFen.TS.Controls.PlayerInputManager" },
             }),
             // The in-match HUD, loaded additively by the map scene; its bridge loads "Markers".
             ("InGameUICanvas", new[]
             {
                 new[] { "TallaFen.TS.UI.InGameUI" },
+                new[] { "TallaFen.TS.Controls.PlayerInputManager" },
                 new[] { "TallaFen.TS.UI.PlayerHUDPanelUI" },
                 new[] { "TallaFen.TS.UI.RadarViewUI", "TallaFen.TS.UI.RadarManager" },
                 new[] { "TallaFen.TS.UI.PlayerVitalsUI" },
@@ -89,7 +91,8 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.GrenadeSwipePanelUI" },
                 new[] { "TallaFen.TS.UI.ProgressViewUI" },
                 new[] { "TallaFen.TS.UI.KillerPanelUI" },
-                new[] { "TallaFen.TS.UI.MvpPanelUI" },
+                // The MVP panel is part of the player HUD (kept while the MVP shows), not a root that the bridge wakes.
+                new[] { "PlayerHUDPanelUI/MvpPanel", "TallaFen.TS.UI.MvpPanelUI" },
                 new[] { "TallaFen.TS.UI.PlayerPreviewCard" },
                 new[] { "TallaFen.TS.UI.EndGameResultsPanel" },
                 new[] { "TallaFen.TS.UI.BombModeUIController" },
@@ -98,10 +101,11 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.MarkersSceneBridge" },
                 new[] { "TallaFen.TS.UI.PauseMenuPanelBindings" },
             }),
-            // The in-match controls, loaded additively: the input hub with the on-screen controls.
+            // The on-screen controls, loaded additively over the menu (layout editor) or the in-match UI,
+            // whose scenes hold the input hub that InputMobile.Start hands itself to.
             ("Controls", new[]
             {
-                new[] { "TallaFen.TS.Controls.PlayerInputManager", "TallaFen.TS.Controls.InputMobile" },
+                new[] { "TallaFen.TS.Controls.InputMobile" },
                 new[] { "TallaFen.TS.UI.ControlsSceneUIBridge" },
                 new[] { "FixedJoystick" },
                 new[] { "TallaFen.TS.Controls.FixedTouchField" },
@@ -207,6 +211,9 @@ namespace TallaFen.Host
             // The team spawn lists: child 0 is the player card that the menu copies for each player.
             ("TallaFen.TS.UI.InGameUI", "ContainerRedTeamSpawn", null, new[] { "PlayerCard:UnityEngine.UI.Image" }),
             ("TallaFen.TS.UI.InGameUI", "ContainerBlueTeamSpawn", null, new[] { "PlayerCard:UnityEngine.UI.Image" }),
+            // The current players' lists: each template is the first row under its team's content.
+            ("TallaFen.TS.UI.PlayerListPanelController", "blueTeamTemplate", "blueTeamContent", null),
+            ("TallaFen.TS.UI.PlayerListPanelController", "redTeamTemplate", "redTeamContent", null),
         };
 
         public static void Register()
@@ -318,6 +325,11 @@ namespace TallaFen.Host
             Type type = f.FieldType;
             f.SetValue(owner, type == typeof(GameObject) ? made : typeof(Transform).IsAssignableFrom(type) ? made.transform
                 : (object)(made.GetComponent(type) ?? made.AddComponent(type)));
+            // A row of the field's own script is filled as the scene file's row is (its texts, images ...).
+            if (script == null && typeof(MonoBehaviour).IsAssignableFrom(type))
+            {
+                SceneBuilder.Fill(made.GetComponent(type), made.GetComponents<Component>(), 1);
+            }
             return made.transform;
         }
 

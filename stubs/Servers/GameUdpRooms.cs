@@ -1,5 +1,5 @@
 // Stand-in of the game's servers: the rooms of the UDP game server (create, join, join-or-create,
-// leave, list) and the relay of network objects, RPCs, snapshots and properties to the other players.
+// leave, list), the relay of network objects, RPCs, snapshots and properties to the other players, and weapon drops.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +25,7 @@ namespace TallaFen.StandIn.Servers
             public readonly List<Player> Players = new List<Player>();
             public readonly Dictionary<int, JObject> Objects = new Dictionary<int, JObject>();
             public readonly List<JObject> BufferedRpcs = new List<JObject>();
+            public readonly Dictionary<string, JObject> WeaponDrops = new Dictionary<string, JObject>();
         }
 
         private sealed class Player
@@ -133,6 +134,24 @@ namespace TallaFen.StandIn.Servers
                     var feed = (JObject)relayed.DeepClone();
                     feed["type"] = "gn_killfeed";
                     Broadcast(room, feed, null);
+                    return;
+                }
+                case "gn_weapon_drop":
+                    // A weapon thrown into the world: every player sees it, and it lies there until picked up.
+                    relayed["type"] = "gn_weapon_dropped";
+                    relayed["by"] = relayed["botUserId"] ?? sender.UserId.ToString();
+                    room.WeaponDrops[relayed["dropId"]?.ToString() ?? ""] = relayed;
+                    Broadcast(room, relayed, null);
+                    return;
+                case "gn_weapon_pickup":
+                {
+                    if (!room.WeaponDrops.Remove(relayed["dropId"]?.ToString() ?? "", out JObject drop))
+                        return;
+                    var picked = (JObject)drop.DeepClone();
+                    picked["type"] = "gn_weapon_picked";
+                    picked["by"] = relayed["botUserId"] ?? sender.UserId.ToString();
+                    picked["manual"] = relayed["manual"];
+                    Broadcast(room, picked, null);
                     return;
                 }
                 case "dev_mod_action":

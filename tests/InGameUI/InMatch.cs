@@ -37,12 +37,13 @@ namespace TallaFen.Tests.InGameUI
 
         /// <summary>
         /// Joins a room of the given game type on the map scene "Sand Yards": GameManager (DDOL) gets the
-        /// map and game type lists its scene file holds, the controls scene is up as after the menu, and
-        /// OnJoinedRoom loads the map, the in-match UI and the markers.
+        /// map and game type lists its scene file holds, and OnJoinedRoom loads the map, the in-match UI
+        /// (which loads the controls) and the markers.
         /// </summary>
         public static User Join(GameFixture fixture, int adminLevel = 0, string gameType = "TDM")
         {
             User user = SignIn(fixture, adminLevel);
+            SceneManager.sceneLoaded += HiddenPanels;
             SceneManager.LoadSceneNow("Sand Yards");
             EngineLoop.RunFrames(2);
             GameManager gm = GameManager.instance;
@@ -51,13 +52,14 @@ namespace TallaFen.Tests.InGameUI
             {
                 new GameType { GameTypeFullName = "Team Deathmatch", GameTypeLoadName = "TDM", GameTypeBehaviour = UnityEngine.Object.FindAnyObjectByType<TDM>(), availableMapIndices = new[] { 0 } },
                 new GameType { GameTypeFullName = "Bomb", GameTypeLoadName = "BM", GameTypeBehaviour = UnityEngine.Object.FindAnyObjectByType<BombModeGameLogic>(), availableMapIndices = new[] { 0 } },
+                new GameType { GameTypeFullName = "Stalker", GameTypeLoadName = "SG", GameTypeBehaviour = UnityEngine.Object.FindAnyObjectByType<StalkerManager>(), availableMapIndices = new[] { 0 } },
             };
             // The scene file keeps the fallback loading panel hidden (LoadingScreenPanel is the one shown).
             gm.LoadingPanel.SetActive(false);
-            ControlsSceneUIBridge.EnsureControlsSceneLoaded("Controls");
             var props = new ExitGames.Client.Photon.Hashtable { { "map", "Sand Yards" }, { "mapIndex", 0 }, { "gm", gameType } };
             MultiplayerNetwork.JoinOrCreateRoom("room_" + user.Id, new RoomOptions { MaxPlayers = 10, CustomRoomProperties = props }, null);
             Assert.True(EngineLoop.RunUntil(() => TallaFen.TS.UI.InGameUI.instance != null && !gm.IsMapSceneLoadInProgress(), 10f), "no InGameUI");
+            SceneManager.sceneLoaded -= HiddenPanels;
             // The scoreboard's team columns hold a hidden card template as their first child; the
             // killer panel and the chat input start hidden; the spectator panel is its own object.
             var ui = TallaFen.TS.UI.InGameUI.instance;
@@ -70,12 +72,33 @@ namespace TallaFen.Tests.InGameUI
             return user;
         }
 
+        /// <summary>The in-match UI scene file keeps the HUD's MVP panel hidden until a match ends.</summary>
+        private static void HiddenPanels(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name == "InGameUICanvas")
+                Find<MvpPanelUI>().gameObject.SetActive(false);
+        }
+
         /// <summary>
         /// The local player as GameManager spawns it: the team's model (a prefab with the player's
         /// scripts), a spawn point and a rifle (weapon 0) from the weapon table, as the map and
         /// GameManager's scene data hold them; then the red team is picked on the spawn menu.
         /// </summary>
         public static TallaFen.TS.Player.PlayerStats Spawn()
+        {
+            GameManager gm = PlayerModels();
+            Assert.True(EngineLoop.RunUntil(() => gm.CanSpawn, 5f), "spawning not open");
+            TallaFen.TS.UI.InGameUI.instance.JoinRedTeam();
+            Assert.True(EngineLoop.RunUntil(() => gm.IsAlive, 5f), "not spawned");
+            var stats = ((GameObject)MultiplayerNetwork.player.TagObject).GetComponent<TallaFen.TS.Player.PlayerStats>();
+            stats.PlayerWeaponManager.GiveWeapon(0);
+            stats.PlayerWeaponManager.EquipWeaponByID(0);
+            EngineLoop.RunFrames(10);
+            return stats;
+        }
+
+        /// <summary>What GameManager spawns the local player from: the teams' model, spawn points and the rifle.</summary>
+        public static GameManager PlayerModels()
         {
             GameManager gm = GameManager.instance;
             GameObject model = SceneBuilder.Prefab("PlayerRed", typeof(TallaFen.TS.Multiplayer.NetworkView), typeof(CharacterController),
@@ -86,22 +109,15 @@ namespace TallaFen.Tests.InGameUI
             model.GetComponent<TallaFen.TS.Player.PlayerWeaponManager>().enabled = false;
             model.GetComponent<TallaFen.TS.Player.PlayerInteractables>().enabled = false;
             Resources.Register("PlayerRed", model);
-            gm.RedTeamPlayerModels = new[] { new PlayerModelPair { gameModel = model } };
-            gm.RedTeamModelChances = new[] { 1f };
-            gm.RedTeamSpawns = new[] { new GameObject("RedSpawn") };
+            gm.RedTeamPlayerModels = gm.BlueTeamPlayerModels = new[] { new PlayerModelPair { gameModel = model } };
+            gm.RedTeamModelChances = gm.BlueTeamModelChances = new[] { 1f };
+            gm.RedTeamSpawns = gm.BlueTeamSpawns = new[] { new GameObject("RedSpawn") };
             var rifle = ScriptableObject.CreateInstance<WeaponDefinition>();
             rifle.weapon = new Weapon { WeaponName = "AK-47", WeaponType = WeaponClass.Rifle,
                 FirstPersonPrefab = SceneBuilder.Prefab("AK-47", typeof(TallaFen.TS.Player.PlayerWeapon)) };
             gm.weaponAssets = new[] { rifle };
             gm.RebuildRuntimeWeaponTable();
-            Assert.True(EngineLoop.RunUntil(() => gm.CanSpawn, 5f), "spawning not open");
-            TallaFen.TS.UI.InGameUI.instance.JoinRedTeam();
-            Assert.True(EngineLoop.RunUntil(() => gm.IsAlive, 5f), "not spawned");
-            var stats = ((GameObject)MultiplayerNetwork.player.TagObject).GetComponent<TallaFen.TS.Player.PlayerStats>();
-            stats.PlayerWeaponManager.GiveWeapon(0);
-            stats.PlayerWeaponManager.EquipWeaponByID(0);
-            EngineLoop.RunFrames(10);
-            return stats;
+            return gm;
         }
 
         /// <summary>

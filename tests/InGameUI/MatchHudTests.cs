@@ -1,4 +1,5 @@
 using System.Linq;
+using TallaFen.StandIn.Servers;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
@@ -59,6 +60,48 @@ namespace TallaFen.Tests.InGameUI
 
             Assert.Equal("3", Ui.instance.AmmoCountText.text);
             Assert.Equal(3, Ui.instance.AmmoContainer.GetComponentsInChildren<Image>().Length);
+
+            // The wheels: held on the weapon icon (at the screen's origin) the wheel opens with the
+            // rifle's ammo in the primary slot; a swipe down picks the pistol. On the grenade icon, left picks the flash.
+            GameManager gm = GameManager.instance;
+            gm.weaponAssets = gm.weaponAssets.Concat(new[] { ("Glock", WeaponClass.Pistol), ("Flashbang", WeaponClass.Grenade) }.Select((w, i) =>
+            {
+                var def = ScriptableObject.CreateInstance<WeaponDefinition>();
+                def.weaponId = i + 1;
+                def.weapon = new Weapon { WeaponName = w.Item1, WeaponType = w.Item2, FirstPersonPrefab = SceneBuilder.Prefab(w.Item1, typeof(TallaFen.TS.Player.PlayerWeapon)) };
+                return def;
+            })).ToArray();
+            gm.RebuildRuntimeWeaponTable();
+            weapons.GiveWeapon(1);
+            weapons.GiveWeapon(2);
+            EngineLoop.RunFrames(2);
+            Ui.instance.CurrentGrenadeIcon.rectTransform.position = new Vector3(300f, 0f, 0f);
+            Mouse mouse = Mouse.current = new Mouse();
+            try
+            {
+                string Swipe(Vector2 from, Vector2 to)
+                {
+                    mouse.MoveTo(from);
+                    mouse.Press(mouse.leftButton);
+                    Assert.True(EngineLoop.RunUntil(() => Ui.instance.ChangeWeaponRoll.activeSelf, 2f), "no wheel");
+                    string shown = Ui.instance.weaponWheelSlots[1].weaponAmmo.text;
+                    mouse.MoveTo(to);
+                    EngineLoop.RunFrames(1);
+                    mouse.Press(mouse.leftButton, false);
+                    EngineLoop.RunFrames(2);
+                    Assert.False(Ui.instance.ChangeWeaponRoll.activeSelf);
+                    return shown;
+                }
+                string rifleShown = Swipe(Vector2.zero, new Vector2(0f, -120f)); // the press also fires a shot
+                Assert.Equal($"{rifle.Ammoleft}", rifleShown);
+                Assert.Equal("Glock", weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>().WeaponName);
+                Assert.Equal("1", Swipe(new Vector2(300f, 0f), new Vector2(180f, 0f)));
+                Assert.Equal("Flashbang", weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>().WeaponName);
+            }
+            finally
+            {
+                Mouse.current = null;
+            }
         }
 
         [Fact]
@@ -183,16 +226,32 @@ namespace TallaFen.Tests.InGameUI
         [Fact]
         public void PauseButtonPausesAndReturnToGameResumes()
         {
-            InMatch.Join(fixture);
+            var user = InMatch.Join(fixture);
             InMatch.Spawn();
+            var blues = new[] { new Peer(fixture, "blue"), new Peer(fixture, "blue") };
+            // With the mobile UI the pause also asks the ad stand-in for its banner, which never loads.
+            TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = true;
+            try
+            {
+                Ui.instance.Controls_TogglePause();
 
-            Ui.instance.Controls_TogglePause();
-
-            Assert.True(Ui.instance.Paused);
-            Assert.True(InMatch.Find<PauseMenuPanelBindings>().SidebarRoot.activeSelf);
-            InMatch.Find<PauseMenuPanelBindings>().ReturnToGameButton.onClick.Invoke();
-            EngineLoop.RunFrames(30);
-            Assert.False(Ui.instance.Paused);
+                Assert.True(Ui.instance.Paused);
+                Assert.True(InMatch.Find<PauseMenuPanelBindings>().SidebarRoot.activeSelf);
+                // The current players: the local player under red, the two peers under blue.
+                var list = InMatch.Find<PlayerListPanelController>();
+                string Rows(string team) => string.Join(",", list.GetComponentsInChildren<TeamPlayerItemView>()
+                    .Where(r => r.transform.parent.parent.name.StartsWith(team)).Select(InMatch.Texts).OrderBy(t => t));
+                string Shown(params User[] users) => string.Join(",", users.Select(u => $"ID: {u.Id}|{u.Nickname}").OrderBy(t => t));
+                Assert.True(EngineLoop.RunUntil(() => Rows("Blue") == Shown(blues.Select(p => p.User).ToArray()), 2f), "blue: " + Rows("Blue"));
+                Assert.Equal(Shown(user), Rows("Red"));
+                InMatch.Find<PauseMenuPanelBindings>().ReturnToGameButton.onClick.Invoke();
+                EngineLoop.RunFrames(30);
+                Assert.False(Ui.instance.Paused);
+            }
+            finally
+            {
+                TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = false;
+            }
         }
 
         [Fact]

@@ -10,7 +10,7 @@ using Ui = TallaFen.TS.UI.InGameUI;
 
 namespace TallaFen.Tests.InGameUI
 {
-    /// <summary>What the HUD shows of the other players: team lists, world markers, radar, spectating and the bomb round.</summary>
+    /// <summary>What the HUD shows of the other players: team lists, world markers, radar, spectating, the bomb round and the stalker stages.</summary>
     [Collection("Game")]
     public class TeamViewTests
     {
@@ -56,7 +56,7 @@ namespace TallaFen.Tests.InGameUI
         public void RadarTellsTheTeamAboutASpottedEnemyAndOpensTheFullMap()
         {
             InMatch.Join(fixture);
-            InMatch.Spawn();
+            var stats = InMatch.Spawn();
             var mate = new Peer(fixture, "red");
             var enemy = new Peer(fixture, "blue");
             enemy.SpawnBody(new Vector3(10f, 0f, 10f));
@@ -73,6 +73,21 @@ namespace TallaFen.Tests.InGameUI
             Assert.True(radar.IsFullMapMode);
             EngineLoop.RunFrames(1);
             Assert.False(radar.IsFullMapMode);
+
+            // A middle click pings the wall ahead for the team; the teammate's ping shows on this radar too.
+            Transform eye = stats.GetComponent<TallaFen.TS.Player.PlayerMovementController>().PlayerCamera;
+            var wall = new GameObject("Wall");
+            wall.AddComponent<BoxCollider>().size = new Vector3(20f, 20f, 1f);
+            wall.transform.position = eye.position + eye.forward * 5f;
+            Mouse.current = new Mouse();
+            Mouse.current.Press(Mouse.current.middleButton);
+            EngineLoop.RunFrames(1);
+            Mouse.current = null;
+            JObject ping = mate.WaitFor("gn_rpc", m => (string)m["method"] == "RPC_TeamRadarPing");
+            mate.SpawnBody(new Vector3(3f, 0f, 0f));
+            ping["senderId"] = mate.User.Id;
+            mate.Send(ping);
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Image>(FindObjectsSortMode.None).Count(i => i.name == "TeamPingMapMarker") == 2, 3f));
         }
 
         [Fact]
@@ -106,6 +121,24 @@ namespace TallaFen.Tests.InGameUI
 
             Assert.Contains("💣", planted);
             Assert.Contains("✓", status.text);
+        }
+
+        [Fact]
+        public void StalkerRoomHudShowsTheWaitingLineThenTheStageTimer()
+        {
+            InMatch.Join(fixture, 0, "SG");
+            InMatch.PlayerModels();
+            var hud = BombModeUIController.Resolve();
+
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_sg_state", ["phase"] = "waiting", ["playersInRoom"] = 1 });
+            // Before the spawn the lobby line is the HUD's banner.
+            Assert.True(EngineLoop.RunUntil(() => hud.AlertViewText.text == "Ожидание игроков (нужно 2+)...", 2f), hud.AlertViewText.text);
+            Assert.True(hud.AlertView.activeInHierarchy);
+
+            InMatch.FromGameServer(new JObject { ["type"] = "gn_sg_state", ["phase"] = "stage3", ["msLeft"] = 125000, ["playersInRoom"] = 2, ["matchReady"] = true });
+            // The stage spawns the player and the HUD's timer counts the stage down.
+            Assert.True(EngineLoop.RunUntil(() => Ui.instance.IngameTimerText.text == "Этап 3: 2:05", 2f), Ui.instance.IngameTimerText.text);
+            Assert.True(TallaFen.TS.Gameplay.GameManager.instance.IsAlive);
         }
     }
 }

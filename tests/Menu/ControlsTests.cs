@@ -26,8 +26,8 @@ namespace TallaFen.Tests.MenuSocial
         [Fact]
         public void OnScreenControlsDriveThePlayersInput()
         {
-            SceneManager.LoadSceneNow("Controls");
-            EngineLoop.RunFrames(2);
+            SceneManager.LoadSceneNow("InGameUICanvas");
+            MenuClient.Until(() => PlayerInputManager.instance?.inputMobile != null, "controls not loaded by the in-match UI");
             PlayerInputManager input = PlayerInputManager.instance;
             InputMobile mobile = input.inputMobile;
             Assert.NotNull(mobile);
@@ -62,7 +62,7 @@ namespace TallaFen.Tests.MenuSocial
             editor.controlsSaveButton.onClick.Invoke();
 
             ControlsSceneUIBridge.UnloadIfLoaded();
-            MenuClient.Until(() => PlayerInputManager.instance == null, "controls not unloaded");
+            MenuClient.Until(() => PlayerInputManager.instance.inputMobile == null, "controls not unloaded");
             ControlsSceneUIBridge.EnsureControlsSceneLoaded();
             MenuClient.Until(() => PlayerInputManager.instance?.inputMobile != null, "controls not loaded again");
             EngineLoop.RunFrames(2);

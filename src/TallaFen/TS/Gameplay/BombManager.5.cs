@@ -283,7 +283,8 @@ namespace TallaFen.TS.Gameplay
 
             MultiplayerPlayer chosen = realTerrorists.Length > 0 ? realTerrorists[0] : terrorists[0];
             string chosenUserId = GetUserIdString(chosen);
-            if (string.IsNullOrEmpty(chosenUserId))
+            // Already the carrier (not spawned here yet): picking it again would repeat ApplyBombCarrier's repair forever.
+            if (string.IsNullOrEmpty(chosenUserId) || chosenUserId == CarrierUserId)
             {
                 return;
             }

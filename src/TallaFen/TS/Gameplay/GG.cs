@@ -160,20 +160,20 @@ namespace TallaFen.TS.Gameplay
 
 		private IEnumerator SetPlayerWeapon(int Primary, int Secondary, float Delay, bool JustSpawned)
 		{
-			// The player object is read from TagObject only after this delay. Slot 0 is equipped
-			// last so the new primary ends up in hand.
+			// The player object is read from TagObject only after this delay. The new primary is
+			// equipped last so it ends up in hand (the spawn loadout's knife holds slot 0).
 			yield return new WaitForSeconds(Delay);
 			GameObject gameObject = MultiplayerNetwork.player.TagObject as GameObject;
 			if (!JustSpawned)
 			{
-				gameObject.GetComponent<PlayerWeaponManager>().TakeWeapon(0);
+				gameObject.GetComponent<PlayerWeaponManager>().RemoveWeapon(GungameWeaponOrder[WeaponIndex - 1], false);
 			}
 			gameObject.GetComponent<PlayerWeaponManager>().GiveWeapon(Primary, true);
 			if (Secondary != -1)
 			{
 				gameObject.GetComponent<PlayerWeaponManager>().GiveWeapon(Secondary, true);
 			}
-			gameObject.GetComponent<PlayerWeaponManager>().EquipWeapon(0);
+			gameObject.GetComponent<PlayerWeaponManager>().EquipWeaponByID(Primary);
 		}
 
 		public void GameTypeEndGame()

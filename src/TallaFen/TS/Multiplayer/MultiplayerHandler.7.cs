@@ -611,6 +611,8 @@ namespace TallaFen.TS.Multiplayer
                     changed[kv.Key] = val;
                 }
 
+                if (changed.ContainsKey("team"))
+                    MultiplayerTeams.UpdateTeams();
                 FireCallback(cb => cb.OnPlayerPropertiesChanged(new object[] { player, changed }));
                 if (changed.ContainsKey("ping"))
                 {

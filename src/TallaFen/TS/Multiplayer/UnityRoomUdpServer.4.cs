@@ -19,6 +19,7 @@ namespace TallaFen.TS.Multiplayer
             {
                 Room room = bombModeRoom;
                 if (!IsBombMode(room) || room.BmEnded) continue;
+                room.BmPhase ??= "warmup"; // a room created by a player starts in warmup, as BuildBombModeState reports it
                 BmBotNavRoute.SetServerRoundOverride(room.BmRound);
                 if (room.Players.Count == 0)
                 {

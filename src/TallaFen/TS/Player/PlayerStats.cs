@@ -307,6 +307,9 @@ namespace TallaFen.TS.Player
                     gm.OnPlayerKilledFull(killer != null ? killer.NickName : weaponName, InGameUI.GetUserIdFromPhotonPlayer(killer), "", "",
                         damageToKiller, damageByKiller, "", 0, weaponId, weaponName, -1, killer);
                 }
+                // The server hands the Santa role on when the local Santa dies.
+                if (IsNew2027Santa && New2027MadSantaMode.IsPlaying)
+                    New2027MadSantaMode.ReportLocalSantaDeath(transform.position);
                 PlayerMovementController?.HideLocalFirstPersonViewForDeathCam();
                 PlayerWeaponManager?.HideWeaponsOnDeath();
                 if (InGameUI.instance != null)

@@ -1,0 +1,230 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.TS.Controls;
+using TallaFen.TS.Gameplay;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Player;
+using TallaFen.TS.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace TallaFen.Tests.Gameplay
+{
+    using Hud = TallaFen.TS.UI.InGameUI;
+
+    [Collection("Game")]
+    public class MatchFlowTests : System.IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+        private readonly GameFixture _fixture;
+
+        public MatchFlowTests(GameFixture fixture, ITestOutputHelper output)
+        {
+            fixture.Reset();
+            _fixture = fixture;
+            _out = output;
+        }
+
+        public void Dispose()
+        {
+            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
+            Match.Leave();
+        }
+
+        private static PlayerWeaponManager Armed(PlayerStats me, int weaponId, WeaponClass type)
+        {
+            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
+            wm.GiveWeaponFull(weaponId);
+            wm.SwitchToWeapon(type);
+            EngineLoop.RunFrames(15);
+            return wm;
+        }
+
+        /// <summary>The grenade slot of the weapon table as the scene file names a flash or smoke grenade.</summary>
+        private static void NameGrenade(GameManager gm, string name)
+        {
+            gm.AllGameWeapons[Match.HeGrenade].WeaponName = name;
+            gm.AllGameWeapons[Match.HeGrenade].FirstPersonPrefab.GetComponent<PlayerWeapon>().WeaponName = name;
+        }
+
+        [Fact]
+        public void DropAndPickUp_TheHudButtonsThrowTheRifleDownAndTakeItBack()
+        {
+            GameManager gm = Match.Join(_fixture, "DM");
+            // The rifle's world model, as the scene file's weapon data holds it.
+            gm.AllGameWeapons[Match.Rifle].WorldDropPrefab = SceneBuilder.Prefab("RifleWorld", typeof(BoxCollider));
+            PlayerWeaponManager wm = Armed(Match.ChooseTeam(red: true), Match.Rifle, WeaponClass.Rifle);
+
+            Hud.instance.Controls_DropCurrent();
+
+            Assert.False(wm.HasWeapon(Match.Rifle));
+            DroppedWeaponPickup drop = null;
+            Assert.True(EngineLoop.RunUntil(() => (drop = Object.FindAnyObjectByType<DroppedWeaponPickup>()) != null, 3f));
+            Assert.Equal(Match.Rifle, drop.WeaponId);
+            // The dropper can take it back once its self-pickup block has run out.
+            Assert.True(EngineLoop.RunUntil(() => WeaponDropManager.Instance.IsNearestPickupAvailable(), 4f));
+            Hud.instance.Controls_PickupNearest();
+            Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 3f));
+            EngineLoop.RunFrames(2);
+            Assert.Null(Object.FindAnyObjectByType<DroppedWeaponPickup>());
+        }
+
+        [Fact]
+        public void FlashGrenade_BlindsThePlayerNearTheBlastWithoutHurtingHim()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM");
+            PlayerStats me = Match.ChooseTeam(red: true);
+            NameGrenade(gm, "Flash Grenade");
+            Armed(me, Match.HeGrenade, WeaponClass.Grenade);
+            RawImage blind = Hud.instance.FlashBlindBlendImage;
+
+            Match.HoldFire(0.1f);
+
+            Assert.True(EngineLoop.RunUntil(() => blind.color.a > 0.8f, 4f), "alpha " + blind.color.a);
+            Assert.Equal(100, me.PlayerHealth);
+        }
+
+        [Fact]
+        public void SmokeGrenade_GoesOffAfterRestingOnTheFloorAndItsCloudBlocksSight()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM");
+            PlayerStats me = Match.ChooseTeam(red: true);
+            NameGrenade(gm, "Smoke Grenade");
+            Armed(me, Match.HeGrenade, WeaponClass.Grenade);
+
+            Match.HoldFire(0.1f);
+            ThrownGrenade smoke = Object.FindAnyObjectByType<ThrownGrenade>();
+            Assert.Equal(GrenadeKind.Smoke, smoke.Kind);
+            // Where its flight ends (the engine stand-in has no dynamics): at rest on the floor.
+            Vector3 spot = me.transform.position + new Vector3(0f, 0.2f, 4f);
+            smoke.transform.position = spot;
+            smoke.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
+            EngineLoop.RunFrames(30);
+            Assert.NotNull(smoke);
+            Assert.True(EngineLoop.RunUntil(() => smoke == null, 4f));
+
+            Vector3 eye = Vector3.up * 1.5f;
+            Assert.True(PlayerStats.IsSmokeBlockingSegment(spot + eye + Vector3.left * 6f, spot + eye + Vector3.right * 6f));
+            Assert.False(PlayerStats.IsSmokeBlockingSegment(spot + eye + new Vector3(-6f, 0f, 30f), spot + eye + new Vector3(6f, 0f, 30f)));
+        }
+
+        [Theory]
+        [InlineData(0.1f, true, 215f, 1.5f)]
+        [InlineData(0.2f, false, 1000f, 1.65f)]
+        public void ThrowPhysics_ATapLobsSoftlyAndAHoldThrowsHard(float hold, bool near, float force, float releaseY)
+        {
+            GrenadeThrowPhysics.ThrowSetup t = GrenadeThrowPhysics.Compute(new Vector3(0f, 1.6f, 0f), Vector3.forward, null, hold, GrenadeKind.HE);
+
+            Assert.Equal(near, t.nearThrow);
+            Assert.Equal(force, t.velocity.magnitude, 1);
+            Assert.Equal(releaseY, t.position.y, 3);
+            Assert.True(t.velocity.y > 0f && t.velocity.z > t.velocity.y);
+        }
+
+        [Fact]
+        public void ThrowPhysics_AnAimedThrowLeavesAt20MetresPerSecondTowardTheTarget()
+        {
+            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
+            floor.size = new Vector3(100f, 1f, 100f);
+            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            Vector3 from = new Vector3(0f, 1.5f, 0f), target = new Vector3(8f, 0f, 6f);
+
+            Vector3 v = GrenadeThrowPhysics.ComputeTowardPoint(from, target, null).velocity * 0.02f;
+
+            Assert.Equal(20f, v.magnitude, 1);
+            Assert.InRange(Vector3.Angle(new Vector3(v.x, 0f, v.z), target), 0f, 30.5f);
+            Assert.Equal(Vector3.up * 1000f, GrenadeThrowPhysics.ComputeTowardPoint(from, Vector3.zero, null).velocity);
+        }
+
+        [Fact]
+        public void Fire_AtAWallLeavesABulletHoleATracerAndAMuzzleFlash()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM");
+            PlayerStats me = Match.ChooseTeam(red: true);
+            PlayerWeapon rifle = Armed(me, Match.Rifle, WeaponClass.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
+            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            wall.size = new Vector3(40f, 40f, 1f);
+            wall.transform.position = me.transform.position + Vector3.forward * 10.5f;
+            me.transform.rotation = Quaternion.identity;
+            EngineLoop.RunFrames(2);
+            var fire = PlayerInputManager.instance.inputMobile.fire;
+
+            fire.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
+            EngineLoop.RunFrames(1);
+
+            Assert.Contains(Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None), l => l.enabled && l.gameObject.activeInHierarchy && l.positionCount >= 2);
+            Assert.Contains(rifle.Weaponbarrel.GetComponentsInChildren<ParticleSystem>(), p => p.isPlaying);
+            // The hole sticks to the wall's face.
+            Assert.True(EngineLoop.RunUntil(() => wall.transform.childCount > 0, 1f));
+            Transform hole = wall.transform.GetChild(0);
+            Assert.Equal(gm.BulletImpactConcrete.name, hole.name);
+            Assert.Equal(wall.transform.position.z - 0.5f, hole.position.z, 1);
+            fire.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
+        }
+
+        [Fact]
+        public void TrainingRange_ShootingTheStartButtonCountsDownThenATargetStands()
+        {
+            Match.Join(_fixture, "TDM");
+            PlayerStats me = Match.ChooseTeam(red: true);
+            PlayerWeapon rifle = Armed(me, Match.Rifle, WeaponClass.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
+            // The range's board (a canvas in the world) as the map scene holds it; its start button hangs in front of the player.
+            TrainingMode range = SceneBuilder.Build(new[] { new[] { typeof(TrainingMode), typeof(Canvas) } })[0].GetComponent<TrainingMode>();
+            range.SpawnCenter = me.transform.position + Vector3.forward * 15f;
+            EngineLoop.RunFrames(2);
+            range.StartStopButton.transform.position = rifle.Weaponbarrel.position + rifle.Weaponbarrel.forward * 6f;
+
+            Match.HoldFire(1f / 30f);
+
+            Assert.Equal("3", range.ScoreText.text);
+            Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Any(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy), 3f));
+        }
+
+        [Fact]
+        public void GameOver_ShowsTheLocalXpAwardThenTheVotedMapIsLoadedAgain()
+        {
+            GameManager gm = Match.Join(_fixture, "TDM");
+            Match.ChooseTeam(red: true);
+            int me = SessionManager.ResolveUserId();
+            int loads = 0;
+            void Counted(Scene s, LoadSceneMode m) { if (s.name == "Sand Yards") loads++; }
+
+            // The room server's game over at the time limit, with each player's XP as the game server adds it.
+            gm.HandleRoomServerMatchMessage(new JObject
+            {
+                ["type"] = "gn_game_over", ["reason"] = "Time limit Reached!",
+                ["xpAwards"] = new JArray(new JObject { ["userId"] = me + 1, ["earnedXp"] = 999 },
+                    new JObject { ["userId"] = me, ["nickname"] = "me", ["earnedXp"] = 120, ["kills"] = 3, ["teamWon"] = true }),
+            });
+            EngineLoop.RunFrames(10);
+            Assert.Equal("Time limit Reached!", gm.EndGameReason);
+            Assert.True(Hud.instance.IsMatchEndFlowActive());
+            EndGameResultsPanel panel = Hud.instance.endGameResultsPanel;
+            Assert.True(EngineLoop.RunUntil(() => panel.earnedXpDescriptionText.text.Contains("+120"), 8f), panel.earnedXpDescriptionText.text);
+
+            // The vote: its rows, a vote for the map, the winner, then the next map loads.
+            long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            gm.HandleRoomServerMatchMessage(new JObject { ["type"] = "gn_map_vote_start", ["mapIndices"] = new JArray(0), ["secondsLeft"] = 20, ["voteStartsAt"] = now - 1000 });
+            EngineLoop.RunFrames(5);
+            Assert.Equal(0, Object.FindObjectsByType<NextLevelView>(FindObjectsSortMode.None).Single(r => r.gameObject.activeInHierarchy).MapIndex);
+            panel.CastMapVoteByIndex(0);
+            gm.HandleRoomServerMatchMessage(new JObject { ["type"] = "gn_map_vote_end", ["winnerMapIndex"] = 0, ["winnerMapName"] = "Sand Yards" });
+            Assert.Equal(0, gm.GetCachedMapVoteWinnerIndex());
+            SceneManager.sceneLoaded += Counted;
+            try
+            {
+                gm.HandleRoomServerMatchMessage(new JObject { ["type"] = "gn_load_next_map", ["mapIndex"] = 0, ["map"] = "Sand Yards" });
+                Assert.True(EngineLoop.RunUntil(() => loads == 1 && !gm.IsMapLoadingScreenActive(), 8f), "loads " + loads);
+            }
+            finally
+            {
+                SceneManager.sceneLoaded -= Counted;
+            }
+            Assert.False(Hud.instance.IsMatchEndFlowActive());
+        }
+    }
+}

@@ -1,0 +1,178 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.Tests.Multiplayer;
+using TallaFen.TS.Gameplay;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Player;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace TallaFen.Tests.Gameplay
+{
+    [Collection("Game")]
+    public class ModesTests : System.IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+        private readonly GameFixture _fixture;
+
+        public ModesTests(GameFixture fixture, ITestOutputHelper output)
+        {
+            fixture.Reset();
+            _fixture = fixture;
+            _out = output;
+        }
+
+        public void Dispose()
+        {
+            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
+            Match.Leave();
+        }
+
+        [Fact]
+        public void GunGame_AKillGivesTheNextWeaponAndAKillWithTheLastWins()
+        {
+            GameManager gm = Match.Join(_fixture, "DM", bots: 3);
+            GG gg = gm.transform.Find("GameTypeHolder").GetComponent<GG>();
+            Assert.True(gg.enabled);
+            gg.GungameWeaponOrder = new[] { Match.Rifle, Match.Knife };
+            PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
+            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
+            WeaponClass InHand() => wm.CurrentWeapon == null ? WeaponClass.None : wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponType1;
+            Assert.True(EngineLoop.RunUntil(() => InHand() == WeaponClass.Rifle, 2f));
+            PlayerStats[] enemies = Object.FindObjectsByType<PlayerStats>(FindObjectsSortMode.None)
+                .Where(p => p.IsClientBot && p.PlayerTeam != me.PlayerTeam).ToArray();
+            foreach (ClientBotController brain in Object.FindObjectsByType<ClientBotController>(FindObjectsSortMode.None))
+                brain.enabled = false;
+
+            Assert.False(KillInFront(enemies[0], 6f));
+            Assert.True(EngineLoop.RunUntil(() => InHand() == WeaponClass.Knife, 2f));
+            Assert.False(wm.HasWeapon(Match.Rifle));
+
+            Assert.False(KillInFront(enemies[1], 1.2f));
+            Assert.True(EngineLoop.RunUntil(() => gm.EndGameReason == MultiplayerNetwork.playerName + " won!", 2f), gm.EndGameReason);
+        }
+
+        [Fact]
+        public void TdmBot_WalksUpToTheEnemyItSeesAndShootsIt()
+        {
+            Match.Join(_fixture, "TDM", bots: 1);
+            PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
+            PlayerStats bot = Match.Bot();
+            Transform b = bot.transform;
+            me.transform.position = b.position + b.forward * 100f;
+
+            Assert.True(EngineLoop.RunUntil(() => me.PlayerHealth < 100, 20f), "health " + me.PlayerHealth);
+            Assert.InRange(Vector3.Distance(b.position, me.transform.position), 40f, 78.5f);
+        }
+
+        [Fact]
+        public void TdmBotDecisions_FightSeenEnemiesInRangeElseWalkToTheirGoal()
+        {
+            Match.Join(_fixture, "TDM", bots: 1);
+            PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
+            ClientBotController bot = Match.Bot().GetComponent<ClientBotController>();
+            bot.enabled = false;
+            Assert.True(EngineLoop.RunUntil(() => !me.IsSpawnProtected, 6f));
+            Transform b = bot.transform, enemy = me.transform;
+            Vector3 side = b.position + b.right * 12f, behind = b.position - b.forward * 12f;
+            var ally = new GameObject("Ally").transform;
+            ally.position = side;
+            float now = Time.time;
+            ClientBotController.BotMoveIntent Tick(float enemyAt, TdmBotBrain.TdmContext ctx)
+            {
+                enemy.position = b.position + b.forward * enemyAt;
+                EngineLoop.RunFrames(1);
+                ctx.bot = bot;
+                Assert.True(TdmBotBrain.TryTick(ref ctx, out var intent));
+                return intent;
+            }
+
+            // Seen within 78: fight it.
+            var fight = Tick(30f, new TdmBotBrain.TdmContext { chaseTarget = enemy });
+            Assert.Same(enemy, fight.engageTarget);
+            Assert.True(fight.wantFire);
+            // While retreating to reload: no fire, it only walks up to it.
+            var reload = Tick(30f, new TdmBotBrain.TdmContext { chaseTarget = enemy, reloadRetreatUntil = now + 5f });
+            Assert.False(reload.wantFire);
+            Assert.True(Vector3.Distance(reload.moveGoal, enemy.position) < 5f);
+            // Seen beyond 78 with an ally to follow beyond 137.7: it goes with the ally.
+            var far = Tick(150f, new TdmBotBrain.TdmContext { chaseTarget = enemy, allyFollow = ally });
+            Assert.Null(far.engageTarget);
+            Assert.True(Vector3.Distance(far.moveGoal, side) < 15f, "far " + far.moveGoal);
+            // In the spawn warmup it keeps to its patrol point.
+            var warmup = Tick(100f, new TdmBotBrain.TdmContext { chaseTarget = enemy, patrolPoint = behind, spawnWarmupUntil = now + 5f });
+            Assert.True(Vector3.Distance(warmup.moveGoal, behind) < 5f);
+            // No target but still aggro: to where the enemy was last seen.
+            var aggro = Tick(100f, new TdmBotBrain.TdmContext { lastSeenEnemyPos = side, aggroUntil = now + 5f });
+            Assert.True(Vector3.Distance(aggro.moveGoal, side) < 5f);
+        }
+
+        [Fact]
+        public void Stalker_ServerStageThenALaserKillsAndTheFinishIsReported()
+        {
+            GameManager gm = Match.Join(_fixture, "SG");
+            StalkerManager sg = gm.transform.Find("GameTypeHolder").GetComponent<StalkerManager>();
+            // The mode spawns the player by itself.
+            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null, 3f));
+            PlayerStats me = Match.LocalPlayer.GetComponent<PlayerStats>();
+            // The game server's stage messages reach the room (the stand-in relays what a peer sends).
+            Peer server = Peer.Game(_fixture, Net.NewUser(_fixture));
+            server.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            server.WaitFor("gn_joined_room");
+            server.Send(new JObject { ["type"] = "gn_sg_state", ["phase"] = "stage2", ["msLeft"] = 90000, ["doorStage"] = 1,
+                ["playersInRoom"] = 2, ["matchReady"] = true, ["roundStart"] = true });
+            Assert.True(EngineLoop.RunUntil(() => sg.IsStage2Active(), 3f), sg.ServerPhase);
+            Assert.InRange(sg.GetPhaseSecondsLeft(), 80f, 90f);
+
+            var laser = new GameObject("Laser").AddComponent<BoxCollider>();
+            laser.isTrigger = true;
+            laser.size = new Vector3(4f, 4f, 4f);
+            laser.transform.position = me.transform.position;
+            laser.gameObject.AddComponent<StalkerHazardTrigger>();
+            Net.Until(() => !me.isAlive, "laser did not kill", server);
+            float diedAt = Time.time;
+            Assert.Equal("laser", (string)server.WaitFor("gn_sg_hazard_death")["hazardType"]);
+            Object.Destroy(laser.gameObject);
+            // Stage 2 spawns the player again 10 s after the death.
+            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 3f), "no stage-2 respawn");
+            Assert.True(Time.time - diedAt >= StalkerManager.Stage2RespawnSec);
+            me = Match.LocalPlayer.GetComponent<PlayerStats>();
+            Assert.True(me.isAlive);
+
+            var finish = new GameObject("Finish").AddComponent<StalkerFinishTrigger>();
+            finish.NotifyColliderEnter(me.GetComponent<CharacterController>(), null);
+            Assert.Equal(2, (int)server.WaitFor("gn_sg_finish")["finishStage"]);
+        }
+
+        [Fact]
+        public void MadSanta_TheServersSantaGetsTheRoleAndItsDeathIsReported()
+        {
+            Match.Join(_fixture, "new2027");
+            Peer server = Peer.Game(_fixture, Net.NewUser(_fixture));
+            server.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            server.WaitFor("gn_joined_room");
+
+            server.Send(new JObject { ["type"] = "gn_new2027_state", ["phase"] = "playing", ["santaUserId"] = SessionManager.ResolveUserId(), ["playerCount"] = 2 });
+
+            // The role state spawns the player: the Santa on the blue team, at Santa's health.
+            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null, 3f));
+            PlayerStats me = Match.LocalPlayer.GetComponent<PlayerStats>();
+            Assert.True(New2027MadSantaMode.IsLocalSanta && me.IsNew2027Santa);
+            Assert.Equal(MultiplayerTeams.Team.blue, me.PlayerTeam);
+            Assert.Equal(PlayerStats.New2027SantaHealth, me.PlayerHealth);
+            me.DevModForceKill(0, 0, "Knife", 0);
+            Assert.NotNull(server.WaitFor("gn_new2027_santa_death"));
+        }
+
+        /// <summary>Stands the bot in front of the local player and holds fire; false once it is dead.</summary>
+        private static bool KillInFront(PlayerStats bot, float distance)
+        {
+            Transform me = Match.LocalPlayer.transform;
+            bot.transform.position = me.position + me.forward * distance;
+            EngineLoop.RunFrames(100);
+            Match.HoldFire(1f);
+            return bot.isAlive;
+        }
+    }
+}
