@@ -174,14 +174,27 @@ namespace TallaFen.Tests.Gameplay
             // The range's board (a canvas in the world) as the map scene holds it; its start button hangs in front of the player.
             TrainingMode range = SceneBuilder.Build(new[] { new[] { typeof(TrainingMode), typeof(Canvas) } })[0].GetComponent<TrainingMode>();
             range.SpawnCenter = me.transform.position + Vector3.forward * 15f;
+            // As the prefabs hold them: the mannequin's body collider and the player's main camera.
+            range.MannequinPrefab.AddComponent<BoxCollider>();
+            Camera eye = me.GetComponent<PlayerMovementController>().PlayerCamera.gameObject.AddComponent<Camera>();
+            eye.tag = "MainCamera";
             EngineLoop.RunFrames(2);
             range.StartStopButton.transform.position = rifle.Weaponbarrel.position + rifle.Weaponbarrel.forward * 6f;
 
             Match.HoldFire(1f / 30f);
 
             Assert.Equal("3", range.ScoreText.text);
-            Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
-                .Any(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy), 3f));
+            Transform dummy = null;
+            Assert.True(EngineLoop.RunUntil(() => (dummy = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .FirstOrDefault(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy)) != null, 3f));
+
+            // A shot at the standing target counts the rifle's damage on the board.
+            range.StartStopButton.transform.position += Vector3.up * 50f;
+            me.transform.rotation = Quaternion.LookRotation(Vector3.Scale(dummy.position - eye.transform.position, new Vector3(1f, 0f, 1f)));
+            EngineLoop.RunFrames(2);
+            eye.transform.rotation = Quaternion.LookRotation(dummy.position - eye.transform.position);
+            Match.HoldFire(1f / 30f);
+            Assert.StartsWith("УРОН: " + rifle.Damage + " | УБИТО: 0", range.ScoreText.text);
         }
 
         [Fact]

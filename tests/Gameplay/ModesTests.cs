@@ -143,6 +143,70 @@ namespace TallaFen.Tests.Gameplay
             var finish = new GameObject("Finish").AddComponent<StalkerFinishTrigger>();
             finish.NotifyColliderEnter(me.GetComponent<CharacterController>(), null);
             Assert.Equal(2, (int)server.WaitFor("gn_sg_finish")["finishStage"]);
+
+            // Stage 3: the scene's two tiles are counted for the server; each colour round paints them and,
+            // once its check opens, kills the player standing on a tile of another colour.
+            Renderer[] tiles = { Tile(new Vector3(20f, -0.1f, 0f)), Tile(new Vector3(23f, -0.1f, 0f)) };
+            Scene(typeof(StalkerTilePlatform), "platforms", tiles);
+            me.transform.position = tiles[0].transform.position + Vector3.up;
+            SgState(server, "stage3");
+            Assert.Equal(2, (int)server.WaitFor("gn_sg_tile_count")["count"]);
+            JObject Round(int safe) => new JObject { ["type"] = "gn_sg_tile_round", ["colorIndex"] = safe,
+                ["tileColors"] = new JArray(2, 5), ["displaySec"] = 0.6, ["activeSec"] = 0.5, ["roundCycleSec"] = 2 };
+            server.Send(Round(2));
+            Assert.True(EngineLoop.RunUntil(() => tiles[1].sharedMaterial.color == StalkerTilePalette.GetColor(5), 2f));
+            Assert.Equal(StalkerTilePalette.GetColor(2), tiles[0].sharedMaterial.color);
+            EngineLoop.RunFrames(40);
+            Assert.True(me.isAlive);
+            server.Send(Round(5));
+            Net.Until(() => !me.isAlive, "wrong colour did not kill", server);
+            Assert.Equal("stage3", (string)server.WaitFor("gn_sg_hazard_death", m => (string)m["hazardType"] == "tile")["phase"]);
+            // The next colour round brings the dead back.
+            server.Send(Round(2));
+            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 3f), "no stage-3 respawn");
+            me = Match.LocalPlayer.GetComponent<PlayerStats>();
+
+            // Stage 4: a phantom tile of the track gives way under the player, turns red and is reported.
+            Renderer phantom = Tile(new Vector3(40f, 5f, 0f));
+            var row = new StalkerStage4TileRow();
+            row.renderers[3] = phantom;
+            Scene(typeof(StalkerStage4TilePlatform), "rows", new[] { row });
+            SgState(server, "stage4");
+            server.Send(new JObject { ["type"] = "gn_sg_tile_round", ["tileMode"] = "phantom", ["tilePhase"] = "stage4", ["phantomTiles"] = new JArray(3) });
+            Assert.True(EngineLoop.RunUntil(() => phantom.GetComponent<Collider>().isTrigger, 2f), "phantom stays solid");
+            Assert.Equal(StalkerTileRoundState.Stage4TileWhite, phantom.sharedMaterial.color);
+            me.transform.position = phantom.transform.position + Vector3.up * 1.5f;
+            Net.Until(() => !me.isAlive, "phantom did not kill", server);
+            Assert.Equal(3, (int)server.WaitFor("gn_sg_phantom_step")["tileIndex"]);
+            Assert.Equal("stage4", (string)server.WaitFor("gn_sg_hazard_death", m => (string)m["hazardType"] == "phantom")["phase"]);
+            Assert.Equal(StalkerTileRoundState.Stage4PhantomRed, phantom.sharedMaterial.color);
+        }
+
+        private static void SgState(Peer server, string phase)
+        {
+            server.Send(new JObject { ["type"] = "gn_sg_state", ["phase"] = phase, ["msLeft"] = 90000, ["doorStage"] = 1, ["playersInRoom"] = 2, ["matchReady"] = true });
+            var sg = StalkerManager.Resolve();
+            Assert.True(EngineLoop.RunUntil(() => sg.ServerPhase == phase, 3f), sg.ServerPhase);
+        }
+
+        /// <summary>A floor tile of the map: a flat box with its own material.</summary>
+        private static Renderer Tile(Vector3 at)
+        {
+            GameObject tile = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            tile.transform.position = at;
+            tile.transform.localScale = new Vector3(2f, 0.2f, 2f);
+            Renderer r = tile.GetComponent<Renderer>();
+            r.sharedMaterial = new Material((Shader)null);
+            return r;
+        }
+
+        /// <summary>An object of the map scene whose script has its serialized field filled before it wakes.</summary>
+        private static void Scene(System.Type script, string field, object value)
+        {
+            var go = new GameObject(script.Name);
+            go.SetActive(false);
+            TallaFen.Tests.Start.Client.SetField(go.AddComponent(script), field, value);
+            go.SetActive(true);
         }
 
         [Fact]
@@ -161,8 +225,25 @@ namespace TallaFen.Tests.Gameplay
             Assert.True(New2027MadSantaMode.IsLocalSanta && me.IsNew2027Santa);
             Assert.Equal(MultiplayerTeams.Team.blue, me.PlayerTeam);
             Assert.Equal(PlayerStats.New2027SantaHealth, me.PlayerHealth);
+
+            // A hunter's flash in the playing phase freezes the Santa for 2 s.
+            var move = me.GetComponent<PlayerMovementController>();
+            server.Send(new JObject { ["type"] = "gn_grenade_detonate", ["kind"] = (int)GrenadeKind.Flash, ["throwerPhotonId"] = 987654, ["freezeSanta"] = true });
+            Assert.True(EngineLoop.RunUntil(() => move.New2027SantaFrozen, 2f), "no freeze");
+            float frozenAt = Time.unscaledTime;
+            Assert.True(TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls);
+            Assert.True(EngineLoop.RunUntil(() => !move.New2027SantaFrozen, 4f), "not released");
+            Assert.InRange(Time.unscaledTime - frozenAt, 1.8f, 2.2f);
+            Assert.False(TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls);
+
             me.DevModForceKill(0, 0, "Knife", 0);
             Assert.NotNull(server.WaitFor("gn_new2027_santa_death"));
+
+            // The server's clock runs out: the master ends the match on time.
+            GameManager gm = GameManager.instance;
+            server.Send(new JObject { ["type"] = "gn_timer_tick", ["timeLeft"] = 0 });
+            Assert.True(EngineLoop.RunUntil(() => gm.EndGameReason == "Time limit Reached!", 3f), gm.EndGameReason);
+            Assert.False(gm.MatchActive || gm.CanSpawn);
         }
 
         /// <summary>Stands the bot in front of the local player and holds fire; false once it is dead.</summary>

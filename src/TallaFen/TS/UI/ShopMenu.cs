@@ -1620,10 +1620,7 @@ namespace TallaFen.TS.UI
             if (refreshLoadoutCoroutine != null) StopCoroutine(refreshLoadoutCoroutine);
 
             isShopOpen = false;
-            // The deadline is dropped only when the shop is no longer usable. Closing and
-            // reopening inside a valid window keeps the same deadline.
-            if (!CanUseShop())
-                _freezeBuyWindowEnd = -1f;
+            // The deadline is kept: closing (also on leaving the buy zone) never restarts the round's window.
             _lastShopTimerLabel = "";
             if (ShopFreezeTimerText != null)
                 ShopFreezeTimerText.gameObject.SetActive(false);

@@ -1,0 +1,117 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.Tests.Multiplayer;
+using TallaFen.TS.Gameplay;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Player;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace TallaFen.Tests.Gameplay
+{
+    [Collection("Game")]
+    public class BotsAndRangeTests : IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+        private readonly GameFixture _fixture;
+
+        public BotsAndRangeTests(GameFixture fixture, ITestOutputHelper output)
+        {
+            fixture.Reset();
+            _fixture = fixture;
+            _out = output;
+        }
+
+        public void Dispose()
+        {
+            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
+            Match.Leave();
+        }
+
+        /// <summary>Plant site A as the map scene holds it, and the bomb weapon's id.</summary>
+        private static readonly Vector3 SiteA = new Vector3(0f, 1f, 8f);
+
+        private static void Site(Scene scene, LoadSceneMode mode)
+        {
+            GameManager.instance.BombWeaponID = Match.Bomb;
+            var site = new GameObject("SiteA").AddComponent<BombZone>();
+            site.transform.position = SiteA;
+            site.transform.localScale = new Vector3(8f, 4f, 8f);
+        }
+
+        [Fact]
+        public void BombBotDecisions_FightNearEnemiesCarryThePlantToTheSiteAndDefuseThePlantedBomb()
+        {
+            // A bomb room on the game server with client bots (the dedicated room server runs its own bots).
+            SceneManager.sceneLoaded += Site;
+            GameManager gm;
+            try
+            {
+                gm = Match.Join(_fixture, "BM", bots: 2);
+            }
+            finally
+            {
+                SceneManager.sceneLoaded -= Site;
+            }
+            Transform me = Match.ChooseTeam(red: false).transform;
+            ClientBotController[] bots = UnityEngine.Object.FindObjectsByType<ClientBotController>(FindObjectsSortMode.None);
+            ClientBotController t = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.red), ct = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.blue);
+            // Their own updates switched off, they stay in the roster that the brain reads.
+            foreach (ClientBotController b in bots)
+            {
+                b.enabled = false;
+                BotNavSync.RegisterActiveBotController(b);
+            }
+            // The round as the game server reports it.
+            Peer server = Peer.Game(_fixture, Net.NewUser(_fixture));
+            server.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            server.WaitFor("gn_joined_room");
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            server.Send(new JObject { ["type"] = "gn_bm_state", ["phase"] = "active", ["round"] = 1, ["phaseEndsAt"] = now + 100000,
+                ["msLeft"] = 100000, ["playersInRoom"] = 4, ["matchReady"] = true, ["roundStart"] = true });
+            Assert.True(EngineLoop.RunUntil(() => BombManager.Instance.ServerPhase == "active", 3f));
+            Assert.True(t.Movement.hasBomb);
+            Assert.True(EngineLoop.RunUntil(() => bots.All(b => !b.GetComponent<PlayerStats>().IsSpawnProtected), 6f));
+            ClientBotController.BotMoveIntent Tick(ClientBotController bot, Vector3 at)
+            {
+                bot.transform.position = at;
+                EngineLoop.RunFrames(1);
+                Assert.True(BombBotBrain.TryTick(bot, out var intent));
+                return intent;
+            }
+            Vector3 far = new Vector3(150f, 0f, -150f), onSite = new Vector3(SiteA.x, 0f, SiteA.z);
+
+            // Before the plant a counter-terrorist fights an enemy within 14 m, not one farther off.
+            me.position = far;
+            t.transform.position = new Vector3(0f, 0f, 20f);
+            var fight = Tick(ct, new Vector3(0f, 0f, 30f));
+            Assert.Same(t.transform, fight.engageTarget);
+            Assert.True(fight.wantFire);
+            Assert.Null(Tick(ct, new Vector3(0f, 0f, 50f)).engageTarget);
+            // The carrier, no enemy in sight, heads for the site.
+            ct.transform.position = -far;
+            var carry = Tick(t, new Vector3(0f, 0f, -40f));
+            Assert.False(carry.haltMovement);
+            Assert.True(Vector3.Distance(carry.moveGoal, onSite) < 8f, "carry " + carry.moveGoal);
+            // On the site it holds still, and once it has held long enough it asks the server to plant.
+            for (int i = 0; i < 110 && !server.Received.Any(m => (string)m["type"] == "gn_bomb_plant_request"); i++)
+                Assert.True(Tick(t, onSite).haltMovement);
+            Assert.Equal("A", (string)server.WaitFor("gn_bomb_plant_request")["site"]);
+
+            // The server plants it: the counter-terrorist goes to the bomb and, next to it, starts the defuse.
+            server.Send(new JObject { ["type"] = "gn_bomb_planted", ["worldPos"] = new JObject { ["x"] = onSite.x, ["y"] = onSite.y, ["z"] = onSite.z },
+                ["site"] = "A", ["explodeAt"] = now + 40000, ["detonationSec"] = 40 });
+            Assert.True(EngineLoop.RunUntil(() => gm.IsBombPlanted, 3f));
+            var toBomb = Tick(ct, new Vector3(0f, 0f, 60f));
+            Assert.True(Vector3.Distance(toBomb.moveGoal, onSite) < 6f, "to bomb " + toBomb.moveGoal);
+            // (The squad's defuser pick is kept for 0.12 s.)
+            ct.transform.position = onSite + Vector3.forward * 1.5f;
+            EngineLoop.RunFrames(5);
+            Assert.True(Tick(ct, ct.transform.position).haltMovement);
+            Assert.NotNull(server.WaitFor("gn_bomb_defuse_start"));
+        }
+    }
+}
