@@ -12,6 +12,7 @@ using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using TallaFen.Tests.Multiplayer;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -21,18 +22,13 @@ using Xunit.Abstractions;
 namespace TallaFen.Tests.Gameplay
 {
     [Collection("Game")]
-    public class BombModeTests : IDisposable
+    public class BombModeTests : MatchTestBase
     {
-        private readonly ITestOutputHelper _out;
-        private readonly GameFixture _fixture;
         private readonly MultiplayerSettings _settings;
         private readonly int _port;
 
-        public BombModeTests(GameFixture fixture, ITestOutputHelper output)
+        public BombModeTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
         {
-            fixture.Reset();
-            _fixture = fixture;
-            _out = output;
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 _port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             Environment.SetEnvironmentVariable("TS_GAME_UDP_PORT", _port.ToString());
@@ -47,37 +43,17 @@ namespace TallaFen.Tests.Gameplay
             EngineLoop.RunFrames(1);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
-            Match.Leave();
+            base.Dispose();
             UnityEngine.Object.DestroyImmediate(_settings);
         }
 
-        /// <summary>Joins a BM room on the room server; the map holds plant site A and the bomb weapon's id.</summary>
-        private GameManager JoinBombMatch()
+        /// <summary>Joins a BM room on the room server; the map holds plant site A (and what <paramref name="map"/> adds).</summary>
+        private GameManager JoinBombMatch(UnityAction<Scene, LoadSceneMode> map = null)
         {
-            SceneManager.sceneLoaded += Site;
-            try
-            {
-                return Match.Join(_fixture, "BM");
-            }
-            finally
-            {
-                SceneManager.sceneLoaded -= Site;
-            }
+            return Match.Join(_fixture, "BM", map: Match.AddSiteA + map);
         }
-
-        private static void Site(Scene scene, LoadSceneMode mode)
-        {
-            GameManager.instance.BombWeaponID = Match.Bomb;
-            var site = new GameObject("SiteA").AddComponent<BombZone>();
-            site.transform.position = SiteA;
-            site.transform.localScale = new Vector3(8f, 4f, 8f);
-        }
-
-        /// <summary>Plant site A, a few steps in front of the red spawn.</summary>
-        private static readonly Vector3 SiteA = new Vector3(0f, 1f, 8f);
 
         private static BombManager Bm => BombManager.Instance;
 
@@ -110,16 +86,7 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void Defuse_TheCounterTerroristHoldsDefuseForItsTimeAndWinsTheRound()
         {
-            SceneManager.sceneLoaded += CtSpawnZone;
-            GameManager gm;
-            try
-            {
-                gm = JoinBombMatch();
-            }
-            finally
-            {
-                SceneManager.sceneLoaded -= CtSpawnZone;
-            }
+            GameManager gm = JoinBombMatch(CtSpawnZone);
             Peer carrier = Terrorist();
             Match.ChooseTeam(red: false);
             Assert.True(RunWith(() => Bm.ServerPhase == "active", carrier), Bm.ServerPhase);
@@ -170,16 +137,7 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void BuyWindow_TheShopSellsOnlyInTheBuyZoneAndWithinTheRoundsBuyWindow()
         {
-            SceneManager.sceneLoaded += TBuyZone;
-            GameManager gm;
-            try
-            {
-                gm = JoinBombMatch();
-            }
-            finally
-            {
-                SceneManager.sceneLoaded -= TBuyZone;
-            }
+            GameManager gm = JoinBombMatch(TBuyZone);
             Match.ChooseTeam(red: true);
             Assert.True(RunUntil(() => Bm.ServerPhase == "freeze"), Bm.ServerPhase);
             float windowEnd = Time.unscaledTime + 35f; // the round's buy window: 35 s from the start of freeze

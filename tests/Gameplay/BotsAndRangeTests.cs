@@ -6,56 +6,23 @@ using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 using Xunit.Abstractions;
 
 namespace TallaFen.Tests.Gameplay
 {
     [Collection("Game")]
-    public class BotsAndRangeTests : IDisposable
+    public class BotsAndRangeTests : MatchTestBase
     {
-        private readonly ITestOutputHelper _out;
-        private readonly GameFixture _fixture;
-
-        public BotsAndRangeTests(GameFixture fixture, ITestOutputHelper output)
+        public BotsAndRangeTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
         {
-            fixture.Reset();
-            _fixture = fixture;
-            _out = output;
-        }
-
-        public void Dispose()
-        {
-            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
-            Match.Leave();
-        }
-
-        /// <summary>Plant site A as the map scene holds it, and the bomb weapon's id.</summary>
-        private static readonly Vector3 SiteA = new Vector3(0f, 1f, 8f);
-
-        private static void Site(Scene scene, LoadSceneMode mode)
-        {
-            GameManager.instance.BombWeaponID = Match.Bomb;
-            var site = new GameObject("SiteA").AddComponent<BombZone>();
-            site.transform.position = SiteA;
-            site.transform.localScale = new Vector3(8f, 4f, 8f);
         }
 
         [Fact]
         public void BombBotDecisions_FightNearEnemiesCarryThePlantToTheSiteAndDefuseThePlantedBomb()
         {
             // A bomb room on the game server with client bots (the dedicated room server runs its own bots).
-            SceneManager.sceneLoaded += Site;
-            GameManager gm;
-            try
-            {
-                gm = Match.Join(_fixture, "BM", bots: 2);
-            }
-            finally
-            {
-                SceneManager.sceneLoaded -= Site;
-            }
+            GameManager gm = Match.Join(_fixture, "BM", bots: 2, map: Match.AddSiteA);
             Transform me = Match.ChooseTeam(red: false).transform;
             ClientBotController[] bots = UnityEngine.Object.FindObjectsByType<ClientBotController>(FindObjectsSortMode.None);
             ClientBotController t = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.red), ct = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.blue);
@@ -82,7 +49,7 @@ namespace TallaFen.Tests.Gameplay
                 Assert.True(BombBotBrain.TryTick(bot, out var intent));
                 return intent;
             }
-            Vector3 far = new Vector3(150f, 0f, -150f), onSite = new Vector3(SiteA.x, 0f, SiteA.z);
+            Vector3 far = new Vector3(150f, 0f, -150f), onSite = new Vector3(Match.SiteA.x, 0f, Match.SiteA.z);
 
             // Before the plant a counter-terrorist fights an enemy within 14 m, not one farther off.
             me.position = far;

@@ -14,7 +14,9 @@ using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using TallaFen.TS.UI;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.SceneManagement;
+using Xunit.Abstractions;
 
 namespace TallaFen.Tests.Gameplay
 {
@@ -99,8 +101,11 @@ namespace TallaFen.Tests.Gameplay
             return def;
         }
 
-        /// <summary>Signs in, creates the room (as the menu's create-server coroutine fills it) and waits until the map is shown.</summary>
-        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0)
+        /// <summary>
+        /// Signs in, creates the room (as the menu's create-server coroutine fills it) and waits until the map is
+        /// shown; <paramref name="map"/> adds to the map scene what a test's map holds beyond the layout.
+        /// </summary>
+        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0, UnityAction<Scene, LoadSceneMode> map = null)
         {
             SignIn(fixture);
             GameManager gm = Manager();
@@ -113,10 +118,11 @@ namespace TallaFen.Tests.Gameplay
             } };
             string room = "gp_" + Guid.NewGuid().ToString("N").Substring(0, 6);
             gm.SetRequestedRoomName(room);
-            SceneManager.sceneLoaded += Layout;
+            UnityAction<Scene, LoadSceneMode> layout = Layout;
+            SceneManager.sceneLoaded += map + layout;
             MultiplayerNetwork.CreateRoom(room, options, null);
             EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Sand Yards" && !gm.IsMapLoadingScreenActive(), 8f);
-            SceneManager.sceneLoaded -= Layout;
+            SceneManager.sceneLoaded -= map + layout;
             EngineLoop.RunFrames(10);
             return gm;
         }
@@ -185,6 +191,18 @@ namespace TallaFen.Tests.Gameplay
             return LocalPlayer?.GetComponent<PlayerStats>();
         }
 
+        /// <summary>Plant site A, a few steps in front of the red spawn.</summary>
+        public static readonly Vector3 SiteA = new Vector3(0f, 1f, 8f);
+
+        /// <summary>A bomb map's part: plant site A as the map scene holds it, and the bomb weapon's id.</summary>
+        public static void AddSiteA(Scene scene, LoadSceneMode mode)
+        {
+            GameManager.instance.BombWeaponID = Match.Bomb;
+            var site = new GameObject("SiteA").AddComponent<BombZone>();
+            site.transform.position = SiteA;
+            site.transform.localScale = new Vector3(8f, 4f, 8f);
+        }
+
         /// <summary>Leaves the room (static network state outlives the test).</summary>
         public static void Leave()
         {
@@ -193,6 +211,26 @@ namespace TallaFen.Tests.Gameplay
                 MultiplayerNetwork.LeaveRoom();
                 EngineLoop.RunUntil(() => !MultiplayerNetwork.inRoom, 2f);
             }
+        }
+    }
+
+    /// <summary>Around each match test: the shared fixture reset before; the engine's exceptions written out and the room left after.</summary>
+    public abstract class MatchTestBase : IDisposable
+    {
+        protected readonly ITestOutputHelper _out;
+        protected readonly GameFixture _fixture;
+
+        protected MatchTestBase(GameFixture fixture, ITestOutputHelper output)
+        {
+            fixture.Reset();
+            _fixture = fixture;
+            _out = output;
+        }
+
+        public virtual void Dispose()
+        {
+            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
+            Match.Leave();
         }
     }
 }

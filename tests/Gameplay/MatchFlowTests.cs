@@ -16,22 +16,10 @@ namespace TallaFen.Tests.Gameplay
     using Hud = TallaFen.TS.UI.InGameUI;
 
     [Collection("Game")]
-    public class MatchFlowTests : System.IDisposable
+    public class MatchFlowTests : MatchTestBase
     {
-        private readonly ITestOutputHelper _out;
-        private readonly GameFixture _fixture;
-
-        public MatchFlowTests(GameFixture fixture, ITestOutputHelper output)
+        public MatchFlowTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
         {
-            fixture.Reset();
-            _fixture = fixture;
-            _out = output;
-        }
-
-        public void Dispose()
-        {
-            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
-            Match.Leave();
         }
 
         private static PlayerWeaponManager Armed(PlayerStats me, int weaponId, WeaponClass type)

@@ -16,22 +16,10 @@ namespace TallaFen.Tests.Gameplay
     using Hud = TallaFen.TS.UI.InGameUI;
 
     [Collection("Game")]
-    public class MatchJobTests : System.IDisposable
+    public class MatchJobTests : MatchTestBase
     {
-        private readonly ITestOutputHelper _out;
-        private readonly GameFixture _fixture;
-
-        public MatchJobTests(GameFixture fixture, ITestOutputHelper output)
+        public MatchJobTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
         {
-            fixture.Reset();
-            _fixture = fixture;
-            _out = output;
-        }
-
-        public void Dispose()
-        {
-            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
-            Match.Leave();
         }
 
         [Fact]

@@ -11,22 +11,10 @@ using Xunit.Abstractions;
 namespace TallaFen.Tests.Gameplay
 {
     [Collection("Game")]
-    public class ModesTests : System.IDisposable
+    public class ModesTests : MatchTestBase
     {
-        private readonly ITestOutputHelper _out;
-        private readonly GameFixture _fixture;
-
-        public ModesTests(GameFixture fixture, ITestOutputHelper output)
+        public ModesTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
         {
-            fixture.Reset();
-            _fixture = fixture;
-            _out = output;
-        }
-
-        public void Dispose()
-        {
-            foreach (var e in EngineLoop.Exceptions) _out.WriteLine(e.ToString());
-            Match.Leave();
         }
 
         [Fact]
