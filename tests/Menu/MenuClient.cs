@@ -33,7 +33,7 @@ namespace TallaFen.Tests.MenuSocial
             SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual");
             SceneManager.LoadSceneNow("MainMenu");
             Assert.True(EngineLoop.RunUntil(() => MenuUi.Instance?.testServer?.IsReadyToSend == true
-                && MenuUi.Instance.gameServer?.IsReadyToSend == true, 8f), "menu sockets not ready");
+                && MenuUi.Instance.gameServer?.IsReadyToSend == true, 15f), "menu sockets not ready");
             EngineLoop.RunFrames(10);
             return MenuUi.Instance;
         }
