@@ -1,7 +1,9 @@
 // The host's scene table: which of the scripts' classes each scene holds (there are no scene
 // files here). Each entry is one root object with its scripts; SceneBuilder fills their fields
-// as a scene file would. Build order: "Loading" is build index 0.
+// as a scene file would. Build order: "Loading" is build index 0. The table's parts (Scenes.<Part>.cs)
+// add their objects, prefabs and layout to these scenes and set the values that the scene files hold.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -9,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace TallaFen.Host
 {
-    public static class Scenes
+    public static partial class Scenes
     {
         public static readonly Assembly ScriptsAssembly = Assembly.Load("TallaFen");
 
@@ -218,8 +220,10 @@ namespace TallaFen.Host
 
         public static void Register()
         {
-            foreach ((string scene, string[][] objects) in Table)
+            var all = Table.Concat(MatchObjects).Concat(InMatchObjects).Concat(PlayObjects).Concat(ItemsObjects).Concat(MenuObjects).ToArray();
+            foreach (string scene in all.Select(s => s.Scene).Distinct())
             {
+                string[][] objects = all.Where(s => s.Scene == scene).SelectMany(s => s.Objects).ToArray();
                 // The dedicated server build holds only its gameplay scene.
                 if (Application.isBatchMode && scene != GameScene)
                 {
@@ -249,13 +253,21 @@ namespace TallaFen.Host
                     }
                     GivePrefabs(list);
                     Lay(list);
+                }, list =>
+                {
+                    // What the scene file sets on its objects beyond blank fields, before they wake.
+                    MatchData(scene, list);
+                    InMatchData(scene, list);
+                    PlayData(scene, list);
+                    ItemsData(scene, list);
+                    MenuData(scene, list);
                 }, specs.Select(o => o.Types).ToArray()));
             }
         }
 
-        private static void GivePrefabs(System.Collections.Generic.IList<Component> scene)
+        private static void GivePrefabs(IList<Component> scene)
         {
-            foreach ((string owner, string field, string[] scripts) in Prefabs)
+            foreach ((string owner, string field, string[] scripts) in Prefabs.Concat(MatchPrefabs).Concat(InMatchPrefabs).Concat(PlayPrefabs).Concat(ItemsPrefabs).Concat(MenuPrefabs))
             {
                 foreach (Component c in scene.Where(x => x.GetType().FullName == owner).ToArray())
                 {
@@ -266,9 +278,9 @@ namespace TallaFen.Host
             }
         }
 
-        private static void Lay(System.Collections.Generic.IList<Component> scene)
+        private static void Lay(IList<Component> scene)
         {
-            foreach ((string owner, string field, string place, string[] parts) in Layout)
+            foreach ((string owner, string field, string place, string[] parts) in Layout.Concat(MatchLayout).Concat(InMatchLayout).Concat(PlayLayout).Concat(ItemsLayout).Concat(MenuLayout))
             {
                 foreach (Component c in scene.Where(x => x.GetType().FullName == owner).ToArray())
                 {

@@ -20,7 +20,10 @@ namespace UnityEngine.SceneManagement
         public static GameObject[] Build(params Type[][] objects) => Build(null, objects);
 
         /// <summary>Build, with a step before the fields are filled: what the scene file sets itself (a prefab with its scripts ...).</summary>
-        public static GameObject[] Build(Action<IList<Component>> beforeFill, params Type[][] objects)
+        public static GameObject[] Build(Action<IList<Component>> beforeFill, params Type[][] objects) => Build(beforeFill, null, objects);
+
+        /// <summary>Build, with a step after the fields are filled and before the objects wake: the values that the scene file holds.</summary>
+        public static GameObject[] Build(Action<IList<Component>> beforeFill, Action<IList<Component>> afterFill, params Type[][] objects)
         {
             List<GameObject> roots = new List<GameObject>();
             foreach (Type[] scripts in objects)
@@ -44,6 +47,7 @@ namespace UnityEngine.SceneManagement
                     }
                 }
             }
+            afterFill?.Invoke(scene);
             foreach (GameObject go in roots)
             {
                 go.SetActive(true);
