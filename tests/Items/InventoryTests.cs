@@ -47,7 +47,7 @@ namespace TallaFen.Tests.Items
             Assert.Equal("AK-47 \"Redline\"", cell.Skin_Name.text);
             cell.ItemButton.onClick.Invoke();
             ItemsWorld.Choose("Применить");
-            Assert.True(EngineLoop.RunUntil(() => user.Equipped.TryGetValue(0, out int id) && id == instanceId, 5));
+            Assert.True(EngineLoop.RunUntil(() => user.Equipped.TryGetValue(Inventory.instance.skins[0].weapoID, out int id) && id == instanceId, 5));
             EngineLoop.RunFrames(2);
             Assert.True(cell.EquippedMarker.activeSelf);
             cell.ItemButton.onClick.Invoke();

@@ -1,4 +1,4 @@
-// What the menu scene's asset fields hold in the game (skin, weapon and case tables), and a signed-in start.
+// A signed-in start of the program with the store's items, and what other players do on the market.
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -15,12 +15,9 @@ using Xunit;
 
 namespace TallaFen.Tests.Items
 {
+    // The scenes' skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Karambit "Fade" (Legendary).
     internal static class ItemsWorld
     {
-        // Skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Karambit "Fade" (Legendary). Case 0 "Alpha" drops 0 or 1.
-        public static SkinDefinition[] Skins;
-        public static global::CaseDefinition[] Cases;
-
         public static User Start(GameFixture fixture, int gold, params int[] skinTemplates)
         {
             User user = NewUser(fixture, gold, skinTemplates);
@@ -42,56 +39,14 @@ namespace TallaFen.Tests.Items
         /// <summary>Signs the user in and starts the game up to the main menu with its inventory and social socket.</summary>
         public static void StartAs(GameFixture fixture, User user)
         {
-            WeaponDefinition ak = Weapon(0, "AK-47", WeaponClass.Rifle), knife = Weapon(1, "Karambit", WeaponClass.Knife);
-            Skins = new[] { Skin(0, ak, "Redline", Rarity.Rare), Skin(1, ak, "Frost", Rarity.Epic), Skin(2, knife, "Fade", Rarity.Legendary) };
-            var alpha = ScriptableObject.CreateInstance<global::CaseDefinition>();
-            alpha.caseId = 0;
-            alpha.caseData = new Case { name = "Alpha", price = 100, rarity = Rarity.Rare };
-            alpha.skinAssets = new[] { Skins[0], Skins[1] };
-            Cases = new[] { alpha };
+            // The backend's case 0, as the menu scene's case table holds it: 100 gold, drops skin 0 or 1.
             fixture.Store.AddCaseDefinition(0, 100, 0, 0, 1);
             SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual");
-            SceneManager.sceneLoaded -= GiveAssets;
-            SceneManager.sceneLoaded += GiveAssets;
             LoadingScript.ResetForNewLoadingScene();
             Host.Program.Start(false);
             // The menu's start ends by resetting the matchmaking timer text.
             Assert.True(EngineLoop.RunUntil(() => Inventory.instance != null && Inventory.instance.skinsLoaded
                 && PlayerStatusManager.Instance?.webSocketClient?.IsReadyToSend == true && Menu.Instance?.passTimeText.text == "0:00", 10), "menu not up");
-        }
-
-        private static void GiveAssets(Scene scene, LoadSceneMode mode)
-        {
-            if (scene.name == "MainMenu" && Inventory.instance != null)
-            {
-                Inventory.instance.skinAssets = Skins;
-                Inventory.instance.caseAssets = Cases;
-                Inventory.instance.RebuildRuntimeSkinTable();
-                Inventory.instance.RebuildRuntimeCaseTable();
-                // The popup's row template is a labelled button in the scene file.
-                RectTransform row = Find<InventoryController>().inventoryItemPopupMenuPrefab.GetComponent<InventoryItemPopupMenu>().row;
-                row.gameObject.AddComponent<Button>();
-                new GameObject("Label").AddComponent<Text>().transform.SetParent(row, false);
-            }
-        }
-
-        private static WeaponDefinition Weapon(int id, string name, WeaponClass type)
-        {
-            var w = ScriptableObject.CreateInstance<WeaponDefinition>();
-            w.weaponId = id;
-            GameObject model = SceneBuilder.Prefab(name, typeof(MeshFilter), typeof(MeshRenderer));
-            model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            w.weapon = new Weapon { WeaponName = name, WeaponType = type, ThirdPersonPrefab = model };
-            return w;
-        }
-
-        private static SkinDefinition Skin(int id, WeaponDefinition weapon, string name, Rarity rarity)
-        {
-            var s = ScriptableObject.CreateInstance<SkinDefinition>();
-            s.skinId = id;
-            s.weapon = weapon;
-            s.skin = new Skin { name = name, rarity = rarity, canBeSold = true };
-            return s;
         }
 
         /// <summary>A click as the player makes it: after the menu's panel slide ends (clicks during a slide are ignored).</summary>

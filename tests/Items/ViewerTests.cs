@@ -23,7 +23,6 @@ namespace TallaFen.Tests.Items
         public void Inspecting_a_skin_from_its_popup_shows_it_in_the_inspect_scene_until_back()
         {
             ItemsWorld.Start(fixture, 0, 0);
-            new GameObject("Main Camera").AddComponent<Camera>().tag = "MainCamera";
             InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
             ItemsWorld.Choose("Осмотреть");
             Assert.True(EngineLoop.RunUntil(() => InspectController.instance != null, 3));
