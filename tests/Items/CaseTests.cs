@@ -4,6 +4,7 @@ using TallaFen.TS.Accounts;
 using TallaFen.TS.Items;
 using TallaFen.TS.UI;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -61,6 +62,25 @@ namespace TallaFen.Tests.Items
             Assert.Single(Inventory.instance.casesInInventory);
             Assert.Empty(Inventory.instance.skinsInInventory);
             Assert.Empty(user.Skins);
+        }
+
+        [Fact]
+        public void A_skin_of_a_case_is_inspected_from_the_case_dialog_and_the_close_button_returns_to_it()
+        {
+            User user = ItemsWorld.NewUser(fixture, 0);
+            fixture.Store.GiveCase(user.Id, 0);
+            ItemsWorld.StartAs(fixture, user);
+            GoldPurchaseManager shop = ItemsWorld.Find<GoldPurchaseManager>();
+            InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
+            CaseSkinItemUI[] skins = shop.caseSkinsListSetIncludeLayout.GetComponentsInChildren<CaseSkinItemUI>();
+            Assert.Equal(new[] { "AK-47 | Frost", "AK-47 | Redline" }, skins.Select(s => s.skinNameText.text).OrderBy(n => n));
+            skins.Single(s => s.skinNameText.text == "AK-47 | Frost").inspectButton.onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => InspectController.instance?.skinNameText.text == "AK-47 \"Frost\"", 3));
+            Assert.True(shop.isInspectingFromCase);
+            shop.transform.Find("CloseCaseInspectButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
+            Assert.False(shop.isInspectingFromCase);
+            Assert.True(shop.openCaseDialog.activeSelf);
         }
     }
 }
