@@ -18,12 +18,12 @@ namespace TallaFen.Host
 
         private static readonly (string Owner, string Field, string Place, string[] Parts)[] ItemsLayout = { };
 
-        // The skin templates of the backend's inventory (the store's template ids): id, weapon id, name, rarity.
+        // The skin templates of the backend's inventory (the store's template ids): id, the weapon of GameManager's table, name, rarity.
         private static readonly (int Id, int Weapon, string Name, Rarity Rarity)[] SkinTable =
         {
-            (0, 1, "Redline", Rarity.Rare),
-            (1, 1, "Frost", Rarity.Epic),
-            (2, 0, "Fade", Rarity.Legendary),
+            (0, Rifle, "Redline", Rarity.Rare),
+            (1, Rifle, "Frost", Rarity.Epic),
+            (2, Knife, "Fade", Rarity.Legendary),
         };
 
         // The case templates: id, name, gold price, rarity, the skin templates it drops.
@@ -43,7 +43,9 @@ namespace TallaFen.Host
             Inventory inventory = objects.OfType<Inventory>().FirstOrDefault();
             if (inventory != null)
             {
-                SkinDefinition[] skins = SkinTable.Select(s => SkinAsset(s.Id, WeaponAsset(s.Weapon), s.Name, s.Rarity)).ToArray();
+                // A skin names its weapon's asset, the one that the "Loading" scene's GameManager holds in its table.
+                WeaponDefinition[] weapons = GameManager.instance?.weaponAssets ?? new WeaponDefinition[0];
+                SkinDefinition[] skins = SkinTable.Select(s => SkinAsset(s.Id, s.Weapon, weapons.FirstOrDefault(w => w.weaponId == s.Weapon), s.Name, s.Rarity)).ToArray();
                 inventory.skinAssets = skins;
                 inventory.caseAssets = CaseTable.Select(c => CaseAsset(c.Id, c.Name, c.Price, c.Rarity, skins.Where(s => c.Skins.Contains(s.skinId)).ToArray())).ToArray();
             }
@@ -71,13 +73,13 @@ namespace TallaFen.Host
             return button.GetComponent<Button>();
         }
 
-        private static SkinDefinition SkinAsset(int id, WeaponDefinition weapon, string name, Rarity rarity)
+        private static SkinDefinition SkinAsset(int id, int weaponId, WeaponDefinition weapon, string name, Rarity rarity)
         {
             var asset = ScriptableObject.CreateInstance<SkinDefinition>();
             asset.name = name;
             asset.skinId = id;
             asset.weapon = weapon;
-            asset.skin = new Skin { name = name, rarity = rarity, canBeSold = true, icon = BlankSprite(), skinTexture = new Texture2D(2, 2) };
+            asset.skin = new Skin { name = name, weapoID = weaponId, rarity = rarity, canBeSold = true, icon = BlankSprite(), skinTexture = new Texture2D(2, 2) };
             return asset;
         }
 
@@ -95,17 +97,6 @@ namespace TallaFen.Host
         private static Sprite BlankSprite()
         {
             return Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f));
-        }
-
-        // Interim: the weapons the skins belong to.
-        private static WeaponDefinition WeaponAsset(int id)
-        {
-            var asset = ScriptableObject.CreateInstance<WeaponDefinition>();
-            asset.weaponId = id;
-            GameObject model = UnityEngine.SceneManagement.SceneBuilder.Prefab(id == 0 ? "Karambit" : "AK-47", typeof(MeshFilter), typeof(MeshRenderer));
-            model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            asset.weapon = new Weapon { WeaponName = id == 0 ? "Karambit" : "AK-47", WeaponType = id == 0 ? WeaponClass.Knife : WeaponClass.Rifle, ThirdPersonPrefab = model };
-            return asset;
         }
     }
 }

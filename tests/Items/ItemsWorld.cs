@@ -15,7 +15,7 @@ using Xunit;
 
 namespace TallaFen.Tests.Items
 {
-    // The scenes' skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Karambit "Fade" (Legendary).
+    // The scenes' skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Knife "Fade" (Legendary).
     internal static class ItemsWorld
     {
         public static User Start(GameFixture fixture, int gold, params int[] skinTemplates)

@@ -154,7 +154,7 @@ namespace TallaFen.Tests.Items
             Assert.Equal("AK-47 \"Redline\"", Rows<TradeItemView>(panel.openRequestsItemsContent)[0].itemNameText.text);
             ItemsWorld.Click(panel.closedRequestsTabButton);
             Assert.True(EngineLoop.RunUntil(() => Rows<ClosedRequestItem>(panel.closedRequestsItemsContent).Length == 1, 5));
-            Assert.Equal("Karambit \"Fade\"", Rows<ClosedRequestItem>(panel.closedRequestsItemsContent)[0].nameText.text);
+            Assert.Equal("Knife \"Fade\"", Rows<ClosedRequestItem>(panel.closedRequestsItemsContent)[0].nameText.text);
             ItemsWorld.Click(panel.purchaseRequestsButton);
             Assert.True(EngineLoop.RunUntil(() => Rows<ClosedRequestItem>(panel.closedRequestsItemsContent).SingleOrDefault()?.nameText.text == "AK-47 \"Frost\"", 5));
         }
@@ -167,7 +167,7 @@ namespace TallaFen.Tests.Items
         {
             ItemsWorld.Start(fixture, 0);
             OpenMarket();
-            Cards().Single(c => c.itemNameText.text == "Karambit \"Fade\"").buyButton.onClick.Invoke();
+            Cards().Single(c => c.itemNameText.text == "Knife \"Fade\"").buyButton.onClick.Invoke();
             EngineLoop.RunFrames(5);
             Assert.Empty(Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None));
             ItemsWorld.OtherSellerLists(fixture, 2, 60);

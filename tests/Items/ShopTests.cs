@@ -35,9 +35,10 @@ namespace TallaFen.Tests.Items
             return (gm, ShopMenu.instance, weapons);
         }
 
-        private static Button Card(ShopMenu shop, string weapon) =>
+        /// <summary>The shop's card of this weapon of GameManager's table (a card shows the weapon's name).</summary>
+        private static Button Card(ShopMenu shop, int weapon) =>
             Enumerable.Range(0, shop.WeaponItemsContent.childCount).Select(i => shop.WeaponItemsContent.GetChild(i))
-                .Single(c => c.gameObject.activeSelf && c.GetComponent<Text>().text == weapon).GetComponent<Button>();
+                .Single(c => c.gameObject.activeSelf && c.GetComponent<Text>().text == GameManager.instance.AllGameWeapons[weapon].WeaponName).GetComponent<Button>();
 
         [Fact]
         public void Buying_a_rifle_spends_its_price_gives_it_and_publishes_the_loadout()
@@ -45,7 +46,7 @@ namespace TallaFen.Tests.Items
             var (gm, shop, weapons) = OpenShop(16000);
             int price = gm.GetBombModeWeaponPrice(Match.Rifle);
             Assert.True(price > 0);
-            Card(shop, "Rifle").onClick.Invoke();
+            Card(shop, Match.Rifle).onClick.Invoke();
             Assert.Equal(16000 - price, gm.PlayerMoney);
             Assert.True(weapons.HasWeapon(Match.Rifle));
             Assert.Equal(Match.Rifle, MultiplayerNetwork.player.CustomProperties["shopPrimary"]);
@@ -59,7 +60,7 @@ namespace TallaFen.Tests.Items
             var (gm, shop, weapons) = OpenShop(16000);
             int price = gm.GetBombModeWeaponPrice(Match.Rifle);
             gm.PlayerMoney = price + moneyOverPrice;
-            Card(shop, "Rifle").onClick.Invoke();
+            Card(shop, Match.Rifle).onClick.Invoke();
             Assert.Equal(bought, weapons.HasWeapon(Match.Rifle));
             Assert.Equal(bought ? 0 : price - 1, gm.PlayerMoney);
         }
@@ -71,7 +72,7 @@ namespace TallaFen.Tests.Items
             Enumerable.Range(0, shop.WeaponCategoriesContent.childCount).Select(i => shop.WeaponCategoriesContent.GetChild(i).GetComponent<Button>())
                 .Single(b => b.GetComponent<Text>().text == GameLocalization.Translate("ГРАНАТЫ")).onClick.Invoke();
             EngineLoop.RunFrames(5);
-            Card(shop, "HE Grenade").onClick.Invoke();
+            Card(shop, Match.HeGrenade).onClick.Invoke();
             Assert.True(weapons.HasWeapon(Match.HeGrenade));
             Assert.Equal(16000 - gm.GetBombModeWeaponPrice(Match.HeGrenade), gm.PlayerMoney);
             Assert.Equal(Match.HeGrenade, MultiplayerNetwork.player.CustomProperties["shopGrenadeHE"]);

@@ -29,7 +29,8 @@ namespace TallaFen.Tests.Items
             InspectController inspect = InspectController.instance;
             Assert.Equal("AK-47 \"Redline\"", inspect.skinNameText.text);
             Assert.Equal("Rare", inspect.skinRarityText.text);
-            Assert.NotNull(SceneManager.GetSceneByName("Inspect").GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<MeshRenderer>()).FirstOrDefault());
+            Assert.Contains(SceneManager.GetSceneByName("Inspect").GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<Transform>()),
+                t => t.name.StartsWith("InspectWeapon_" + Host.Scenes.Rifle + "_"));
             inspect.backButton.onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
         }
