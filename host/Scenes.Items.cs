@@ -61,16 +61,10 @@ namespace TallaFen.Host
             GoldPurchaseManager shop = objects.OfType<GoldPurchaseManager>().FirstOrDefault();
             if (shop != null)
             {
-                SceneButton(shop.transform, "CloseCaseInspectButton").onClick.AddListener(shop.CloseCaseInspect);
+                var close = new GameObject("CloseCaseInspectButton", typeof(RectTransform), typeof(Button));
+                close.transform.SetParent(shop.transform, false);
+                close.GetComponent<Button>().onClick.AddListener(shop.CloseCaseInspect);
             }
-        }
-
-        /// <summary>A button that the scene file lays out under this parent (its call is wired by the caller).</summary>
-        private static Button SceneButton(Transform parent, string name)
-        {
-            var button = new GameObject(name, typeof(RectTransform), typeof(Button));
-            button.transform.SetParent(parent, false);
-            return button.GetComponent<Button>();
         }
 
         private static SkinDefinition SkinAsset(int id, int weaponId, WeaponDefinition weapon, string name, Rarity rarity)
@@ -79,7 +73,7 @@ namespace TallaFen.Host
             asset.name = name;
             asset.skinId = id;
             asset.weapon = weapon;
-            asset.skin = new Skin { name = name, weapoID = weaponId, rarity = rarity, canBeSold = true, icon = BlankSprite(), skinTexture = new Texture2D(2, 2) };
+            asset.skin = new Skin { name = name, weapoID = weaponId, rarity = rarity, canBeSold = true, icon = ItemIcon(), skinTexture = new Texture2D(2, 2) };
             return asset;
         }
 
@@ -88,13 +82,14 @@ namespace TallaFen.Host
             var asset = ScriptableObject.CreateInstance<global::CaseDefinition>();
             asset.name = name;
             asset.caseId = id;
-            asset.shopIcon = BlankSprite();
-            asset.caseData = new Case { name = name, price = price, rarity = rarity, icon = BlankSprite() };
+            asset.shopIcon = ItemIcon();
+            asset.caseData = new Case { name = name, price = price, rarity = rarity, icon = ItemIcon() };
             asset.skinAssets = skins;
             return asset;
         }
 
-        private static Sprite BlankSprite()
+        /// <summary>An item's icon: blank art.</summary>
+        private static Sprite ItemIcon()
         {
             return Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f));
         }
