@@ -197,15 +197,15 @@ public class BanChecker : MonoBehaviour
 
         if (days > 0)
         {
-            result += $"{days} {GetDeclension(days, "äåíü", "äíÿ", "äíåé")} ";
+            result += $"{days} {GetDeclension(days, "день", "дня", "дней")} ";
         }
         if (hours > 0)
         {
-            result += $"{hours} {GetDeclension(hours, "÷àñ", "÷àñà", "÷àñîâ")} ";
+            result += $"{hours} {GetDeclension(hours, "час", "часа", "часов")} ";
         }
         if (minutes > 0)
         {
-            result += $"{minutes} {GetDeclension(minutes, "ìèíóòà", "ìèíóòû", "ìèíóò")}";
+            result += $"{minutes} {GetDeclension(minutes, "минута", "минуты", "минут")}";
         }
 
         return result.Trim();

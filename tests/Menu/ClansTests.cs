@@ -46,7 +46,7 @@ namespace TallaFen.Tests.MenuSocial
             Assert.Equal(500, me.Gold);
             Assert.Equal("admin", menu.CurrentUserClanRole);
 
-            clans.CheckAdminRightsAndOpenRename();
+            clans.clanNameText.GetComponent<Button>().onClick.Invoke();
             MenuClient.Until(() => clans.clanCreateController.activeSelf && clans.actionClanButton.interactable, "rename panel not opened");
             string name = Unique("Renamed", 12);
             clans.nameClanField.text = name;
@@ -72,7 +72,8 @@ namespace TallaFen.Tests.MenuSocial
             MenuClient.Until(() => (item = menu.clanListContentTarget.GetComponentsInChildren<ClanItem>().SingleOrDefault()) != null
                 && item.clanNameText.text == clan.Name, "clan not found");
 
-            item.OnJoinOrApplyButtonClicked();
+            if (item.joinOrApplyButton.interactable)
+                item.joinOrApplyButton.onClick.Invoke();
             MenuClient.Until(() => item.joinOrApplyButtonText.text == buttonText && !item.joinOrApplyButton.interactable, "button not updated");
             Assert.Equal(type == "open", clan.Members.Any(m => m.UserId == me.Id));
             Assert.Equal(type == "application", fixture.Store.ClanApplications.Any(a => a.UserId == me.Id && a.ClanId == clan.Id && a.Status == "pending"));

@@ -27,6 +27,22 @@ namespace TallaFen.Tests.MenuSocial
         private static FriendCard Card(int friendId) =>
             Object.FindObjectsByType<FriendCard>(FindObjectsSortMode.None).FirstOrDefault(c => c.FriendId == friendId && c.gameObject.activeInHierarchy);
 
+        private static FriendPopupMenu[] Popups() => Object.FindObjectsByType<FriendPopupMenu>(FindObjectsSortMode.None);
+
+        [Fact]
+        public void RefreshShowsAFriendshipMadeOnTheServer()
+        {
+            MenuUi menu = MenuClient.SignedIn(fixture, out User me);
+            User other = MenuClient.NewUser(fixture);
+            lock (fixture.Store.Sync)
+            {
+                me.Friends.Add(other.Id);
+                other.Friends.Add(me.Id);
+            }
+            Object.FindFirstObjectByType<FriendsController>().transform.Find("RefreshFriendsButton").GetComponent<Button>().onClick.Invoke();
+            MenuClient.Until(() => Card(other.Id) != null, "friend not shown after the refresh");
+        }
+
         [Fact]
         public void FoundPlayerBecomesAFriendAndIsRemovedFromTheCardMenu()
         {
@@ -48,10 +64,13 @@ namespace TallaFen.Tests.MenuSocial
             MenuClient.Until(() => (card = Card(other.Id)) != null, "friend card not shown");
             Assert.Equal(other.Nickname, card.nicknameText.text);
 
-            menu.friendPopupMenuPrefab.row.gameObject.AddComponent<Button>();
-            card.OnCardClicked();
-            var popup = Object.FindObjectsByType<FriendPopupMenu>(FindObjectsSortMode.None).Single();
-            popup.GetComponentsInChildren<Button>().Last(b => b.name.StartsWith("Row_")).onClick.Invoke();
+            // A click beside the card's popup closes it; the popup's last row removes the friend.
+            card.viewProfileButton.onClick.Invoke();
+            Assert.Single(Popups());
+            menu.friendPopupBlocker.GetComponent<Button>().onClick.Invoke();
+            MenuClient.Until(() => Popups().Length == 0 && !menu.friendPopupBlocker.gameObject.activeSelf, "popup not closed");
+            card.viewProfileButton.onClick.Invoke();
+            Popups().Single().GetComponentsInChildren<Button>().Last(b => b.name.StartsWith("Row_")).onClick.Invoke();
             MenuClient.Until(() => !fixture.Store.AreFriends(me.Id, other.Id) && Card(other.Id) == null, "friend not removed");
         }
 

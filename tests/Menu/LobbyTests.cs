@@ -5,7 +5,10 @@ using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
 using TallaFen.Tests.Gameplay;
 using TallaFen.Tests.Multiplayer;
+using TallaFen.TS.Accounts;
 using TallaFen.TS.Multiplayer;
+using TallaFen.TS.UI;
+using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using MenuUi = TallaFen.TS.UI.Menu;
@@ -30,10 +33,15 @@ namespace TallaFen.Tests.MenuSocial
             menu.lobbyChatMessagesContent.GetComponentsInChildren<Text>().Any(t => t.text.EndsWith(text));
 
         [Fact]
-        public void LeaderCreatesTheLobbyInvitesAFriendAndTheyChat()
+        public void LeaderCreatesTheLobbyInvitesAFriendFromTheFriendsCardAndTheyChat()
         {
-            MenuUi menu = MenuClient.SignedIn(fixture, out User me);
-            User friend = MenuClient.NewUser(fixture);
+            User me = MenuClient.NewUser(fixture), friend = MenuClient.NewUser(fixture);
+            lock (fixture.Store.Sync)
+            {
+                me.Friends.Add(friend.Id);
+                friend.Friends.Add(me.Id);
+            }
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
             Peer peer = Peer.Social(fixture, friend);
             menu.createLobbyButton.onClick.Invoke();
             Assert.True(menu.lobbyTypeSelectDialog.activeSelf);
@@ -41,7 +49,11 @@ namespace TallaFen.Tests.MenuSocial
             MenuClient.Until(() => menu.lobbyController.activeInHierarchy && HasMember(menu, me.Id), "lobby not shown");
             Lobby lobby = fixture.Store.Lobbies.Values.Single(l => l.LeaderId == me.Id);
 
-            menu.SendLobbyInvite(friend.Id, friend.Nickname);
+            FriendCard card = null;
+            MenuClient.Until(() => (card = Object.FindObjectsByType<FriendCard>(FindObjectsSortMode.None).FirstOrDefault(c => c.FriendId == friend.Id)) != null, "friend card not shown");
+            card.viewProfileButton.onClick.Invoke();
+            Object.FindObjectsByType<FriendPopupMenu>(FindObjectsSortMode.None).Single().GetComponentsInChildren<Text>()
+                .Single(t => t.text == "Пригласить в лобби").GetComponentInParent<Button>().onClick.Invoke();
             peer.WaitFor("lobby_invite", m => (string)m["lobbyId"] == lobby.Id);
             peer.Send(new JObject { ["type"] = "accept_invite", ["lobbyId"] = lobby.Id });
             MenuClient.Until(() => HasMember(menu, friend.Id), "invited friend not shown");

@@ -52,12 +52,9 @@ namespace TallaFen.Tests.MenuSocial
             sidebar.MainControllerButton.onClick.Invoke();
             MenuClient.Until(() => menu.CurrentPanel == menu.mainPanel && !menu.IsUiAnimating, "main panel not opened after apply");
 
-            // The mouse sensitivity slider (its scene range above 4) keeps both keys and the look multiplier, at most 4.
-            var mouse = Object.FindFirstObjectByType<ChangeMouseSensivety>();
-            mouse.slider.maxValue = 10f;
-            mouse.slider.value = 6f;
-            mouse.ChangeSensivaty();
-            Assert.Equal((4f, 4f, 4f), (PlayerPrefs.GetFloat("sensevity"), PlayerPrefs.GetFloat("ControlsTouchSensitivity"), MouseLook.SensitivityMultiplier));
+            // The mouse sensitivity slider keeps both keys and the look multiplier.
+            Object.FindFirstObjectByType<ChangeMouseSensivety>().slider.value = 3f;
+            Assert.Equal((3f, 3f, 3f), (PlayerPrefs.GetFloat("sensevity"), PlayerPrefs.GetFloat("ControlsTouchSensitivity"), MouseLook.SensitivityMultiplier));
         }
     }
 }

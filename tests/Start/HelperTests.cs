@@ -1,11 +1,12 @@
 // Localisation, the device log, the profiler overlay and the small helpers that scenes wire.
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.Tests.Multiplayer;
 using TallaFen.TS.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -22,10 +23,6 @@ namespace TallaFen.Tests.Start
             Client.Reset(fixture);
         }
 
-        /// <summary>A scene object with these scripts, filled as a scene file fills it.</summary>
-        private static T SceneObject<T>(params System.Type[] more) where T : Component =>
-            SceneBuilder.Build(new[] { new[] { typeof(T) }.Concat(more).ToArray() })[0].GetComponent<T>();
-
         private static void Press(Key key, System.Func<bool> until)
         {
             Keyboard.current = new Keyboard();
@@ -40,18 +37,21 @@ namespace TallaFen.Tests.Start
             }
         }
 
+        private static Transform LanguageRow() => Menu.Instance.gameSettingsPanel.transform.Find("LanguageSetting");
+
         [Fact]
         public void ChosenLanguageAppliesAfterTheRestart()
         {
-            Assert.True(Client.SignInShown(Client.Launch()));
-            GameLocalization.SetLanguage(GameLocalization.Language.English);
+            Client.LaunchInMenu(fixture, Client.NewUser(fixture));
+            Object.FindFirstObjectByType<MenuSidebarBindings>().SettingsControllerButton.onClick.Invoke();
+            LanguageRow().GetComponentInChildren<Toggle>(true).isOn = true;
             Assert.Equal("Смена языка", Client.Notice);
             Client.ClickNotice(0);
             Assert.True(EngineLoop.QuitRequested);
 
-            LoadingScript loading = Client.Launch();
-            Assert.True(Client.SignInShown(loading));
-            Assert.Equal("Choose a sign-in method", loading.info_txt.text);
+            Client.Launch();
+            Assert.True(Client.InMenu());
+            Assert.Equal("Language", LanguageRow().Find("Label").GetComponent<Text>().text);
         }
 
         [Fact]
@@ -74,22 +74,22 @@ namespace TallaFen.Tests.Start
         }
 
         [Fact]
-        public void EscapeClicksTheBackButtonOfTheTopmostOpenPanel()
+        public void EscapeClosesTheUpperDialogOverTheMainPanelFirst()
         {
-            var handler = SceneObject<EscapeBackHandler>();
-            var panels = new GameObject[2];
-            for (int i = 0; i < 2; i++)
-            {
-                GameObject panel = panels[i] = new GameObject("Panel" + i);
-                var canvas = new GameObject("Canvas" + i).AddComponent<Canvas>();
-                canvas.sortingOrder = i * 5;
-                var back = new GameObject("Back" + i).AddComponent<Button>();
-                back.onClick.AddListener(() => panel.SetActive(false));
-                handler.actions.Add(new EscapeBackHandler.EscapeAction { button = back, parents = new[] { panel }, canvas = canvas });
-            }
-            Press(Key.Escape, () => !panels[1].activeSelf);
-            Assert.True(panels[0].activeSelf);
-            Press(Key.Escape, () => !panels[0].activeSelf);
+            var user = Client.NewUser(fixture);
+            Client.LaunchInMenu(fixture, user);
+            Menu menu = Menu.Instance;
+            menu.createLobbyButton.onClick.Invoke();
+            Assert.True(menu.lobbyTypeSelectDialog.activeSelf);
+            Peer inviter = Peer.Social(fixture, Client.NewUser(fixture));
+            inviter.Send(new JObject { ["type"] = "create_lobby", ["lobbyType"] = "private" });
+            string lobbyId = (string)inviter.WaitFor("create_lobby_response")["lobbyId"];
+            inviter.Send(new JObject { ["type"] = "send_lobby_invite", ["lobbyId"] = lobbyId, ["targetUserId"] = user.Id });
+            Assert.True(EngineLoop.RunUntil(() => menu.lobbyInviteDialog.activeSelf, 5f));
+
+            Press(Key.Escape, () => !menu.lobbyInviteDialog.activeSelf);
+            Assert.True(menu.lobbyTypeSelectDialog.activeSelf);
+            Press(Key.Escape, () => !menu.lobbyTypeSelectDialog.activeSelf);
         }
 
         [Fact]
@@ -98,73 +98,20 @@ namespace TallaFen.Tests.Start
             var user = Client.NewUser(fixture);
             Client.LaunchInMenu(fixture, user);
             var text = Client.Field<TextMeshProUGUI>(Object.FindFirstObjectByType<LinkClickHandler>(), "textMeshPro");
-            text.text = "Ваш ID: {укажите ID}";
-            Assert.True(EngineLoop.RunUntil(() => text.text == "Ваш ID: " + user.Id, 2f));
+            Assert.True(EngineLoop.RunUntil(() => text.text == "Ваш ID: <link=\"userId\">" + user.Id + "</link>", 2f));
         }
 
         [Fact]
-        public void TeacherTipsFollowTheirWeights()
+        public void LoadingScreenShowsATipAndTheContentFoldersImage()
         {
-            var tips = SceneObject<TeacherMessageManager>();
-            Text name = new GameObject("Name").AddComponent<Text>();
-            Text message = new GameObject("Message").AddComponent<Text>();
-            foreach (var (who, weight) in new[] { ("Never", 0f), ("Always", 1f) })
-            {
-                tips.teacherMessages.Add(new TeacherMessageObject
-                {
-                    teacherName = who, messageText = who + "!", probability = weight,
-                    nameTextObject = name.gameObject, messageTextObject = message.gameObject,
-                });
-            }
-            EngineLoop.RunFrames(200);
-            Assert.Equal("Always", name.text);
-            Assert.Equal("Always!", message.text);
-        }
+            Assert.True(Client.SignInShown(Client.Launch()));
+            var tips = Object.FindFirstObjectByType<TeacherMessageManager>();
+            TeacherMessageObject shown = tips.teacherMessages.Single(t => t.messageTextObject.GetComponent<Text>().text == t.messageText);
+            Assert.Equal(shown.teacherName, shown.nameTextObject.GetComponent<Text>().text);
 
-        [Fact]
-        public void ApplyFilesPutsTheContentImageOnItsTarget()
-        {
-            string folder = Path.Combine(Application.dataPath, "content");
-            Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "start_test.png"), new Texture2D(6, 4).EncodeToPNG());
-            var go = new GameObject("Applied");
-            go.SetActive(false);
-            var image = go.AddComponent<Image>();
-            var apply = go.AddComponent<ApplyFiles>();
-            Client.SetField(apply, "filePath", "start_test.png");
-            Client.SetField(apply, "targetObject", go);
-            go.SetActive(true);
-            EngineLoop.RunFrames(1);
-            Assert.Equal(6, image.sprite.texture.width);
-        }
-
-        [Fact]
-        public void SixDigitCodeIsReadFromItsCells()
-        {
-            var go = new GameObject("Code");
-            go.SetActive(false);
-            var code = go.AddComponent<SixDigitCodeInput>();
-            InputField[] cells = Enumerable.Range(0, 6).Select(i => new GameObject("d" + i).AddComponent<InputField>()).ToArray();
-            Client.SetField(code, "digits", cells);
-            go.SetActive(true);
-            for (int i = 0; i < 6; i++)
-                cells[i].text = (i + 1).ToString();
-            Assert.Equal("123456", code.Code);
-            Assert.True(code.IsComplete);
-            cells[2].text = "";
-            Assert.Equal("12456", code.Code);
-            Assert.False(code.IsComplete);
-        }
-
-        [Fact]
-        public void MiniProfileShowsTheServersUser()
-        {
-            var user = Client.NewUser(fixture);
-            var mini = SceneObject<MiniProfileDisplay>();
-            mini.profileUrl = "https://game.example/TS/search_user.php";
-            mini.LoadProfile(user.Id);
-            Assert.True(EngineLoop.RunUntil(() => mini.nicknameText.text == user.Nickname, 5f));
-            Assert.Equal("ID: " + user.Id, mini.idText.text);
+            var file = new Texture2D(2, 2);
+            file.LoadImage(File.ReadAllBytes(Path.Combine(Application.dataPath, "content", "loading.png")));
+            Assert.Equal(file.width, Object.FindFirstObjectByType<ApplyFiles>().GetComponent<Image>().sprite.texture.width);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace TallaFen.Tests.Start
             ProfileManager profile = ProfileManager.instance;
             Assert.True(EngineLoop.RunUntil(() => profile.levelText.text == "уровень: 2", 5f));
 
-            profile.OpenNameChangeDialog();
+            profile.profilePanel.transform.Find("ChangeNameButton").GetComponent<Button>().onClick.Invoke();
             profile.nameChangeInput.text = "Renamed" + user.Id;
             profile.applyNameButton.onClick.Invoke();
             profile.aboutMeInputField.text = "hello";
@@ -61,29 +61,12 @@ namespace TallaFen.Tests.Start
         }
 
         [Fact]
-        public void FriendProfilePanelShowsTheFriendsData()
+        public void FriendCardShowsTheFriendAndItsPopupOpensTheProfile()
         {
             var friend = Client.NewUser(fixture);
             lock (fixture.Store.Sync)
             {
                 friend.Kills = 17;
-                user.Friends.Add(friend.Id);
-                friend.Friends.Add(user.Id);
-            }
-            Client.LaunchInMenu(fixture, user);
-            Menu.Instance.ShowFriendProfile(friend.Id, friend.Nickname);
-            ProfileController panel = Menu.Instance.profileController;
-            Assert.True(EngineLoop.RunUntil(() => panel.killsText.text == "17", 5f));
-            Assert.Equal(friend.Nickname, panel.playerProfileNicknameText.text);
-            Assert.Equal(friend.Id.ToString(), panel.playerProfileIdText.text);
-        }
-
-        [Fact]
-        public void FriendCardShowsTheFriendAndOpensTheProfile()
-        {
-            var friend = Client.NewUser(fixture);
-            lock (fixture.Store.Sync)
-            {
                 user.Friends.Add(friend.Id);
                 friend.Friends.Add(user.Id);
             }
@@ -94,12 +77,16 @@ namespace TallaFen.Tests.Start
                 .FirstOrDefault(c => c.FriendId == friend.Id)) != null && card.banIconImage.gameObject.activeSelf, 5f));
             Assert.Equal(friend.Nickname, card.nicknameText.text);
 
-            // The popup prefab's row is a button in the scene's prefab.
-            Menu.Instance.friendPopupMenuPrefab.row.gameObject.AddComponent<Button>();
-            card.OnCardClicked();
+            card.viewProfileButton.onClick.Invoke();
             var popup = Object.FindObjectsByType<FriendPopupMenu>(FindObjectsSortMode.None).Single();
-            popup.transform.Find("Row_1").GetComponent<Button>().onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Menu.Instance.profileController.playerProfileNicknameText.text == friend.Nickname, 5f));
+            popup.GetComponentsInChildren<Text>().Single(t => t.text == "Посмотреть профиль").GetComponentInParent<Button>().onClick.Invoke();
+            ProfileController panel = Menu.Instance.profileController;
+            Assert.True(EngineLoop.RunUntil(() => panel.killsText.text == "17", 5f));
+            Assert.Equal(friend.Nickname, panel.playerProfileNicknameText.text);
+            Assert.Equal(friend.Id.ToString(), panel.playerProfileIdText.text);
+
+            panel.transform.Find("ReturnToOwnProfileButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => panel.playerProfileNicknameText.text == user.Nickname, 5f));
         }
 
         [Fact]
@@ -128,8 +115,8 @@ namespace TallaFen.Tests.Start
                 (user.MmMmr, user.DuoMmr) = (1234, 2222);
             Client.LaunchInMenu(fixture, user);
             var ranks = Object.FindFirstObjectByType<RankManager>();
-            ranks.mmRanks.Add(new Rank { name = "Gold", minMMR = 1000, maxMMR = 1499 });
-            Assert.True(EngineLoop.RunUntil(() => ranks.mmCurrentRankText.text == "Ваше звание: Gold", 8f));
+            Assert.True(EngineLoop.RunUntil(() => ranks.mmCurrentRankText.text == "Ваше звание: Серебро"
+                && ranks.duoCurrentRankText.text == "Ваше звание: Платина", 8f));
             Assert.Equal("Макс. MMR: 1300", ranks.mmMaxMMRText.text);
             Assert.Equal(2222, PlayerPrefs.GetInt("DuoMMR"));
         }

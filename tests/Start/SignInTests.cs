@@ -86,6 +86,7 @@ namespace TallaFen.Tests.Start
                 (user.BanState, user.BanReason, user.BanDate, user.BanDurationMinutes) = (2, "cheats", System.DateTime.UtcNow, 90);
             Assert.True(EngineLoop.RunUntil(() => checker.banPanel.activeSelf, 5f));
             Assert.Equal("Причина: cheats", checker.banReasonText.text);
+            Assert.Equal("Время до разбана: 1 час 30 минут", checker.banDurationText.text);
 
             Client.Launch();
             Assert.True(EngineLoop.RunUntil(() => Client.Notice != null, 8f));

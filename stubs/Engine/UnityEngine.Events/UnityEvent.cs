@@ -1,7 +1,10 @@
 // Stand-in of the Unity engine: UnityEngine.Events (UnityAction, UnityEvent and its generic
-// kinds). Invoke calls the listeners added at run time in the order they were added.
+// kinds). Invoke calls the persistent calls that a scene or prefab file holds (kept by Instantiate,
+// which points them at the copy's objects; RemoveAllListeners leaves them, as in the engine), then
+// the listeners added at run time in the order they were added.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -15,9 +18,40 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
+        private readonly List<(Object Target, string Method)> persistentCalls = new List<(Object, string)>();
+
         public abstract void RemoveAllListeners();
 
-        public abstract int GetPersistentEventCount();
+        public int GetPersistentEventCount() => persistentCalls.Count;
+
+        /// <summary>A call that the scene or prefab file holds: a public method of the target that takes no argument or the event's arguments (the editor's UnityEventTools.AddPersistentListener).</summary>
+        public void AddPersistentListener(Object target, string methodName) => persistentCalls.Add((target, methodName));
+
+        /// <summary>A new event of this kind with the persistent calls, their targets mapped (Instantiate: into the copy).</summary>
+        internal UnityEventBase CopyPersistentCalls(Func<Object, Object> map)
+        {
+            var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
+            foreach ((Object target, string method) in persistentCalls)
+            {
+                copy.persistentCalls.Add((map(target), method));
+            }
+            return copy;
+        }
+
+        protected void InvokePersistentCalls(params object[] args)
+        {
+            foreach ((Object target, string method) in persistentCalls.ToArray())
+            {
+                if (Object.IsNull(target))
+                {
+                    continue;
+                }
+                MethodInfo[] methods = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public);
+                MethodInfo m = Array.Find(methods, x => x.Name == method && x.GetParameters().Length == 0)
+                    ?? Array.Find(methods, x => x.Name == method && x.GetParameters().Length == args.Length);
+                m.Invoke(target, m.GetParameters().Length == 0 ? null : args);
+            }
+        }
     }
 
     [Serializable]
@@ -31,10 +65,9 @@ namespace UnityEngine.Events
 
         public override void RemoveAllListeners() => listeners.Clear();
 
-        public override int GetPersistentEventCount() => 0;
-
         public void Invoke()
         {
+            InvokePersistentCalls();
             foreach (UnityAction a in listeners.ToArray())
             {
                 a();
@@ -53,10 +86,9 @@ namespace UnityEngine.Events
 
         public override void RemoveAllListeners() => listeners.Clear();
 
-        public override int GetPersistentEventCount() => 0;
-
         public void Invoke(T0 arg0)
         {
+            InvokePersistentCalls(arg0);
             foreach (UnityAction<T0> a in listeners.ToArray())
             {
                 a(arg0);
@@ -75,10 +107,9 @@ namespace UnityEngine.Events
 
         public override void RemoveAllListeners() => listeners.Clear();
 
-        public override int GetPersistentEventCount() => 0;
-
         public void Invoke(T0 arg0, T1 arg1)
         {
+            InvokePersistentCalls(arg0, arg1);
             foreach (UnityAction<T0, T1> a in listeners.ToArray())
             {
                 a(arg0, arg1);

@@ -1,6 +1,7 @@
 // Stand-in of the Unity engine: what Instantiate does to a GameObject. The hierarchy is copied;
 // each script gets a new instance with its serialized fields copied (references into the copied
-// hierarchy point at the copies); engine components are copied whole; runtime listeners are not.
+// hierarchy point at the copies); engine components are copied whole; runtime listeners are not,
+// persistent calls are (pointed at the copies).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -129,7 +130,7 @@ namespace UnityEngine
                 case Object o:
                     return map.TryGetValue(o, out Object mapped) ? mapped : o;
                 case UnityEventBase ev:
-                    return Activator.CreateInstance(ev.GetType(), true);
+                    return ev.CopyPersistentCalls(o => map.TryGetValue(o, out Object copied) ? copied : o);
                 case string _:
                     return value;
                 case Array array:
