@@ -55,6 +55,14 @@ namespace TallaFen.Tests.MenuSocial
             // The mouse sensitivity slider keeps both keys and the look multiplier.
             Object.FindFirstObjectByType<ChangeMouseSensivety>().slider.value = 3f;
             Assert.Equal((3f, 3f, 3f), (PlayerPrefs.GetFloat("sensevity"), PlayerPrefs.GetFloat("ControlsTouchSensitivity"), MouseLook.SensitivityMultiplier));
+
+            // The audio tab's reset button brings the volumes back to full and forgets the saved ones.
+            sidebar.SettingsControllerButton.onClick.Invoke();
+            MenuClient.Until(() => menu.CurrentPanel == menu.settingsController && !menu.IsUiAnimating, "settings not opened again");
+            menu.audioSettingsTabButton.onClick.Invoke();
+            menu.audioSettingsPanel.transform.Find("ResetAudioSettingsButton").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal((1f, 1f), (menu.masterVolumeSlider.value, AudioListener.volume));
+            Assert.False(PlayerPrefs.HasKey("MasterVolume"));
         }
     }
 }

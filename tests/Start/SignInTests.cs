@@ -197,7 +197,6 @@ namespace TallaFen.Tests.Start
             }
             else
             {
-                Client.SetField(loading, "vkClientId", "51000000");
                 loading.vkSignInButton.onClick.Invoke();
                 Assert.StartsWith("https://id.vk.ru/authorize?", Application.LastOpenedUrl);
                 string state = Application.LastOpenedUrl.Split('&').Single(p => p.StartsWith("state=")).Substring(6);
