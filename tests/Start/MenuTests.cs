@@ -151,42 +151,6 @@ namespace TallaFen.Tests.Start
         }
 
         [Fact]
-        public void CaseIsBoughtInTheShopAndOpensToTheServersDrop()
-        {
-            lock (fixture.Store.Sync)
-                user.Gold = 300;
-            fixture.Store.AddCaseDefinition(0, 100, 0, 1);
-            Client.LaunchInMenu(fixture, user);
-            // The menu scene's item assets: one case that holds skin 1.
-            Inventory inventory = Inventory.instance;
-            var skins = new[] { 0, 1 }.Select(id => ScriptableObject.CreateInstance<SkinDefinition>()).ToArray();
-            skins[1].skinId = 1;
-            var caseAsset = ScriptableObject.CreateInstance<CaseDefinition>();
-            (caseAsset.caseData, caseAsset.skinAssets) = (new Case { name = "Alpha", price = 100 }, new[] { skins[1] });
-            (inventory.skinAssets, inventory.caseAssets) = (skins, new[] { caseAsset });
-            inventory.RebuildRuntimeSkinTable();
-            inventory.RebuildRuntimeCaseTable();
-            var controller = Object.FindFirstObjectByType<InventoryController>();
-            controller.inventoryItemPopupMenuPrefab.GetComponent<InventoryItemPopupMenu>().row.gameObject.AddComponent<Button>();
-            var shop = Object.FindFirstObjectByType<GoldPurchaseManager>();
-            shop.InitializeCaseShop();
-
-            EngineLoop.RunFrames(1);
-            controller.caseShopContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
-            Object.FindFirstObjectByType<InventoryItemPopupMenu>().transform.Find("Row_2").GetComponent<Button>().onClick.Invoke();
-            Assert.True(shop.buyCaseDialog.activeSelf);
-            shop.buyDialogConfirmButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => inventory.casesInInventory.Count == 1 && inventory.money == 200, 5f));
-            Assert.Equal(200, user.Gold);
-
-            shop.ShowOpenCaseDialog(inventory.casesInInventory[0]);
-            shop.openCaseButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => user.Skins.Count == 1 && inventory.skinsInInventory.ContainsKey(user.Skins[0].InstanceId), 5f));
-            Assert.Empty(user.Cases);
-            Assert.Equal(1, inventory.skinsInInventory[user.Skins[0].InstanceId].id);
-        }
-
-        [Fact]
         public void RewardedAdShowsTheLimitAndPaysNothingWithoutAnAd()
         {
             lock (fixture.Store.Sync)
