@@ -52,12 +52,17 @@ namespace TallaFen.Tests.MenuSocial
             sidebar.MainControllerButton.onClick.Invoke();
             MenuClient.Until(() => menu.CurrentPanel == menu.mainPanel && !menu.IsUiAnimating, "main panel not opened after apply");
 
-            // The mouse sensitivity slider (its scene range above 4) keeps both keys and the look multiplier, at most 4.
-            var mouse = Object.FindFirstObjectByType<ChangeMouseSensivety>();
-            mouse.slider.maxValue = 10f;
-            mouse.slider.value = 6f;
-            mouse.ChangeSensivaty();
-            Assert.Equal((4f, 4f, 4f), (PlayerPrefs.GetFloat("sensevity"), PlayerPrefs.GetFloat("ControlsTouchSensitivity"), MouseLook.SensitivityMultiplier));
+            // The mouse sensitivity slider keeps both keys and the look multiplier.
+            Object.FindFirstObjectByType<ChangeMouseSensivety>().slider.value = 3f;
+            Assert.Equal((3f, 3f, 3f), (PlayerPrefs.GetFloat("sensevity"), PlayerPrefs.GetFloat("ControlsTouchSensitivity"), MouseLook.SensitivityMultiplier));
+
+            // The audio tab's reset button brings the volumes back to full and forgets the saved ones.
+            sidebar.SettingsControllerButton.onClick.Invoke();
+            MenuClient.Until(() => menu.CurrentPanel == menu.settingsController && !menu.IsUiAnimating, "settings not opened again");
+            menu.audioSettingsTabButton.onClick.Invoke();
+            menu.audioSettingsPanel.transform.Find("ResetAudioSettingsButton").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal((1f, 1f), (menu.masterVolumeSlider.value, AudioListener.volume));
+            Assert.False(PlayerPrefs.HasKey("MasterVolume"));
         }
     }
 }

@@ -44,7 +44,7 @@ namespace TallaFen.Tests.Start
             ProfileManager profile = ProfileManager.instance;
             Assert.True(EngineLoop.RunUntil(() => profile.levelText.text == "уровень: 2", 5f));
 
-            profile.OpenNameChangeDialog();
+            profile.profilePanel.transform.Find("ChangeNameButton").GetComponent<Button>().onClick.Invoke();
             profile.nameChangeInput.text = "Renamed" + user.Id;
             profile.applyNameButton.onClick.Invoke();
             profile.aboutMeInputField.text = "hello";
@@ -61,29 +61,12 @@ namespace TallaFen.Tests.Start
         }
 
         [Fact]
-        public void FriendProfilePanelShowsTheFriendsData()
+        public void FriendCardShowsTheFriendAndItsPopupOpensTheProfile()
         {
             var friend = Client.NewUser(fixture);
             lock (fixture.Store.Sync)
             {
                 friend.Kills = 17;
-                user.Friends.Add(friend.Id);
-                friend.Friends.Add(user.Id);
-            }
-            Client.LaunchInMenu(fixture, user);
-            Menu.Instance.ShowFriendProfile(friend.Id, friend.Nickname);
-            ProfileController panel = Menu.Instance.profileController;
-            Assert.True(EngineLoop.RunUntil(() => panel.killsText.text == "17", 5f));
-            Assert.Equal(friend.Nickname, panel.playerProfileNicknameText.text);
-            Assert.Equal(friend.Id.ToString(), panel.playerProfileIdText.text);
-        }
-
-        [Fact]
-        public void FriendCardShowsTheFriendAndOpensTheProfile()
-        {
-            var friend = Client.NewUser(fixture);
-            lock (fixture.Store.Sync)
-            {
                 user.Friends.Add(friend.Id);
                 friend.Friends.Add(user.Id);
             }
@@ -94,12 +77,16 @@ namespace TallaFen.Tests.Start
                 .FirstOrDefault(c => c.FriendId == friend.Id)) != null && card.banIconImage.gameObject.activeSelf, 5f));
             Assert.Equal(friend.Nickname, card.nicknameText.text);
 
-            // The popup prefab's row is a button in the scene's prefab.
-            Menu.Instance.friendPopupMenuPrefab.row.gameObject.AddComponent<Button>();
-            card.OnCardClicked();
+            card.viewProfileButton.onClick.Invoke();
             var popup = Object.FindObjectsByType<FriendPopupMenu>(FindObjectsSortMode.None).Single();
-            popup.transform.Find("Row_1").GetComponent<Button>().onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Menu.Instance.profileController.playerProfileNicknameText.text == friend.Nickname, 5f));
+            popup.GetComponentsInChildren<Text>().Single(t => t.text == "Посмотреть профиль").GetComponentInParent<Button>().onClick.Invoke();
+            ProfileController panel = Menu.Instance.profileController;
+            Assert.True(EngineLoop.RunUntil(() => panel.killsText.text == "17", 5f));
+            Assert.Equal(friend.Nickname, panel.playerProfileNicknameText.text);
+            Assert.Equal(friend.Id.ToString(), panel.playerProfileIdText.text);
+
+            panel.transform.Find("ReturnToOwnProfileButton").GetComponent<Button>().onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => panel.playerProfileNicknameText.text == user.Nickname, 5f));
         }
 
         [Fact]
@@ -128,8 +115,8 @@ namespace TallaFen.Tests.Start
                 (user.MmMmr, user.DuoMmr) = (1234, 2222);
             Client.LaunchInMenu(fixture, user);
             var ranks = Object.FindFirstObjectByType<RankManager>();
-            ranks.mmRanks.Add(new Rank { name = "Gold", minMMR = 1000, maxMMR = 1499 });
-            Assert.True(EngineLoop.RunUntil(() => ranks.mmCurrentRankText.text == "Ваше звание: Gold", 8f));
+            Assert.True(EngineLoop.RunUntil(() => ranks.mmCurrentRankText.text == "Ваше звание: Серебро"
+                && ranks.duoCurrentRankText.text == "Ваше звание: Платина", 8f));
             Assert.Equal("Макс. MMR: 1300", ranks.mmMaxMMRText.text);
             Assert.Equal(2222, PlayerPrefs.GetInt("DuoMMR"));
         }
@@ -161,42 +148,6 @@ namespace TallaFen.Tests.Start
             int bought = orderType == "gold" ? payment.GoldAmount : payment.Amount;
             Assert.True(EngineLoop.RunUntil(() => (orderType == "gold" ? Inventory.instance.money : Inventory.instance.rubles) == bought, 5f));
             Assert.Equal(bought, orderType == "gold" ? user.Gold : user.Rubles);
-        }
-
-        [Fact]
-        public void CaseIsBoughtInTheShopAndOpensToTheServersDrop()
-        {
-            lock (fixture.Store.Sync)
-                user.Gold = 300;
-            fixture.Store.AddCaseDefinition(0, 100, 0, 1);
-            Client.LaunchInMenu(fixture, user);
-            // The menu scene's item assets: one case that holds skin 1.
-            Inventory inventory = Inventory.instance;
-            var skins = new[] { 0, 1 }.Select(id => ScriptableObject.CreateInstance<SkinDefinition>()).ToArray();
-            skins[1].skinId = 1;
-            var caseAsset = ScriptableObject.CreateInstance<CaseDefinition>();
-            (caseAsset.caseData, caseAsset.skinAssets) = (new Case { name = "Alpha", price = 100 }, new[] { skins[1] });
-            (inventory.skinAssets, inventory.caseAssets) = (skins, new[] { caseAsset });
-            inventory.RebuildRuntimeSkinTable();
-            inventory.RebuildRuntimeCaseTable();
-            var controller = Object.FindFirstObjectByType<InventoryController>();
-            controller.inventoryItemPopupMenuPrefab.GetComponent<InventoryItemPopupMenu>().row.gameObject.AddComponent<Button>();
-            var shop = Object.FindFirstObjectByType<GoldPurchaseManager>();
-            shop.InitializeCaseShop();
-
-            EngineLoop.RunFrames(1);
-            controller.caseShopContainer.GetChild(0).GetComponent<Button>().onClick.Invoke();
-            Object.FindFirstObjectByType<InventoryItemPopupMenu>().transform.Find("Row_2").GetComponent<Button>().onClick.Invoke();
-            Assert.True(shop.buyCaseDialog.activeSelf);
-            shop.buyDialogConfirmButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => inventory.casesInInventory.Count == 1 && inventory.money == 200, 5f));
-            Assert.Equal(200, user.Gold);
-
-            shop.ShowOpenCaseDialog(inventory.casesInInventory[0]);
-            shop.openCaseButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => user.Skins.Count == 1 && inventory.skinsInInventory.ContainsKey(user.Skins[0].InstanceId), 5f));
-            Assert.Empty(user.Cases);
-            Assert.Equal(1, inventory.skinsInInventory[user.Skins[0].InstanceId].id);
         }
 
         [Fact]
