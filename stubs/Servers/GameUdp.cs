@@ -1,6 +1,6 @@
 // Stand-in of the game's servers: the game server over UDP in the scripts' wire format
 // ('S','T', version 1, type: 1 ping, 2 pong, 3 JSON, 4 JSON fragment). This file holds the transport,
-// the clients, registration, dev status and matchmaking; rooms are in GameUdpRooms.cs.
+// the clients, registration, dev status and matchmaking; rooms and their matches are in GameUdpRooms.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -63,7 +63,7 @@ namespace TallaFen.StandIn.Servers
         {
             _store = store;
             _socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
-            _socket.Client.ReceiveTimeout = 500;
+            _socket.Client.ReceiveTimeout = 250;
             store.PushGame = (userId, message) =>
             {
                 if (_byUser.TryGetValue(userId, out Client client))
@@ -105,6 +105,7 @@ namespace TallaFen.StandIn.Servers
                     {
                         if (data != null)
                             Process(data, remote);
+                        TickMatches();
                         if (DateTime.UtcNow >= _nextSweep)
                             DropSilentClients();
                     }

@@ -1,5 +1,7 @@
 // Stand-in of the game's servers: the rooms of the UDP game server (create, join, join-or-create,
-// leave, list), the relay of network objects, RPCs, snapshots and properties to the other players, and weapon drops.
+// leave, list), the relay of network objects, RPCs, snapshots and properties to the other players, weapon drops,
+// and the match of a room it hosts: the clock from the room's time limit, the match end with its XP, the map vote
+// and the next map.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,6 +28,16 @@ namespace TallaFen.StandIn.Servers
             public readonly Dictionary<int, JObject> Objects = new Dictionary<int, JObject>();
             public readonly List<JObject> BufferedRpcs = new List<JObject>();
             public readonly Dictionary<string, JObject> WeaponDrops = new Dictionary<string, JObject>();
+            /// <summary>When the running match's clock runs out; MinValue while no match runs.</summary>
+            public DateTime MatchEndsAt = DateTime.MinValue;
+            public DateTime NextTickAt;
+            /// <summary>This match's kills by killer user id, and by the killer's team ("red", "blue").</summary>
+            public readonly Dictionary<int, int> Kills = new Dictionary<int, int>();
+            public readonly Dictionary<string, int> TeamKills = new Dictionary<string, int>();
+            /// <summary>The maps of the running map vote (null while none runs), the players' votes and its end.</summary>
+            public List<JObject> VoteOptions;
+            public readonly Dictionary<int, int> Votes = new Dictionary<int, int>();
+            public DateTime VoteEndsAt;
         }
 
         private sealed class Player
@@ -129,6 +141,7 @@ namespace TallaFen.StandIn.Servers
                 case "gn_player_kill":
                 {
                     CountKill(relayed);
+                    CountMatchKill(room, relayed);
                     Broadcast(room, relayed, client);
                     // Every player of the room, the killer's reporter too, shows the kill in its killfeed.
                     var feed = (JObject)relayed.DeepClone();
@@ -154,6 +167,12 @@ namespace TallaFen.StandIn.Servers
                     Broadcast(room, picked, null);
                     return;
                 }
+                case "gn_start_game":
+                    StartMatch(room);
+                    return;
+                case "gn_map_vote" when room.VoteOptions != null:
+                    CastVote(room, sender, relayed["mapIndex"]?.Value<int>() ?? -1);
+                    return;
                 case "dev_mod_action":
                 {
                     bool allowed = user.AdminLevel >= 1;
@@ -365,6 +384,8 @@ namespace TallaFen.StandIn.Servers
             if (room.Players.Count == 0)
             {
                 room.MasterUserId = 0;
+                room.MatchEndsAt = DateTime.MinValue;
+                room.VoteOptions = null;
                 if (!room.IsPersistent)
                     _rooms.Remove(room.Name);
                 return;
@@ -430,6 +451,166 @@ namespace TallaFen.StandIn.Servers
                 stats[0]++;
             }
             _store.AddQuestProgress(killer.Id, "kill", 1);
+        }
+
+        // ----------------------------------------------------------------- the match of a hosted room
+
+        private const int XpPerKill = 10;
+        private const int XpForWin = 50;
+        private const int VoteSeconds = 20;
+        /// <summary>The client's map vote has this many slots.</summary>
+        private const int MaxVoteMaps = 9;
+
+        /// <summary>
+        /// The master asks for the start once its map is loaded (GameManager.RequestServerGameStart; never in a
+        /// matchmaking room): the clock runs from the room's "tl" (seconds). Bomb and stalker rooms run on their own
+        /// state messages; a match or a vote under way goes on.
+        /// </summary>
+        private void StartMatch(Room room)
+        {
+            int limit = (int)Math.Round(room.Properties["tl"]?.Value<double>() ?? 0);
+            string mode = room.Properties["gm"]?.ToString() ?? "";
+            if (limit <= 0 || mode is "BM" or "BMNO" or "BombMode" or "SG" || room.MatchEndsAt != DateTime.MinValue || room.VoteOptions != null)
+                return;
+            room.Kills.Clear();
+            room.TeamKills.Clear();
+            room.MatchEndsAt = DateTime.UtcNow.AddSeconds(limit);
+            room.NextTickAt = DateTime.UtcNow.AddSeconds(1);
+            Broadcast(room, new JObject
+            {
+                ["type"] = "gn_game_started", ["timeLeft"] = limit,
+                ["scoreLimit"] = (int)Math.Round(room.Properties["sl"]?.Value<double>() ?? 0),
+            }, null);
+        }
+
+        /// <summary>Once a second: the running matches' timer ticks, the end at the limit; the votes that ran out end.</summary>
+        private void TickMatches()
+        {
+            DateTime now = DateTime.UtcNow;
+            foreach (Room room in _rooms.Values)
+            {
+                if (room.VoteOptions != null && now >= room.VoteEndsAt)
+                    EndVote(room);
+                if (room.MatchEndsAt == DateTime.MinValue || now < room.NextTickAt)
+                    continue;
+                int timeLeft = Math.Max(0, (int)Math.Ceiling((room.MatchEndsAt - now).TotalSeconds));
+                room.NextTickAt = room.NextTickAt.AddSeconds(1);
+                Broadcast(room, new JObject { ["type"] = "gn_timer_tick", ["timeLeft"] = timeLeft }, null);
+                if (timeLeft == 0)
+                    EndMatch(room);
+            }
+        }
+
+        /// <summary>A kill counts for its killer and the killer's team; one by the victim's own hand or by the world for none.</summary>
+        private static void CountMatchKill(Room room, JObject kill)
+        {
+            int killer = kill["killerPhotonId"]?.Value<int>() ?? 0;
+            if (killer == 0 || killer == (kill["victimPhotonId"]?.Value<int>() ?? 0))
+                return;
+            int killerId = kill["killerId"]?.Value<int>() ?? 0;
+            if (killerId > 0)
+                room.Kills[killerId] = room.Kills.GetValueOrDefault(killerId) + 1;
+            string team = kill["killerTeam"]?.ToString();
+            if (team == "red" || team == "blue")
+                room.TeamKills[team] = room.TeamKills.GetValueOrDefault(team) + 1;
+        }
+
+        /// <summary>The player's "team" property as the client sends it (1 red, 2 blue).</summary>
+        private static string TeamOf(Player player)
+        {
+            string team = player.Properties["team"]?.ToString();
+            return team == "1" ? "red" : team == "2" ? "blue" : team;
+        }
+
+        /// <summary>
+        /// Time is up: the team with more kills wins; each player earns XpPerKill per kill and XpForWin on the
+        /// winning team. Then the map vote starts.
+        /// </summary>
+        private void EndMatch(Room room)
+        {
+            room.MatchEndsAt = DateTime.MinValue;
+            int red = room.TeamKills.GetValueOrDefault("red"), blue = room.TeamKills.GetValueOrDefault("blue");
+            string winner = red > blue ? "red" : blue > red ? "blue" : null;
+            var awards = new JArray();
+            foreach (Player player in room.Players)
+            {
+                int kills = room.Kills.GetValueOrDefault(player.UserId);
+                bool won = winner != null && TeamOf(player) == winner;
+                awards.Add(new JObject
+                {
+                    ["userId"] = player.UserId, ["nickname"] = player.Nickname, ["earnedXp"] = kills * XpPerKill + (won ? XpForWin : 0),
+                    ["kills"] = kills, ["teamWon"] = won,
+                });
+            }
+            Broadcast(room, new JObject { ["type"] = "gn_game_over", ["reason"] = "Time limit Reached!", ["xpAwards"] = awards }, null);
+            StartVote(room);
+        }
+
+        /// <summary>The vote's maps: those this server's rooms of the mode are on, the room's own first, each once.</summary>
+        private void StartVote(Room room)
+        {
+            string mode = room.Properties["gm"]?.ToString() ?? "";
+            var options = new List<JObject>();
+            foreach (Room other in _rooms.Values.Where(r => r != room && (r.Properties["gm"]?.ToString() ?? "") == mode).Prepend(room))
+            {
+                int index = other.Properties["mapIndex"]?.Value<int>() ?? -1;
+                string name = other.Properties["map"]?.ToString() ?? "";
+                if (index >= 0 && options.Count < MaxVoteMaps && !options.Any(o => (int)o["index"] == index || (string)o["name"] == name))
+                    options.Add(new JObject { ["index"] = index, ["name"] = name });
+            }
+            if (options.Count == 0)
+                return;
+            room.VoteOptions = options;
+            room.Votes.Clear();
+            room.VoteEndsAt = DateTime.UtcNow.AddSeconds(VoteSeconds);
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            Broadcast(room, new JObject
+            {
+                ["type"] = "gn_map_vote_start", ["mapIndices"] = new JArray(options.Select(o => o["index"])),
+                ["mapNames"] = new JArray(options.Select(o => o["name"])), ["secondsLeft"] = VoteSeconds,
+                ["voteStartsAt"] = now, ["voteEndsAt"] = now + VoteSeconds * 1000L,
+            }, null);
+        }
+
+        private JObject VoteCounts(Room room)
+        {
+            var votes = new JObject();
+            foreach (JObject option in room.VoteOptions)
+                votes[option["index"].ToString()] = room.Votes.Values.Count(v => v == (int)option["index"]);
+            return votes;
+        }
+
+        /// <summary>A vote for one of the offered maps; every player hears the counts, and the vote ends once all have voted.</summary>
+        private void CastVote(Room room, Player voter, int mapIndex)
+        {
+            if (!room.VoteOptions.Any(o => (int)o["index"] == mapIndex))
+                return;
+            room.Votes[voter.UserId] = mapIndex;
+            JObject votes = VoteCounts(room);
+            int secondsLeft = Math.Max(0, (int)Math.Ceiling((room.VoteEndsAt - DateTime.UtcNow).TotalSeconds));
+            foreach (Player player in room.Players)
+            {
+                var update = new JObject { ["type"] = "gn_map_vote_update", ["votes"] = votes.DeepClone(), ["votingOpen"] = true, ["secondsLeft"] = secondsLeft };
+                if (room.Votes.TryGetValue(player.UserId, out int own))
+                    update["yourVoteIndex"] = own;
+                if (_byUser.TryGetValue(player.UserId, out Client client) && client.Room == room)
+                    Send(client, update);
+            }
+            if (room.Players.All(p => room.Votes.ContainsKey(p.UserId)))
+                EndVote(room);
+        }
+
+        /// <summary>The most voted map wins (the first offered on a tie or with no votes), and the room loads it.</summary>
+        private void EndVote(Room room)
+        {
+            JObject votes = VoteCounts(room);
+            JObject winner = room.VoteOptions.OrderByDescending(o => (int)votes[o["index"].ToString()]).First();
+            room.VoteOptions = null;
+            Broadcast(room, new JObject
+            {
+                ["type"] = "gn_map_vote_end", ["winnerMapIndex"] = winner["index"], ["winnerMapName"] = winner["name"], ["votes"] = votes,
+            }, null);
+            Broadcast(room, new JObject { ["type"] = "gn_load_next_map", ["mapIndex"] = winner["index"], ["map"] = winner["name"] }, null);
         }
 
         private void Broadcast(Room room, JObject message, Client except)
