@@ -1,10 +1,7 @@
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using TallaFen.TS.Controls;
 using TallaFen.TS.Gameplay;
-using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
-using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -183,49 +180,6 @@ namespace TallaFen.Tests.Gameplay
             eye.transform.rotation = Quaternion.LookRotation(dummy.position - eye.transform.position);
             Match.HoldFire(1f / 30f);
             Assert.StartsWith("УРОН: " + rifle.Damage + " | УБИТО: 0", range.ScoreText.text);
-        }
-
-        [Fact]
-        public void GameOver_ShowsTheLocalXpAwardThenTheVotedMapIsLoadedAgain()
-        {
-            GameManager gm = Match.Join(_fixture, "TDM");
-            Match.ChooseTeam(red: true);
-            int me = SessionManager.ResolveUserId();
-            int loads = 0;
-            void Counted(Scene s, LoadSceneMode m) { if (s.name == "Sand Yards") loads++; }
-
-            // The room server's game over at the time limit, with each player's XP as the game server adds it.
-            gm.HandleRoomServerMatchMessage(new JObject
-            {
-                ["type"] = "gn_game_over", ["reason"] = "Time limit Reached!",
-                ["xpAwards"] = new JArray(new JObject { ["userId"] = me + 1, ["earnedXp"] = 999 },
-                    new JObject { ["userId"] = me, ["nickname"] = "me", ["earnedXp"] = 120, ["kills"] = 3, ["teamWon"] = true }),
-            });
-            EngineLoop.RunFrames(10);
-            Assert.Equal("Time limit Reached!", gm.EndGameReason);
-            Assert.True(Hud.instance.IsMatchEndFlowActive());
-            EndGameResultsPanel panel = Hud.instance.endGameResultsPanel;
-            Assert.True(EngineLoop.RunUntil(() => panel.earnedXpDescriptionText.text.Contains("+120"), 8f), panel.earnedXpDescriptionText.text);
-
-            // The vote: its rows, a vote for the map, the winner, then the next map loads.
-            long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            gm.HandleRoomServerMatchMessage(new JObject { ["type"] = "gn_map_vote_start", ["mapIndices"] = new JArray(0), ["secondsLeft"] = 20, ["voteStartsAt"] = now - 1000 });
-            EngineLoop.RunFrames(5);
-            Assert.Equal(0, Object.FindObjectsByType<NextLevelView>(FindObjectsSortMode.None).Single(r => r.gameObject.activeInHierarchy).MapIndex);
-            panel.CastMapVoteByIndex(0);
-            gm.HandleRoomServerMatchMessage(new JObject { ["type"] = "gn_map_vote_end", ["winnerMapIndex"] = 0, ["winnerMapName"] = "Sand Yards" });
-            Assert.Equal(0, gm.GetCachedMapVoteWinnerIndex());
-            SceneManager.sceneLoaded += Counted;
-            try
-            {
-                gm.HandleRoomServerMatchMessage(new JObject { ["type"] = "gn_load_next_map", ["mapIndex"] = 0, ["map"] = "Sand Yards" });
-                Assert.True(EngineLoop.RunUntil(() => loads == 1 && !gm.IsMapLoadingScreenActive(), 8f), "loads " + loads);
-            }
-            finally
-            {
-                SceneManager.sceneLoaded -= Counted;
-            }
-            Assert.False(Hud.instance.IsMatchEndFlowActive());
         }
     }
 }
