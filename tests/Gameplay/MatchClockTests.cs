@@ -33,6 +33,7 @@ namespace TallaFen.Tests.Gameplay
             GameManager gm = Match.Join(_fixture, "TDM");
             int limit = System.Convert.ToInt32(MultiplayerNetwork.room.CustomProperties["tl"]);
             Hud.instance.JoinRedTeam();
+            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.player.GetTeam() == MultiplayerTeams.Team.red, 3f), "not on the red team");
             // A blue player whose client reports its death by the local player's hand, then leaves.
             var other = new Peer(_fixture, "blue");
             other.Send(new JObject
