@@ -1,6 +1,11 @@
 // A part of the host's scene table: the in-match scenes' buttons and templates that only a scene file wires.
 using System.Collections.Generic;
+using System.Linq;
+using TallaFen.TS.UI;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace TallaFen.Host
 {
@@ -10,11 +15,72 @@ namespace TallaFen.Host
 
         private static readonly (string Owner, string Field, string[] Scripts)[] InMatchPrefabs = { };
 
-        private static readonly (string Owner, string Field, string Place, string[] Parts)[] InMatchLayout = { };
+        private static readonly (string Owner, string Field, string Place, string[] Parts)[] InMatchLayout =
+        {
+            // "Выключенная панель с компонентом SpectatorPlayerPanel": the field names the spectator panel's own object.
+            ("TallaFen.TS.UI.InGameUI", "SpectatorPlayerPanelObject", "=TallaFen.TS.UI.SpectatorPlayerPanel", null),
+        };
 
         /// <summary>What the scene file sets on the scene's objects (after their fields are filled, before they wake).</summary>
         private static void InMatchData(string scene, IList<Component> objects)
         {
+            InGameUI ui = objects.OfType<InGameUI>().FirstOrDefault();
+            if (ui == null)
+            {
+                return;
+            }
+            // The spawn menus: a team's button joins that team (InGameUI.JoinRedTeam / JoinBlueTeam), the
+            // auto button the smaller team; the deathmatch menu spawns without a team.
+            InMatchButton(ui.TDMSpawnMenu.transform, "RedTeamButton", ui.JoinRedTeam);
+            InMatchButton(ui.TDMSpawnMenu.transform, "BlueTeamButton", ui.JoinBlueTeam);
+            InMatchButton(ui.TDMSpawnMenu.transform, "AutoAssignButton", ui.AutoAssign);
+            InMatchButton(ui.DMSpawnMenu.transform, "SpawnButton", ui.SpawnButton);
+            // A spawn list's player card: the clan tag's text, then the nickname's (CreateTeamCards reads them in this order).
+            foreach (Transform list in new[] { ui.ContainerRedTeamSpawn, ui.ContainerBlueTeamSpawn })
+            {
+                foreach (string text in new[] { "ClanTagText", "NicknameText" })
+                {
+                    InMatchChild(list.GetChild(0), text).gameObject.AddComponent<Text>();
+                }
+            }
+            // The scoreboard's team columns: child 0 is the hidden card that each player's row copies.
+            foreach (Transform column in new[] { ui.TDMScoreBoard_CT_Container, ui.TDMScoreBoard_T_Container })
+            {
+                Transform card = InMatchChild(column, "PlayerCard");
+                SceneBuilder.Fill(card.gameObject.AddComponent<EndGamePlayerCard>(), card.GetComponents<Component>(), 1);
+                card.gameObject.SetActive(false);
+            }
+            // The pause menu: its change-team button and, on its main panel, the button that leaves the match.
+            PauseMenuPanelBindings pause = objects.OfType<PauseMenuPanelBindings>().First();
+            pause.ChangeTeamButton.onClick.AddListener(ui.ChangeTeam);
+            InMatchButton(pause.MainPanel.transform, "LeaveButton", ui.LeaveGame);
+            // The radar's button that opens or closes the full map.
+            RadarViewUI radar = objects.OfType<RadarViewUI>().First();
+            InMatchButton(radar.transform, "FullMapButton", radar.RadarManager.ToggleFullMapMode);
+            // The HUD's weapon icon sits at the screen's origin and the grenade icon beside it, each
+            // swiped on its own to switch weapon or grenade slots.
+            objects.OfType<GrenadeSwipePanelUI>().First().transform.localPosition = new Vector3(300f, 0f, 0f);
+            // Stored hidden: the chat input until it is opened, the killer panel until a death, the MVP
+            // panel until a match ends, the spectator panel until the player spectates.
+            ui.ChatInputPanel.SetActive(false);
+            SceneBuilder.StoreOff(objects.OfType<KillerPanelUI>().First().gameObject);
+            SceneBuilder.StoreOff(objects.OfType<MvpPanelUI>().First().gameObject);
+            SceneBuilder.StoreOff(ui.SpectatorPlayerPanelObject);
+        }
+
+        /// <summary>A button under the given object, wired to a script's public method as the scene file wires it.</summary>
+        private static void InMatchButton(Transform parent, string name, UnityAction action)
+        {
+            Transform button = InMatchChild(parent, name);
+            button.gameObject.AddComponent<Image>();
+            button.gameObject.AddComponent<Button>().onClick.AddListener(action);
+        }
+
+        private static Transform InMatchChild(Transform parent, string name)
+        {
+            var child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(parent, false);
+            return child.transform;
         }
     }
 }

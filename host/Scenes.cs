@@ -92,13 +92,14 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.GrenadeSelectAreaUI" },
                 new[] { "TallaFen.TS.UI.GrenadeSwipePanelUI" },
                 new[] { "TallaFen.TS.UI.ProgressViewUI" },
-                new[] { "TallaFen.TS.UI.KillerPanelUI" },
+                // The killer and spectator panels sit under the canvas root, not roots that the bridge wakes: they are stored hidden.
+                new[] { "InGameUI/KillerPanel", "TallaFen.TS.UI.KillerPanelUI" },
                 // The MVP panel is part of the player HUD (kept while the MVP shows), not a root that the bridge wakes.
                 new[] { "PlayerHUDPanelUI/MvpPanel", "TallaFen.TS.UI.MvpPanelUI" },
                 new[] { "TallaFen.TS.UI.PlayerPreviewCard" },
                 new[] { "TallaFen.TS.UI.EndGameResultsPanel" },
                 new[] { "TallaFen.TS.UI.BombModeUIController" },
-                new[] { "TallaFen.TS.UI.SpectatorPlayerPanel" },
+                new[] { "InGameUI/SpectatorPlayerPanel", "TallaFen.TS.UI.SpectatorPlayerPanel" },
                 new[] { "TallaFen.TS.UI.PlayerListPanelController" },
                 new[] { "TallaFen.TS.UI.MarkersSceneBridge" },
                 new[] { "TallaFen.TS.UI.PauseMenuPanelBindings" },

@@ -43,41 +43,19 @@ namespace TallaFen.Tests.InGameUI
         public static User Join(GameFixture fixture, int adminLevel = 0, string gameType = "TDM")
         {
             User user = SignIn(fixture, adminLevel);
-            SceneManager.sceneLoaded += HiddenPanels;
             SceneManager.LoadSceneNow("Sand Yards");
             EngineLoop.RunFrames(2);
             GameManager gm = GameManager.instance;
-            gm.MapList = new[] { new MapSettings { MapName = "Sand Yards" } };
-            gm.GameTypeList = new[]
-            {
-                new GameType { GameTypeFullName = "Team Deathmatch", GameTypeLoadName = "TDM", GameTypeBehaviour = UnityEngine.Object.FindAnyObjectByType<TDM>(), availableMapIndices = new[] { 0 } },
-                new GameType { GameTypeFullName = "Bomb", GameTypeLoadName = "BM", GameTypeBehaviour = UnityEngine.Object.FindAnyObjectByType<BombModeGameLogic>(), availableMapIndices = new[] { 0 } },
-                new GameType { GameTypeFullName = "Stalker", GameTypeLoadName = "SG", GameTypeBehaviour = UnityEngine.Object.FindAnyObjectByType<StalkerManager>(), availableMapIndices = new[] { 0 } },
-            };
-            // The scene file keeps the fallback loading panel hidden (LoadingScreenPanel is the one shown).
-            gm.LoadingPanel.SetActive(false);
             var props = new ExitGames.Client.Photon.Hashtable { { "map", "Sand Yards" }, { "mapIndex", 0 }, { "gm", gameType } };
             MultiplayerNetwork.JoinOrCreateRoom("room_" + user.Id, new RoomOptions { MaxPlayers = 10, CustomRoomProperties = props }, null);
             Assert.True(EngineLoop.RunUntil(() => TallaFen.TS.UI.InGameUI.instance != null && !gm.IsMapSceneLoadInProgress(), 10f), "no InGameUI");
-            SceneManager.sceneLoaded -= HiddenPanels;
-            // The scoreboard's team columns hold a hidden card template as their first child; the
-            // killer panel and the chat input start hidden; the spectator panel is its own object.
-            var ui = TallaFen.TS.UI.InGameUI.instance;
-            ui.KillerInfoPanel.SetActive(false);
-            ui.ChatInputPanel.SetActive(false);
-            ui.SpectatorPlayerPanelObject = Find<SpectatorPlayerPanel>().gameObject;
-            foreach (Transform column in new[] { ui.TDMScoreBoard_CT_Container, ui.TDMScoreBoard_T_Container })
-                UnityEngine.Object.Instantiate(SceneBuilder.Prefab("PlayerCard", typeof(EndGamePlayerCard)), column);
             EngineLoop.RunFrames(5);
             return user;
         }
 
-        /// <summary>The in-match UI scene file keeps the HUD's MVP panel hidden until a match ends.</summary>
-        private static void HiddenPanels(Scene scene, LoadSceneMode mode)
-        {
-            if (scene.name == "InGameUICanvas")
-                Find<MvpPanelUI>().gameObject.SetActive(false);
-        }
+        /// <summary>A button that the in-match scene holds under the given object.</summary>
+        public static UnityEngine.UI.Button Button(GameObject under, string name) =>
+            under.transform.Find(name).GetComponent<UnityEngine.UI.Button>();
 
         /// <summary>
         /// The local player as GameManager spawns it: the team's model (a prefab with the player's
@@ -88,7 +66,7 @@ namespace TallaFen.Tests.InGameUI
         {
             GameManager gm = PlayerModels();
             Assert.True(EngineLoop.RunUntil(() => gm.CanSpawn, 5f), "spawning not open");
-            TallaFen.TS.UI.InGameUI.instance.JoinRedTeam();
+            Button(TallaFen.TS.UI.InGameUI.instance.TDMSpawnMenu, "RedTeamButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => gm.IsAlive, 5f), "not spawned");
             var stats = ((GameObject)MultiplayerNetwork.player.TagObject).GetComponent<TallaFen.TS.Player.PlayerStats>();
             stats.PlayerWeaponManager.GiveWeapon(0);

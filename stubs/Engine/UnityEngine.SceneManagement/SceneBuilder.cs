@@ -50,10 +50,18 @@ namespace UnityEngine.SceneManagement
             afterFill?.Invoke(scene);
             foreach (GameObject go in roots)
             {
-                go.SetActive(true);
+                if (!storedOff.Remove(go))
+                {
+                    go.SetActive(true);
+                }
             }
             return roots.ToArray();
         }
+
+        private static readonly HashSet<GameObject> storedOff = new HashSet<GameObject>();
+
+        /// <summary>In the step after the fields are filled: an object of the scene that the scene file stores switched off; it does not wake with the scene.</summary>
+        public static void StoreOff(GameObject go) => storedOff.Add(go);
 
         /// <summary>Build with one script per root object.</summary>
         public static GameObject[] Build(params Type[] scripts) => Build(scripts.Select(t => new[] { t }).ToArray());
