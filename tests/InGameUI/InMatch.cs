@@ -53,6 +53,16 @@ namespace TallaFen.Tests.InGameUI
             return user;
         }
 
+        /// <summary>Presses and lets go of Escape, which opens (or closes) the pause menu.</summary>
+        public static void PressPause()
+        {
+            UnityEngine.InputSystem.Keyboard.current = new UnityEngine.InputSystem.Keyboard();
+            UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.Escape);
+            EngineLoop.RunFrames(1);
+            UnityEngine.InputSystem.Keyboard.current = null;
+            EngineLoop.RunFrames(30);
+        }
+
         /// <summary>A button that the in-match scene holds under the given object.</summary>
         public static UnityEngine.UI.Button Button(GameObject under, string name) =>
             under.transform.Find(name).GetComponent<UnityEngine.UI.Button>();

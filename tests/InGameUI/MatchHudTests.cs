@@ -182,13 +182,13 @@ namespace TallaFen.Tests.InGameUI
             var mate = new Peer(fixture, "red");
             Ui ui = Ui.instance;
 
-            ui.OpenChatInput();
+            ui.OpenChatButton.onClick.Invoke();
             ui.ChatInputField.text = "hello all";
-            ui.SendChatMessage();
-            ui.Controls_SelectTeamChat();
-            ui.OpenChatInput();
+            ui.SendChatButton.onClick.Invoke();
+            ui.ChatTeamButton.onClick.Invoke();
+            ui.OpenChatButton.onClick.Invoke();
             ui.ChatInputField.text = "rush B";
-            ui.Controls_SendChat();
+            ui.SendChatButton.onClick.Invoke();
 
             Assert.Contains("hello all", string.Join("|", ui.GetGlobalChatHistoryLines()));
             mate.WaitFor("gn_rpc", m => (string)m["method"] == "AddChatMessage" && m["params"].ToString().Contains("hello all"));
@@ -233,7 +233,7 @@ namespace TallaFen.Tests.InGameUI
             TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = true;
             try
             {
-                Ui.instance.Controls_TogglePause();
+                InMatch.PressPause();
 
                 Assert.True(Ui.instance.Paused);
                 Assert.True(InMatch.Find<PauseMenuPanelBindings>().SidebarRoot.activeSelf);
@@ -255,12 +255,45 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
+        public void ChangeTeamOnThePauseMenuBringsBackTheSpawnMenuForTheOtherTeam()
+        {
+            InMatch.Join(fixture);
+            InMatch.Spawn();
+            var pause = InMatch.Find<PauseMenuPanelBindings>();
+            InMatch.PressPause();
+
+            pause.ChangeTeamButton.onClick.Invoke();
+
+            Assert.False(Ui.instance.Paused);
+            Assert.True(Ui.instance.TDMSpawnMenu.activeSelf);
+            Assert.Null(MultiplayerNetwork.player.TagObject);
+            InMatch.Button(Ui.instance.TDMSpawnMenu, "BlueTeamButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => GameManager.instance.IsAlive, 5f), "not spawned");
+            Assert.Equal(MultiplayerTeams.Team.blue, MultiplayerNetwork.player.GetTeam());
+        }
+
+        [Fact]
+        public void TheAutoButtonJoinsTheSmallerTeam()
+        {
+            InMatch.Join(fixture);
+            InMatch.PlayerModels();
+            new Peer(fixture, "red");
+            Assert.True(EngineLoop.RunUntil(() => GameManager.instance.CanSpawn, 5f), "spawning not open");
+
+            InMatch.Button(Ui.instance.TDMSpawnMenu, "AutoAssignButton").onClick.Invoke();
+
+            Assert.True(EngineLoop.RunUntil(() => GameManager.instance.IsAlive, 5f), "not spawned");
+            Assert.Equal(MultiplayerTeams.Team.blue, MultiplayerNetwork.player.GetTeam());
+        }
+
+        [Fact]
         public void LeavingTheMatchLeavesTheRoomAndReturnsToLoading()
         {
             var user = InMatch.Join(fixture);
             var other = new Peer(fixture, "blue");
+            InMatch.PressPause();
 
-            Ui.instance.LeaveGame();
+            InMatch.Button(InMatch.Find<PauseMenuPanelBindings>().MainPanel, "LeaveButton").onClick.Invoke();
 
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Loading", 5f));
             Assert.False(MultiplayerNetwork.inRoom);

@@ -5,6 +5,7 @@ using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using Xunit;
 using Ui = TallaFen.TS.UI.InGameUI;
 
@@ -73,6 +74,15 @@ namespace TallaFen.Tests.InGameUI
             Assert.True(radar.IsFullMapMode);
             EngineLoop.RunFrames(1);
             Assert.False(radar.IsFullMapMode);
+            // With the touch controls the radar's own button opens the full map and closes it again.
+            TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = true;
+            Button fullMap = InMatch.Button(radar.gameObject, "FullMapButton");
+            fullMap.onClick.Invoke();
+            EngineLoop.RunFrames(2);
+            Assert.True(radar.IsFullMapMode);
+            fullMap.onClick.Invoke();
+            Assert.False(radar.IsFullMapMode);
+            TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = false;
 
             // A middle click pings the wall ahead for the team; the teammate's ping shows on this radar too.
             Transform eye = stats.GetComponent<TallaFen.TS.Player.PlayerMovementController>().PlayerCamera;
@@ -98,7 +108,7 @@ namespace TallaFen.Tests.InGameUI
             var body = mate.SpawnBody(new Vector3(0f, 0f, 6f));
             InMatch.FromGameServer(new JObject { ["type"] = "gn_bm_state", ["phase"] = "active", ["round"] = 1 });
 
-            Ui.instance.SendTeamSelection("red");
+            InMatch.Button(Ui.instance.TDMSpawnMenu, "RedTeamButton").onClick.Invoke();
 
             var panel = InMatch.Find<SpectatorPlayerPanel>();
             Assert.True(EngineLoop.RunUntil(() => panel.gameObject.activeInHierarchy && InMatch.Texts(panel).Contains(mate.User.Nickname), 4f));
