@@ -4,12 +4,10 @@ using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
-using TallaFen.TS.Gameplay;
 using TallaFen.TS.Items;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
