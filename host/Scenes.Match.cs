@@ -54,8 +54,9 @@ namespace TallaFen.Host
                 Mode("Team Deathmatch", "TDM", typeof(TDM)), Mode("Gun Game", "DM", typeof(GG)), Mode("Bomb", "BM", typeof(BombModeGameLogic)),
                 Mode("Stalker", "SG", typeof(StalkerManager)), Mode("Безумный Санта", "new2027", typeof(New2027MadSantaGameLogic)),
             };
-            // Per mode, in GameTypeList's order: minutes and score.
-            gm.TimeLimits = new[] { 10f, 10f, 20f, 10f, 10f };
+            // Per mode, in GameTypeList's order: minutes and score. The menu starts on the first entries
+            // (SetTimeLimit(0)), which a room made on the create-server panel takes: a short match.
+            gm.TimeLimits = new[] { 0.5f, 0.5f, 20f, 10f, 5f };
             gm.ScoreLimits = new[] { 50, 30, 8, 10, 10 };
             gm.MapList = new[] { new MapSettings { MapName = "Sand Yards" } };
             // The fallback loading panel is stored hidden (LoadingScreenPanel is the one shown).
@@ -108,6 +109,8 @@ namespace TallaFen.Host
             var move = player.GetComponent<PlayerMovementController>();
             var weapons = player.GetComponent<PlayerWeaponManager>();
             move.controller = player.GetComponent<PlayerStats>().PlayerCharacterController = weapons.PlayerCharacterController = body;
+            // The root stands at the feet: the body's 2 m capsule above it, the eye at 1.6 m.
+            body.center = Vector3.up;
             Transform eye = move.PlayerCamera;
             eye.localPosition = Vector3.up * 1.6f;
             eye.gameObject.AddComponent<Camera>().tag = "MainCamera";

@@ -22,10 +22,13 @@ namespace TallaFen.Tests.Gameplay
         public void BombBotDecisions_FightNearEnemiesCarryThePlantToTheSiteAndDefuseThePlantedBomb()
         {
             // A bomb room on the game server with client bots (the dedicated room server runs its own bots).
-            GameManager gm = Match.Join(_fixture, "BM", bots: 2, map: Match.AddSiteA);
+            GameManager gm = Match.Join(_fixture, "BM", bots: 3);
             Transform me = Match.ChooseTeam(red: false).transform;
-            ClientBotController[] bots = UnityEngine.Object.FindObjectsByType<ClientBotController>(FindObjectsSortMode.None);
-            ClientBotController t = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.red), ct = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.blue);
+            ClientBotController[] bots = null;
+            Assert.True(EngineLoop.RunUntil(() => (bots = UnityEngine.Object.FindObjectsByType<ClientBotController>(FindObjectsSortMode.None)).Length == 3
+                && bots.Count(b => b.BotTeam == MultiplayerTeams.Team.blue) == 1, 6f), "bots not spawned");
+            // Two terrorists and, beside the player, one counter-terrorist.
+            ClientBotController ct = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.blue);
             // Their own updates switched off, they stay in the roster that the brain reads.
             foreach (ClientBotController b in bots)
             {
@@ -40,7 +43,9 @@ namespace TallaFen.Tests.Gameplay
             server.Send(new JObject { ["type"] = "gn_bm_state", ["phase"] = "active", ["round"] = 1, ["phaseEndsAt"] = now + 100000,
                 ["msLeft"] = 100000, ["playersInRoom"] = 4, ["matchReady"] = true, ["roundStart"] = true });
             Assert.True(EngineLoop.RunUntil(() => BombManager.Instance.ServerPhase == "active", 3f));
-            Assert.True(t.Movement.hasBomb);
+            ClientBotController t = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.red && b.Movement.hasBomb);
+            foreach (ClientBotController other in bots.Where(b => b != t && b != ct))
+                other.transform.position = new Vector3(-150f, 0f, 150f);
             Assert.True(EngineLoop.RunUntil(() => bots.All(b => !b.GetComponent<PlayerStats>().IsSpawnProtected), 6f));
             ClientBotController.BotMoveIntent Tick(ClientBotController bot, Vector3 at)
             {
@@ -49,7 +54,8 @@ namespace TallaFen.Tests.Gameplay
                 Assert.True(BombBotBrain.TryTick(bot, out var intent));
                 return intent;
             }
-            Vector3 far = new Vector3(150f, 0f, -150f), onSite = new Vector3(Match.SiteA.x, 0f, Match.SiteA.z);
+            BombZone[] sites = UnityEngine.Object.FindObjectsByType<BombZone>(FindObjectsSortMode.None);
+            Vector3 far = new Vector3(150f, 0f, -150f);
 
             // Before the plant a counter-terrorist fights an enemy within 14 m, not one farther off.
             me.position = far;
@@ -62,15 +68,17 @@ namespace TallaFen.Tests.Gameplay
             ct.transform.position = -far;
             var carry = Tick(t, new Vector3(0f, 0f, -40f));
             Assert.False(carry.haltMovement);
-            Assert.True(Vector3.Distance(carry.moveGoal, onSite) < 8f, "carry " + carry.moveGoal);
+            BombZone site = sites.OrderBy(z => Vector3.Distance(carry.moveGoal, z.Center)).First();
+            Assert.True(Vector3.Distance(carry.moveGoal, site.Center) < 8f, "carry " + carry.moveGoal);
+            Vector3 onSite = new Vector3(site.Center.x, 0f, site.Center.z);
             // On the site it holds still, and once it has held long enough it asks the server to plant.
             for (int i = 0; i < 110 && !server.Received.Any(m => (string)m["type"] == "gn_bomb_plant_request"); i++)
                 Assert.True(Tick(t, onSite).haltMovement);
-            Assert.Equal("A", (string)server.WaitFor("gn_bomb_plant_request")["site"]);
+            Assert.Equal(site.zoneType.ToString(), (string)server.WaitFor("gn_bomb_plant_request")["site"]);
 
             // The server plants it: the counter-terrorist goes to the bomb and, next to it, starts the defuse.
             server.Send(new JObject { ["type"] = "gn_bomb_planted", ["worldPos"] = new JObject { ["x"] = onSite.x, ["y"] = onSite.y, ["z"] = onSite.z },
-                ["site"] = "A", ["explodeAt"] = now + 40000, ["detonationSec"] = 40 });
+                ["site"] = site.zoneType.ToString(), ["explodeAt"] = now + 40000, ["detonationSec"] = 40 });
             Assert.True(EngineLoop.RunUntil(() => gm.IsBombPlanted, 3f));
             var toBomb = Tick(ct, new Vector3(0f, 0f, 60f));
             Assert.True(Vector3.Distance(toBomb.moveGoal, onSite) < 6f, "to bomb " + toBomb.moveGoal);

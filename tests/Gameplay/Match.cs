@@ -1,12 +1,9 @@
-// A match as the program reaches it: a signed-in player whose PlayerStatusManager connects the game
-// server; the DDOL GameManager that the "Loading" scene holds (built as the host's scene table
-// builds it) with the data its scene file would hold (maps, game types, a player prefab, weapons);
-// a room that the local player creates as master on the fixture's stand-in UDP game server, which
-// makes GameManager load the map; and the map's layout (ground, spawn points) that a scene file would hold.
+// A match as the program reaches it: a stored session, the program's start up to the main menu, the menu's own
+// buttons (Play, the mode's button, Create server with the panel's mode and map buttons, a name and Confirm), the
+// map that GameManager loads for the room, and the in-match UI that the map brings. The scenes hold every piece of
+// data (host/Scenes*.cs); the weapon ids are those of the scenes' weapon table.
 using System;
 using System.Linq;
-using ExitGames.Client.Photon;
-using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
 using TallaFen.TS.Controls;
 using TallaFen.TS.Gameplay;
@@ -14,9 +11,11 @@ using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using TallaFen.TS.UI;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
 using Xunit.Abstractions;
+using Scenes = TallaFen.Host.Scenes;
 
 namespace TallaFen.Tests.Gameplay
 {
@@ -24,127 +23,74 @@ namespace TallaFen.Tests.Gameplay
 
     internal static class Match
     {
-        public const int Knife = 0, Rifle = 1, HeGrenade = 2, Bomb = 3;
+        public const int Knife = Scenes.Knife, Rifle = Scenes.Rifle, HeGrenade = Scenes.HeGrenade, Bomb = Scenes.Bomb,
+            FlashGrenade = Scenes.FlashGrenade, SmokeGrenade = Scenes.SmokeGrenade;
 
-        public static User SignIn(GameFixture fixture)
+        /// <summary>A new user whose session is stored, started as the program starts, up to the main menu with its game server connection.</summary>
+        public static User Start(GameFixture fixture)
         {
             string nick = "gp" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            User user = fixture.Store.AddUser(nick + "@mail.test", "pw123456", nick);
-            SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual", nick);
-            PlayerStatusManager.EnsureExists();
-            EngineLoop.RunUntil(() => MultiplayerNetwork.connected && PlayerStatusManager.Instance.gameServerClient != null
-                && PlayerStatusManager.Instance.gameServerClient.IsReadyToSend, 5f);
-            EngineLoop.RunFrames(5);
+            return Start(fixture, fixture.Store.AddUser(nick + "@mail.test", "pw123456", nick));
+        }
+
+        public static User Start(GameFixture fixture, User user)
+        {
+            // The network layer's static state outlives a test (a new program would start without it).
+            MultiplayerNetwork.PrepareForReconnect();
+            SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual", user.Nickname);
+            LoadingScript.ResetForNewLoadingScene();
+            Host.Program.Start(false);
+            // The menu's start ends by resetting the matchmaking timer text.
+            Assert.True(EngineLoop.RunUntil(() => Menu.Instance?.passTimeText.text == "0:00" && Menu.Instance.gameServer?.IsReadyToSend == true
+                && PlayerStatusManager.Instance?.gameServerClient?.IsReadyToSend == true, 15f), "menu not up");
             return user;
         }
 
-        /// <summary>The "Loading" scene's GameManager object and its GameTypeHolder (modes stored switched off), with the scene file's data.</summary>
-        public static GameManager Manager()
+        /// <summary>A click as the player makes it: after the menu's panel slide ends (clicks during a slide are ignored).</summary>
+        public static void Click(Button button)
         {
-            Type[] modes = { typeof(TDM), typeof(GG), typeof(BombModeGameLogic), typeof(BombExplosionDamageProfile), typeof(StalkerManager), typeof(New2027MadSantaGameLogic) };
-            SceneBuilder.Build(list =>
-            {
-                GameObject[] roots = list.Select(c => c.gameObject).Distinct().ToArray();
-                roots[1].name = "GameTypeHolder";
-                roots[1].transform.SetParent(roots[0].transform, false);
-                foreach (Type t in modes)
-                    ((Behaviour)roots[1].GetComponent(t)).enabled = false;
-            }, new[] { typeof(GameManager), typeof(NetworkView), typeof(EventManager) }, modes);
-            GameManager gm = GameManager.instance;
-            gm.LoadingPanel.SetActive(false);
-            Transform holder = gm.transform.Find("GameTypeHolder");
-            GameType Mode(string name, Type behaviour) => new GameType
-            {
-                GameTypeFullName = name, GameTypeLoadName = name, availableMapIndices = new[] { 0 },
-                GameTypeBehaviour = (Behaviour)holder.GetComponent(behaviour),
-            };
-            gm.GameTypeList = new[] { Mode("TDM", typeof(TDM)), Mode("DM", typeof(GG)), Mode("BM", typeof(BombModeGameLogic)),
-                Mode("SG", typeof(StalkerManager)), Mode("new2027", typeof(New2027MadSantaGameLogic)) };
-            gm.MapList = new[] { new MapSettings { MapName = "Sand Yards" } };
-            gm.TimeLimits = new[] { 10f };
-            gm.ScoreLimits = new[] { 30 };
-            GameObject player = SceneBuilder.Prefab("TestPlayer", typeof(CharacterController), typeof(NetworkView), typeof(PlayerStats),
-                typeof(PlayerMovementController), typeof(PlayerThirdPersonController), typeof(PlayerWeaponManager), typeof(PlayerInteractables));
-            // As the prefab file holds it: one body controller, the look on the camera, no weapon in hand.
-            CharacterController body = player.GetComponent<CharacterController>();
-            foreach (CharacterController extra in player.GetComponentsInChildren<CharacterController>(true).Where(c => c != body))
-                UnityEngine.Object.DestroyImmediate(extra.gameObject);
-            var move = player.GetComponent<PlayerMovementController>();
-            move.controller = player.GetComponent<PlayerStats>().PlayerCharacterController = body;
-            player.GetComponent<PlayerWeaponManager>().PlayerCharacterController = body;
-            move.PlayerMouseLook = move.PlayerCamera.gameObject.AddComponent<MouseLook>();
-            player.GetComponent<PlayerWeaponManager>().CurrentWeapon = null;
-            Resources.Register("TestPlayer", player);
-            gm.RedTeamPlayerModels = gm.BlueTeamPlayerModels = gm.NoneTeamPlayerModels = new[] { new PlayerModelPair { gameModel = player } };
-            gm.RedTeamModelChances = gm.BlueTeamModelChances = gm.NoneTeamModelChances = new[] { 1f };
-            gm.weaponAssets = new[]
-            {
-                AddWeapon(Knife, "Knife", WeaponClass.Knife, w => { w.Damage = 50; w.WeaponRange = 2f; }),
-                AddWeapon(Rifle, "Rifle", WeaponClass.Rifle, w => { w.Damage = 30; w.ClipSize = w.Ammoleft = 30; w.baseInaccuracyhip = 0f; }),
-                AddWeapon(HeGrenade, "HE Grenade", WeaponClass.Grenade, null),
-                AddWeapon(Bomb, "Bomb", WeaponClass.Bomb, null),
-            };
-            gm.RebuildRuntimeWeaponTable();
-            return gm;
+            EngineLoop.RunUntil(() => !Menu.Instance.IsUiAnimating, 3f);
+            button.onClick.Invoke();
         }
 
-        private static WeaponDefinition AddWeapon(int id, string name, WeaponClass type, Action<PlayerWeapon> setup)
+        /// <summary>Play, then the mode's button on the game modes panel.</summary>
+        public static Menu PickMode(string gameType)
         {
-            GameObject fp = SceneBuilder.Prefab(name, typeof(PlayerWeapon));
-            PlayerWeapon w = fp.GetComponent<PlayerWeapon>();
-            w.WeaponName = name;
-            w.WeaponType1 = type;
-            setup?.Invoke(w);
-            WeaponDefinition def = ScriptableObject.CreateInstance<WeaponDefinition>();
-            def.weaponId = id;
-            def.weapon = new Weapon { WeaponName = name, WeaponType = type, FirstPersonPrefab = fp };
-            return def;
+            Menu menu = Menu.Instance;
+            Click(menu.playButton);
+            Assert.True(EngineLoop.RunUntil(() => menu.gameModesCanvas.activeSelf && !menu.IsUiAnimating, 3f), "game modes not shown");
+            Click(menu.gameModesCanvas.transform.Find(gameType).GetComponent<Button>());
+            Assert.Equal(gameType, GameManager.instance.CurrentGameType.GameTypeLoadName);
+            return menu;
         }
 
         /// <summary>
-        /// Signs in, creates the room (as the menu's create-server coroutine fills it) and waits until the map is
-        /// shown; <paramref name="map"/> adds to the map scene what a test's map holds beyond the layout.
+        /// From the program's start into a match of the game type: Play, the mode, Create server, the panel's mode and
+        /// map buttons, a name, the bots (when asked for), Confirm; then the room's map is shown.
         /// </summary>
-        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0, UnityAction<Scene, LoadSceneMode> map = null)
+        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0)
         {
-            SignIn(fixture);
-            GameManager gm = Manager();
-            gm.ApplyGameTypeFromCode(gameType);
-            gm.SelectMapByIndex(0);
-            var options = new RoomOptions { MaxPlayers = 10, CustomRoomProperties = new Hashtable
-            {
-                ["map"] = "Sand Yards", ["mapIndex"] = 0, ["mid"] = 0, ["gm"] = gameType, ["tl"] = 600, ["sl"] = 30,
-                ["bots"] = bots > 0, ["bot_count"] = bots,
-            } };
-            string room = "gp_" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            gm.SetRequestedRoomName(room);
-            UnityAction<Scene, LoadSceneMode> layout = Layout;
-            SceneManager.sceneLoaded += map + layout;
-            MultiplayerNetwork.CreateRoom(room, options, null);
-            EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Sand Yards" && !gm.IsMapLoadingScreenActive(), 8f);
-            SceneManager.sceneLoaded -= map + layout;
-            EngineLoop.RunFrames(10);
-            return gm;
+            Start(fixture);
+            Menu menu = PickMode(gameType);
+            Click(menu.createServerButton);
+            Transform tab = menu.mapControllerRoom.transform;
+            Click(tab.Find(gameType + "_CREATE").GetComponent<Button>());
+            Click(tab.Find("SAND_YARDS_CREATE").GetComponent<Button>());
+            menu.serverNameInputField.text = "gp_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            menu.addBotsToggle.isOn = bots > 0;
+            menu.botCountInputField.text = bots > 0 ? bots.ToString() : "";
+            Click(menu.createServerConfirmButton);
+            return InMap();
         }
 
-        /// <summary>The map's layout that the scene file holds: a floor and a spawn point per team.</summary>
-        private static void Layout(Scene scene, LoadSceneMode mode)
+        /// <summary>Waits until the room's map is loaded and shown with its in-match UI.</summary>
+        public static GameManager InMap()
         {
-            if (scene.name != "Sand Yards")
-                return;
             GameManager gm = GameManager.instance;
-            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
-            floor.size = new Vector3(400f, 1f, 400f);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
-            GameObject Spawn(string name, float z)
-            {
-                var go = new GameObject(name);
-                go.transform.position = new Vector3(0f, 0f, z);
-                return go;
-            }
-            gm.RedTeamSpawns = new[] { Spawn("RedSpawn", 0f) };
-            gm.BlueTeamSpawns = new[] { Spawn("BlueSpawn", 30f) };
-            gm.DeathMatchSpawns = new[] { Spawn("DmSpawn", -30f) };
+            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "Sand Yards"
+                && Hud.instance != null && !gm.IsMapLoadingScreenActive() && !gm.IsMapSceneLoadInProgress(), 15f), "map not shown");
+            EngineLoop.RunFrames(10);
+            return gm;
         }
 
         /// <summary>The first client bot that the master spawned.</summary>
@@ -155,11 +101,12 @@ namespace TallaFen.Tests.Gameplay
             return Find();
         }
 
-        /// <summary>Puts a bot, its brain switched off, standing in front of the local player at the given distance.</summary>
+        /// <summary>Puts a bot, its brain and its legs (nav agent) switched off, standing in front of the local player at the given distance.</summary>
         public static PlayerStats TargetInFront(float distance)
         {
             PlayerStats bot = Bot();
             bot.GetComponent<ClientBotController>().enabled = false;
+            bot.GetComponent<UnityEngine.AI.NavMeshAgent>().enabled = false;
             Transform me = LocalPlayer.transform;
             bot.transform.position = me.position + me.forward * distance;
             EngineLoop.RunFrames(100);
@@ -179,28 +126,46 @@ namespace TallaFen.Tests.Gameplay
         /// <summary>The local player's object once spawned.</summary>
         public static GameObject LocalPlayer => MultiplayerNetwork.player?.TagObject as GameObject;
 
-        /// <summary>Picks a team on the spawn menu (its button's handler) and waits for the player.</summary>
+        /// <summary>Picks a team on the spawn menu (its button's handler) and waits for the player and his controls.</summary>
         public static PlayerStats ChooseTeam(bool red)
         {
             if (red)
                 Hud.instance.JoinRedTeam();
             else
                 Hud.instance.JoinBlueTeam();
-            EngineLoop.RunUntil(() => LocalPlayer != null, 3f);
+            // The controls stay frozen for the map's loading transition.
+            EngineLoop.RunUntil(() => LocalPlayer != null && !PlayerInputManager.instance.FreezePlayerControls, 8f);
             EngineLoop.RunFrames(5);
             return LocalPlayer?.GetComponent<PlayerStats>();
         }
 
-        /// <summary>Plant site A, a few steps in front of the red spawn.</summary>
-        public static readonly Vector3 SiteA = new Vector3(0f, 1f, 8f);
+        /// <summary>A button of the on-screen controls (the controls scene's own object of that name).</summary>
+        public static Button Control(string name) => ControlsSceneUIBridge.Instance.transform.Find(name).GetComponent<Button>();
 
-        /// <summary>A bomb map's part: plant site A as the map scene holds it, and the bomb weapon's id.</summary>
-        public static void AddSiteA(Scene scene, LoadSceneMode mode)
+        /// <summary>Buys a weapon in the in-match shop (its button on the controls, the weapon's category, its card) and takes it in hand.</summary>
+        public static PlayerWeaponManager Buy(int weaponId)
         {
-            GameManager.instance.BombWeaponID = Match.Bomb;
-            var site = new GameObject("SiteA").AddComponent<BombZone>();
-            site.transform.position = SiteA;
-            site.transform.localScale = new Vector3(8f, 4f, 8f);
+            ShopMenu shop = ShopMenu.instance;
+            Control("openShopButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => shop.IsShopOpenForInput(), 3f), "shop not open");
+            // The shop builds its category buttons and cards over its first frames.
+            EngineLoop.RunFrames(30);
+            string name = GameManager.instance.AllGameWeapons[weaponId].WeaponName;
+            Transform Card() => Enumerable.Range(0, shop.WeaponItemsContent.childCount).Select(i => shop.WeaponItemsContent.GetChild(i))
+                .FirstOrDefault(c => c.gameObject.activeSelf && c.GetComponent<Text>().text == name);
+            foreach (Button category in shop.WeaponCategoriesContent.GetComponentsInChildren<Button>())
+            {
+                category.onClick.Invoke();
+                EngineLoop.RunFrames(5);
+                if (Card() != null)
+                    break;
+            }
+            Card().GetComponent<Button>().onClick.Invoke();
+            shop.CloseShop();
+            EngineLoop.RunFrames(15);
+            PlayerWeaponManager wm = LocalPlayer.GetComponent<PlayerWeaponManager>();
+            Assert.Equal(weaponId, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID);
+            return wm;
         }
 
         /// <summary>Leaves the room (static network state outlives the test).</summary>

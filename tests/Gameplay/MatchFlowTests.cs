@@ -19,31 +19,15 @@ namespace TallaFen.Tests.Gameplay
         {
         }
 
-        private static PlayerWeaponManager Armed(PlayerStats me, int weaponId, WeaponClass type)
-        {
-            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
-            wm.GiveWeaponFull(weaponId);
-            wm.SwitchToWeapon(type);
-            EngineLoop.RunFrames(15);
-            return wm;
-        }
-
-        /// <summary>The grenade slot of the weapon table as the scene file names a flash or smoke grenade.</summary>
-        private static void NameGrenade(GameManager gm, string name)
-        {
-            gm.AllGameWeapons[Match.HeGrenade].WeaponName = name;
-            gm.AllGameWeapons[Match.HeGrenade].FirstPersonPrefab.GetComponent<PlayerWeapon>().WeaponName = name;
-        }
-
         [Fact]
-        public void DropAndPickUp_TheHudButtonsThrowTheRifleDownAndTakeItBack()
+        public void DropAndPickUp_TheControlsDropTheRifleAndTakeItBack()
         {
-            GameManager gm = Match.Join(_fixture, "DM");
-            // The rifle's world model, as the scene file's weapon data holds it.
-            gm.AllGameWeapons[Match.Rifle].WorldDropPrefab = SceneBuilder.Prefab("RifleWorld", typeof(BoxCollider));
-            PlayerWeaponManager wm = Armed(Match.ChooseTeam(red: true), Match.Rifle, WeaponClass.Rifle);
+            // Gun game: the rifle is the order's first weapon (drops are off in team deathmatch).
+            Match.Join(_fixture, "DM");
+            PlayerWeaponManager wm = Match.ChooseTeam(red: true).GetComponent<PlayerWeaponManager>();
+            Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 2f));
 
-            Hud.instance.Controls_DropCurrent();
+            Match.Control("dropButton").onClick.Invoke();
 
             Assert.False(wm.HasWeapon(Match.Rifle));
             DroppedWeaponPickup drop = null;
@@ -51,7 +35,7 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal(Match.Rifle, drop.WeaponId);
             // The dropper can take it back once its self-pickup block has run out.
             Assert.True(EngineLoop.RunUntil(() => WeaponDropManager.Instance.IsNearestPickupAvailable(), 4f));
-            Hud.instance.Controls_PickupNearest();
+            Match.Control("pickupButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 3f));
             EngineLoop.RunFrames(2);
             Assert.Null(Object.FindAnyObjectByType<DroppedWeaponPickup>());
@@ -60,10 +44,9 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void FlashGrenade_BlindsThePlayerNearTheBlastWithoutHurtingHim()
         {
-            GameManager gm = Match.Join(_fixture, "TDM");
+            Match.Join(_fixture, "TDM");
             PlayerStats me = Match.ChooseTeam(red: true);
-            NameGrenade(gm, "Flash Grenade");
-            Armed(me, Match.HeGrenade, WeaponClass.Grenade);
+            Match.Buy(Match.FlashGrenade);
             RawImage blind = Hud.instance.FlashBlindBlendImage;
 
             Match.HoldFire(0.1f);
@@ -75,10 +58,9 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void SmokeGrenade_GoesOffAfterRestingOnTheFloorAndItsCloudBlocksSight()
         {
-            GameManager gm = Match.Join(_fixture, "TDM");
+            Match.Join(_fixture, "TDM");
             PlayerStats me = Match.ChooseTeam(red: true);
-            NameGrenade(gm, "Smoke Grenade");
-            Armed(me, Match.HeGrenade, WeaponClass.Grenade);
+            Match.Buy(Match.SmokeGrenade);
 
             Match.HoldFire(0.1f);
             ThrownGrenade smoke = Object.FindAnyObjectByType<ThrownGrenade>();
@@ -129,7 +111,7 @@ namespace TallaFen.Tests.Gameplay
         {
             GameManager gm = Match.Join(_fixture, "TDM");
             PlayerStats me = Match.ChooseTeam(red: true);
-            PlayerWeapon rifle = Armed(me, Match.Rifle, WeaponClass.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
+            PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
             var wall = new GameObject("Wall").AddComponent<BoxCollider>();
             wall.size = new Vector3(40f, 40f, 1f);
             wall.transform.position = me.transform.position + Vector3.forward * 10.5f;
@@ -155,14 +137,15 @@ namespace TallaFen.Tests.Gameplay
         {
             Match.Join(_fixture, "TDM");
             PlayerStats me = Match.ChooseTeam(red: true);
-            PlayerWeapon rifle = Armed(me, Match.Rifle, WeaponClass.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
+            PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
             // The range's board (a canvas in the world) as the map scene holds it; its start button hangs in front of the player.
             TrainingMode range = SceneBuilder.Build(new[] { new[] { typeof(TrainingMode), typeof(Canvas) } })[0].GetComponent<TrainingMode>();
             range.SpawnCenter = me.transform.position + Vector3.forward * 15f;
-            // As the prefabs hold them: the mannequin's body collider and the player's main camera.
-            range.MannequinPrefab.AddComponent<BoxCollider>();
-            Camera eye = me.GetComponent<PlayerMovementController>().PlayerCamera.gameObject.AddComponent<Camera>();
-            eye.tag = "MainCamera";
+            // As the prefab holds it: the mannequin's body collider, from its feet up.
+            BoxCollider body = range.MannequinPrefab.AddComponent<BoxCollider>();
+            body.center = Vector3.up;
+            body.size = new Vector3(0.6f, 2f, 0.6f);
+            Camera eye = me.GetComponent<PlayerMovementController>().PlayerCamera.GetComponent<Camera>();
             EngineLoop.RunFrames(2);
             range.StartStopButton.transform.position = rifle.Weaponbarrel.position + rifle.Weaponbarrel.forward * 6f;
 
@@ -173,13 +156,14 @@ namespace TallaFen.Tests.Gameplay
             Assert.True(EngineLoop.RunUntil(() => (dummy = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
                 .FirstOrDefault(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy)) != null, 3f));
 
-            // A shot at the standing target counts the rifle's damage on the board.
+            // The shots that hit the standing target count the rifle's damage on the board.
             range.StartStopButton.transform.position += Vector3.up * 50f;
             me.transform.rotation = Quaternion.LookRotation(Vector3.Scale(dummy.position - eye.transform.position, new Vector3(1f, 0f, 1f)));
             EngineLoop.RunFrames(2);
             eye.transform.rotation = Quaternion.LookRotation(dummy.position - eye.transform.position);
-            Match.HoldFire(1f / 30f);
-            Assert.StartsWith("УРОН: " + rifle.Damage + " | УБИТО: 0", range.ScoreText.text);
+            Match.HoldFire(0.3f);
+            int damage = int.Parse(range.ScoreText.text.Split('|')[0].Replace("УРОН:", "").Trim());
+            Assert.True(damage > 0 && damage % rifle.Damage == 0, range.ScoreText.text);
         }
     }
 }

@@ -23,14 +23,12 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void JoinMatch_LoadsTheRoomsMapAndSwitchesOnItsMode()
+        public void CreateServer_CreatesTheRoomOfThePickedModeAndMapAndLoadsTheMapWithItsMode()
         {
             GameManager gm = Match.Join(_fixture, "TDM");
 
-            Assert.Equal("Sand Yards", SceneManager.GetActiveScene().name);
-            Assert.False(gm.IsMapLoadingScreenActive());
+            Assert.Equal(("TDM", "Sand Yards"), ((string)MultiplayerNetwork.room.CustomProperties["gm"], (string)MultiplayerNetwork.room.CustomProperties["map"]));
             Assert.True(MultiplayerNetwork.isMasterClient);
-            Assert.NotNull(Hud.instance);
             Transform holder = gm.transform.Find("GameTypeHolder");
             Assert.True(holder.GetComponent<TDM>().enabled);
             Assert.False(holder.GetComponent<GG>().enabled);
@@ -38,7 +36,7 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void ChooseTeam_SpawnsThePlayerOnItsTeamWithTheKnife()
+        public void ChooseTeam_SpawnsThePlayerInItsTeamsSpawnZoneWithTheKnife()
         {
             GameManager gm = Match.Join(_fixture, "TDM");
 
@@ -48,9 +46,9 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal(MultiplayerTeams.Team.blue, me.PlayerTeam);
             Assert.Equal(MultiplayerTeams.Team.blue, MultiplayerNetwork.player.GetTeam());
             Assert.True(me.isAlive && gm.IsAlive);
-            Assert.Equal(30f, me.transform.position.z, 1);
+            Assert.True(BmMapZoneRegistry.IsWorldPointInTeamSpawnZone(me.transform.position, "blue"), "at " + me.transform.position);
             PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
-            Assert.Equal(WeaponClass.Knife, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponType1);
+            Assert.Equal(Match.Knife, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID);
         }
 
         [Fact]
@@ -67,7 +65,7 @@ namespace TallaFen.Tests.Gameplay
                     Keyboard.current.Press(Key.W);
                     EngineLoop.RunFrames(1);
                 }
-                Assert.True(me.position.z > start.z + 3f, "walked " + (me.position.z - start.z));
+                Assert.True(Vector3.Distance(me.position, start) > 3f, "walked " + Vector3.Distance(me.position, start));
                 Keyboard.current.Press(Key.Space);
                 EngineLoop.RunFrames(6);
                 Assert.True(me.position.y > start.y + 0.5f, "rose " + (me.position.y - start.y));
@@ -80,6 +78,7 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal(start.y, me.position.y, 1);
 
             // Dragging on the on-screen look field turns the body.
+            float yaw = me.eulerAngles.y;
             PlayerInputManager input = PlayerInputManager.instance;
             input.testMobileUI = true;
             FixedTouchField look = input.inputMobile.rotate;
@@ -89,22 +88,19 @@ namespace TallaFen.Tests.Gameplay
                 look.OnDrag(new PointerEventData(null) { pointerId = 3, position = new Vector2(1200f + 30f * i, 600f) });
                 EngineLoop.RunFrames(1);
             }
-            Assert.InRange(me.eulerAngles.y, 5f, 180f);
+            Assert.InRange(Mathf.DeltaAngle(yaw, me.eulerAngles.y), 5f, 180f);
         }
 
         [Fact]
-        public void Fire_HitsAndKillsAnEnemyBotAndTheKillfeedShowsIt()
+        public void Fire_TheBoughtRifleKillsAnEnemyBotAndTheKillfeedShowsIt()
         {
-            GameManager gm = Match.Join(_fixture, "TDM", bots: 1);
+            Match.Join(_fixture, "TDM", bots: 1);
             PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
-            PlayerStats bot = Match.TargetInFront(6f);
+            Match.Buy(Match.Rifle);
+            PlayerStats bot = Match.TargetInFront(4f);
             Assert.NotEqual(me.PlayerTeam, bot.PlayerTeam);
-            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
-            wm.GiveWeaponFull(Match.Rifle);
-            wm.SwitchToWeapon(WeaponClass.Rifle);
-            EngineLoop.RunFrames(15);
 
-            Match.HoldFire(1f);
+            Match.HoldFire(1.5f);
 
             Assert.False(bot.isAlive);
             Assert.Equal(0, bot.PlayerHealth);
@@ -113,14 +109,13 @@ namespace TallaFen.Tests.Gameplay
                 .Any(k => k.VictimNicknameText.text.Contains(bot.name)), 3f));
             Assert.Equal(1, _fixture.Store.Users.Values.Single(u => u.Nickname == MultiplayerNetwork.player.NickName).Kills);
         }
+
         [Fact]
         public void ReloadAndSwitch_RefillsTheClipThenPutsTheKnifeInHand()
         {
             Match.Join(_fixture, "TDM");
-            PlayerWeaponManager wm = Match.ChooseTeam(red: true).GetComponent<PlayerWeaponManager>();
-            wm.GiveWeaponFull(Match.Rifle);
-            wm.SwitchToWeapon(WeaponClass.Rifle);
-            EngineLoop.RunFrames(15);
+            Match.ChooseTeam(red: true);
+            PlayerWeaponManager wm = Match.Buy(Match.Rifle);
             PlayerWeapon rifle = wm.CurrentWeapon.GetComponent<PlayerWeapon>();
             Match.HoldFire(0.5f);
             Assert.InRange(rifle.Ammoleft, 1, 29);
@@ -133,7 +128,7 @@ namespace TallaFen.Tests.Gameplay
 
             wm.SwitchToWeapon(WeaponClass.Knife);
             EngineLoop.RunFrames(15);
-            Assert.Equal(WeaponClass.Knife, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponType1);
+            Assert.Equal(Match.Knife, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID);
         }
 
         [Fact]
@@ -141,11 +136,8 @@ namespace TallaFen.Tests.Gameplay
         {
             Match.Join(_fixture, "TDM", bots: 1);
             PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
+            Match.Buy(Match.HeGrenade);
             PlayerStats bot = Match.TargetInFront(3f);
-            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
-            wm.GiveWeaponFull(Match.HeGrenade);
-            wm.SwitchToWeapon(WeaponClass.Grenade);
-            EngineLoop.RunFrames(15);
 
             Match.HoldFire(0.1f);
 
@@ -154,20 +146,15 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void EndOfMatchThenLeave_ShowsTheResultsAndGoesBackToLoading()
+        public void Leave_ThePauseMenusLeaveTakesThePlayerOutOfTheRoomBackToTheMenu()
         {
-            GameManager gm = Match.Join(_fixture, "TDM");
+            Match.Join(_fixture, "TDM");
             Match.ChooseTeam(red: true);
 
-            // What the master sends on the server's gn_game_over.
-            gm.GameManagerPhotonView.RPC("EndGame", NetworkTargets.All, "time_limit");
-            EngineLoop.RunFrames(10);
-            Assert.Equal("time_limit", gm.EndGameReason);
-            Assert.True(Hud.instance.IsMatchEndFlowActive());
+            Hud.instance.LeaveGame();
 
-            gm.LeaveMatchAndGoToLoadingScene();
-            Assert.True(EngineLoop.RunUntil(() => !MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "Loading", 4f),
-                SceneManager.GetActiveScene().name);
+            Assert.True(EngineLoop.RunUntil(() => !MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "MainMenu"
+                && Menu.Instance != null && Menu.Instance.playButton.gameObject.activeInHierarchy, 10f), SceneManager.GetActiveScene().name);
         }
     }
 }

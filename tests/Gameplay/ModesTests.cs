@@ -20,24 +20,33 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void GunGame_AKillGivesTheNextWeaponAndAKillWithTheLastWins()
         {
-            GameManager gm = Match.Join(_fixture, "DM", bots: 3);
+            GameManager gm = Match.Join(_fixture, "DM");
             GG gg = gm.transform.Find("GameTypeHolder").GetComponent<GG>();
             Assert.True(gg.enabled);
-            gg.GungameWeaponOrder = new[] { Match.Rifle, Match.Knife };
-            PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
+            PlayerStats me = Match.ChooseTeam(red: true);
             PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
-            WeaponClass InHand() => wm.CurrentWeapon == null ? WeaponClass.None : wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponType1;
-            Assert.True(EngineLoop.RunUntil(() => InHand() == WeaponClass.Rifle, 2f));
-            PlayerStats[] enemies = Object.FindObjectsByType<PlayerStats>(FindObjectsSortMode.None)
-                .Where(p => p.IsClientBot && p.PlayerTeam != me.PlayerTeam).ToArray();
-            foreach (ClientBotController brain in Object.FindObjectsByType<ClientBotController>(FindObjectsSortMode.None))
-                brain.enabled = false;
+            int InHand() => wm.CurrentWeapon == null ? -1 : wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID;
+            Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[0], 2f), "first weapon " + InHand());
+            // Another player stands in front; his client reports each of his deaths to his killer.
+            Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
+            Transform eye = me.transform;
+            PlayerStats victim = other.JoinWithBody(MultiplayerNetwork.room.Name, MultiplayerTeams.Team.blue, eye.position + eye.forward * 6f).GetComponent<PlayerStats>();
+            void Reported() => other.Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = victim.PlayerPhotonView.viewID, ["method"] = "OnPlayerKilled",
+                ["target"] = "Player", ["targetPlayerId"] = MultiplayerNetwork.player.ID, ["senderId"] = other.User.Id, ["params"] = new JArray() });
+            EngineLoop.RunFrames(100);
 
-            Assert.False(KillInFront(enemies[0], 6f));
-            Assert.True(EngineLoop.RunUntil(() => InHand() == WeaponClass.Knife, 2f));
-            Assert.False(wm.HasWeapon(Match.Rifle));
+            Match.HoldFire(1f);
+            Assert.False(victim.isAlive);
+            Reported();
+            Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[1], 2f), "second weapon " + InHand());
+            Assert.False(wm.HasWeapon(gg.GungameWeaponOrder[0]));
 
-            Assert.False(KillInFront(enemies[1], 1.2f));
+            for (int kill = 2; kill < gg.GungameWeaponOrder.Length; kill++)
+            {
+                Reported();
+                Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[kill], 2f), "weapon " + kill + ": " + InHand());
+            }
+            Reported();
             Assert.True(EngineLoop.RunUntil(() => gm.EndGameReason == MultiplayerNetwork.playerName + " won!", 2f), gm.EndGameReason);
         }
 
@@ -232,16 +241,6 @@ namespace TallaFen.Tests.Gameplay
             server.Send(new JObject { ["type"] = "gn_timer_tick", ["timeLeft"] = 0 });
             Assert.True(EngineLoop.RunUntil(() => gm.EndGameReason == "Time limit Reached!", 3f), gm.EndGameReason);
             Assert.False(gm.MatchActive || gm.CanSpawn);
-        }
-
-        /// <summary>Stands the bot in front of the local player and holds fire; false once it is dead.</summary>
-        private static bool KillInFront(PlayerStats bot, float distance)
-        {
-            Transform me = Match.LocalPlayer.transform;
-            bot.transform.position = me.position + me.forward * distance;
-            EngineLoop.RunFrames(100);
-            Match.HoldFire(1f);
-            return bot.isAlive;
         }
     }
 }

@@ -35,6 +35,14 @@ namespace TallaFen.Tests.Items
             return (gm, ShopMenu.instance, weapons);
         }
 
+        /// <summary>The rifles' tab of the shop (the pistols' tab is the one open first).</summary>
+        private static void RifleTab(ShopMenu shop)
+        {
+            Enumerable.Range(0, shop.WeaponCategoriesContent.childCount).Select(i => shop.WeaponCategoriesContent.GetChild(i).GetComponent<Button>())
+                .Single(b => b.GetComponent<Text>().text == GameLocalization.Translate("ВИНТОВКИ")).onClick.Invoke();
+            EngineLoop.RunFrames(5);
+        }
+
         /// <summary>The shop's card of this weapon of GameManager's table (a card shows the weapon's name).</summary>
         private static Button Card(ShopMenu shop, int weapon) =>
             Enumerable.Range(0, shop.WeaponItemsContent.childCount).Select(i => shop.WeaponItemsContent.GetChild(i))
@@ -46,6 +54,7 @@ namespace TallaFen.Tests.Items
             var (gm, shop, weapons) = OpenShop(16000);
             int price = gm.GetBombModeWeaponPrice(Match.Rifle);
             Assert.True(price > 0);
+            RifleTab(shop);
             Card(shop, Match.Rifle).onClick.Invoke();
             Assert.Equal(16000 - price, gm.PlayerMoney);
             Assert.True(weapons.HasWeapon(Match.Rifle));
@@ -60,6 +69,7 @@ namespace TallaFen.Tests.Items
             var (gm, shop, weapons) = OpenShop(16000);
             int price = gm.GetBombModeWeaponPrice(Match.Rifle);
             gm.PlayerMoney = price + moneyOverPrice;
+            RifleTab(shop);
             Card(shop, Match.Rifle).onClick.Invoke();
             Assert.Equal(bought, weapons.HasWeapon(Match.Rifle));
             Assert.Equal(bought ? 0 : price - 1, gm.PlayerMoney);

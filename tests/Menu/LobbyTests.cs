@@ -68,8 +68,8 @@ namespace TallaFen.Tests.MenuSocial
         [Fact]
         public void InvitedPlayerJoinsAndFollowsTheLeaderIntoTheLobbysRoom()
         {
-            MenuUi menu = MenuClient.SignedIn(fixture, out User me);
-            Match.Manager();
+            User me = Match.Start(fixture);
+            MenuUi menu = MenuUi.Instance;
             User leader = MenuClient.NewUser(fixture);
             Peer peer = Peer.Social(fixture, leader);
             peer.Send(new JObject { ["type"] = "create_lobby", ["lobbyType"] = "private" });

@@ -26,19 +26,11 @@ namespace TallaFen.Tests.MenuSocial
             fixture.Reset();
         }
 
-        /// <summary>The menu with the match manager's data, the game modes opened from Play and TDM picked on its button.</summary>
+        /// <summary>The program started signed in, the game modes opened from Play and TDM picked on its button.</summary>
         private MenuUi MenuWithTdmPicked(out User me)
         {
-            MenuUi menu = MenuClient.SignedIn(fixture, out me);
-            GameManager gm = Match.Manager();
-            gm.GameTypeList[0].buttonName = "TdmButton";
-            var button = new GameObject("TdmButton").AddComponent<Button>();
-            button.transform.SetParent(menu.gameModesCanvas.transform, false);
-            menu.playButton.onClick.Invoke();
-            MenuClient.Until(() => menu.gameModesCanvas.activeSelf && !menu.IsUiAnimating, "game modes not opened");
-            button.onClick.Invoke();
-            Assert.Equal("TDM", gm.CurrentGameType.GameTypeLoadName);
-            return menu;
+            me = Match.Start(fixture);
+            return Match.PickMode("TDM");
         }
 
         private static bool Searching(MenuUi menu) => MenuClient.Get<bool>(menu, "isSearching");
@@ -59,8 +51,9 @@ namespace TallaFen.Tests.MenuSocial
             menu.startMatchmakingButton.onClick.Invoke();
             string matchId = (string)other.WaitFor("mm_match_start")["matchId"];
             MenuClient.Until(() => menu.matchConfirmationPanel.activeSelf, "match not shown");
-            MenuClient.Until(() => MultiplayerNetwork.inRoom, "match room not joined", 8f);
+            Match.InMap();
             Assert.Equal(matchId, MultiplayerNetwork.room.Name);
+            Assert.Equal("TDM", (string)MultiplayerNetwork.room.CustomProperties["gm"]);
             Match.Leave();
         }
 
@@ -68,7 +61,9 @@ namespace TallaFen.Tests.MenuSocial
         public void CreatedServerCarriesTheChosenModeAndBots()
         {
             MenuUi menu = MenuWithTdmPicked(out User me);
-            menu.createServerButton.onClick.Invoke();
+            Match.Click(menu.createServerButton);
+            Match.Click(menu.mapControllerRoom.transform.Find("TDM_CREATE").GetComponent<Button>());
+            Match.Click(menu.mapControllerRoom.transform.Find("SAND_YARDS_CREATE").GetComponent<Button>());
             string name = "room " + me.Id;
             menu.serverNameInputField.text = name;
             menu.addBotsToggle.isOn = true;
@@ -100,8 +95,8 @@ namespace TallaFen.Tests.MenuSocial
         {
             User me = MenuClient.NewUser(fixture);
             me.ActiveMatchRoom = "tdm_public_sand_yards";
-            MenuUi menu = MenuClient.SignedIn(fixture, me);
-            Match.Manager();
+            Match.Start(fixture, me);
+            MenuUi menu = MenuUi.Instance;
             MenuClient.Until(() => menu.reconnectButtonController.activeSelf && !menu.playButtonController.activeSelf, "reconnect not offered");
             menu.reconnectMatchButton.onClick.Invoke();
             MenuClient.Until(() => MultiplayerNetwork.inRoom, "match not rejoined", 6f);

@@ -1,41 +1,44 @@
-// The dedicated room server (UnityRoomUdpServer), created as its batch-mode start creates it, with
-// two players' UdpGameTransports on loopback.
+// The project's own room server (UnityRoomUdpServer) as `host -- server` starts it: batch mode, its gameplay scene
+// "Sand Yards" with the map's GameManager, the server made by its start-up method, on the port that the shipped
+// multiplayer settings name; players are the project's UdpGameTransports on loopback.
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
+using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace TallaFen.Tests.Multiplayer
 {
     [Collection("Game")]
-    public sealed class DedicatedServerTests
+    public sealed class DedicatedServerTests : IDisposable
     {
         private readonly GameFixture _fixture;
-        private readonly int _port;
 
         public DedicatedServerTests(GameFixture fixture)
         {
             _fixture = fixture;
             fixture.Reset();
-            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-                _port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            Environment.SetEnvironmentVariable("TS_GAME_UDP_PORT", _port.ToString());
-            var serverObject = new GameObject("UnityRoomUdpServer");
-            UnityEngine.Object.DontDestroyOnLoad(serverObject);
-            serverObject.AddComponent<UnityRoomUdpServer>();
-            EngineLoop.RunFrames(1);
+            Environment.SetEnvironmentVariable("TS_GAME_UDP_PORT", null);
+            Host.Program.Start(true);
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<UnityRoomUdpServer>() != null, 2f), "no room server");
         }
 
-        private Peer Player(int adminLevel = 0) => Peer.Game(_fixture, Net.NewUser(_fixture, adminLevel), _port);
+        public void Dispose()
+        {
+            EngineLoop.Reset();
+            Application.isBatchMode = false;
+        }
+
+        private Peer Player(int adminLevel = 0) => Peer.Game(_fixture, Net.NewUser(_fixture, adminLevel), MultiplayerSettings.LoadFromResources().TestServerUdpPort);
 
         [Fact]
         public void ServesRoomsRelaysAndKeepsTheTdmAndBombModeRooms()
         {
+            Assert.Equal("Sand Yards", SceneManager.GetActiveScene().name);
             Peer a = Player(), b = Player();
             a.Send(new JObject { ["type"] = "gn_get_room_list" });
             JArray rooms = (JArray)a.WaitFor("gn_room_list")["rooms"];
@@ -59,6 +62,52 @@ namespace TallaFen.Tests.Multiplayer
             b.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = "bm_public_sand_yards_2" });
             Assert.Equal("BM", (string)b.WaitFor("gn_joined_room", m => (string)m["roomName"] != "duel")["roomProperties"]["gm"]);
             b.WaitFor("gn_bm_state");
+        }
+
+        [Fact]
+        public void ThePublicTdmRoomsServerBotsSpawnAtTheirTeamsSpawnWithAFirearmFromTheWeaponTable()
+        {
+            Peer a = Player();
+            a.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = "tdm_public_sand_yards" });
+            a.WaitFor("gn_joined_room");
+
+            Net.Until(() => a.Received.Count(m => (string)m["type"] == "gn_instantiate" && (bool?)m["isServerBot"] == true) >= 9, "bots not spawned", a);
+            JObject[] bots = a.Received.Where(m => (string)m["type"] == "gn_instantiate" && (bool?)m["isServerBot"] == true).ToArray();
+            GameManager gm = GameManager.instance;
+            foreach (JObject bot in bots)
+            {
+                Assert.Equal(gm.RedTeamPlayerModels[0].gameModel.name, (string)bot["prefab"]);
+                Assert.Equal(WeaponClass.Rifle, gm.AllGameWeapons[(int)bot["botWeaponId"]].WeaponType);
+                var pos = new Vector3((float)bot["pos"][0], 0f, (float)bot["pos"][2]);
+                GameObject spawn = ((string)bot["botTeam"] == "red" ? gm.RedTeamSpawns : gm.BlueTeamSpawns)[0];
+                Assert.True(Vector3.Distance(pos, spawn.transform.position) < 10f, bot["botTeam"] + " bot at " + pos);
+            }
+            Assert.Contains(bots, b => (string)b["botTeam"] == "red");
+            Assert.Contains(bots, b => (string)b["botTeam"] == "blue");
+        }
+
+        [Fact]
+        public void ABombRoomRunsWarmupFreezeAndTheRoundAndThePlantedBombWinsItForTheTerrorists()
+        {
+            Peer t = Player();
+            t.Send(new JObject { ["type"] = "gn_create_room", ["roomName"] = "bm_" + t.User.Id, ["maxPlayers"] = 10,
+                ["customProperties"] = new JObject { ["gm"] = "BM", ["map"] = "Sand Yards", ["bots"] = false } });
+            t.WaitFor("gn_joined_room");
+            t.Send(new JObject { ["type"] = "gn_set_player_props", ["targetPlayerId"] = t.User.Id, ["props"] = new JObject { ["team"] = "red" } });
+            bool Phase(string phase) => t.Received.Any(m => (string)m["type"] == "gn_bm_state" && (string)m["phase"] == phase);
+
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("warmup"); }, 4f, 0.1f), "no warmup");
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("freeze"); }, 4f, 0.1f), "no freeze");
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("active"); }, 4f, 0.1f), "no active round");
+            // The only terrorist carries the bomb and plants it within his reach.
+            Assert.Equal(t.User.Id.ToString(), (string)t.Received.Last(m => (string)m["type"] == "gn_bm_state")["carrier"]);
+            t.Send(new JObject { ["type"] = "gn_bomb_plant_request", ["site"] = "A", ["worldPos"] = new JArray(0f, 0f, 4f) });
+            Assert.Equal("A", (string)t.WaitFor("gn_bomb_planted")["site"]);
+
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("round_end"); }, 6f, 0.1f), "bomb did not go off");
+            JObject end = t.Received.Last(m => (string)m["type"] == "gn_bm_state" && (string)m["phase"] == "round_end");
+            Assert.True((int)end["tScore"] == 1, end.ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal(800 + 3250, (int)t.WaitFor("gn_bm_money", m => (string)m["reason"] == "round_win")["money"]);
         }
 
         [Fact]

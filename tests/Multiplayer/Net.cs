@@ -2,7 +2,10 @@
 // online services up, and a second player's client (the project's UdpGameTransport) that the test drives.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
 using TallaFen.TS.Multiplayer;
@@ -49,6 +52,62 @@ namespace TallaFen.Tests.Multiplayer
                 return condition();
             }, 4f), what);
         }
+
+        /// <summary>Runs frames as the engine does in real time (each frame as long as the wall clock's), until the condition holds.</summary>
+        public static bool RealtimeUntil(Func<bool> condition, float seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            double last = 0;
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                Thread.Sleep(10);
+                double now = clock.Elapsed.TotalSeconds;
+                EngineLoop.Step((float)(now - last));
+                last = now;
+                if (condition())
+                    return true;
+            }
+            return condition();
+        }
+    }
+
+    /// <summary>
+    /// The project's own room server as README starts it, `host -- server`, in a process of its own pointed at the
+    /// fixture's servers (the environment that the fixture set); it listens on its default port.
+    /// </summary>
+    internal sealed class RoomServerProcess : IDisposable
+    {
+        private readonly Process _process;
+
+        public RoomServerProcess()
+        {
+            var start = new ProcessStartInfo("dotnet")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "server" },
+            };
+            start.Environment.Remove("TS_GAME_UDP_PORT");
+            start.Environment["TS_LOG_LEVEL"] = "log";
+            start.Environment["TS_DATA_DIR"] = Path.Combine(Path.GetTempPath(), "ts-room-server-" + Guid.NewGuid().ToString("N"));
+            var listening = new ManualResetEventSlim();
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data != null && e.Data.StartsWith("[UnityRoomServer] Listening on"))
+                    listening.Set();
+            };
+            _process.ErrorDataReceived += (_, _) => { };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            Assert.True(listening.Wait(TimeSpan.FromSeconds(30)), "room server not listening");
+        }
+
+        public void Dispose()
+        {
+            _process.Kill(true);
+            _process.WaitForExit();
+            _process.Dispose();
+        }
     }
 
     /// <summary>Another player's client: a UdpGameTransport on the game server (UDP) or the social socket.</summary>
@@ -90,6 +149,21 @@ namespace TallaFen.Tests.Multiplayer
         public void Send(JObject message)
         {
             Transport.SendServerMessage(message);
+        }
+
+        /// <summary>Joins the room and sends its body in, as the other player's client spawns it: the scene's player model at the position, on its team.</summary>
+        public GameObject JoinWithBody(string room, MultiplayerTeams.Team team, Vector3 position)
+        {
+            Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = room, ["nickname"] = User.Nickname });
+            WaitFor("gn_joined_room");
+            int viewId = User.Id * 1000 + 1;
+            Send(new JObject { ["type"] = "gn_instantiate", ["prefab"] = TallaFen.TS.Gameplay.GameManager.instance.RedTeamPlayerModels[0].gameModel.name,
+                ["viewId"] = viewId, ["subViewIds"] = new JArray(), ["group"] = 0,
+                ["pos"] = new JArray(position.x, position.y, position.z), ["rot"] = new JArray(0f, 0f, 0f, 1f) });
+            Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = viewId, ["method"] = "SyncPlayerTeam", ["target"] = "AllBuffered", ["buffered"] = true,
+                ["senderId"] = User.Id, ["params"] = new JArray((int)team, User.Id) });
+            Net.Until(() => NetworkView.Find(viewId) != null, "no body of the other player", this);
+            return NetworkView.Find(viewId).gameObject;
         }
 
         /// <summary>The first message of that type (and match) received so far, waiting for it.</summary>

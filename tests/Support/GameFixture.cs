@@ -42,6 +42,9 @@ namespace TallaFen.Tests
             EngineLoop.BindMainThread();
             EngineLoop.Reset();
             PlayerPrefs.DeleteAll();
+            // The player's stored setting: the menu's test-server toggle off, so that the client plays on the
+            // stand-in game server (a test that plays on the project's own room server turns it on).
+            PlayerPrefs.SetInt(TallaFen.TS.Multiplayer.MultiplayerSettings.UseTestServerPreferenceKey, 0);
             foreach (string file in Directory.GetFiles(DataDir))
             {
                 File.Delete(file);

@@ -264,6 +264,13 @@ namespace TallaFen.TS.Gameplay
                 InGameUI.instance.RefreshTeamScoreHud();
         }
 
+        public override void OnRoomPropertiesChanged(ExitGames.Client.Photon.Hashtable propertiesThatChanged)
+        {
+            // The match clock counts from the start that the master writes to the room (GG.StartGameLogic).
+            if (propertiesThatChanged != null && propertiesThatChanged.ContainsKey("StartTime"))
+                StartTime = System.Convert.ToInt32(propertiesThatChanged["StartTime"]);
+        }
+
         /// <summary>Матч TDM уже идёт (иначе второй вход = реконнект, не сброс).</summary>
         public bool IsTdmMatchSessionInProgress()
         {
