@@ -65,7 +65,10 @@ namespace TallaFen.Host
 
         private static void LoadingData(IList<Component> objects)
         {
-            SetSceneField(objects.OfType<LoadingScript>().First(), "vkClientId", "51000000");
+            LoadingScript loading = objects.OfType<LoadingScript>().First();
+            SetSceneField(loading, "vkClientId", "51000000");
+            // The two loading backgrounds, blank placeholders of the art.
+            loading.loadingBackgroundSprites = new[] { MenuSprite("LoadingBackground1"), MenuSprite("LoadingBackground2") };
 
             TeacherMessageManager tips = objects.OfType<TeacherMessageManager>().First();
             GameObject tipName = MenuChild(tips.transform, "TeacherName", typeof(Text));
@@ -84,6 +87,8 @@ namespace TallaFen.Host
         private static void MainMenuData(IList<Component> objects)
         {
             Menu menu = objects.OfType<Menu>().First();
+            // The group that hides the menu's tree during a match sits on the menu's root.
+            menu.menuVisibilityGroup = menu.gameObject.AddComponent<CanvasGroup>();
 
             RankManager ranks = objects.OfType<RankManager>().First();
             ranks.mmRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite(r.Name) }).ToList();

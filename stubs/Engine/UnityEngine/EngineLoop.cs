@@ -377,7 +377,8 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
             {
-                if (!mb.Started && !mb.destroyed && mb.isActiveAndEnabled)
+                // As in the engine, a script destroyed before its first frame (a duplicate that destroys itself in Awake) gets no Start and no Update.
+                if (!mb.Started && !mb.destroyed && mb.isActiveAndEnabled && !DestroyedThisFrame(mb))
                 {
                     mb.Started = true;
                     InvokeMessage(mb, "Start", null);
@@ -507,6 +508,9 @@ namespace UnityEngine
         {
             destroyQueue.Add(new DelayedDestroy { Target = obj, Due = Time.time + Mathf.Max(0f, delay) });
         }
+
+        private static bool DestroyedThisFrame(MonoBehaviour mb) =>
+            destroyQueue.Any(d => d.Due <= Time.time && (d.Target == (Object)mb || d.Target is GameObject go && mb.transform.IsChildOf(go.transform)));
 
         private static void RunDestroyQueue()
         {
