@@ -26,6 +26,17 @@ namespace TallaFen.Tests.MenuSocial
 
         private static ClanController Clans => Object.FindFirstObjectByType<ClanController>(FindObjectsInactive.Include);
 
+        /// <summary>Clicks the member's row in the clan's admin list.</summary>
+        private static void Select(User member)
+        {
+            AdminPanelMemberItem row = null;
+            MenuClient.Until(() => (row = Object.FindObjectsByType<AdminPanelMemberItem>(FindObjectsSortMode.None)
+                .FirstOrDefault(r => r.memberData?.user_id == member.Id.ToString())) != null, "member's row not shown");
+            // A row answers clicks from its first frame on.
+            EngineLoop.RunFrames(1);
+            row.selectButton.onClick.Invoke();
+        }
+
         private static string Unique(string prefix, int length) => (prefix + System.Guid.NewGuid().ToString("N")).Substring(0, length);
 
         [Fact]
@@ -98,10 +109,10 @@ namespace TallaFen.Tests.MenuSocial
             application.acceptButton.onClick.Invoke();
             MenuClient.Until(() => clan.Members.Any(m => m.UserId == c.Id), "application not accepted");
 
-            clans.SetSelectedMember(a.Id.ToString(), a.Nickname);
+            Select(a);
             clans.promoteOfficerButton.onClick.Invoke();
             MenuClient.Until(() => clan.Members.Single(m => m.UserId == a.Id).Role == "officer", "role not changed");
-            clans.SetSelectedMember(b.Id.ToString(), b.Nickname);
+            Select(b);
             clans.kickMemberButton.onClick.Invoke();
             MenuClient.Until(() => clan.Members.All(m => m.UserId != b.Id), "member not kicked");
             clans.closedTypeButton.onClick.Invoke();
@@ -114,7 +125,7 @@ namespace TallaFen.Tests.MenuSocial
             FileBrowser.Choose(image);
             MenuClient.Until(() => clan.AvatarUrl.EndsWith(".png"), "avatar not uploaded");
 
-            clans.SetSelectedMember(a.Id.ToString(), a.Nickname);
+            Select(a);
             clans.transferAdminButton.onClick.Invoke();
             MenuClient.Until(() => clan.OwnerId == a.Id, "clan not handed over");
             Assert.Equal("officer", clan.Members.Single(m => m.UserId == me.Id).Role);

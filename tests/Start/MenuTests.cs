@@ -170,8 +170,8 @@ namespace TallaFen.Tests.Start
         public void MeowCollectionTierIsBoughtAtTheServersPrice()
         {
             Client.LaunchInMenu(fixture, user);
-            Menu.Instance.OpenMeowCollectionPanel(0);
             var meow = MeowCollectionDonationManager.FindInScene();
+            meow.openRootPanelButton.onClick.Invoke();
             Assert.True(meow.panelRoot.activeSelf);
             Assert.True(EngineLoop.RunUntil(() => meow.priceText.text == "99 ₽", 5f));
             meow.purchaseButton.onClick.Invoke();
