@@ -1,11 +1,10 @@
-// Test support of the menu-social tests: a signed-in user in the main menu (the MainMenu scene as
-// the host loads it), other players on the social socket, and reads of fields a scene file sets.
+// Test support of the menu-social tests: a signed-in user in the main menu (reached from the
+// program's start), other players on the social socket, and reads of fields a scene file sets.
 using System;
 using System.Reflection;
 using TallaFen.StandIn.Servers;
 using TallaFen.TS.Multiplayer;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 using MenuUi = TallaFen.TS.UI.Menu;
 
@@ -19,7 +18,7 @@ namespace TallaFen.Tests.MenuSocial
             return fixture.Store.AddUser(nick + "@test.example", "pw", nick);
         }
 
-        /// <summary>A new user signed in as the sign-in does, in the main menu with its sockets up.</summary>
+        /// <summary>A new user with a stored session, taken by the program's start to the main menu with its sockets up.</summary>
         public static MenuUi SignedIn(GameFixture fixture, out User user)
         {
             user = NewUser(fixture);
@@ -30,8 +29,7 @@ namespace TallaFen.Tests.MenuSocial
         {
             fixture.Reset();
             MultiplayerNetwork.PrepareForReconnect();
-            SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual");
-            SceneManager.LoadSceneNow("MainMenu");
+            Start.Client.LaunchInMenu(fixture, user);
             Assert.True(EngineLoop.RunUntil(() => MenuUi.Instance?.testServer?.IsReadyToSend == true
                 && MenuUi.Instance.gameServer?.IsReadyToSend == true, 15f), "menu sockets not ready");
             EngineLoop.RunFrames(10);
