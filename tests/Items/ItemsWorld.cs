@@ -4,18 +4,16 @@ using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
-using TallaFen.TS.Gameplay;
 using TallaFen.TS.Items;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
 namespace TallaFen.Tests.Items
 {
-    // The scenes' skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Karambit "Fade" (Legendary).
+    // The scenes' skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Knife "Fade" (Legendary).
     internal static class ItemsWorld
     {
         public static User Start(GameFixture fixture, int gold, params int[] skinTemplates)
