@@ -70,7 +70,7 @@ namespace TallaFen.Host
             // The match manager's map loading screen is stored hidden (a map load shows it; while it shows, the menu's ping is not measured).
             objects.OfType<TallaFen.TS.Gameplay.GameManager>().First().LoadingScreenPanel.SetActive(false);
             // The two loading backgrounds, blank placeholders of the art.
-            loading.loadingBackgroundSprites = new[] { BlankSprite(), BlankSprite() };
+            loading.loadingBackgroundSprites = new[] { MenuSprite(), MenuSprite() };
 
             TeacherMessageManager tips = objects.OfType<TeacherMessageManager>().First();
             GameObject tipName = MenuChild(tips.transform, "TeacherName", typeof(Text));
@@ -93,12 +93,12 @@ namespace TallaFen.Host
             menu.menuVisibilityGroup = menu.gameObject.AddComponent<CanvasGroup>();
 
             RankManager ranks = objects.OfType<RankManager>().First();
-            ranks.mmRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = BlankSprite() }).ToList();
-            ranks.duoRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = BlankSprite() }).ToList();
+            ranks.mmRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite() }).ToList();
+            ranks.duoRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite() }).ToList();
 
             // The buttons of the four gold packages, in the order of GoldPurchaseManager's options.
             GoldPurchaseManager gold = objects.OfType<GoldPurchaseManager>().First();
-            gold.packageButtons = Enumerable.Range(1, 4).Select(i => SceneButton(gold.transform, "GoldPackage" + i)).ToArray();
+            gold.packageButtons = Enumerable.Range(1, 4).Select(i => MenuButton(gold.transform, "GoldPackage" + i)).ToArray();
 
             // The friends panel's popup (the menu takes the friends panel's): its canvas holds the hidden blocker
             // that catches a click beside the popup; the row template is a button with its label and separator.
@@ -119,7 +119,7 @@ namespace TallaFen.Host
             settings.showFpsToggle.transform.SetParent(fpsRow.transform, false);
             // The audio settings: the music volume's row, under which the footstep setting goes, and the reset button.
             menu.musicVolumeSlider.transform.SetParent(MenuChild(menu.audioSettingsPanel.transform, "GameMusicVolume").transform, false);
-            SceneButton(menu.audioSettingsPanel.transform, "ResetAudioSettingsButton").onClick.AddPersistentListener(menu, nameof(Menu.ResetAudioSettings));
+            MenuButton(menu.audioSettingsPanel.transform, "ResetAudioSettingsButton").onClick.AddPersistentListener(menu, nameof(Menu.ResetAudioSettings));
 
             // The support text with the player's id (LinkClickHandler puts the id in place of the placeholder).
             LinkClickHandler link = objects.OfType<LinkClickHandler>().First();
@@ -143,12 +143,12 @@ namespace TallaFen.Host
             mouse.slider.onValueChanged.AddPersistentListener(mouse, nameof(ChangeMouseSensivety.ChangeSensivaty));
 
             // The buttons that only the scene file wires.
-            SceneButton(menu.confirmController.transform, "RejectMatchButton").onClick.AddPersistentListener(menu, nameof(Menu.RejectMatch));
+            MenuButton(menu.confirmController.transform, "RejectMatchButton").onClick.AddPersistentListener(menu, nameof(Menu.RejectMatch));
             ProfileManager profile = objects.OfType<ProfileManager>().First();
-            SceneButton(profile.profilePanel.transform, "ChangeNameButton").onClick.AddPersistentListener(profile, nameof(ProfileManager.OpenNameChangeDialog));
+            MenuButton(profile.profilePanel.transform, "ChangeNameButton").onClick.AddPersistentListener(profile, nameof(ProfileManager.OpenNameChangeDialog));
             ProfileController profileView = objects.OfType<ProfileController>().First();
-            SceneButton(profileView.transform, "ReturnToOwnProfileButton").onClick.AddPersistentListener(profileView, nameof(ProfileController.ReturnToOwnProfile));
-            SceneButton(friends.transform, "RefreshFriendsButton").onClick.AddPersistentListener(friends, nameof(FriendsController.RequestFriendsRefresh));
+            MenuButton(profileView.transform, "ReturnToOwnProfileButton").onClick.AddPersistentListener(profileView, nameof(ProfileController.ReturnToOwnProfile));
+            MenuButton(friends.transform, "RefreshFriendsButton").onClick.AddPersistentListener(friends, nameof(FriendsController.RequestFriendsRefresh));
             // A clan row's join/apply button calls its own row (each copy of the prefab calls the copy).
             foreach (GameObject clanRow in new[] { menu.clanItemPrefab, objects.OfType<ClanListManager>().First().clanItemPrefab })
             {
@@ -175,6 +175,18 @@ namespace TallaFen.Host
                 child.AddComponent(type);
             }
             return child;
+        }
+
+        /// <summary>A button that the scene file lays out under this parent (its calls are wired by the caller).</summary>
+        private static Button MenuButton(Transform parent, string name)
+        {
+            return MenuChild(parent, name, typeof(Image), typeof(Button)).GetComponent<Button>();
+        }
+
+        /// <summary>A blank placeholder of a sprite that the scene file holds.</summary>
+        private static Sprite MenuSprite()
+        {
+            return Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f));
         }
 
         /// <summary>A serialized field that the script keeps private, as the scene file sets it.</summary>
