@@ -141,9 +141,10 @@ namespace TallaFen.Tests.InGameUI
             var hud = BombModeUIController.Resolve();
 
             InMatch.FromGameServer(new JObject { ["type"] = "gn_sg_state", ["phase"] = "waiting", ["playersInRoom"] = 1 });
-            // Before the spawn the lobby line is the HUD's banner.
-            Assert.True(EngineLoop.RunUntil(() => hud.AlertViewText.text == "Ожидание игроков (нужно 2+)...", 2f), hud.AlertViewText.text);
-            Assert.True(hud.AlertView.activeInHierarchy);
+            // The mode spawns the player at once: the lobby line shows on the HUD's warmup panel, not the banner.
+            Assert.True(EngineLoop.RunUntil(() => hud.WarmupText.text == "Ожидание игроков (нужно 2+)...", 2f), hud.WarmupText.text);
+            Assert.True(hud.WarmupPanel.activeInHierarchy);
+            Assert.False(hud.AlertView.activeInHierarchy);
 
             InMatch.FromGameServer(new JObject { ["type"] = "gn_sg_state", ["phase"] = "stage3", ["msLeft"] = 125000, ["playersInRoom"] = 2, ["matchReady"] = true });
             // The stage spawns the player and the HUD's timer counts the stage down.
