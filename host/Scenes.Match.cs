@@ -2,28 +2,46 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace TallaFen.Host
 {
     public static partial class Scenes
     {
-        // The map's parts that carry scripts: the floor, each team's spawn and buy zone, plant sites A and B.
+        /// <summary>The stalker mode's own map (its obstacle course and tile stages); the code names none, so this is its placeholder name.</summary>
+        public const string StalkerCourse = "Stalker Course";
+
+        // The map's parts that carry scripts: the floor, a wall, the training range's board, each team's spawn and buy
+        // zone, plant sites A and B. The stalker course: its floor, a laser grid, the stage-2 finish, the map controller
+        // (stage spawn points), the stage-3 tile field and the stage-4 tile track.
         private static readonly (string Scene, string[][] Objects)[] MatchObjects =
         {
             ("Sand Yards", new[]
             {
                 new[] { "UnityEngine.BoxCollider" },
+                new[] { "UnityEngine.BoxCollider" },
+                new[] { "TrainingMode", "UnityEngine.Canvas" },
                 new[] { "TallaFen.TS.Gameplay.BmTeamSpawnZone" },
                 new[] { "TallaFen.TS.Gameplay.BmTeamSpawnZone" },
                 new[] { "TallaFen.TS.Gameplay.BmBuyZone" },
                 new[] { "TallaFen.TS.Gameplay.BmBuyZone" },
                 new[] { "TallaFen.TS.Gameplay.BombZone" },
                 new[] { "TallaFen.TS.Gameplay.BombZone" },
+            }),
+            (StalkerCourse, new[]
+            {
+                new[] { "UnityEngine.BoxCollider" },
+                new[] { "UnityEngine.BoxCollider", "TallaFen.TS.Gameplay.StalkerHazardTrigger" },
+                new[] { "UnityEngine.BoxCollider", "TallaFen.TS.Gameplay.StalkerFinishTrigger" },
+                new[] { "TallaFen.TS.Gameplay.StalkerMapController" },
+                new[] { "TallaFen.TS.Gameplay.StalkerTilePlatform" },
+                new[] { "TallaFen.TS.Gameplay.StalkerStage4TilePlatform" },
             }),
         };
 
@@ -37,6 +55,11 @@ namespace TallaFen.Host
         /// <summary>What the scene file sets on the scene's objects (after their fields are filled, before they wake).</summary>
         private static void MatchData(string scene, IList<Component> objects)
         {
+            if (scene == StalkerCourse)
+            {
+                Course(objects);
+                return;
+            }
             GameManager gm = objects.OfType<GameManager>().FirstOrDefault();
             if (gm == null)
             {
@@ -44,21 +67,22 @@ namespace TallaFen.Host
             }
             // The modes, each played by its behaviour on the GameTypeHolder; a mode's button is named after its code.
             Transform holder = gm.transform.Find("GameTypeHolder");
-            GameType Mode(string name, string code, Type behaviour) => new GameType
+            GameType Mode(string name, string code, Type behaviour, int map) => new GameType
             {
-                GameTypeFullName = name, GameTypeLoadName = code, buttonName = code, availableMapIndices = new[] { 0 },
+                GameTypeFullName = name, GameTypeLoadName = code, buttonName = code, availableMapIndices = new[] { map },
                 GameTypeBehaviour = (Behaviour)holder.GetComponent(behaviour),
             };
+            // The stalker mode plays on a map of its own (Menu.12: "SG / Stalker ... отдельная карта"), the others on Sand Yards.
             gm.GameTypeList = new[]
             {
-                Mode("Team Deathmatch", "TDM", typeof(TDM)), Mode("Gun Game", "DM", typeof(GG)), Mode("Bomb", "BM", typeof(BombModeGameLogic)),
-                Mode("Stalker", "SG", typeof(StalkerManager)), Mode("Безумный Санта", "new2027", typeof(New2027MadSantaGameLogic)),
+                Mode("Team Deathmatch", "TDM", typeof(TDM), 0), Mode("Gun Game", "DM", typeof(GG), 0), Mode("Bomb", "BM", typeof(BombModeGameLogic), 0),
+                Mode("Stalker", "SG", typeof(StalkerManager), 1), Mode("Безумный Санта", "new2027", typeof(New2027MadSantaGameLogic), 0),
             };
             // Per mode, in GameTypeList's order: minutes and score. The menu starts on the first entries
             // (SetTimeLimit(0)), which a room made on the create-server panel takes: a short match.
             gm.TimeLimits = new[] { 0.5f, 0.5f, 20f, 10f, 5f };
             gm.ScoreLimits = new[] { 50, 30, 8, 10, 10 };
-            gm.MapList = new[] { new MapSettings { MapName = "Sand Yards" } };
+            gm.MapList = new[] { new MapSettings { MapName = "Sand Yards" }, new MapSettings { MapName = StalkerCourse } };
             // The fallback loading panel is stored hidden (LoadingScreenPanel is the one shown).
             gm.LoadingPanel.SetActive(false);
             // Gun game: a kill moves the player on to the next weapon; a kill with the last one wins.
@@ -155,23 +179,15 @@ namespace TallaFen.Host
 
         /// <summary>
         /// "Sand Yards": a flat yard; the red (T) spawn at the south end, the blue (CT) spawn 30 m north, plant site A between
-        /// them and B to the east, deathmatch points around. The spawn points are tagged as the client finds them; the map's
-        /// own GameManager names them for the dedicated server, whose GameManager it is.
+        /// them and B to the east, deathmatch points around, a wall west of the spawns and the training range south-west.
+        /// The spawn points are tagged as the client finds them; the map's own GameManager names them for the dedicated
+        /// server, whose GameManager it is.
         /// </summary>
         private static void Map(GameManager gm, IList<Component> objects)
         {
-            BoxCollider floor = objects.OfType<BoxCollider>().First();
-            floor.name = "Floor";
-            floor.size = new Vector3(400f, 1f, 400f);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
-
-            GameObject Point(string tag, Vector3 at, float yaw)
-            {
-                var point = new GameObject(tag);
-                point.tag = tag;
-                point.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
-                return point;
-            }
+            BoxCollider[] boxes = objects.OfType<BoxCollider>().ToArray();
+            Box(boxes[0], "Floor", new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
+            Box(boxes[1], "Wall", new Vector3(-20f, 2f, 5f), new Vector3(1f, 4f, 20f));
             gm.RedTeamSpawns = new[] { Point("RedTeamSpawn", new Vector3(0f, 0f, 0f), 0f) };
             gm.BlueTeamSpawns = new[] { Point("BlueTeamSpawn", new Vector3(0f, 0f, 30f), 180f) };
             gm.DeathMatchSpawns = new[]
@@ -207,6 +223,103 @@ namespace TallaFen.Host
             sites[1].zoneType = BombZone.ZoneType.B;
             sites[1].transform.position = new Vector3(40f, 1f, 15f);
             sites[1].transform.localScale = new Vector3(8f, 4f, 8f);
+
+            // The training range: its board is a canvas in the world (1 px = 1 cm) with the shootable buttons on it, the
+            // start button above a row of the others; the targets stand up in the spawn box behind it. The mannequin's body
+            // collider is centred on its pivot, which stands 1 m up when a target spawns.
+            TrainingMode range = objects.OfType<TrainingMode>().First();
+            range.name = "TrainingRange";
+            range.transform.position = new Vector3(-15f, 2f, -20f);
+            range.transform.localScale = Vector3.one * 0.01f;
+            Button[] row = { range.StaticTargetButton, range.MovingTargetButton, range.ArmorButton, range.EasyButton, range.MediumButton, range.HardButton };
+            range.StartStopButton.transform.localPosition = new Vector3(0f, 150f, 0f);
+            for (int i = 0; i < row.Length; i++)
+            {
+                row[i].transform.localPosition = new Vector3((i - 2.5f) * 150f, 0f, 0f);
+            }
+            range.SpawnCenter = new Vector3(-15f, 0f, -30f);
+            range.MannequinPrefab.AddComponent<BoxCollider>().size = new Vector3(0.6f, 2f, 0.6f);
+        }
+
+        /// <summary>A spawn point tagged as the client finds it.</summary>
+        private static GameObject Point(string tag, Vector3 at, float yaw)
+        {
+            GameObject point = Spot(tag, at, yaw);
+            point.tag = tag;
+            return point;
+        }
+
+        private static GameObject Spot(string name, Vector3 at, float yaw)
+        {
+            var spot = new GameObject(name);
+            spot.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
+            return spot;
+        }
+
+        private static void Box(BoxCollider box, string name, Vector3 at, Vector3 size)
+        {
+            box.name = name;
+            box.size = size;
+            box.transform.position = at;
+        }
+
+        /// <summary>
+        /// The stalker course: the start line (the teams' spawn points) at the south end of a 20 m wide floor, a laser grid
+        /// over its west lane 10 m on, the stage-2 finish across it at 30 m. The stage-3 field (two tiles, its spawn point on
+        /// the first) lies east of the course; the stage-4 track (five rows of ten tiles, each row one step further north)
+        /// starts at the floor's north edge, its spawn point on the floor before the fourth tile of the first row.
+        /// </summary>
+        private static void Course(IList<Component> objects)
+        {
+            BoxCollider[] boxes = objects.OfType<BoxCollider>().ToArray();
+            Box(boxes[0], "Floor", new Vector3(0f, -0.5f, 12.5f), new Vector3(20f, 1f, 45f));
+            Point("RedTeamSpawn", new Vector3(-2f, 0f, 0f), 0f);
+            Point("BlueTeamSpawn", new Vector3(2f, 0f, 0f), 0f);
+
+            Box(boxes[1], "LaserGrid", new Vector3(-5f, 1.5f, 10f), new Vector3(8f, 3f, 0.5f));
+            boxes[1].isTrigger = true;
+            // The finish's trigger is its own collider; the wall that seals the passage behind it has the same shape.
+            StalkerFinishTrigger finish = objects.OfType<StalkerFinishTrigger>().First();
+            Box(boxes[2], "Finish", new Vector3(0f, 1.5f, 30f), new Vector3(20f, 3f, 1f));
+            SetMapField(finish, "finishTrigger", boxes[2]);
+            ((BoxCollider)MapField(finish, "blockingCollider")).size = boxes[2].size;
+
+            Renderer Tile(Transform parent, Vector3 at)
+            {
+                GameObject tile = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                tile.transform.SetParent(parent, false);
+                tile.transform.position = at;
+                tile.transform.localScale = new Vector3(2f, 0.2f, 2f);
+                Renderer r = tile.GetComponent<Renderer>();
+                r.sharedMaterial = new Material((Shader)null);
+                return r;
+            }
+            StalkerTilePlatform field = objects.OfType<StalkerTilePlatform>().First();
+            SetMapField(field, "platforms", new[] { Tile(field.transform, new Vector3(40f, -0.1f, 0f)), Tile(field.transform, new Vector3(43f, -0.1f, 0f)) });
+            StalkerStage4TilePlatform track = objects.OfType<StalkerStage4TilePlatform>().First();
+            var rows = (StalkerStage4TileRow[])MapField(track, "rows");
+            for (int r = 0; r < StalkerStage4TilePlatform.RowCount; r++)
+            {
+                for (int c = 0; c < StalkerStage4TilePlatform.TilesPerRow; c++)
+                {
+                    rows[r].renderers[c] = Tile(track.transform, new Vector3(-11.25f + c * 2.5f, -0.1f, 36.5f + r * 3f));
+                }
+            }
+
+            StalkerMapController map = objects.OfType<StalkerMapController>().First();
+            SetMapField(map, "stage3SpawnPoints", new[] { Spot("Stage3Spawn", new Vector3(40f, 0f, 0f), 0f).transform });
+            SetMapField(map, "stage4SpawnPoints", new[] { Spot("Stage4Spawn", new Vector3(-3.75f, 0f, 34f), 0f).transform });
+        }
+
+        /// <summary>A serialized field that the script keeps private, as the scene file sets it.</summary>
+        private static void SetMapField(Component owner, string field, object value)
+        {
+            owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(owner, value);
+        }
+
+        private static object MapField(Component owner, string field)
+        {
+            return owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
         }
     }
 }

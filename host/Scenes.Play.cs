@@ -29,7 +29,7 @@ namespace TallaFen.Host
             ("TallaFen.TS.UI.ServerCreationPanelBindings", "mapControllerRoom", null, new[]
             {
                 "TDM_CREATE:" + ModeButton, "DM_CREATE:" + ModeButton, "BM_CREATE:" + ModeButton, "SG_CREATE:" + ModeButton,
-                "new2027_CREATE:" + ModeButton, "SAND_YARDS_CREATE:" + ModeButton,
+                "new2027_CREATE:" + ModeButton, "SAND_YARDS_CREATE:" + ModeButton, "STALKER_COURSE_CREATE:" + ModeButton,
             }),
         };
 

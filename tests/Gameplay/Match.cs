@@ -11,6 +11,7 @@ using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using TallaFen.TS.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -66,16 +67,18 @@ namespace TallaFen.Tests.Gameplay
 
         /// <summary>
         /// From the program's start into a match of the game type: Play, the mode, Create server, the panel's mode and
-        /// map buttons, a name, the bots (when asked for), Confirm; then the room's map is shown.
+        /// the button of the mode's map, a name, the bots (when asked for), Confirm; then the room's map is shown.
         /// </summary>
         public static GameManager Join(GameFixture fixture, string gameType, int bots = 0)
         {
             Start(fixture);
             Menu menu = PickMode(gameType);
+            GameManager gm = GameManager.instance;
+            string map = gm.MapList[gm.CurrentGameType.availableMapIndices[0]].MapName;
             Click(menu.createServerButton);
             Transform tab = menu.mapControllerRoom.transform;
             Click(tab.Find(gameType + "_CREATE").GetComponent<Button>());
-            Click(tab.Find("SAND_YARDS_CREATE").GetComponent<Button>());
+            Click(tab.Find(map.ToUpper().Replace(" ", "_") + "_CREATE").GetComponent<Button>());
             menu.serverNameInputField.text = "gp_" + Guid.NewGuid().ToString("N").Substring(0, 6);
             menu.addBotsToggle.isOn = bots > 0;
             menu.botCountInputField.text = bots > 0 ? bots.ToString() : "";
@@ -87,7 +90,7 @@ namespace TallaFen.Tests.Gameplay
         public static GameManager InMap()
         {
             GameManager gm = GameManager.instance;
-            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "Sand Yards"
+            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == (string)MultiplayerNetwork.room.CustomProperties["map"]
                 && Hud.instance != null && !gm.IsMapLoadingScreenActive() && !gm.IsMapSceneLoadInProgress(), 15f), "map not shown");
             EngineLoop.RunFrames(10);
             return gm;
@@ -123,16 +126,41 @@ namespace TallaFen.Tests.Gameplay
             EngineLoop.RunFrames(1);
         }
 
+        /// <summary>
+        /// Holds the left mouse button, the desktop's fire, for the given game seconds (a player spawned without a team has
+        /// no on-screen combat controls: they show only for a player with a team).
+        /// </summary>
+        public static void HoldMouseFire(float seconds)
+        {
+            Mouse.current = new Mouse();
+            try
+            {
+                for (int i = Mathf.CeilToInt(seconds * 30f); i > 0; i--)
+                {
+                    Mouse.current.Press(Mouse.current.leftButton);
+                    EngineLoop.RunFrames(1);
+                }
+            }
+            finally
+            {
+                Mouse.current = null;
+            }
+            EngineLoop.RunFrames(1);
+        }
+
         /// <summary>The local player's object once spawned.</summary>
         public static GameObject LocalPlayer => MultiplayerNetwork.player?.TagObject as GameObject;
 
-        /// <summary>Picks a team on the spawn menu (its button's handler) and waits for the player and his controls.</summary>
-        public static PlayerStats ChooseTeam(bool red)
+        /// <summary>Clicks a team's button on the team spawn menu and waits for the player and his controls.</summary>
+        public static PlayerStats ChooseTeam(bool red) => SpawnWith(Hud.instance.TDMSpawnMenu, red ? "RedTeamButton" : "BlueTeamButton");
+
+        /// <summary>Clicks the spawn button of the deathmatch spawn menu (modes without teams) and waits for the player and his controls.</summary>
+        public static PlayerStats Spawn() => SpawnWith(Hud.instance.DMSpawnMenu, "SpawnButton");
+
+        private static PlayerStats SpawnWith(GameObject menu, string button)
         {
-            if (red)
-                Hud.instance.JoinRedTeam();
-            else
-                Hud.instance.JoinBlueTeam();
+            Assert.True(EngineLoop.RunUntil(() => menu.activeInHierarchy && GameManager.instance.CanSpawn, 5f), menu.name + " not shown");
+            menu.transform.Find(button).GetComponent<Button>().onClick.Invoke();
             // The controls stay frozen for the map's loading transition.
             EngineLoop.RunUntil(() => LocalPlayer != null && !PlayerInputManager.instance.FreezePlayerControls, 8f);
             EngineLoop.RunFrames(5);

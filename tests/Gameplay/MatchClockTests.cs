@@ -33,8 +33,8 @@ namespace TallaFen.Tests.Gameplay
             GameManager gm = Match.Join(_fixture, "TDM");
             int limit = System.Convert.ToInt32(MultiplayerNetwork.room.CustomProperties["tl"]);
             Assert.True(limit > 0 && limit <= 60, "the room's time limit is " + limit + " s");
-            Hud.instance.JoinRedTeam();
-            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.player.GetTeam() == MultiplayerTeams.Team.red, 3f), "not on the red team");
+            Match.ChooseTeam(red: true);
+            Assert.Equal(MultiplayerTeams.Team.red, MultiplayerNetwork.player.GetTeam());
             // A blue player whose client reports its death by the local player's hand, then leaves.
             var other = new Peer(_fixture, "blue");
             other.Send(new JObject

@@ -24,7 +24,7 @@ namespace TallaFen.Tests.Gameplay
         {
             // Gun game: the rifle is the order's first weapon (drops are off in team deathmatch).
             Match.Join(_fixture, "DM");
-            PlayerWeaponManager wm = Match.ChooseTeam(red: true).GetComponent<PlayerWeaponManager>();
+            PlayerWeaponManager wm = Match.Spawn().GetComponent<PlayerWeaponManager>();
             Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 2f));
 
             Match.Control("dropButton").onClick.Invoke();

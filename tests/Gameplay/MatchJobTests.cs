@@ -13,8 +13,6 @@ using Xunit.Abstractions;
 
 namespace TallaFen.Tests.Gameplay
 {
-    using Hud = TallaFen.TS.UI.InGameUI;
-
     [Collection("Game")]
     public class MatchJobTests : MatchTestBase
     {
@@ -150,8 +148,16 @@ namespace TallaFen.Tests.Gameplay
         {
             Match.Join(_fixture, "TDM");
             Match.ChooseTeam(red: true);
+            // The pause button of the on-screen controls opens the pause menu.
+            PlayerInputManager.instance.testMobileUI = true;
+            FixedButton pause = PlayerInputManager.instance.inputMobile.pause;
+            pause.OnPointerDown(new PointerEventData(null));
+            EngineLoop.RunFrames(2);
+            pause.OnPointerUp(new PointerEventData(null));
+            PauseMenuPanelBindings menu = Object.FindAnyObjectByType<PauseMenuPanelBindings>();
+            Assert.True(EngineLoop.RunUntil(() => menu.MainPanel.activeInHierarchy, 2f), "pause menu not shown");
 
-            Hud.instance.LeaveGame();
+            menu.MainPanel.transform.Find("LeaveButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 
             Assert.True(EngineLoop.RunUntil(() => !MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "MainMenu"
                 && Menu.Instance != null && Menu.Instance.playButton.gameObject.activeInHierarchy, 10f), SceneManager.GetActiveScene().name);

@@ -23,7 +23,7 @@ namespace TallaFen.Tests.Gameplay
             GameManager gm = Match.Join(_fixture, "DM");
             GG gg = gm.transform.Find("GameTypeHolder").GetComponent<GG>();
             Assert.True(gg.enabled);
-            PlayerStats me = Match.ChooseTeam(red: true);
+            PlayerStats me = Match.Spawn();
             PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
             int InHand() => wm.CurrentWeapon == null ? -1 : wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID;
             Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[0], 2f), "first weapon " + InHand());
@@ -35,7 +35,7 @@ namespace TallaFen.Tests.Gameplay
                 ["target"] = "Player", ["targetPlayerId"] = MultiplayerNetwork.player.ID, ["senderId"] = other.User.Id, ["params"] = new JArray() });
             EngineLoop.RunFrames(100);
 
-            Match.HoldFire(1f);
+            Match.HoldMouseFire(1f);
             Assert.False(victim.isAlive);
             Reported();
             Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[1], 2f), "second weapon " + InHand());

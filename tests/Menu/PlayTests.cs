@@ -124,7 +124,7 @@ namespace TallaFen.Tests.MenuSocial
                 MenuClient.Until(() => menu.matchConfirmationPanel.activeSelf && menu.acceptMatchButton.gameObject.activeInHierarchy, "confirmation not shown");
                 if (!accept)
                 {
-                    menu.RejectMatch();
+                    menu.confirmController.transform.Find("RejectMatchButton").GetComponent<Button>().onClick.Invoke();
                     other.WaitFor("opponent_rejected");
                     Assert.False(Searching(menu));
                     return;
