@@ -141,6 +141,9 @@ namespace TallaFen.Host
             move.PlayerMouseLook = eye.gameObject.AddComponent<MouseLook>();
             UnityEngine.Object.DestroyImmediate(player.GetComponent<PlayerThirdPersonController>().PlayerCamera.gameObject);
             player.GetComponent<PlayerThirdPersonController>().PlayerCamera = eye;
+            // The first-person weapons hang at the eye: in the holder under the offset that each weapon sets.
+            weapons.WeaponOffsetTransform.SetParent(eye, false);
+            weapons.WeaponHolder.SetParent(weapons.WeaponOffsetTransform, false);
             weapons.CurrentWeapon = null;
             weapons.enabled = false;
             player.GetComponent<PlayerInteractables>().enabled = false;
@@ -225,17 +228,16 @@ namespace TallaFen.Host
             sites[1].transform.localScale = new Vector3(8f, 4f, 8f);
 
             // The training range: its board is a canvas in the world (1 px = 1 cm) with the shootable buttons on it, the
-            // start button above a row of the others; the targets stand up in the spawn box behind it. The mannequin's body
-            // collider is centred on its pivot, which stands 1 m up when a target spawns.
+            // start button at eye height under a row of the others; the targets stand up in the spawn box behind it. The
+            // mannequin's body collider is centred on its pivot, which stands 1 m up when a target spawns.
             TrainingMode range = objects.OfType<TrainingMode>().First();
             range.name = "TrainingRange";
-            range.transform.position = new Vector3(-15f, 2f, -20f);
+            range.transform.position = new Vector3(-15f, 1.6f, -20f);
             range.transform.localScale = Vector3.one * 0.01f;
             Button[] row = { range.StaticTargetButton, range.MovingTargetButton, range.ArmorButton, range.EasyButton, range.MediumButton, range.HardButton };
-            range.StartStopButton.transform.localPosition = new Vector3(0f, 150f, 0f);
             for (int i = 0; i < row.Length; i++)
             {
-                row[i].transform.localPosition = new Vector3((i - 2.5f) * 150f, 0f, 0f);
+                row[i].transform.localPosition = new Vector3((i - 2.5f) * 150f, 150f, 0f);
             }
             range.SpawnCenter = new Vector3(-15f, 0f, -30f);
             range.MannequinPrefab.AddComponent<BoxCollider>().size = new Vector3(0.6f, 2f, 0.6f);

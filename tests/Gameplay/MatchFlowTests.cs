@@ -94,9 +94,6 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void ThrowPhysics_AnAimedThrowLeavesAt20MetresPerSecondTowardTheTarget()
         {
-            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
-            floor.size = new Vector3(100f, 1f, 100f);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
             Vector3 from = new Vector3(0f, 1.5f, 0f), target = new Vector3(8f, 0f, 6f);
 
             Vector3 v = GrenadeThrowPhysics.ComputeTowardPoint(from, target, null).velocity * 0.02f;
@@ -112,10 +109,9 @@ namespace TallaFen.Tests.Gameplay
             GameManager gm = Match.Join(_fixture, "TDM");
             PlayerStats me = Match.ChooseTeam(red: true);
             PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
-            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
-            wall.size = new Vector3(40f, 40f, 1f);
-            wall.transform.position = me.transform.position + Vector3.forward * 10.5f;
-            me.transform.rotation = Quaternion.identity;
+            // The map's wall west of the spawns: the player turns to face it.
+            BoxCollider wall = Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None).Single(b => b.name == "Wall");
+            me.transform.rotation = Quaternion.LookRotation(Vector3.left);
             EngineLoop.RunFrames(2);
             var fire = PlayerInputManager.instance.inputMobile.fire;
 
@@ -128,7 +124,7 @@ namespace TallaFen.Tests.Gameplay
             Assert.True(EngineLoop.RunUntil(() => wall.transform.childCount > 0, 1f));
             Transform hole = wall.transform.GetChild(0);
             Assert.Equal(gm.BulletImpactConcrete.name, hole.name);
-            Assert.Equal(wall.transform.position.z - 0.5f, hole.position.z, 1);
+            Assert.Equal(wall.bounds.max.x, hole.position.x, 1);
             fire.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
         }
 
@@ -138,17 +134,15 @@ namespace TallaFen.Tests.Gameplay
             Match.Join(_fixture, "TDM");
             PlayerStats me = Match.ChooseTeam(red: true);
             PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
-            // The range's board (a canvas in the world) as the map scene holds it; its start button hangs in front of the player.
-            TrainingMode range = SceneBuilder.Build(new[] { new[] { typeof(TrainingMode), typeof(Canvas) } })[0].GetComponent<TrainingMode>();
-            range.SpawnCenter = me.transform.position + Vector3.forward * 15f;
-            // As the prefab holds it: the mannequin's body collider, from its feet up.
-            BoxCollider body = range.MannequinPrefab.AddComponent<BoxCollider>();
-            body.center = Vector3.up;
-            body.size = new Vector3(0.6f, 2f, 0.6f);
-            Camera eye = me.GetComponent<PlayerMovementController>().PlayerCamera.GetComponent<Camera>();
-            EngineLoop.RunFrames(2);
-            range.StartStopButton.transform.position = rifle.Weaponbarrel.position + rifle.Weaponbarrel.forward * 6f;
+            TrainingMode range = Object.FindAnyObjectByType<TrainingMode>();
+            void TurnTo(Vector3 point)
+            {
+                me.transform.rotation = Quaternion.LookRotation(Vector3.Scale(point - me.transform.position, new Vector3(1f, 0f, 1f)));
+                EngineLoop.RunFrames(2);
+            }
 
+            // The player turns to the range's board and shoots its start button (at eye height).
+            TurnTo(range.StartStopButton.transform.position);
             Match.HoldFire(1f / 30f);
 
             Assert.Equal("3", range.ScoreText.text);
@@ -157,10 +151,7 @@ namespace TallaFen.Tests.Gameplay
                 .FirstOrDefault(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy)) != null, 3f));
 
             // The shots that hit the standing target count the rifle's damage on the board.
-            range.StartStopButton.transform.position += Vector3.up * 50f;
-            me.transform.rotation = Quaternion.LookRotation(Vector3.Scale(dummy.position - eye.transform.position, new Vector3(1f, 0f, 1f)));
-            EngineLoop.RunFrames(2);
-            eye.transform.rotation = Quaternion.LookRotation(dummy.position - eye.transform.position);
+            TurnTo(dummy.position);
             Match.HoldFire(0.3f);
             int damage = int.Parse(range.ScoreText.text.Split('|')[0].Replace("УРОН:", "").Trim());
             Assert.True(damage > 0 && damage % rifle.Damage == 0, range.ScoreText.text);
