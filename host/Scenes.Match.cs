@@ -280,11 +280,15 @@ namespace TallaFen.Host
 
             Box(boxes[1], "LaserGrid", new Vector3(-5f, 1.5f, 10f), new Vector3(8f, 3f, 0.5f));
             boxes[1].isTrigger = true;
-            // The finish's trigger is its own collider; the wall that seals the passage behind it has the same shape.
+            // The finish's trigger is its own collider; the wall that seals the passage behind it ("Block") has the same shape.
             StalkerFinishTrigger finish = objects.OfType<StalkerFinishTrigger>().First();
             Box(boxes[2], "Finish", new Vector3(0f, 1.5f, 30f), new Vector3(20f, 3f, 1f));
             SetMapField(finish, "finishTrigger", boxes[2]);
-            ((BoxCollider)MapField(finish, "blockingCollider")).size = boxes[2].size;
+            UnityEngine.Object.DestroyImmediate(((Component)MapField(finish, "blockingCollider")).gameObject);
+            var block = new GameObject("Block");
+            block.transform.SetParent(finish.transform, false);
+            block.AddComponent<BoxCollider>().size = boxes[2].size;
+            SetMapField(finish, "blockingCollider", block.GetComponent<BoxCollider>());
 
             Renderer Tile(Transform parent, Vector3 at)
             {

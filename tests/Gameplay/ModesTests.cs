@@ -5,8 +5,11 @@ using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using Xunit;
 using Xunit.Abstractions;
+using Scenes = TallaFen.Host.Scenes;
 
 namespace TallaFen.Tests.Gameplay
 {
@@ -106,9 +109,10 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void Stalker_ServerStageThenALaserKillsAndTheFinishIsReported()
+        public void Stalker_ServerStagesALaserKillsTheFinishIsReportedAndTheTilesKill()
         {
             GameManager gm = Match.Join(_fixture, "SG");
+            Assert.Equal(Scenes.StalkerCourse, SceneManager.GetActiveScene().name);
             StalkerManager sg = gm.transform.Find("GameTypeHolder").GetComponent<StalkerManager>();
             // The mode spawns the player by itself.
             Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null, 3f));
@@ -122,32 +126,32 @@ namespace TallaFen.Tests.Gameplay
             Assert.True(EngineLoop.RunUntil(() => sg.IsStage2Active(), 3f), sg.ServerPhase);
             Assert.InRange(sg.GetPhaseSecondsLeft(), 80f, 90f);
 
-            var laser = new GameObject("Laser").AddComponent<BoxCollider>();
-            laser.isTrigger = true;
-            laser.size = new Vector3(4f, 4f, 4f);
-            laser.transform.position = me.transform.position;
-            laser.gameObject.AddComponent<StalkerHazardTrigger>();
-            Net.Until(() => !me.isAlive, "laser did not kill", server);
+            // The player walks into the course's laser grid.
+            Collider laser = Object.FindAnyObjectByType<StalkerHazardTrigger>().GetComponent<Collider>();
+            Assert.True(Walk(me, laser.bounds.center, () => !me.isAlive), "laser did not kill at " + me.transform.position);
             float diedAt = Time.time;
             Assert.Equal("laser", (string)server.WaitFor("gn_sg_hazard_death")["hazardType"]);
-            Object.Destroy(laser.gameObject);
             // Stage 2 spawns the player again 10 s after the death.
-            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 3f), "no stage-2 respawn");
+            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 12f), "no stage-2 respawn");
             Assert.True(Time.time - diedAt >= StalkerManager.Stage2RespawnSec);
             me = Match.LocalPlayer.GetComponent<PlayerStats>();
             Assert.True(me.isAlive);
 
-            var finish = new GameObject("Finish").AddComponent<StalkerFinishTrigger>();
+            // Past the grid on the free lane to the finish, whose trigger the engine tells of the player's entering.
+            StalkerFinishTrigger finish = Object.FindAnyObjectByType<StalkerFinishTrigger>();
+            Bounds line = finish.GetComponent<Collider>().bounds;
+            Assert.True(Walk(me, new Vector3(line.max.x - 6f, 0f, line.center.z), () => line.Contains(me.transform.position + Vector3.up)),
+                "finish not reached at " + me.transform.position);
             finish.NotifyColliderEnter(me.GetComponent<CharacterController>(), null);
             Assert.Equal(2, (int)server.WaitFor("gn_sg_finish")["finishStage"]);
 
-            // Stage 3: the scene's two tiles are counted for the server; each colour round paints them and,
-            // once its check opens, kills the player standing on a tile of another colour.
-            Renderer[] tiles = { Tile(new Vector3(20f, -0.1f, 0f)), Tile(new Vector3(23f, -0.1f, 0f)) };
-            Scene(typeof(StalkerTilePlatform), "platforms", tiles);
-            me.transform.position = tiles[0].transform.position + Vector3.up;
+            // Stage 3: its prep takes the player onto the field, whose two tiles are counted for the server; each colour
+            // round paints them and, once its check opens, kills the player standing on a tile of another colour.
+            Renderer[] tiles = Object.FindAnyObjectByType<StalkerTilePlatform>().GetComponentsInChildren<Renderer>();
+            SgState(server, "stage3_prep");
             SgState(server, "stage3");
             Assert.Equal(2, (int)server.WaitFor("gn_sg_tile_count")["count"]);
+            Assert.True(tiles[0].GetComponent<Collider>().bounds.Contains(me.transform.position + Vector3.down * 0.05f), "not on the first tile: " + me.transform.position);
             JObject Round(int safe) => new JObject { ["type"] = "gn_sg_tile_round", ["colorIndex"] = safe,
                 ["tileColors"] = new JArray(2, 5), ["displaySec"] = 0.6, ["activeSec"] = 0.5, ["roundCycleSec"] = 2 };
             server.Send(Round(2));
@@ -163,47 +167,41 @@ namespace TallaFen.Tests.Gameplay
             Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 3f), "no stage-3 respawn");
             me = Match.LocalPlayer.GetComponent<PlayerStats>();
 
-            // Stage 4: a phantom tile of the track gives way under the player, turns red and is reported.
-            Renderer phantom = Tile(new Vector3(40f, 5f, 0f));
-            var row = new StalkerStage4TileRow();
-            row.renderers[3] = phantom;
-            Scene(typeof(StalkerStage4TilePlatform), "rows", new[] { row });
+            // Stage 4: its prep takes the player to the track; a phantom tile of the first row gives way under him,
+            // turns red and is reported.
+            Renderer phantom = Object.FindAnyObjectByType<StalkerStage4TilePlatform>().GetComponentsInChildren<Renderer>()[3];
+            SgState(server, "stage4_prep");
             SgState(server, "stage4");
             server.Send(new JObject { ["type"] = "gn_sg_tile_round", ["tileMode"] = "phantom", ["tilePhase"] = "stage4", ["phantomTiles"] = new JArray(3) });
             Assert.True(EngineLoop.RunUntil(() => phantom.GetComponent<Collider>().isTrigger, 2f), "phantom stays solid");
             Assert.Equal(StalkerTileRoundState.Stage4TileWhite, phantom.sharedMaterial.color);
-            me.transform.position = phantom.transform.position + Vector3.up * 1.5f;
-            Net.Until(() => !me.isAlive, "phantom did not kill", server);
+            Assert.True(Walk(me, phantom.transform.position, () => !me.isAlive), "phantom did not kill at " + me.transform.position);
             Assert.Equal(3, (int)server.WaitFor("gn_sg_phantom_step")["tileIndex"]);
             Assert.Equal("stage4", (string)server.WaitFor("gn_sg_hazard_death", m => (string)m["hazardType"] == "phantom")["phase"]);
             Assert.Equal(StalkerTileRoundState.Stage4PhantomRed, phantom.sharedMaterial.color);
+        }
+
+        /// <summary>The player turns toward the point and holds W until the condition holds.</summary>
+        private static bool Walk(PlayerStats me, Vector3 point, System.Func<bool> until)
+        {
+            me.transform.rotation = Quaternion.LookRotation(Vector3.Scale(point - me.transform.position, new Vector3(1f, 0f, 1f)));
+            Keyboard.current = new Keyboard();
+            try
+            {
+                return EngineLoop.RunUntil(() => { Keyboard.current.Press(Key.W); return until(); }, 8f);
+            }
+            finally
+            {
+                Keyboard.current = null;
+            }
         }
 
         private static void SgState(Peer server, string phase)
         {
             server.Send(new JObject { ["type"] = "gn_sg_state", ["phase"] = phase, ["msLeft"] = 90000, ["doorStage"] = 1, ["playersInRoom"] = 2, ["matchReady"] = true });
             var sg = StalkerManager.Resolve();
-            Assert.True(EngineLoop.RunUntil(() => sg.ServerPhase == phase, 3f), sg.ServerPhase);
-        }
-
-        /// <summary>A floor tile of the map: a flat box with its own material.</summary>
-        private static Renderer Tile(Vector3 at)
-        {
-            GameObject tile = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            tile.transform.position = at;
-            tile.transform.localScale = new Vector3(2f, 0.2f, 2f);
-            Renderer r = tile.GetComponent<Renderer>();
-            r.sharedMaterial = new Material((Shader)null);
-            return r;
-        }
-
-        /// <summary>An object of the map scene whose script has its serialized field filled before it wakes.</summary>
-        private static void Scene(System.Type script, string field, object value)
-        {
-            var go = new GameObject(script.Name);
-            go.SetActive(false);
-            TallaFen.Tests.Start.Client.SetField(go.AddComponent(script), field, value);
-            go.SetActive(true);
+            // A stage's change of scene waits for its fade (as the server's prep lasts a moment).
+            Assert.True(EngineLoop.RunUntil(() => sg.ServerPhase == phase && !StalkerStageTransitionFade.IsTransitionActive, 4f), sg.ServerPhase);
         }
 
         [Fact]
