@@ -141,8 +141,10 @@ namespace TallaFen.Host
             move.PlayerMouseLook = eye.gameObject.AddComponent<MouseLook>();
             UnityEngine.Object.DestroyImmediate(player.GetComponent<PlayerThirdPersonController>().PlayerCamera.gameObject);
             player.GetComponent<PlayerThirdPersonController>().PlayerCamera = eye;
-            // The first-person weapons hang at the eye: in the holder under the offset that each weapon sets.
-            weapons.WeaponOffsetTransform.SetParent(eye, false);
+            // The first-person weapons are held at the eye's height (on the body: a bot switches its camera off): the holder
+            // under the offset that each weapon sets, under the recoil holder.
+            weapons.WeaponRecoilHolder.localPosition = eye.localPosition;
+            weapons.WeaponOffsetTransform.SetParent(weapons.WeaponRecoilHolder, false);
             weapons.WeaponHolder.SetParent(weapons.WeaponOffsetTransform, false);
             weapons.CurrentWeapon = null;
             weapons.enabled = false;

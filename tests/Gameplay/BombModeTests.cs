@@ -2,10 +2,12 @@
 // and the client plays on it from the program's start with the menu's test-server toggle on. The room server keeps
 // the round (phases, carrier, plant, fuse, money) on its own clock, the wall clock, so these frames run in real time.
 using System;
+using Newtonsoft.Json.Linq;
 using TallaFen.TS.Controls;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
+using TallaFen.TS.UI;
 using TallaFen.Tests.Multiplayer;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -35,17 +37,25 @@ namespace TallaFen.Tests.Gameplay
         private static BombManager Bm => BombManager.Instance;
 
         /// <summary>Holds a key (W forward, S back) until the condition holds.</summary>
-        private static bool Walk(Key key, Func<bool> until)
+        private static bool Hold(Key key, Func<bool> until, float seconds = 6f)
         {
             Keyboard.current = new Keyboard();
             try
             {
-                return Net.RealtimeUntil(() => { Keyboard.current.Press(key); return until(); }, 6f);
+                return Net.RealtimeUntil(() => { Keyboard.current.Press(key); return until(); }, seconds);
             }
             finally
             {
                 Keyboard.current = null;
             }
+        }
+
+        /// <summary>The controls' shop button: whether the shop opened.</summary>
+        private static bool ShopOpens()
+        {
+            Match.Control("openShopButton").onClick.Invoke();
+            EngineLoop.RunFrames(10);
+            return ShopMenu.instance.IsShopOpenForInput();
         }
 
         [Fact]
@@ -67,7 +77,7 @@ namespace TallaFen.Tests.Gameplay
             Match.Buy(Match.HeGrenade);
             Assert.Equal(money - gm.GetBombModeWeaponPrice(Match.HeGrenade), gm.PlayerMoney);
 
-            Assert.True(Walk(Key.W, () => Bm.IsInPlantSite(mover)), "walked to " + mover.transform.position);
+            Assert.True(Hold(Key.W, () => Bm.IsInPlantSite(mover)), "walked to " + mover.transform.position);
             mover.GetComponent<PlayerWeaponManager>().SwitchToWeapon(WeaponClass.Bomb);
             EngineLoop.RunFrames(15);
             PlayerInputManager.instance.testMobileUI = true;
@@ -77,6 +87,78 @@ namespace TallaFen.Tests.Gameplay
             fire.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
             Assert.False(mover.hasBomb);
             Assert.InRange(Bm.GetBombSecondsLeft(), 35f, 40f);
+        }
+
+        [Fact]
+        public void Defuse_TheCounterTerroristHoldsTheDefuseKeyAtThePlantedBombAndWinsTheRound()
+        {
+            GameManager gm = Match.Join(_fixture, "BM");
+            // A terrorist's client on the room server: the round's only terrorist carries the bomb.
+            Peer carrier = Peer.Game(_fixture, Net.NewUser(_fixture), MultiplayerSettings.LoadFromResources().TestServerUdpPort);
+            carrier.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            carrier.WaitFor("gn_joined_room");
+            carrier.Send(new JObject { ["type"] = "gn_set_player_props", ["targetPlayerId"] = carrier.User.Id, ["props"] = new JObject { ["team"] = "red" } });
+            Match.ChooseTeam(red: false);
+            bool Live(Func<bool> condition, float seconds) => Net.RealtimeUntil(() => { carrier.Transport.PollUdpPing(); return condition(); }, seconds);
+            Assert.True(Live(() => Bm.ServerPhase == "active", 25f), Bm.ServerPhase);
+            // He plants on site A within his reach of his spawn.
+            var bomb = new Vector3(0f, 0f, 4f);
+            carrier.Send(new JObject { ["type"] = "gn_bomb_plant_request", ["site"] = "A", ["worldPos"] = new JArray(bomb.x, bomb.y, bomb.z) });
+            Assert.True(Live(() => gm.IsBombPlanted, 3f), "not planted");
+
+            // The counter-terrorist walks from his spawn to the bomb and holds the controls' defuse button.
+            Transform me = Match.LocalPlayer.transform;
+            me.rotation = Quaternion.LookRotation(Vector3.Scale(bomb - me.position, new Vector3(1f, 0f, 1f)));
+            Assert.True(Hold(Key.W, () => { carrier.Transport.PollUdpPing(); return Vector3.Distance(me.position, bomb) < 2f; }, 10f), "walked to " + me.position);
+            PlayerInputManager.instance.testMobileUI = true;
+            FixedButton defuse = ControlsSceneUIBridge.Instance.transform.Find("defuseButton").GetComponent<FixedButton>();
+            Assert.True(Live(() => defuse.gameObject.activeInHierarchy, 2f), "no defuse button at " + me.position);
+            defuse.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
+            Assert.True(Live(() => Bm.IsDefuseLock, 2f), "no defuse at " + me.position);
+            float started = Time.unscaledTime;
+            Assert.True(Live(() => Bm.ServerPhase == "round_end", 8f), Bm.ServerPhase);
+            defuse.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
+
+            Assert.InRange(Time.unscaledTime - started, 4.9f, 6f);
+            Assert.False(gm.IsBombPlanted);
+            Assert.True(Live(() => gm.TeamScoreCounterTerrorists == 1, 2f), "counter-terrorists " + gm.TeamScoreCounterTerrorists);
+            Assert.Equal(0, gm.TeamScoreTerrorists);
+        }
+
+        [Fact]
+        public void BuyWindow_TheShopSellsOnlyInTheBuyZoneAndUntilTheRoundsWindowRunsOut()
+        {
+            Match.Join(_fixture, "BM");
+            Match.ChooseTeam(red: true);
+            Assert.True(Net.RealtimeUntil(() => Bm.ServerPhase == "freeze", 12f), Bm.ServerPhase);
+            float freezeAt = Time.unscaledTime;
+            Assert.True(Net.RealtimeUntil(() => Bm.ServerPhase == "active", 15f), Bm.ServerPhase);
+            // The shop that the freeze opened is closed with its button.
+            ShopMenu shop = ShopMenu.instance;
+            shop.ShopCloseButton.onClick.Invoke();
+            EngineLoop.RunFrames(2);
+            Transform me = Match.LocalPlayer.transform;
+            Vector3 spawn = me.position;
+            Assert.True(BmMapZoneRegistry.IsLocalPlayerInBuyZone(), "spawned at " + spawn);
+            Assert.True(ShopOpens(), "in the buy zone within the window");
+
+            // Out of the zone the open shop closes and does not open again.
+            Assert.True(Hold(Key.W, () => !BmMapZoneRegistry.IsLocalPlayerInBuyZone()), "still in the zone at " + me.position);
+            Hold(Key.W, () => false, 0.5f);
+            Assert.True(EngineLoop.RunUntil(() => !shop.IsShopOpenForInput(), 1f), "the shop stays open out of the zone");
+            Assert.False(ShopOpens());
+            // Back at his spawn in the zone it opens again.
+            Assert.True(Hold(Key.S, () => me.position.z <= spawn.z), "not back at " + me.position);
+            Net.RealtimeUntil(() => false, 0.5f);
+            Assert.True(BmMapZoneRegistry.IsLocalPlayerInBuyZone(), "back at " + me.position);
+            Assert.True(ShopOpens(), "back in the zone");
+
+            // The round's window (at least 35 s from the start of the freeze) runs out: the shop closes for good.
+            Assert.True(EngineLoop.RunUntil(() => !shop.IsShopOpenForInput(), 50f, 0.1f), "the shop stays open");
+            Assert.True(Time.unscaledTime - freezeAt >= 35f, "closed " + (Time.unscaledTime - freezeAt) + " s after the freeze began");
+            Assert.Equal("active", Bm.ServerPhase);
+            Assert.True(BmMapZoneRegistry.IsLocalPlayerInBuyZone());
+            Assert.False(ShopOpens());
         }
     }
 }

@@ -189,7 +189,7 @@ namespace TallaFen.Tests.Gameplay
                     break;
             }
             Card().GetComponent<Button>().onClick.Invoke();
-            shop.CloseShop();
+            shop.ShopCloseButton.onClick.Invoke();
             EngineLoop.RunFrames(15);
             PlayerWeaponManager wm = LocalPlayer.GetComponent<PlayerWeaponManager>();
             Assert.Equal(weaponId, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID);
