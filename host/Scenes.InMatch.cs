@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TallaFen.TS.UI;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -31,10 +30,10 @@ namespace TallaFen.Host
             }
             // The spawn menus: a team's button joins that team (InGameUI.JoinRedTeam / JoinBlueTeam), the
             // auto button the smaller team; the deathmatch menu spawns without a team.
-            InMatchButton(ui.TDMSpawnMenu.transform, "RedTeamButton", ui.JoinRedTeam);
-            InMatchButton(ui.TDMSpawnMenu.transform, "BlueTeamButton", ui.JoinBlueTeam);
-            InMatchButton(ui.TDMSpawnMenu.transform, "AutoAssignButton", ui.AutoAssign);
-            InMatchButton(ui.DMSpawnMenu.transform, "SpawnButton", ui.SpawnButton);
+            InMatchButton(ui.TDMSpawnMenu.transform, "RedTeamButton", ui, nameof(InGameUI.JoinRedTeam));
+            InMatchButton(ui.TDMSpawnMenu.transform, "BlueTeamButton", ui, nameof(InGameUI.JoinBlueTeam));
+            InMatchButton(ui.TDMSpawnMenu.transform, "AutoAssignButton", ui, nameof(InGameUI.AutoAssign));
+            InMatchButton(ui.DMSpawnMenu.transform, "SpawnButton", ui, nameof(InGameUI.SpawnButton));
             // A spawn list's player card: the clan tag's text, then the nickname's (CreateTeamCards reads them in this order).
             foreach (Transform list in new[] { ui.ContainerRedTeamSpawn, ui.ContainerBlueTeamSpawn })
             {
@@ -52,11 +51,11 @@ namespace TallaFen.Host
             }
             // The pause menu: its change-team button and, on its main panel, the button that leaves the match.
             PauseMenuPanelBindings pause = objects.OfType<PauseMenuPanelBindings>().First();
-            pause.ChangeTeamButton.onClick.AddListener(ui.ChangeTeam);
-            InMatchButton(pause.MainPanel.transform, "LeaveButton", ui.LeaveGame);
+            pause.ChangeTeamButton.onClick.AddPersistentListener(ui, nameof(InGameUI.ChangeTeam));
+            InMatchButton(pause.MainPanel.transform, "LeaveButton", ui, nameof(InGameUI.LeaveGame));
             // The radar's button that opens or closes the full map.
             RadarViewUI radar = objects.OfType<RadarViewUI>().First();
-            InMatchButton(radar.transform, "FullMapButton", radar.RadarManager.ToggleFullMapMode);
+            InMatchButton(radar.transform, "FullMapButton", radar.RadarManager, nameof(RadarManager.ToggleFullMapMode));
             // The HUD's weapon icon sits at the screen's origin and the grenade icon beside it, each
             // swiped on its own to switch weapon or grenade slots.
             objects.OfType<GrenadeSwipePanelUI>().First().transform.localPosition = new Vector3(300f, 0f, 0f);
@@ -69,11 +68,11 @@ namespace TallaFen.Host
         }
 
         /// <summary>A button under the given object, wired to a script's public method as the scene file wires it.</summary>
-        private static void InMatchButton(Transform parent, string name, UnityAction action)
+        private static void InMatchButton(Transform parent, string name, Object target, string method)
         {
             Transform button = InMatchChild(parent, name);
             button.gameObject.AddComponent<Image>();
-            button.gameObject.AddComponent<Button>().onClick.AddListener(action);
+            button.gameObject.AddComponent<Button>().onClick.AddPersistentListener(target, method);
         }
 
         private static Transform InMatchChild(Transform parent, string name)

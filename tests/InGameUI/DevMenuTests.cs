@@ -13,14 +13,13 @@ namespace TallaFen.Tests.InGameUI
     /// check_dev from the store (fixture.Store.SetAdminLevel); nothing here sets it on the client.
     /// </summary>
     [Collection("Game")]
-    public class DevMenuTests
+    public class DevMenuTests : Gameplay.MatchTestBase
     {
         private readonly GameFixture fixture;
 
-        public DevMenuTests(GameFixture fixture)
+        public DevMenuTests(GameFixture fixture, Xunit.Abstractions.ITestOutputHelper output) : base(fixture, output)
         {
             this.fixture = fixture;
-            fixture.Reset();
             DevModMenu.ForceDisableAllCheats();
         }
 
@@ -119,17 +118,16 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
-        public void SavedNickColourIsPublishedAndTheMenuShowsTheOwnBackdrop()
+        public void SavedNickColourIsPublishedAndTheMenuPlaysTheOwnBackdropVideo()
         {
             PlayerPrefs.SetString("DevModMenuConfig", "{\"nickColor\":\"FF0000\"}");
-            var png = new Texture2D(3, 3);
             Directory.CreateDirectory(DevModExternalAssets.DevModFolderPath);
-            File.WriteAllBytes(Path.Combine(DevModExternalAssets.DevModFolderPath, "modmenu_overlay.png"), png.EncodeToPNG());
+            File.WriteAllBytes(Path.Combine(DevModExternalAssets.DevModFolderPath, "modmenu_bg.mp4"), new byte[16]);
             InMatch.Join(fixture, 3);
 
             Assert.True(EngineLoop.RunUntil(() => DevModAppearance.TryGetNickColor(MultiplayerNetwork.player, out Color c) && c == Color.red, 3f));
             PressF6();
-            Assert.Contains(Object.FindObjectsByType<RawImage>(FindObjectsSortMode.None), r => r.texture != null && r.texture.width == 3);
+            Assert.Contains(Object.FindObjectsByType<UnityEngine.Video.VideoPlayer>(FindObjectsSortMode.None), v => v.url.EndsWith("/modmenu_bg.mp4"));
         }
     }
 }

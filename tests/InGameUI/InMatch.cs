@@ -5,52 +5,74 @@ using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
+using UnityEngine;
 using TallaFen.TS.UI;
 using TallaFen.TS.Controls;
-using UnityEngine;
 using UnityEngine.SceneManagement;
-using TallaFen.TS.Items;
 using Xunit;
 
 namespace TallaFen.Tests.InGameUI
 {
     /// <summary>
-    /// Brings the client into a match as the program does: a signed-in session, the status manager's
-    /// game-server connection (register_player, check_dev), the map scene with GameManager, a room on
-    /// the stand-in game server, and the in-match UI scene that the map load adds.
+    /// Brings the client into a match as the program does: a user (with the admin level that the stand-in game
+    /// server answers to check_dev from the store) whose stored session takes the program's start to the main
+    /// menu; Play, the mode's button, Create server with the panel's own mode and map buttons, a name, Confirm;
+    /// then the map that the room loads, with its in-match UI.
     /// </summary>
     internal static class InMatch
     {
-        public static User SignIn(GameFixture fixture, int adminLevel = 0)
+        public static User Join(GameFixture fixture, int adminLevel = 0, string gameType = "TDM")
         {
-            MultiplayerNetwork.PrepareForReconnect();
-            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-            User user = fixture.Store.AddUser(tag + "@test.example", "pw", "P" + tag);
+            User user = Start.Client.NewUser(fixture);
             fixture.Store.SetAdminLevel(user.Id, adminLevel);
-            SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "email", user.Nickname);
-            PlayerStatusManager psm = PlayerStatusManager.EnsureExists();
-            EngineLoop.RunFrames(1);
-            psm.EnsureSessionServicesReady();
-            Assert.True(EngineLoop.RunUntil(() => psm.IsGameServerDevKnown(), 5f), "no dev_status from the game server");
+            Start.Client.LaunchInMenu(fixture, user);
+            Menu menu = Menu.Instance;
+            Assert.True(EngineLoop.RunUntil(() => menu.gameServer?.IsReadyToSend == true && PlayerStatusManager.Instance.IsGameServerDevKnown(), 10f),
+                "no game server");
+            Click(menu.playButton);
+            Assert.True(EngineLoop.RunUntil(() => menu.gameModesCanvas.activeSelf && !menu.IsUiAnimating, 3f), "game modes not shown");
+            Click(Button(menu.gameModesCanvas, gameType));
+            Click(menu.createServerButton);
+            Click(Button(menu.mapControllerRoom, gameType + "_CREATE"));
+            Click(Button(menu.mapControllerRoom, "SAND_YARDS_CREATE"));
+            menu.serverNameInputField.text = "ui_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Click(menu.createServerConfirmButton);
+            GameManager gm = GameManager.instance;
+            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "Sand Yards"
+                && TallaFen.TS.UI.InGameUI.instance != null && !gm.IsMapLoadingScreenActive() && !gm.IsMapSceneLoadInProgress(), 15f), "map not shown");
+            EngineLoop.RunFrames(10);
             return user;
         }
 
-        /// <summary>
-        /// Joins a room of the given game type on the map scene "Sand Yards": GameManager (DDOL) gets the
-        /// map and game type lists its scene file holds, and OnJoinedRoom loads the map, the in-match UI
-        /// (which loads the controls) and the markers.
-        /// </summary>
-        public static User Join(GameFixture fixture, int adminLevel = 0, string gameType = "TDM")
+        /// <summary>A click on the menu as the player makes it: after the panel's slide (clicks during a slide are ignored).</summary>
+        private static void Click(UnityEngine.UI.Button button)
         {
-            User user = SignIn(fixture, adminLevel);
-            SceneManager.LoadSceneNow("Sand Yards");
-            EngineLoop.RunFrames(2);
-            GameManager gm = GameManager.instance;
-            var props = new ExitGames.Client.Photon.Hashtable { { "map", "Sand Yards" }, { "mapIndex", 0 }, { "gm", gameType } };
-            MultiplayerNetwork.JoinOrCreateRoom("room_" + user.Id, new RoomOptions { MaxPlayers = 10, CustomRoomProperties = props }, null);
-            Assert.True(EngineLoop.RunUntil(() => TallaFen.TS.UI.InGameUI.instance != null && !gm.IsMapSceneLoadInProgress(), 10f), "no InGameUI");
-            EngineLoop.RunFrames(5);
-            return user;
+            EngineLoop.RunUntil(() => !Menu.Instance.IsUiAnimating, 3f);
+            button.onClick.Invoke();
+        }
+
+        /// <summary>Buys a weapon in the in-match shop (the controls' shop button, the weapon's category, its card), which puts it in hand.</summary>
+        public static TallaFen.TS.Player.PlayerWeaponManager Buy(int weaponId)
+        {
+            ShopMenu shop = ShopMenu.instance;
+            Button(ControlsSceneUIBridge.Instance.gameObject, "openShopButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => shop.IsShopOpenForInput() && shop.WeaponCategoriesContent.childCount > 0, 3f), "shop not open");
+            string name = GameManager.instance.AllGameWeapons[weaponId].WeaponName;
+            Transform Card() => Enumerable.Range(0, shop.WeaponItemsContent.childCount).Select(i => shop.WeaponItemsContent.GetChild(i))
+                .FirstOrDefault(c => c.gameObject.activeSelf && c.GetComponent<UnityEngine.UI.Text>().text == name);
+            foreach (UnityEngine.UI.Button category in shop.WeaponCategoriesContent.GetComponentsInChildren<UnityEngine.UI.Button>())
+            {
+                category.onClick.Invoke();
+                EngineLoop.RunFrames(5);
+                if (Card() != null)
+                    break;
+            }
+            Card().GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            shop.ShopCloseButton.onClick.Invoke();
+            EngineLoop.RunFrames(15);
+            var weapons = ((GameObject)MultiplayerNetwork.player.TagObject).GetComponent<TallaFen.TS.Player.PlayerWeaponManager>();
+            Assert.Equal(weaponId, weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>().WeaponID);
+            return weapons;
         }
 
         /// <summary>Presses and lets go of Escape, which opens (or closes) the pause menu.</summary>
@@ -67,45 +89,15 @@ namespace TallaFen.Tests.InGameUI
         public static UnityEngine.UI.Button Button(GameObject under, string name) =>
             under.transform.Find(name).GetComponent<UnityEngine.UI.Button>();
 
-        /// <summary>
-        /// The local player as GameManager spawns it: the team's model (a prefab with the player's
-        /// scripts), a spawn point and a rifle (weapon 0) from the weapon table, as the map and
-        /// GameManager's scene data hold them; then the red team is picked on the spawn menu.
-        /// </summary>
+        /// <summary>The local player as GameManager spawns it, once the red team is picked on the spawn menu.</summary>
         public static TallaFen.TS.Player.PlayerStats Spawn()
         {
-            GameManager gm = PlayerModels();
+            GameManager gm = GameManager.instance;
             Assert.True(EngineLoop.RunUntil(() => gm.CanSpawn, 5f), "spawning not open");
             Button(TallaFen.TS.UI.InGameUI.instance.TDMSpawnMenu, "RedTeamButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => gm.IsAlive, 5f), "not spawned");
-            var stats = ((GameObject)MultiplayerNetwork.player.TagObject).GetComponent<TallaFen.TS.Player.PlayerStats>();
-            stats.PlayerWeaponManager.GiveWeapon(0);
-            stats.PlayerWeaponManager.EquipWeaponByID(0);
             EngineLoop.RunFrames(10);
-            return stats;
-        }
-
-        /// <summary>What GameManager spawns the local player from: the teams' model, spawn points and the rifle.</summary>
-        public static GameManager PlayerModels()
-        {
-            GameManager gm = GameManager.instance;
-            GameObject model = SceneBuilder.Prefab("PlayerRed", typeof(TallaFen.TS.Multiplayer.NetworkView), typeof(CharacterController),
-                typeof(TallaFen.TS.Player.PlayerStats), typeof(TallaFen.TS.Player.PlayerMovementController), typeof(TallaFen.TS.Player.PlayerWeaponManager),
-                typeof(TallaFen.TS.Player.PlayerThirdPersonController), typeof(TallaFen.TS.Player.PlayerInteractables));
-            model.GetComponent<TallaFen.TS.Player.PlayerMovementController>().PlayerCamera.gameObject.AddComponent<Camera>();
-            // The model keeps its weapon manager and interactables off; SpawnPlayer turns the local player's on.
-            model.GetComponent<TallaFen.TS.Player.PlayerWeaponManager>().enabled = false;
-            model.GetComponent<TallaFen.TS.Player.PlayerInteractables>().enabled = false;
-            Resources.Register("PlayerRed", model);
-            gm.RedTeamPlayerModels = gm.BlueTeamPlayerModels = new[] { new PlayerModelPair { gameModel = model } };
-            gm.RedTeamModelChances = gm.BlueTeamModelChances = new[] { 1f };
-            gm.RedTeamSpawns = gm.BlueTeamSpawns = new[] { new GameObject("RedSpawn") };
-            var rifle = ScriptableObject.CreateInstance<WeaponDefinition>();
-            rifle.weapon = new Weapon { WeaponName = "AK-47", WeaponType = WeaponClass.Rifle,
-                FirstPersonPrefab = SceneBuilder.Prefab("AK-47", typeof(TallaFen.TS.Player.PlayerWeapon)) };
-            gm.weaponAssets = new[] { rifle };
-            gm.RebuildRuntimeWeaponTable();
-            return gm;
+            return ((GameObject)MultiplayerNetwork.player.TagObject).GetComponent<TallaFen.TS.Player.PlayerStats>();
         }
 
         /// <summary>
@@ -155,7 +147,7 @@ namespace TallaFen.Tests.InGameUI
         public TallaFen.TS.Player.PlayerStats SpawnBody(Vector3 position)
         {
             int viewId = User.Id * 1000 + 1;
-            Send(new JObject { ["type"] = "gn_instantiate", ["prefab"] = "PlayerRed", ["viewId"] = viewId, ["subViewIds"] = new JArray(), ["group"] = 0,
+            Send(new JObject { ["type"] = "gn_instantiate", ["prefab"] = GameManager.instance.RedTeamPlayerModels[0].gameModel.name, ["viewId"] = viewId, ["subViewIds"] = new JArray(), ["group"] = 0,
                 ["pos"] = new JArray(position.x, position.y, position.z), ["rot"] = new JArray(0f, 0f, 0f, 1f) });
             Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = viewId, ["method"] = "SyncPlayerTeam", ["target"] = "AllBuffered", ["buffered"] = true,
                 ["senderId"] = User.Id, ["params"] = new JArray(_team == "red" ? 1 : 2, User.Id) });

@@ -11,14 +11,13 @@ namespace TallaFen.Tests.InGameUI
 {
     /// <summary>The end of a match: the host's end button, MVP and victory, the results with rewards, XP and the map vote.</summary>
     [Collection("Game")]
-    public class MatchEndTests
+    public class MatchEndTests : Gameplay.MatchTestBase
     {
         private readonly GameFixture fixture;
 
-        public MatchEndTests(GameFixture fixture)
+        public MatchEndTests(GameFixture fixture, Xunit.Abstractions.ITestOutputHelper output) : base(fixture, output)
         {
             this.fixture = fixture;
-            fixture.Reset();
         }
 
         [Fact]

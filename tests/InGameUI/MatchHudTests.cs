@@ -14,14 +14,13 @@ namespace TallaFen.Tests.InGameUI
 {
     /// <summary>The in-match HUD jobs, in a room of the stand-in game server on the map scene.</summary>
     [Collection("Game")]
-    public class MatchHudTests
+    public class MatchHudTests : Gameplay.MatchTestBase
     {
         private readonly GameFixture fixture;
 
-        public MatchHudTests(GameFixture fixture)
+        public MatchHudTests(GameFixture fixture, Xunit.Abstractions.ITestOutputHelper output) : base(fixture, output)
         {
             this.fixture = fixture;
-            fixture.Reset();
         }
 
         [Fact]
@@ -48,12 +47,16 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
-        public void WeaponHudShowsTheRifleInHandAndItsAmmo()
+        public void WeaponHudShowsTheRifleInHandAndItsAmmoAndTheWheelsSwitchWeapons()
         {
             InMatch.Join(fixture);
-            var weapons = InMatch.Spawn().PlayerWeaponManager;
+            InMatch.Spawn();
+            InMatch.Buy(Host.Scenes.HeGrenade);
+            InMatch.Buy(Host.Scenes.FlashGrenade);
+            var weapons = InMatch.Buy(Host.Scenes.Rifle);
             var rifle = weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>();
-            Assert.Equal("30", Ui.instance.AmmoCountText.text);
+            EngineLoop.RunFrames(5);
+            Assert.Equal($"{rifle.ClipSize}", Ui.instance.AmmoCountText.text);
 
             rifle.Ammoleft = 3;
             EngineLoop.RunFrames(20);
@@ -61,21 +64,10 @@ namespace TallaFen.Tests.InGameUI
             Assert.Equal("3", Ui.instance.AmmoCountText.text);
             Assert.Equal(3, Ui.instance.AmmoContainer.GetComponentsInChildren<Image>().Length);
 
-            // The wheels: held on the weapon icon (at the screen's origin) the wheel opens with the
-            // rifle's ammo in the primary slot; a swipe down picks the pistol. On the grenade icon, left picks the flash.
-            GameManager gm = GameManager.instance;
-            gm.weaponAssets = gm.weaponAssets.Concat(new[] { ("Glock", WeaponClass.Pistol), ("Flashbang", WeaponClass.Grenade) }.Select((w, i) =>
-            {
-                var def = ScriptableObject.CreateInstance<WeaponDefinition>();
-                def.weaponId = i + 1;
-                def.weapon = new Weapon { WeaponName = w.Item1, WeaponType = w.Item2, FirstPersonPrefab = SceneBuilder.Prefab(w.Item1, typeof(TallaFen.TS.Player.PlayerWeapon)) };
-                return def;
-            })).ToArray();
-            gm.RebuildRuntimeWeaponTable();
-            weapons.GiveWeapon(1);
-            weapons.GiveWeapon(2);
-            EngineLoop.RunFrames(2);
-            Ui.instance.CurrentGrenadeIcon.rectTransform.position = new Vector3(300f, 0f, 0f);
+            // The wheels: held on the weapon icon (at the screen's origin) the wheel opens with the rifle's
+            // ammo in the primary slot; a swipe right picks the knife. On the grenade icon beside it, left picks the flash.
+            string InHand() => weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>().WeaponName;
+            Vector3 grenadeIcon = Ui.instance.CurrentGrenadeIcon.rectTransform.position;
             Mouse mouse = Mouse.current = new Mouse();
             try
             {
@@ -92,11 +84,11 @@ namespace TallaFen.Tests.InGameUI
                     Assert.False(Ui.instance.ChangeWeaponRoll.activeSelf);
                     return shown;
                 }
-                string rifleShown = Swipe(Vector2.zero, new Vector2(0f, -120f)); // the press also fires a shot
+                string rifleShown = Swipe(Vector2.zero, new Vector2(120f, 0f)); // the press also fires a shot
                 Assert.Equal($"{rifle.Ammoleft}", rifleShown);
-                Assert.Equal("Glock", weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>().WeaponName);
-                Assert.Equal("1", Swipe(new Vector2(300f, 0f), new Vector2(180f, 0f)));
-                Assert.Equal("Flashbang", weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>().WeaponName);
+                Assert.Equal("Knife", InHand());
+                Assert.Equal("1", Swipe(grenadeIcon, grenadeIcon + new Vector3(-120f, 0f, 0f)));
+                Assert.Equal("Flash Grenade", InHand());
             }
             finally
             {
@@ -259,6 +251,7 @@ namespace TallaFen.Tests.InGameUI
         {
             InMatch.Join(fixture);
             InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
             var pause = InMatch.Find<PauseMenuPanelBindings>();
             InMatch.PressPause();
 
@@ -267,6 +260,8 @@ namespace TallaFen.Tests.InGameUI
             Assert.False(Ui.instance.Paused);
             Assert.True(Ui.instance.TDMSpawnMenu.activeSelf);
             Assert.Null(MultiplayerNetwork.player.TagObject);
+            // The spawn menu's lists show each team's players on their cards.
+            Assert.Contains(other.User.Nickname, InMatch.Texts(Ui.instance.ContainerBlueTeamSpawn));
             InMatch.Button(Ui.instance.TDMSpawnMenu, "BlueTeamButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => GameManager.instance.IsAlive, 5f), "not spawned");
             Assert.Equal(MultiplayerTeams.Team.blue, MultiplayerNetwork.player.GetTeam());
@@ -276,7 +271,6 @@ namespace TallaFen.Tests.InGameUI
         public void TheAutoButtonJoinsTheSmallerTeam()
         {
             InMatch.Join(fixture);
-            InMatch.PlayerModels();
             new Peer(fixture, "red");
             Assert.True(EngineLoop.RunUntil(() => GameManager.instance.CanSpawn, 5f), "spawning not open");
 
@@ -284,6 +278,18 @@ namespace TallaFen.Tests.InGameUI
 
             Assert.True(EngineLoop.RunUntil(() => GameManager.instance.IsAlive, 5f), "not spawned");
             Assert.Equal(MultiplayerTeams.Team.blue, MultiplayerNetwork.player.GetTeam());
+        }
+
+        [Fact]
+        public void TheDeathmatchSpawnMenusButtonSpawnsWithoutATeam()
+        {
+            InMatch.Join(fixture, 0, "DM");
+            Assert.True(EngineLoop.RunUntil(() => Ui.instance.DMSpawnMenu.activeSelf, 5f), "no deathmatch spawn menu");
+
+            InMatch.Button(Ui.instance.DMSpawnMenu, "SpawnButton").onClick.Invoke();
+
+            Assert.True(EngineLoop.RunUntil(() => GameManager.instance.IsAlive, 5f), "not spawned");
+            Assert.Equal(MultiplayerTeams.Team.none, GameManager.instance.CurrentTeam);
         }
 
         [Fact]

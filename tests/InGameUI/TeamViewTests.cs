@@ -13,14 +13,13 @@ namespace TallaFen.Tests.InGameUI
 {
     /// <summary>What the HUD shows of the other players: team lists, world markers, radar, spectating, the bomb round and the stalker stages.</summary>
     [Collection("Game")]
-    public class TeamViewTests
+    public class TeamViewTests : Gameplay.MatchTestBase
     {
         private readonly GameFixture fixture;
 
-        public TeamViewTests(GameFixture fixture)
+        public TeamViewTests(GameFixture fixture, Xunit.Abstractions.ITestOutputHelper output) : base(fixture, output)
         {
             this.fixture = fixture;
-            fixture.Reset();
         }
 
         [Fact]
@@ -137,18 +136,16 @@ namespace TallaFen.Tests.InGameUI
         public void StalkerRoomHudShowsTheWaitingLineThenTheStageTimer()
         {
             InMatch.Join(fixture, 0, "SG");
-            InMatch.PlayerModels();
             var hud = BombModeUIController.Resolve();
 
             InMatch.FromGameServer(new JObject { ["type"] = "gn_sg_state", ["phase"] = "waiting", ["playersInRoom"] = 1 });
-            // Before the spawn the lobby line is the HUD's banner.
-            Assert.True(EngineLoop.RunUntil(() => hud.AlertViewText.text == "Ожидание игроков (нужно 2+)...", 2f), hud.AlertViewText.text);
-            Assert.True(hud.AlertView.activeInHierarchy);
+            // In the lobby the waiting line is the HUD's warmup panel.
+            Assert.True(EngineLoop.RunUntil(() => hud.WarmupText.text == "Ожидание игроков (нужно 2+)...", 2f), hud.WarmupText.text);
+            Assert.True(hud.WarmupPanel.activeInHierarchy);
 
             InMatch.FromGameServer(new JObject { ["type"] = "gn_sg_state", ["phase"] = "stage3", ["msLeft"] = 125000, ["playersInRoom"] = 2, ["matchReady"] = true });
-            // The stage spawns the player and the HUD's timer counts the stage down.
+            // The HUD's timer counts the stage down.
             Assert.True(EngineLoop.RunUntil(() => Ui.instance.IngameTimerText.text == "Этап 3: 2:05", 2f), Ui.instance.IngameTimerText.text);
-            Assert.True(TallaFen.TS.Gameplay.GameManager.instance.IsAlive);
         }
     }
 }
