@@ -15,7 +15,7 @@ namespace TallaFen.StandIn.Servers
             "  --donation N  donation WebSocket    (TS_SERVERS_DONATION_PORT, else 8890)\n" +
             "  --udp N       game server UDP port  (TS_SERVERS_GAME_UDP_PORT, else 8882)\n" +
             "  --devauth N   dev-auth port         (TS_SERVERS_DEV_AUTH_PORT, else the port of TS_DEV_AUTH_URL, else 8895)\n" +
-            "  --user email:password:nickname[:adminLevel]   add an account (repeatable)\n" +
+            "  --user email:password:nickname[:adminLevel[:gold]]   add an account (repeatable)\n" +
             "  --seconds N   stop after N seconds (default: until Ctrl+C)";
 
         public static int Main(string[] args)
@@ -41,11 +41,12 @@ namespace TallaFen.StandIn.Servers
                     string[] parts = args[i + 1].Split(':');
                     if (parts.Length < 3)
                     {
-                        Console.Error.WriteLine("--user needs email:password:nickname[:adminLevel]");
+                        Console.Error.WriteLine("--user needs email:password:nickname[:adminLevel[:gold]]");
                         return 2;
                     }
                     User user = host.Store.AddUser(parts[0], parts[1], parts[2], parts.Length > 3 && int.TryParse(parts[3], out int level) ? level : 0);
-                    Console.WriteLine("user " + user.Id + " " + user.Email + " (" + user.Nickname + ", admin level " + user.AdminLevel + ")");
+                    user.Gold = parts.Length > 4 && int.TryParse(parts[4], out int gold) ? gold : 0;
+                    Console.WriteLine("user " + user.Id + " " + user.Email + " (" + user.Nickname + ", admin level " + user.AdminLevel + ", gold " + user.Gold + ")");
                 }
                 Console.WriteLine("web backend   " + host.HttpUrl + "   (TS_BACKEND_URL)");
                 Console.WriteLine("social ws     " + host.SocialUrl);

@@ -9,8 +9,11 @@ namespace TallaFen.StandIn.Servers
 {
     public sealed partial class Store
     {
-        /// <summary>Cases the backend sells and opens, by case template id.</summary>
-        public readonly Dictionary<int, CaseDefinition> CaseDefinitions = new Dictionary<int, CaseDefinition>();
+        /// <summary>Cases the backend sells and opens, by case template id: case 0 (the client's case table), 100 gold, drops skin 0 or 1.</summary>
+        public readonly Dictionary<int, CaseDefinition> CaseDefinitions = new Dictionary<int, CaseDefinition>
+        {
+            [0] = new CaseDefinition { TemplateId = 0, PriceGold = 100, SkinTemplateIds = new[] { 0, 1 } },
+        };
 
         /// <summary>Display names of skin templates for the market (optional).</summary>
         public readonly Dictionary<int, string> SkinNames = new Dictionary<int, string>();
@@ -44,18 +47,6 @@ namespace TallaFen.StandIn.Servers
             'meow_collection_tier_3': { 'priceRubles': 299 } } }");
 
         // ----------------------------------------------------------------- members for tests
-
-        public CaseDefinition AddCaseDefinition(int templateId, int priceGold, int priceRubles, params int[] skinTemplateIds)
-        {
-            var definition = new CaseDefinition
-            {
-                TemplateId = templateId, PriceGold = priceGold, PriceRubles = priceRubles,
-                SkinTemplateIds = skinTemplateIds ?? new int[0],
-            };
-            lock (Sync)
-                CaseDefinitions[templateId] = definition;
-            return definition;
-        }
 
         /// <summary>Puts a skin in a user's inventory and returns its instance id.</summary>
         public int GiveSkin(int userId, int templateId)

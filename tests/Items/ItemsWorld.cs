@@ -37,8 +37,6 @@ namespace TallaFen.Tests.Items
         /// <summary>Signs the user in and starts the game up to the main menu with its inventory and social socket.</summary>
         public static void StartAs(GameFixture fixture, User user)
         {
-            // The backend's case 0, as the menu scene's case table holds it: 100 gold, drops skin 0 or 1.
-            fixture.Store.AddCaseDefinition(0, 100, 0, 0, 1);
             SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual");
             LoadingScript.ResetForNewLoadingScene();
             Host.Program.Start(false);
