@@ -65,7 +65,12 @@ namespace TallaFen.Host
 
         private static void LoadingData(IList<Component> objects)
         {
-            SetSceneField(objects.OfType<LoadingScript>().First(), "vkClientId", "51000000");
+            LoadingScript loading = objects.OfType<LoadingScript>().First();
+            SetSceneField(loading, "vkClientId", "51000000");
+            // The match manager's map loading screen is stored hidden (a map load shows it; while it shows, the menu's ping is not measured).
+            objects.OfType<TallaFen.TS.Gameplay.GameManager>().First().LoadingScreenPanel.SetActive(false);
+            // The two loading backgrounds, blank placeholders of the art.
+            loading.loadingBackgroundSprites = new[] { MenuSprite(), MenuSprite() };
 
             TeacherMessageManager tips = objects.OfType<TeacherMessageManager>().First();
             GameObject tipName = MenuChild(tips.transform, "TeacherName", typeof(Text));
@@ -84,12 +89,14 @@ namespace TallaFen.Host
         private static void MainMenuData(IList<Component> objects)
         {
             Menu menu = objects.OfType<Menu>().First();
+            // The group that hides the menu's tree during a match sits on the menu's root.
+            menu.menuVisibilityGroup = menu.gameObject.AddComponent<CanvasGroup>();
 
             RankManager ranks = objects.OfType<RankManager>().First();
-            ranks.mmRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite(r.Name) }).ToList();
-            ranks.duoRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite(r.Name) }).ToList();
+            ranks.mmRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite() }).ToList();
+            ranks.duoRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite() }).ToList();
 
-            // The four gold packages of the gold dialog, in the order of GoldPurchaseManager's options.
+            // The buttons of the four gold packages, in the order of GoldPurchaseManager's options.
             GoldPurchaseManager gold = objects.OfType<GoldPurchaseManager>().First();
             gold.packageButtons = Enumerable.Range(1, 4).Select(i => MenuButton(gold.transform, "GoldPackage" + i)).ToArray();
 
@@ -111,8 +118,7 @@ namespace TallaFen.Host
             MenuChild(fpsRow.transform, "Label", typeof(Text));
             settings.showFpsToggle.transform.SetParent(fpsRow.transform, false);
             // The audio settings: the music volume's row, under which the footstep setting goes, and the reset button.
-            MenuChild(menu.audioSettingsPanel.transform, "GameMusicVolume");
-            menu.musicVolumeSlider.transform.SetParent(menu.audioSettingsPanel.transform.Find("GameMusicVolume"), false);
+            menu.musicVolumeSlider.transform.SetParent(MenuChild(menu.audioSettingsPanel.transform, "GameMusicVolume").transform, false);
             MenuButton(menu.audioSettingsPanel.transform, "ResetAudioSettingsButton").onClick.AddPersistentListener(menu, nameof(Menu.ResetAudioSettings));
 
             // The support text with the player's id (LinkClickHandler puts the id in place of the placeholder).
@@ -177,11 +183,10 @@ namespace TallaFen.Host
             return MenuChild(parent, name, typeof(Image), typeof(Button)).GetComponent<Button>();
         }
 
-        private static Sprite MenuSprite(string name)
+        /// <summary>A blank placeholder of a sprite that the scene file holds.</summary>
+        private static Sprite MenuSprite()
         {
-            Sprite sprite = Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f));
-            sprite.name = name;
-            return sprite;
+            return Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f));
         }
 
         /// <summary>A serialized field that the script keeps private, as the scene file sets it.</summary>
