@@ -6,73 +6,25 @@ using TallaFen.StandIn.Servers;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using UnityEngine;
-using TallaFen.TS.UI;
-using TallaFen.TS.Controls;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace TallaFen.Tests.InGameUI
 {
     /// <summary>
-    /// Brings the client into a match as the program does: a user (with the admin level that the stand-in game
-    /// server answers to check_dev from the store) whose stored session takes the program's start to the main
-    /// menu; Play, the mode's button, Create server with the panel's own mode and map buttons, a name, Confirm;
-    /// then the map that the room loads, with its in-match UI.
+    /// Brings the client into a match as the program does (Gameplay's Match.Join: the program's start, the menu's
+    /// mode, Create server with the panel's own buttons, the map that the room loads with its in-match UI); then
+    /// the player's admin level is the one that the stand-in game server answers to check_dev from the store.
     /// </summary>
     internal static class InMatch
     {
         public static User Join(GameFixture fixture, int adminLevel = 0, string gameType = "TDM")
         {
-            User user = Start.Client.NewUser(fixture);
+            Gameplay.Match.Join(fixture, gameType);
+            User user = fixture.Store.GetUser(SessionManager.UserId);
             fixture.Store.SetAdminLevel(user.Id, adminLevel);
-            Start.Client.LaunchInMenu(fixture, user);
-            Menu menu = Menu.Instance;
-            Assert.True(EngineLoop.RunUntil(() => menu.gameServer?.IsReadyToSend == true && PlayerStatusManager.Instance.IsGameServerDevKnown(), 10f),
-                "no game server");
-            Click(menu.playButton);
-            Assert.True(EngineLoop.RunUntil(() => menu.gameModesCanvas.activeSelf && !menu.IsUiAnimating, 3f), "game modes not shown");
-            Click(Button(menu.gameModesCanvas, gameType));
-            Click(menu.createServerButton);
-            Click(Button(menu.mapControllerRoom, gameType + "_CREATE"));
-            Click(Button(menu.mapControllerRoom, "SAND_YARDS_CREATE"));
-            menu.serverNameInputField.text = "ui_" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            Click(menu.createServerConfirmButton);
-            GameManager gm = GameManager.instance;
-            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "Sand Yards"
-                && TallaFen.TS.UI.InGameUI.instance != null && !gm.IsMapLoadingScreenActive() && !gm.IsMapSceneLoadInProgress(), 15f), "map not shown");
-            EngineLoop.RunFrames(10);
+            Assert.True(EngineLoop.RunUntil(() => PlayerStatusManager.Instance.IsGameServerDevKnown() && DevModAccess.AdminLevel == adminLevel, 5f),
+                "no dev_status from the game server");
             return user;
-        }
-
-        /// <summary>A click on the menu as the player makes it: after the panel's slide (clicks during a slide are ignored).</summary>
-        private static void Click(UnityEngine.UI.Button button)
-        {
-            EngineLoop.RunUntil(() => !Menu.Instance.IsUiAnimating, 3f);
-            button.onClick.Invoke();
-        }
-
-        /// <summary>Buys a weapon in the in-match shop (the controls' shop button, the weapon's category, its card), which puts it in hand.</summary>
-        public static TallaFen.TS.Player.PlayerWeaponManager Buy(int weaponId)
-        {
-            ShopMenu shop = ShopMenu.instance;
-            Button(ControlsSceneUIBridge.Instance.gameObject, "openShopButton").onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => shop.IsShopOpenForInput() && shop.WeaponCategoriesContent.childCount > 0, 3f), "shop not open");
-            string name = GameManager.instance.AllGameWeapons[weaponId].WeaponName;
-            Transform Card() => Enumerable.Range(0, shop.WeaponItemsContent.childCount).Select(i => shop.WeaponItemsContent.GetChild(i))
-                .FirstOrDefault(c => c.gameObject.activeSelf && c.GetComponent<UnityEngine.UI.Text>().text == name);
-            foreach (UnityEngine.UI.Button category in shop.WeaponCategoriesContent.GetComponentsInChildren<UnityEngine.UI.Button>())
-            {
-                category.onClick.Invoke();
-                EngineLoop.RunFrames(5);
-                if (Card() != null)
-                    break;
-            }
-            Card().GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-            shop.ShopCloseButton.onClick.Invoke();
-            EngineLoop.RunFrames(15);
-            var weapons = ((GameObject)MultiplayerNetwork.player.TagObject).GetComponent<TallaFen.TS.Player.PlayerWeaponManager>();
-            Assert.Equal(weaponId, weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>().WeaponID);
-            return weapons;
         }
 
         /// <summary>Presses and lets go of Escape, which opens (or closes) the pause menu.</summary>

@@ -51,9 +51,9 @@ namespace TallaFen.Tests.InGameUI
         {
             InMatch.Join(fixture);
             InMatch.Spawn();
-            InMatch.Buy(Host.Scenes.HeGrenade);
-            InMatch.Buy(Host.Scenes.FlashGrenade);
-            var weapons = InMatch.Buy(Host.Scenes.Rifle);
+            Gameplay.Match.Buy(Gameplay.Match.HeGrenade);
+            Gameplay.Match.Buy(Gameplay.Match.FlashGrenade);
+            var weapons = Gameplay.Match.Buy(Gameplay.Match.Rifle);
             var rifle = weapons.CurrentWeapon.GetComponent<TallaFen.TS.Player.PlayerWeapon>();
             EngineLoop.RunFrames(5);
             Assert.Equal($"{rifle.ClipSize}", Ui.instance.AmmoCountText.text);
