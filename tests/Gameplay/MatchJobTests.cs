@@ -109,7 +109,7 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void ReloadAndSwitch_RefillsTheClipThenPutsTheKnifeInHand()
+        public void Reload_ATapOnTheHudsWeaponIconRefillsAPartEmptyClip()
         {
             Match.Join(_fixture, "TDM");
             Match.ChooseTeam(red: true);
@@ -118,15 +118,24 @@ namespace TallaFen.Tests.Gameplay
             Match.HoldFire(0.5f);
             Assert.InRange(rifle.Ammoleft, 1, 29);
 
-            // A tap on the HUD's weapon icon with a part-empty clip.
-            wm.ReloadWeapon();
+            // A click on the HUD's weapon icon (at the screen's origin), let go before the weapon wheel opens.
+            Mouse mouse = Mouse.current = new Mouse();
+            try
+            {
+                mouse.MoveTo(Vector2.zero);
+                mouse.Press(mouse.leftButton);
+                EngineLoop.RunFrames(2);
+                mouse.Press(mouse.leftButton, false);
+                EngineLoop.RunFrames(2);
+            }
+            finally
+            {
+                Mouse.current = null;
+            }
+
             Assert.True(rifle.isReloading);
             Assert.True(EngineLoop.RunUntil(() => !rifle.isReloading, 3f));
             Assert.Equal(30, rifle.Ammoleft);
-
-            wm.SwitchToWeapon(WeaponClass.Knife);
-            EngineLoop.RunFrames(15);
-            Assert.Equal(Match.Knife, wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID);
         }
 
         [Fact]

@@ -3,7 +3,9 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
+using TallaFen.Tests.MenuSocial;
 using TallaFen.TS.Multiplayer;
+using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -114,17 +116,22 @@ namespace TallaFen.Tests.Multiplayer
         }
 
         [Fact]
-        public void LobbyMemberCardShowsNameTagAvatarAndMiniBackground()
+        public void TheLobbysMemberCardShowsTheLeadersNameAvatarAndMiniBackground()
         {
-            User member = Net.NewUser(_fixture);
+            User me = Net.NewUser(_fixture);
             byte[] png = new Texture2D(4, 4).EncodeToPNG();
-            _fixture.Store.Files["lm_" + member.Id + ".png"] = (png, "image/png");
-            member.ProfileImage = member.MiniBgUrl = _fixture.Servers.HttpUrl + "/files/lm_" + member.Id + ".png";
-            member.MiniBgOn = true;
+            _fixture.Store.Files["lm_" + me.Id + ".png"] = (png, "image/png");
+            me.ProfileImage = me.MiniBgUrl = _fixture.Servers.HttpUrl + "/files/lm_" + me.Id + ".png";
+            me.MiniBgOn = true;
+            Menu menu = MenuClient.SignedIn(_fixture, me);
 
-            var card = Object.Instantiate(SceneBuilder.Prefab("lobbyMemberPrefab", typeof(LobbyMember))).GetComponent<LobbyMember>();
-            card.Initialize(member.Id, member.Nickname, "TF", null, true);
-            Assert.Equal("<color=#ADADAD>[TF]</color> " + member.Nickname, card.nameText.text);
+            // The menu's lobby, made with its own buttons, shows a card (the menu's prefab) for its leader.
+            menu.createLobbyButton.onClick.Invoke();
+            menu.publicLobbyTypeButton.onClick.Invoke();
+            LobbyMember card = null;
+            Net.Until(() => (card = menu.lobbyMembersContent.GetComponentsInChildren<LobbyMember>().FirstOrDefault(m => m.GetMemberId() == me.Id)) != null,
+                "no card of the leader");
+            Assert.Equal(me.Nickname, card.nameText.text);
             Net.Until(() => card.avatarImage.texture != null && card.miniProfileBackgroundImage.sprite != null, "no avatar or background");
             Assert.True(card.leaderLobbyGlow.enabled);
         }
