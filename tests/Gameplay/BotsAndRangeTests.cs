@@ -19,6 +19,29 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
+        public void ClientBots_TheMastersBotReachesOthersWithItsTeamAndAnotherClientsBotArrivesWithItsOwn()
+        {
+            // The room's master spawns its bot from the scenes' player model; another client's bot body arrives as a bot of its team.
+            Match.Join(_fixture, "TDM", bots: 1);
+            ClientBotController mine = Match.Bot().GetComponent<ClientBotController>();
+            Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
+            other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            other.WaitFor("gn_joined_room");
+            other.WaitFor("gn_instantiate", m => (bool?)m["isClientBot"] == true && (int)m["ownerId"] == mine.BotPlayerId
+                && (string)m["botTeam"] == mine.BotTeam.ToString());
+
+            other.Send(new JObject
+            {
+                ["type"] = "gn_instantiate", ["prefab"] = GameManager.instance.RedTeamPlayerModels[0].gameModel.name, ["viewId"] = 9003, ["ownerId"] = -103,
+                ["isClientBot"] = true, ["botNickname"] = "Bot Two", ["botUserId"] = "__cli_bot_2", ["botTeam"] = "red",
+                ["pos"] = new JArray(0, 0, 0), ["rot"] = new JArray(0, 0, 0, 1),
+            });
+            Net.Until(() => NetworkView.Find(9003) != null, "remote bot not spawned", other);
+            Assert.Equal(MultiplayerTeams.Team.red, NetworkView.Find(9003).GetComponent<ClientBotController>().BotTeam);
+            Assert.Equal(MultiplayerTeams.Team.red, NetworkView.Find(9003).GetComponent<PlayerStats>().PlayerTeam);
+        }
+
+        [Fact]
         public void BombBotDecisions_FightNearEnemiesCarryThePlantToTheSiteAndDefuseThePlantedBomb()
         {
             // A bomb room on the game server with client bots (the dedicated room server runs its own bots).

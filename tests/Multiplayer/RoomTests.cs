@@ -165,28 +165,5 @@ namespace TallaFen.Tests.Multiplayer
             Assert.Equal(1, them.GetDeaths());
             Assert.Equal(3, MultiplayerTeams.Team.red.GetTeamScore());
         }
-
-        [Fact]
-        public void ClientBotsAreSentWithTheirTeamAndRegisteredFromOthers()
-        {
-            Resources.Register("MpBot", SceneBuilder.Prefab("MpBot", typeof(NetworkView)));
-            JoinOrCreate();
-            Peer other = JoinPeer();
-
-            GameObject bot = MultiplayerNetwork.InstantiateClientBot("MpBot", Vector3.zero, Quaternion.identity, -102, "Bot One", "__cli_bot_1", MultiplayerTeams.Team.blue);
-            Assert.Equal(-102, bot.GetComponent<ClientBotController>().BotPlayerId);
-            Assert.Equal(MultiplayerTeams.Team.blue, MultiplayerPlayer.Find(-102).GetTeam());
-            other.WaitFor("gn_instantiate", m => (bool?)m["isClientBot"] == true && (int)m["ownerId"] == -102 && (string)m["botTeam"] == "blue");
-
-            other.Send(new JObject
-            {
-                ["type"] = "gn_instantiate", ["prefab"] = "MpBot", ["viewId"] = 9003, ["ownerId"] = -103, ["isClientBot"] = true,
-                ["botNickname"] = "Bot Two", ["botUserId"] = "__cli_bot_2", ["botTeam"] = "red",
-                ["pos"] = new JArray(0, 0, 0), ["rot"] = new JArray(0, 0, 0, 1),
-            });
-            Net.Until(() => NetworkView.Find(9003) != null, "remote bot not spawned", other);
-            Assert.Equal(MultiplayerTeams.Team.red, NetworkView.Find(9003).GetComponent<ClientBotController>().BotTeam);
-            Assert.Equal(MultiplayerTeams.Team.red, MultiplayerPlayer.Find(-103).GetTeam());
-        }
     }
 }
