@@ -1,4 +1,4 @@
-// A part of the host's scene table: what a match needs: GameManager's data in "Loading" and the map scenes, the map's layout.
+// A part of the host's scene table: what a match needs: GameManager's data in "Loading" and the map scenes, the maps' layouts ("Sand Yards" and the stalker course).
 using System;
 using System.Collections.Generic;
 using System.Linq;
