@@ -63,7 +63,7 @@ namespace TallaFen.Host
             {
                 var close = new GameObject("CloseCaseInspectButton", typeof(RectTransform), typeof(Button));
                 close.transform.SetParent(shop.transform, false);
-                close.GetComponent<Button>().onClick.AddListener(shop.CloseCaseInspect);
+                close.GetComponent<Button>().onClick.AddPersistentListener(shop, nameof(GoldPurchaseManager.CloseCaseInspect));
             }
         }
 

@@ -83,11 +83,9 @@ namespace TallaFen.Tests.InGameUI
             Assert.False(radar.IsFullMapMode);
             TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = false;
 
-            // A middle click pings the wall ahead for the team; the teammate's ping shows on this radar too.
-            Transform eye = stats.GetComponent<TallaFen.TS.Player.PlayerMovementController>().PlayerCamera;
-            var wall = new GameObject("Wall");
-            wall.AddComponent<BoxCollider>().size = new Vector3(20f, 20f, 1f);
-            wall.transform.position = eye.position + eye.forward * 5f;
+            // A middle click pings the map's wall west of the spawns for the team; the teammate's ping shows on this radar too.
+            stats.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            EngineLoop.RunFrames(2);
             Mouse.current = new Mouse();
             Mouse.current.Press(Mouse.current.middleButton);
             EngineLoop.RunFrames(1);

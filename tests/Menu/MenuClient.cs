@@ -59,26 +59,6 @@ namespace TallaFen.Tests.MenuSocial
             return (T)(f != null ? f.GetValue(f.IsStatic ? null : owner) : p.GetValue(owner));
         }
 
-        public static void Set(object owner, string name, object value)
-        {
-            Member(owner.GetType(), name, out FieldInfo f, out PropertyInfo _);
-            f.SetValue(f.IsStatic ? null : owner, value);
-        }
-
-        /// <summary>Calls a handler the scene wires to a button (private in the script).</summary>
-        public static object Call(object owner, string method, params object[] args)
-        {
-            for (Type t = owner.GetType(); t != null; t = t.BaseType)
-            {
-                foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (m.Name == method && m.GetParameters().Length == args.Length)
-                        return m.Invoke(m.IsStatic ? null : owner, args);
-                }
-            }
-            throw new MissingMethodException(owner.GetType().Name, method);
-        }
-
         private static void Member(Type type, string name, out FieldInfo field, out PropertyInfo property)
         {
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;

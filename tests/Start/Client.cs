@@ -102,11 +102,6 @@ namespace TallaFen.Tests.Start
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
         }
 
-        public static void SetField(object owner, string name, object value)
-        {
-            owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(owner, value);
-        }
-
         private static Transform[] Children(Transform parent) =>
             Enumerable.Range(0, parent.childCount).Select(parent.GetChild).ToArray();
     }
