@@ -387,7 +387,8 @@ namespace TallaFen.StandIn.Servers
         internal JObject BattlePassStateJson(User u)
         {
             var quests = new JArray();
-            foreach (JObject quest in QuestDefinitions())
+            // A gold-pass quest is in the state only for a holder of the gold pass, as only they are shown it.
+            foreach (JObject quest in QuestDefinitions().Where(q => q["goldPassOnly"]?.Value<bool>() != true || u.HasGoldPass))
             {
                 string id = quest["id"]?.ToString() ?? "";
                 int goal = quest["goal"]?.Value<int>() ?? 0;
