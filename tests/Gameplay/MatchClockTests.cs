@@ -54,6 +54,7 @@ namespace TallaFen.Tests.Gameplay
             // One kill and the winning team: 10 + 50 XP.
             EndGameResultsPanel panel = Hud.instance.endGameResultsPanel;
             Assert.True(EngineLoop.RunUntil(() => panel.earnedXpDescriptionText.text.StartsWith("+60"), 10f), panel.earnedXpDescriptionText.text);
+            Assert.True(EngineLoop.RunUntil(() => _fixture.Store.GetUser(SessionManager.ResolveUserId()).Xp == 60, 5f), "XP not saved");
 
             // The vote: the row of the room's map, its button once voting opens.
             NextLevelView row = null;

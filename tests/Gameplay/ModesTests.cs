@@ -233,12 +233,6 @@ namespace TallaFen.Tests.Gameplay
 
             me.DevModForceKill(0, 0, "Knife", 0);
             Assert.NotNull(server.WaitFor("gn_new2027_santa_death"));
-
-            // The server's clock runs out: the master ends the match on time.
-            GameManager gm = GameManager.instance;
-            server.Send(new JObject { ["type"] = "gn_timer_tick", ["timeLeft"] = 0 });
-            Assert.True(EngineLoop.RunUntil(() => gm.EndGameReason == "Time limit Reached!", 3f), gm.EndGameReason);
-            Assert.False(gm.MatchActive || gm.CanSpawn);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
@@ -9,7 +8,7 @@ using Ui = TallaFen.TS.UI.InGameUI;
 
 namespace TallaFen.Tests.InGameUI
 {
-    /// <summary>The end of a match: the host's end button, MVP and victory, the results with rewards, XP and the map vote.</summary>
+    /// <summary>The end of a match: the host's end button, MVP and victory, the results with rewards (the XP and the map vote: Gameplay's MatchClockTests).</summary>
     [Collection("Game")]
     public class MatchEndTests : Gameplay.MatchTestBase
     {
@@ -49,30 +48,19 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
-        public void ResultsShowTheRewardsSaveTheEarnedXpAndSendTheMapVote()
+        public void ResultsShowTheServersRewards()
         {
             var user = InMatch.Join(fixture);
             InMatch.Spawn();
-            var other = new Peer(fixture, "blue");
-            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
             InMatch.FromGameServer(new JObject
             {
                 ["type"] = "gn_game_over", ["reason"] = "win_t",
-                ["xpAwards"] = new JArray(new JObject { ["userId"] = user.Id, ["nickname"] = user.Nickname, ["earnedXp"] = 150 }),
                 ["rewards"] = new JArray(new JObject { ["userId"] = user.Id, ["nickname"] = user.Nickname, ["rewardType"] = "gold", ["nameText"] = "Gold", ["amount"] = 25 }),
             });
             EndGameResultsPanel panel = Ui.instance.endGameResultsPanel;
             Assert.True(EngineLoop.RunUntil(() => Ui.instance.IsEndGamePanelVisible(), 5f, 0.1f), "no results");
-            Assert.True(EngineLoop.RunUntil(() => fixture.Store.GetUser(user.Id).Xp == 150, 5f, 0.1f), "XP not saved");
-            Assert.Single(panel.rewardCardsContainer.GetComponentsInChildren<RewardItemView>());
-            InMatch.FromGameServer(new JObject { ["type"] = "gn_map_vote_start", ["mapIndices"] = new JArray(0), ["mapNames"] = new JArray("Sand Yards"),
-                ["secondsLeft"] = 20, ["voteStartsAt"] = now - 1000 });
-            InMatch.FromGameServer(new JObject { ["type"] = "gn_map_vote_update", ["votingOpen"] = true });
-
-            panel.CastMapVoteByIndex(0);
-
-            Assert.Equal(0, (int)other.WaitFor("gn_map_vote")["mapIndex"]);
+            Assert.True(EngineLoop.RunUntil(() => panel.rewardCardsContainer.GetComponentsInChildren<RewardItemView>().Length == 1, 5f, 0.1f), "no reward card");
         }
     }
 }
