@@ -10,10 +10,6 @@ namespace TallaFen.Host
 {
     public static partial class Scenes
     {
-        private static readonly (string Scene, string[][] Objects)[] InMatchObjects = { };
-
-        private static readonly (string Owner, string Field, string[] Scripts)[] InMatchPrefabs = { };
-
         private static readonly (string Owner, string Field, string Place, string[] Parts)[] InMatchLayout =
         {
             // "Выключенная панель с компонентом SpectatorPlayerPanel": the field names the spectator panel's own object.
@@ -30,32 +26,32 @@ namespace TallaFen.Host
             }
             // The spawn menus: a team's button joins that team (InGameUI.JoinRedTeam / JoinBlueTeam), the
             // auto button the smaller team; the deathmatch menu spawns without a team.
-            InMatchButton(ui.TDMSpawnMenu.transform, "RedTeamButton", ui, nameof(InGameUI.JoinRedTeam));
-            InMatchButton(ui.TDMSpawnMenu.transform, "BlueTeamButton", ui, nameof(InGameUI.JoinBlueTeam));
-            InMatchButton(ui.TDMSpawnMenu.transform, "AutoAssignButton", ui, nameof(InGameUI.AutoAssign));
-            InMatchButton(ui.DMSpawnMenu.transform, "SpawnButton", ui, nameof(InGameUI.SpawnButton));
+            SceneButton(ui.TDMSpawnMenu.transform, "RedTeamButton").onClick.AddPersistentListener(ui, nameof(InGameUI.JoinRedTeam));
+            SceneButton(ui.TDMSpawnMenu.transform, "BlueTeamButton").onClick.AddPersistentListener(ui, nameof(InGameUI.JoinBlueTeam));
+            SceneButton(ui.TDMSpawnMenu.transform, "AutoAssignButton").onClick.AddPersistentListener(ui, nameof(InGameUI.AutoAssign));
+            SceneButton(ui.DMSpawnMenu.transform, "SpawnButton").onClick.AddPersistentListener(ui, nameof(InGameUI.SpawnButton));
             // A spawn list's player card: the clan tag's text, then the nickname's (CreateTeamCards reads them in this order).
             foreach (Transform list in new[] { ui.ContainerRedTeamSpawn, ui.ContainerBlueTeamSpawn })
             {
                 foreach (string text in new[] { "ClanTagText", "NicknameText" })
                 {
-                    InMatchChild(list.GetChild(0), text).gameObject.AddComponent<Text>();
+                    SceneChild(list.GetChild(0), text, typeof(Text));
                 }
             }
             // The scoreboard's team columns: child 0 is the hidden card that each player's row copies.
             foreach (Transform column in new[] { ui.TDMScoreBoard_CT_Container, ui.TDMScoreBoard_T_Container })
             {
-                Transform card = InMatchChild(column, "PlayerCard");
+                Transform card = SceneChild(column, "PlayerCard").transform;
                 SceneBuilder.Fill(card.gameObject.AddComponent<EndGamePlayerCard>(), card.GetComponents<Component>(), 1);
                 card.gameObject.SetActive(false);
             }
             // The pause menu: its change-team button and, on its main panel, the button that leaves the match.
             PauseMenuPanelBindings pause = objects.OfType<PauseMenuPanelBindings>().First();
             pause.ChangeTeamButton.onClick.AddPersistentListener(ui, nameof(InGameUI.ChangeTeam));
-            InMatchButton(pause.MainPanel.transform, "LeaveButton", ui, nameof(InGameUI.LeaveGame));
+            SceneButton(pause.MainPanel.transform, "LeaveButton").onClick.AddPersistentListener(ui, nameof(InGameUI.LeaveGame));
             // The radar's button that opens or closes the full map.
             RadarViewUI radar = objects.OfType<RadarViewUI>().First();
-            InMatchButton(radar.transform, "FullMapButton", radar.RadarManager, nameof(RadarManager.ToggleFullMapMode));
+            SceneButton(radar.transform, "FullMapButton").onClick.AddPersistentListener(radar.RadarManager, nameof(RadarManager.ToggleFullMapMode));
             // The HUD's weapon icon sits at the screen's origin and the grenade icon beside it, each
             // swiped on its own to switch weapon or grenade slots.
             objects.OfType<GrenadeSwipePanelUI>().First().transform.localPosition = new Vector3(300f, 0f, 0f);
@@ -65,21 +61,6 @@ namespace TallaFen.Host
             SceneBuilder.StoreOff(objects.OfType<KillerPanelUI>().First().gameObject);
             SceneBuilder.StoreOff(objects.OfType<MvpPanelUI>().First().gameObject);
             SceneBuilder.StoreOff(ui.SpectatorPlayerPanelObject);
-        }
-
-        /// <summary>A button under the given object, wired to a script's public method as the scene file wires it.</summary>
-        private static void InMatchButton(Transform parent, string name, Object target, string method)
-        {
-            Transform button = InMatchChild(parent, name);
-            button.gameObject.AddComponent<Image>();
-            button.gameObject.AddComponent<Button>().onClick.AddPersistentListener(target, method);
-        }
-
-        private static Transform InMatchChild(Transform parent, string name)
-        {
-            var child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent, false);
-            return child.transform;
         }
     }
 }

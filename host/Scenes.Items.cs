@@ -12,12 +12,6 @@ namespace TallaFen.Host
 {
     public static partial class Scenes
     {
-        private static readonly (string Scene, string[][] Objects)[] ItemsObjects = { };
-
-        private static readonly (string Owner, string Field, string[] Scripts)[] ItemsPrefabs = { };
-
-        private static readonly (string Owner, string Field, string Place, string[] Parts)[] ItemsLayout = { };
-
         // The skin templates of the backend's inventory (the store's template ids): id, the weapon of GameManager's table, name, rarity.
         private static readonly (int Id, int Weapon, string Name, Rarity Rarity)[] SkinTable =
         {
@@ -55,15 +49,13 @@ namespace TallaFen.Host
             {
                 RectTransform row = controller.inventoryItemPopupMenuPrefab.GetComponent<InventoryItemPopupMenu>().row;
                 row.gameObject.AddComponent<Button>();
-                new GameObject("Label", typeof(RectTransform), typeof(Text)).transform.SetParent(row, false);
+                SceneChild(row, "Label", typeof(Text));
             }
             // The case inspect's close button, wired to the shop's method.
             GoldPurchaseManager shop = objects.OfType<GoldPurchaseManager>().FirstOrDefault();
             if (shop != null)
             {
-                var close = new GameObject("CloseCaseInspectButton", typeof(RectTransform), typeof(Button));
-                close.transform.SetParent(shop.transform, false);
-                close.GetComponent<Button>().onClick.AddPersistentListener(shop, nameof(GoldPurchaseManager.CloseCaseInspect));
+                SceneButton(shop.transform, "CloseCaseInspectButton").onClick.AddPersistentListener(shop, nameof(GoldPurchaseManager.CloseCaseInspect));
             }
         }
 

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
@@ -44,10 +43,6 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.Gameplay.StalkerStage4TilePlatform" },
             }),
         };
-
-        private static readonly (string Owner, string Field, string[] Scripts)[] MatchPrefabs = { };
-
-        private static readonly (string Owner, string Field, string Place, string[] Parts)[] MatchLayout = { };
 
         /// <summary>The weapon table's ids (WeaponDefinition.weaponId); 4 is GameManager.PlayerSecondaryWeapon's default.</summary>
         public const int Knife = 0, Rifle = 1, HeGrenade = 2, Bomb = 3, Pistol = 4, FlashGrenade = 5, SmokeGrenade = 6;
@@ -285,12 +280,12 @@ namespace TallaFen.Host
             // The finish's trigger is its own collider; the wall that seals the passage behind it ("Block") has the same shape.
             StalkerFinishTrigger finish = objects.OfType<StalkerFinishTrigger>().First();
             Box(boxes[2], "Finish", new Vector3(0f, 1.5f, 30f), new Vector3(20f, 3f, 1f));
-            SetMapField(finish, "finishTrigger", boxes[2]);
-            UnityEngine.Object.DestroyImmediate(((Component)MapField(finish, "blockingCollider")).gameObject);
+            SetSceneField(finish, "finishTrigger", boxes[2]);
+            UnityEngine.Object.DestroyImmediate(((Component)SceneField(finish, "blockingCollider").GetValue(finish)).gameObject);
             var block = new GameObject("Block");
             block.transform.SetParent(finish.transform, false);
             block.AddComponent<BoxCollider>().size = boxes[2].size;
-            SetMapField(finish, "blockingCollider", block.GetComponent<BoxCollider>());
+            SetSceneField(finish, "blockingCollider", block.GetComponent<BoxCollider>());
 
             Renderer Tile(Transform parent, Vector3 at)
             {
@@ -303,9 +298,9 @@ namespace TallaFen.Host
                 return r;
             }
             StalkerTilePlatform field = objects.OfType<StalkerTilePlatform>().First();
-            SetMapField(field, "platforms", new[] { Tile(field.transform, new Vector3(40f, -0.1f, 0f)), Tile(field.transform, new Vector3(43f, -0.1f, 0f)) });
+            SetSceneField(field, "platforms", new[] { Tile(field.transform, new Vector3(40f, -0.1f, 0f)), Tile(field.transform, new Vector3(43f, -0.1f, 0f)) });
             StalkerStage4TilePlatform track = objects.OfType<StalkerStage4TilePlatform>().First();
-            var rows = (StalkerStage4TileRow[])MapField(track, "rows");
+            var rows = (StalkerStage4TileRow[])SceneField(track, "rows").GetValue(track);
             for (int r = 0; r < StalkerStage4TilePlatform.RowCount; r++)
             {
                 for (int c = 0; c < StalkerStage4TilePlatform.TilesPerRow; c++)
@@ -315,19 +310,8 @@ namespace TallaFen.Host
             }
 
             StalkerMapController map = objects.OfType<StalkerMapController>().First();
-            SetMapField(map, "stage3SpawnPoints", new[] { Spot("Stage3Spawn", new Vector3(40f, 0f, 0f), 0f).transform });
-            SetMapField(map, "stage4SpawnPoints", new[] { Spot("Stage4Spawn", new Vector3(-3.75f, 0f, 34f), 0f).transform });
-        }
-
-        /// <summary>A serialized field that the script keeps private, as the scene file sets it.</summary>
-        private static void SetMapField(Component owner, string field, object value)
-        {
-            owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(owner, value);
-        }
-
-        private static object MapField(Component owner, string field)
-        {
-            return owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+            SetSceneField(map, "stage3SpawnPoints", new[] { Spot("Stage3Spawn", new Vector3(40f, 0f, 0f), 0f).transform });
+            SetSceneField(map, "stage4SpawnPoints", new[] { Spot("Stage4Spawn", new Vector3(-3.75f, 0f, 34f), 0f).transform });
         }
     }
 }

@@ -28,8 +28,6 @@ namespace TallaFen.Host
             }),
         };
 
-        private static readonly (string Owner, string Field, string[] Scripts)[] MenuPrefabs = { };
-
         private static readonly (string Owner, string Field, string Place, string[] Parts)[] MenuLayout =
         {
             // The gold pass purchase panel is a UI panel (its open animation scales its RectTransform).
@@ -73,8 +71,8 @@ namespace TallaFen.Host
             loading.loadingBackgroundSprites = new[] { MenuSprite(), MenuSprite() };
 
             TeacherMessageManager tips = objects.OfType<TeacherMessageManager>().First();
-            GameObject tipName = MenuChild(tips.transform, "TeacherName", typeof(Text));
-            GameObject tipText = MenuChild(tips.transform, "TeacherMessage", typeof(Text));
+            GameObject tipName = SceneChild(tips.transform, "TeacherName", typeof(Text));
+            GameObject tipText = SceneChild(tips.transform, "TeacherMessage", typeof(Text));
             tips.teacherMessages = TipTable.Select(t => new TeacherMessageObject
             {
                 teacherName = t.Name, messageText = t.Text, probability = t.Weight, nameTextObject = tipName, messageTextObject = tipText,
@@ -98,7 +96,7 @@ namespace TallaFen.Host
 
             // The buttons of the four gold packages, in the order of GoldPurchaseManager's options.
             GoldPurchaseManager gold = objects.OfType<GoldPurchaseManager>().First();
-            gold.packageButtons = Enumerable.Range(1, 4).Select(i => MenuButton(gold.transform, "GoldPackage" + i)).ToArray();
+            gold.packageButtons = Enumerable.Range(1, 4).Select(i => SceneButton(gold.transform, "GoldPackage" + i)).ToArray();
 
             // The friends panel's popup (the menu takes the friends panel's): its canvas holds the hidden blocker
             // that catches a click beside the popup; the row template is a button with its label and separator.
@@ -109,17 +107,17 @@ namespace TallaFen.Host
             RectTransform row = menu.friendPopupMenuPrefab.row;
             row.gameObject.AddComponent<Image>();
             row.gameObject.AddComponent<Button>();
-            MenuChild(row, "PopupText", typeof(Text));
-            MenuChild(row, "PopupLine", typeof(Image));
+            SceneChild(row, "PopupText", typeof(Text));
+            SceneChild(row, "PopupLine", typeof(Image));
 
             // The game settings list: the FPS counter's row (its label and toggle), which the editor copies for the rows it adds.
             MobileUIButtonEditor settings = objects.OfType<MobileUIButtonEditor>().First();
-            GameObject fpsRow = MenuChild(menu.gameSettingsPanel.transform, "ShowFpsSetting");
-            MenuChild(fpsRow.transform, "Label", typeof(Text));
+            GameObject fpsRow = SceneChild(menu.gameSettingsPanel.transform, "ShowFpsSetting");
+            SceneChild(fpsRow.transform, "Label", typeof(Text));
             settings.showFpsToggle.transform.SetParent(fpsRow.transform, false);
             // The audio settings: the music volume's row, under which the footstep setting goes, and the reset button.
-            menu.musicVolumeSlider.transform.SetParent(MenuChild(menu.audioSettingsPanel.transform, "GameMusicVolume").transform, false);
-            MenuButton(menu.audioSettingsPanel.transform, "ResetAudioSettingsButton").onClick.AddPersistentListener(menu, nameof(Menu.ResetAudioSettings));
+            menu.musicVolumeSlider.transform.SetParent(SceneChild(menu.audioSettingsPanel.transform, "GameMusicVolume").transform, false);
+            SceneButton(menu.audioSettingsPanel.transform, "ResetAudioSettingsButton").onClick.AddPersistentListener(menu, nameof(Menu.ResetAudioSettings));
 
             // The support text with the player's id (LinkClickHandler puts the id in place of the placeholder).
             LinkClickHandler link = objects.OfType<LinkClickHandler>().First();
@@ -143,12 +141,12 @@ namespace TallaFen.Host
             mouse.slider.onValueChanged.AddPersistentListener(mouse, nameof(ChangeMouseSensivety.ChangeSensivaty));
 
             // The buttons that only the scene file wires.
-            MenuButton(menu.confirmController.transform, "RejectMatchButton").onClick.AddPersistentListener(menu, nameof(Menu.RejectMatch));
+            SceneButton(menu.confirmController.transform, "RejectMatchButton").onClick.AddPersistentListener(menu, nameof(Menu.RejectMatch));
             ProfileManager profile = objects.OfType<ProfileManager>().First();
-            MenuButton(profile.profilePanel.transform, "ChangeNameButton").onClick.AddPersistentListener(profile, nameof(ProfileManager.OpenNameChangeDialog));
+            SceneButton(profile.profilePanel.transform, "ChangeNameButton").onClick.AddPersistentListener(profile, nameof(ProfileManager.OpenNameChangeDialog));
             ProfileController profileView = objects.OfType<ProfileController>().First();
-            MenuButton(profileView.transform, "ReturnToOwnProfileButton").onClick.AddPersistentListener(profileView, nameof(ProfileController.ReturnToOwnProfile));
-            MenuButton(friends.transform, "RefreshFriendsButton").onClick.AddPersistentListener(friends, nameof(FriendsController.RequestFriendsRefresh));
+            SceneButton(profileView.transform, "ReturnToOwnProfileButton").onClick.AddPersistentListener(profileView, nameof(ProfileController.ReturnToOwnProfile));
+            SceneButton(friends.transform, "RefreshFriendsButton").onClick.AddPersistentListener(friends, nameof(FriendsController.RequestFriendsRefresh));
             // A clan row's join/apply button calls its own row (each copy of the prefab calls the copy).
             foreach (GameObject clanRow in new[] { menu.clanItemPrefab, objects.OfType<ClanListManager>().First().clanItemPrefab })
             {
@@ -166,7 +164,7 @@ namespace TallaFen.Host
         }
 
         /// <summary>A child object that the scene file lays out under this parent, with these components.</summary>
-        private static GameObject MenuChild(Transform parent, string name, params System.Type[] components)
+        private static GameObject SceneChild(Transform parent, string name, params System.Type[] components)
         {
             var child = new GameObject(name, typeof(RectTransform));
             child.transform.SetParent(parent, false);
@@ -178,9 +176,9 @@ namespace TallaFen.Host
         }
 
         /// <summary>A button that the scene file lays out under this parent (its calls are wired by the caller).</summary>
-        private static Button MenuButton(Transform parent, string name)
+        private static Button SceneButton(Transform parent, string name)
         {
-            return MenuChild(parent, name, typeof(Image), typeof(Button)).GetComponent<Button>();
+            return SceneChild(parent, name, typeof(Image), typeof(Button)).GetComponent<Button>();
         }
 
         /// <summary>A blank placeholder of a sprite that the scene file holds.</summary>

@@ -10,10 +10,6 @@ namespace TallaFen.Host
 {
     public static partial class Scenes
     {
-        private static readonly (string Scene, string[][] Objects)[] PlayObjects = { };
-
-        private static readonly (string Owner, string Field, string[] Scripts)[] PlayPrefabs = { };
-
         private const string ModeButton = "UnityEngine.UI.Image+UnityEngine.UI.Button";
 
         // The play panel's mode buttons are named after the modes' codes (GameType.buttonName); under them the list of
@@ -43,20 +39,13 @@ namespace TallaFen.Host
             }
             // The maps' scroll view shows its cards in its content.
             ScrollRect maps = play.GameModesCanvas.transform.Find("MapsScrollView").GetComponent<ScrollRect>();
-            var content = new GameObject("Content", typeof(RectTransform));
-            content.transform.SetParent(maps.transform, false);
-            maps.content = (RectTransform)content.transform;
+            maps.content = (RectTransform)SceneChild(maps.transform, "Content").transform;
             // A map's card (Resources "UI/btn_select_map1"): its picture, its name, the button that picks it, the mark of the pick.
             GameObject card = SceneBuilder.Prefab("btn_select_map1", typeof(RectTransform), typeof(MapSelectionCardView));
             foreach (string part in new[] { "LOGO_MAP_LIST:UnityEngine.UI.Image", "Map_name:UnityEngine.UI.Text", "btn_select_map:" + ModeButton,
                 "selected_map_toggle:UnityEngine.UI.Image" })
             {
-                var child = new GameObject(part.Split(':')[0], typeof(RectTransform));
-                child.transform.SetParent(card.transform, false);
-                foreach (string type in part.Split(':')[1].Split('+'))
-                {
-                    child.AddComponent(Resolve(type));
-                }
+                SceneChild(card.transform, part.Split(':')[0], part.Split(':')[1].Split('+').Select(Resolve).ToArray());
             }
             Resources.Register("UI/btn_select_map1", card);
         }

@@ -1,7 +1,7 @@
 // The host's scene table: which of the scripts' classes each scene holds (there are no scene
 // files here). Each entry is one root object with its scripts; SceneBuilder fills their fields
 // as a scene file would. Build order: "Loading" is build index 0. The table's parts (Scenes.<Part>.cs)
-// add their objects, prefabs and layout to these scenes and set the values that the scene files hold.
+// add their objects and layout to these scenes and set the values that the scene files hold.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -221,7 +221,7 @@ namespace TallaFen.Host
 
         public static void Register()
         {
-            var all = Table.Concat(MatchObjects).Concat(InMatchObjects).Concat(PlayObjects).Concat(ItemsObjects).Concat(MenuObjects).ToArray();
+            var all = Table.Concat(MatchObjects).Concat(MenuObjects).ToArray();
             foreach (string scene in all.Select(s => s.Scene).Distinct())
             {
                 string[][] objects = all.Where(s => s.Scene == scene).SelectMany(s => s.Objects).ToArray();
@@ -268,7 +268,7 @@ namespace TallaFen.Host
 
         private static void GivePrefabs(IList<Component> scene)
         {
-            foreach ((string owner, string field, string[] scripts) in Prefabs.Concat(MatchPrefabs).Concat(InMatchPrefabs).Concat(PlayPrefabs).Concat(ItemsPrefabs).Concat(MenuPrefabs))
+            foreach ((string owner, string field, string[] scripts) in Prefabs)
             {
                 foreach (Component c in scene.Where(x => x.GetType().FullName == owner).ToArray())
                 {
@@ -281,7 +281,7 @@ namespace TallaFen.Host
 
         private static void Lay(IList<Component> scene)
         {
-            foreach ((string owner, string field, string place, string[] parts) in Layout.Concat(MatchLayout).Concat(InMatchLayout).Concat(PlayLayout).Concat(ItemsLayout).Concat(MenuLayout))
+            foreach ((string owner, string field, string place, string[] parts) in Layout.Concat(InMatchLayout).Concat(PlayLayout).Concat(MenuLayout))
             {
                 foreach (Component c in scene.Where(x => x.GetType().FullName == owner).ToArray())
                 {

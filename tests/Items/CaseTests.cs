@@ -51,11 +51,7 @@ namespace TallaFen.Tests.Items
         [Fact]
         public void A_case_the_server_no_longer_holds_stays_unopened()
         {
-            User user = ItemsWorld.NewUser(fixture, 0);
-            fixture.Store.GiveCase(user.Id, 0);
-            ItemsWorld.StartAs(fixture, user);
-            GoldPurchaseManager shop = ItemsWorld.Find<GoldPurchaseManager>();
-            InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
+            GoldPurchaseManager shop = OpenHeldCase(out User user);
             user.Cases.Clear();
             shop.openCaseButton.onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => shop.openCaseButton.interactable, 5));
@@ -67,11 +63,7 @@ namespace TallaFen.Tests.Items
         [Fact]
         public void A_skin_of_a_case_is_inspected_from_the_case_dialog_and_the_close_button_returns_to_it()
         {
-            User user = ItemsWorld.NewUser(fixture, 0);
-            fixture.Store.GiveCase(user.Id, 0);
-            ItemsWorld.StartAs(fixture, user);
-            GoldPurchaseManager shop = ItemsWorld.Find<GoldPurchaseManager>();
-            InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
+            GoldPurchaseManager shop = OpenHeldCase(out _);
             CaseSkinItemUI[] skins = shop.caseSkinsListSetIncludeLayout.GetComponentsInChildren<CaseSkinItemUI>();
             Assert.Equal(new[] { "AK-47 | Frost", "AK-47 | Redline" }, skins.Select(s => s.skinNameText.text).OrderBy(n => n));
             skins.Single(s => s.skinNameText.text == "AK-47 | Frost").inspectButton.onClick.Invoke();
@@ -81,6 +73,16 @@ namespace TallaFen.Tests.Items
             Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
             Assert.False(shop.isInspectingFromCase);
             Assert.True(shop.openCaseDialog.activeSelf);
+        }
+
+        /// <summary>A user who holds case 0 opens its dialog from the inventory.</summary>
+        private GoldPurchaseManager OpenHeldCase(out User user)
+        {
+            user = ItemsWorld.NewUser(fixture, 0);
+            fixture.Store.GiveCase(user.Id, 0);
+            ItemsWorld.StartAs(fixture, user);
+            InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
+            return ItemsWorld.Find<GoldPurchaseManager>();
         }
     }
 }

@@ -16,13 +16,9 @@ namespace UnityEngine.SceneManagement
         private static readonly Assembly EngineAssembly = typeof(SceneBuilder).Assembly;
         private static GameObject prefabHolder;
 
-        /// <summary>Creates one root object per entry (an entry is the list of one object's scripts), fills their fields and wakes them.</summary>
-        public static GameObject[] Build(params Type[][] objects) => Build(null, objects);
-
-        /// <summary>Build, with a step before the fields are filled: what the scene file sets itself (a prefab with its scripts ...).</summary>
-        public static GameObject[] Build(Action<IList<Component>> beforeFill, params Type[][] objects) => Build(beforeFill, null, objects);
-
-        /// <summary>Build, with a step after the fields are filled and before the objects wake: the values that the scene file holds.</summary>
+        /// <summary>Creates one root object per entry (an entry is the list of one object's scripts), fills their fields and wakes them;
+        /// with a step before the fields are filled (what the scene file sets itself: a prefab with its scripts ...) and one after,
+        /// before the objects wake (the values that the scene file holds).</summary>
         public static GameObject[] Build(Action<IList<Component>> beforeFill, Action<IList<Component>> afterFill, params Type[][] objects)
         {
             List<GameObject> roots = new List<GameObject>();
@@ -62,9 +58,6 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>In the step after the fields are filled: an object of the scene that the scene file stores switched off; it does not wake with the scene.</summary>
         public static void StoreOff(GameObject go) => storedOff.Add(go);
-
-        /// <summary>Build with one script per root object.</summary>
-        public static GameObject[] Build(params Type[] scripts) => Build(scripts.Select(t => new[] { t }).ToArray());
 
         /// <summary>A prefab: an object outside every scene, never woken, that Instantiate copies.</summary>
         public static GameObject Prefab(string name, params Type[] scripts)
