@@ -1,7 +1,8 @@
 // Stand-in of the game's servers: the rooms of the UDP game server (create, join, join-or-create,
-// leave, list), the relay of network objects, RPCs, snapshots and properties to the other players, weapon drops,
-// and the match of a room it hosts: the clock from the room's time limit, the match end with its XP, the map vote
-// and the next map.
+// leave, list), the players' teams and the player list sent on each pick, join and leave, the relay of network
+// objects, RPCs, snapshots and properties to the other players, weapon drops, and the match of a room it hosts: the
+// clock from the room's time limit, the match end with its XP and each player's gold reward, the map vote and the
+// next map.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -167,6 +168,13 @@ namespace TallaFen.StandIn.Servers
                     Broadcast(room, picked, null);
                     return;
                 }
+                case "gn_select_team":
+                {
+                    string team = relayed["team"]?.ToString();
+                    sender.Properties["team"] = team == "red" ? 1 : team == "blue" ? 2 : 0;
+                    SendPlayerList(room);
+                    return;
+                }
                 case "gn_start_game":
                     StartMatch(room);
                     return;
@@ -301,6 +309,7 @@ namespace TallaFen.StandIn.Servers
                 Send(client, item);
             if (room.BufferedRpcs.Count > 0)
                 Send(client, new JObject { ["type"] = "gn_buffered_rpcs", ["rpcs"] = new JArray(room.BufferedRpcs.Select(r => r.DeepClone())) });
+            SendPlayerList(room);
         }
 
         private Player AddPlayer(Room room, Client client, JObject m)
@@ -381,6 +390,7 @@ namespace TallaFen.StandIn.Servers
             if (notify)
                 Send(client, new JObject { ["type"] = "gn_left_room", ["roomName"] = room.Name, ["timestamp"] = DateTime.UtcNow.ToString("o") });
             Broadcast(room, new JObject { ["type"] = "gn_player_left", ["playerId"] = client.UserId, ["userId"] = client.UserId.ToString() }, null);
+            SendPlayerList(room);
             if (room.Players.Count == 0)
             {
                 room.MasterUserId = 0;
@@ -395,6 +405,19 @@ namespace TallaFen.StandIn.Servers
                 room.MasterUserId = room.Players[0].UserId;
                 Broadcast(room, new JObject { ["type"] = "gn_master_changed", ["newMasterId"] = room.MasterUserId }, null);
             }
+        }
+
+        /// <summary>The room's players with their teams, from which the client rebuilds its team lists.</summary>
+        private void SendPlayerList(Room room)
+        {
+            Broadcast(room, new JObject
+            {
+                ["type"] = "gn_player_list_updated",
+                ["playerList"] = new JArray(room.Players.Select(p => new JObject
+                {
+                    ["id"] = p.UserId, ["userId"] = p.UserId.ToString(), ["nickname"] = p.Nickname, ["team"] = TeamOf(p) ?? "",
+                })),
+            }, null);
         }
 
         /// <summary>All* and Others* go to the others (the sender ran it already), MasterClient to the master, Player to one.</summary>
@@ -457,6 +480,7 @@ namespace TallaFen.StandIn.Servers
 
         private const int XpPerKill = 10;
         private const int XpForWin = 50;
+        private const int GoldPerMatch = 10;
         private const int VoteSeconds = 20;
         /// <summary>The client's map vote has this many slots.</summary>
         private const int MaxVoteMaps = 9;
@@ -524,7 +548,7 @@ namespace TallaFen.StandIn.Servers
 
         /// <summary>
         /// Time is up: the team with more kills wins; each player earns XpPerKill per kill and XpForWin on the
-        /// winning team. Then the map vote starts.
+        /// winning team, and GoldPerMatch gold into his balance. Then the map vote starts.
         /// </summary>
         private void EndMatch(Room room)
         {
@@ -532,8 +556,19 @@ namespace TallaFen.StandIn.Servers
             int red = room.TeamKills.GetValueOrDefault("red"), blue = room.TeamKills.GetValueOrDefault("blue");
             string winner = red > blue ? "red" : blue > red ? "blue" : null;
             var awards = new JArray();
+            var rewards = new JArray();
             foreach (Player player in room.Players)
             {
+                User user = _store.UserOrNull(player.UserId);
+                if (user != null)
+                {
+                    user.Gold += GoldPerMatch;
+                    rewards.Add(new JObject
+                    {
+                        ["userId"] = player.UserId, ["nickname"] = player.Nickname, ["avatarUrl"] = user.ProfileImage,
+                        ["rewardType"] = "gold", ["nameText"] = "+" + GoldPerMatch, ["amount"] = GoldPerMatch,
+                    });
+                }
                 int kills = room.Kills.GetValueOrDefault(player.UserId);
                 bool won = winner != null && TeamOf(player) == winner;
                 awards.Add(new JObject
@@ -542,7 +577,10 @@ namespace TallaFen.StandIn.Servers
                     ["kills"] = kills, ["teamWon"] = won,
                 });
             }
-            Broadcast(room, new JObject { ["type"] = "gn_game_over", ["reason"] = "Time limit Reached!", ["xpAwards"] = awards }, null);
+            Broadcast(room, new JObject
+            {
+                ["type"] = "gn_game_over", ["reason"] = "Time limit Reached!", ["xpAwards"] = awards, ["rewards"] = rewards,
+            }, null);
             StartVote(room);
         }
 
