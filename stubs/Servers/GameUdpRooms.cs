@@ -1,5 +1,5 @@
 // Stand-in of the game's servers: the rooms of the UDP game server (create, join, join-or-create,
-// leave, list), the players' teams and the player list sent on each pick, join and leave, the relay of network
+// leave, list), the players' teams and the player list sent on each pick and after a leave, the relay of network
 // objects, RPCs, snapshots and properties to the other players, weapon drops, and the match of a room it hosts: the
 // clock from the room's time limit, the match end with its XP and each player's gold reward, the map vote and the
 // next map.
@@ -39,6 +39,8 @@ namespace TallaFen.StandIn.Servers
             public List<JObject> VoteOptions;
             public readonly Dictionary<int, int> Votes = new Dictionary<int, int>();
             public DateTime VoteEndsAt;
+            /// <summary>When the player list goes out after a leave; MinValue while none is due.</summary>
+            public DateTime PlayerListAt = DateTime.MinValue;
         }
 
         private sealed class Player
@@ -309,7 +311,6 @@ namespace TallaFen.StandIn.Servers
                 Send(client, item);
             if (room.BufferedRpcs.Count > 0)
                 Send(client, new JObject { ["type"] = "gn_buffered_rpcs", ["rpcs"] = new JArray(room.BufferedRpcs.Select(r => r.DeepClone())) });
-            SendPlayerList(room);
         }
 
         private Player AddPlayer(Room room, Client client, JObject m)
@@ -390,7 +391,8 @@ namespace TallaFen.StandIn.Servers
             if (notify)
                 Send(client, new JObject { ["type"] = "gn_left_room", ["roomName"] = room.Name, ["timestamp"] = DateTime.UtcNow.ToString("o") });
             Broadcast(room, new JObject { ["type"] = "gn_player_left", ["playerId"] = client.UserId, ["userId"] = client.UserId.ToString() }, null);
-            SendPlayerList(room);
+            // The clients handle gn_player_left from their message queue, a list at once: it follows a second later.
+            room.PlayerListAt = DateTime.UtcNow.AddSeconds(1);
             if (room.Players.Count == 0)
             {
                 room.MasterUserId = 0;
@@ -507,12 +509,20 @@ namespace TallaFen.StandIn.Servers
             }, null);
         }
 
-        /// <summary>Once a second: the running matches' timer ticks, the end at the limit; the votes that ran out end.</summary>
+        /// <summary>
+        /// Once a second: the running matches' timer ticks, the end at the limit; the votes that ran out end. A player
+        /// list that is due goes out.
+        /// </summary>
         private void TickMatches()
         {
             DateTime now = DateTime.UtcNow;
             foreach (Room room in _rooms.Values)
             {
+                if (room.PlayerListAt != DateTime.MinValue && now >= room.PlayerListAt)
+                {
+                    room.PlayerListAt = DateTime.MinValue;
+                    SendPlayerList(room);
+                }
                 if (room.VoteOptions != null && now >= room.VoteEndsAt)
                     EndVote(room);
                 if (room.MatchEndsAt == DateTime.MinValue || now < room.NextTickAt)

@@ -1,7 +1,7 @@
 // The match of a room that the stand-in game server hosts, as the client lives it: the open spawn menu shows a
-// player who picks a team, the server's clock counts down from the room's time limit and ends the match, the results
-// show the XP the server worked out from the room's kills and teams and each player's reward, the player votes on
-// the results panel's map row, and the voted map loads for the next match.
+// player who picks a team until he leaves, the server's clock counts down from the room's time limit and ends the
+// match, the results show the XP the server worked out from the room's kills and teams and each player's reward, the
+// player votes on the results panel's map row, and the voted map loads for the next match.
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Gameplay;
@@ -30,7 +30,7 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void TheOpenSpawnMenuShowsAPlayerWhoPicksATeam()
+        public void TheOpenSpawnMenuShowsAPlayerWhoPicksATeamUntilHeLeaves()
         {
             Match.Join(_fixture, "TDM");
             Assert.True(EngineLoop.RunUntil(() => Hud.instance.TDMSpawnMenu.activeInHierarchy, 5f), "no spawn menu");
@@ -40,6 +40,8 @@ namespace TallaFen.Tests.Gameplay
             other.Send(new JObject { ["type"] = "gn_select_team", ["team"] = "blue" });
 
             Assert.True(EngineLoop.RunUntil(() => InMatch.Texts(Hud.instance.ContainerBlueTeamSpawn).Contains(other.User.Nickname), 4f), "not in the blue list");
+            other.Send(new JObject { ["type"] = "gn_leave_room" });
+            Assert.True(EngineLoop.RunUntil(() => !InMatch.Texts(Hud.instance.ContainerBlueTeamSpawn).Contains(other.User.Nickname), 4f), "still in the blue list");
         }
 
         [Fact]
