@@ -391,7 +391,8 @@ namespace TallaFen.StandIn.Servers
             if (notify)
                 Send(client, new JObject { ["type"] = "gn_left_room", ["roomName"] = room.Name, ["timestamp"] = DateTime.UtcNow.ToString("o") });
             Broadcast(room, new JObject { ["type"] = "gn_player_left", ["playerId"] = client.UserId, ["userId"] = client.UserId.ToString() }, null);
-            // The clients handle gn_player_left from their message queue, a list at once: it follows a second later.
+            // The clients handle a player list at once but gn_player_left from their message queue: the list follows a
+            // second later, so that their team lists drop the leaver.
             room.PlayerListAt = DateTime.UtcNow.AddSeconds(1);
             if (room.Players.Count == 0)
             {
