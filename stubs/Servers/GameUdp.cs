@@ -1,6 +1,7 @@
 // Stand-in of the game's servers: the game server over UDP in the scripts' wire format
 // ('S','T', version 1, type: 1 ping, 2 pong, 3 JSON, 4 JSON fragment). This file holds the transport,
-// the clients, registration, dev status and matchmaking; rooms and their matches are in GameUdpRooms.cs.
+// the clients, registration, dev status and matchmaking; rooms and their matches are in GameUdpRooms.cs, the Stalker
+// and Mad Santa rooms in GameUdpStalker.cs and GameUdpSanta.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -106,6 +107,7 @@ namespace TallaFen.StandIn.Servers
                         if (data != null)
                             Process(data, remote);
                         TickMatches();
+                        TickModes();
                         if (DateTime.UtcNow >= _nextSweep)
                             DropSilentClients();
                     }

@@ -85,6 +85,8 @@ namespace TallaFen.StandIn.Servers
                 return;
             var relayed = (JObject)m.DeepClone();
             relayed["senderId"] = sender.UserId;
+            if (HandleModeMessage(client, room, sender, type, relayed))
+                return;
             switch (type)
             {
                 case "gn_instantiate":
