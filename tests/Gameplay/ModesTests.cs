@@ -109,76 +109,65 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void Stalker_ServerStagesALaserKillsTheFinishIsReportedAndTheTilesKill()
+        public void Stalker_TheServerRunsTheWarmupTheStagesWithTheirTilesAndTheEnd()
         {
             GameManager gm = Match.Join(_fixture, "SG");
             Assert.Equal(Scenes.StalkerCourse, SceneManager.GetActiveScene().name);
             StalkerManager sg = gm.transform.Find("GameTypeHolder").GetComponent<StalkerManager>();
-            // The mode spawns the player by itself.
-            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null, 3f));
+            // Alone, the player waits in the lobby, spawned by the mode.
+            Assert.True(EngineLoop.RunUntil(() => sg.ServerPhase == "waiting" && Match.LocalPlayer != null, 3f), sg.ServerPhase);
             PlayerStats me = Match.LocalPlayer.GetComponent<PlayerStats>();
-            // The game server's stage messages reach the room (the stand-in relays what a peer sends).
-            Peer server = Peer.Game(_fixture, Net.NewUser(_fixture));
-            server.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
-            server.WaitFor("gn_joined_room");
-            server.Send(new JObject { ["type"] = "gn_sg_state", ["phase"] = "stage2", ["msLeft"] = 90000, ["doorStage"] = 1,
-                ["playersInRoom"] = 2, ["matchReady"] = true, ["roundStart"] = true });
-            Assert.True(EngineLoop.RunUntil(() => sg.IsStage2Active(), 3f), sg.ServerPhase);
-            Assert.InRange(sg.GetPhaseSecondsLeft(), 80f, 90f);
+            Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
+            other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            Assert.True(Until(() => sg.ServerPhase == "warmup" && sg.ServerMatchReady, 3f, other), sg.ServerPhase);
+            // Stage 2's start spawns the players again at the start line.
+            Assert.True(Until(() => sg.ServerPhase == "stage2" && Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 10f, other), sg.ServerPhase);
+            EngineLoop.RunFrames(5);
+            me = Match.LocalPlayer.GetComponent<PlayerStats>();
 
-            // The player walks into the course's laser grid.
+            // Stage 2: the laser grid kills, the player is back 10 s later and runs past the grid to the finish: first.
             Collider laser = Object.FindAnyObjectByType<StalkerHazardTrigger>().GetComponent<Collider>();
             Assert.True(Walk(me, laser.bounds.center, () => !me.isAlive), "laser did not kill at " + me.transform.position);
-            float diedAt = Time.time;
-            Assert.Equal("laser", (string)server.WaitFor("gn_sg_hazard_death")["hazardType"]);
-            // Stage 2 spawns the player again 10 s after the death.
-            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 12f), "no stage-2 respawn");
-            Assert.True(Time.time - diedAt >= StalkerManager.Stage2RespawnSec);
+            Assert.True(Until(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 5f, other), "no stage-2 respawn");
             me = Match.LocalPlayer.GetComponent<PlayerStats>();
-            Assert.True(me.isAlive);
-
-            // Past the grid on the free lane to the finish, whose trigger the engine tells of the player's entering.
             StalkerFinishTrigger finish = Object.FindAnyObjectByType<StalkerFinishTrigger>();
             Bounds line = finish.GetComponent<Collider>().bounds;
             Assert.True(Walk(me, new Vector3(line.max.x - 6f, 0f, line.center.z), () => line.Contains(me.transform.position + Vector3.up)),
                 "finish not reached at " + me.transform.position);
             finish.NotifyColliderEnter(me.GetComponent<CharacterController>(), null);
-            Assert.Equal(2, (int)server.WaitFor("gn_sg_finish")["finishStage"]);
+            JObject first = other.WaitFor("gn_sg_finish");
+            Assert.Equal((SessionManager.ResolveUserId().ToString(), 1), ((string)first["userId"], (int)first["place"]));
+            // The other player's finish is the last one: stage 3 starts without waiting for the stage's time.
+            other.Send(new JObject { ["type"] = "gn_sg_finish", ["phase"] = "stage2", ["finishStage"] = 2 });
+            Assert.Equal(2, (int)other.WaitFor("gn_sg_finish", m => (int)m["place"] == 2)["place"]);
 
-            // Stage 3: its prep takes the player onto the field, whose two tiles are counted for the server; each colour
-            // round paints them and, once its check opens, kills the player standing on a tile of another colour.
+            // Stage 3: the field's two tiles take the server's colours; standing on the other colour than the safe one
+            // kills once the round's check opens, and the next round brings the player back.
             Renderer[] tiles = Object.FindAnyObjectByType<StalkerTilePlatform>().GetComponentsInChildren<Renderer>();
-            SgState(server, "stage3_prep");
-            SgState(server, "stage3");
-            Assert.Equal(2, (int)server.WaitFor("gn_sg_tile_count")["count"]);
-            Assert.True(tiles[0].GetComponent<Collider>().bounds.Contains(me.transform.position + Vector3.down * 0.05f), "not on the first tile: " + me.transform.position);
-            JObject Round(int safe) => new JObject { ["type"] = "gn_sg_tile_round", ["colorIndex"] = safe,
-                ["tileColors"] = new JArray(2, 5), ["displaySec"] = 0.6, ["activeSec"] = 0.5, ["roundCycleSec"] = 2 };
-            server.Send(Round(2));
-            Assert.True(EngineLoop.RunUntil(() => tiles[1].sharedMaterial.color == StalkerTilePalette.GetColor(5), 2f));
-            Assert.Equal(StalkerTilePalette.GetColor(2), tiles[0].sharedMaterial.color);
-            EngineLoop.RunFrames(40);
-            Assert.True(me.isAlive);
-            server.Send(Round(5));
-            Net.Until(() => !me.isAlive, "wrong colour did not kill", server);
-            Assert.Equal("stage3", (string)server.WaitFor("gn_sg_hazard_death", m => (string)m["hazardType"] == "tile")["phase"]);
-            // The next colour round brings the dead back.
-            server.Send(Round(2));
-            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 3f), "no stage-3 respawn");
+            JObject round = null;
+            Assert.True(Until(() => (round = other.Received.LastOrDefault(m => (string)m["type"] == "gn_sg_tile_round")) != null, 6f, other), sg.ServerPhase);
+            int[] colours = round["tileColors"].ToObject<int[]>();
+            Assert.Equal(2, colours.Length);
+            Assert.True(EngineLoop.RunUntil(() => tiles[0].sharedMaterial.color == StalkerTilePalette.GetColor(colours[0])
+                && tiles[1].sharedMaterial.color == StalkerTilePalette.GetColor(colours[1]), 2f), "tiles not painted");
             me = Match.LocalPlayer.GetComponent<PlayerStats>();
+            Renderer wrong = tiles[System.Array.FindIndex(colours, c => c != (int)round["colorIndex"])];
+            Bounds onWrong = wrong.GetComponent<Collider>().bounds;
+            onWrong.Expand(new Vector3(-0.5f, 4f, -0.5f));
+            Assert.True(Walk(me, wrong.transform.position, () => onWrong.Contains(me.transform.position)), "not on the wrong tile: " + me.transform.position);
+            Assert.True(Until(() => !me.isAlive, 3f, other), "wrong colour did not kill at " + me.transform.position);
+            Assert.True(Until(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 7f, other), "no stage-3 respawn");
 
-            // Stage 4: its prep takes the player to the track; a phantom tile of the first row gives way under him,
-            // turns red and is reported.
-            Renderer phantom = Object.FindAnyObjectByType<StalkerStage4TilePlatform>().GetComponentsInChildren<Renderer>()[3];
-            SgState(server, "stage4_prep");
-            SgState(server, "stage4");
-            server.Send(new JObject { ["type"] = "gn_sg_tile_round", ["tileMode"] = "phantom", ["tilePhase"] = "stage4", ["phantomTiles"] = new JArray(3) });
-            Assert.True(EngineLoop.RunUntil(() => phantom.GetComponent<Collider>().isTrigger, 2f), "phantom stays solid");
-            Assert.Equal(StalkerTileRoundState.Stage4TileWhite, phantom.sharedMaterial.color);
-            Assert.True(Walk(me, phantom.transform.position, () => !me.isAlive), "phantom did not kill at " + me.transform.position);
-            Assert.Equal(3, (int)server.WaitFor("gn_sg_phantom_step")["tileIndex"]);
-            Assert.Equal("stage4", (string)server.WaitFor("gn_sg_hazard_death", m => (string)m["hazardType"] == "phantom")["phase"]);
-            Assert.Equal(StalkerTileRoundState.Stage4PhantomRed, phantom.sharedMaterial.color);
+            // Stage 4: the player stands before the track; a phantom tile of its first row gives way under him, and the
+            // server shows it triggered to everyone. The stage's end is the match's.
+            Assert.True(Until(() => sg.IsStage4Active() && StalkerTileRoundState.PhantomTileIndices.Count > 0, 10f, other), sg.ServerPhase);
+            me = Match.LocalPlayer.GetComponent<PlayerStats>();
+            int phantom = StalkerTileRoundState.PhantomTileIndices.First(i => i < StalkerStage4TilePlatform.TilesPerRow);
+            Transform tile = Object.FindAnyObjectByType<StalkerStage4TilePlatform>().GetComponentsInChildren<Renderer>()[phantom].transform;
+            Assert.True(Walk(me, new Vector3(tile.position.x, 0f, me.transform.position.z), () => Mathf.Abs(me.transform.position.x - tile.position.x) < 0.3f));
+            Assert.True(Walk(me, tile.position, () => !me.isAlive), "phantom did not kill at " + me.transform.position);
+            Assert.True(Until(() => other.Received.Any(m => (string)m["type"] == "gn_sg_tile_round" && m["triggeredTiles"]?.Values<int>().Contains(phantom) == true), 3f, other));
+            Assert.True(Until(() => gm.MatchEnded, 12f, other), "match not ended");
         }
 
         /// <summary>The player turns toward the point and holds W until the condition holds.</summary>
@@ -196,34 +185,28 @@ namespace TallaFen.Tests.Gameplay
             }
         }
 
-        private static void SgState(Peer server, string phase)
-        {
-            server.Send(new JObject { ["type"] = "gn_sg_state", ["phase"] = phase, ["msLeft"] = 90000, ["doorStage"] = 1, ["playersInRoom"] = 2, ["matchReady"] = true });
-            var sg = StalkerManager.Resolve();
-            // A stage's change of scene waits for its fade (as the server's prep lasts a moment).
-            Assert.True(EngineLoop.RunUntil(() => sg.ServerPhase == phase && !StalkerStageTransitionFade.IsTransitionActive, 4f), sg.ServerPhase);
-        }
+        /// <summary>Runs frames (the other client's messages read too) until the condition holds or the wall-clock seconds pass.</summary>
+        private static bool Until(System.Func<bool> condition, float seconds, Peer other) =>
+            EngineLoop.RunUntil(() => { other.Transport.PollUdpPing(); return condition(); }, seconds);
 
         [Fact]
-        public void MadSanta_TheServersSantaGetsTheRoleAndItsDeathIsReported()
+        public void MadSanta_TheServersSantaDiesTheCubeMakesTheNextAndTheRoundEnds()
         {
-            Match.Join(_fixture, "new2027");
-            Peer server = Peer.Game(_fixture, Net.NewUser(_fixture));
-            server.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
-            server.WaitFor("gn_joined_room");
-
-            server.Send(new JObject { ["type"] = "gn_new2027_state", ["phase"] = "playing", ["santaUserId"] = SessionManager.ResolveUserId(), ["playerCount"] = 2 });
-
-            // The role state spawns the player: the Santa on the blue team, at Santa's health.
-            Assert.True(EngineLoop.RunUntil(() => Match.LocalPlayer != null, 3f));
+            GameManager gm = Match.Join(_fixture, "new2027");
+            // Alone, the player waits, spawned as a hunter; with another player the warmup runs, then the player
+            // longest in the room is Santa.
+            Assert.True(EngineLoop.RunUntil(() => New2027MadSantaMode.Phase == "waiting" && Match.LocalPlayer != null, 3f), New2027MadSantaMode.Phase);
+            Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
+            other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            Assert.True(Until(() => New2027MadSantaMode.IsWarmup, 3f, other), New2027MadSantaMode.Phase);
+            Assert.True(Until(() => New2027MadSantaMode.IsLocalSanta && Match.LocalPlayer?.GetComponent<PlayerStats>().IsNew2027Santa == true, 8f, other), "not Santa");
             PlayerStats me = Match.LocalPlayer.GetComponent<PlayerStats>();
-            Assert.True(New2027MadSantaMode.IsLocalSanta && me.IsNew2027Santa);
             Assert.Equal(MultiplayerTeams.Team.blue, me.PlayerTeam);
             Assert.Equal(PlayerStats.New2027SantaHealth, me.PlayerHealth);
 
             // A hunter's flash in the playing phase freezes the Santa for 2 s.
             var move = me.GetComponent<PlayerMovementController>();
-            server.Send(new JObject { ["type"] = "gn_grenade_detonate", ["kind"] = (int)GrenadeKind.Flash, ["throwerPhotonId"] = 987654, ["freezeSanta"] = true });
+            other.Send(new JObject { ["type"] = "gn_grenade_detonate", ["kind"] = (int)GrenadeKind.Flash, ["throwerPhotonId"] = 987654, ["freezeSanta"] = true });
             Assert.True(EngineLoop.RunUntil(() => move.New2027SantaFrozen, 2f), "no freeze");
             float frozenAt = Time.unscaledTime;
             Assert.True(TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls);
@@ -231,8 +214,20 @@ namespace TallaFen.Tests.Gameplay
             Assert.InRange(Time.unscaledTime - frozenAt, 1.8f, 2.2f);
             Assert.False(TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls);
 
+            // Santa's death drops the cube where he fell; the other player picks it up and is Santa there.
+            Vector3 at = me.transform.position;
             me.DevModForceKill(0, 0, "Knife", 0);
-            Assert.NotNull(server.WaitFor("gn_new2027_santa_death"));
+            JObject drop = other.WaitFor("gn_new2027_state", m => (string)m["phase"] == "pickup")["dropPosition"] as JObject;
+            Assert.Equal(at.x, (float)drop["x"], 2);
+            other.Send(new JObject { ["type"] = "gn_new2027_cube_pickup", ["px"] = drop["x"], ["py"] = drop["y"], ["pz"] = drop["z"] });
+            Assert.True(Until(() => New2027MadSantaMode.IsPlaying && !New2027MadSantaMode.IsLocalSanta && Match.LocalPlayer != null
+                && Match.LocalPlayer.GetComponent<PlayerStats>().isAlive, 4f, other), "not back as a hunter");
+            Assert.Equal(MultiplayerTeams.Team.red, Match.LocalPlayer.GetComponent<PlayerStats>().PlayerTeam);
+            Assert.Equal(other.User.Id, (int)other.WaitFor("gn_new2027_state", m => m["claimantUserId"] != null)["santaUserId"]);
+
+            // The round ends on the room's clock.
+            int limit = System.Convert.ToInt32(MultiplayerNetwork.room.CustomProperties["tl"]);
+            Assert.True(Until(() => gm.MatchEnded, limit + 3f, other), "round not ended");
         }
     }
 }
