@@ -1,5 +1,5 @@
 // Stand-in of the game's servers: the Mad Santa ("new2027") rooms of the UDP game server. The master's gn_start_game
-// opens the room's waiting phase; with two players or more a warmup runs, then one of the players is picked as Santa
+// opens the room's waiting phase; with two players or more a warmup runs, then the player longest in the room is Santa
 // and the round plays on the room's match clock. Santa's death drops the cube (phase pickup), and the first hunter
 // to pick it up is the next Santa, spawned where it lay. Every change goes to the room as gn_new2027_state.
 using System;
@@ -84,9 +84,10 @@ namespace TallaFen.StandIn.Servers
             }
         }
 
+        /// <summary>Santa is the player longest in the room.</summary>
         private static void PickSanta(Room room, SantaState santa)
         {
-            santa.SantaUserId = room.Players[Random.Shared.Next(room.Players.Count)].UserId;
+            santa.SantaUserId = room.Players[0].UserId;
         }
 
         /// <summary>The state; in pickup where the cube lies, and right after a claim the new Santa's spawn there.</summary>
