@@ -108,19 +108,5 @@ namespace TallaFen.StandIn.Servers
             }
             Broadcast(room, state, null);
         }
-
-        /// <summary>The Stalker and Mad Santa rooms' clocks; their state goes with the room once it closes.</summary>
-        private void TickModes()
-        {
-            DateTime now = DateTime.UtcNow;
-            foreach (Room room in _stalker.Keys.Where(r => r.Players.Count == 0).ToList())
-                _stalker.Remove(room);
-            foreach (Room room in _santa.Keys.Where(r => r.Players.Count == 0).ToList())
-                _santa.Remove(room);
-            foreach (var (room, sg) in _stalker.ToList())
-                TickStalker(room, sg, now);
-            foreach (var (room, santa) in _santa.ToList())
-                TickSanta(room, santa, now);
-        }
     }
 }

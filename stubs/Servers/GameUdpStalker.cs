@@ -2,7 +2,7 @@
 // the lobby; with two players or more the server runs the phases that StalkerManager reads (waiting, warmup,
 // warmup_countdown, stage2, stage3_prep, stage3, stage4_prep, stage4) on its timers with gn_sg_state, gn_sg_timer and
 // gn_sg_respawn, deals stage 3's colour rounds and stage 4's phantom tiles (gn_sg_tile_round), gives the finish places
-// (gn_sg_finish), and ends the match after stage 4.
+// (gn_sg_finish), and ends the match after stage 4. The Stalker and Mad Santa rooms' messages and clocks start here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,6 +65,20 @@ namespace TallaFen.StandIn.Servers
                 return true;
             }
             return false;
+        }
+
+        /// <summary>The Stalker and Mad Santa rooms' clocks; their state goes with the room once it closes.</summary>
+        private void TickModes()
+        {
+            DateTime now = DateTime.UtcNow;
+            foreach (Room room in _stalker.Keys.Where(r => r.Players.Count == 0).ToList())
+                _stalker.Remove(room);
+            foreach (Room room in _santa.Keys.Where(r => r.Players.Count == 0).ToList())
+                _santa.Remove(room);
+            foreach (var (room, sg) in _stalker.ToList())
+                TickStalker(room, sg, now);
+            foreach (var (room, santa) in _santa.ToList())
+                TickSanta(room, santa, now);
         }
 
         private void HandleStalkerMessage(Room room, Player sender, string type, JObject m)
