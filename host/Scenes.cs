@@ -43,7 +43,8 @@ namespace TallaFen.Host
             }),
             ("MainMenu", new[]
             {
-                new[] { "TallaFen.TS.UI.Menu" },
+                // The menu's UI objects are panels on its canvas (RectTransforms), which the menu's slide moves.
+                new[] { "TallaFen.TS.UI.Menu", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Accounts.ProfileManager" },
                 // The profile panel is part of the menu's tree: Menu finds it among its children.
                 new[] { "Menu/ProfileController", "TallaFen.TS.Profile.ProfileController" },
@@ -65,10 +66,11 @@ namespace TallaFen.Host
                 new[] { "BattlePassPanelController/tasksPage", "TallaFen.TS.UI.BattlePassTasksPanelUI" },
                 new[] { "BattlePassPanelController/levelCurrencyDialog", "TallaFen.TS.UI.LevelCurrencyDialog" },
                 new[] { "TallaFen.TS.UI.MenuSidebarBindings" },
-                new[] { "TallaFen.TS.UI.FriendsPanelBindings" },
+                new[] { "TallaFen.TS.UI.FriendsPanelBindings", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Clan.ClanController" },
-                new[] { "TallaFen.TS.UI.PlayController", "TallaFen.TS.UI.PlayPanelBindings" },
-                new[] { "TallaFen.TS.UI.ServerCreationPanelBindings" },
+                new[] { "TallaFen.TS.UI.PlayController", "TallaFen.TS.UI.PlayPanelBindings", "UnityEngine.RectTransform" },
+                // The create-server panel is the bindings' own object, a UI panel that the menu slides in.
+                new[] { "TallaFen.TS.UI.ServerCreationPanelBindings", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.UI.NotificationView", "UnityEngine.UI.Image" },
                 new[] { "TallaFen.TS.Controls.MobileUIButtonEditor" },
                 new[] { "TallaFen.TS.UI.CrosshairSettingsPanel" },

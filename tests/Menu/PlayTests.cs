@@ -62,6 +62,7 @@ namespace TallaFen.Tests.MenuSocial
         {
             MenuUi menu = MenuWithTdmPicked(out User me);
             Match.Click(menu.createServerButton);
+            MenuClient.Until(() => menu.serverPanelCreateController.activeInHierarchy && !menu.gameModesCanvas.activeSelf, "create-server panel not shown");
             Match.Click(menu.mapControllerRoom.transform.Find("TDM_CREATE").GetComponent<Button>());
             Match.Click(menu.mapControllerRoom.transform.Find("SAND_YARDS_CREATE").GetComponent<Button>());
             string name = "room " + me.Id;
