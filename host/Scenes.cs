@@ -50,7 +50,8 @@ namespace TallaFen.Host
                 new[] { "Menu/ProfileController", "TallaFen.TS.Profile.ProfileController" },
                 new[] { "TallaFen.TS.UI.FriendsController" },
                 new[] { "TallaFen.TS.Ranks.RankManager" },
-                new[] { "TallaFen.TS.Accounts.GoldPurchaseManager" },
+                // The shop's dialogs are UI: the case wheel's viewport is the object's RectTransform.
+                new[] { "TallaFen.TS.Accounts.GoldPurchaseManager", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Accounts.MeowCollectionDonationManager" },
                 new[] { "TallaFen.TS.Profile.ProfileBackgroundCustomizationController" },
                 new[] { "PromoCodeManager" },
@@ -159,7 +160,7 @@ namespace TallaFen.Host
             ("TallaFen.TS.Items.InventoryController", "caseShopItemPrefab", new[] { "CaseShopItemUI", "UnityEngine.UI.Button" }),
             ("TallaFen.TS.UI.BattlePassPanelController", "levelItemPrefab", new[] { "TallaFen.TS.UI.BattlePassItemUI" }),
             ("TallaFen.TS.UI.BattlePassTasksPanelUI", "questItemTemplate", new[] { "TallaFen.TS.UI.BattlePassTaskItemUI" }),
-            ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedSkinItemPrefab", new[] { "TallaFen.TS.UI.AnimatedSkinItemUI" }),
+            ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedSkinItemPrefab", new[] { "TallaFen.TS.UI.AnimatedSkinItemUI", "UnityEngine.RectTransform" }),
             ("TallaFen.TS.Accounts.GoldPurchaseManager", "caseSkinItemPrefab", new[] { "CaseSkinItemUI" }),
             ("ReviewPanelController", "starPrefab", new[] { "UnityEngine.UI.Image", "UnityEngine.UI.Button" }),
             ("TallaFen.TS.UI.Menu", "chatPlayerCardPrefab", new[] { "TallaFen.TS.Accounts.PlayerCardItem" }),
@@ -184,6 +185,8 @@ namespace TallaFen.Host
         private static readonly (string Owner, string Field, string Place, string[] Parts)[] Layout =
         {
             ("TallaFen.TS.UI.BattlePassPanelController", "tasksPage", "=TallaFen.TS.UI.BattlePassTasksPanelUI", null),
+            // The case wheel's cards stand in a row.
+            ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedContainer", null, new[] { "UnityEngine.UI.HorizontalLayoutGroup" }),
             ("TallaFen.TS.UI.PlayPanelBindings", "gameModesCanvas", "/", null),
             ("TallaFen.TS.UI.PlayPanelBindings", "serversPanelList", "/", null),
             ("TallaFen.TS.UI.PlayPanelBindings", "serversListContent", "serversPanelList", null),

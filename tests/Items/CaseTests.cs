@@ -46,6 +46,13 @@ namespace TallaFen.Tests.Items
             Item dropped = user.Skins.Single();
             Assert.Equal(dropped.TemplateId, Inventory.instance.skinsInInventory[dropped.InstanceId].id);
             Assert.Empty(Inventory.instance.casesInInventory);
+            // The wheel spins and stops with the dropped skin's card at the middle of its window; then the dialog closes.
+            Assert.True(shop.openCaseDialog.activeSelf);
+            Assert.True(EngineLoop.RunUntil(() => !shop.openCaseDialog.activeSelf, 10));
+            Transform window = shop.animatedContainer.transform.parent;
+            AnimatedSkinItemUI middle = Assert.Single(shop.animatedContainer.GetComponentsInChildren<AnimatedSkinItemUI>(),
+                c => Mathf.Abs(window.InverseTransformPoint(c.transform.position).x) < ((RectTransform)c.transform).rect.width / 2);
+            Assert.Equal("AK-47 | " + Inventory.instance.skins[dropped.TemplateId].name, middle.skinNameText.text);
         }
     
         [Fact]

@@ -1,5 +1,6 @@
 // Stand-in of the Unity UI package: the layout components (LayoutGroup and its kinds,
-// LayoutElement) hold their settings; LayoutRebuilder does nothing (no layout pass runs).
+// LayoutElement) hold their settings; LayoutRebuilder's rebuild lines up a horizontal or vertical
+// group's children (no other layout pass runs).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -62,8 +63,37 @@ namespace UnityEngine.UI
 
     public static class LayoutRebuilder
     {
+        /// <summary>A horizontal or vertical group lines its active children up from its start edge: the padding, then each child's size and the spacing.</summary>
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
         {
+            HorizontalOrVerticalLayoutGroup group = layoutRoot != null ? layoutRoot.GetComponent<HorizontalOrVerticalLayoutGroup>() : null;
+            if (group == null)
+            {
+                return;
+            }
+            bool horizontal = group is HorizontalLayoutGroup;
+            Rect area = layoutRoot.rect;
+            float at = horizontal ? area.xMin + group.padding.left : area.yMax - group.padding.top;
+            for (int i = 0; i < layoutRoot.childCount; i++)
+            {
+                if (!(layoutRoot.GetChild(i) is RectTransform child) || !child.gameObject.activeSelf)
+                {
+                    continue;
+                }
+                Rect size = child.rect;
+                Vector2 position = child.anchoredPosition;
+                if (horizontal)
+                {
+                    position.x = at + size.width * child.pivot.x;
+                    at += size.width + group.spacing;
+                }
+                else
+                {
+                    position.y = at - size.height * (1f - child.pivot.y);
+                    at -= size.height + group.spacing;
+                }
+                child.anchoredPosition = position;
+            }
         }
 
         public static void MarkLayoutForRebuild(RectTransform rect)
