@@ -51,6 +51,15 @@ namespace TallaFen.Host
                 row.gameObject.AddComponent<Button>();
                 SceneChild(row, "Label", typeof(Text));
             }
+            BattlePassPanelController pass = objects.OfType<BattlePassPanelController>().FirstOrDefault();
+            if (pass != null)
+            {
+                // The reward previews' models (case, gold, rubles) carry blank art.
+                foreach (string field in new[] { "casePreviewModelPrefab", "goldPreviewModelPrefab", "rublePreviewModelPrefab" })
+                {
+                    BlankModel(((GameObject)SceneField(pass, field).GetValue(pass)).transform);
+                }
+            }
             // The case inspect's close button, wired to the shop's method.
             GoldPurchaseManager shop = objects.OfType<GoldPurchaseManager>().FirstOrDefault();
             if (shop != null)

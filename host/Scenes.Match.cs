@@ -158,12 +158,25 @@ namespace TallaFen.Host
             WeaponDefinition def = ScriptableObject.CreateInstance<WeaponDefinition>();
             def.name = name;
             def.weaponId = id;
+            // Both models carry blank art: a mesh with a plain material, which a skin paints.
+            GameObject tp = SceneBuilder.Prefab(name + "_TP");
+            BlankModel(fp.transform);
+            BlankModel(tp.transform);
             def.weapon = new Weapon
             {
                 WeaponName = name, WeaponType = type, FirstPersonPrefab = fp.gameObject, canAim = type == WeaponClass.Rifle,
-                ThirdPersonPrefab = SceneBuilder.Prefab(name + "_TP"), WorldDropPrefab = SceneBuilder.Prefab(name + "_World", typeof(BoxCollider)),
+                ThirdPersonPrefab = tp, WorldDropPrefab = SceneBuilder.Prefab(name + "_World", typeof(BoxCollider)),
             };
             return def;
+        }
+
+        /// <summary>A model's blank art under its object: a mesh renderer with a plain material (no collider: shots pass it).</summary>
+        private static GameObject BlankModel(Transform parent)
+        {
+            var model = new GameObject("Model", typeof(MeshFilter), typeof(MeshRenderer));
+            model.transform.SetParent(parent, false);
+            model.GetComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "Blank" };
+            return model;
         }
 
         /// <summary>A grenade of the table: its world prefab is what flies, lies and goes off.</summary>

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using TallaFen.StandIn.Servers;
+using TallaFen.TS.Items;
 using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -121,6 +122,7 @@ namespace TallaFen.Tests.Items
             EngineLoop.RunFrames(3);
             Assert.Equal("Legendary", Field<Text>("rarityText").text);
             Assert.Contains("Fade", Field<Text>("rewardNameText").text);
+            Assert.Same(Inventory.instance.skins[2].skinTexture, Field<GameObject>("previewModel").GetComponentInChildren<MeshRenderer>().sharedMaterial.mainTexture);
         }
 
         [Fact]

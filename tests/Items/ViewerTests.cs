@@ -29,8 +29,9 @@ namespace TallaFen.Tests.Items
             InspectController inspect = InspectController.instance;
             Assert.Equal("AK-47 \"Redline\"", inspect.skinNameText.text);
             Assert.Equal("Rare", inspect.skinRarityText.text);
-            Assert.Contains(SceneManager.GetSceneByName("Inspect").GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<Transform>()),
-                t => t.name.StartsWith("InspectWeapon_" + Host.Scenes.Rifle + "_"));
+            Transform model = SceneManager.GetSceneByName("Inspect").GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<Transform>())
+                .Single(t => t.name.StartsWith("InspectWeapon_" + Host.Scenes.Rifle + "_"));
+            Assert.Same(Inventory.instance.skins[0].skinTexture, model.GetComponentInChildren<MeshRenderer>().sharedMaterial.mainTexture);
             inspect.backButton.onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
         }
