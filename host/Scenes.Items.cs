@@ -54,11 +54,13 @@ namespace TallaFen.Host
             BattlePassPanelController pass = objects.OfType<BattlePassPanelController>().FirstOrDefault();
             if (pass != null)
             {
-                // The reward previews' models (case, gold, rubles) carry blank art.
+                // The reward previews' models (case, gold, rubles) carry blank art; a level row's gold lock is an image.
                 foreach (string field in new[] { "casePreviewModelPrefab", "goldPreviewModelPrefab", "rublePreviewModelPrefab" })
                 {
                     BlankModel(((GameObject)SceneField(pass, field).GetValue(pass)).transform);
                 }
+                BattlePassItemUI level = ((GameObject)SceneField(pass, "levelItemPrefab").GetValue(pass)).GetComponent<BattlePassItemUI>();
+                ((GameObject)SceneField(level, "goldLock").GetValue(level)).AddComponent<Image>();
             }
             // The case inspect's close button, wired to the shop's method.
             GoldPurchaseManager shop = objects.OfType<GoldPurchaseManager>().FirstOrDefault();
