@@ -59,7 +59,8 @@ namespace TallaFen.Host
                 new[] { "ReviewPanelController" },
                 new[] { "LinkClickHandler" },
                 new[] { "EscapeBackHandler" },
-                new[] { "TallaFen.TS.Items.Inventory" },
+                // The inventory is part of the menu's tree, kept across scenes (the match equips its skins from it).
+                new[] { "Menu/Inventory", "TallaFen.TS.Items.Inventory" },
                 new[] { "TallaFen.TS.Items.InventoryController", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Items.MoneyManager" },
                 new[] { "TallaFen.TS.UI.BattlePassPreviewPanelUI" },

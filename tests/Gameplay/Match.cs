@@ -69,9 +69,9 @@ namespace TallaFen.Tests.Gameplay
         /// From the program's start into a match of the game type: Play, the mode, Create server, the panel's mode and
         /// the button of the mode's map, a name, the bots (when asked for), Confirm; then the room's map is shown.
         /// </summary>
-        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0)
+        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0, User user = null)
         {
-            Start(fixture);
+            Start(fixture, user ?? fixture.Store.AddUser(Guid.NewGuid().ToString("N") + "@mail.test", "pw123456", "gp" + Guid.NewGuid().ToString("N").Substring(0, 8)));
             Menu menu = PickMode(gameType);
             GameManager gm = GameManager.instance;
             string map = gm.MapList[gm.CurrentGameType.availableMapIndices[0]].MapName;
