@@ -16,13 +16,15 @@ namespace TallaFen.Host
         /// <summary>The stalker mode's own map (its obstacle course and tile stages); the code names none, so this is its placeholder name.</summary>
         public const string StalkerCourse = "Stalker Course";
 
-        // The map's parts that carry scripts: the floor, a wall, the training range's board, each team's spawn and buy
-        // zone, plant sites A and B. The stalker course: its floor, a laser grid, the stage-2 finish, the map controller
-        // (stage spawn points), the stage-3 tile field and the stage-4 tile track.
+        // The map's parts that carry scripts: the scene camera (seen while the player is not spawned), the floor, a wall, the
+        // training range's board, each team's spawn and buy zone, plant sites A and B. The stalker course: its scene camera, its
+        // floor, a laser grid, the stage-2 finish, the map controller (stage spawn points), the stage-3 tile field and the
+        // stage-4 tile track.
         private static readonly (string Scene, string[][] Objects)[] MatchObjects =
         {
             ("Sand Yards", new[]
             {
+                new[] { "UnityEngine.Camera" },
                 new[] { "UnityEngine.BoxCollider" },
                 new[] { "UnityEngine.BoxCollider" },
                 new[] { "TrainingMode", "UnityEngine.Canvas" },
@@ -35,6 +37,7 @@ namespace TallaFen.Host
             }),
             (StalkerCourse, new[]
             {
+                new[] { "UnityEngine.Camera" },
                 new[] { "UnityEngine.BoxCollider" },
                 new[] { "UnityEngine.BoxCollider", "TallaFen.TS.Gameplay.StalkerHazardTrigger" },
                 new[] { "UnityEngine.BoxCollider", "TallaFen.TS.Gameplay.StalkerFinishTrigger" },
@@ -50,6 +53,12 @@ namespace TallaFen.Host
         /// <summary>What the scene file sets on the scene's objects (after their fields are filled, before they wake).</summary>
         private static void MatchData(string scene, IList<Component> objects)
         {
+            // A map's scene camera, which GameManager finds by its name when the map loads.
+            Camera sceneCamera = objects.OfType<Camera>().FirstOrDefault();
+            if (sceneCamera != null)
+            {
+                sceneCamera.name = "SceneCamera";
+            }
             if (scene == StalkerCourse)
             {
                 Course(objects);
@@ -60,6 +69,9 @@ namespace TallaFen.Host
             {
                 return;
             }
+            // The manager's scene camera is its scene's own (none in "Loading"), not an object of its own of that name.
+            UnityEngine.Object.DestroyImmediate(gm.SceneCamera);
+            gm.SceneCamera = sceneCamera != null ? sceneCamera.gameObject : null;
             // The modes, each played by its behaviour on the GameTypeHolder; a mode's button is named after its code.
             Transform holder = gm.transform.Find("GameTypeHolder");
             GameType Mode(string name, string code, Type behaviour, int map) => new GameType
