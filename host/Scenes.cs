@@ -67,7 +67,8 @@ namespace TallaFen.Host
                 new[] { "TallaFen.TS.UI.BattlePassPanelController" },
                 new[] { "BattlePassPanelController/tasksPage", "TallaFen.TS.UI.BattlePassTasksPanelUI" },
                 new[] { "BattlePassPanelController/levelCurrencyDialog", "TallaFen.TS.UI.LevelCurrencyDialog" },
-                new[] { "TallaFen.TS.UI.MenuSidebarBindings" },
+                // The sidebar is part of the menu's tree (the menu hides it over a match's pause).
+                new[] { "Menu/MenuSidebarBindings", "TallaFen.TS.UI.MenuSidebarBindings" },
                 new[] { "TallaFen.TS.UI.FriendsPanelBindings", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Clan.ClanController" },
                 new[] { "TallaFen.TS.UI.PlayController", "TallaFen.TS.UI.PlayPanelBindings", "UnityEngine.RectTransform" },

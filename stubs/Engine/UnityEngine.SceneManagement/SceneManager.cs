@@ -310,6 +310,8 @@ namespace UnityEngine.SceneManagement
 
         internal static void ResetScenes()
         {
+            // A fresh start of the engine: the objects that listened to scene loads are gone, and so are their handlers.
+            sceneLoaded = null;
             pending.Clear();
             loaded.Clear();
             DontDestroyOnLoadScene.Roots.Clear();
