@@ -43,13 +43,15 @@ namespace TallaFen.Host
             }),
             ("MainMenu", new[]
             {
-                new[] { "TallaFen.TS.UI.Menu" },
+                // The menu's UI objects are panels on its canvas (RectTransforms), which the menu's slide moves.
+                new[] { "TallaFen.TS.UI.Menu", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Accounts.ProfileManager" },
                 // The profile panel is part of the menu's tree: Menu finds it among its children.
                 new[] { "Menu/ProfileController", "TallaFen.TS.Profile.ProfileController" },
                 new[] { "TallaFen.TS.UI.FriendsController" },
                 new[] { "TallaFen.TS.Ranks.RankManager" },
-                new[] { "TallaFen.TS.Accounts.GoldPurchaseManager" },
+                // The shop's dialogs are UI: the case wheel's viewport is the object's RectTransform.
+                new[] { "TallaFen.TS.Accounts.GoldPurchaseManager", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Accounts.MeowCollectionDonationManager" },
                 new[] { "TallaFen.TS.Profile.ProfileBackgroundCustomizationController" },
                 new[] { "PromoCodeManager" },
@@ -57,18 +59,21 @@ namespace TallaFen.Host
                 new[] { "ReviewPanelController" },
                 new[] { "LinkClickHandler" },
                 new[] { "EscapeBackHandler" },
-                new[] { "TallaFen.TS.Items.Inventory" },
+                // The inventory is part of the menu's tree, kept across scenes (the match equips its skins from it).
+                new[] { "Menu/Inventory", "TallaFen.TS.Items.Inventory" },
                 new[] { "TallaFen.TS.Items.InventoryController", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Items.MoneyManager" },
                 new[] { "TallaFen.TS.UI.BattlePassPreviewPanelUI" },
                 new[] { "TallaFen.TS.UI.BattlePassPanelController" },
                 new[] { "BattlePassPanelController/tasksPage", "TallaFen.TS.UI.BattlePassTasksPanelUI" },
                 new[] { "BattlePassPanelController/levelCurrencyDialog", "TallaFen.TS.UI.LevelCurrencyDialog" },
-                new[] { "TallaFen.TS.UI.MenuSidebarBindings" },
-                new[] { "TallaFen.TS.UI.FriendsPanelBindings" },
+                // The sidebar is part of the menu's tree (the menu hides it over a match's pause).
+                new[] { "Menu/MenuSidebarBindings", "TallaFen.TS.UI.MenuSidebarBindings" },
+                new[] { "TallaFen.TS.UI.FriendsPanelBindings", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.Clan.ClanController" },
-                new[] { "TallaFen.TS.UI.PlayController", "TallaFen.TS.UI.PlayPanelBindings" },
-                new[] { "TallaFen.TS.UI.ServerCreationPanelBindings" },
+                new[] { "TallaFen.TS.UI.PlayController", "TallaFen.TS.UI.PlayPanelBindings", "UnityEngine.RectTransform" },
+                // The create-server panel is the bindings' own object, a UI panel that the menu slides in.
+                new[] { "TallaFen.TS.UI.ServerCreationPanelBindings", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.UI.NotificationView", "UnityEngine.UI.Image" },
                 new[] { "TallaFen.TS.Controls.MobileUIButtonEditor" },
                 new[] { "TallaFen.TS.UI.CrosshairSettingsPanel" },
@@ -157,7 +162,7 @@ namespace TallaFen.Host
             ("TallaFen.TS.Items.InventoryController", "caseShopItemPrefab", new[] { "CaseShopItemUI", "UnityEngine.UI.Button" }),
             ("TallaFen.TS.UI.BattlePassPanelController", "levelItemPrefab", new[] { "TallaFen.TS.UI.BattlePassItemUI" }),
             ("TallaFen.TS.UI.BattlePassTasksPanelUI", "questItemTemplate", new[] { "TallaFen.TS.UI.BattlePassTaskItemUI" }),
-            ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedSkinItemPrefab", new[] { "TallaFen.TS.UI.AnimatedSkinItemUI" }),
+            ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedSkinItemPrefab", new[] { "TallaFen.TS.UI.AnimatedSkinItemUI", "UnityEngine.RectTransform" }),
             ("TallaFen.TS.Accounts.GoldPurchaseManager", "caseSkinItemPrefab", new[] { "CaseSkinItemUI" }),
             ("ReviewPanelController", "starPrefab", new[] { "UnityEngine.UI.Image", "UnityEngine.UI.Button" }),
             ("TallaFen.TS.UI.Menu", "chatPlayerCardPrefab", new[] { "TallaFen.TS.Accounts.PlayerCardItem" }),
@@ -182,6 +187,8 @@ namespace TallaFen.Host
         private static readonly (string Owner, string Field, string Place, string[] Parts)[] Layout =
         {
             ("TallaFen.TS.UI.BattlePassPanelController", "tasksPage", "=TallaFen.TS.UI.BattlePassTasksPanelUI", null),
+            // The case wheel's cards stand in a row.
+            ("TallaFen.TS.Accounts.GoldPurchaseManager", "animatedContainer", null, new[] { "UnityEngine.UI.HorizontalLayoutGroup" }),
             ("TallaFen.TS.UI.PlayPanelBindings", "gameModesCanvas", "/", null),
             ("TallaFen.TS.UI.PlayPanelBindings", "serversPanelList", "/", null),
             ("TallaFen.TS.UI.PlayPanelBindings", "serversListContent", "serversPanelList", null),
