@@ -3,6 +3,7 @@
 // does at start-up, and runs the frame loop.
 //   dotnet run --project host -- client [--seconds N]
 //   dotnet run --project host -- server [--seconds N]   (batch mode: the dedicated room server)
+// TS_PLATFORM=android starts it as on a phone (Application.isMobilePlatform: the touch controls); else a desktop.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -31,6 +32,7 @@ namespace TallaFen.Host
         public static void Start(bool server)
         {
             Application.isBatchMode = server;
+            Application.platform = Environment.GetEnvironmentVariable("TS_PLATFORM") == "android" ? RuntimePlatform.Android : RuntimePlatform.LinuxPlayer;
             EngineLoop.BindMainThread();
             Scenes.Register();
             Assembly scripts = Scenes.ScriptsAssembly;

@@ -36,16 +36,19 @@ namespace TallaFen.Tests.Gameplay
 
         private static BombManager Bm => BombManager.Instance;
 
-        /// <summary>Holds a key (W forward, S back) until the condition holds.</summary>
+        /// <summary>Holds a key (W forward, S back) until the condition holds, then lets go of it.</summary>
         private static bool Hold(Key key, Func<bool> until, float seconds = 6f)
         {
-            Keyboard.current = new Keyboard();
+            Keyboard keyboard = Keyboard.current = new Keyboard();
             try
             {
-                return Net.RealtimeUntil(() => { Keyboard.current.Press(key); return until(); }, seconds);
+                keyboard.Press(key);
+                return Net.RealtimeUntil(until, seconds);
             }
             finally
             {
+                keyboard.Release(key);
+                EngineLoop.RunFrames(1);
                 Keyboard.current = null;
             }
         }
@@ -80,11 +83,19 @@ namespace TallaFen.Tests.Gameplay
             Assert.True(Hold(Key.W, () => Bm.IsInPlantSite(mover)), "walked to " + mover.transform.position);
             mover.GetComponent<PlayerWeaponManager>().SwitchToWeapon(WeaponClass.Bomb);
             EngineLoop.RunFrames(15);
-            PlayerInputManager.instance.testMobileUI = true;
-            FixedButton fire = PlayerInputManager.instance.inputMobile.fire;
-            fire.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
-            Assert.True(Net.RealtimeUntil(() => gm.IsBombPlanted, 6f), "not planted at " + mover.transform.position);
-            fire.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
+            // He holds the left mouse button until the bomb is planted.
+            Mouse mouse = Mouse.current = new Mouse();
+            try
+            {
+                mouse.Press(mouse.leftButton);
+                Assert.True(Net.RealtimeUntil(() => gm.IsBombPlanted, 6f), "not planted at " + mover.transform.position);
+                mouse.Release(mouse.leftButton);
+                EngineLoop.RunFrames(1);
+            }
+            finally
+            {
+                Mouse.current = null;
+            }
             Assert.False(mover.hasBomb);
             Assert.InRange(Bm.GetBombSecondsLeft(), 35f, 40f);
         }
@@ -92,7 +103,7 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void Defuse_TheCounterTerroristHoldsTheDefuseKeyAtThePlantedBombAndWinsTheRound()
         {
-            GameManager gm = Match.Join(_fixture, "BM");
+            GameManager gm = Match.Join(_fixture, "BM", phone: true);
             // A terrorist's client on the room server: the round's only terrorist carries the bomb.
             Peer carrier = Peer.Game(_fixture, Net.NewUser(_fixture), MultiplayerSettings.LoadFromResources().TestServerUdpPort);
             carrier.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
@@ -106,11 +117,12 @@ namespace TallaFen.Tests.Gameplay
             carrier.Send(new JObject { ["type"] = "gn_bomb_plant_request", ["site"] = "A", ["worldPos"] = new JArray(bomb.x, bomb.y, bomb.z) });
             Assert.True(Live(() => gm.IsBombPlanted, 3f), "not planted");
 
-            // The counter-terrorist walks from his spawn to the bomb and holds the controls' defuse button.
+            // On his phone the counter-terrorist walks from his spawn to the bomb with the joystick and holds the controls' defuse button.
             Transform me = Match.LocalPlayer.transform;
             me.rotation = Quaternion.LookRotation(Vector3.Scale(bomb - me.position, new Vector3(1f, 0f, 1f)));
-            Assert.True(Hold(Key.W, () => { carrier.Transport.PollUdpPing(); return Vector3.Distance(me.position, bomb) < 2f; }, 10f), "walked to " + me.position);
-            PlayerInputManager.instance.testMobileUI = true;
+            Joystick stick = Match.PushStick(Vector2.up);
+            Assert.True(Live(() => Vector3.Distance(me.position, bomb) < 2f, 10f), "walked to " + me.position);
+            stick.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { pointerId = 1 });
             FixedButton defuse = ControlsSceneUIBridge.Instance.transform.Find("defuseButton").GetComponent<FixedButton>();
             Assert.True(Live(() => defuse.gameObject.activeInHierarchy, 2f), "no defuse button at " + me.position);
             defuse.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));

@@ -28,19 +28,28 @@ namespace TallaFen.Tests.Gameplay
             FlashGrenade = Scenes.FlashGrenade, SmokeGrenade = Scenes.SmokeGrenade;
 
         /// <summary>A new user whose session is stored, started as the program starts, up to the main menu with its game server connection.</summary>
-        public static User Start(GameFixture fixture)
+        public static User Start(GameFixture fixture, bool phone = false)
         {
             string nick = "gp" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            return Start(fixture, fixture.Store.AddUser(nick + "@mail.test", "pw123456", nick));
+            return Start(fixture, fixture.Store.AddUser(nick + "@mail.test", "pw123456", nick), phone);
         }
 
-        public static User Start(GameFixture fixture, User user)
+        /// <summary>As the host starts it: on a desktop, or with phone set as on a phone (README's TS_PLATFORM=android).</summary>
+        public static User Start(GameFixture fixture, User user, bool phone = false)
         {
             // The network layer's static state outlives a test (a new program would start without it).
             MultiplayerNetwork.PrepareForReconnect();
             SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual", user.Nickname);
             LoadingScript.ResetForNewLoadingScene();
-            Host.Program.Start(false);
+            Environment.SetEnvironmentVariable("TS_PLATFORM", phone ? "android" : null);
+            try
+            {
+                Host.Program.Start(false);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TS_PLATFORM", null);
+            }
             // The menu's start ends by resetting the matchmaking timer text.
             Assert.True(EngineLoop.RunUntil(() => Menu.Instance?.passTimeText.text == "0:00" && Menu.Instance.gameServer?.IsReadyToSend == true
                 && PlayerStatusManager.Instance?.gameServerClient?.IsReadyToSend == true, 15f), "menu not up");
@@ -69,9 +78,9 @@ namespace TallaFen.Tests.Gameplay
         /// From the program's start into a match of the game type: Play, the mode, Create server, the panel's mode and
         /// the button of the mode's map, a name, the bots (when asked for), Confirm; then the room's map is shown.
         /// </summary>
-        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0)
+        public static GameManager Join(GameFixture fixture, string gameType, int bots = 0, bool phone = false)
         {
-            Start(fixture);
+            Start(fixture, phone);
             Menu menu = PickMode(gameType);
             GameManager gm = GameManager.instance;
             string map = gm.MapList[gm.CurrentGameType.availableMapIndices[0]].MapName;
@@ -116,9 +125,14 @@ namespace TallaFen.Tests.Gameplay
             return bot;
         }
 
-        /// <summary>Holds the on-screen fire button for the given game seconds.</summary>
+        /// <summary>Holds fire for the given game seconds: on a phone the on-screen fire button, on a desktop the left mouse button.</summary>
         public static void HoldFire(float seconds)
         {
+            if (!Application.isMobilePlatform)
+            {
+                HoldMouseFire(seconds);
+                return;
+            }
             FixedButton fire = PlayerInputManager.instance.inputMobile.fire;
             fire.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
             EngineLoop.RunFrames(Mathf.CeilToInt(seconds * 30f));
@@ -126,26 +140,32 @@ namespace TallaFen.Tests.Gameplay
             EngineLoop.RunFrames(1);
         }
 
-        /// <summary>
-        /// Holds the left mouse button, the desktop's fire, for the given game seconds (a player spawned without a team has
-        /// no on-screen combat controls: they show only for a player with a team).
-        /// </summary>
+        /// <summary>Holds the left mouse button, the desktop's fire (a new mouse points at the screen's centre), for the given game seconds.</summary>
         public static void HoldMouseFire(float seconds)
         {
-            Mouse.current = new Mouse();
+            Mouse mouse = Mouse.current = new Mouse();
             try
             {
-                for (int i = Mathf.CeilToInt(seconds * 30f); i > 0; i--)
-                {
-                    Mouse.current.Press(Mouse.current.leftButton);
-                    EngineLoop.RunFrames(1);
-                }
+                mouse.Press(mouse.leftButton);
+                EngineLoop.RunFrames(Mathf.CeilToInt(seconds * 30f));
+                mouse.Release(mouse.leftButton);
+                EngineLoop.RunFrames(1);
             }
             finally
             {
                 Mouse.current = null;
             }
-            EngineLoop.RunFrames(1);
+        }
+
+        /// <summary>On a phone: puts a finger on the on-screen joystick and pushes it fully in the direction (x right, y forward).</summary>
+        public static Joystick PushStick(Vector2 direction)
+        {
+            Joystick stick = PlayerInputManager.instance.inputMobile.joystick;
+            Vector2 centre = stick.transform.position;
+            float radius = ((RectTransform)stick.transform).sizeDelta.x / 2f;
+            stick.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { pointerId = 1, position = centre });
+            stick.OnDrag(new UnityEngine.EventSystems.PointerEventData(null) { pointerId = 1, position = centre + direction.normalized * radius });
+            return stick;
         }
 
         /// <summary>The local player's object once spawned.</summary>

@@ -7,6 +7,7 @@ using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Xunit.Abstractions;
@@ -55,54 +56,116 @@ namespace TallaFen.Tests.Gameplay
             Match.Join(_fixture, "TDM");
             Transform me = Match.ChooseTeam(red: true).transform;
             Vector3 start = me.position;
-            Keyboard.current = new Keyboard();
+            Keyboard keyboard = Keyboard.current = new Keyboard();
+            Mouse mouse = Mouse.current = new Mouse();
             try
             {
-                for (int i = 0; i < 30; i++)
-                {
-                    Keyboard.current.Press(Key.W);
-                    EngineLoop.RunFrames(1);
-                }
+                keyboard.Press(Key.W);
+                EngineLoop.RunFrames(30);
+                keyboard.Release(Key.W);
                 Assert.True(Vector3.Distance(me.position, start) > 3f, "walked " + Vector3.Distance(me.position, start));
-                Keyboard.current.Press(Key.Space);
-                EngineLoop.RunFrames(6);
+                keyboard.Press(Key.Space);
+                EngineLoop.RunFrames(1);
+                keyboard.Release(Key.Space);
+                EngineLoop.RunFrames(5);
                 Assert.True(me.position.y > start.y + 0.5f, "rose " + (me.position.y - start.y));
+
+                // Moving the mouse 200 px to the right turns the body right in that frame, and no further.
+                float yaw = me.eulerAngles.y;
+                mouse.MoveTo(mouse.position.ReadValue() + new Vector2(200f, 0f));
+                EngineLoop.RunFrames(1);
+                float turned = Mathf.DeltaAngle(yaw, me.eulerAngles.y);
+                EngineLoop.RunFrames(5);
+                Assert.InRange(turned, 5f, 180f);
+                Assert.Equal(turned, Mathf.DeltaAngle(yaw, me.eulerAngles.y), 1);
             }
             finally
             {
                 Keyboard.current = null;
+                Mouse.current = null;
             }
             EngineLoop.RunFrames(60);
             Assert.Equal(start.y, me.position.y, 1);
+        }
 
-            // Dragging on the on-screen look field turns the body.
+        [Fact]
+        public void OnAPhone_TheJoystickWalksTheJumpButtonJumpsAndTheLookFieldTurns()
+        {
+            Match.Join(_fixture, "TDM", phone: true);
+            Transform me = Match.ChooseTeam(red: true).transform;
+            Vector3 start = me.position;
+            InputMobile controls = PlayerInputManager.instance.inputMobile;
+
+            Joystick stick = Match.PushStick(Vector2.up);
+            EngineLoop.RunFrames(30);
+            stick.OnPointerUp(new PointerEventData(null) { pointerId = 1 });
+            Assert.True(Vector3.Distance(me.position, start) > 3f, "walked " + Vector3.Distance(me.position, start));
+            controls.jump.OnPointerDown(new PointerEventData(null) { pointerId = 2 });
+            EngineLoop.RunFrames(1);
+            controls.jump.OnPointerUp(new PointerEventData(null) { pointerId = 2 });
+            EngineLoop.RunFrames(5);
+            Assert.True(me.position.y > start.y + 0.5f, "rose " + (me.position.y - start.y));
+
             float yaw = me.eulerAngles.y;
-            PlayerInputManager input = PlayerInputManager.instance;
-            input.testMobileUI = true;
-            FixedTouchField look = input.inputMobile.rotate;
+            FixedTouchField look = controls.rotate;
             look.OnPointerDown(new PointerEventData(null) { pointerId = 3, position = new Vector2(1200f, 600f) });
             for (int i = 1; i <= 10; i++)
             {
                 look.OnDrag(new PointerEventData(null) { pointerId = 3, position = new Vector2(1200f + 30f * i, 600f) });
                 EngineLoop.RunFrames(1);
             }
+            look.OnPointerUp(new PointerEventData(null) { pointerId = 3 });
             Assert.InRange(Mathf.DeltaAngle(yaw, me.eulerAngles.y), 5f, 180f);
         }
 
         [Fact]
-        public void Fire_TheBoughtRifleKillsAnEnemyBotAndTheKillfeedShowsIt()
+        public void Fire_TurnedToTheBotWithTheMouseAndAimingTheRifleKillsItAndTheKillfeedShowsIt()
         {
             Match.Join(_fixture, "TDM", bots: 1);
             PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
             Match.Buy(Match.Rifle);
-            PlayerStats bot = Match.TargetInFront(4f);
+            PlayerStats bot = Match.TargetInFront(18f);
             Assert.NotEqual(me.PlayerTeam, bot.PlayerTeam);
+            Mouse mouse = Mouse.current = new Mouse();
+            Vector2 centre = mouse.position.ReadValue();
+            try
+            {
+                // The player looks away to the left and turns back to the bot.
+                float yaw = me.transform.eulerAngles.y;
+                mouse.MoveTo(centre - new Vector2(200f, 0f));
+                EngineLoop.RunFrames(1);
+                Assert.InRange(Mathf.DeltaAngle(yaw, me.transform.eulerAngles.y), -180f, -5f);
+                mouse.MoveTo(centre);
+                EngineLoop.RunFrames(1);
+                Assert.Equal(0f, Mathf.DeltaAngle(yaw, me.transform.eulerAngles.y), 1);
 
-            Match.HoldFire(1.5f);
+                // Each right click toggles aiming once, however long it is held.
+                bool Click(ButtonControl button, int frames)
+                {
+                    mouse.Press(button);
+                    EngineLoop.RunFrames(frames);
+                    mouse.Release(button);
+                    EngineLoop.RunFrames(1);
+                    return PlayerInputManager.instance.Aim;
+                }
+                Assert.True(Click(mouse.rightButton, 5));
+                Assert.False(Click(mouse.rightButton, 1));
+                Assert.True(Click(mouse.rightButton, 3));
+
+                // At 18 m he fires single shots, letting the recoil settle between them.
+                for (int i = 0; i < 12 && bot.isAlive; i++)
+                {
+                    Click(mouse.leftButton, 1);
+                    EngineLoop.RunFrames(10);
+                }
+            }
+            finally
+            {
+                Mouse.current = null;
+            }
 
             Assert.False(bot.isAlive);
             Assert.Equal(0, bot.PlayerHealth);
-            Assert.InRange(me.Hits, 4, 5);
             Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<KillfeedEntry>(FindObjectsSortMode.None)
                 .Any(k => k.VictimNicknameText.text.Contains(bot.name)), 3f));
             Assert.Equal(1, _fixture.Store.Users.Values.Single(u => u.Nickname == MultiplayerNetwork.player.NickName).Kills);
@@ -116,7 +179,8 @@ namespace TallaFen.Tests.Gameplay
             PlayerWeaponManager wm = Match.Buy(Match.Rifle);
             PlayerWeapon rifle = wm.CurrentWeapon.GetComponent<PlayerWeapon>();
             Match.HoldFire(0.5f);
-            Assert.InRange(rifle.Ammoleft, 1, 29);
+            int left = rifle.Ammoleft;
+            Assert.InRange(left, 1, 29);
 
             // A click on the HUD's weapon icon (at the screen's origin), let go before the weapon wheel opens.
             Mouse mouse = Mouse.current = new Mouse();
@@ -125,7 +189,7 @@ namespace TallaFen.Tests.Gameplay
                 mouse.MoveTo(Vector2.zero);
                 mouse.Press(mouse.leftButton);
                 EngineLoop.RunFrames(2);
-                mouse.Press(mouse.leftButton, false);
+                mouse.Release(mouse.leftButton);
                 EngineLoop.RunFrames(2);
             }
             finally
@@ -133,15 +197,17 @@ namespace TallaFen.Tests.Gameplay
                 Mouse.current = null;
             }
 
+            // The click reloads and fires no shot.
+            Assert.Equal(left, rifle.Ammoleft);
             Assert.True(rifle.isReloading);
             Assert.True(EngineLoop.RunUntil(() => !rifle.isReloading, 3f));
             Assert.Equal(30, rifle.Ammoleft);
         }
 
         [Fact]
-        public void HeGrenade_ThrownAtAnEnemyHurtsIt()
+        public void HeGrenade_ThrownWithTheFireButtonOfAPhoneAtAnEnemyHurtsIt()
         {
-            Match.Join(_fixture, "TDM", bots: 1);
+            Match.Join(_fixture, "TDM", bots: 1, phone: true);
             PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
             Match.Buy(Match.HeGrenade);
             PlayerStats bot = Match.TargetInFront(3f);
@@ -153,12 +219,11 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void Leave_ThePauseMenusLeaveTakesThePlayerOutOfTheRoomBackToTheMenu()
+        public void Leave_OnAPhoneThePauseButtonsMenuLeaveTakesThePlayerOutOfTheRoomBackToTheMenu()
         {
-            Match.Join(_fixture, "TDM");
+            Match.Join(_fixture, "TDM", phone: true);
             Match.ChooseTeam(red: true);
-            // The pause button of the on-screen controls opens the pause menu.
-            PlayerInputManager.instance.testMobileUI = true;
+            // The pause button of a phone's on-screen controls opens the pause menu.
             FixedButton pause = PlayerInputManager.instance.inputMobile.pause;
             pause.OnPointerDown(new PointerEventData(null));
             EngineLoop.RunFrames(2);

@@ -17,9 +17,9 @@ namespace TallaFen.Tests.InGameUI
     /// </summary>
     internal static class InMatch
     {
-        public static User Join(GameFixture fixture, int adminLevel = 0, string gameType = "TDM")
+        public static User Join(GameFixture fixture, int adminLevel = 0, string gameType = "TDM", bool phone = false)
         {
-            Gameplay.Match.Join(fixture, gameType);
+            Gameplay.Match.Join(fixture, gameType, phone: phone);
             User user = fixture.Store.GetUser(SessionManager.UserId);
             fixture.Store.SetAdminLevel(user.Id, adminLevel);
             Assert.True(EngineLoop.RunUntil(() => PlayerStatusManager.Instance.IsGameServerDevKnown() && DevModAccess.AdminLevel == adminLevel, 5f),
@@ -27,11 +27,13 @@ namespace TallaFen.Tests.InGameUI
             return user;
         }
 
-        /// <summary>Presses and lets go of Escape, which opens (or closes) the pause menu.</summary>
+        /// <summary>Presses and lets go of Escape (a phone's back button), which opens (or closes) the pause menu.</summary>
         public static void PressPause()
         {
-            UnityEngine.InputSystem.Keyboard.current = new UnityEngine.InputSystem.Keyboard();
-            UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.Escape);
+            var keyboard = UnityEngine.InputSystem.Keyboard.current = new UnityEngine.InputSystem.Keyboard();
+            keyboard.Press(UnityEngine.InputSystem.Key.Escape);
+            EngineLoop.RunFrames(1);
+            keyboard.Release(UnityEngine.InputSystem.Key.Escape);
             EngineLoop.RunFrames(1);
             UnityEngine.InputSystem.Keyboard.current = null;
             EngineLoop.RunFrames(30);

@@ -79,13 +79,14 @@ namespace TallaFen.Tests.InGameUI
                     string shown = Ui.instance.weaponWheelSlots[1].weaponAmmo.text;
                     mouse.MoveTo(to);
                     EngineLoop.RunFrames(1);
-                    mouse.Press(mouse.leftButton, false);
+                    mouse.Release(mouse.leftButton);
                     EngineLoop.RunFrames(2);
                     Assert.False(Ui.instance.ChangeWeaponRoll.activeSelf);
                     return shown;
                 }
-                string rifleShown = Swipe(Vector2.zero, new Vector2(120f, 0f)); // the press also fires a shot
-                Assert.Equal($"{rifle.Ammoleft}", rifleShown);
+                // The press on the icon fires no shot.
+                Assert.Equal("3", Swipe(Vector2.zero, new Vector2(120f, 0f)));
+                Assert.Equal(3, rifle.Ammoleft);
                 Assert.Equal("Knife", InHand());
                 Assert.Equal("1", Swipe(grenadeIcon, grenadeIcon + new Vector3(-120f, 0f, 0f)));
                 Assert.Equal("Flash Grenade", InHand());
@@ -197,53 +198,59 @@ namespace TallaFen.Tests.InGameUI
             Keyboard.current = new Keyboard();
             try
             {
-                for (int i = 0; i < 5; i++)
-                {
-                    Keyboard.current.Press(Key.Tab);
-                    EngineLoop.RunFrames(1);
-                }
+                Keyboard.current.Press(Key.Tab);
+                EngineLoop.RunFrames(5);
                 Assert.True(Ui.instance.TDMScoreBoard_Remake.activeSelf);
                 string board = InMatch.Texts(Ui.instance.TDMScoreBoard_T_Container) + InMatch.Texts(Ui.instance.TDMScoreBoard_CT_Container);
                 Assert.Contains(MultiplayerNetwork.player.NickName, board);
                 Assert.Contains(other.User.Nickname, board);
+                Keyboard.current.Release(Key.Tab);
+                EngineLoop.RunFrames(5);
+                Assert.False(Ui.instance.TDMScoreBoard_Remake.activeSelf);
             }
             finally
             {
                 Keyboard.current = null;
             }
-            EngineLoop.RunFrames(2);
+        }
+
+        [Fact]
+        public void OnAPhoneHoldingTheScoreboardButtonShowsTheScoreboard()
+        {
+            InMatch.Join(fixture, phone: true);
+            InMatch.Spawn();
+            var button = TallaFen.TS.Controls.PlayerInputManager.instance.inputMobile.scoreboardButton;
+
+            button.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
+            EngineLoop.RunFrames(5);
+            Assert.True(Ui.instance.TDMScoreBoard_Remake.activeSelf);
+            Assert.Contains(MultiplayerNetwork.player.NickName, InMatch.Texts(Ui.instance.TDMScoreBoard_T_Container));
+            button.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
+            EngineLoop.RunFrames(5);
             Assert.False(Ui.instance.TDMScoreBoard_Remake.activeSelf);
         }
 
         [Fact]
         public void PauseButtonPausesAndReturnToGameResumes()
         {
-            var user = InMatch.Join(fixture);
+            // On a phone (its back button) the pause also asks the ad stand-in for its banner, which never loads.
+            var user = InMatch.Join(fixture, phone: true);
             InMatch.Spawn();
             var blues = new[] { new Peer(fixture, "blue"), new Peer(fixture, "blue") };
-            // With the mobile UI the pause also asks the ad stand-in for its banner, which never loads.
-            TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = true;
-            try
-            {
-                InMatch.PressPause();
+            InMatch.PressPause();
 
-                Assert.True(Ui.instance.Paused);
-                Assert.True(InMatch.Find<PauseMenuPanelBindings>().SidebarRoot.activeSelf);
-                // The current players: the local player under red, the two peers under blue.
-                var list = InMatch.Find<PlayerListPanelController>();
-                string Rows(string team) => string.Join(",", list.GetComponentsInChildren<TeamPlayerItemView>()
-                    .Where(r => r.transform.parent.parent.name.StartsWith(team)).Select(InMatch.Texts).OrderBy(t => t));
-                string Shown(params User[] users) => string.Join(",", users.Select(u => $"ID: {u.Id}|{u.Nickname}").OrderBy(t => t));
-                Assert.True(EngineLoop.RunUntil(() => Rows("Blue") == Shown(blues.Select(p => p.User).ToArray()), 2f), "blue: " + Rows("Blue"));
-                Assert.Equal(Shown(user), Rows("Red"));
-                InMatch.Find<PauseMenuPanelBindings>().ReturnToGameButton.onClick.Invoke();
-                EngineLoop.RunFrames(30);
-                Assert.False(Ui.instance.Paused);
-            }
-            finally
-            {
-                TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = false;
-            }
+            Assert.True(Ui.instance.Paused);
+            Assert.True(InMatch.Find<PauseMenuPanelBindings>().SidebarRoot.activeSelf);
+            // The current players: the local player under red, the two peers under blue.
+            var list = InMatch.Find<PlayerListPanelController>();
+            string Rows(string team) => string.Join(",", list.GetComponentsInChildren<TeamPlayerItemView>()
+                .Where(r => r.transform.parent.parent.name.StartsWith(team)).Select(InMatch.Texts).OrderBy(t => t));
+            string Shown(params User[] users) => string.Join(",", users.Select(u => $"ID: {u.Id}|{u.Nickname}").OrderBy(t => t));
+            Assert.True(EngineLoop.RunUntil(() => Rows("Blue") == Shown(blues.Select(p => p.User).ToArray()), 2f), "blue: " + Rows("Blue"));
+            Assert.Equal(Shown(user), Rows("Red"));
+            InMatch.Find<PauseMenuPanelBindings>().ReturnToGameButton.onClick.Invoke();
+            EngineLoop.RunFrames(30);
+            Assert.False(Ui.instance.Paused);
         }
 
         [Fact]

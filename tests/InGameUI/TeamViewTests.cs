@@ -66,28 +66,22 @@ namespace TallaFen.Tests.InGameUI
             mate.WaitFor("gn_rpc", m => (string)m["method"] == "RPC_AllySeesEnemy");
 
             // The full map shows while M is held and closes when it is let go.
-            Keyboard.current = new Keyboard();
-            Keyboard.current.Press(Key.A + 12);
+            Keyboard keyboard = Keyboard.current = new Keyboard();
+            keyboard.Press(Key.A + 12);
+            EngineLoop.RunFrames(3);
+            Assert.True(radar.IsFullMapMode);
+            keyboard.Release(Key.A + 12);
             EngineLoop.RunFrames(1);
             Keyboard.current = null;
-            Assert.True(radar.IsFullMapMode);
-            EngineLoop.RunFrames(1);
             Assert.False(radar.IsFullMapMode);
-            // With the touch controls the radar's own button opens the full map and closes it again.
-            TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = true;
-            Button fullMap = InMatch.Button(radar.gameObject, "FullMapButton");
-            fullMap.onClick.Invoke();
-            EngineLoop.RunFrames(2);
-            Assert.True(radar.IsFullMapMode);
-            fullMap.onClick.Invoke();
-            Assert.False(radar.IsFullMapMode);
-            TallaFen.TS.Controls.PlayerInputManager.instance.testMobileUI = false;
 
             // A middle click pings the map's wall west of the spawns for the team; the teammate's ping shows on this radar too.
             stats.transform.rotation = Quaternion.LookRotation(Vector3.left);
             EngineLoop.RunFrames(2);
-            Mouse.current = new Mouse();
-            Mouse.current.Press(Mouse.current.middleButton);
+            Mouse mouse = Mouse.current = new Mouse();
+            mouse.Press(mouse.middleButton);
+            EngineLoop.RunFrames(1);
+            mouse.Release(mouse.middleButton);
             EngineLoop.RunFrames(1);
             Mouse.current = null;
             JObject ping = mate.WaitFor("gn_rpc", m => (string)m["method"] == "RPC_TeamRadarPing");

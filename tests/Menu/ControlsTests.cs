@@ -1,5 +1,4 @@
-// The in-match mobile controls (the "Controls" scene: input hub, on-screen buttons, joystick and
-// look field) and the HUD layout editor of the settings that places them.
+// The HUD layout editor of the settings that places the on-screen controls (the "Controls" scene).
 using TallaFen.TS.Controls;
 using TallaFen.TS.UI;
 using UnityEngine;
@@ -19,34 +18,6 @@ namespace TallaFen.Tests.MenuSocial
         {
             this.fixture = fixture;
             fixture.Reset();
-        }
-
-        private static PointerEventData Pointer(float x, float y) => new PointerEventData(EventSystem.current) { pointerId = 1, position = new Vector2(x, y) };
-
-        [Fact]
-        public void OnScreenControlsDriveThePlayersInput()
-        {
-            SceneManager.LoadSceneNow("InGameUICanvas");
-            MenuClient.Until(() => PlayerInputManager.instance?.inputMobile != null, "controls not loaded by the in-match UI");
-            PlayerInputManager input = PlayerInputManager.instance;
-            InputMobile mobile = input.inputMobile;
-            Assert.NotNull(mobile);
-            Assert.NotSame(mobile.fire, mobile.jump);
-            input.testMobileUI = true;
-
-            mobile.joystick.Horizontal = 1f;
-            mobile.joystick.Vertical = -0.5f;
-            mobile.jump.OnPointerDown(Pointer(10, 10));
-            mobile.rotate.OnPointerDown(Pointer(500, 300));
-            mobile.rotate.OnDrag(Pointer(560, 300));
-            EngineLoop.RunFrames(2);
-            Assert.Equal((1f, -0.5f, true), (input.InputX, input.InputY, input.Jump));
-            Assert.True(input.MouseX > 0f && input.MouseY == 0f, "look not turned right: " + input.MouseX);
-
-            mobile.rotate.OnPointerUp(Pointer(560, 300));
-            input.FreezePlayerControls = true;
-            EngineLoop.RunFrames(1);
-            Assert.Equal((0f, 0f, 0f), (input.InputX, input.InputY, input.MouseX));
         }
 
         [Fact]

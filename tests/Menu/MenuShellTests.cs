@@ -44,6 +44,8 @@ namespace TallaFen.Tests.MenuSocial
                 keyboard.Press(Key.Escape);
                 MenuClient.Until(() => menu.gameSettingsPanel.activeSelf && !menu.IsUiAnimating, "back did not return to the first tab");
                 Assert.Same(menu.settingsController, menu.CurrentPanel);
+                keyboard.Release(Key.Escape);
+                EngineLoop.RunFrames(1);
                 keyboard.Press(Key.Escape);
                 MenuClient.Until(() => menu.CurrentPanel == menu.mainPanel && menu.mainPanel.activeSelf && !menu.IsUiAnimating, "back did not go home");
                 Assert.False(menu.settingsController.activeSelf);

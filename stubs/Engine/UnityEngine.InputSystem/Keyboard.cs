@@ -1,5 +1,5 @@
 // Stand-in of the Input System package: Keyboard and Key (the Input System's key numbering). No
-// device is present: Keyboard.current is null unless a test attaches one and presses its keys.
+// device is present: Keyboard.current is null unless a test attaches one and presses (holds) and lets go of its keys.
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 
@@ -13,10 +13,16 @@ namespace UnityEngine.InputSystem
 
         public KeyControl this[Key key] => keys.TryGetValue(key, out KeyControl control) ? control : keys[key] = new KeyControl();
 
-        /// <summary>Stand-in: the user presses the key during the next frame.</summary>
+        /// <summary>Stand-in: the user presses the key in the next frame and holds it until Release.</summary>
         public void Press(Key key)
         {
-            this[key].pressedFrame = Time.frameCount + 1;
+            this[key].PressNextFrame();
+        }
+
+        /// <summary>Stand-in: the user lets go of the key in the next frame.</summary>
+        public void Release(Key key)
+        {
+            this[key].ReleaseNextFrame();
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in of the Input System package: Mouse. No device is present: Mouse.current is null unless a test
-// attaches one, points it and presses its buttons.
+// attaches one, moves it and presses its buttons.
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
@@ -8,11 +8,17 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse current { get; set; }
 
+        /// <summary>Stand-in: a mouse attached by a test points at the screen's centre, where a game's locked cursor sits.</summary>
+        public Mouse()
+        {
+            position.Change(new Vector2(Screen.width / 2f, Screen.height / 2f), false);
+        }
+
         public Vector2Control position { get; } = new Vector2Control();
 
-        public Vector2Control delta { get; } = new Vector2Control();
+        public Vector2Control delta { get; } = new Vector2Control(true);
 
-        public Vector2Control scroll { get; } = new Vector2Control();
+        public Vector2Control scroll { get; } = new Vector2Control(true);
 
         public ButtonControl leftButton { get; } = new ButtonControl();
 
@@ -20,23 +26,23 @@ namespace UnityEngine.InputSystem
 
         public ButtonControl middleButton { get; } = new ButtonControl();
 
-        /// <summary>Stand-in: the user presses (or lets go of) the button during the next frame.</summary>
-        public void Press(ButtonControl button, bool down = true)
+        /// <summary>Stand-in: the user presses the button in the next frame and holds it until Release.</summary>
+        public void Press(ButtonControl button)
         {
-            if (down)
-            {
-                button.pressedFrame = Time.frameCount + 1;
-            }
-            else
-            {
-                button.releasedFrame = Time.frameCount + 1;
-            }
+            button.PressNextFrame();
         }
 
-        /// <summary>Stand-in: the user moves the pointer to the screen point.</summary>
+        /// <summary>Stand-in: the user lets go of the button in the next frame.</summary>
+        public void Release(ButtonControl button)
+        {
+            button.ReleaseNextFrame();
+        }
+
+        /// <summary>Stand-in: the user moves the pointer to the screen point; the next frame's delta is the movement.</summary>
         public void MoveTo(Vector2 point)
         {
-            position.value = point;
+            delta.Change(point - position.ReadValue(), true);
+            position.Change(point, false);
         }
     }
 }

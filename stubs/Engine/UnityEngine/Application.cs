@@ -1,4 +1,5 @@
-// Stand-in of the Unity engine: Application. The host sets batch mode; a deep link can be
+// Stand-in of the Unity engine: Application. The host sets batch mode and the platform (a desktop,
+// or a phone's, where isMobilePlatform is true); a deep link can be
 // delivered with OpenDeepLink (what the OS does when a link opens the app); OpenURL records
 // the last URL opened instead of starting a browser.
 using System;
@@ -39,11 +40,12 @@ namespace UnityEngine
         /// <summary>True for the dedicated server start (the host sets it).</summary>
         public static bool isBatchMode { get; set; }
 
-        public static bool isMobilePlatform => false;
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
 
         public static bool isFocused => true;
 
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        /// <summary>The platform the player runs on (the host sets it; a desktop by default).</summary>
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
 
         public static string version { get; set; } = "1.0.0";
 

@@ -214,7 +214,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object and clears the loop's state (between tests).</summary>
+        /// <summary>Destroys every object and clears the loop's state, the platform back to a desktop's (between tests).</summary>
         public static void Reset()
         {
             foreach (GameObject go in AllGameObjects())
@@ -238,6 +238,7 @@ namespace UnityEngine
             }
             Exceptions.Clear();
             QuitRequested = false;
+            Application.platform = RuntimePlatform.LinuxPlayer;
             SceneManager.ResetScenes();
         }
 

@@ -129,7 +129,8 @@ namespace TallaFen.TS.Player
             if (PlayerInputManager.PcKeyDown(KeyCode.R))
                 ReloadWeapon();
 
-            bool held = !Application.isMobilePlatform && PlayerInputManager.PcMouseButton(0)
+            // A press that the HUD took (its weapon and grenade icons block the look for the mouse, id -1) is not fire.
+            bool held = !Application.isMobilePlatform && PlayerInputManager.PcMouseButton(0) && !MobileHudCameraLookBlocker.ShouldBlockLook(-1)
                 || input.inputMobile != null && input.inputMobile.fire != null && input.inputMobile.fire.Pressed;
             bool pressed = held && !_firePressedLastFrame;
             _firePressedLastFrame = held;
