@@ -53,6 +53,24 @@ namespace TallaFen.Tests.Gameplay
             }
         }
 
+        /// <summary>Walks forward until the condition holds: W, or on a phone the joystick pushed up.</summary>
+        private static bool WalkForward(Func<bool> until, float seconds = 6f)
+        {
+            if (!Application.isMobilePlatform)
+            {
+                return Hold(Key.W, until, seconds);
+            }
+            Joystick stick = Match.PushStick(Vector2.up);
+            try
+            {
+                return Net.RealtimeUntil(until, seconds);
+            }
+            finally
+            {
+                stick.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { pointerId = 1 });
+            }
+        }
+
         /// <summary>The controls' shop button: whether the shop opened.</summary>
         private static bool ShopOpens()
         {
@@ -61,10 +79,12 @@ namespace TallaFen.Tests.Gameplay
             return ShopMenu.instance.IsShopOpenForInput();
         }
 
-        [Fact]
-        public void TheRoomServersBombMatchRunsWarmupAndTheRoundAndTheCarrierBuysThenPlantsOnSite()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheRoomServersBombMatchRunsWarmupAndTheRoundAndTheCarrierBuysThenPlantsOnSite(bool phone)
         {
-            GameManager gm = Match.Join(_fixture, "BM");
+            GameManager gm = Match.Join(_fixture, "BM", phone: phone);
             Assert.True(MultiplayerNetwork.IsServerAuthoritativeTdmRoom);
             Match.ChooseTeam(red: true);
             Assert.True(Net.RealtimeUntil(() => Bm.ServerPhase == "warmup", 5f), Bm.ServerPhase);
@@ -80,21 +100,18 @@ namespace TallaFen.Tests.Gameplay
             Match.Buy(Match.HeGrenade);
             Assert.Equal(money - gm.GetBombModeWeaponPrice(Match.HeGrenade), gm.PlayerMoney);
 
-            Assert.True(Hold(Key.W, () => Bm.IsInPlantSite(mover)), "walked to " + mover.transform.position);
+            Assert.True(WalkForward(() => Bm.IsInPlantSite(mover)), "walked to " + mover.transform.position);
             mover.GetComponent<PlayerWeaponManager>().SwitchToWeapon(WeaponClass.Bomb);
             EngineLoop.RunFrames(15);
-            // He holds the left mouse button until the bomb is planted.
-            Mouse mouse = Mouse.current = new Mouse();
+            // He holds fire (the left mouse button; on a phone the fire button) until the bomb is planted.
+            Match.PressFire();
             try
             {
-                mouse.Press(mouse.leftButton);
                 Assert.True(Net.RealtimeUntil(() => gm.IsBombPlanted, 6f), "not planted at " + mover.transform.position);
-                mouse.Release(mouse.leftButton);
-                EngineLoop.RunFrames(1);
             }
             finally
             {
-                Mouse.current = null;
+                Match.ReleaseFire();
             }
             Assert.False(mover.hasBomb);
             Assert.InRange(Bm.GetBombSecondsLeft(), 35f, 40f);
@@ -120,9 +137,7 @@ namespace TallaFen.Tests.Gameplay
             // On his phone the counter-terrorist walks from his spawn to the bomb with the joystick and holds the controls' defuse button.
             Transform me = Match.LocalPlayer.transform;
             me.rotation = Quaternion.LookRotation(Vector3.Scale(bomb - me.position, new Vector3(1f, 0f, 1f)));
-            Joystick stick = Match.PushStick(Vector2.up);
-            Assert.True(Live(() => Vector3.Distance(me.position, bomb) < 2f, 10f), "walked to " + me.position);
-            stick.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null) { pointerId = 1 });
+            Assert.True(WalkForward(() => { carrier.Transport.PollUdpPing(); return Vector3.Distance(me.position, bomb) < 2f; }, 10f), "walked to " + me.position);
             FixedButton defuse = ControlsSceneUIBridge.Instance.transform.Find("defuseButton").GetComponent<FixedButton>();
             Assert.True(Live(() => defuse.gameObject.activeInHierarchy, 2f), "no defuse button at " + me.position);
             defuse.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));

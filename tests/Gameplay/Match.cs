@@ -125,37 +125,50 @@ namespace TallaFen.Tests.Gameplay
             return bot;
         }
 
-        /// <summary>Holds fire for the given game seconds: on a phone the on-screen fire button, on a desktop the left mouse button.</summary>
-        public static void HoldFire(float seconds)
+        /// <summary>Puts fire down as the platform's player does: on a phone the on-screen fire button, on a desktop the left button of a new mouse (it points at the screen's centre).</summary>
+        public static void PressFire()
         {
-            if (!Application.isMobilePlatform)
+            if (Application.isMobilePlatform)
             {
-                HoldMouseFire(seconds);
+                PlayerInputManager.instance.inputMobile.fire.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
                 return;
             }
-            FixedButton fire = PlayerInputManager.instance.inputMobile.fire;
-            fire.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
-            EngineLoop.RunFrames(Mathf.CeilToInt(seconds * 30f));
-            fire.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
+            Mouse.current = new Mouse();
+            Mouse.current.Press(Mouse.current.leftButton);
+        }
+
+        /// <summary>Lets go of fire (on a desktop the mouse is then taken away).</summary>
+        public static void ReleaseFire()
+        {
+            if (Application.isMobilePlatform)
+            {
+                PlayerInputManager.instance.inputMobile.fire.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
+            }
+            else if (Mouse.current != null)
+            {
+                Mouse.current.Release(Mouse.current.leftButton);
+                EngineLoop.RunFrames(1);
+                Mouse.current = null;
+            }
             EngineLoop.RunFrames(1);
         }
 
-        /// <summary>Holds the left mouse button, the desktop's fire (a new mouse points at the screen's centre), for the given game seconds.</summary>
-        public static void HoldMouseFire(float seconds)
+        /// <summary>Holds fire for the given game seconds.</summary>
+        public static void HoldFire(float seconds)
         {
-            Mouse mouse = Mouse.current = new Mouse();
+            PressFire();
             try
             {
-                mouse.Press(mouse.leftButton);
                 EngineLoop.RunFrames(Mathf.CeilToInt(seconds * 30f));
-                mouse.Release(mouse.leftButton);
-                EngineLoop.RunFrames(1);
             }
             finally
             {
-                Mouse.current = null;
+                ReleaseFire();
             }
         }
+
+        /// <summary>Holds the left mouse button, the desktop's fire, for the given game seconds.</summary>
+        public static void HoldMouseFire(float seconds) => HoldFire(seconds);
 
         /// <summary>On a phone: puts a finger on the on-screen joystick and pushes it fully in the direction (x right, y forward).</summary>
         public static Joystick PushStick(Vector2 direction)

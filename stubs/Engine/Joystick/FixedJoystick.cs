@@ -1,7 +1,7 @@
 // Stand-in of the Joystick Pack's on-screen joystick (Joystick, FixedJoystick; global namespace).
-// A UI element: a pointer pressed and dragged on it moves the stick as the pack's joystick does: the input is the
-// pointer's offset from the stick's centre over its radius (half its size), at most 1 long; letting
-// go returns it to the centre.
+// A UI element: a pointer pressed and dragged on it moves the stick as the pack's joystick does:
+// the input is the pointer's offset from the stick's centre over its radius (half its size), at
+// most 1 long; letting go returns it to the centre.
 using UnityEngine;
 using UnityEngine.EventSystems;
 
