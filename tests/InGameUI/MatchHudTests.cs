@@ -90,6 +90,10 @@ namespace TallaFen.Tests.InGameUI
                 Assert.Equal("Knife", InHand());
                 Assert.Equal("1", Swipe(grenadeIcon, grenadeIcon + new Vector3(-120f, 0f, 0f)));
                 Assert.Equal("Flash Grenade", InHand());
+                // With the flash in hand, up picks the HE grenade; the press throws no grenade.
+                Swipe(grenadeIcon, grenadeIcon + new Vector3(0f, 120f, 0f));
+                Assert.Equal(GameManager.instance.AllGameWeapons[Gameplay.Match.HeGrenade].WeaponName, InHand());
+                Assert.Empty(Object.FindObjectsByType<ThrownGrenade>(FindObjectsSortMode.None));
             }
             finally
             {

@@ -5,7 +5,6 @@ using TallaFen.TS.Multiplayer;
 using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Xunit;
 using Ui = TallaFen.TS.UI.InGameUI;
 

@@ -2,7 +2,6 @@
 using TallaFen.TS.Controls;
 using TallaFen.TS.UI;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 using MenuUi = TallaFen.TS.UI.Menu;
