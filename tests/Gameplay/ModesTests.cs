@@ -38,7 +38,7 @@ namespace TallaFen.Tests.Gameplay
                 ["target"] = "Player", ["targetPlayerId"] = MultiplayerNetwork.player.ID, ["senderId"] = other.User.Id, ["params"] = new JArray() });
             EngineLoop.RunFrames(100);
 
-            Match.HoldMouseFire(1f);
+            Match.HoldFire(1f);
             Assert.False(victim.isAlive);
             Reported();
             Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[1], 2f), "second weapon " + InHand());

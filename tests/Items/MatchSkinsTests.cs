@@ -34,7 +34,7 @@ namespace TallaFen.Tests.Items
             User user = ItemsWorld.NewUser(_fixture, 0, 0, 2);
             user.Equipped[Match.Rifle] = user.Skins[0].InstanceId;
             user.Equipped[Match.Knife] = user.Skins[1].InstanceId;
-            Match.Join(_fixture, "TDM", 0, user);
+            Match.Join(_fixture, "TDM", user: user);
             Skin[] skins = Inventory.instance.skins;
             var other = new Peer(_fixture, "blue");
 

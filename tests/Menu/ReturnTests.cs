@@ -35,13 +35,13 @@ namespace TallaFen.Tests.MenuSocial
             {
                 User user = Items.ItemsWorld.NewUser(_fixture, 0, 0, 2);
                 user.Equipped[Match.Rifle] = user.Skins[0].InstanceId;
-                Match.Join(_fixture, "DM", 0, user);
+                Match.Join(_fixture, "DM", user: user);
                 Match.Spawn();
                 InMatch.PressPause();
                 InMatch.Button(InMatch.Find<PauseMenuPanelBindings>().MainPanel, "LeaveButton").onClick.Invoke();
                 Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && Menu.Instance?.passTimeText.text == "0:00", 15f), "menu not back");
                 EngineLoop.RunFrames(60);
-                Match.Join(_fixture, "DM", 0, user);
+                Match.Join(_fixture, "DM", user: user);
                 Assert.NotNull(Match.Spawn());
             }
             finally
