@@ -492,14 +492,14 @@ namespace TallaFen.StandIn.Servers
 
         /// <summary>
         /// The master asks for the start once its map is loaded (GameManager.RequestServerGameStart; never in a
-        /// matchmaking room): the clock runs from the room's "tl" (seconds). Bomb and stalker rooms run on their own
-        /// state messages; a match or a vote under way goes on.
+        /// matchmaking room): the clock runs from the room's "tl" (seconds). Bomb rooms run on their own state messages
+        /// (Stalker rooms on their phases, GameUdpStalker.cs); a match or a vote under way goes on.
         /// </summary>
         private void StartMatch(Room room)
         {
             int limit = (int)Math.Round(room.Properties["tl"]?.Value<double>() ?? 0);
             string mode = room.Properties["gm"]?.ToString() ?? "";
-            if (limit <= 0 || mode is "BM" or "BMNO" or "BombMode" or "SG" || room.MatchEndsAt != DateTime.MinValue || room.VoteOptions != null)
+            if (limit <= 0 || mode is "BM" or "BMNO" or "BombMode" || room.MatchEndsAt != DateTime.MinValue || room.VoteOptions != null)
                 return;
             room.Kills.Clear();
             room.TeamKills.Clear();
