@@ -20,11 +20,12 @@ namespace TallaFen.StandIn.Servers
         private const int SgStage2Seconds = 60;
         /// <summary>StalkerManager.Stage3PrepSec and Stage4PrepSec.</summary>
         private const int SgPrepSeconds = 2;
-        /// <summary>A colour round: the tiles shown, then checked, then a pause (the client's 9 + 1 + 1, made shorter).</summary>
-        private const int SgTileDisplaySeconds = 3;
+        /// <summary>A colour round: the tiles shown, then checked, then a pause (StalkerManager's 9 + 1 + 1 = 11 s).</summary>
+        private const int SgTileDisplaySeconds = 9;
         private const int SgTileActiveSeconds = 1;
         private const int SgTileCycleSeconds = SgTileDisplaySeconds + SgTileActiveSeconds + 1;
-        private const int SgStage3Rounds = 2;
+        /// <summary>StalkerManager.Stage3StageDurationSec: stage 3's length on the server.</summary>
+        private const int SgStage3Seconds = 120;
         private const int SgStage4Seconds = 10;
         /// <summary>The client's tile palette (StalkerTilePalette) and stage 4's track: 5 rows of 10 tiles, half of each row phantoms.</summary>
         private const int SgPalette = 8;
@@ -170,7 +171,7 @@ namespace TallaFen.StandIn.Servers
                     SetStalkerPhase(room, sg, "stage3_prep", SgPrepSeconds, "stage3_prep");
                     return;
                 case "stage3_prep":
-                    SetStalkerPhase(room, sg, "stage3", SgStage3Rounds * SgTileCycleSeconds, "stage3_start");
+                    SetStalkerPhase(room, sg, "stage3", SgStage3Seconds, "stage3_start");
                     sg.NextRoundAt = DateTime.UtcNow;
                     return;
                 case "stage3":

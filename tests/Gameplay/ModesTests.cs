@@ -155,12 +155,12 @@ namespace TallaFen.Tests.Gameplay
             Bounds onWrong = wrong.GetComponent<Collider>().bounds;
             onWrong.Expand(new Vector3(-0.5f, 4f, -0.5f));
             Assert.True(Walk(me, wrong.transform.position, () => onWrong.Contains(me.transform.position)), "not on the wrong tile: " + me.transform.position);
-            Assert.True(Until(() => !me.isAlive, 3f, other), "wrong colour did not kill at " + me.transform.position);
-            Assert.True(Until(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 7f, other), "no stage-3 respawn");
+            Assert.True(Until(() => !me.isAlive, 12f, other), "wrong colour did not kill at " + me.transform.position);
+            Assert.True(Until(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 13f, other), "no stage-3 respawn");
 
             // Stage 4: the player stands before the track; a phantom tile of its first row gives way under him, and the
             // server shows it triggered to everyone. The stage's end is the match's.
-            Assert.True(Until(() => sg.IsStage4Active() && StalkerTileRoundState.PhantomTileIndices.Count > 0, 10f, other), sg.ServerPhase);
+            Assert.True(Until(() => sg.IsStage4Active() && StalkerTileRoundState.PhantomTileIndices.Count > 0, 125f, other), sg.ServerPhase);
             me = Match.LocalPlayer.GetComponent<PlayerStats>();
             int phantom = StalkerTileRoundState.PhantomTileIndices.First(i => i < StalkerStage4TilePlatform.TilesPerRow);
             Transform tile = Object.FindAnyObjectByType<StalkerStage4TilePlatform>().GetComponentsInChildren<Renderer>()[phantom].transform;
@@ -185,9 +185,12 @@ namespace TallaFen.Tests.Gameplay
             }
         }
 
-        /// <summary>Runs frames (the other client's messages read too) until the condition holds or the wall-clock seconds pass.</summary>
+        /// <summary>
+        /// Runs frames until the condition holds or the wall-clock seconds pass; the other client reads its messages and
+        /// pings the server as the game's client does, so that the server does not drop it as silent.
+        /// </summary>
         private static bool Until(System.Func<bool> condition, float seconds, Peer other) =>
-            EngineLoop.RunUntil(() => { other.Transport.PollUdpPing(); return condition(); }, seconds);
+            EngineLoop.RunUntil(() => { other.Transport.SendPing(); other.Transport.PollUdpPing(); return condition(); }, seconds);
 
         [Fact]
         public void MadSanta_TheServersSantaDiesTheCubeMakesTheNextAndTheRoundEnds()
