@@ -3,6 +3,7 @@ using TallaFen.TS.Controls;
 using TallaFen.TS.Gameplay;
 using TallaFen.TS.Player;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -10,8 +11,6 @@ using Xunit.Abstractions;
 
 namespace TallaFen.Tests.Gameplay
 {
-    using Hud = TallaFen.TS.UI.InGameUI;
-
     [Collection("Game")]
     public class MatchFlowTests : MatchTestBase
     {
@@ -20,11 +19,12 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void DropAndPickUp_TheControlsDropTheRifleAndTakeItBack()
+        public void DropAndPickUp_TheDroppedRifleLandsAheadAndThePlayerWalksOverItAndTakesItBackWithE()
         {
             // Gun game: the rifle is the order's first weapon (drops are off in team deathmatch).
             Match.Join(_fixture, "DM");
-            PlayerWeaponManager wm = Match.Spawn().GetComponent<PlayerWeaponManager>();
+            Transform me = Match.Spawn().transform;
+            PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
             Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 2f));
 
             Match.Control("dropButton").onClick.Invoke();
@@ -33,26 +33,30 @@ namespace TallaFen.Tests.Gameplay
             DroppedWeaponPickup drop = null;
             Assert.True(EngineLoop.RunUntil(() => (drop = Object.FindAnyObjectByType<DroppedWeaponPickup>()) != null, 3f));
             Assert.Equal(Match.Rifle, drop.WeaponId);
-            // The dropper can take it back once its self-pickup block has run out.
-            Assert.True(EngineLoop.RunUntil(() => WeaponDropManager.Instance.IsNearestPickupAvailable(), 4f));
-            Match.Control("pickupButton").onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 3f));
+            // Thrown ahead, it falls and comes to rest on the floor.
+            Assert.True(EngineLoop.RunUntil(() => drop.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 3f));
+            Assert.InRange(drop.GetComponent<Collider>().bounds.min.y, -0.01f, 0.01f);
+            Assert.InRange(Vector3.Dot(drop.transform.position - me.position, me.forward), 0.3f, 3f);
+            // The player walks over it (his self-pickup block still holds) and, past it, takes it back with E.
+            Keyboard keyboard = Keyboard.current = new Keyboard();
+            try
+            {
+                keyboard.Press(Key.W);
+                EngineLoop.RunFrames(15);
+                keyboard.Release(Key.W);
+                EngineLoop.RunFrames(2);
+                Assert.InRange(Vector3.Dot(me.position - drop.transform.position, me.forward), 1f, 3f);
+                Assert.False(wm.HasWeapon(Match.Rifle));
+                Assert.True(EngineLoop.RunUntil(() => WeaponDropManager.Instance.IsNearestPickupAvailable(), 4f));
+                keyboard.Press(Key.A + 4); // E: the Input System numbers the letters on from A
+                Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 3f));
+            }
+            finally
+            {
+                Keyboard.current = null;
+            }
             EngineLoop.RunFrames(2);
             Assert.Null(Object.FindAnyObjectByType<DroppedWeaponPickup>());
-        }
-
-        [Fact]
-        public void FlashGrenade_BlindsThePlayerNearTheBlastWithoutHurtingHim()
-        {
-            Match.Join(_fixture, "TDM");
-            PlayerStats me = Match.ChooseTeam(red: true);
-            Match.Buy(Match.FlashGrenade);
-            RawImage blind = Hud.instance.FlashBlindBlendImage;
-
-            Match.HoldFire(0.1f);
-
-            Assert.True(EngineLoop.RunUntil(() => blind.color.a > 0.8f, 4f), "alpha " + blind.color.a);
-            Assert.Equal(100, me.PlayerHealth);
         }
 
         [Fact]
@@ -65,10 +69,10 @@ namespace TallaFen.Tests.Gameplay
             Match.HoldFire(0.1f);
             ThrownGrenade smoke = Object.FindAnyObjectByType<ThrownGrenade>();
             Assert.Equal(GrenadeKind.Smoke, smoke.Kind);
-            // Where its flight ends (the engine stand-in has no dynamics): at rest on the floor.
-            Vector3 spot = me.transform.position + new Vector3(0f, 0.2f, 4f);
-            smoke.transform.position = spot;
-            smoke.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
+            // It lands a few metres ahead and lies there before it goes off.
+            Assert.True(EngineLoop.RunUntil(() => smoke.transform.position.y < 0.2f, 2f), "in the air at " + smoke.transform.position);
+            Vector3 spot = smoke.transform.position;
+            Assert.InRange(spot.z - me.transform.position.z, 2f, 5f);
             EngineLoop.RunFrames(30);
             Assert.NotNull(smoke);
             Assert.True(EngineLoop.RunUntil(() => smoke == null, 4f));

@@ -9,6 +9,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -205,17 +206,31 @@ namespace TallaFen.Tests.Gameplay
         }
 
         [Fact]
-        public void HeGrenade_ThrownWithTheFireButtonOfAPhoneAtAnEnemyHurtsIt()
+        public void Grenades_AThrownHeLandsAheadAndHurtsTheBotThereAndAFlashBlindsThePlayerWhoLooksAtIt()
         {
-            Match.Join(_fixture, "TDM", bots: 1, phone: true);
+            Match.Join(_fixture, "TDM", bots: 1);
             PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
             Match.Buy(Match.HeGrenade);
-            PlayerStats bot = Match.TargetInFront(3f);
+            // A held throw flies about 16 m: the bot stands there, out of the 7 m blast of a grenade at the hand.
+            PlayerStats bot = Match.TargetInFront(16f);
+            Transform eye = me.transform;
 
-            Match.HoldFire(0.1f);
-
+            Match.HoldFire(0.3f);
+            ThrownGrenade he = Object.FindAnyObjectByType<ThrownGrenade>();
+            Assert.True(EngineLoop.RunUntil(() => he.transform.position.y < 0.2f, 2f), "in the air at " + he.transform.position);
+            Assert.InRange(Vector3.Dot(he.transform.position - eye.position, eye.forward), 12f, 20f);
             Assert.True(EngineLoop.RunUntil(() => bot.PlayerHealth < 100, 4f), "bot health " + bot.PlayerHealth);
-            Assert.True(me.isAlive);
+            Assert.Equal(100, me.PlayerHealth);
+
+            // A flash lobbed a few metres ahead goes off in front of the player's eyes.
+            Match.Buy(Match.FlashGrenade);
+            RawImage blind = TallaFen.TS.UI.InGameUI.instance.FlashBlindBlendImage;
+            Match.HoldFire(0.1f);
+            ThrownGrenade flash = Object.FindAnyObjectByType<ThrownGrenade>();
+            Assert.True(EngineLoop.RunUntil(() => flash.transform.position.y < 0.2f, 2f), "in the air at " + flash.transform.position);
+            Assert.InRange(Vector3.Dot(flash.transform.position - eye.position, eye.forward), 2f, 5f);
+            Assert.True(EngineLoop.RunUntil(() => blind.color.a > 0.8f, 4f), "alpha " + blind.color.a);
+            Assert.Equal(100, me.PlayerHealth);
         }
 
         [Fact]

@@ -134,7 +134,6 @@ namespace TallaFen.Tests.Gameplay
             Bounds line = finish.GetComponent<Collider>().bounds;
             Assert.True(Walk(me, new Vector3(line.max.x - 6f, 0f, line.center.z), () => line.Contains(me.transform.position + Vector3.up)),
                 "finish not reached at " + me.transform.position);
-            finish.NotifyColliderEnter(me.GetComponent<CharacterController>(), null);
             JObject first = other.WaitFor("gn_sg_finish");
             Assert.Equal((SessionManager.ResolveUserId().ToString(), 1), ((string)first["userId"], (int)first["place"]));
             // The other player's finish is the last one: stage 3 starts without waiting for the stage's time.

@@ -1,7 +1,8 @@
 // Stand-in of the Unity engine: the player loop. Owns every live GameObject, calls the
-// MonoBehaviour messages (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI,
-// OnDisable, OnDestroy), runs coroutines and Invoke, completes async operations, runs posted
-// main-thread work (async/await continuations) and destroys objects at the end of the frame.
+// MonoBehaviour messages (Awake, OnEnable, Start, FixedUpdate and the physics step, Update,
+// LateUpdate, OnGUI, OnDisable, OnDestroy), runs coroutines and Invoke, completes async
+// operations, runs posted main-thread work (async/await continuations) and destroys objects at
+// the end of the frame.
 // The host and the tests drive it with Step / RunFrames / RunUntil.
 using System;
 using System.Collections;
@@ -151,6 +152,7 @@ namespace UnityEngine
                 fixedSteps++;
                 Time.InFixedStep = true;
                 CallOnActive("FixedUpdate");
+                Physics.Step(Time.fixedDeltaTime);
                 Time.InFixedStep = false;
                 ResumeCoroutines(typeof(WaitForFixedUpdate));
             }

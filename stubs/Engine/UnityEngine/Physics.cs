@@ -2,8 +2,8 @@
 // SphereCast, SphereCastAll, SphereCastNonAlloc, OverlapSphereNonAlloc, OverlapCapsule) test
 // for real against the shapes of the active, enabled colliders in the world (box, sphere,
 // capsule, character controller; a mesh collider counts as the box of its mesh's bounds),
-// honouring the layer mask and triggers. There are no dynamics: the settings are held, the
-// ignore rules are recorded and read by CharacterController.Move.
+// honouring the layer mask and triggers. The settings are held; the ignore rules are recorded and
+// read by CharacterController.Move and the physics step (PhysicsStep.cs).
 using System;
 using System.Collections.Generic;
 
@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-    public static class Physics
+    public static partial class Physics
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;

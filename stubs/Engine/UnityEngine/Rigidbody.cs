@@ -1,6 +1,6 @@
-// Stand-in of the Unity engine: Rigidbody. There are no dynamics: the body holds its settings
-// and velocities, AddForce changes the velocity as one physics step of the force would, and
-// nothing integrates it. position and rotation are the transform's.
+// Stand-in of the Unity engine: Rigidbody. The body holds its settings and velocities, AddForce
+// changes the velocity as one physics step of the force would, and the physics step
+// (PhysicsStep.cs) moves a non-kinematic body. position and rotation are the transform's.
 using System;
 
 namespace UnityEngine
