@@ -70,7 +70,8 @@ namespace TallaFen.Tests.Gameplay
             ThrownGrenade smoke = Object.FindAnyObjectByType<ThrownGrenade>();
             Assert.Equal(GrenadeKind.Smoke, smoke.Kind);
             // It lands a few metres ahead and lies there before it goes off.
-            Assert.True(EngineLoop.RunUntil(() => smoke.transform.position.y < 0.2f, 2f), "in the air at " + smoke.transform.position);
+            Assert.True(EngineLoop.RunUntil(() => smoke.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 2f), "in the air at " + smoke.transform.position);
+            Assert.InRange(smoke.transform.position.y, 0f, 0.2f);
             Vector3 spot = smoke.transform.position;
             Assert.InRange(spot.z - me.transform.position.z, 2f, 5f);
             EngineLoop.RunFrames(30);

@@ -217,7 +217,8 @@ namespace TallaFen.Tests.Gameplay
 
             Match.HoldFire(0.3f);
             ThrownGrenade he = Object.FindAnyObjectByType<ThrownGrenade>();
-            Assert.True(EngineLoop.RunUntil(() => he.transform.position.y < 0.2f, 2f), "in the air at " + he.transform.position);
+            Assert.True(EngineLoop.RunUntil(() => he.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 2f), "in the air at " + he.transform.position);
+            Assert.InRange(he.transform.position.y, 0f, 0.2f);
             Assert.InRange(Vector3.Dot(he.transform.position - eye.position, eye.forward), 12f, 20f);
             Assert.True(EngineLoop.RunUntil(() => bot.PlayerHealth < 100, 4f), "bot health " + bot.PlayerHealth);
             Assert.Equal(100, me.PlayerHealth);
@@ -227,7 +228,8 @@ namespace TallaFen.Tests.Gameplay
             RawImage blind = TallaFen.TS.UI.InGameUI.instance.FlashBlindBlendImage;
             Match.HoldFire(0.1f);
             ThrownGrenade flash = Object.FindAnyObjectByType<ThrownGrenade>();
-            Assert.True(EngineLoop.RunUntil(() => flash.transform.position.y < 0.2f, 2f), "in the air at " + flash.transform.position);
+            Assert.True(EngineLoop.RunUntil(() => flash.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 2f), "in the air at " + flash.transform.position);
+            Assert.InRange(flash.transform.position.y, 0f, 0.2f);
             Assert.InRange(Vector3.Dot(flash.transform.position - eye.position, eye.forward), 2f, 5f);
             Assert.True(EngineLoop.RunUntil(() => blind.color.a > 0.8f, 4f), "alpha " + blind.color.a);
             Assert.Equal(100, me.PlayerHealth);
