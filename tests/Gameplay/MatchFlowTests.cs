@@ -48,7 +48,7 @@ namespace TallaFen.Tests.Gameplay
                 Assert.InRange(Vector3.Dot(me.position - drop.transform.position, me.forward), 1f, 3f);
                 Assert.False(wm.HasWeapon(Match.Rifle));
                 Assert.True(EngineLoop.RunUntil(() => WeaponDropManager.Instance.IsNearestPickupAvailable(), 4f));
-                keyboard.Press(Key.A + 4); // E: the Input System numbers the letters on from A
+                keyboard.Press(Key.E);
                 Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 3f));
             }
             finally
