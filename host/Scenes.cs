@@ -113,7 +113,8 @@ namespace TallaFen.Host
             // whose scenes hold the input hub that InputMobile.Start hands itself to.
             ("Controls", new[]
             {
-                new[] { "TallaFen.TS.Controls.InputMobile" },
+                // The controls' holder is a UI panel (its buttons' parent; the layout editor drags them in its rectangle).
+                new[] { "TallaFen.TS.Controls.InputMobile", "UnityEngine.RectTransform" },
                 new[] { "TallaFen.TS.UI.ControlsSceneUIBridge" },
                 new[] { "FixedJoystick" },
                 new[] { "TallaFen.TS.Controls.FixedTouchField" },
