@@ -33,6 +33,11 @@ namespace TallaFen.Host
             {
                 // The scene's camera, tagged as the main one (InspectController looks for it when it wakes).
                 new GameObject("Main Camera", typeof(Camera)).tag = "MainCamera";
+                // The drag area: an empty block over the whole screen, where the camera shows the model.
+                InspectController inspect = objects.OfType<InspectController>().First();
+                var area = (RectTransform)SceneField(inspect, "rotationInputArea").GetValue(inspect);
+                area.sizeDelta = new Vector2(Screen.width, Screen.height);
+                area.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
             }
             Inventory inventory = objects.OfType<Inventory>().FirstOrDefault();
             if (inventory != null)

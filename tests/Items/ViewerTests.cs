@@ -3,6 +3,7 @@ using System.Linq;
 using TallaFen.TS.Items;
 using TallaFen.TS.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -32,10 +33,32 @@ namespace TallaFen.Tests.Items
             Transform model = SceneManager.GetSceneByName("Inspect").GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<Transform>())
                 .Single(t => t.name.StartsWith("InspectWeapon_" + Host.Scenes.Rifle + "_"));
             Assert.Same(Inventory.instance.skins[0].skinTexture, model.GetComponentInChildren<MeshRenderer>().sharedMaterial.mainTexture);
+            // Once its opening turn is over, a mouse drag across the model (at the screen's centre) turns it.
+            EngineLoop.RunFrames(40);
+            Quaternion before = model.rotation;
+            Drag(new Vector2(Screen.width / 2f, Screen.height / 2f), new Vector2(120f, 0f));
+            Assert.True(Vector3.Angle(before * Vector3.forward, model.rotation * Vector3.forward) > 5f, "the model did not turn");
             inspect.backButton.onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
         }
     
+        /// <summary>The user presses the mouse at a point, drags it by the offset and lets go.</summary>
+        internal static void Drag(Vector2 from, Vector2 by)
+        {
+            Mouse mouse = Mouse.current = new Mouse();
+            mouse.MoveTo(from);
+            mouse.Press(mouse.leftButton);
+            EngineLoop.RunFrames(2);
+            for (int step = 1; step <= 4; step++)
+            {
+                mouse.MoveTo(from + by * (step / 4f));
+                EngineLoop.RunFrames(1);
+            }
+            mouse.Release(mouse.leftButton);
+            EngineLoop.RunFrames(1);
+            Mouse.current = null;
+        }
+
         [Fact]
         public void End_of_match_reward_rows_show_each_reward_and_colour_only_skins()
         {
