@@ -18,6 +18,10 @@ namespace TallaFen.Host
             (0, Rifle, "Redline", Rarity.Rare),
             (1, Rifle, "Frost", Rarity.Epic),
             (2, Knife, "Fade", Rarity.Legendary),
+            // The meow collection's skins, one a tier (MeowCollectionDonationManager's tiers name 4, 5 and 6).
+            (4, Pistol, "Whiskers", Rarity.Rare),
+            (5, Rifle, "Purr", Rarity.Epic),
+            (6, Knife, "Claw", Rarity.Legendary),
         };
 
         // The case templates: id, name, gold price, rarity, the skin templates it drops.

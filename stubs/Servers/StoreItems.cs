@@ -15,8 +15,12 @@ namespace TallaFen.StandIn.Servers
             [0] = new CaseDefinition { TemplateId = 0, PriceGold = 100, SkinTemplateIds = new[] { 0, 1 } },
         };
 
-        /// <summary>Display names of skin templates for the market (optional).</summary>
-        public readonly Dictionary<int, string> SkinNames = new Dictionary<int, string>();
+        /// <summary>The skin templates (the client's skin table), with the names the market shows: 0-2, and the meow collection's 4-6.</summary>
+        public readonly Dictionary<int, string> SkinNames = new Dictionary<int, string>
+        {
+            [0] = "AK-47 \"Redline\"", [1] = "AK-47 \"Frost\"", [2] = "Knife \"Fade\"",
+            [4] = "Glock \"Whiskers\"", [5] = "AK-47 \"Purr\"", [6] = "Knife \"Claw\"",
+        };
 
         public readonly Dictionary<int, Listing> Listings = new Dictionary<int, Listing>();
         public readonly List<Trade> Trades = new List<Trade>();

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using TallaFen.TS.Accounts;
 using TallaFen.TS.Items;
 using TallaFen.TS.UI;
 using UnityEngine;
@@ -57,6 +58,22 @@ namespace TallaFen.Tests.Items
             mouse.Release(mouse.leftButton);
             EngineLoop.RunFrames(1);
             Mouse.current = null;
+        }
+
+        [Fact]
+        public void The_meow_collection_previews_its_tiers_skin_which_a_drag_turns()
+        {
+            ItemsWorld.Start(fixture, 0);
+            var meow = MeowCollectionDonationManager.FindInScene();
+            meow.openRootPanelButton.onClick.Invoke();
+            EngineLoop.RunFrames(3);
+            // The first tier's skin: its name, and its weapon's model painted with it.
+            Assert.Equal("Glock \"Whiskers\"", meow.skinNameText.text);
+            Transform model = Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None)
+                .Single(r => r.sharedMaterial?.mainTexture == Inventory.instance.skins[4].skinTexture).transform;
+            Quaternion before = model.rotation;
+            Drag(meow.skinPreviewImage.rectTransform.position, new Vector2(120f, 0f));
+            Assert.True(Vector3.Angle(before * Vector3.forward, model.rotation * Vector3.forward) > 20f, "the preview did not turn");
         }
 
         [Fact]
