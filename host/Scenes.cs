@@ -84,7 +84,8 @@ namespace TallaFen.Host
             // The in-match HUD, loaded additively by the map scene; its bridge loads "Markers".
             ("InGameUICanvas", new[]
             {
-                new[] { "TallaFen.TS.UI.InGameUI" },
+                // The battle pass quest list sits on the HUD's object (InGameUI takes it there), where the pause menu's button calls it.
+                new[] { "TallaFen.TS.UI.InGameUI", "BattlePassInGameQuestListUI" },
                 new[] { "TallaFen.TS.Controls.PlayerInputManager" },
                 new[] { "TallaFen.TS.UI.PlayerHUDPanelUI" },
                 new[] { "TallaFen.TS.UI.RadarViewUI", "TallaFen.TS.UI.RadarManager" },

@@ -126,14 +126,22 @@ namespace TallaFen.Tests.Items
         }
 
         [Fact]
-        public void The_in_match_quest_list_shows_the_quests_with_server_progress()
+        public void The_pause_menus_main_button_shows_the_in_match_quest_list_with_server_progress()
         {
-            Open(37);
-            SceneManager.LoadSceneNow("InGameUICanvas", LoadSceneMode.Additive);
-            EngineLoop.RunFrames(5);
-            BattlePassInGameQuestListUI list = ItemsWorld.Find<BattlePassInGameQuestListUI>();
-            Assert.NotNull(list);
-            Assert.True(EngineLoop.RunUntil(() => list.GetComponentsInChildren<BattlePassTaskItemUI>().Any(c => c.progressText.text == "10/10"), 5));
+            User user = ItemsWorld.NewUser(fixture, 0);
+            user.QuestProgress["daily_kills"] = 10;
+            try
+            {
+                Gameplay.Match.Join(fixture, "TDM", user: user);
+                InGameUI.InMatch.PressPause();
+                InGameUI.InMatch.Find<PauseMenuPanelBindings>().MainPauseButton.onClick.Invoke();
+                BattlePassTaskItemUI[] Shown() => ItemsWorld.Find<BattlePassInGameQuestListUI>().GetComponentsInChildren<BattlePassTaskItemUI>();
+                Assert.True(EngineLoop.RunUntil(() => Shown().Any(c => c.progressText.text == "10/10"), 5));
+            }
+            finally
+            {
+                Gameplay.Match.Leave();
+            }
         }
     }
 }
