@@ -18,6 +18,10 @@ namespace TallaFen.Host
             (0, Rifle, "Redline", Rarity.Rare),
             (1, Rifle, "Frost", Rarity.Epic),
             (2, Knife, "Fade", Rarity.Legendary),
+            // The meow collection's skins, one a tier (MeowCollectionDonationManager's tiers name 4, 5 and 6).
+            (4, Pistol, "Whiskers", Rarity.Rare),
+            (5, Rifle, "Purr", Rarity.Epic),
+            (6, Knife, "Claw", Rarity.Legendary),
         };
 
         // The case templates: id, name, gold price, rarity, the skin templates it drops.
@@ -33,6 +37,11 @@ namespace TallaFen.Host
             {
                 // The scene's camera, tagged as the main one (InspectController looks for it when it wakes).
                 new GameObject("Main Camera", typeof(Camera)).tag = "MainCamera";
+                // The drag area: an empty block over the whole screen, where the camera shows the model.
+                InspectController inspect = objects.OfType<InspectController>().First();
+                var area = (RectTransform)SceneField(inspect, "rotationInputArea").GetValue(inspect);
+                area.sizeDelta = new Vector2(Screen.width, Screen.height);
+                area.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
             }
             Inventory inventory = objects.OfType<Inventory>().FirstOrDefault();
             if (inventory != null)
