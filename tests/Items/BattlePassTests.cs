@@ -134,7 +134,10 @@ namespace TallaFen.Tests.Items
             {
                 Gameplay.Match.Join(fixture, "TDM", user: user);
                 InGameUI.InMatch.PressPause();
-                InGameUI.InMatch.Find<PauseMenuPanelBindings>().MainPauseButton.onClick.Invoke();
+                PauseMenuPanelBindings pause = InGameUI.InMatch.Find<PauseMenuPanelBindings>();
+                Assert.False(pause.BattlePassPanel.activeInHierarchy);
+                pause.MainPauseButton.onClick.Invoke();
+                Assert.True(pause.BattlePassPanel.activeInHierarchy);
                 BattlePassTaskItemUI[] Shown() => ItemsWorld.Find<BattlePassInGameQuestListUI>().GetComponentsInChildren<BattlePassTaskItemUI>();
                 Assert.True(EngineLoop.RunUntil(() => Shown().Any(c => c.progressText.text == "10/10"), 5));
             }

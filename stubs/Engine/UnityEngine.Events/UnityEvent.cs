@@ -18,38 +18,42 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
-        private readonly List<(Object Target, string Method)> persistentCalls = new List<(Object, string)>();
+        private readonly List<(Object Target, string Method, object[] Argument)> persistentCalls = new List<(Object, string, object[])>();
 
         public abstract void RemoveAllListeners();
 
         public int GetPersistentEventCount() => persistentCalls.Count;
 
         /// <summary>A call that the scene or prefab file holds: a public method of the target that takes no argument or the event's arguments (the editor's UnityEventTools.AddPersistentListener).</summary>
-        public void AddPersistentListener(Object target, string methodName) => persistentCalls.Add((target, methodName));
+        public void AddPersistentListener(Object target, string methodName) => persistentCalls.Add((target, methodName, null));
+
+        /// <summary>A call that the file holds with its one fixed argument (the editor's AddBoolPersistentListener and its kin), e.g. GameObject.SetActive(true).</summary>
+        public void AddPersistentListener<T>(Object target, string methodName, T argument) => persistentCalls.Add((target, methodName, new object[] { argument }));
 
         /// <summary>A new event of this kind with the persistent calls, their targets mapped (Instantiate: into the copy).</summary>
         internal UnityEventBase CopyPersistentCalls(Func<Object, Object> map)
         {
             var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
-            foreach ((Object target, string method) in persistentCalls)
+            foreach ((Object target, string method, object[] argument) in persistentCalls)
             {
-                copy.persistentCalls.Add((map(target), method));
+                copy.persistentCalls.Add((map(target), method, argument));
             }
             return copy;
         }
 
         protected void InvokePersistentCalls(params object[] args)
         {
-            foreach ((Object target, string method) in persistentCalls.ToArray())
+            foreach ((Object target, string method, object[] argument) in persistentCalls.ToArray())
             {
                 if (Object.IsNull(target))
                 {
                     continue;
                 }
+                object[] given = argument ?? args;
                 MethodInfo[] methods = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public);
-                MethodInfo m = Array.Find(methods, x => x.Name == method && x.GetParameters().Length == 0)
-                    ?? Array.Find(methods, x => x.Name == method && x.GetParameters().Length == args.Length);
-                m.Invoke(target, m.GetParameters().Length == 0 ? null : args);
+                MethodInfo m = Array.Find(methods, x => x.Name == method && x.GetParameters().Length == 0 && argument == null)
+                    ?? Array.Find(methods, x => x.Name == method && x.GetParameters().Length == given.Length);
+                m.Invoke(target, m.GetParameters().Length == 0 ? null : given);
             }
         }
     }
