@@ -312,7 +312,6 @@ public partial class DevModMenu : MultiplayerBehaviour
             // The third value is the lowest admin level whose features fill the tab.
             if (level < ModTabs[i].rows)
                 continue;
-            currentVisible |= ModTabs[i].idx == _tab;
             if (GUILayout.Button(ModTabs[i].label, _tab == ModTabs[i].idx ? _tabActiveStyle : _tabStyle) && _tab != ModTabs[i].idx)
             {
                 _tabTransitionDirection = ModTabs[i].idx > _tab ? 1 : -1;
@@ -320,6 +319,7 @@ public partial class DevModMenu : MultiplayerBehaviour
                 _tab = ModTabs[i].idx;
                 MarkConfigDirty();
             }
+            currentVisible |= ModTabs[i].idx == _tab;
         }
         GUILayout.EndHorizontal();
         if (!currentVisible)

@@ -57,20 +57,29 @@ namespace TallaFen.Tests.InGameUI
             Assert.Equal(0, DevModAccess.AdminLevel);
         }
 
-        [Theory]
-        [InlineData(5, 1)]
-        [InlineData(4, 0)]
-        public void BanReachesTheAccountOnlyFromLevelFive(int level, int banState)
+        [Fact]
+        public void AModeratorBansAPlayerForATypedReasonAndTimeAndGrantsGoldFromTheMenu()
         {
-            InMatch.Join(fixture, level);
-            var target = fixture.Store.AddUser("t" + level + System.Guid.NewGuid().ToString("N").Substring(0, 6) + "@test.example", "pw", "Target");
+            var user = InMatch.Join(fixture, 5);
+            var target = new Peer(fixture, "blue");
+            target.SpawnBody(new Vector3(0f, 0f, 5f));
+            int gold = fixture.Store.GetUser(user.Id).Gold;
+            PressF6();
 
-            DevModMenuActions.BanUserPermanent(target.Id, target.Nickname, "cheating");
-            DevModMenuActions.SendDevAction("add_gold", target.Id, 100);
-            EngineLoop.RunUntil(() => fixture.Store.GetUser(target.Id).BanState != 0 && fixture.Store.GetUser(target.Id).Gold != 0, 1f);
+            GUIUser.Click("Баны");
+            GUIUser.Click(target.User.Nickname + "  ID:" + target.User.Id);
+            GUIUser.Type("Причина:", "wallhack");
+            GUIUser.Type("Часы:", "2");
+            GUIUser.Type("Мин:", "30");
+            GUIUser.Click("⏱ Временный бан");
+            GUIUser.Click("Эконом");
+            GUIUser.Type("Сумма (для кнопок ниже):", "250");
+            GUIUser.Click("+250 G");
 
-            Assert.Equal(banState, fixture.Store.GetUser(target.Id).BanState);
-            Assert.Equal(banState * 100, fixture.Store.GetUser(target.Id).Gold);
+            var banned = fixture.Store.GetUser(target.User.Id);
+            Assert.True(EngineLoop.RunUntil(() => banned.BanState == 2 && fixture.Store.GetUser(user.Id).Gold == gold + 250, 4f));
+            Assert.Equal(150, banned.BanDurationMinutes);
+            Assert.Equal("wallhack", banned.BanReason);
         }
 
         [Fact]

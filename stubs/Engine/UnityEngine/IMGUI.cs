@@ -1,7 +1,9 @@
 // Stand-in of the Unity engine's immediate-mode GUI (GUI, GUILayout, GUILayoutUtility, GUIStyle,
 // GUIStyleState, GUIContent, GUISkin, GUILayoutOption, Event, EventType, ScaleMode, TextClipping).
-// Nothing is drawn and nothing is clicked: buttons return false, text fields return their input
-// unchanged, scroll views keep their position. Styles, colour and matrix hold their values.
+// Nothing is drawn: one layout pass a frame; buttons and text fields answer only the user that
+// GUIUser stands for; scroll views keep their position. Styles, colour and matrix hold their values.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum ScaleMode
@@ -31,7 +33,7 @@ namespace UnityEngine
 
     public sealed class Event
     {
-        /// <summary>Stand-in: the event being processed is always a layout pass (no input arrives).</summary>
+        /// <summary>Stand-in: the event being processed is always a layout pass (the user's clicks and typing come through GUIUser).</summary>
         public static Event current { get; set; } = new Event { type = EventType.Layout };
 
         public EventType type { get; set; }
@@ -233,7 +235,22 @@ namespace UnityEngine
 
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        public static bool changed { get; set; }
+        private static bool s_Changed;
+        private static int s_ChangedFrame = -1;
+
+        /// <summary>
+        /// Set when a control's value changes (a click, typed text). The engine clears it before each OnGUI call;
+        /// the stand-in runs one pass a frame, so a value set in an earlier frame reads false.
+        /// </summary>
+        public static bool changed
+        {
+            get { return s_Changed && s_ChangedFrame == Time.frameCount; }
+            set
+            {
+                s_Changed = value;
+                s_ChangedFrame = Time.frameCount;
+            }
+        }
 
         public delegate void WindowFunction(int id);
 
@@ -257,16 +274,17 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
+            GUIUser.Drawn(text);
         }
 
         public static void Box(Rect position, GUIContent content, GUIStyle style)
         {
         }
 
-        /// <summary>Stand-in: nothing is clicked.</summary>
-        public static bool Button(Rect position, string text, GUIStyle style) => false;
+        /// <summary>True once when GUIUser clicks the button that shows this text.</summary>
+        public static bool Button(Rect position, string text, GUIStyle style) => GUIUser.Clicked(text);
 
-        /// <summary>Stand-in: nothing is clicked.</summary>
+        /// <summary>Stand-in: the content shows no text, so the user cannot pick the button.</summary>
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => false;
 
         public static void DrawTexture(Rect position, Texture image)
@@ -297,13 +315,14 @@ namespace UnityEngine
     {
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
         {
+            GUIUser.Drawn(text);
         }
 
-        /// <summary>Stand-in: nothing is clicked.</summary>
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
+        /// <summary>True once when GUIUser clicks the button that shows this text.</summary>
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIUser.Clicked(text);
 
-        /// <summary>Stand-in: nothing is typed; the text comes back unchanged.</summary>
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
+        /// <summary>The text GUIUser types into this field, else the text unchanged.</summary>
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUIUser.Typed(text);
 
         public static void Space(float pixels)
         {
@@ -389,6 +408,52 @@ namespace UnityEngine
             }
             s_LastRect = new Rect(0f, 0f, width, height);
             return s_LastRect;
+        }
+    }
+
+    /// <summary>
+    /// Stand-in: the user of the immediate-mode GUI. Click(text) clicks the button that shows the text;
+    /// Type(label, text) clicks the text field drawn after the label that shows the label's text (a click
+    /// selects a one-line field's text, as in the engine) and types the text over it. The actions are taken
+    /// in order, one a frame, each in the first frame after the call that draws its control: the button
+    /// returns true once, the field returns the typed text, and GUI.changed is set.
+    /// </summary>
+    public static class GUIUser
+    {
+        private sealed class Action
+        {
+            public string Label;
+            public string Text;
+            public int Frame;
+        }
+
+        private static readonly Queue<Action> s_Pending = new Queue<Action>();
+        private static int s_TakenFrame = -1;
+        private static string s_LastLabel;
+
+        public static void Click(string buttonText) => s_Pending.Enqueue(new Action { Text = buttonText, Frame = Time.frameCount });
+
+        public static void Type(string label, string text) => s_Pending.Enqueue(new Action { Label = label, Text = text, Frame = Time.frameCount });
+
+        internal static void Drawn(string label) => s_LastLabel = label;
+
+        internal static bool Clicked(string text) => Take(a => a.Label == null && a.Text == text) != null;
+
+        internal static string Typed(string text)
+        {
+            Action a = Take(p => p.Label != null && p.Label == s_LastLabel);
+            return a == null ? text : a.Text;
+        }
+
+        private static Action Take(System.Func<Action, bool> matches)
+        {
+            if (s_Pending.Count == 0 || s_TakenFrame == Time.frameCount || s_Pending.Peek().Frame == Time.frameCount || !matches(s_Pending.Peek()))
+            {
+                return null;
+            }
+            s_TakenFrame = Time.frameCount;
+            GUI.changed = true;
+            return s_Pending.Dequeue();
         }
     }
 }
