@@ -1,4 +1,5 @@
-// A session as README runs it: the menu's start, a Gun Game made on Create server, the way back to the menu and a second match.
+// A session as README runs it: the menu's start, a Gun Game made on Create server, the way back to the menu and a second match;
+// the way back from inspecting a skin.
 using System.Collections.Generic;
 using System.Linq;
 using TallaFen.StandIn.Servers;
@@ -53,6 +54,22 @@ namespace TallaFen.Tests.MenuSocial
             Assert.Empty(errors.Where(e => !e.Contains("wss://") && !e.Contains("WebSocket operation was canceled")
                 && e != "Coroutine couldn't be started because the game object 'Inventory' is inactive!"));
             Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        [Fact]
+        public void Back_from_inspecting_a_skin_shows_the_menu()
+        {
+            Items.ItemsWorld.Start(_fixture, 0, 0);
+            Items.InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
+            Items.ItemsWorld.Choose("Осмотреть");
+            Assert.True(EngineLoop.RunUntil(() => InspectController.instance != null, 3));
+
+            InspectController.instance.backButton.onClick.Invoke();
+
+            Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
+            EngineLoop.RunFrames(5);
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.True(Menu.Instance.isActiveAndEnabled);
         }
     }
 }

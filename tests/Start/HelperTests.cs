@@ -93,12 +93,23 @@ namespace TallaFen.Tests.Start
         }
 
         [Fact]
-        public void LinkTextShowsTheSignedInUsersId()
+        public void AClickOnTheIdLinkCopiesTheIdAndAClickBesideItCopiesNothing()
         {
             var user = Client.NewUser(fixture);
             Client.LaunchInMenu(fixture, user);
-            var text = Client.Field<TextMeshProUGUI>(Object.FindFirstObjectByType<LinkClickHandler>(), "textMeshPro");
+            var link = Object.FindFirstObjectByType<LinkClickHandler>();
+            var text = Client.Field<TextMeshProUGUI>(link, "textMeshPro");
             Assert.True(EngineLoop.RunUntil(() => text.text == "Ваш ID: <link=\"userId\">" + user.Id + "</link>", 2f));
+            // The stand-in lays the visible characters out on one line from the left edge, half the font size apart.
+            void ClickOnCharacter(int index) => link.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null)
+                { position = text.rectTransform.TransformPoint(new Vector3(text.rectTransform.rect.xMin + (index + 0.5f) * text.fontSize / 2f, 0f, 0f)) });
+            GUIUtility.systemCopyBuffer = "";
+
+            ClickOnCharacter(1);
+            Assert.Equal("", GUIUtility.systemCopyBuffer);
+            ClickOnCharacter("Ваш ID: ".Length);
+            Assert.Equal(user.Id.ToString(), GUIUtility.systemCopyBuffer);
+            Assert.Contains("Скопировано!", text.text);
         }
 
         [Fact]

@@ -262,6 +262,8 @@ namespace UnityEngine.SceneManagement
                 {
                     Unload(s);
                 }
+                // As in the engine, only the loaded scene stays: not the untitled one that stood in meanwhile.
+                loaded.Clear();
             }
             SceneData scene = new SceneData(name, SceneTable.Order.IndexOf(name)) { Loaded = true };
             loaded.Add(scene);
