@@ -58,7 +58,7 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
-        public void AModeratorBansAPlayerForATypedReasonAndTimeAndGrantsGoldFromTheMenu()
+        public void AModeratorBansAPlayerForATypedReasonAndTimeAndGrantsGoldAndASkinFromTheMenu()
         {
             var user = InMatch.Join(fixture, 5);
             var target = new Peer(fixture, "blue");
@@ -75,9 +75,12 @@ namespace TallaFen.Tests.InGameUI
             GUIUser.Click("Эконом");
             GUIUser.Type("Сумма (для кнопок ниже):", "250");
             GUIUser.Click("+250 G");
+            GUIUser.Click("Скины");
+            GUIUser.Click("Frost");
+            GUIUser.Click("ВЫДАТЬ СКИН");
 
             var banned = fixture.Store.GetUser(target.User.Id);
-            Assert.True(EngineLoop.RunUntil(() => banned.BanState == 2 && fixture.Store.GetUser(user.Id).Gold == gold + 250, 4f));
+            Assert.True(EngineLoop.RunUntil(() => banned.BanState == 2 && fixture.Store.GetUser(user.Id).Gold == gold + 250 && banned.Skins.Any(s => s.TemplateId == 1), 4f));
             Assert.Equal(150, banned.BanDurationMinutes);
             Assert.Equal("wallhack", banned.BanReason);
         }

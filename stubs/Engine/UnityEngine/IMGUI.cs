@@ -274,7 +274,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            GUIUser.Drawn(text);
+            GUIUser.Drawn(text, position);
         }
 
         public static void Box(Rect position, GUIContent content, GUIStyle style)
@@ -284,8 +284,8 @@ namespace UnityEngine
         /// <summary>True once when GUIUser clicks the button that shows this text.</summary>
         public static bool Button(Rect position, string text, GUIStyle style) => GUIUser.Clicked(text);
 
-        /// <summary>Stand-in: the content shows no text, so the user cannot pick the button.</summary>
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => false;
+        /// <summary>True once when GUIUser clicks a text drawn inside this button's rect (the content shows no text).</summary>
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => GUIUser.ClickedAt(position);
 
         public static void DrawTexture(Rect position, Texture image)
         {
@@ -330,10 +330,12 @@ namespace UnityEngine
 
         public static void BeginArea(Rect screenRect)
         {
+            GUILayoutUtility.Areas.Push(screenRect);
         }
 
         public static void EndArea()
         {
+            GUILayoutUtility.Areas.Pop();
         }
 
         public static void FlexibleSpace()
@@ -379,12 +381,15 @@ namespace UnityEngine
     {
         private static Rect s_LastRect;
 
+        internal static readonly Stack<Rect> Areas = new Stack<Rect>();
+
         /// <summary>Stand-in: the rectangle GetRect last handed out.</summary>
         public static Rect GetLastRect() => s_LastRect;
 
         /// <summary>
         /// Stand-in: no layout pass runs, so the rectangle is placed at the origin with the asked
-        /// size (or the fixed Width/Height the options give).
+        /// size (or the fixed Width/Height the options give; ExpandWidth(true) takes the width of the
+        /// innermost GUILayout area, else the screen's).
         /// </summary>
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options)
         {
@@ -400,6 +405,10 @@ namespace UnityEngine
                     {
                         width = (float)option.Value;
                     }
+                    else if (option.Kind == "ExpandWidth" && (bool)option.Value)
+                    {
+                        width = Areas.Count > 0 ? Areas.Peek().width : Screen.width;
+                    }
                     else if (option.Kind == "Height")
                     {
                         height = (float)option.Value;
@@ -412,7 +421,9 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Stand-in: the user of the immediate-mode GUI. Click(text) clicks the button that shows the text;
+    /// Stand-in: the user of the immediate-mode GUI. Click(text) clicks the button that shows the text,
+    /// else the point at the centre of a label (drawn in a rect) that shows it, where a textless button
+    /// whose rect holds the point takes the click;
     /// Type(label, text) clicks the text field drawn after the label that shows the label's text (a click
     /// selects a one-line field's text, as in the engine) and types the text over it. The actions are taken
     /// in order, one a frame, each in the first frame after the call that draws its control: the button
@@ -425,6 +436,7 @@ namespace UnityEngine
             public string Label;
             public string Text;
             public int Frame;
+            public Vector2? Point;
         }
 
         private static readonly Queue<Action> s_Pending = new Queue<Action>();
@@ -435,9 +447,18 @@ namespace UnityEngine
 
         public static void Type(string label, string text) => s_Pending.Enqueue(new Action { Label = label, Text = text, Frame = Time.frameCount });
 
-        internal static void Drawn(string label) => s_LastLabel = label;
+        internal static void Drawn(string label, Rect? position = null)
+        {
+            s_LastLabel = label;
+            if (position != null && s_Pending.Count > 0 && s_Pending.Peek().Label == null && s_Pending.Peek().Text == label)
+            {
+                s_Pending.Peek().Point = position.Value.center;
+            }
+        }
 
         internal static bool Clicked(string text) => Take(a => a.Label == null && a.Text == text) != null;
+
+        internal static bool ClickedAt(Rect position) => Take(a => a.Point != null && position.Contains(a.Point.Value)) != null;
 
         internal static string Typed(string text)
         {
