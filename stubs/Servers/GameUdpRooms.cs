@@ -190,7 +190,7 @@ namespace TallaFen.StandIn.Servers
                     bool allowed = user.AdminLevel >= 1;
                     Send(client, new JObject
                     {
-                        ["type"] = "dev_mod_response", ["ok"] = allowed, ["action"] = relayed["action"],
+                        ["type"] = "dev_mod_response", ["ok"] = allowed, ["action"] = relayed["action"], ["targetUserId"] = relayed["targetUserId"],
                         ["error"] = allowed ? null : "forbidden",
                     });
                     if (allowed)
@@ -206,7 +206,7 @@ namespace TallaFen.StandIn.Servers
             }
         }
 
-        /// <summary>What a moderator's action changes on the target account: bans and grants of gold, rubles and XP.</summary>
+        /// <summary>What a moderator's action changes on the target account: bans and grants of gold, rubles, XP and skins.</summary>
         private void ApplyDevAction(JObject m)
         {
             User target = _store.UserOrNull(m["targetUserId"]?.Value<int>() ?? 0);
@@ -232,6 +232,9 @@ namespace TallaFen.StandIn.Servers
                     return;
                 case "add_xp":
                     target.Xp = Math.Max(0, target.Xp + delta);
+                    return;
+                case "add_skin":
+                    _store.GiveSkin(target.Id, m["skinTemplateId"]?.Value<int>() ?? -1);
                     return;
             }
         }
