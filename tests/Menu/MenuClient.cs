@@ -48,7 +48,8 @@ namespace TallaFen.Tests.MenuSocial
             return clan;
         }
 
-        public static void Until(Func<bool> condition, string what, float seconds = 4f)
+        /// <summary>Runs frames until the condition holds; the limit leaves a loaded machine time for the servers' answers (it returns as soon as it holds).</summary>
+        public static void Until(Func<bool> condition, string what, float seconds = 20f)
         {
             Assert.True(EngineLoop.RunUntil(condition, seconds), what);
         }

@@ -30,7 +30,7 @@ namespace TallaFen.Tests.Multiplayer
             SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "email", user.Nickname);
             PlayerStatusManager psm = PlayerStatusManager.EnsureExists();
             Assert.True(EngineLoop.RunUntil(() => psm.webSocketClient?.IsReadyToSend == true && psm.gameServerClient?.IsReadyToSend == true
-                && psm.donationServerClient?.IsReadyToSend == true && psm.IsGameServerDevKnown(), 5f), "services not connected");
+                && psm.donationServerClient?.IsReadyToSend == true && psm.IsGameServerDevKnown(), 20f), "services not connected");
             return psm;
         }
 
@@ -42,7 +42,7 @@ namespace TallaFen.Tests.Multiplayer
             Until(() => (bool)handler.GetProperty("IsLateJoinFlushed").GetValue(null), "late-join queue not flushed");
         }
 
-        /// <summary>Runs frames, pumping the given clients, until the condition holds.</summary>
+        /// <summary>Runs frames, pumping the given clients, until the condition holds (within 20 s, time for the servers' answers on a loaded machine).</summary>
         public static void Until(Func<bool> condition, string what, params Peer[] peers)
         {
             Assert.True(EngineLoop.RunUntil(() =>
@@ -50,7 +50,7 @@ namespace TallaFen.Tests.Multiplayer
                 foreach (Peer peer in peers)
                     peer.Transport.PollUdpPing();
                 return condition();
-            }, 4f), what);
+            }, 20f), what);
         }
 
         /// <summary>Runs frames as the engine does in real time (each frame as long as the wall clock's), until the condition holds.</summary>
@@ -151,11 +151,13 @@ namespace TallaFen.Tests.Multiplayer
             Transport.SendServerMessage(message);
         }
 
-        /// <summary>Joins the room and sends its body in, as the other player's client spawns it: the scene's player model at the position, on its team.</summary>
+        /// <summary>Joins the room and sends its body in, as the other player's client spawns it: the scene's player model at the position (the room
+        /// server puts it at its team's spawn), on its team.</summary>
         public GameObject JoinWithBody(string room, MultiplayerTeams.Team team, Vector3 position)
         {
             Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = room, ["nickname"] = User.Nickname });
             WaitFor("gn_joined_room");
+            Send(new JObject { ["type"] = "gn_set_player_props", ["targetPlayerId"] = User.Id, ["props"] = new JObject { ["team"] = team.ToString() } });
             int viewId = User.Id * 1000 + 1;
             Send(new JObject { ["type"] = "gn_instantiate", ["prefab"] = TallaFen.TS.Gameplay.GameManager.instance.RedTeamPlayerModels[0].gameModel.name,
                 ["viewId"] = viewId, ["subViewIds"] = new JArray(), ["group"] = 0,

@@ -74,6 +74,8 @@ namespace TallaFen.TS.Player
 
         float _nextFireTime;
         int _fireSeq;
+        int _refusedSeq;
+        readonly List<JObject> _lastShot = new List<JObject>();
         int _burstLeft;
         bool _firePressedLastFrame;
         float _grenadeHoldStart = -1f;
@@ -184,6 +186,7 @@ namespace TallaFen.TS.Player
             if (!IsMelee && !_madSantaStats)
                 Ammoleft--;
             _fireSeq++;
+            _lastShot.Clear();
 
             Transform eye = PlayerMovementController != null && PlayerMovementController.PlayerCamera != null
                 ? PlayerMovementController.PlayerCamera : transform;
@@ -228,7 +231,7 @@ namespace TallaFen.TS.Player
             if (!bot && view != null && MultiplayerNetwork.IsServerAuthoritativeTdmRoom)
             {
                 // The server traces the shot, deals the damage and sends the impacts.
-                MultiplayerNetwork.SendServerMessage(new JObject
+                JObject intent = new JObject
                 {
                     ["type"] = "gn_player_fire",
                     ["viewId"] = view.viewID,
@@ -237,7 +240,9 @@ namespace TallaFen.TS.Player
                     ["pelletIndex"] = pelletIndex,
                     ["direction"] = new JArray(direction.x, direction.y, direction.z),
                     ["origin"] = new JArray(origin.x, origin.y, origin.z)
-                });
+                };
+                _lastShot.Add(intent);
+                MultiplayerNetwork.SendServerMessage(intent);
                 DrawTracer(origin + direction * range);
                 return;
             }
@@ -442,32 +447,48 @@ namespace TallaFen.TS.Player
             isCurrentlyEquipped = false;
         }
 
-        /// <summary>The server's ammo for this weapon (clip, spare clips); a reset also ends a reload, a reload start begins one.</summary>
-        public void ApplyServerAmmoSnapshot(int ammo, int stash, bool ammoReset, int reloadStart = -1)
+        /// <summary>The server's ammo for this weapon (clip, spare clips); a reset also ends a reload. The clip counts only
+        /// once the server has seen or refused this weapon's last shot (lastShotSeq, the server's last accepted sequence).</summary>
+        public void ApplyServerAmmoSnapshot(int ammo, int stash, bool ammoReset, int lastShotSeq = -1)
         {
             if (ammoReset && isReloading)
             {
                 CancelInvoke(nameof(CompleteReload));
                 isReloading = false;
             }
-            if (ammo >= 0)
+            if (ammo >= 0 && (ammoReset || lastShotSeq >= _fireSeq || _refusedSeq == _fireSeq))
                 Ammoleft = ammo;
             if (stash >= 0)
                 Clips = stash;
-            if (reloadStart >= 0 && !isReloading && !ammoReset)
-            {
-                float time = AnimatorClipUtil.GetReloadStateLength(WeaponAnimatorNew, ReloadTrigger, 0);
-                StartReloadVisual(time > 0.01f ? time : ReloadTime);
-            }
         }
 
-        /// <summary>The server's answer to a fire intent: its ammo count wins; a fire-rate refusal delays the next shot.</summary>
+        /// <summary>The server's answer to a fire intent: its ammo count wins; a fire-rate refusal delays the next shot and sends
+        /// the last shot again when the server allows it.</summary>
         public void ApplyServerFireResult(int seq, int pelletIndex, int ammo, bool accepted, string reason, int retryAfterMs)
         {
-            if (ammo >= 0 && seq >= _fireSeq)
-                Ammoleft = ammo;
             if (!accepted && retryAfterMs > 0)
                 _nextFireTime = Mathf.Max(_nextFireTime, Time.time + retryAfterMs / 1000f);
+            // Only the first pellet of a shot is checked; the others follow it. The shot goes again when the server allows
+            // it, and the next one waits the fire rate after it.
+            if (!accepted && seq == _fireSeq && (retryAfterMs > 0 || pelletIndex > 0))
+            {
+                if (retryAfterMs > 0)
+                {
+                    Invoke(nameof(ResendLastShot), retryAfterMs / 1000f);
+                    _nextFireTime = Mathf.Max(_nextFireTime, Time.time + retryAfterMs / 1000f + FirstModeFireRate);
+                }
+                return;
+            }
+            if (ammo >= 0 && seq >= _fireSeq)
+                Ammoleft = ammo;
+            if (!accepted && seq == _fireSeq)
+                _refusedSeq = seq;
+        }
+
+        void ResendLastShot()
+        {
+            foreach (JObject intent in _lastShot)
+                MultiplayerNetwork.SendServerMessage(intent);
         }
 
         public void MaintainBombPlantHoldVisual() => SetAnimBool("Planting", true);

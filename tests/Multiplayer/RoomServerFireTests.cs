@@ -1,0 +1,85 @@
+// Fire on the project's own room server: `host -- server` in a process of its own, as README starts it, and the client
+// on it with the menu's test-server toggle on. The server traces the shots and counts the rounds on its own clock, the
+// wall clock, so these frames run in real time.
+using System;
+using System.Collections.Generic;
+using TallaFen.TS.Multiplayer;
+using TallaFen.TS.Player;
+using TallaFen.Tests.Gameplay;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace TallaFen.Tests.Multiplayer
+{
+    [Collection("Game")]
+    public class RoomServerFireTests : MatchTestBase
+    {
+        private readonly RoomServerProcess _server;
+
+        public RoomServerFireTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
+        {
+            _server = new RoomServerProcess();
+            PlayerPrefs.SetInt(MultiplayerSettings.UseTestServerPreferenceKey, 1);
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            _server.Dispose();
+        }
+
+        [Fact]
+        public void AHeldRifleFiresItsClipShotByShotAndKillsThePlayerInFront()
+        {
+            Match.Join(_fixture, "TDM");
+            Assert.True(MultiplayerNetwork.IsServerAuthoritativeTdmRoom);
+            Transform me = Match.ChooseTeam(red: true).transform;
+            PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
+            // The other player's client joins the blue team; the server puts his body at his team's spawn, in front.
+            Peer other = Peer.Game(_fixture, Net.NewUser(_fixture), MultiplayerSettings.LoadFromResources().TestServerUdpPort);
+            PlayerStats victim = other.JoinWithBody(MultiplayerNetwork.room.Name, MultiplayerTeams.Team.blue, Vector3.zero).GetComponent<PlayerStats>();
+            bool Live(Func<bool> condition, float seconds) => Net.RealtimeUntil(() => { other.Transport.PollUdpPing(); return condition(); }, seconds);
+
+            // He walks up to him (W) and turns to him with the mouse.
+            Keyboard.current = new Keyboard();
+            Keyboard.current.Press(Key.W);
+            Assert.True(Live(() => Vector3.Distance(me.position, victim.transform.position) < 5f, 10f), "walked to " + me.position);
+            Keyboard.current.Release(Key.W);
+            Live(() => false, 0.5f);
+            Keyboard.current = null;
+            Mouse mouse = Mouse.current = new Mouse();
+            Vector3 To() => victim.transform.position - me.position;
+            float Off() => Mathf.DeltaAngle(me.eulerAngles.y, Mathf.Atan2(To().x, To().z) * Mathf.Rad2Deg);
+            for (float perPixel = 0f, px = 10f; Mathf.Abs(Off()) > 0.5f; px = Off() / perPixel)
+            {
+                float before = Off();
+                mouse.MoveTo(mouse.position.ReadValue() + new Vector2(px, 0f));
+                Live(() => false, 0.1f);
+                perPixel = (before - Off()) / px;
+            }
+
+            // He holds the left button: the clip counts down one round a shot at the rifle's rate, reloads when empty, and
+            // the other player dies.
+            var clip = new List<int> { rifle.Ammoleft };
+            float started = Time.unscaledTime;
+            mouse.Press(mouse.leftButton);
+            Assert.True(Live(() =>
+            {
+                if (rifle.Ammoleft != clip[clip.Count - 1])
+                    clip.Add(rifle.Ammoleft);
+                return rifle.isReloading;
+            }, 8f), "no reload: " + string.Join(" ", clip));
+            float emptied = Time.unscaledTime - started;
+            Assert.True(Live(() => !rifle.isReloading, 3f), "reload not done");
+            Match.ReleaseFire();
+            _out.WriteLine(string.Join(" ", clip) + " in " + emptied + " s");
+            Assert.Equal(30, rifle.Ammoleft);
+            Assert.Equal(new[] { 30, 29, 28, 27, 26, 25, 24, 23, 22, 21, 20, 19, 18, 17, 16, 15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 4, 3, 2, 1, 0 }, clip);
+            Assert.InRange(emptied, 2.9f, 5f);
+            Assert.False(victim.isAlive);
+            Assert.Equal(1, MultiplayerNetwork.player.GetKills());
+        }
+    }
+}
