@@ -36,6 +36,8 @@ namespace TallaFen.Tests.Multiplayer
             Match.Join(_fixture, "TDM");
             Assert.True(MultiplayerNetwork.IsServerAuthoritativeTdmRoom);
             Transform me = Match.ChooseTeam(red: true).transform;
+            // He buys at his spawn once the controls show the shop's button (the match on, in his buy zone).
+            Assert.True(Net.RealtimeUntil(() => Match.Control("openShopButton").gameObject.activeInHierarchy, 10f), "no shop button, match active: " + TallaFen.TS.Gameplay.GameManager.instance.MatchActive);
             PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
             // The other player's client joins the blue team; the server puts his body at his team's spawn, in front.
             Peer other = Peer.Game(_fixture, Net.NewUser(_fixture), MultiplayerSettings.LoadFromResources().TestServerUdpPort);
