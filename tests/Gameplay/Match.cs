@@ -102,8 +102,10 @@ namespace TallaFen.Tests.Gameplay
         public static GameManager InMap()
         {
             GameManager gm = GameManager.instance;
-            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == (string)MultiplayerNetwork.room.CustomProperties["map"]
-                && Hud.instance != null && !gm.IsMapLoadingScreenActive() && !gm.IsMapSceneLoadInProgress(), 15f), "map not shown");
+            Func<bool> shown = () => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == (string)MultiplayerNetwork.room.CustomProperties["map"]
+                && Hud.instance != null && !gm.IsMapLoadingScreenActive() && !gm.IsMapSceneLoadInProgress();
+            // The room server (the test-server toggle on) repeats its join answer after 0.25 s of its wall clock: the map loads in real time as the program's does.
+            Assert.True(PlayerPrefs.GetInt(MultiplayerSettings.UseTestServerPreferenceKey) == 1 ? Multiplayer.Net.RealtimeUntil(shown, 15f) : EngineLoop.RunUntil(shown, 15f), "map not shown");
             EngineLoop.RunFrames(10);
             return gm;
         }

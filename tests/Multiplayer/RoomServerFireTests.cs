@@ -36,18 +36,18 @@ namespace TallaFen.Tests.Multiplayer
             Match.Join(_fixture, "TDM");
             Assert.True(MultiplayerNetwork.IsServerAuthoritativeTdmRoom);
             Transform me = Match.ChooseTeam(red: true).transform;
-            // He buys at his spawn once the controls show the shop's button (the match on, in his buy zone).
-            Assert.True(Net.RealtimeUntil(() => Match.Control("openShopButton").gameObject.activeInHierarchy, 10f), "no shop button, match active: " + TallaFen.TS.Gameplay.GameManager.instance.MatchActive);
+            // He buys at his spawn once the shop can open (the match on, in his buy zone; on a desktop no button shows it).
+            Assert.True(Net.RealtimeUntil(() => TallaFen.TS.UI.ShopMenu.instance.CanUseShopButton(), 10f), "shop closed, match active: " + TallaFen.TS.Gameplay.GameManager.instance.MatchActive);
             PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
             // The other player's client joins the blue team; the server puts his body at his team's spawn, in front.
             Peer other = Peer.Game(_fixture, Net.NewUser(_fixture), MultiplayerSettings.LoadFromResources().TestServerUdpPort);
             PlayerStats victim = other.JoinWithBody(MultiplayerNetwork.room.Name, MultiplayerTeams.Team.blue, Vector3.zero).GetComponent<PlayerStats>();
             bool Live(Func<bool> condition, float seconds) => Net.RealtimeUntil(() => { other.Transport.PollUdpPing(); return condition(); }, seconds);
 
-            // He walks up to him (W) and turns to him with the mouse.
+            // He walks up to him (W), close, so that a bot of the server's public room (on the same map) hardly stands between, and turns to him with the mouse.
             Keyboard.current = new Keyboard();
             Keyboard.current.Press(Key.W);
-            Assert.True(Live(() => Vector3.Distance(me.position, victim.transform.position) < 5f, 10f), "walked to " + me.position);
+            Assert.True(Live(() => Vector3.Distance(me.position, victim.transform.position) < 3f, 10f), "walked to " + me.position);
             Keyboard.current.Release(Key.W);
             Live(() => false, 0.5f);
             Keyboard.current = null;
