@@ -287,6 +287,9 @@ namespace TallaFen.TS.UI
             }
             List<GlobalMessage> fetched = response?.messages ?? new List<GlobalMessage>();
             Debug.Log($"[GlobalChat] load offset={globalChatOffset} count={fetched.Count} loadOlder={loadOlder}");
+            // A fresh load emptied the list when it began: the messages that came over the socket meanwhile follow the page.
+            if (!loadOlder)
+                fetched.AddRange(globalMessages.Where(m => !fetched.Any(f => f.user_id == m.user_id && f.content == m.content)));
             if (fetched.Count == 0)
             {
                 globalChatAllLoaded = true;
