@@ -17,21 +17,10 @@ using Xunit.Abstractions;
 namespace TallaFen.Tests.Gameplay
 {
     [Collection("Game")]
-    public class BombModeTests : MatchTestBase
+    public class BombModeTests : RoomServerMatchTestBase
     {
-        private readonly RoomServerProcess _server;
-
         public BombModeTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
         {
-            _server = new RoomServerProcess();
-            // The menu's test-server toggle on, as the settings stored it (it applies at the next start).
-            PlayerPrefs.SetInt(MultiplayerSettings.UseTestServerPreferenceKey, 1);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            _server.Dispose();
         }
 
         private static BombManager Bm => BombManager.Instance;

@@ -71,6 +71,25 @@ namespace TallaFen.Tests.Multiplayer
         }
     }
 
+    /// <summary>A match test on the room server: `host -- server` started before it and stopped after, and the menu's
+    /// test-server toggle on, as the settings stored it (it applies at the next start).</summary>
+    public abstract class RoomServerMatchTestBase : Gameplay.MatchTestBase
+    {
+        private readonly RoomServerProcess _server;
+
+        protected RoomServerMatchTestBase(GameFixture fixture, Xunit.Abstractions.ITestOutputHelper output) : base(fixture, output)
+        {
+            _server = new RoomServerProcess();
+            PlayerPrefs.SetInt(MultiplayerSettings.UseTestServerPreferenceKey, 1);
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            _server.Dispose();
+        }
+    }
+
     /// <summary>
     /// The project's own room server as README starts it, `host -- server`, in a process of its own pointed at the
     /// fixture's servers (the environment that the fixture set); it listens on its default port.

@@ -14,20 +14,10 @@ using Xunit.Abstractions;
 namespace TallaFen.Tests.Multiplayer
 {
     [Collection("Game")]
-    public class RoomServerFireTests : MatchTestBase
+    public class RoomServerFireTests : RoomServerMatchTestBase
     {
-        private readonly RoomServerProcess _server;
-
         public RoomServerFireTests(GameFixture fixture, ITestOutputHelper output) : base(fixture, output)
         {
-            _server = new RoomServerProcess();
-            PlayerPrefs.SetInt(MultiplayerSettings.UseTestServerPreferenceKey, 1);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            _server.Dispose();
         }
 
         [Fact]
