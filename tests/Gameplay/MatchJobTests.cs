@@ -205,10 +205,13 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal(30, rifle.Ammoleft);
         }
 
-        [Fact]
-        public void Grenades_AThrownHeLandsAheadAndHurtsTheBotThereAndAFlashBlindsThePlayerWhoLooksAtIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Grenades_AThrownHeLandsAheadAndHurtsTheBotThereAndAFlashBlindsThePlayerWhoLooksAtIt(bool phone)
         {
-            Match.Join(_fixture, "TDM", bots: 1);
+            // Thrown with the mouse's left button on a desktop, with the on-screen fire button on a phone.
+            Match.Join(_fixture, "TDM", bots: 1, phone: phone);
             PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
             Match.Buy(Match.HeGrenade);
             // A held throw flies about 16 m: the bot stands there, out of the 7 m blast of a grenade at the hand.

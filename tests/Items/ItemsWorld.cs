@@ -13,7 +13,8 @@ using Xunit;
 
 namespace TallaFen.Tests.Items
 {
-    // The scenes' skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Knife "Fade" (Legendary).
+    // The scenes' skin templates: 0 AK-47 "Redline" (Rare), 1 AK-47 "Frost" (Epic), 2 Knife "Fade" (Legendary), and the meow
+    // collection's 4 Glock "Whiskers" (Rare), 5 AK-47 "Purr" (Epic), 6 Knife "Claw" (Legendary).
     internal static class ItemsWorld
     {
         public static User Start(GameFixture fixture, int gold, params int[] skinTemplates)

@@ -19,9 +19,9 @@ namespace TMPro
     {
         internal string linkId;
 
-        public int linkTextfirstCharacterIndex;
+        internal int linkTextfirstCharacterIndex;
 
-        public int linkTextLength;
+        internal int linkTextLength;
 
         public string GetLinkID() => linkId ?? string.Empty;
     }
