@@ -21,8 +21,8 @@ namespace TallaFen.Tests.Items
         {
         }
 
-        /// <summary>The texture that a model's renderer shows.</summary>
-        private static Texture Painted(GameObject model) => model.GetComponentInChildren<MeshRenderer>(true).sharedMaterial.mainTexture;
+        /// <summary>The texture that a model's renderer shows (none while the model is the body's empty weapon slot, before the weapon comes).</summary>
+        private static Texture Painted(GameObject model) => model.GetComponentInChildren<MeshRenderer>(true)?.sharedMaterial.mainTexture;
 
         /// <summary>A call's argument as the game server carries it (its type and value).</summary>
         private static JObject Arg(string type, JToken value) => new JObject { ["t"] = type, ["v"] = value };
