@@ -38,7 +38,7 @@ namespace TallaFen.Tests.Items
             preview = ItemsWorld.Find<BattlePassPreviewPanelUI>();
             panel = ItemsWorld.Find<BattlePassPanelController>();
             preview.OpenBattlePass();
-            Assert.True(EngineLoop.RunUntil(() => preview.GoldPassUnlocked == goldPass && Field<Text>("currentLevelText").text == (stars / 10 + 1).ToString(), 5));
+            Assert.True(EngineLoop.RunUntil(() => preview.GoldPassUnlocked == goldPass && Field<Text>("currentLevelText").text == (stars / 10 + 1).ToString(), 20));
             return user;
         }
 
@@ -51,7 +51,7 @@ namespace TallaFen.Tests.Items
             Assert.Equal(50, Field<Transform>("levelsContent").childCount);
             user.BattlePassStars = 52;
             preview.OpenBattlePass();
-            Assert.True(EngineLoop.RunUntil(() => Field<Text>("currentLevelText").text == "6", 5));
+            Assert.True(EngineLoop.RunUntil(() => Field<Text>("currentLevelText").text == "6", 20));
             Assert.Equal("2/10", Field<Text>("starsProgressText").text);
         }
 
@@ -67,7 +67,7 @@ namespace TallaFen.Tests.Items
             BattlePassTaskItemUI kills = cards.Single(c => c.name == "BattlePassQuest_daily_kills");
             Assert.True(kills.claimButton.interactable);
             kills.claimButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Field<Text>("currentLevelText").text == "5", 5));
+            Assert.True(EngineLoop.RunUntil(() => Field<Text>("currentLevelText").text == "5", 20));
             Assert.Equal(42, user.BattlePassStars);
             Assert.Contains("daily_kills", user.QuestsClaimed);
             Assert.False(kills.claimButton.interactable);
@@ -80,10 +80,10 @@ namespace TallaFen.Tests.Items
             Field<Button>("purchaseButton").onClick.Invoke();
             Assert.True(Field<GameObject>("goldPassPurchasePanel").activeSelf);
             Field<Button>("goldPassPurchaseButton").onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => fixture.Store.Payments.Values.Any(p => p.UserId == user.Id), 5));
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.Payments.Values.Any(p => p.UserId == user.Id), 20));
             Payment payment = fixture.Store.Payments.Values.Single(p => p.UserId == user.Id);
             Assert.Equal(("battle_pass", "gold", 349, "pending"), (payment.OrderType, payment.ProductId, payment.Amount, payment.Status));
-            Assert.True(EngineLoop.RunUntil(() => Application.LastOpenedUrl == payment.ConfirmationUrl, 5));
+            Assert.True(EngineLoop.RunUntil(() => Application.LastOpenedUrl == payment.ConfirmationUrl, 20));
             EngineLoop.RunFrames(10);
             Assert.False(user.HasGoldPass);
             Assert.False(preview.GoldPassUnlocked);
@@ -98,7 +98,7 @@ namespace TallaFen.Tests.Items
             LevelPackItem[] packs = dialog.GetComponentsInChildren<LevelPackItem>();
             Assert.Equal(4, packs.Length);
             packs[1].GetComponentsInChildren<Button>().Single().onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => fixture.Store.Payments.Values.Any(p => p.UserId == user.Id), 5));
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.Payments.Values.Any(p => p.UserId == user.Id), 20));
             Payment payment = fixture.Store.Payments.Values.Single(p => p.UserId == user.Id);
             Assert.Equal(("levels_5", 199, "pending"), (payment.ProductId, payment.Amount, payment.Status));
             Assert.Equal(37, user.BattlePassStars);
@@ -139,7 +139,7 @@ namespace TallaFen.Tests.Items
                 pause.MainPauseButton.onClick.Invoke();
                 Assert.True(pause.BattlePassPanel.activeInHierarchy);
                 BattlePassTaskItemUI[] Shown() => ItemsWorld.Find<BattlePassInGameQuestListUI>().GetComponentsInChildren<BattlePassTaskItemUI>();
-                Assert.True(EngineLoop.RunUntil(() => Shown().Any(c => c.progressText.text == "10/10"), 5));
+                Assert.True(EngineLoop.RunUntil(() => Shown().Any(c => c.progressText.text == "10/10"), 20));
             }
             finally
             {

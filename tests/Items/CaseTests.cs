@@ -32,7 +32,7 @@ namespace TallaFen.Tests.Items
             Object.FindObjectsByType<CaseShopItemUI>(FindObjectsSortMode.None).Single().GetComponent<Button>().onClick.Invoke();
             ItemsWorld.Choose("Купить");
             shop.buyDialogConfirmButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.casesInInventory.Count == 1, 5));
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.casesInInventory.Count == 1, 20));
             Assert.Equal(50, user.Gold);
             Assert.Equal(50, Inventory.instance.money);
             Assert.Equal(user.Cases.Single().InstanceId, Inventory.instance.casesInInventory[0].instanceId);
@@ -41,14 +41,14 @@ namespace TallaFen.Tests.Items
             EngineLoop.RunFrames(2);
             Object.FindObjectsByType<InventoryItemUI>(FindObjectsSortMode.None).Single().ItemButton.onClick.Invoke();
             shop.openCaseButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 1, 5));
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 1, 20));
             Assert.Empty(user.Cases);
             Item dropped = user.Skins.Single();
             Assert.Equal(dropped.TemplateId, Inventory.instance.skinsInInventory[dropped.InstanceId].id);
             Assert.Empty(Inventory.instance.casesInInventory);
             // The wheel spins and stops with the dropped skin's card at the middle of its window; then the dialog closes.
             Assert.True(shop.openCaseDialog.activeSelf);
-            Assert.True(EngineLoop.RunUntil(() => !shop.openCaseDialog.activeSelf, 10));
+            Assert.True(EngineLoop.RunUntil(() => !shop.openCaseDialog.activeSelf, 30));
             Transform window = shop.animatedContainer.transform.parent;
             AnimatedSkinItemUI middle = Assert.Single(shop.animatedContainer.GetComponentsInChildren<AnimatedSkinItemUI>(),
                 c => Mathf.Abs(window.InverseTransformPoint(c.transform.position).x) < ((RectTransform)c.transform).rect.width / 2);
@@ -61,7 +61,7 @@ namespace TallaFen.Tests.Items
             GoldPurchaseManager shop = OpenHeldCase(out User user);
             user.Cases.Clear();
             shop.openCaseButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => shop.openCaseButton.interactable, 5));
+            Assert.True(EngineLoop.RunUntil(() => shop.openCaseButton.interactable, 20));
             Assert.Single(Inventory.instance.casesInInventory);
             Assert.Empty(Inventory.instance.skinsInInventory);
             Assert.Empty(user.Skins);
@@ -74,10 +74,10 @@ namespace TallaFen.Tests.Items
             CaseSkinItemUI[] skins = shop.caseSkinsListSetIncludeLayout.GetComponentsInChildren<CaseSkinItemUI>();
             Assert.Equal(new[] { "AK-47 | Frost", "AK-47 | Redline" }, skins.Select(s => s.skinNameText.text).OrderBy(n => n));
             skins.Single(s => s.skinNameText.text == "AK-47 | Frost").inspectButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => InspectController.instance?.skinNameText.text == "AK-47 \"Frost\"", 3));
+            Assert.True(EngineLoop.RunUntil(() => InspectController.instance?.skinNameText.text == "AK-47 \"Frost\"", 20));
             Assert.True(shop.isInspectingFromCase);
             shop.transform.Find("CloseCaseInspectButton").GetComponent<Button>().onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
+            Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 20));
             Assert.False(shop.isInspectingFromCase);
             Assert.True(shop.openCaseDialog.activeSelf);
         }

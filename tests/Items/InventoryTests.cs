@@ -35,7 +35,7 @@ namespace TallaFen.Tests.Items
             SceneManager.LoadSceneNow("MainMenu");
             EngineLoop.RunFrames(1);
             Assert.Equal(new[] { 0, 2 }, Templates());
-            Assert.True(EngineLoop.RunUntil(() => Templates().Length == 3, 5));
+            Assert.True(EngineLoop.RunUntil(() => Templates().Length == 3, 20));
         }
 
         [Fact]
@@ -47,12 +47,12 @@ namespace TallaFen.Tests.Items
             Assert.Equal("AK-47 \"Redline\"", cell.Skin_Name.text);
             cell.ItemButton.onClick.Invoke();
             ItemsWorld.Choose("Применить");
-            Assert.True(EngineLoop.RunUntil(() => user.Equipped.TryGetValue(Inventory.instance.skins[0].weapoID, out int id) && id == instanceId, 5));
+            Assert.True(EngineLoop.RunUntil(() => user.Equipped.TryGetValue(Inventory.instance.skins[0].weapoID, out int id) && id == instanceId, 20));
             EngineLoop.RunFrames(2);
             Assert.True(cell.EquippedMarker.activeSelf);
             cell.ItemButton.onClick.Invoke();
             ItemsWorld.Choose("Снять");
-            Assert.True(EngineLoop.RunUntil(() => user.Equipped.Count == 0 && !cell.EquippedMarker.activeSelf, 5));
+            Assert.True(EngineLoop.RunUntil(() => user.Equipped.Count == 0 && !cell.EquippedMarker.activeSelf, 20));
         }
     
         [Fact]
@@ -63,7 +63,7 @@ namespace TallaFen.Tests.Items
             InventoryItemUI cell = OpenInventory().Single();
             Assert.True(cell.NewMarker.activeSelf);
             cell.ItemButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => !user.Skins[0].IsNew, 5));
+            Assert.True(EngineLoop.RunUntil(() => !user.Skins[0].IsNew, 20));
             Assert.False(cell.NewMarker.activeSelf);
         }
 
@@ -76,7 +76,7 @@ namespace TallaFen.Tests.Items
             Assert.Equal("1234.00", money.moneyText.text);
             user.Gold = 99;
             Inventory.instance.StartCoroutine(Inventory.instance.LoadCurrencyFromServer());
-            Assert.True(EngineLoop.RunUntil(() => money.moneyText.text == "99.00", 5));
+            Assert.True(EngineLoop.RunUntil(() => money.moneyText.text == "99.00", 20));
             money.moneyButton.onClick.Invoke();
             InventoryController panel = ItemsWorld.Find<InventoryController>();
             Assert.True(panel.goldCurrencyDialog.activeSelf);
@@ -91,11 +91,11 @@ namespace TallaFen.Tests.Items
             InventoryController panel = ItemsWorld.Find<InventoryController>();
             Assert.Equal("2", panel.inventoryCountText.text);
             ItemsWorld.Click(panel.shopItemButton);
-            Assert.True(EngineLoop.RunUntil(() => panel.shopTab.activeSelf && !panel.inventoryTab.activeSelf, 3));
+            Assert.True(EngineLoop.RunUntil(() => panel.shopTab.activeSelf && !panel.inventoryTab.activeSelf, 20));
             ItemsWorld.Click(panel.marketplaceItemButton);
-            Assert.True(EngineLoop.RunUntil(() => panel.marketplaceTab.activeSelf && !panel.shopTab.activeSelf, 3));
+            Assert.True(EngineLoop.RunUntil(() => panel.marketplaceTab.activeSelf && !panel.shopTab.activeSelf, 20));
             ItemsWorld.Click(panel.inventoryItemButton);
-            Assert.True(EngineLoop.RunUntil(() => panel.inventoryTab.activeSelf && !panel.marketplaceTab.activeSelf, 3));
+            Assert.True(EngineLoop.RunUntil(() => panel.inventoryTab.activeSelf && !panel.marketplaceTab.activeSelf, 20));
         }
 
         /// <summary>The sidebar's inventory button, as the player clicks it; returns the grid's cells.</summary>

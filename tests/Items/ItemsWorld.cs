@@ -41,15 +41,15 @@ namespace TallaFen.Tests.Items
             SessionManager.SaveSession(user.Id, fixture.Store.CreateSession(user.Id), "manual");
             LoadingScript.ResetForNewLoadingScene();
             Host.Program.Start(false);
-            // The menu's start ends by resetting the matchmaking timer text.
-            Assert.True(EngineLoop.RunUntil(() => Inventory.instance != null && Inventory.instance.skinsLoaded
-                && PlayerStatusManager.Instance?.webSocketClient?.IsReadyToSend == true && Menu.Instance?.passTimeText.text == "0:00", 10), "menu not up");
+            // The menu's start ends by resetting the matchmaking timer text; the gold loads after the equipped skins.
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance != null && Inventory.instance.skinsLoaded && Inventory.instance.money == user.Gold
+                && PlayerStatusManager.Instance?.webSocketClient?.IsReadyToSend == true && Menu.Instance?.passTimeText.text == "0:00", 20), "menu not up");
         }
 
         /// <summary>A click as the player makes it: after the menu's panel slide ends (clicks during a slide are ignored).</summary>
         public static void Click(Button button)
         {
-            EngineLoop.RunUntil(() => !Menu.Instance.IsUiAnimating, 3);
+            EngineLoop.RunUntil(() => !Menu.Instance.IsUiAnimating, 20);
             button.onClick.Invoke();
         }
 

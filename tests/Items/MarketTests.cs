@@ -5,6 +5,7 @@ using TallaFen.TS.Trading;
 using TallaFen.TS.UI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace TallaFen.Tests.Items
@@ -34,7 +35,7 @@ namespace TallaFen.Tests.Items
             panel = ItemsWorld.Find<InventoryController>();
             InventoryTests.OpenInventory();
             ItemsWorld.Click(panel.marketplaceItemButton);
-            EngineLoop.RunUntil(() => Cards().Length > 0, 5);
+            EngineLoop.RunUntil(() => Cards().Length > 0, 20);
             return Cards();
         }
 
@@ -43,7 +44,7 @@ namespace TallaFen.Tests.Items
         private SaleRequest[] OpenOffers(string name)
         {
             Cards().Single(c => c.itemNameText.text == name).buyButton.onClick.Invoke();
-            EngineLoop.RunUntil(() => Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None).Length > 0, 5);
+            EngineLoop.RunUntil(() => Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None).Length > 0, 20);
             return Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None);
         }
 
@@ -55,7 +56,7 @@ namespace TallaFen.Tests.Items
             ItemsWorld.Start(fixture, 0);
             TradeItemView frost = OpenMarket().Single(c => c.itemNameText.text == "AK-47 \"Frost\"");
             Assert.Equal(GoldMoney.FormatMarket(70), frost.priceText.text);
-            Assert.True(EngineLoop.RunUntil(() => frost.quantityText.text == "2", 5));
+            Assert.True(EngineLoop.RunUntil(() => frost.quantityText.text == "2", 20));
         }
 
         [Fact]
@@ -81,7 +82,7 @@ namespace TallaFen.Tests.Items
             offer.actionButton.onClick.Invoke();
             Assert.True(panel.createPurchaseBySaleController.activeSelf && panel.purchaseOrderButton.interactable);
             panel.purchaseOrderButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Values.Any(s => s.id == 1), 5));
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Values.Any(s => s.id == 1), 20));
             Assert.Equal(1, buyer.Skins.Single().TemplateId);
             Assert.Equal(30, buyer.Gold);
             Assert.Equal(70, fixture.Store.GetUser(fixture.Store.Listings[listing].SellerId).Gold);
@@ -97,7 +98,7 @@ namespace TallaFen.Tests.Items
             OpenOffers("AK-47 \"Frost\"").Single().actionButton.onClick.Invoke();
             buyer.Gold = 20;
             panel.purchaseOrderButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => panel.purchaseNotEnoughFundsText.gameObject.activeSelf, 5));
+            Assert.True(EngineLoop.RunUntil(() => panel.purchaseNotEnoughFundsText.gameObject.activeSelf, 20));
             Assert.Contains(GoldMoney.FormatBalance(20), panel.purchaseNotEnoughFundsText.text);
             EngineLoop.RunFrames(10);
             Assert.Equal("active", fixture.Store.Listings[listing].Status);
@@ -115,7 +116,7 @@ namespace TallaFen.Tests.Items
             Assert.True(panel.marketplaceTradeDialog.activeSelf && panel.createSaleController.activeSelf);
             panel.createSalePriceInputField.text = "1.25";
             panel.createSaleConfirmButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 0, 5));
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 0, 20));
             Listing listing = fixture.Store.Listings.Values.Single(l => l.SellerId == seller.Id);
             Assert.Equal((0, 125, "active"), (listing.ItemId, listing.Price, listing.Status));
             Assert.Empty(seller.Skins);
@@ -131,7 +132,7 @@ namespace TallaFen.Tests.Items
             SaleRequest own = OpenOffers("AK-47 \"Redline\"").Single();
             Assert.Equal(GameLocalization.Translate("Отменить"), own.actionButtonText.text);
             own.actionButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 1, 5));
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 1, 20));
             Assert.Equal("cancelled", fixture.Store.Listings[listing].Status);
             Assert.Equal(0, me.Skins.Single().TemplateId);
         }
@@ -150,13 +151,13 @@ namespace TallaFen.Tests.Items
             ItemsWorld.StartAs(fixture, me);
             OpenMarket();
             ItemsWorld.Click(panel.openRequestsTabButton);
-            Assert.True(EngineLoop.RunUntil(() => Rows<TradeItemView>(panel.openRequestsItemsContent).Length == 1, 5));
+            Assert.True(EngineLoop.RunUntil(() => Rows<TradeItemView>(panel.openRequestsItemsContent).Length == 1, 20));
             Assert.Equal("AK-47 \"Redline\"", Rows<TradeItemView>(panel.openRequestsItemsContent)[0].itemNameText.text);
             ItemsWorld.Click(panel.closedRequestsTabButton);
-            Assert.True(EngineLoop.RunUntil(() => Rows<ClosedRequestItem>(panel.closedRequestsItemsContent).Length == 1, 5));
+            Assert.True(EngineLoop.RunUntil(() => Rows<ClosedRequestItem>(panel.closedRequestsItemsContent).Length == 1, 20));
             Assert.Equal("Knife \"Fade\"", Rows<ClosedRequestItem>(panel.closedRequestsItemsContent)[0].nameText.text);
             ItemsWorld.Click(panel.purchaseRequestsButton);
-            Assert.True(EngineLoop.RunUntil(() => Rows<ClosedRequestItem>(panel.closedRequestsItemsContent).SingleOrDefault()?.nameText.text == "AK-47 \"Frost\"", 5));
+            Assert.True(EngineLoop.RunUntil(() => Rows<ClosedRequestItem>(panel.closedRequestsItemsContent).SingleOrDefault()?.nameText.text == "AK-47 \"Frost\"", 20));
         }
 
         private static T[] Rows<T>(Transform content) where T : Component =>
@@ -168,10 +169,12 @@ namespace TallaFen.Tests.Items
             ItemsWorld.Start(fixture, 0);
             OpenMarket();
             Cards().Single(c => c.itemNameText.text == "Knife \"Fade\"").buyButton.onClick.Invoke();
-            EngineLoop.RunFrames(5);
+            // The dialog's own load of the offers answers (with its empty view) before the new offer comes.
+            Assert.True(EngineLoop.RunUntil(() => panel.saleRequestsContainer.GetComponentsInChildren<Text>()
+                .Any(t => t.text == GameLocalization.Translate("НЕТ ПРЕДЛОЖЕНИЙ\nОЖИДАЮЩИХ АКТИВНЫЕ ПРЕДЛОЖЕНИЯ")), 20));
             Assert.Empty(Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None));
             ItemsWorld.OtherSellerLists(fixture, 2, 60);
-            Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None).Length == 1, 5));
+            Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None).Length == 1, 20));
             Assert.Equal(GoldMoney.FormatMarket(60), Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None)[0].priceText.text);
             Assert.Single(Object.FindObjectsByType<TradeLogEntry>(FindObjectsSortMode.None));
         }

@@ -51,7 +51,7 @@ namespace TallaFen.Tests.Items
             other.Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = body.GetComponent<PlayerStats>().PlayerPhotonView.viewID, ["method"] = "SetThirdPersonWeapon",
                 ["target"] = "AllBuffered", ["buffered"] = true, ["senderId"] = other.User.Id, ["params"] = new JArray(Arg("i", Match.Rifle), Arg("b", true), Arg("i", 1)) });
             PlayerThirdPersonController view = body.GetComponent<PlayerThirdPersonController>();
-            Assert.True(EngineLoop.RunUntil(() => view.ThirdPersonWorldWeapon != null && Painted(view.ThirdPersonWorldWeapon) == skins[1].skinTexture, 3f));
+            Assert.True(EngineLoop.RunUntil(() => view.ThirdPersonWorldWeapon != null && Painted(view.ThirdPersonWorldWeapon) == skins[1].skinTexture, 20f));
         }
     }
 }

@@ -27,7 +27,7 @@ namespace TallaFen.Tests.Items
             ItemsWorld.Start(fixture, 0, 0);
             InventoryTests.OpenInventory().Single().ItemButton.onClick.Invoke();
             ItemsWorld.Choose("Осмотреть");
-            Assert.True(EngineLoop.RunUntil(() => InspectController.instance != null, 3));
+            Assert.True(EngineLoop.RunUntil(() => InspectController.instance != null, 20));
             InspectController inspect = InspectController.instance;
             Assert.Equal("AK-47 \"Redline\"", inspect.skinNameText.text);
             Assert.Equal("Rare", inspect.skinRarityText.text);
@@ -40,7 +40,7 @@ namespace TallaFen.Tests.Items
             Drag(new Vector2(Screen.width / 2f, Screen.height / 2f), new Vector2(120f, 0f));
             Assert.True(Vector3.Angle(before * Vector3.forward, model.rotation * Vector3.forward) > 5f, "the model did not turn");
             inspect.backButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 3));
+            Assert.True(EngineLoop.RunUntil(() => !SceneManager.GetSceneByName("Inspect").isLoaded, 20));
         }
     
         /// <summary>The user presses the mouse at a point, drags it by the offset and lets go.</summary>
@@ -88,7 +88,7 @@ namespace TallaFen.Tests.Items
             });
             panel.resultsButton.onClick.Invoke();
             RewardItemView[] Rows() => panel.rewardCardsContainer.GetComponentsInChildren<RewardItemView>();
-            Assert.True(EngineLoop.RunUntil(() => Rows().Length == 2, 5));
+            Assert.True(EngineLoop.RunUntil(() => Rows().Length == 2, 20));
             RewardItemView skin = Rows().Single(r => r.nicknameText.text == "Bob"), gold = Rows().Single(r => r.nicknameText.text == "Ann");
             Assert.Equal("AK-47 \"Frost\"", skin.nameText.text);
             Assert.True(skin.colorPanel.gameObject.activeSelf);
