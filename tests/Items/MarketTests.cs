@@ -1,11 +1,11 @@
 using System.Linq;
+using System.Reflection;
 using TallaFen.StandIn.Servers;
 using TallaFen.TS.Items;
 using TallaFen.TS.Trading;
 using TallaFen.TS.UI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace TallaFen.Tests.Items
@@ -169,9 +169,9 @@ namespace TallaFen.Tests.Items
             ItemsWorld.Start(fixture, 0);
             OpenMarket();
             Cards().Single(c => c.itemNameText.text == "Knife \"Fade\"").buyButton.onClick.Invoke();
-            // The dialog's own load of the offers answers (with its empty view) before the new offer comes.
-            Assert.True(EngineLoop.RunUntil(() => panel.saleRequestsContainer.GetComponentsInChildren<Text>()
-                .Any(t => t.text == GameLocalization.Translate("НЕТ ПРЕДЛОЖЕНИЙ\nОЖИДАЮЩИХ АКТИВНЫЕ ПРЕДЛОЖЕНИЯ")), 20));
+            // The dialog's own load of the offers answers before the new offer comes (a later answer redraws the list).
+            FieldInfo loading = typeof(InventoryController).GetField("sellerOffersFetchLoading", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.True(EngineLoop.RunUntil(() => !(bool)loading.GetValue(panel), 20));
             Assert.Empty(Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None));
             ItemsWorld.OtherSellerLists(fixture, 2, 60);
             Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None).Length == 1, 20));

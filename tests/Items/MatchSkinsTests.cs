@@ -35,6 +35,8 @@ namespace TallaFen.Tests.Items
             user.Equipped[Match.Rifle] = user.Skins[0].InstanceId;
             user.Equipped[Match.Knife] = user.Skins[1].InstanceId;
             Match.Join(_fixture, "TDM", user: user);
+            // The player's weapons take the equipped skins at his spawn once the backend's list has come (the menu does not wait for it).
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsLoaded, 20), "equipped skins not loaded");
             Skin[] skins = Inventory.instance.skins;
             var other = new Peer(_fixture, "blue");
 
