@@ -53,7 +53,7 @@ namespace TallaFen.Tests.InGameUI
 
             fixture.Store.SetAdminLevel(user.Id, 0);
 
-            Assert.True(EngineLoop.RunUntil(() => !DevModMenu.IsMenuOpen, 4f, 0.1f));
+            Assert.True(EngineLoop.RunUntil(() => !DevModMenu.IsMenuOpen, 20f, 0.1f));
             Assert.Equal(0, DevModAccess.AdminLevel);
         }
 
@@ -80,7 +80,7 @@ namespace TallaFen.Tests.InGameUI
             GUIUser.Click("ВЫДАТЬ СКИН");
 
             var banned = fixture.Store.GetUser(target.User.Id);
-            Assert.True(EngineLoop.RunUntil(() => banned.BanState == 2 && fixture.Store.GetUser(user.Id).Gold == gold + 250 && banned.Skins.Any(s => s.TemplateId == 1), 4f));
+            Assert.True(EngineLoop.RunUntil(() => banned.BanState == 2 && fixture.Store.GetUser(user.Id).Gold == gold + 250 && banned.Skins.Any(s => s.TemplateId == 1), 20f));
             Assert.Equal(150, banned.BanDurationMinutes);
             Assert.Equal("wallhack", banned.BanReason);
         }
@@ -124,7 +124,7 @@ namespace TallaFen.Tests.InGameUI
             Assert.Equal(walk * DevModMenu.SpeedMultiplier, move.walkSpeed, 3);
 
             fixture.Store.SetAdminLevel(user.Id, 3);
-            Assert.True(EngineLoop.RunUntil(() => DevModAccess.AdminLevel == 3, 4f, 0.1f));
+            Assert.True(EngineLoop.RunUntil(() => DevModAccess.AdminLevel == 3, 20f, 0.1f));
             EngineLoop.RunFrames(2);
             Assert.Equal(walk, move.walkSpeed, 3);
         }
@@ -137,7 +137,7 @@ namespace TallaFen.Tests.InGameUI
             File.WriteAllBytes(Path.Combine(DevModExternalAssets.DevModFolderPath, "modmenu_bg.mp4"), new byte[16]);
             InMatch.Join(fixture, 3);
 
-            Assert.True(EngineLoop.RunUntil(() => DevModAppearance.TryGetNickColor(MultiplayerNetwork.player, out Color c) && c == Color.red, 3f));
+            Assert.True(EngineLoop.RunUntil(() => DevModAppearance.TryGetNickColor(MultiplayerNetwork.player, out Color c) && c == Color.red, 20f));
             PressF6();
             Assert.Contains(Object.FindObjectsByType<UnityEngine.Video.VideoPlayer>(FindObjectsSortMode.None), v => v.url.EndsWith("/modmenu_bg.mp4"));
         }

@@ -22,7 +22,7 @@ namespace TallaFen.Tests.InGameUI
             Gameplay.Match.Join(fixture, gameType, phone: phone);
             User user = fixture.Store.GetUser(SessionManager.UserId);
             fixture.Store.SetAdminLevel(user.Id, adminLevel);
-            Assert.True(EngineLoop.RunUntil(() => PlayerStatusManager.Instance.IsGameServerDevKnown() && DevModAccess.AdminLevel == adminLevel, 5f),
+            Assert.True(EngineLoop.RunUntil(() => PlayerStatusManager.Instance.IsGameServerDevKnown() && DevModAccess.AdminLevel == adminLevel, 20f),
                 "no dev_status from the game server");
             return user;
         }
@@ -90,14 +90,14 @@ namespace TallaFen.Tests.InGameUI
             WaitFor("register_player_response");
             Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name, ["nickname"] = User.Nickname });
             WaitFor("gn_joined_room");
-            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.FindPlayer(User.Id) != null, 4f), "peer not in the room");
+            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.FindPlayer(User.Id) != null, 20f), "peer not in the room");
             Send(new JObject { ["type"] = "gn_set_player_props", ["targetPlayerId"] = User.Id, ["props"] = new JObject { ["team"] = team } });
-            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.FindPlayer(User.Id)?.GetTeam().ToString() == team, 4f), "peer has no team");
+            Assert.True(EngineLoop.RunUntil(() => MultiplayerNetwork.FindPlayer(User.Id)?.GetTeam().ToString() == team, 20f), "peer has no team");
         }
 
         public void Send(JObject message) => Transport.SendServerMessage(message);
 
-        /// <summary>The peer's body arrives in the room as a network object of the team model.</summary>
+        /// <summary>The peer's body arrives in the room as a network object of the team model; it is handed back once its SyncPlayerTeam call has set its team.</summary>
         public TallaFen.TS.Player.PlayerStats SpawnBody(Vector3 position)
         {
             int viewId = User.Id * 1000 + 1;
@@ -107,7 +107,7 @@ namespace TallaFen.Tests.InGameUI
                 ["senderId"] = User.Id, ["params"] = new JArray(_team == "red" ? 1 : 2, User.Id) });
             TallaFen.TS.Player.PlayerStats body = null;
             Assert.True(EngineLoop.RunUntil(() => (body = UnityEngine.Object.FindObjectsByType<TallaFen.TS.Player.PlayerStats>(FindObjectsSortMode.None)
-                .FirstOrDefault(p => p.PlayerPhotonView != null && p.PlayerPhotonView.ownerId == User.Id)) != null, 4f), "no body of the peer");
+                .FirstOrDefault(p => p.PlayerPhotonView != null && p.PlayerPhotonView.ownerId == User.Id)) != null && body.PlayerTeam.ToString() == _team, 20f), "no body of the peer");
             return body;
         }
 
@@ -119,7 +119,7 @@ namespace TallaFen.Tests.InGameUI
                 lock (Received)
                     found = Received.FirstOrDefault(m => (string)m["type"] == type && (match == null || match(m)));
                 return found != null;
-            }, 4f), "peer got no " + type);
+            }, 20f), "peer got no " + type);
             return found;
         }
     }

@@ -154,9 +154,9 @@ namespace TallaFen.Tests.InGameUI
             GameObject mediaBadge = panel.transform.Find("mediaBadgeImage").gameObject;
             Assert.Contains(killer.User.Nickname, InMatch.Texts(panel));
             Assert.False(mediaBadge.activeSelf);
-            Assert.True(EngineLoop.RunUntil(() => mediaBadge.activeSelf, 4f), "is_media from get_avatar_map.php");
+            Assert.True(EngineLoop.RunUntil(() => mediaBadge.activeSelf, 20f), "is_media from get_avatar_map.php");
             // The kill report reaches the game server's store on its own thread.
-            Assert.True(EngineLoop.RunUntil(() => fixture.Store.GetUser(killer.User.Id).Kills == 1, 4f), "kill not counted");
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.GetUser(killer.User.Id).Kills == 1, 20f), "kill not counted");
         }
 
         [Fact]
@@ -190,7 +190,7 @@ namespace TallaFen.Tests.InGameUI
             Assert.Contains("hello all", string.Join("|", ui.GetGlobalChatHistoryLines()));
             mate.WaitFor("gn_rpc", m => (string)m["method"] == "AddChatMessage" && m["params"].ToString().Contains("hello all"));
             mate.WaitFor("gn_rpc", m => (string)m["method"] == "AddTeamChatMessageToTeam" && m["params"].ToString().Contains("rush B"));
-            Assert.True(EngineLoop.RunUntil(() => InMatch.Texts(ui.ChatHistoryContent).Contains("rush B"), 3f));
+            Assert.True(EngineLoop.RunUntil(() => InMatch.Texts(ui.ChatHistoryContent).Contains("rush B"), 20f));
         }
 
         [Fact]

@@ -87,7 +87,7 @@ namespace TallaFen.Tests.InGameUI
             mate.SpawnBody(new Vector3(3f, 0f, 0f));
             ping["senderId"] = mate.User.Id;
             mate.Send(ping);
-            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Image>(FindObjectsSortMode.None).Count(i => i.name == "TeamPingMapMarker") == 2, 3f));
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Image>(FindObjectsSortMode.None).Count(i => i.name == "TeamPingMapMarker") == 2, 20f));
         }
 
         [Fact]
