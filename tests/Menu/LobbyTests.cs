@@ -81,7 +81,7 @@ namespace TallaFen.Tests.MenuSocial
 
             peer.Send(new JObject { ["type"] = "update_lobby_status", ["gameMode"] = "TDM", ["map"] = "Sand Yards" });
             peer.Send(new JObject { ["type"] = "start_match" });
-            MenuClient.Until(() => MultiplayerNetwork.inRoom, "lobby room not joined", 8f);
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "lobby room not joined");
             Assert.Equal(lobbyId, MultiplayerNetwork.room.Name);
             Match.Leave();
         }

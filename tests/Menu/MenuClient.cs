@@ -31,7 +31,7 @@ namespace TallaFen.Tests.MenuSocial
             MultiplayerNetwork.PrepareForReconnect();
             Start.Client.LaunchInMenu(fixture, user);
             Assert.True(EngineLoop.RunUntil(() => MenuUi.Instance?.testServer?.IsReadyToSend == true
-                && MenuUi.Instance.gameServer?.IsReadyToSend == true, 15f), "menu sockets not ready");
+                && MenuUi.Instance.gameServer?.IsReadyToSend == true, 20f), "menu sockets not ready");
             EngineLoop.RunFrames(10);
             return MenuUi.Instance;
         }

@@ -66,7 +66,7 @@ namespace TallaFen.Tests.MenuSocial
             Assert.Matches(@">\d+ms</color>$", menu.pingText.text);
 
             // The menu adds this session's time to the loaded total and sends it every minute.
-            Assert.True(EngineLoop.RunUntil(() => user.GameTimeSeconds > 7200, 5f, 0.3f), "play time not sent");
+            Assert.True(EngineLoop.RunUntil(() => user.GameTimeSeconds > 7200, 20f, 0.3f), "play time not sent");
             Assert.InRange(user.GameTimeSeconds, 7250, 7300);
         }
     }

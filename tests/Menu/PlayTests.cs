@@ -70,7 +70,7 @@ namespace TallaFen.Tests.MenuSocial
             menu.addBotsToggle.isOn = true;
             menu.botCountInputField.text = "50";
             menu.createServerConfirmButton.onClick.Invoke();
-            MenuClient.Until(() => MultiplayerNetwork.inRoom, "room not created", 6f);
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "room not created");
             var props = MultiplayerNetwork.room.CustomProperties;
             Assert.Equal(name, MultiplayerNetwork.room.Name);
             Assert.Equal(("TDM", true, 12, me.Id.ToString()), ((string)props["gm"], (bool)props["bots"], System.Convert.ToInt32(props["bot_count"]), (string)props["creator_id"]));
@@ -86,7 +86,7 @@ namespace TallaFen.Tests.MenuSocial
             MenuClient.Until(() => (row = menu.serversListContent.GetComponentsInChildren<ServerRow>().FirstOrDefault(r => r.roomNameText.text.Contains("tdm_public_sand_yards"))) != null, "public room not listed");
             Assert.Contains(menu.serversListContent.GetComponentsInChildren<ServerRow>(), r => r.roomNameText.text.Contains("Bomb Mode - Sand Yards 2"));
             row.joinButton.onClick.Invoke();
-            MenuClient.Until(() => MultiplayerNetwork.inRoom, "public room not joined", 6f);
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "public room not joined");
             Assert.Equal("tdm_public_sand_yards", MultiplayerNetwork.room.Name);
             Match.Leave();
         }
@@ -100,7 +100,7 @@ namespace TallaFen.Tests.MenuSocial
             MenuUi menu = MenuUi.Instance;
             MenuClient.Until(() => menu.reconnectButtonController.activeSelf && !menu.playButtonController.activeSelf, "reconnect not offered");
             menu.reconnectMatchButton.onClick.Invoke();
-            MenuClient.Until(() => MultiplayerNetwork.inRoom, "match not rejoined", 6f);
+            MenuClient.Until(() => MultiplayerNetwork.inRoom, "match not rejoined");
             Assert.Equal("tdm_public_sand_yards", MultiplayerNetwork.room.Name);
 
             menu.disconnectMatchButton.onClick.Invoke();
@@ -133,7 +133,7 @@ namespace TallaFen.Tests.MenuSocial
                 menu.acceptMatchButton.onClick.Invoke();
                 other.WaitFor("opponent_accepted");
                 other.Send(new JObject { ["type"] = "accept_match", ["matchId"] = matchId });
-                MenuClient.Until(() => MultiplayerNetwork.inRoom && me.ActiveMatchRoom == matchId, "ranked match not joined", 8f);
+                MenuClient.Until(() => MultiplayerNetwork.inRoom && me.ActiveMatchRoom == matchId, "ranked match not joined");
                 Assert.Equal(matchId, MultiplayerNetwork.room.Name);
                 Assert.True(menu.reconnectButtonController.activeSelf);
             }

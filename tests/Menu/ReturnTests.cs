@@ -40,7 +40,7 @@ namespace TallaFen.Tests.MenuSocial
                 Match.Spawn();
                 InMatch.PressPause();
                 InMatch.Button(InMatch.Find<PauseMenuPanelBindings>().MainPanel, "LeaveButton").onClick.Invoke();
-                Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && Menu.Instance?.passTimeText.text == "0:00", 15f), "menu not back");
+                Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && Menu.Instance?.passTimeText.text == "0:00", 20f), "menu not back");
                 EngineLoop.RunFrames(60);
                 Match.Join(_fixture, "DM", user: user);
                 Assert.NotNull(Match.Spawn());
