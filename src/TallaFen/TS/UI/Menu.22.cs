@@ -206,6 +206,7 @@ namespace TallaFen.TS.UI
 
 
             privateMessageLoadsInProgress.Add(chatUserId);
+            int cachedAtStart = allMessagesCache.TryGetValue(chatUserId, out List<Message> cachedBefore) ? cachedBefore.Count : 0;
 
             UnityWebRequest www = UnityWebRequest.Post("https://tallafen.ru/TS/get_messages.php", form);
             yield return www.SendWebRequest();
@@ -219,6 +220,9 @@ namespace TallaFen.TS.UI
                 {
                     MessageList messageList = JsonUtility.FromJson<MessageList>(www.downloadHandler.text);
                     List<Message> messagesToUse = (messageList != null && messageList.messages != null) ? messageList.messages : new List<Message>();
+                    // The messages sent or received over the socket while the page loaded follow it.
+                    if (allMessagesCache.TryGetValue(chatUserId, out List<Message> cachedNow))
+                        messagesToUse.AddRange(cachedNow.Skip(cachedAtStart).Where(m => !messagesToUse.Any(f => f.sender_id == m.sender_id && f.content == m.content)));
                     bool isOpenChatNow = IsPrivateChatVisible(chatUserId);
                     if (isOpenChatNow)
                     {
