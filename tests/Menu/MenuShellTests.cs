@@ -65,8 +65,8 @@ namespace TallaFen.Tests.MenuSocial
             MenuClient.Until(() => menu.pingText.text.StartsWith("Россия: <color="), "no ping shown");
             Assert.Matches(@">\d+ms</color>$", menu.pingText.text);
 
-            // The menu adds this session's time to the loaded total and sends it every minute.
-            Assert.True(EngineLoop.RunUntil(() => user.GameTimeSeconds > 7200, 20f, 0.3f), "play time not sent");
+            // The menu adds this session's time to the loaded total and sends it every minute (of game time: 200 frames, which a loaded machine runs in up to a minute).
+            Assert.True(EngineLoop.RunUntil(() => user.GameTimeSeconds > 7200, 60f, 0.3f), "play time not sent");
             Assert.InRange(user.GameTimeSeconds, 7250, 7300);
         }
     }
