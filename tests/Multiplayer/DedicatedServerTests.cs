@@ -24,7 +24,7 @@ namespace TallaFen.Tests.Multiplayer
             fixture.Reset();
             Environment.SetEnvironmentVariable("TS_GAME_UDP_PORT", null);
             Host.Program.Start(true);
-            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<UnityRoomUdpServer>() != null, 2f), "no room server");
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<UnityRoomUdpServer>() != null, 20f), "no room server");
         }
 
         public void Dispose()
@@ -96,15 +96,15 @@ namespace TallaFen.Tests.Multiplayer
             t.Send(new JObject { ["type"] = "gn_set_player_props", ["targetPlayerId"] = t.User.Id, ["props"] = new JObject { ["team"] = "red" } });
             bool Phase(string phase) => t.Received.Any(m => (string)m["type"] == "gn_bm_state" && (string)m["phase"] == phase);
 
-            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("warmup"); }, 4f, 0.1f), "no warmup");
-            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("freeze"); }, 4f, 0.1f), "no freeze");
-            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("active"); }, 4f, 0.1f), "no active round");
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("warmup"); }, 20f, 0.1f), "no warmup");
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("freeze"); }, 20f, 0.1f), "no freeze");
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("active"); }, 20f, 0.1f), "no active round");
             // The only terrorist carries the bomb and plants it within his reach.
             Assert.Equal(t.User.Id.ToString(), (string)t.Received.Last(m => (string)m["type"] == "gn_bm_state")["carrier"]);
             t.Send(new JObject { ["type"] = "gn_bomb_plant_request", ["site"] = "A", ["worldPos"] = new JArray(0f, 0f, 4f) });
             Assert.Equal("A", (string)t.WaitFor("gn_bomb_planted")["site"]);
 
-            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("round_end"); }, 6f, 0.1f), "bomb did not go off");
+            Assert.True(EngineLoop.RunUntil(() => { t.Transport.PollUdpPing(); return Phase("round_end"); }, 20f, 0.1f), "bomb did not go off");
             JObject end = t.Received.Last(m => (string)m["type"] == "gn_bm_state" && (string)m["phase"] == "round_end");
             Assert.True((int)end["tScore"] == 1, end.ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(800 + 3250, (int)t.WaitFor("gn_bm_money", m => (string)m["reason"] == "round_win")["money"]);

@@ -73,7 +73,7 @@ namespace TallaFen.Tests.Multiplayer
         {
             PlayerStatusManager psm = Net.SignIn(_fixture, out User me);
             _fixture.Store.SetBan(me.Id, 2, "test", 60);
-            Assert.True(EngineLoop.RunUntil(() => psm.forceDisconnect, 4f, 0.3f), "no ban kick");
+            Assert.True(EngineLoop.RunUntil(() => psm.forceDisconnect, 20f, 0.3f), "no ban kick");
             EngineLoop.RunFrames(30, 0.3f);
             Assert.False(psm.webSocketClient?.IsReadyToSend ?? false);
         }

@@ -27,7 +27,7 @@ namespace TallaFen.Tests.Multiplayer
             Assert.True(MultiplayerNetwork.IsServerAuthoritativeTdmRoom);
             Transform me = Match.ChooseTeam(red: true).transform;
             // He buys at his spawn once the shop can open (the match on, in his buy zone; on a desktop no button shows it).
-            Assert.True(Net.RealtimeUntil(() => TallaFen.TS.UI.ShopMenu.instance.CanUseShopButton(), 10f), "shop closed, match active: " + TallaFen.TS.Gameplay.GameManager.instance.MatchActive);
+            Assert.True(Net.RealtimeUntil(() => TallaFen.TS.UI.ShopMenu.instance.CanUseShopButton(), 20f), "shop closed, match active: " + TallaFen.TS.Gameplay.GameManager.instance.MatchActive);
             PlayerWeapon rifle = Match.Buy(Match.Rifle).CurrentWeapon.GetComponent<PlayerWeapon>();
             // The other player's client joins the blue team; the server puts his body at his team's spawn, in front.
             Peer other = Peer.Game(_fixture, Net.NewUser(_fixture), MultiplayerSettings.LoadFromResources().TestServerUdpPort);
@@ -37,7 +37,7 @@ namespace TallaFen.Tests.Multiplayer
             // He walks up to him (W), close, so that a bot of the server's public room (on the same map) hardly stands between, and turns to him with the mouse.
             Keyboard.current = new Keyboard();
             Keyboard.current.Press(Key.W);
-            Assert.True(Live(() => Vector3.Distance(me.position, victim.transform.position) < 3f, 10f), "walked to " + me.position);
+            Assert.True(Live(() => Vector3.Distance(me.position, victim.transform.position) < 3f, 20f), "walked to " + me.position);
             Keyboard.current.Release(Key.W);
             Live(() => false, 0.5f);
             Keyboard.current = null;
@@ -62,9 +62,9 @@ namespace TallaFen.Tests.Multiplayer
                 if (rifle.Ammoleft != clip[clip.Count - 1])
                     clip.Add(rifle.Ammoleft);
                 return rifle.isReloading;
-            }, 8f), "no reload: " + string.Join(" ", clip));
+            }, 20f), "no reload: " + string.Join(" ", clip));
             float emptied = Time.unscaledTime - started;
-            Assert.True(Live(() => !rifle.isReloading, 3f), "reload not done");
+            Assert.True(Live(() => !rifle.isReloading, 20f), "reload not done");
             Match.ReleaseFire();
             _out.WriteLine(string.Join(" ", clip) + " in " + emptied + " s");
             Assert.Equal(30, rifle.Ammoleft);

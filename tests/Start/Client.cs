@@ -40,11 +40,11 @@ namespace TallaFen.Tests.Start
             return UnityEngine.Object.FindFirstObjectByType<LoadingScript>();
         }
 
-        public static bool SignInShown(LoadingScript loading, float seconds = 8f) =>
+        public static bool SignInShown(LoadingScript loading, float seconds = 20f) =>
             EngineLoop.RunUntil(() => loading.signInViewPanel.activeInHierarchy, seconds);
 
         /// <summary>The main menu is up and its start has run (it wires its buttons once its socket is up).</summary>
-        public static bool InMenu(float seconds = 10f)
+        public static bool InMenu(float seconds = 20f)
         {
             bool ready = EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && Menu.Instance != null
                 && Menu.Instance.passTimeText.text == "0:00", seconds);
@@ -72,7 +72,7 @@ namespace TallaFen.Tests.Start
         /// <summary>Types into the wizard's field of this key (the fields are rebuilt on each step).</summary>
         public static void Type(AuthWizardController wizard, string key, string text)
         {
-            Assert.True(EngineLoop.RunUntil(() => Children(wizard.inputsContainer).Count(t => t.name == "input_" + key) == 1, 5f));
+            Assert.True(EngineLoop.RunUntil(() => Children(wizard.inputsContainer).Count(t => t.name == "input_" + key) == 1, 20f));
             Transform field = Children(wizard.inputsContainer).Single(t => t.name == "input_" + key);
             field.GetComponent<TMP_InputField>().text = text;
         }

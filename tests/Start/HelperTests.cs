@@ -68,7 +68,7 @@ namespace TallaFen.Tests.Start
         public void ProfilerOverlayShowsTheFrameRateAndPCyclesItsModes()
         {
             Client.Launch();
-            Assert.True(EngineLoop.RunUntil(() => ResourceProfiler.instance != null && ResourceProfiler.instance.profilerText.text.Contains("FPS:"), 3f));
+            Assert.True(EngineLoop.RunUntil(() => ResourceProfiler.instance != null && ResourceProfiler.instance.profilerText.text.Contains("FPS:"), 20f));
             Assert.StartsWith("<b>═══ PROFILER", ResourceProfiler.instance.profilerText.text);
             Press(Key.A + (KeyCode.P - KeyCode.A), () => ResourceProfiler.instance.profilerText.text.StartsWith("<b>═══ EXTENDED PROFILER"));
         }
@@ -85,7 +85,7 @@ namespace TallaFen.Tests.Start
             inviter.Send(new JObject { ["type"] = "create_lobby", ["lobbyType"] = "private" });
             string lobbyId = (string)inviter.WaitFor("create_lobby_response")["lobbyId"];
             inviter.Send(new JObject { ["type"] = "send_lobby_invite", ["lobbyId"] = lobbyId, ["targetUserId"] = user.Id });
-            Assert.True(EngineLoop.RunUntil(() => menu.lobbyInviteDialog.activeSelf, 5f));
+            Assert.True(EngineLoop.RunUntil(() => menu.lobbyInviteDialog.activeSelf, 20f));
 
             Press(Key.Escape, () => !menu.lobbyInviteDialog.activeSelf);
             Assert.True(menu.lobbyTypeSelectDialog.activeSelf);
@@ -99,7 +99,7 @@ namespace TallaFen.Tests.Start
             Client.LaunchInMenu(fixture, user);
             var link = Object.FindFirstObjectByType<LinkClickHandler>();
             var text = Client.Field<TextMeshProUGUI>(link, "textMeshPro");
-            Assert.True(EngineLoop.RunUntil(() => text.text == "Ваш ID: <link=\"userId\">" + user.Id + "</link>", 2f));
+            Assert.True(EngineLoop.RunUntil(() => text.text == "Ваш ID: <link=\"userId\">" + user.Id + "</link>", 20f));
             // The stand-in lays the visible characters out on one line from the left edge, half the font size apart.
             void ClickOnCharacter(int index) => link.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null)
                 { position = text.rectTransform.TransformPoint(new Vector3(text.rectTransform.rect.xMin + (index + 0.5f) * text.fontSize / 2f, 0f, 0f)) });

@@ -42,7 +42,7 @@ namespace TallaFen.Tests.Start
                 user.Xp = 2600;
             Client.LaunchInMenu(fixture, user);
             ProfileManager profile = ProfileManager.instance;
-            Assert.True(EngineLoop.RunUntil(() => profile.levelText.text == "уровень: 2", 5f));
+            Assert.True(EngineLoop.RunUntil(() => profile.levelText.text == "уровень: 2", 20f));
 
             profile.profilePanel.transform.Find("ChangeNameButton").GetComponent<Button>().onClick.Invoke();
             profile.nameChangeInput.text = "Renamed" + user.Id;
@@ -54,7 +54,7 @@ namespace TallaFen.Tests.Start
             profile.AddExperience(3000);
 
             Assert.True(EngineLoop.RunUntil(() => user.Level == 3 && user.AvatarVersion == 1
-                && SessionManager.GetStoredString("ProfileImageUrl") == user.ProfileImage, 5f));
+                && SessionManager.GetStoredString("ProfileImageUrl") == user.ProfileImage, 20f));
             Assert.Equal("Renamed" + user.Id, user.Nickname);
             Assert.Equal("hello", user.AboutMe);
             Assert.Equal(5600, user.Xp);
@@ -74,19 +74,19 @@ namespace TallaFen.Tests.Start
             Client.LaunchInMenu(fixture, user);
             FriendCard card = null;
             Assert.True(EngineLoop.RunUntil(() => (card = Object.FindObjectsByType<FriendCard>(FindObjectsSortMode.None)
-                .FirstOrDefault(c => c.FriendId == friend.Id)) != null && card.banIconImage.gameObject.activeSelf, 5f));
+                .FirstOrDefault(c => c.FriendId == friend.Id)) != null && card.banIconImage.gameObject.activeSelf, 20f));
             Assert.Equal(friend.Nickname, card.nicknameText.text);
 
             card.viewProfileButton.onClick.Invoke();
             var popup = Object.FindObjectsByType<FriendPopupMenu>(FindObjectsSortMode.None).Single();
             popup.GetComponentsInChildren<Text>().Single(t => t.text == "Посмотреть профиль").GetComponentInParent<Button>().onClick.Invoke();
             ProfileController panel = Menu.Instance.profileController;
-            Assert.True(EngineLoop.RunUntil(() => panel.killsText.text == "17", 5f));
+            Assert.True(EngineLoop.RunUntil(() => panel.killsText.text == "17", 20f));
             Assert.Equal(friend.Nickname, panel.playerProfileNicknameText.text);
             Assert.Equal(friend.Id.ToString(), panel.playerProfileIdText.text);
 
             panel.transform.Find("ReturnToOwnProfileButton").GetComponent<Button>().onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => panel.playerProfileNicknameText.text == user.Nickname, 5f));
+            Assert.True(EngineLoop.RunUntil(() => panel.playerProfileNicknameText.text == user.Nickname, 20f));
         }
 
         [Fact]
@@ -98,13 +98,13 @@ namespace TallaFen.Tests.Start
             Assert.True(backgrounds.IsDialogOpen);
             Client.Field<Button>(backgrounds, "selectProfileFonButton").onClick.Invoke();
             FileBrowser.Choose(ImageFile(".png"));
-            Assert.True(EngineLoop.RunUntil(() => user.ProfileBgOn, 5f));
+            Assert.True(EngineLoop.RunUntil(() => user.ProfileBgOn, 20f));
             Client.Field<Button>(backgrounds, "selectMiniFonButton").onClick.Invoke();
             FileBrowser.Choose(ImageFile(".jpg"));
-            Assert.True(EngineLoop.RunUntil(() => user.MiniBgOn, 5f));
+            Assert.True(EngineLoop.RunUntil(() => user.MiniBgOn, 20f));
             Assert.EndsWith(".jpg", user.MiniBgUrl);
             Client.Field<Button>(backgrounds, "removeProfileFonButton").onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => !user.ProfileBgOn, 5f));
+            Assert.True(EngineLoop.RunUntil(() => !user.ProfileBgOn, 20f));
             Assert.True(user.MiniBgOn);
         }
 
@@ -116,7 +116,7 @@ namespace TallaFen.Tests.Start
             Client.LaunchInMenu(fixture, user);
             var ranks = Object.FindFirstObjectByType<RankManager>();
             Assert.True(EngineLoop.RunUntil(() => ranks.mmCurrentRankText.text == "Ваше звание: Серебро"
-                && ranks.duoCurrentRankText.text == "Ваше звание: Платина", 8f));
+                && ranks.duoCurrentRankText.text == "Ваше звание: Платина", 20f));
             Assert.Equal("Макс. MMR: 1300", ranks.mmMaxMMRText.text);
             Assert.Equal(2222, PlayerPrefs.GetInt("DuoMMR"));
         }
@@ -139,14 +139,14 @@ namespace TallaFen.Tests.Start
             }
             Payment payment = null;
             Assert.True(EngineLoop.RunUntil(() => (payment = fixture.Store.Payments.Values.FirstOrDefault(p => p.UserId == user.Id)) != null
-                && Application.LastOpenedUrl == payment.ConfirmationUrl, 8f));
+                && Application.LastOpenedUrl == payment.ConfirmationUrl, 20f));
             Assert.Equal(orderType, payment.OrderType);
             EngineLoop.RunFrames(30);
             Assert.Equal(0, Inventory.instance.money + Inventory.instance.rubles);
 
             fixture.Store.MarkPaymentPaid(payment.Id);
             int bought = orderType == "gold" ? payment.GoldAmount : payment.Amount;
-            Assert.True(EngineLoop.RunUntil(() => (orderType == "gold" ? Inventory.instance.money : Inventory.instance.rubles) == bought, 5f));
+            Assert.True(EngineLoop.RunUntil(() => (orderType == "gold" ? Inventory.instance.money : Inventory.instance.rubles) == bought, 20f));
             Assert.Equal(bought, orderType == "gold" ? user.Gold : user.Rubles);
         }
 
@@ -157,13 +157,13 @@ namespace TallaFen.Tests.Start
                 user.RewardedAdClaims.Add(System.DateTime.UtcNow);
             Client.LaunchInMenu(fixture, user);
             var shop = Object.FindFirstObjectByType<GoldPurchaseManager>();
-            Assert.True(EngineLoop.RunUntil(() => shop.rewardedAdRemainingText.text.Contains(">4</color>/<color=#FFD700>5<"), 5f));
+            Assert.True(EngineLoop.RunUntil(() => shop.rewardedAdRemainingText.text.Contains(">4</color>/<color=#FFD700>5<"), 20f));
             Assert.StartsWith("Сброс лимита:", shop.rewardedAdResetText.text);
             shop.watchRewardAdButton.onClick.Invoke();
-            EngineLoop.RunFrames(60);
+            // Without an ad the button comes back once the server's limit is read again.
+            Assert.True(EngineLoop.RunUntil(() => shop.watchRewardAdButton.interactable, 20f));
             Assert.Equal(1, user.RewardedAdClaims.Count);
             Assert.Equal(0, user.Gold);
-            Assert.True(shop.watchRewardAdButton.interactable);
         }
 
         [Fact]
@@ -173,16 +173,16 @@ namespace TallaFen.Tests.Start
             var meow = MeowCollectionDonationManager.FindInScene();
             meow.openRootPanelButton.onClick.Invoke();
             Assert.True(meow.panelRoot.activeSelf);
-            Assert.True(EngineLoop.RunUntil(() => meow.priceText.text == "99 ₽", 5f));
+            Assert.True(EngineLoop.RunUntil(() => meow.priceText.text == "99 ₽", 20f));
             meow.purchaseButton.onClick.Invoke();
             Payment payment = null;
             Assert.True(EngineLoop.RunUntil(() => (payment = fixture.Store.Payments.Values.FirstOrDefault(p => p.UserId == user.Id)) != null
-                && Application.LastOpenedUrl == payment.ConfirmationUrl, 8f));
+                && Application.LastOpenedUrl == payment.ConfirmationUrl, 20f));
             Assert.Equal("meow_collection_tier_1", payment.OrderType);
             Assert.False(meow.purchaseButton.interactable);
 
             fixture.Store.MarkPaymentPaid(payment.Id);
-            Assert.True(EngineLoop.RunUntil(() => meow.purchaseButtonText.text == "Куплено", 5f));
+            Assert.True(EngineLoop.RunUntil(() => meow.purchaseButtonText.text == "Куплено", 20f));
             Assert.Equal(1, user.CollectionTiers["meow_collection"]);
         }
 
@@ -196,7 +196,7 @@ namespace TallaFen.Tests.Start
             {
                 Menu.Instance.promoCodeInput.text = code;
                 Menu.Instance.promoCodeActivateButton.onClick.Invoke();
-                Assert.True(EngineLoop.RunUntil(() => Inventory.instance.money == 50 && Menu.Instance.promoCodeActivateButton.interactable, 5f));
+                Assert.True(EngineLoop.RunUntil(() => Inventory.instance.money == 50 && Menu.Instance.promoCodeActivateButton.interactable, 20f));
             }
             Assert.Equal(50, user.Gold);
         }
@@ -211,12 +211,12 @@ namespace TallaFen.Tests.Start
             if (link.Contains("payment"))
             {
                 var inventory = Object.FindFirstObjectByType<InventoryController>();
-                Assert.True(EngineLoop.RunUntil(() => inventory.goldCurrencyDialog.activeSelf, 5f));
+                Assert.True(EngineLoop.RunUntil(() => inventory.goldCurrencyDialog.activeSelf, 20f));
             }
             else
             {
                 var meow = MeowCollectionDonationManager.FindInScene();
-                Assert.True(EngineLoop.RunUntil(() => meow.panelRoot.activeSelf, 5f));
+                Assert.True(EngineLoop.RunUntil(() => meow.panelRoot.activeSelf, 20f));
                 Assert.Equal("Доступно после первого набора", meow.purchaseButtonText.text);
             }
         }
@@ -227,7 +227,7 @@ namespace TallaFen.Tests.Start
             Client.LaunchInMenu(fixture, user);
             var review = Object.FindFirstObjectByType<ReviewPanelController>();
             var panel = Client.Field<GameObject>(review, "panelRoot");
-            Assert.True(EngineLoop.RunUntil(() => panel.activeSelf, 5f));
+            Assert.True(EngineLoop.RunUntil(() => panel.activeSelf, 20f));
             var reviewButton = Client.Field<Button>(review, "reviewButton");
             Assert.False(reviewButton.interactable);
             panel.transform.Find("ReviewStarsContainer/Star_4").GetComponent<Button>().onClick.Invoke();

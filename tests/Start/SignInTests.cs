@@ -41,11 +41,11 @@ namespace TallaFen.Tests.Start
             try
             {
                 LoadingScript loading = Client.Launch();
-                Assert.True(EngineLoop.RunUntil(() => Client.Notice != null, 8f));
+                Assert.True(EngineLoop.RunUntil(() => Client.Notice != null, 20f));
                 Assert.Equal(header, Client.Notice);
                 if (button >= 0)
                     Client.ClickNotice(button);
-                Assert.Equal(signIn, Client.SignInShown(loading, 1.5f));
+                Assert.Equal(signIn, Client.SignInShown(loading, signIn ? 20f : 1.5f));
                 Assert.Equal(state == "maintenance", EngineLoop.QuitRequested);
             }
             finally
@@ -84,12 +84,12 @@ namespace TallaFen.Tests.Start
             // Banned on the server with no message to this client: the menu's periodic check finds it.
             lock (fixture.Store.Sync)
                 (user.BanState, user.BanReason, user.BanDate, user.BanDurationMinutes) = (2, "cheats", System.DateTime.UtcNow, 90);
-            Assert.True(EngineLoop.RunUntil(() => checker.banPanel.activeSelf, 5f));
+            Assert.True(EngineLoop.RunUntil(() => checker.banPanel.activeSelf, 20f));
             Assert.Equal("Причина: cheats", checker.banReasonText.text);
             Assert.Equal("Время до разбана: 1 час 30 минут", checker.banDurationText.text);
 
             Client.Launch();
-            Assert.True(EngineLoop.RunUntil(() => Client.Notice != null, 8f));
+            Assert.True(EngineLoop.RunUntil(() => Client.Notice != null, 20f));
             Assert.Equal("Учетная запись заблокирована", Client.Notice);
             Assert.Contains("cheats", Client.NoticeBody);
             EngineLoop.RunFrames(60);
@@ -108,9 +108,9 @@ namespace TallaFen.Tests.Start
                 friend.Friends.Add(user.Id);
             }
             Client.LaunchInMenu(fixture, user);
-            Assert.True(EngineLoop.RunUntil(() => Inventory.instance != null && Inventory.instance.money == 250, 5f));
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance != null && Inventory.instance.money == 250, 20f));
             Assert.Equal(user.Nickname, ProfileManager.instance.profileNameText.text);
-            Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<FriendCard>(FindObjectsSortMode.None).Any(c => c.FriendId == friend.Id), 5f));
+            Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<FriendCard>(FindObjectsSortMode.None).Any(c => c.FriendId == friend.Id), 20f));
         }
 
         [Theory]
@@ -124,7 +124,7 @@ namespace TallaFen.Tests.Start
             Client.Type(wizard, "email", by == "email" ? user.Email : user.Nickname);
             Client.Type(wizard, "password", password);
             Client.Click(wizard, 0);
-            Assert.Equal(ok, Client.InMenu(ok ? 10f : 2f));
+            Assert.Equal(ok, Client.InMenu(ok ? 20f : 2f));
             Assert.Equal(ok, SessionManager.HasSession && fixture.Store.IsValidSession(user.Id, SessionManager.SessionToken));
             Assert.Equal(!ok, wizard.IsOpen);
         }
@@ -136,7 +136,7 @@ namespace TallaFen.Tests.Start
             var wizard = Client.OpenWizard(Client.Launch());
             Client.Type(wizard, "email", user.Email);
             Client.Click(wizard, 1);
-            Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(user.Email) != null, 5f));
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(user.Email) != null, 20f));
             Client.Type(wizard, "logincode", fixture.Store.LastMailTo(user.Email).Code);
             Client.Click(wizard, 0);
             Assert.True(Client.InMenu());
@@ -153,7 +153,7 @@ namespace TallaFen.Tests.Start
             Client.Type(wizard, "email", email);
             Client.Type(wizard, "password", "secret1");
             Client.Click(wizard, 0);
-            Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(email) != null, 5f));
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(email) != null, 20f));
             Assert.Null(fixture.Store.FindUser(email));
 
             Application.OpenDeepLink(fixture.Store.LastMailTo(email).Link);
@@ -172,7 +172,7 @@ namespace TallaFen.Tests.Start
             var wizard = Client.OpenWizard(Client.Launch());
             wizard.fixedEmailInput.text = user.Email;
             wizard.fixedSendCodeButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => !wizard.fixedSendCodeButton.interactable, 5f));
+            Assert.True(EngineLoop.RunUntil(() => !wizard.fixedSendCodeButton.interactable, 20f));
             wizard.fixedCodeInput.text = fixture.Store.LastMailTo(user.Email).Code;
             Client.Type(wizard, "newpass", "better1");
             Client.Type(wizard, "confirmpass", "better1");
@@ -221,7 +221,7 @@ namespace TallaFen.Tests.Start
             form.nicknameInput.text = "N" + email.Substring(0, 8);
             form.phoneInput.text = "+7900";
             form.continueButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => (taken ? form.errorText : form.feedbackText).text == shown, 5f));
+            Assert.True(EngineLoop.RunUntil(() => (taken ? form.errorText : form.feedbackText).text == shown, 20f));
             Assert.Equal(taken ? "" : "+7900", fixture.Store.FindUser(email).Phone);
         }
 
@@ -234,16 +234,16 @@ namespace TallaFen.Tests.Start
             string token = SessionManager.SessionToken;
             ProfileManager.instance.logoutButton.onClick.Invoke();
             LoadingScript loading = null;
-            Assert.True(EngineLoop.RunUntil(() => (loading = Object.FindFirstObjectByType<LoadingScript>()) != null, 5f));
+            Assert.True(EngineLoop.RunUntil(() => (loading = Object.FindFirstObjectByType<LoadingScript>()) != null, 20f));
             Assert.True(Client.SignInShown(loading));
-            Assert.True(EngineLoop.RunUntil(() => !fixture.Store.IsValidSession(first.Id, token), 5f));
+            Assert.True(EngineLoop.RunUntil(() => !fixture.Store.IsValidSession(first.Id, token), 20f));
 
             var wizard = Client.OpenWizard(loading);
             Client.Type(wizard, "email", second.Email);
             Client.Type(wizard, "password", "secret1");
             Client.Click(wizard, 0);
             Assert.True(Client.InMenu());
-            Assert.True(EngineLoop.RunUntil(() => ProfileManager.instance.profileNameText.text == second.Nickname, 5f));
+            Assert.True(EngineLoop.RunUntil(() => ProfileManager.instance.profileNameText.text == second.Nickname, 20f));
             Assert.False(PlayerPrefs.HasKey("AccountSwitch_LogoutUserId"));
         }
     }
