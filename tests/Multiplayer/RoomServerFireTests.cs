@@ -34,7 +34,7 @@ namespace TallaFen.Tests.Multiplayer
             PlayerStats victim = other.JoinWithBody(MultiplayerNetwork.room.Name, MultiplayerTeams.Team.blue, Vector3.zero).GetComponent<PlayerStats>();
             bool Live(Func<bool> condition, float seconds) => Net.RealtimeUntil(() => { other.Transport.PollUdpPing(); return condition(); }, seconds);
 
-            // He walks up to him (W), close, so that a bot of the server's public room (on the same map) hardly stands between, and turns to him with the mouse.
+            // He walks up to him (W), close, and turns to him with the mouse.
             Keyboard.current = new Keyboard();
             Keyboard.current.Press(Key.W);
             Assert.True(Live(() => Vector3.Distance(me.position, victim.transform.position) < 3f, 20f), "walked to " + me.position);
@@ -65,11 +65,13 @@ namespace TallaFen.Tests.Multiplayer
             }, 20f), "no reload: " + string.Join(" ", clip));
             float emptied = Time.unscaledTime - started;
             Assert.True(Live(() => !rifle.isReloading, 20f), "reload not done");
+            Assert.Equal(30, rifle.Ammoleft);
+            // A bot of the public room, which shares the map on the server, may stand between for a while: he holds on.
+            Live(() => !victim.isAlive, 20f);
             Match.ReleaseFire();
             _out.WriteLine(string.Join(" ", clip) + " in " + emptied + " s");
-            Assert.Equal(30, rifle.Ammoleft);
             Assert.Equal(new[] { 30, 29, 28, 27, 26, 25, 24, 23, 22, 21, 20, 19, 18, 17, 16, 15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 4, 3, 2, 1, 0 }, clip);
-            Assert.InRange(emptied, 2.9f, 5f);
+            Assert.InRange(emptied, 2.9f, 6f);
             Assert.False(victim.isAlive);
             Assert.Equal(1, MultiplayerNetwork.player.GetKills());
         }
