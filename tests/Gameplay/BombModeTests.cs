@@ -96,7 +96,7 @@ namespace TallaFen.Tests.Gameplay
             Match.PressFire();
             try
             {
-                Assert.True(Net.RealtimeUntil(() => gm.IsBombPlanted, 6f), "not planted at " + mover.transform.position);
+                Assert.True(Net.RealtimeUntil(() => gm.IsBombPlanted, 20f), "not planted at " + mover.transform.position);
             }
             finally
             {

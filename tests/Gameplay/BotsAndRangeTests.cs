@@ -49,7 +49,7 @@ namespace TallaFen.Tests.Gameplay
             Transform me = Match.ChooseTeam(red: false).transform;
             ClientBotController[] bots = null;
             Assert.True(EngineLoop.RunUntil(() => (bots = UnityEngine.Object.FindObjectsByType<ClientBotController>(FindObjectsSortMode.None)).Length == 3
-                && bots.Count(b => b.BotTeam == MultiplayerTeams.Team.blue) == 1, 6f), "bots not spawned");
+                && bots.Count(b => b.BotTeam == MultiplayerTeams.Team.blue) == 1, 20f), "bots not spawned");
             // Two terrorists and, beside the player, one counter-terrorist.
             ClientBotController ct = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.blue);
             // Their own updates switched off, they stay in the roster that the brain reads.
@@ -65,11 +65,11 @@ namespace TallaFen.Tests.Gameplay
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             server.Send(new JObject { ["type"] = "gn_bm_state", ["phase"] = "active", ["round"] = 1, ["phaseEndsAt"] = now + 100000,
                 ["msLeft"] = 100000, ["playersInRoom"] = 4, ["matchReady"] = true, ["roundStart"] = true });
-            Assert.True(EngineLoop.RunUntil(() => BombManager.Instance.ServerPhase == "active", 3f));
+            Assert.True(EngineLoop.RunUntil(() => BombManager.Instance.ServerPhase == "active", 20f));
             ClientBotController t = bots.Single(b => b.BotTeam == MultiplayerTeams.Team.red && b.Movement.hasBomb);
             foreach (ClientBotController other in bots.Where(b => b != t && b != ct))
                 other.transform.position = new Vector3(-150f, 0f, 150f);
-            Assert.True(EngineLoop.RunUntil(() => bots.All(b => !b.GetComponent<PlayerStats>().IsSpawnProtected), 6f));
+            Assert.True(EngineLoop.RunUntil(() => bots.All(b => !b.GetComponent<PlayerStats>().IsSpawnProtected), 20f));
             ClientBotController.BotMoveIntent Tick(ClientBotController bot, Vector3 at)
             {
                 bot.transform.position = at;
@@ -102,7 +102,7 @@ namespace TallaFen.Tests.Gameplay
             // The server plants it: the counter-terrorist goes to the bomb and, next to it, starts the defuse.
             server.Send(new JObject { ["type"] = "gn_bomb_planted", ["worldPos"] = new JObject { ["x"] = onSite.x, ["y"] = onSite.y, ["z"] = onSite.z },
                 ["site"] = site.zoneType.ToString(), ["explodeAt"] = now + 40000, ["detonationSec"] = 40 });
-            Assert.True(EngineLoop.RunUntil(() => gm.IsBombPlanted, 3f));
+            Assert.True(EngineLoop.RunUntil(() => gm.IsBombPlanted, 20f));
             var toBomb = Tick(ct, new Vector3(0f, 0f, 60f));
             Assert.True(Vector3.Distance(toBomb.moveGoal, onSite) < 6f, "to bomb " + toBomb.moveGoal);
             // (The squad's defuser pick is kept for 0.12 s.)

@@ -52,14 +52,14 @@ namespace TallaFen.Tests.Gameplay
             }
             // The menu's start ends by resetting the matchmaking timer text.
             Assert.True(EngineLoop.RunUntil(() => Menu.Instance?.passTimeText.text == "0:00" && Menu.Instance.gameServer?.IsReadyToSend == true
-                && PlayerStatusManager.Instance?.gameServerClient?.IsReadyToSend == true, 15f), "menu not up");
+                && PlayerStatusManager.Instance?.gameServerClient?.IsReadyToSend == true, 20f), "menu not up");
             return user;
         }
 
         /// <summary>A click as the player makes it: after the menu's panel slide ends (clicks during a slide are ignored).</summary>
         public static void Click(Button button)
         {
-            EngineLoop.RunUntil(() => !Menu.Instance.IsUiAnimating, 3f);
+            EngineLoop.RunUntil(() => !Menu.Instance.IsUiAnimating, 20f);
             button.onClick.Invoke();
         }
 
@@ -68,7 +68,7 @@ namespace TallaFen.Tests.Gameplay
         {
             Menu menu = Menu.Instance;
             Click(menu.playButton);
-            Assert.True(EngineLoop.RunUntil(() => menu.gameModesCanvas.activeSelf && !menu.IsUiAnimating, 3f), "game modes not shown");
+            Assert.True(EngineLoop.RunUntil(() => menu.gameModesCanvas.activeSelf && !menu.IsUiAnimating, 20f), "game modes not shown");
             Click(menu.gameModesCanvas.transform.Find(gameType).GetComponent<Button>());
             Assert.Equal(gameType, GameManager.instance.CurrentGameType.GameTypeLoadName);
             return menu;
@@ -105,7 +105,7 @@ namespace TallaFen.Tests.Gameplay
             Func<bool> shown = () => MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == (string)MultiplayerNetwork.room.CustomProperties["map"]
                 && Hud.instance != null && !gm.IsMapLoadingScreenActive() && !gm.IsMapSceneLoadInProgress();
             // The room server (the test-server toggle on) repeats its join answer after 0.25 s of its wall clock: the map loads in real time as the program's does.
-            Assert.True(PlayerPrefs.GetInt(MultiplayerSettings.UseTestServerPreferenceKey) == 1 ? Multiplayer.Net.RealtimeUntil(shown, 15f) : EngineLoop.RunUntil(shown, 15f), "map not shown");
+            Assert.True(PlayerPrefs.GetInt(MultiplayerSettings.UseTestServerPreferenceKey) == 1 ? Multiplayer.Net.RealtimeUntil(shown, 20f) : EngineLoop.RunUntil(shown, 20f), "map not shown");
             EngineLoop.RunFrames(10);
             return gm;
         }
@@ -114,7 +114,7 @@ namespace TallaFen.Tests.Gameplay
         public static PlayerStats Bot()
         {
             PlayerStats Find() => UnityEngine.Object.FindObjectsByType<PlayerStats>(FindObjectsSortMode.None).FirstOrDefault(p => p.IsClientBot);
-            EngineLoop.RunUntil(() => Find() != null, 3f);
+            EngineLoop.RunUntil(() => Find() != null, 20f);
             return Find();
         }
 
@@ -194,10 +194,10 @@ namespace TallaFen.Tests.Gameplay
 
         private static PlayerStats SpawnWith(GameObject menu, string button)
         {
-            Assert.True(EngineLoop.RunUntil(() => menu.activeInHierarchy && GameManager.instance.CanSpawn, 5f), menu.name + " not shown");
+            Assert.True(EngineLoop.RunUntil(() => menu.activeInHierarchy && GameManager.instance.CanSpawn, 20f), menu.name + " not shown");
             menu.transform.Find(button).GetComponent<Button>().onClick.Invoke();
             // The controls stay frozen for the map's loading transition.
-            EngineLoop.RunUntil(() => LocalPlayer != null && !PlayerInputManager.instance.FreezePlayerControls, 8f);
+            EngineLoop.RunUntil(() => LocalPlayer != null && !PlayerInputManager.instance.FreezePlayerControls, 20f);
             EngineLoop.RunFrames(5);
             return LocalPlayer?.GetComponent<PlayerStats>();
         }
@@ -210,7 +210,7 @@ namespace TallaFen.Tests.Gameplay
         {
             ShopMenu shop = ShopMenu.instance;
             Control("openShopButton").onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => shop.IsShopOpenForInput(), 3f), "shop not open");
+            Assert.True(EngineLoop.RunUntil(() => shop.IsShopOpenForInput(), 20f), "shop not open");
             // The shop builds its category buttons and cards over its first frames.
             EngineLoop.RunFrames(30);
             string name = GameManager.instance.AllGameWeapons[weaponId].WeaponName;

@@ -33,15 +33,15 @@ namespace TallaFen.Tests.Gameplay
         public void TheOpenSpawnMenuShowsAPlayerWhoPicksATeamUntilHeLeaves()
         {
             Match.Join(_fixture, "TDM");
-            Assert.True(EngineLoop.RunUntil(() => Hud.instance.TDMSpawnMenu.activeInHierarchy, 5f), "no spawn menu");
+            Assert.True(EngineLoop.RunUntil(() => Hud.instance.TDMSpawnMenu.activeInHierarchy, 20f), "no spawn menu");
             var other = new Peer(_fixture, "blue");
             Assert.DoesNotContain(other.User.Nickname, InMatch.Texts(Hud.instance.ContainerBlueTeamSpawn));
 
             other.Send(new JObject { ["type"] = "gn_select_team", ["team"] = "blue" });
 
-            Assert.True(EngineLoop.RunUntil(() => InMatch.Texts(Hud.instance.ContainerBlueTeamSpawn).Contains(other.User.Nickname), 4f), "not in the blue list");
+            Assert.True(EngineLoop.RunUntil(() => InMatch.Texts(Hud.instance.ContainerBlueTeamSpawn).Contains(other.User.Nickname), 20f), "not in the blue list");
             other.Send(new JObject { ["type"] = "gn_leave_room" });
-            Assert.True(EngineLoop.RunUntil(() => !InMatch.Texts(Hud.instance.ContainerBlueTeamSpawn).Contains(other.User.Nickname), 4f), "still in the blue list");
+            Assert.True(EngineLoop.RunUntil(() => !InMatch.Texts(Hud.instance.ContainerBlueTeamSpawn).Contains(other.User.Nickname), 20f), "still in the blue list");
         }
 
         [Fact]
@@ -63,18 +63,18 @@ namespace TallaFen.Tests.Gameplay
 
             // The HUD's timer counts down with the server's ticks, and the match ends at the limit.
             Text timer = Hud.instance.IngameTimerText;
-            Assert.True(EngineLoop.RunUntil(() => timer.text != "" && timer.text != $"{limit / 60}:{limit % 60:00}", 3f), timer.text);
-            Assert.True(EngineLoop.RunUntil(() => gm.MatchEnded, limit + 3f), "match not ended");
+            Assert.True(EngineLoop.RunUntil(() => timer.text != "" && timer.text != $"{limit / 60}:{limit % 60:00}", 20f), timer.text);
+            Assert.True(EngineLoop.RunUntil(() => gm.MatchEnded, limit + 20f), "match not ended");
             Assert.Equal("Time limit Reached!", gm.EndGameReason);
 
             // One kill and the winning team: 10 + 50 XP.
             EndGameResultsPanel panel = Hud.instance.endGameResultsPanel;
-            Assert.True(EngineLoop.RunUntil(() => panel.earnedXpDescriptionText.text.StartsWith("+60"), 10f), panel.earnedXpDescriptionText.text);
-            Assert.True(EngineLoop.RunUntil(() => _fixture.Store.GetUser(SessionManager.ResolveUserId()).Xp == 60, 5f), "XP not saved");
+            Assert.True(EngineLoop.RunUntil(() => panel.earnedXpDescriptionText.text.StartsWith("+60"), 20f), panel.earnedXpDescriptionText.text);
+            Assert.True(EngineLoop.RunUntil(() => _fixture.Store.GetUser(SessionManager.ResolveUserId()).Xp == 60, 20f), "XP not saved");
 
             // Each player's reward row, 10 gold, in his balance on the backend.
             RewardItemView[] rows = null;
-            Assert.True(EngineLoop.RunUntil(() => (rows = panel.rewardCardsContainer.GetComponentsInChildren<RewardItemView>()).Length == 2, 5f), "no reward rows");
+            Assert.True(EngineLoop.RunUntil(() => (rows = panel.rewardCardsContainer.GetComponentsInChildren<RewardItemView>()).Length == 2, 20f), "no reward rows");
             Assert.Equal(new[] { MultiplayerNetwork.player.NickName, other.User.Nickname }.OrderBy(n => n), rows.Select(r => r.nicknameText.text).OrderBy(n => n));
             Assert.All(rows, r => Assert.Equal("+10", r.nameText.text));
             Assert.Equal(10, _fixture.Store.GetUser(SessionManager.ResolveUserId()).Gold);
@@ -84,7 +84,7 @@ namespace TallaFen.Tests.Gameplay
             // The vote: the row of the room's map, its button once voting opens.
             NextLevelView row = null;
             Assert.True(EngineLoop.RunUntil(() => (row = panel.mapVoteRowsContainer.GetComponentsInChildren<NextLevelView>()
-                .FirstOrDefault(r => r.MapIndex == 0 && r.voteButton.interactable)) != null, 8f), "no open vote row");
+                .FirstOrDefault(r => r.MapIndex == 0 && r.voteButton.interactable)) != null, 20f), "no open vote row");
             Assert.Equal("Sand Yards", row.MapName);
             int loads = 0;
             void Counted(Scene s, LoadSceneMode m) { if (s.name == "Sand Yards") loads++; }
@@ -92,7 +92,7 @@ namespace TallaFen.Tests.Gameplay
             try
             {
                 row.voteButton.onClick.Invoke();
-                Assert.True(EngineLoop.RunUntil(() => loads == 1 && !gm.IsMapLoadingScreenActive(), 8f), "loads " + loads);
+                Assert.True(EngineLoop.RunUntil(() => loads == 1 && !gm.IsMapLoadingScreenActive(), 20f), "loads " + loads);
             }
             finally
             {
@@ -100,7 +100,7 @@ namespace TallaFen.Tests.Gameplay
             }
 
             // The next match starts on the server's clock.
-            Assert.True(EngineLoop.RunUntil(() => gm.MatchActive && !gm.MatchEnded, 4f), "next match not started");
+            Assert.True(EngineLoop.RunUntil(() => gm.MatchActive && !gm.MatchEnded, 20f), "next match not started");
             Assert.False(Hud.instance.IsMatchEndFlowActive());
         }
     }

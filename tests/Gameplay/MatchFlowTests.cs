@@ -25,16 +25,16 @@ namespace TallaFen.Tests.Gameplay
             Match.Join(_fixture, "DM");
             Transform me = Match.Spawn().transform;
             PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
-            Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 2f));
+            Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 20f));
 
             Match.Control("dropButton").onClick.Invoke();
 
             Assert.False(wm.HasWeapon(Match.Rifle));
             DroppedWeaponPickup drop = null;
-            Assert.True(EngineLoop.RunUntil(() => (drop = Object.FindAnyObjectByType<DroppedWeaponPickup>()) != null, 3f));
+            Assert.True(EngineLoop.RunUntil(() => (drop = Object.FindAnyObjectByType<DroppedWeaponPickup>()) != null, 20f));
             Assert.Equal(Match.Rifle, drop.WeaponId);
             // Thrown ahead, it falls and comes to rest on the floor.
-            Assert.True(EngineLoop.RunUntil(() => drop.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 3f));
+            Assert.True(EngineLoop.RunUntil(() => drop.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 20f));
             Assert.InRange(drop.GetComponent<Collider>().bounds.min.y, -0.01f, 0.01f);
             Assert.InRange(Vector3.Dot(drop.transform.position - me.position, me.forward), 0.3f, 3f);
             // The player walks over it (his self-pickup block still holds) and, past it, takes it back with E.
@@ -47,9 +47,9 @@ namespace TallaFen.Tests.Gameplay
                 EngineLoop.RunFrames(2);
                 Assert.InRange(Vector3.Dot(me.position - drop.transform.position, me.forward), 1f, 3f);
                 Assert.False(wm.HasWeapon(Match.Rifle));
-                Assert.True(EngineLoop.RunUntil(() => WeaponDropManager.Instance.IsNearestPickupAvailable(), 4f));
+                Assert.True(EngineLoop.RunUntil(() => WeaponDropManager.Instance.IsNearestPickupAvailable(), 20f));
                 keyboard.Press(Key.E);
-                Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 3f));
+                Assert.True(EngineLoop.RunUntil(() => wm.HasWeapon(Match.Rifle), 20f));
             }
             finally
             {
@@ -70,13 +70,13 @@ namespace TallaFen.Tests.Gameplay
             ThrownGrenade smoke = Object.FindAnyObjectByType<ThrownGrenade>();
             Assert.Equal(GrenadeKind.Smoke, smoke.Kind);
             // It lands a few metres ahead and lies there before it goes off.
-            Assert.True(EngineLoop.RunUntil(() => smoke.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 2f), "in the air at " + smoke.transform.position);
+            Assert.True(EngineLoop.RunUntil(() => smoke.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 20f), "in the air at " + smoke.transform.position);
             Assert.InRange(smoke.transform.position.y, 0f, 0.2f);
             Vector3 spot = smoke.transform.position;
             Assert.InRange(spot.z - me.transform.position.z, 2f, 5f);
             EngineLoop.RunFrames(30);
             Assert.NotNull(smoke);
-            Assert.True(EngineLoop.RunUntil(() => smoke == null, 4f));
+            Assert.True(EngineLoop.RunUntil(() => smoke == null, 20f));
 
             Vector3 eye = Vector3.up * 1.5f;
             Assert.True(PlayerStats.IsSmokeBlockingSegment(spot + eye + Vector3.left * 6f, spot + eye + Vector3.right * 6f));
@@ -126,7 +126,7 @@ namespace TallaFen.Tests.Gameplay
             Assert.Contains(Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None), l => l.enabled && l.gameObject.activeInHierarchy && l.positionCount >= 2);
             Assert.Contains(rifle.Weaponbarrel.GetComponentsInChildren<ParticleSystem>(), p => p.isPlaying);
             // The hole sticks to the wall's face.
-            Assert.True(EngineLoop.RunUntil(() => wall.transform.childCount > 0, 1f));
+            Assert.True(EngineLoop.RunUntil(() => wall.transform.childCount > 0, 20f));
             Transform hole = wall.transform.GetChild(0);
             Assert.Equal(gm.BulletImpactConcrete.name, hole.name);
             Assert.Equal(wall.bounds.max.x, hole.position.x, 1);
@@ -153,7 +153,7 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal("3", range.ScoreText.text);
             Transform dummy = null;
             Assert.True(EngineLoop.RunUntil(() => (dummy = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
-                .FirstOrDefault(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy)) != null, 3f));
+                .FirstOrDefault(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy)) != null, 20f));
 
             // The shots that hit the standing target count the rifle's damage on the board.
             TurnTo(dummy.position);

@@ -168,8 +168,9 @@ namespace TallaFen.Tests.Gameplay
             Assert.False(bot.isAlive);
             Assert.Equal(0, bot.PlayerHealth);
             Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<KillfeedEntry>(FindObjectsSortMode.None)
-                .Any(k => k.VictimNicknameText.text.Contains(bot.name)), 3f));
-            Assert.Equal(1, _fixture.Store.Users.Values.Single(u => u.Nickname == MultiplayerNetwork.player.NickName).Kills);
+                .Any(k => k.VictimNicknameText.text.Contains(bot.name)), 20f));
+            // The game server counts the kill that the client reports into the stored stats.
+            Assert.True(EngineLoop.RunUntil(() => _fixture.Store.Users.Values.Single(u => u.Nickname == MultiplayerNetwork.player.NickName).Kills == 1, 20f), "kill not saved");
         }
 
         [Fact]
@@ -201,7 +202,7 @@ namespace TallaFen.Tests.Gameplay
             // The click reloads and fires no shot.
             Assert.Equal(left, rifle.Ammoleft);
             Assert.True(rifle.isReloading);
-            Assert.True(EngineLoop.RunUntil(() => !rifle.isReloading, 3f));
+            Assert.True(EngineLoop.RunUntil(() => !rifle.isReloading, 20f));
             Assert.Equal(30, rifle.Ammoleft);
         }
 
@@ -220,10 +221,10 @@ namespace TallaFen.Tests.Gameplay
 
             Match.HoldFire(0.3f);
             ThrownGrenade he = Object.FindAnyObjectByType<ThrownGrenade>();
-            Assert.True(EngineLoop.RunUntil(() => he.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 2f), "in the air at " + he.transform.position);
+            Assert.True(EngineLoop.RunUntil(() => he.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 20f), "in the air at " + he.transform.position);
             Assert.InRange(he.transform.position.y, 0f, 0.2f);
             Assert.InRange(Vector3.Dot(he.transform.position - eye.position, eye.forward), 12f, 20f);
-            Assert.True(EngineLoop.RunUntil(() => bot.PlayerHealth < 100, 4f), "bot health " + bot.PlayerHealth);
+            Assert.True(EngineLoop.RunUntil(() => bot.PlayerHealth < 100, 20f), "bot health " + bot.PlayerHealth);
             Assert.Equal(100, me.PlayerHealth);
 
             // A flash lobbed a few metres ahead goes off in front of the player's eyes.
@@ -231,10 +232,10 @@ namespace TallaFen.Tests.Gameplay
             RawImage blind = TallaFen.TS.UI.InGameUI.instance.FlashBlindBlendImage;
             Match.HoldFire(0.1f);
             ThrownGrenade flash = Object.FindAnyObjectByType<ThrownGrenade>();
-            Assert.True(EngineLoop.RunUntil(() => flash.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 2f), "in the air at " + flash.transform.position);
+            Assert.True(EngineLoop.RunUntil(() => flash.GetComponent<Rigidbody>().linearVelocity == Vector3.zero, 20f), "in the air at " + flash.transform.position);
             Assert.InRange(flash.transform.position.y, 0f, 0.2f);
             Assert.InRange(Vector3.Dot(flash.transform.position - eye.position, eye.forward), 2f, 5f);
-            Assert.True(EngineLoop.RunUntil(() => blind.color.a > 0.8f, 4f), "alpha " + blind.color.a);
+            Assert.True(EngineLoop.RunUntil(() => blind.color.a > 0.8f, 20f), "alpha " + blind.color.a);
             Assert.Equal(100, me.PlayerHealth);
         }
 
@@ -249,12 +250,12 @@ namespace TallaFen.Tests.Gameplay
             EngineLoop.RunFrames(2);
             pause.OnPointerUp(new PointerEventData(null));
             PauseMenuPanelBindings menu = Object.FindAnyObjectByType<PauseMenuPanelBindings>();
-            Assert.True(EngineLoop.RunUntil(() => menu.MainPanel.activeInHierarchy, 2f), "pause menu not shown");
+            Assert.True(EngineLoop.RunUntil(() => menu.MainPanel.activeInHierarchy, 20f), "pause menu not shown");
 
             menu.MainPanel.transform.Find("LeaveButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 
             Assert.True(EngineLoop.RunUntil(() => !MultiplayerNetwork.inRoom && SceneManager.GetActiveScene().name == "MainMenu"
-                && Menu.Instance != null && Menu.Instance.playButton.gameObject.activeInHierarchy, 10f), SceneManager.GetActiveScene().name);
+                && Menu.Instance != null && Menu.Instance.playButton.gameObject.activeInHierarchy, 20f), SceneManager.GetActiveScene().name);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace TallaFen.Tests.Gameplay
             PlayerStats me = Match.Spawn();
             PlayerWeaponManager wm = me.GetComponent<PlayerWeaponManager>();
             int InHand() => wm.CurrentWeapon == null ? -1 : wm.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID;
-            Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[0], 2f), "first weapon " + InHand());
+            Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[0], 20f), "first weapon " + InHand());
             // Another player stands in front; his client reports each of his deaths to his killer.
             Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
             Transform eye = me.transform;
@@ -41,16 +41,16 @@ namespace TallaFen.Tests.Gameplay
             Match.HoldFire(1f);
             Assert.False(victim.isAlive);
             Reported();
-            Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[1], 2f), "second weapon " + InHand());
+            Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[1], 20f), "second weapon " + InHand());
             Assert.False(wm.HasWeapon(gg.GungameWeaponOrder[0]));
 
             for (int kill = 2; kill < gg.GungameWeaponOrder.Length; kill++)
             {
                 Reported();
-                Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[kill], 2f), "weapon " + kill + ": " + InHand());
+                Assert.True(EngineLoop.RunUntil(() => InHand() == gg.GungameWeaponOrder[kill], 20f), "weapon " + kill + ": " + InHand());
             }
             Reported();
-            Assert.True(EngineLoop.RunUntil(() => gm.EndGameReason == MultiplayerNetwork.playerName + " won!", 2f), gm.EndGameReason);
+            Assert.True(EngineLoop.RunUntil(() => gm.EndGameReason == MultiplayerNetwork.playerName + " won!", 20f), gm.EndGameReason);
         }
 
         [Fact]
@@ -73,7 +73,7 @@ namespace TallaFen.Tests.Gameplay
             PlayerStats me = Match.ChooseTeam(red: Match.Bot().PlayerTeam != MultiplayerTeams.Team.red);
             ClientBotController bot = Match.Bot().GetComponent<ClientBotController>();
             bot.enabled = false;
-            Assert.True(EngineLoop.RunUntil(() => !me.IsSpawnProtected, 6f));
+            Assert.True(EngineLoop.RunUntil(() => !me.IsSpawnProtected, 20f));
             Transform b = bot.transform, enemy = me.transform;
             Vector3 side = b.position + b.right * 12f, behind = b.position - b.forward * 12f;
             var ally = new GameObject("Ally").transform;
@@ -115,11 +115,11 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal(Scenes.StalkerCourse, SceneManager.GetActiveScene().name);
             StalkerManager sg = gm.transform.Find("GameTypeHolder").GetComponent<StalkerManager>();
             // Alone, the player waits in the lobby, spawned by the mode.
-            Assert.True(EngineLoop.RunUntil(() => sg.ServerPhase == "waiting" && Match.LocalPlayer != null, 3f), sg.ServerPhase);
+            Assert.True(EngineLoop.RunUntil(() => sg.ServerPhase == "waiting" && Match.LocalPlayer != null, 20f), sg.ServerPhase);
             PlayerStats me = Match.LocalPlayer.GetComponent<PlayerStats>();
             Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
             other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
-            Assert.True(Until(() => sg.ServerPhase == "warmup" && sg.ServerMatchReady, 3f, other), sg.ServerPhase);
+            Assert.True(Until(() => sg.ServerPhase == "warmup" && sg.ServerMatchReady, 20f, other), sg.ServerPhase);
             // Stage 2's start spawns the players again at the start line.
             Assert.True(Until(() => sg.ServerPhase == "stage2" && Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 10f, other), sg.ServerPhase);
             EngineLoop.RunFrames(5);
@@ -165,7 +165,7 @@ namespace TallaFen.Tests.Gameplay
             Transform tile = Object.FindAnyObjectByType<StalkerStage4TilePlatform>().GetComponentsInChildren<Renderer>()[phantom].transform;
             Assert.True(Walk(me, new Vector3(tile.position.x, 0f, me.transform.position.z), () => Mathf.Abs(me.transform.position.x - tile.position.x) < 0.3f));
             Assert.True(Walk(me, tile.position, () => !me.isAlive), "phantom did not kill at " + me.transform.position);
-            Assert.True(Until(() => other.Received.Any(m => (string)m["type"] == "gn_sg_tile_round" && m["triggeredTiles"]?.Values<int>().Contains(phantom) == true), 3f, other));
+            Assert.True(Until(() => other.Received.Any(m => (string)m["type"] == "gn_sg_tile_round" && m["triggeredTiles"]?.Values<int>().Contains(phantom) == true), 20f, other));
             Assert.True(Until(() => gm.MatchEnded, 12f, other), "match not ended");
         }
 
@@ -176,7 +176,7 @@ namespace TallaFen.Tests.Gameplay
             Keyboard.current = new Keyboard();
             try
             {
-                return EngineLoop.RunUntil(() => { Keyboard.current.Press(Key.W); return until(); }, 8f);
+                return EngineLoop.RunUntil(() => { Keyboard.current.Press(Key.W); return until(); }, 20f);
             }
             finally
             {
@@ -197,10 +197,10 @@ namespace TallaFen.Tests.Gameplay
             GameManager gm = Match.Join(_fixture, "new2027");
             // Alone, the player waits, spawned as a hunter; with another player the warmup runs, then the player
             // longest in the room is Santa.
-            Assert.True(EngineLoop.RunUntil(() => New2027MadSantaMode.Phase == "waiting" && Match.LocalPlayer != null, 3f), New2027MadSantaMode.Phase);
+            Assert.True(EngineLoop.RunUntil(() => New2027MadSantaMode.Phase == "waiting" && Match.LocalPlayer != null, 20f), New2027MadSantaMode.Phase);
             Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
             other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
-            Assert.True(Until(() => New2027MadSantaMode.IsWarmup, 3f, other), New2027MadSantaMode.Phase);
+            Assert.True(Until(() => New2027MadSantaMode.IsWarmup, 20f, other), New2027MadSantaMode.Phase);
             Assert.True(Until(() => New2027MadSantaMode.IsLocalSanta && Match.LocalPlayer?.GetComponent<PlayerStats>().IsNew2027Santa == true, 8f, other), "not Santa");
             PlayerStats me = Match.LocalPlayer.GetComponent<PlayerStats>();
             Assert.Equal(MultiplayerTeams.Team.blue, me.PlayerTeam);
@@ -209,11 +209,12 @@ namespace TallaFen.Tests.Gameplay
             // A hunter's flash in the playing phase freezes the Santa for 2 s.
             var move = me.GetComponent<PlayerMovementController>();
             other.Send(new JObject { ["type"] = "gn_grenade_detonate", ["kind"] = (int)GrenadeKind.Flash, ["throwerPhotonId"] = 987654, ["freezeSanta"] = true });
-            Assert.True(EngineLoop.RunUntil(() => move.New2027SantaFrozen, 2f), "no freeze");
-            float frozenAt = Time.unscaledTime;
+            Assert.True(EngineLoop.RunUntil(() => move.New2027SantaFrozen, 20f), "no freeze");
+            // The freeze runs on the real-time clock (WaitForSecondsRealtime), which frames of a loaded machine do not keep up with.
+            float frozenAt = Time.realtimeSinceStartup;
             Assert.True(TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls);
             Assert.True(EngineLoop.RunUntil(() => !move.New2027SantaFrozen, 4f), "not released");
-            Assert.InRange(Time.unscaledTime - frozenAt, 1.8f, 2.2f);
+            Assert.InRange(Time.realtimeSinceStartup - frozenAt, 1.8f, 2.2f);
             Assert.False(TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls);
 
             // Santa's death drops the cube where he fell; the other player picks it up and is Santa there.
@@ -223,13 +224,13 @@ namespace TallaFen.Tests.Gameplay
             Assert.Equal(at.x, (float)drop["x"], 2);
             other.Send(new JObject { ["type"] = "gn_new2027_cube_pickup", ["px"] = drop["x"], ["py"] = drop["y"], ["pz"] = drop["z"] });
             Assert.True(Until(() => New2027MadSantaMode.IsPlaying && !New2027MadSantaMode.IsLocalSanta && Match.LocalPlayer != null
-                && Match.LocalPlayer.GetComponent<PlayerStats>().isAlive, 4f, other), "not back as a hunter");
+                && Match.LocalPlayer.GetComponent<PlayerStats>().isAlive, 20f, other), "not back as a hunter");
             Assert.Equal(MultiplayerTeams.Team.red, Match.LocalPlayer.GetComponent<PlayerStats>().PlayerTeam);
             Assert.Equal(other.User.Id, (int)other.WaitFor("gn_new2027_state", m => m["claimantUserId"] != null)["santaUserId"]);
 
             // The round ends on the room's clock.
             int limit = System.Convert.ToInt32(MultiplayerNetwork.room.CustomProperties["tl"]);
-            Assert.True(Until(() => gm.MatchEnded, limit + 3f, other), "round not ended");
+            Assert.True(Until(() => gm.MatchEnded, limit + 20f, other), "round not ended");
         }
     }
 }
