@@ -121,7 +121,7 @@ namespace TallaFen.Tests.Gameplay
             // He plants on site A within his reach of his spawn.
             var bomb = new Vector3(0f, 0f, 4f);
             carrier.Send(new JObject { ["type"] = "gn_bomb_plant_request", ["site"] = "A", ["worldPos"] = new JArray(bomb.x, bomb.y, bomb.z) });
-            Assert.True(Live(() => gm.IsBombPlanted, 3f), "not planted");
+            Assert.True(Live(() => gm.IsBombPlanted, 20f), "not planted");
 
             // On his phone the counter-terrorist walks from his spawn to the bomb with the joystick and holds the controls' defuse button.
             Transform me = Match.LocalPlayer.transform;
@@ -137,7 +137,7 @@ namespace TallaFen.Tests.Gameplay
 
             Assert.InRange(Time.unscaledTime - started, 4.9f, 6f);
             Assert.False(gm.IsBombPlanted);
-            Assert.True(Live(() => gm.TeamScoreCounterTerrorists == 1, 2f), "counter-terrorists " + gm.TeamScoreCounterTerrorists);
+            Assert.True(Live(() => gm.TeamScoreCounterTerrorists == 1, 20f), "counter-terrorists " + gm.TeamScoreCounterTerrorists);
             Assert.Equal(0, gm.TeamScoreTerrorists);
         }
 

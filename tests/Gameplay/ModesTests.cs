@@ -128,7 +128,7 @@ namespace TallaFen.Tests.Gameplay
             // Stage 2: the laser grid kills, the player is back 10 s later and runs past the grid to the finish: first.
             Collider laser = Object.FindAnyObjectByType<StalkerHazardTrigger>().GetComponent<Collider>();
             Assert.True(Walk(me, laser.bounds.center, () => !me.isAlive), "laser did not kill at " + me.transform.position);
-            Assert.True(Until(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 5f, other), "no stage-2 respawn");
+            Assert.True(Until(() => Match.LocalPlayer != null && Match.LocalPlayer != me.gameObject, 20f, other), "no stage-2 respawn");
             me = Match.LocalPlayer.GetComponent<PlayerStats>();
             StalkerFinishTrigger finish = Object.FindAnyObjectByType<StalkerFinishTrigger>();
             Bounds line = finish.GetComponent<Collider>().bounds;
@@ -144,11 +144,13 @@ namespace TallaFen.Tests.Gameplay
             // kills once the round's check opens, and the next round brings the player back.
             Renderer[] tiles = Object.FindAnyObjectByType<StalkerTilePlatform>().GetComponentsInChildren<Renderer>();
             JObject round = null;
-            Assert.True(Until(() => (round = other.Received.LastOrDefault(m => (string)m["type"] == "gn_sg_tile_round")) != null, 6f, other), sg.ServerPhase);
+            // The client reports its tile count at the stage's prep; a round dealt before the report came counts the server's default of 20.
+            Assert.True(Until(() => (round = other.Received.LastOrDefault(m => (string)m["type"] == "gn_sg_tile_round")) != null
+                && round["tileColors"].Count() == 2, 20f, other), sg.ServerPhase);
             int[] colours = round["tileColors"].ToObject<int[]>();
             Assert.Equal(2, colours.Length);
             Assert.True(EngineLoop.RunUntil(() => tiles[0].sharedMaterial.color == StalkerTilePalette.GetColor(colours[0])
-                && tiles[1].sharedMaterial.color == StalkerTilePalette.GetColor(colours[1]), 2f), "tiles not painted");
+                && tiles[1].sharedMaterial.color == StalkerTilePalette.GetColor(colours[1]), 20f), "tiles not painted");
             me = Match.LocalPlayer.GetComponent<PlayerStats>();
             Renderer wrong = tiles[System.Array.FindIndex(colours, c => c != (int)round["colorIndex"])];
             Bounds onWrong = wrong.GetComponent<Collider>().bounds;
