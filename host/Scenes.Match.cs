@@ -250,8 +250,9 @@ namespace TallaFen.Host
             sites[1].transform.localScale = new Vector3(8f, 4f, 8f);
 
             // The training range: its board is a canvas in the world (1 px = 1 cm) with the shootable buttons on it, the
-            // start button at eye height under a row of the others; the targets stand up in the spawn box behind it. The
-            // mannequin's body collider is centred on its pivot, which stands 1 m up when a target spawns.
+            // start button at eye height under a row of the others; the targets stand up in the spawn box beside it, so that
+            // no shot at one passes the board. The mannequin's body collider is centred on its pivot, which stands 1 m up when
+            // a target spawns.
             TrainingMode range = objects.OfType<TrainingMode>().First();
             range.name = "TrainingRange";
             range.transform.position = new Vector3(-15f, 1.6f, -20f);
@@ -261,7 +262,7 @@ namespace TallaFen.Host
             {
                 row[i].transform.localPosition = new Vector3((i - 2.5f) * 150f, 150f, 0f);
             }
-            range.SpawnCenter = new Vector3(-15f, 0f, -30f);
+            range.SpawnCenter = new Vector3(15f, 0f, -30f);
             range.MannequinPrefab.AddComponent<BoxCollider>().size = new Vector3(0.6f, 2f, 0.6f);
         }
 
