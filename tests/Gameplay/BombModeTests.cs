@@ -89,7 +89,8 @@ namespace TallaFen.Tests.Gameplay
             Match.Buy(Match.HeGrenade);
             Assert.Equal(money - gm.GetBombModeWeaponPrice(Match.HeGrenade), gm.PlayerMoney);
 
-            Assert.True(WalkForward(() => Bm.IsInPlantSite(mover)), "walked to " + mover.transform.position);
+            // He walks to the site's middle, so that the room server's correction of his walk leaves him on the site.
+            Assert.True(WalkForward(() => Bm.IsInPlantSite(mover) && mover.transform.position.z > 12f), "walked to " + mover.transform.position);
             mover.GetComponent<PlayerWeaponManager>().SwitchToWeapon(WeaponClass.Bomb);
             EngineLoop.RunFrames(15);
             // He holds fire (the left mouse button; on a phone the fire button) until the bomb is planted.
