@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using TallaFen.StandIn.Servers;
 using TallaFen.TS.Items;
 using TallaFen.TS.Trading;
@@ -170,8 +169,7 @@ namespace TallaFen.Tests.Items
             OpenMarket();
             Cards().Single(c => c.itemNameText.text == "Knife \"Fade\"").buyButton.onClick.Invoke();
             // The dialog's own load of the offers answers before the new offer comes (a later answer redraws the list).
-            FieldInfo loading = typeof(InventoryController).GetField("sellerOffersFetchLoading", BindingFlags.Instance | BindingFlags.NonPublic);
-            Assert.True(EngineLoop.RunUntil(() => !(bool)loading.GetValue(panel), 20));
+            Assert.True(EngineLoop.RunUntil(() => !Start.Client.Field<bool>(panel, "sellerOffersFetchLoading"), 20));
             Assert.Empty(Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None));
             ItemsWorld.OtherSellerLists(fixture, 2, 60);
             Assert.True(EngineLoop.RunUntil(() => Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None).Length == 1, 20));
