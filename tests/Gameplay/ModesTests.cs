@@ -61,9 +61,13 @@ namespace TallaFen.Tests.Gameplay
             PlayerStats bot = Match.Bot();
             Transform b = bot.transform;
             me.transform.position = b.position + b.forward * 100f;
+            PlayerWeapon gun = bot.GetComponent<PlayerWeaponManager>().CurrentWeapon.GetComponent<PlayerWeapon>();
+            int loaded = gun.Ammoleft;
 
+            // It opens fire once the enemy is within its range (78 m), and its shots, which stray with the range, hit him in time.
+            Assert.True(EngineLoop.RunUntil(() => gun.Ammoleft < loaded, 20f), "no shot");
+            Assert.InRange(Vector3.Distance(b.position, me.transform.position), 70f, 78.5f);
             Assert.True(EngineLoop.RunUntil(() => me.PlayerHealth < 100, 20f), "health " + me.PlayerHealth);
-            Assert.InRange(Vector3.Distance(b.position, me.transform.position), 40f, 78.5f);
         }
 
         [Fact]
