@@ -146,6 +146,8 @@ namespace TallaFen.Host
             eye.localPosition = Vector3.up * 1.6f;
             eye.gameObject.AddComponent<Camera>().tag = "MainCamera";
             move.PlayerMouseLook = eye.gameObject.AddComponent<MouseLook>();
+            // Stored switched off: EnsurePlayerCameraHierarchy switches the eye on for the local player only.
+            eye.gameObject.SetActive(false);
             UnityEngine.Object.DestroyImmediate(player.GetComponent<PlayerThirdPersonController>().PlayerCamera.gameObject);
             player.GetComponent<PlayerThirdPersonController>().PlayerCamera = eye;
             // The first-person weapons are held at the eye's height (on the body: a bot switches its camera off): the holder
