@@ -14,6 +14,7 @@ namespace TallaFen.Host
         {
             // "Выключенная панель с компонентом SpectatorPlayerPanel": the field names the spectator panel's own object.
             ("TallaFen.TS.UI.InGameUI", "SpectatorPlayerPanelObject", "=TallaFen.TS.UI.SpectatorPlayerPanel", null),
+            ("TallaFen.TS.UI.InGameUI", "PauseMenuPanel", "=TallaFen.TS.UI.PauseMenuPanelBindings", null),
         };
 
         /// <summary>What the scene file sets on the scene's objects (after their fields are filled, before they wake).</summary>
@@ -61,11 +62,12 @@ namespace TallaFen.Host
             // swiped on its own to switch weapon or grenade slots.
             objects.OfType<GrenadeSwipePanelUI>().First().transform.localPosition = new Vector3(300f, 0f, 0f);
             // Stored hidden: the chat input until it is opened, the killer panel until a death, the MVP
-            // panel until a match ends, the spectator panel until the player spectates.
+            // panel until a match ends, the spectator panel until the player spectates, the pause panel until a pause.
             ui.ChatInputPanel.SetActive(false);
             SceneBuilder.StoreOff(objects.OfType<KillerPanelUI>().First().gameObject);
             SceneBuilder.StoreOff(objects.OfType<MvpPanelUI>().First().gameObject);
             SceneBuilder.StoreOff(ui.SpectatorPlayerPanelObject);
+            SceneBuilder.StoreOff(ui.PauseMenuPanel);
         }
     }
 }

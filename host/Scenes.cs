@@ -108,7 +108,8 @@ namespace TallaFen.Host
                 new[] { "InGameUI/SpectatorPlayerPanel", "TallaFen.TS.UI.SpectatorPlayerPanel" },
                 new[] { "TallaFen.TS.UI.PlayerListPanelController" },
                 new[] { "TallaFen.TS.UI.MarkersSceneBridge" },
-                new[] { "TallaFen.TS.UI.PauseMenuPanelBindings" },
+                // The pause panel is the bindings' object under the canvas root (its sidebar, main panel and battle pass panel close with it), stored hidden.
+                new[] { "InGameUI/PauseMenuPanel", "TallaFen.TS.UI.PauseMenuPanelBindings" },
             }),
             // The on-screen controls, loaded additively over the menu (layout editor) or the in-match UI,
             // whose scenes hold the input hub that InputMobile.Start hands itself to.

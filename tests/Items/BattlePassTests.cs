@@ -126,7 +126,7 @@ namespace TallaFen.Tests.Items
         }
 
         [Fact]
-        public void The_pause_menus_main_button_shows_the_in_match_quest_list_with_server_progress()
+        public void The_pause_menus_main_button_shows_the_in_match_quest_list_with_server_progress_and_Escape_closes_them()
         {
             User user = ItemsWorld.NewUser(fixture, 0);
             user.QuestProgress["daily_kills"] = 10;
@@ -140,6 +140,11 @@ namespace TallaFen.Tests.Items
                 Assert.True(pause.BattlePassPanel.activeInHierarchy);
                 BattlePassTaskItemUI[] Shown() => ItemsWorld.Find<BattlePassInGameQuestListUI>().GetComponentsInChildren<BattlePassTaskItemUI>();
                 Assert.True(EngineLoop.RunUntil(() => Shown().Any(c => c.progressText.text == "10/10"), 20));
+                // Escape again closes the pause with its panels.
+                InGameUI.InMatch.PressPause();
+                Assert.False(TallaFen.TS.UI.InGameUI.instance.Paused);
+                Assert.Equal("", string.Join(",", new[] { pause.SidebarRoot, pause.MainPanel, pause.BattlePassPanel }.Where(p => p.activeInHierarchy).Select(p => p.name)));
+                Assert.Empty(Shown());
             }
             finally
             {
