@@ -206,13 +206,17 @@ namespace TallaFen.StandIn.Servers
             }
         }
 
-        /// <summary>What a moderator's action changes on the target account: bans and grants of gold, rubles, XP and skins.</summary>
+        /// <summary>
+        /// What a moderator's action changes on the target account: bans and grants of gold, rubles, XP and skins. A grant of
+        /// gold, rubles or a skin is told to every connected client, naming the target, whose own client then reloads it.
+        /// </summary>
         private void ApplyDevAction(JObject m)
         {
             User target = _store.UserOrNull(m["targetUserId"]?.Value<int>() ?? 0);
             if (target == null)
                 return;
             int delta = m["delta"]?.Value<int>() ?? 0;
+            string changed = "dev_currency_changed";
             switch (m["action"]?.ToString())
             {
                 case "ban_user":
@@ -226,17 +230,22 @@ namespace TallaFen.StandIn.Servers
                     return;
                 case "add_gold":
                     target.Gold = Math.Max(0, target.Gold + delta);
-                    return;
+                    break;
                 case "add_rubles":
                     target.Rubles = Math.Max(0, target.Rubles + delta);
-                    return;
+                    break;
                 case "add_xp":
                     target.Xp = Math.Max(0, target.Xp + delta);
                     return;
                 case "add_skin":
                     _store.GiveSkin(target.Id, m["skinTemplateId"]?.Value<int>() ?? -1);
+                    changed = "dev_skin_granted";
+                    break;
+                default:
                     return;
             }
+            foreach (Client client in _byUser.Values)
+                Send(client, new JObject { ["type"] = changed, ["targetUserId"] = target.Id });
         }
 
         private void EnsurePublicRooms()

@@ -1,8 +1,12 @@
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
+using TallaFen.TS.Items;
 using TallaFen.TS.Multiplayer;
+using TallaFen.TS.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -78,11 +82,30 @@ namespace TallaFen.Tests.InGameUI
             GUIUser.Click("Скины");
             GUIUser.Click("Frost");
             GUIUser.Click("ВЫДАТЬ СКИН");
-
             var banned = fixture.Store.GetUser(target.User.Id);
-            Assert.True(EngineLoop.RunUntil(() => banned.BanState == 2 && fixture.Store.GetUser(user.Id).Gold == gold + 250 && banned.Skins.Any(s => s.TemplateId == 1), 20f));
+            int targetGold = banned.Gold;
+            GUIUser.Click("Игроки");
+            GUIUser.Click("+1000G этому игроку");
+
+            Assert.True(EngineLoop.RunUntil(() => banned.BanState == 2 && fixture.Store.GetUser(user.Id).Gold == gold + 250 && banned.Skins.Any(s => s.TemplateId == 1)
+                && banned.Gold == targetGold + 1000, 20f));
             Assert.Equal(150, banned.BanDurationMinutes);
             Assert.Equal("wallhack", banned.BanReason);
+            // The target's client hears of both grants, which name it, as GameManager reads them to reload its gold and inventory.
+            target.WaitFor("dev_currency_changed", m => (int)m["targetUserId"] == target.User.Id);
+            target.WaitFor("dev_skin_granted", m => (int)m["targetUserId"] == target.User.Id);
+
+            // The moderator, back in the main menu, is the target of another moderator's grants (sent as the developer menu
+            // sends them): his gold and inventory show them at once.
+            var other = new Peer(fixture, "red");
+            fixture.Store.SetAdminLevel(other.User.Id, 5);
+            InMatch.PressPause();
+            InMatch.Button(InMatch.Find<PauseMenuPanelBindings>().MainPanel, "LeaveButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && Menu.Instance?.passTimeText.text == "0:00", 20f), "menu not back");
+            int money = Inventory.instance.money;
+            other.Send(new JObject { ["type"] = "dev_mod_action", ["action"] = "add_gold", ["targetUserId"] = user.Id, ["delta"] = 500 });
+            other.Send(new JObject { ["type"] = "dev_mod_action", ["action"] = "add_skin", ["targetUserId"] = user.Id, ["skinTemplateId"] = 0 });
+            Assert.True(EngineLoop.RunUntil(() => Inventory.instance.money == money + 500 && Inventory.instance.skinsInInventory.Values.Any(s => s.id == 0), 20f));
         }
 
         [Fact]
