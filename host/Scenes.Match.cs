@@ -50,6 +50,9 @@ namespace TallaFen.Host
         /// <summary>The weapon table's ids (WeaponDefinition.weaponId); 4 is GameManager.PlayerSecondaryWeapon's default.</summary>
         public const int Knife = 0, Rifle = 1, HeGrenade = 2, Bomb = 3, Pistol = 4, FlashGrenade = 5, SmokeGrenade = 6;
 
+        /// <summary>Mad Santa's role weapons (New2027MadSantaMode.ApplyLocalLoadout): the hunters' snowball and the rifle of both roles.</summary>
+        public const int Snowball = 14, MadSantaRifle = 23;
+
         /// <summary>What the scene file sets on the scene's objects (after their fields are filled, before they wake).</summary>
         private static void MatchData(string scene, IList<Component> objects)
         {
@@ -89,7 +92,11 @@ namespace TallaFen.Host
             // (SetTimeLimit(0)), which a room made on the create-server panel takes: a short match.
             gm.TimeLimits = new[] { 0.5f, 0.5f, 20f, 10f, 5f };
             gm.ScoreLimits = new[] { 50, 30, 8, 10, 10 };
-            gm.MapList = new[] { new MapSettings { MapName = "Sand Yards" }, new MapSettings { MapName = StalkerCourse } };
+            // Each map's minimap (the radar and its full map) is blank art.
+            gm.MapList = new[]
+            {
+                new MapSettings { MapName = "Sand Yards", MinimapImage = MenuSprite() }, new MapSettings { MapName = StalkerCourse, MinimapImage = MenuSprite() },
+            };
             // The fallback loading panel is stored hidden (LoadingScreenPanel is the one shown).
             gm.LoadingPanel.SetActive(false);
             // Gun game: a kill moves the player on to the next weapon; a kill with the last one wins.
@@ -114,6 +121,10 @@ namespace TallaFen.Host
                 Weapon(Pistol, "Glock", WeaponClass.Pistol, w => { w.Damage = 20; w.ClipSize = w.Ammoleft = 20; w.CurrentMode = PlayerWeapon.WeaponType.semi; }),
                 Grenade(FlashGrenade, "Flash Grenade", GrenadeKind.Flash),
                 Grenade(SmokeGrenade, "Smoke Grenade", GrenadeKind.Smoke),
+                // Mad Santa's own, which only its role loadout gives (its shop is closed): the hunters' snowball, a flash (by its name)
+                // that freezes Santa and comes back after each throw, and the rifle that both roles hold.
+                NotSold(Grenade(Snowball, "Flash Snowball", GrenadeKind.Flash)),
+                NotSold(Weapon(MadSantaRifle, "Mad Santa Rifle", WeaponClass.Rifle, null)),
             };
             gm.RebuildRuntimeWeaponTable();
             gm.BombWeaponID = Bomb;
@@ -181,6 +192,13 @@ namespace TallaFen.Host
                 WeaponName = name, WeaponType = type, FirstPersonPrefab = fp.gameObject, canAim = type == WeaponClass.Rifle,
                 ThirdPersonPrefab = tp, WorldDropPrefab = SceneBuilder.Prefab(name + "_World", typeof(BoxCollider)),
             };
+            return def;
+        }
+
+        /// <summary>A weapon that the red and blue teams may not buy, nor their bots take (GameManager.IsWeaponAllowedForTeam).</summary>
+        private static WeaponDefinition NotSold(WeaponDefinition def)
+        {
+            def.canBuyRed = def.canBuyBlue = false;
             return def;
         }
 

@@ -200,6 +200,9 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void MadSanta_TheServersSantaDiesTheCubeMakesTheNextAndTheRoundEnds()
         {
+            var errors = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            Application.LogCallback log = (text, stack, type) => { if (type == LogType.Error) errors.Enqueue(text); };
+            Application.logMessageReceived += log;
             GameManager gm = Match.Join(_fixture, "new2027");
             // Alone, the player waits, spawned as a hunter; with another player the warmup runs, then the player
             // longest in the room is Santa.
@@ -211,6 +214,11 @@ namespace TallaFen.Tests.Gameplay
             PlayerStats me = Match.LocalPlayer.GetComponent<PlayerStats>();
             Assert.Equal(MultiplayerTeams.Team.blue, me.PlayerTeam);
             Assert.Equal(PlayerStats.New2027SantaHealth, me.PlayerHealth);
+            // Santa holds his weapon 0 with the Mad Santa stats, the rifle beside it.
+            PlayerWeapon held = me.GetComponent<PlayerWeaponManager>().CurrentWeapon.GetComponent<PlayerWeapon>();
+            Assert.Equal(Match.Knife, held.WeaponID);
+            Assert.True(Start.Client.Field<bool>(held, "_madSantaStats"));
+            Assert.True(me.GetComponent<PlayerWeaponManager>().HasWeapon(Scenes.MadSantaRifle));
 
             // A hunter's flash in the playing phase freezes the Santa for 2 s.
             var move = me.GetComponent<PlayerMovementController>();
@@ -233,6 +241,21 @@ namespace TallaFen.Tests.Gameplay
                 && Match.LocalPlayer.GetComponent<PlayerStats>().isAlive, 20f, other), "not back as a hunter");
             Assert.Equal(MultiplayerTeams.Team.red, Match.LocalPlayer.GetComponent<PlayerStats>().PlayerTeam);
             Assert.Equal(other.User.Id, (int)other.WaitFor("gn_new2027_state", m => m["claimantUserId"] != null)["santaUserId"]);
+
+            // The hunter holds the rifle, with the snowball to throw: 4 takes it in hand, and after a throw it is there again.
+            PlayerWeaponManager hunter = Match.LocalPlayer.GetComponent<PlayerWeaponManager>();
+            Assert.Equal(Scenes.MadSantaRifle, hunter.CurrentWeapon.GetComponent<PlayerWeapon>().WeaponID);
+            PlayerWeapon snowball = hunter.GetWeaponComponentById(Scenes.Snowball);
+            Assert.True(Until(() => !TallaFen.TS.Controls.PlayerInputManager.instance.FreezePlayerControls, 5f, other), "controls frozen");
+            Keyboard.current = new Keyboard();
+            Keyboard.current.Press(Key.Digit1 + 3);
+            Assert.True(Until(() => hunter.CurrentWeapon == snowball.gameObject, 2f, other), "no snowball in hand");
+            Keyboard.current = null;
+            Match.HoldFire(0.1f);
+            Assert.NotNull(Object.FindAnyObjectByType<ThrownGrenade>());
+            Assert.Equal(1, snowball.Ammoleft);
+            Application.logMessageReceived -= log;
+            Assert.DoesNotContain(errors, e => e.StartsWith("[New2027]"));
 
             // The round ends on the room's clock.
             int limit = System.Convert.ToInt32(MultiplayerNetwork.room.CustomProperties["tl"]);

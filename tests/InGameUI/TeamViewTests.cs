@@ -64,11 +64,17 @@ namespace TallaFen.Tests.InGameUI
             radar.ReportAllySpottedEnemy(enemy.User.Id, MultiplayerNetwork.player.ID, new Vector3(10f, 0f, 10f));
             mate.WaitFor("gn_rpc", m => (string)m["method"] == "RPC_AllySeesEnemy");
 
-            // The full map shows while M is held and closes when it is let go.
+            // The full map shows while M is held, with the map's image and no error, and closes when it is let go.
+            var errors = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            Application.LogCallback log = (text, stack, type) => { if (type == LogType.Error) errors.Enqueue(text); };
+            Application.logMessageReceived += log;
             Keyboard keyboard = Keyboard.current = new Keyboard();
             keyboard.Press(Key.A + 12);
             EngineLoop.RunFrames(3);
+            Application.logMessageReceived -= log;
             Assert.True(radar.IsFullMapMode);
+            Assert.NotNull(radar.FullMapRawImage.texture);
+            Assert.DoesNotContain(errors, e => e.StartsWith("[RadarManager]"));
             keyboard.Release(Key.A + 12);
             EngineLoop.RunFrames(1);
             Keyboard.current = null;
