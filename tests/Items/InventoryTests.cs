@@ -41,13 +41,14 @@ namespace TallaFen.Tests.Items
         [Fact]
         public void A_skin_cell_popup_equips_the_skin_and_then_takes_it_off()
         {
-            User user = ItemsWorld.Start(fixture, 0, 0);
+            // A knife's skin: its equip clears the other knives of the weapon table, whose ids have holes.
+            User user = ItemsWorld.Start(fixture, 0, 2);
             int instanceId = user.Skins[0].InstanceId;
             InventoryItemUI cell = OpenInventory().Single();
-            Assert.Equal("AK-47 \"Redline\"", cell.Skin_Name.text);
+            Assert.Equal("Knife \"Fade\"", cell.Skin_Name.text);
             cell.ItemButton.onClick.Invoke();
             ItemsWorld.Choose("Применить");
-            Assert.True(EngineLoop.RunUntil(() => user.Equipped.TryGetValue(Inventory.instance.skins[0].weapoID, out int id) && id == instanceId, 20));
+            Assert.True(EngineLoop.RunUntil(() => user.Equipped.TryGetValue(Inventory.instance.skins[2].weapoID, out int id) && id == instanceId, 20));
             EngineLoop.RunFrames(2);
             Assert.True(cell.EquippedMarker.activeSelf);
             cell.ItemButton.onClick.Invoke();

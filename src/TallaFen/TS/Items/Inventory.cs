@@ -1163,7 +1163,7 @@ namespace TallaFen.TS.Items
             {
                 if (i == exceptWeaponId)
                     continue;
-                if (GameManager.instance.AllGameWeapons[i].WeaponType == WeaponClass.Knife)
+                if (GameManager.instance.AllGameWeapons[i]?.WeaponType == WeaponClass.Knife)
                     ids.Add(i);
             }
             return ids;
