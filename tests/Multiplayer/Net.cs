@@ -177,7 +177,22 @@ namespace TallaFen.Tests.Multiplayer
             Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = room, ["nickname"] = User.Nickname });
             WaitFor("gn_joined_room");
             Send(new JObject { ["type"] = "gn_set_player_props", ["targetPlayerId"] = User.Id, ["props"] = new JObject { ["team"] = team.ToString() } });
-            int viewId = User.Id * 1000 + 1;
+            return Body(team, position, User.Id * 1000 + 1);
+        }
+
+        /// <summary>His respawn as his client makes it: the old body destroyed, a new one sent in (the room server puts it at his team's spawn), and its life state.</summary>
+        public GameObject Respawn(GameObject old, MultiplayerTeams.Team team)
+        {
+            int viewId = old.GetComponent<NetworkView>().viewID;
+            Send(new JObject { ["type"] = "gn_destroy", ["viewId"] = viewId, ["ownerId"] = User.Id });
+            GameObject body = Body(team, Vector3.zero, viewId + 1);
+            Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = viewId + 1, ["method"] = "RPC_ServerPlayerLifeState", ["target"] = "Others", ["buffered"] = false,
+                ["senderId"] = User.Id, ["params"] = new JArray(MultiplayerStream.SerializeValue(true)) });
+            return body;
+        }
+
+        private GameObject Body(MultiplayerTeams.Team team, Vector3 position, int viewId)
+        {
             Send(new JObject { ["type"] = "gn_instantiate", ["prefab"] = TallaFen.TS.Gameplay.GameManager.instance.RedTeamPlayerModels[0].gameModel.name,
                 ["viewId"] = viewId, ["subViewIds"] = new JArray(), ["group"] = 0,
                 ["pos"] = new JArray(position.x, position.y, position.z), ["rot"] = new JArray(0f, 0f, 0f, 1f) });

@@ -3,13 +3,17 @@
 // wall clock, so these frames run in real time.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using TallaFen.TS.Multiplayer;
 using TallaFen.TS.Player;
+using TallaFen.TS.UI;
 using TallaFen.Tests.Gameplay;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 using Xunit.Abstractions;
+using Hud = TallaFen.TS.UI.InGameUI;
 
 namespace TallaFen.Tests.Multiplayer
 {
@@ -74,6 +78,47 @@ namespace TallaFen.Tests.Multiplayer
             Assert.InRange(emptied, 2.9f, 6f);
             Assert.False(victim.isAlive);
             Assert.Equal(1, MultiplayerNetwork.player.GetKills());
+
+            // The HUD counts the team's point, which the room server sends as the room's property. The killfeed's row comes from
+            // the client that decides the death, the victim's (his client sends it to all, as this client does at its own death).
+            Assert.True(Live(() => Hud.instance.RedTeamScoreText.text == "1", 20f), "HUD score " + Hud.instance.RedTeamScoreText.text);
+            int Rows(string victimNick) => UnityEngine.Object.FindObjectsByType<KillfeedEntry>(FindObjectsSortMode.None).Count(k => k.VictimNicknameText.text.Contains(victimNick));
+            int Sent() => other.Received.Count(m => (string)m["type"] == "gn_rpc" && (string)m["method"] == "RPC_ShowKillfeedEntry");
+            other.Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = victim.PlayerPhotonView.viewID, ["method"] = "RPC_ShowKillfeedEntry", ["target"] = "All",
+                ["senderId"] = other.User.Id, ["params"] = new JArray(new object[] { MultiplayerNetwork.player.NickName, other.User.Nickname, Match.Rifle, rifle.WeaponName,
+                MultiplayerNetwork.player.ID, other.User.Id }.Select(MultiplayerStream.SerializeValue)) });
+            Assert.True(Live(() => Rows(other.User.Nickname) == 1, 20f), "no killfeed row");
+            Live(() => false, 1f);
+            Assert.Equal(1, Rows(other.User.Nickname));
+            Assert.Equal(0, Sent());
+
+            // He respawns and fires back (the server traces his shots from his body) until this player dies.
+            GameObject body = other.Respawn(victim.gameObject, MultiplayerTeams.Team.blue);
+            int view = body.GetComponent<NetworkView>().viewID;
+            JObject State() => other.Received.LastOrDefault(m => (string)m["type"] == "gn_player_state" && (int)m["viewId"] == view && (bool)m["alive"]);
+            Assert.True(Live(() => State() != null, 20f), "he is not back");
+            PlayerStats mine = me.GetComponent<PlayerStats>();
+            for (int shot = 1; shot <= 30 && mine.isAlive; shot++)
+            {
+                JArray at = (JArray)State()["pos"];
+                Vector3 aim = (me.position + Vector3.up * 1.2f - new Vector3((float)at[0], (float)at[1] + 1.6f, (float)at[2])).normalized;
+                other.Send(new JObject { ["type"] = "gn_player_input", ["viewId"] = view, ["seq"] = shot, ["yaw"] = Quaternion.LookRotation(aim).eulerAngles.y });
+                Live(() => !mine.isAlive, 0.1f);
+                other.Send(new JObject { ["type"] = "gn_player_fire", ["viewId"] = view, ["weaponId"] = Match.Rifle, ["seq"] = shot, ["direction"] = new JArray(aim.x, aim.y, aim.z) });
+                Live(() => !mine.isAlive, 0.15f);
+            }
+            Assert.False(mine.isAlive);
+            float died = Time.unscaledTime;
+            Assert.True(Live(() => Rows(MultiplayerNetwork.player.NickName) == 1 && Sent() == 1 && Hud.instance.BlueTeamScoreText.text == "1", 20f),
+                "row " + Rows(MultiplayerNetwork.player.NickName) + ", sent " + Sent() + ", HUD score " + Hud.instance.BlueTeamScoreText.text);
+
+            // He is back within the room's respawn time and stays alive; his killer's body stands on his client.
+            PlayerStats Mine() => Match.LocalPlayer?.GetComponent<PlayerStats>();
+            Assert.True(Live(() => Mine() != mine && Mine()?.isAlive == true, 7f), "not back");
+            _out.WriteLine("back in " + (Time.unscaledTime - died) + " s");
+            Assert.False(Live(() => !Mine().isAlive, 3f), "died again");
+            Assert.Equal(1, Sent());
+            Assert.True(body != null && body.activeInHierarchy && body.GetComponent<PlayerStats>().isAlive, "the killer's body is gone");
         }
     }
 }

@@ -269,6 +269,10 @@ namespace TallaFen.TS.Gameplay
             // The match clock counts from the start that the master writes to the room (GG.StartGameLogic).
             if (propertiesThatChanged != null && propertiesThatChanged.ContainsKey("StartTime"))
                 StartTime = System.Convert.ToInt32(propertiesThatChanged["StartTime"]);
+            // The room server sends the team score as the room's properties.
+            if (propertiesThatChanged != null && (propertiesThatChanged.ContainsKey("teamredscore") || propertiesThatChanged.ContainsKey("teambluescore"))
+                && InGameUI.instance != null)
+                InGameUI.instance.RefreshTeamScoreHud();
         }
 
         /// <summary>Матч TDM уже идёт (иначе второй вход = реконнект, не сброс).</summary>

@@ -51,6 +51,7 @@ namespace TallaFen.TS.Player
         float _spawnProtectedUntil;
         bool _protectionShown;
         int _vitalsSequence;
+        bool _awaitingServerLife;
         Coroutine _respawnRoutine;
 
         public bool IsSpawnProtected => isAlive && Time.time < _spawnProtectedUntil;
@@ -113,8 +114,11 @@ namespace TallaFen.TS.Player
             if (PlayerPhotonView == null)
                 return;
             PlayerPhotonView.RPC("RPC_ServerPlayerLifeState", NetworkTargets.Others, true);
-            if (MultiplayerNetwork.IsServerAuthoritativeTdmRoom)
-                MultiplayerNetwork.SendServerMessage(new JObject { ["type"] = "gn_player_respawn_position", ["viewId"] = PlayerPhotonView.viewID });
+            if (!MultiplayerNetwork.IsServerAuthoritativeTdmRoom)
+                return;
+            // The room server holds the player dead until its respawn tick: the states it sends the new body until then are the last life's.
+            _awaitingServerLife = true;
+            MultiplayerNetwork.SendServerMessage(new JObject { ["type"] = "gn_player_respawn_position", ["viewId"] = PlayerPhotonView.viewID });
         }
 
         public void ResetAfterServerBotRespawn()
@@ -133,8 +137,9 @@ namespace TallaFen.TS.Player
             int vitalsSequence)
         {
             // Older snapshots are dropped; 0 means the server sent no sequence.
-            if (vitalsSequence > 0 && vitalsSequence < _vitalsSequence)
+            if (vitalsSequence > 0 && vitalsSequence < _vitalsSequence || dead && _awaitingServerLife)
                 return;
+            _awaitingServerLife = false;
             if (vitalsSequence > 0)
                 _vitalsSequence = vitalsSequence;
             bool hurt = health < PlayerHealth;
@@ -230,6 +235,13 @@ namespace TallaFen.TS.Player
             EventManager.TriggerEvent("OnPlayerKilled");
         }
 
+        /// <summary>Sent to all clients at a death on the room server: the killfeed's row.</summary>
+        [NetworkRpc]
+        public void RPC_ShowKillfeedEntry(string killerNick, string victimNick, int weaponId, string weaponName, int killerId, int victimId)
+        {
+            GameManager.ShowKillfeedFromServer(killerNick, victimNick, weaponId, killerId, victimId, false, false, null, 0, weaponName);
+        }
+
         [NetworkRpc]
         public void DevMod_ForceKillRpc(int killerActor, int weaponId, string weaponName, int skinId) => DevModForceKill(killerActor, weaponId, weaponName, skinId);
 
@@ -319,7 +331,13 @@ namespace TallaFen.TS.Player
                     _respawnRoutine = StartCoroutine(RespawnAfterDelay(gm.RespawnDelay));
             }
 
-            if (!report || !IsDeathAuthority || GameManager.instance == null)
+            if (!IsDeathAuthority || GameManager.instance == null)
+                return;
+            // The room server sends no killfeed: the client that decides the death shows it to all.
+            if (MultiplayerNetwork.IsServerAuthoritativeTdmRoom)
+                PlayerPhotonView.RPC("RPC_ShowKillfeedEntry", NetworkTargets.All, killer != null ? killer.NickName : weaponName,
+                    victim != null ? victim.NickName : name, weaponId, weaponName, attackerId, PlayerPhotonView.ownerId);
+            if (!report)
                 return;
             // The killer's client hears of its kill (Gun Game weapon progression).
             if (killer != null && killer.ID > 0 && killer != victim)
