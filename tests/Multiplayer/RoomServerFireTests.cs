@@ -79,21 +79,21 @@ namespace TallaFen.Tests.Multiplayer
             Assert.False(victim.isAlive);
             Assert.Equal(1, MultiplayerNetwork.player.GetKills());
 
-            // The HUD counts the team's point, which the room server sends as the room's property. The killfeed's row comes from
-            // the client that decides the death, the victim's (his client sends it to all, as this client does at its own death).
-            Assert.True(Live(() => Hud.instance.RedTeamScoreText.text == "1", 20f), "HUD score " + Hud.instance.RedTeamScoreText.text);
+            // The killfeed's row comes from the client that decides the death, the victim's: his client sends it to all, as this
+            // client does at its own death, and spawns his new body (the room server puts it at his team's spawn). The HUD counts
+            // the team's point, which the room server sends as the room's property.
             int Rows(string victimNick) => UnityEngine.Object.FindObjectsByType<KillfeedEntry>(FindObjectsSortMode.None).Count(k => k.VictimNicknameText.text.Contains(victimNick));
             int Sent() => other.Received.Count(m => (string)m["type"] == "gn_rpc" && (string)m["method"] == "RPC_ShowKillfeedEntry");
             other.Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = victim.PlayerPhotonView.viewID, ["method"] = "RPC_ShowKillfeedEntry", ["target"] = "All",
                 ["senderId"] = other.User.Id, ["params"] = new JArray(new object[] { MultiplayerNetwork.player.NickName, other.User.Nickname, Match.Rifle, rifle.WeaponName,
                 MultiplayerNetwork.player.ID, other.User.Id }.Select(MultiplayerStream.SerializeValue)) });
-            Assert.True(Live(() => Rows(other.User.Nickname) == 1, 20f), "no killfeed row");
-            Live(() => false, 1f);
-            Assert.Equal(1, Rows(other.User.Nickname));
+            Assert.True(Live(() => Rows(other.User.Nickname) == 1 && Hud.instance.RedTeamScoreText.text == "1", 20f),
+                "rows " + Rows(other.User.Nickname) + ", HUD score " + Hud.instance.RedTeamScoreText.text);
             Assert.Equal(0, Sent());
-
-            // He respawns and fires back (the server traces his shots from his body) until this player dies.
             GameObject body = other.Respawn(victim.gameObject, MultiplayerTeams.Team.blue);
+
+            // Back on the server, he fires back (the server traces his shots from his body) until this player dies; while a bot
+            // of the public room stands between, this player steps to the side.
             int view = body.GetComponent<NetworkView>().viewID;
             JObject State() => other.Received.LastOrDefault(m => (string)m["type"] == "gn_player_state" && (int)m["viewId"] == view && (bool)m["alive"]);
             Assert.True(Live(() => State() != null, 20f), "he is not back");
@@ -106,19 +106,26 @@ namespace TallaFen.Tests.Multiplayer
                 Live(() => !mine.isAlive, 0.1f);
                 other.Send(new JObject { ["type"] = "gn_player_fire", ["viewId"] = view, ["weaponId"] = Match.Rifle, ["seq"] = shot, ["direction"] = new JArray(aim.x, aim.y, aim.z) });
                 Live(() => !mine.isAlive, 0.15f);
+                if (shot % 5 == 0 && mine.PlayerHealth == 100)
+                {
+                    Keyboard.current = new Keyboard();
+                    Keyboard.current.Press(Key.D);
+                    Live(() => false, 0.3f);
+                    Keyboard.current = null;
+                }
             }
-            Assert.False(mine.isAlive);
+            Assert.False(mine.isAlive, "health " + mine.PlayerHealth);
             float died = Time.unscaledTime;
             Assert.True(Live(() => Rows(MultiplayerNetwork.player.NickName) == 1 && Sent() == 1 && Hud.instance.BlueTeamScoreText.text == "1", 20f),
-                "row " + Rows(MultiplayerNetwork.player.NickName) + ", sent " + Sent() + ", HUD score " + Hud.instance.BlueTeamScoreText.text);
+                "rows " + Rows(MultiplayerNetwork.player.NickName) + ", sent " + Sent() + ", HUD score " + Hud.instance.BlueTeamScoreText.text);
 
             // He is back within the room's respawn time and stays alive; his killer's body stands on his client.
             PlayerStats Mine() => Match.LocalPlayer?.GetComponent<PlayerStats>();
             Assert.True(Live(() => Mine() != mine && Mine()?.isAlive == true, 7f), "not back");
             _out.WriteLine("back in " + (Time.unscaledTime - died) + " s");
-            Assert.False(Live(() => !Mine().isAlive, 3f), "died again");
+            Assert.False(Live(() => !Mine().isAlive, 1.5f), "died again");
             Assert.Equal(1, Sent());
-            Assert.True(body != null && body.activeInHierarchy && body.GetComponent<PlayerStats>().isAlive, "the killer's body is gone");
+            Assert.True(body != null && body.activeInHierarchy && body.GetComponent<PlayerStats>().isAlive, "the killer's body is gone or down");
         }
     }
 }

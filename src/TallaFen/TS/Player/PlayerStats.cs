@@ -147,6 +147,9 @@ namespace TallaFen.TS.Player
             PlayerHealth = dead ? 0 : Mathf.Max(0, health);
             if (dead && isAlive)
                 Die(killerId, weaponId, weaponName, false, damageDealtByKiller, damageDealtToKiller);
+            // Another player's body stands again at the server's alive state (his own client brings him back at his respawn).
+            else if (!dead && !isAlive)
+                RPC_ServerPlayerLifeState(true);
             else if (hurt && IsLocalHuman && InGameUI.instance != null)
                 InGameUI.instance.DoHitscreen(0.3f);
             RefreshVitalsHud();
