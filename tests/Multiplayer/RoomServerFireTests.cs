@@ -38,23 +38,28 @@ namespace TallaFen.Tests.Multiplayer
             PlayerStats victim = other.JoinWithBody(MultiplayerNetwork.room.Name, MultiplayerTeams.Team.blue, Vector3.zero).GetComponent<PlayerStats>();
             bool Live(Func<bool> condition, float seconds) => Net.RealtimeUntil(() => { other.Transport.PollUdpPing(); return condition(); }, seconds);
 
-            // He walks up to him (W), close, and turns to him with the mouse.
+            // He turns to him with the mouse, walks up to him (W), close, and turns to him again.
+            Mouse mouse = Mouse.current = new Mouse();
+            Vector3 To() => victim.transform.position - me.position;
+            float Off() => Mathf.DeltaAngle(me.eulerAngles.y, Mathf.Atan2(To().x, To().z) * Mathf.Rad2Deg);
+            void Face()
+            {
+                for (float perPixel = 0f, px = 10f; Mathf.Abs(Off()) > 0.5f; px = Off() / perPixel)
+                {
+                    float before = Off();
+                    mouse.MoveTo(mouse.position.ReadValue() + new Vector2(px, 0f));
+                    Live(() => false, 0.1f);
+                    perPixel = (before - Off()) / px;
+                }
+            }
+            Face();
             Keyboard.current = new Keyboard();
             Keyboard.current.Press(Key.W);
             Assert.True(Live(() => Vector3.Distance(me.position, victim.transform.position) < 3f, 20f), "walked to " + me.position);
             Keyboard.current.Release(Key.W);
             Live(() => false, 0.5f);
             Keyboard.current = null;
-            Mouse mouse = Mouse.current = new Mouse();
-            Vector3 To() => victim.transform.position - me.position;
-            float Off() => Mathf.DeltaAngle(me.eulerAngles.y, Mathf.Atan2(To().x, To().z) * Mathf.Rad2Deg);
-            for (float perPixel = 0f, px = 10f; Mathf.Abs(Off()) > 0.5f; px = Off() / perPixel)
-            {
-                float before = Off();
-                mouse.MoveTo(mouse.position.ReadValue() + new Vector2(px, 0f));
-                Live(() => false, 0.1f);
-                perPixel = (before - Off()) / px;
-            }
+            Face();
 
             // He holds the left button: the clip counts down one round a shot at the rifle's rate, reloads when empty, and
             // the other player dies.
