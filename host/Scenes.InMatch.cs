@@ -68,6 +68,8 @@ namespace TallaFen.Host
             SceneBuilder.StoreOff(objects.OfType<MvpPanelUI>().First().gameObject);
             SceneBuilder.StoreOff(ui.SpectatorPlayerPanelObject);
             SceneBuilder.StoreOff(ui.PauseMenuPanel);
+            // Stored transparent white: the hit and kill markers on the crosshair until a hit or kill fades them in.
+            ui.Hitmarker.color = ui.HitmarkerKill.color = new Color(1f, 1f, 1f, 0f);
         }
     }
 }

@@ -152,6 +152,10 @@ namespace TallaFen.Tests.Gameplay
                 Assert.True(Click(mouse.rightButton, 5));
                 Assert.False(Click(mouse.rightButton, 1));
                 Assert.True(Click(mouse.rightButton, 3));
+                // Before a shot neither marker shows on the crosshair.
+                TallaFen.TS.UI.InGameUI hud = TallaFen.TS.UI.InGameUI.instance;
+                Assert.Equal(0f, hud.Hitmarker.color.a);
+                Assert.Equal(0f, hud.HitmarkerKill.color.a);
 
                 // At 18 m he fires single shots, letting the recoil settle between them.
                 for (int i = 0; i < 12 && bot.isAlive; i++)
@@ -159,6 +163,11 @@ namespace TallaFen.Tests.Gameplay
                     Click(mouse.leftButton, 1);
                     EngineLoop.RunFrames(10);
                 }
+                // The killing shot's hit marker shows white (earlier hits' fades also write its alpha), then fades out.
+                Color shown = hud.Hitmarker.color;
+                Assert.Equal(Color.white, new Color(shown.r, shown.g, shown.b));
+                Assert.InRange(shown.a, 0.01f, 1f);
+                Assert.True(EngineLoop.RunUntil(() => hud.Hitmarker.color.a < 0.01f, 3f));
             }
             finally
             {
