@@ -89,6 +89,9 @@ namespace TallaFen.Host
             Menu menu = objects.OfType<Menu>().First();
             // The group that hides the menu's tree during a match sits on the menu's root.
             menu.menuVisibilityGroup = menu.gameObject.AddComponent<CanvasGroup>();
+            // The Play button animator's controller parameters: the search flag and the found-match trigger.
+            menu.playButtonAnimator.SetBool("IsSearching", false);
+            menu.playButtonAnimator.ResetTrigger("Match");
 
             RankManager ranks = objects.OfType<RankManager>().First();
             ranks.mmRanks = RankTable.Select(r => new Rank { name = r.Name, minMMR = r.Min, maxMMR = r.Max, sprite = MenuSprite() }).ToList();

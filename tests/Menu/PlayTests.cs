@@ -39,18 +39,28 @@ namespace TallaFen.Tests.MenuSocial
         public void CasualSearchCancelsAndThenMatchesIntoTheMatchRoom()
         {
             MenuUi menu = MenuWithTdmPicked(out _);
+            // The Play button's animator shows each search and stops at the cancel and at the found match, with no matchmaking error.
+            var errors = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            Application.LogCallback log = (text, stack, type) => { if (type == LogType.Error) errors.Enqueue(text); };
+            Application.logMessageReceived += log;
             menu.startMatchmakingButton.onClick.Invoke();
             MenuClient.Until(() => Searching(menu) && menu.passTimeText.text == "0:01", "search not running");
+            bool searchShown = menu.playButtonAnimator.GetBool("IsSearching");
             menu.playButton.onClick.Invoke();
             Assert.False(Searching(menu));
+            bool searchShownAfterCancel = menu.playButtonAnimator.GetBool("IsSearching");
 
             var pool = new JArray(new JObject { ["index"] = 0, ["name"] = "Sand Yards" });
             Peer other = Peer.Game(fixture, MenuClient.NewUser(fixture));
             other.Transport.StartMatchmaking("TDM", pool);
             Assert.Equal(1, (int)other.WaitFor("matchmaking_response")["queueSize"]);
             menu.startMatchmakingButton.onClick.Invoke();
+            bool searchShownAgain = menu.playButtonAnimator.GetBool("IsSearching");
             string matchId = (string)other.WaitFor("mm_match_start")["matchId"];
             MenuClient.Until(() => menu.matchConfirmationPanel.activeSelf, "match not shown");
+            Application.logMessageReceived -= log;
+            Assert.Equal((true, false, true, false), (searchShown, searchShownAfterCancel, searchShownAgain, menu.playButtonAnimator.GetBool("IsSearching")));
+            Assert.DoesNotContain(errors, e => e.StartsWith("[Matchmaking]"));
             Match.InMap();
             Assert.Equal(matchId, MultiplayerNetwork.room.Name);
             Assert.Equal("TDM", (string)MultiplayerNetwork.room.CustomProperties["gm"]);
