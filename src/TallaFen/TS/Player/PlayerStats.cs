@@ -312,6 +312,8 @@ namespace TallaFen.TS.Player
             SetCorpseState(true);
             MultiplayerPlayer killer = attackerId != 0 ? MultiplayerNetwork.FindPlayer(attackerId) : null;
             MultiplayerPlayer victim = PlayerPhotonView != null ? PlayerPhotonView.owner : null;
+            string killerName = killer != null ? killer.NickName : weaponName;
+            string victimName = victim != null ? victim.NickName : name;
 
             if (IsLocalHuman)
             {
@@ -319,7 +321,7 @@ namespace TallaFen.TS.Player
                 if (gm != null)
                 {
                     gm.IsAlive = false;
-                    gm.OnPlayerKilledFull(killer != null ? killer.NickName : weaponName, InGameUI.GetUserIdFromPhotonPlayer(killer), "", "",
+                    gm.OnPlayerKilledFull(killerName, InGameUI.GetUserIdFromPhotonPlayer(killer), "", "",
                         damageToKiller, damageByKiller, "", 0, weaponId, weaponName, -1, killer);
                 }
                 // The server hands the Santa role on when the local Santa dies.
@@ -338,8 +340,7 @@ namespace TallaFen.TS.Player
                 return;
             // The room server sends no killfeed: the client that decides the death shows it to all.
             if (MultiplayerNetwork.IsServerAuthoritativeTdmRoom)
-                PlayerPhotonView.RPC("RPC_ShowKillfeedEntry", NetworkTargets.All, killer != null ? killer.NickName : weaponName,
-                    victim != null ? victim.NickName : name, weaponId, weaponName, attackerId, PlayerPhotonView.ownerId);
+                PlayerPhotonView.RPC("RPC_ShowKillfeedEntry", NetworkTargets.All, killerName, victimName, weaponId, weaponName, attackerId, PlayerPhotonView.ownerId);
             if (!report)
                 return;
             // The killer's client hears of its kill (Gun Game weapon progression).
@@ -350,7 +351,7 @@ namespace TallaFen.TS.Player
             string botUserId = IsClientBot ? BombBotSync.GetBotUserId(PlayerPhotonView.ownerId) : null;
             GameManager.instance.ReportPlayerKillToGameServer(
                 killer != null ? InGameUI.GetUserIdFromPhotonPlayer(killer) : 0, weaponName,
-                killer != null ? killer.NickName : weaponName, victim != null ? victim.NickName : name, weaponId,
+                killerName, victimName, weaponId,
                 attackerId, PlayerPhotonView.ownerId,
                 killer != null ? killer.GetTeam().ToString() : null, PlayerTeam.ToString(),
                 victimBotUserId: botUserId,
@@ -359,7 +360,7 @@ namespace TallaFen.TS.Player
             if (IsClientBot && GameManager.instance.IsBombGameMode())
             {
                 BombBotBrain.OnBotDied(GetComponent<ClientBotController>());
-                GameManager.instance.ReportBotDeadToGameServer(botUserId, victim != null ? victim.NickName : name);
+                GameManager.instance.ReportBotDeadToGameServer(botUserId, victimName);
             }
         }
 
