@@ -42,7 +42,7 @@ public static class AnimatorClipUtil
                 int hash = ResolveStateHash(animator, clip.name);
                 if (hash == 0)
                     hash = Animator.StringToHash(clip.name);
-                if (hash == triggerHash || animator.HasState(layer, Animator.StringToHash(clip.name)))
+                if (hash == triggerHash)
                     best = Mathf.Max(best, clip.length);
             }
         }
