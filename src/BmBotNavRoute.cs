@@ -91,7 +91,7 @@ public static class BmBotNavRoute
         if (edge.distance >= need)
             return pos;
 
-        Vector3 push = -edge.normal;
+        Vector3 push = edge.normal;
         // The push is flattened to horizontal. A nearly vertical edge normal leaves no usable
         // direction, so the point is kept as is.
         push.y = 0f;
@@ -323,6 +323,7 @@ public static class BmBotNavRoute
             for (int i = 0; i < _plantZones.Count; i++)
             {
                 BombZone z = _plantZones[i];
+                if (z == null) continue;
                 float d = (z.transform.position - worldPos).sqrMagnitude;
                 if (d < best)
                 {
@@ -484,6 +485,7 @@ public static class BmBotNavRoute
         for (int i = 0; i < _plantZones.Count; i++)
         {
             BombZone z = _plantZones[i];
+            if (z == null) continue;
             float sq = (z.transform.position - from).sqrMagnitude;
             if (sq < bestSq)
             {
