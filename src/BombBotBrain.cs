@@ -576,10 +576,10 @@ public static class BombBotBrain
         // below.
         bool shouldSkipRound = (_moveStuckTicks.TryGetValue(id, out int ticks) ? ticks : 0) > 0 || alt > 0;
 
-        // Walks the alternate ladder from the current index up to MaxAltSteps and keeps the first
+        // Walks MaxAltSteps steps of the alternate ladder from the current index and keeps the first
         // goal that resolves on the nav mesh. The index and routed goal are stored so the next
         // call holds this goal instead of re-picking.
-        for (int nextAlt = alt; nextAlt <= MaxAltSteps; nextAlt++)
+        for (int nextAlt = alt; nextAlt < alt + MaxAltSteps; nextAlt++)
         {
             if (!TryBuildAlternateGoal(bot, slot, nextAlt, out Vector3 altGoal))
                 continue;
