@@ -1671,7 +1671,8 @@ public static class BotNavSync
         if (GameManager.instance != null)
             delay = GameManager.instance.RespawnDelay + 2.5f;
         yield return new WaitForSeconds(delay);
-        _respawnScheduled.Remove(botPlayerId);
+        if (!_respawnScheduled.Remove(botPlayerId))
+            yield break;
         // Room, master role and bot settings are checked again after the wait, since any of them
         // may have changed.
         if (!MultiplayerNetwork.inRoom || !MultiplayerNetwork.isMasterClient || !IsBotsEnabledInRoom())
