@@ -64,7 +64,8 @@ public class CaseSkinItemUI : MonoBehaviour
         // ✅ Вешаем обработчик на кнопку
         if (inspectButton != null)
         {
-            // Adds rather than replaces, so each call on the same card adds another handler.
+            // Replaces any handler from an earlier call on the same card.
+            inspectButton.onClick.RemoveAllListeners();
             inspectButton.onClick.AddListener(() => onInspectClicked(skinID));
         }
         else
@@ -121,6 +122,7 @@ public class CaseSkinItemUI : MonoBehaviour
         if (inspectButton != null)
         {
             // A null callback is tolerated here.
+            inspectButton.onClick.RemoveAllListeners();
             inspectButton.onClick.AddListener(() => onInspectClicked?.Invoke(caseID));
         }
         else
