@@ -84,7 +84,13 @@ public class ClanListManager : MonoBehaviour
             Debug.Log("Ответ от сервера: " + responseText);
             ServerResponse response = JsonUtility.FromJson<ServerResponse>(responseText);
 
-            if (response.status == "success")
+            // The server joins an open clan at once and files an application otherwise; its
+            // action says which, and only "joined" is told as joining.
+            if (response.status == "success" && response.action != "joined")
+            {
+                feedbackText.text = GameLocalization.Translate("Заявка успешно отправлена. Ожидайте одобрения.");
+            }
+            else if (response.status == "success")
             {
                 feedbackText.text = GameLocalization.Translate("Вы успешно вступили в клан!");
                 Debug.Log("Пользователь успешно вступил в клан.");
