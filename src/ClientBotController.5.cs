@@ -190,6 +190,8 @@ public partial class ClientBotController : MonoBehaviour
         if (NavMesh.SamplePosition(origin, out var oh, NavSampleRadius(), NavFilterAllAreas()))
             origin = oh.position;
         var goal = SnapGoalToNavMesh(rawGoal);
+        if (goal.sqrMagnitude < 0.01f)
+            return false;
         _goalResolvePath ??= new NavMeshPath();
         if (!NavMesh.CalculatePath(origin, goal, NavFilterAllAreas(), _goalResolvePath))
             return false;
@@ -261,6 +263,8 @@ public partial class ClientBotController : MonoBehaviour
             return GetNavAgentMovePoint(goal, now);
 
         goal = SnapGoalToNavMesh(goal);
+        if (goal.sqrMagnitude < 0.01f)
+            return Vector3.zero;
         // Replan when the timer expires, the goal moves more than about 1.58 m (sqrt 2.5), or the
         // path or corner index is unusable.
         if (_navPath == null || now >= _navPathTimer || (_navPathGoal - goal).sqrMagnitude > 2.5f
@@ -740,7 +744,7 @@ public partial class ClientBotController : MonoBehaviour
         if (!NavMesh.FindClosestEdge(worldPos, out var edge, NavFilterAllAreas()))
             return worldPos;
 
-        var inward = -edge.normal;
+        var inward = edge.normal;
         inward.y = 0f;
         if (inward.sqrMagnitude < 0.01f)
             return worldPos;
@@ -775,7 +779,7 @@ public partial class ClientBotController : MonoBehaviour
         if (!NavMesh.FindClosestEdge(transform.position, out var edge, NavFilterAllAreas()))
             return false;
 
-        var inward = -edge.normal;
+        var inward = edge.normal;
         inward.y = 0f;
         if (inward.sqrMagnitude < 0.01f)
             return false;
