@@ -295,7 +295,7 @@ public partial class ClientBotController : MonoBehaviour
         if (edge.distance >= r)
             return p;
 
-        Vector3 away = -edge.normal;
+        Vector3 away = edge.normal;
         away.y = 0f;
         // A near-vertical edge normal gives no horizontal direction, so the first sample is kept.
         if (away.sqrMagnitude < 0.01f)
