@@ -412,10 +412,9 @@ public partial class DevModMenu : MultiplayerBehaviour {
         }
 
         bool spamHeld = PlayerInputManager.PcKeyHeld(KeyCode.G) || _mobileSpamHeld;
-        // Dropping runs every frame-gate while KeepInventoryOnDrop is on, even without the key
-        // held. ForceDropAnywhere alone needs G or the mobile button held. The rate is at most one
-        // drop per 0.12 s, roughly 8 per second.
-        if ((KeepInventoryOnDrop || (spamHeld && (KeepInventoryOnDrop || ForceDropAnywhere)))
+        // Dropping needs G or the mobile button held, with KeepInventoryOnDrop or ForceDropAnywhere
+        // on. The rate is at most one drop per 0.12 s, roughly 8 per second.
+        if ((spamHeld && (KeepInventoryOnDrop || ForceDropAnywhere))
             && GameManager.instance != null && GameManager.instance.IsAlive && Time.unscaledTime >= _spamDropTimer) {
             _spamDropTimer = Time.unscaledTime + 0.12f;
             TrySpamDropEquipped();
