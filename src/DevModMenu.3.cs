@@ -497,13 +497,13 @@ public partial class DevModMenu : MultiplayerBehaviour
         Vector2 dir;
         if (screen.z < 0f)
         {
-            // Behind the camera the projection is mirrored, so the point is negated before the
-            // direction is taken.
-            dir = new Vector2(-screen.x, -screen.y) - center;
+            // Behind the camera the projection is mirrored, so the point is mirrored about the
+            // centre before the direction is taken. GUI y grows downward, so y is flipped.
+            dir = new Vector2(center.x - screen.x, screen.y - center.y);
         }
         else
         {
-            dir = new Vector2(screen.x, screen.y) - center;
+            dir = new Vector2(screen.x - center.x, center.y - screen.y);
         }
 
         // A target at the exact centre has no direction to point in.
