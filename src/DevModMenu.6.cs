@@ -55,6 +55,7 @@ public partial class DevModMenu : MultiplayerBehaviour
     private Transform _thirdPersonCamSavedParent;
     private Vector3 _thirdPersonCamSavedLocalPos;
     private Quaternion _thirdPersonCamSavedLocalRot;
+    private readonly List<Renderer> _thirdPersonHiddenRenderers = new List<Renderer>();
 
     private void ApplyThirdPersonView(PlayerMovementController pmc)
     {
@@ -124,7 +125,11 @@ public partial class DevModMenu : MultiplayerBehaviour
             // This also reaches inactive children, so renderers under the camera stay hidden if
             // they are enabled later.
             foreach (Renderer r in pmc.PlayerCamera.GetComponentsInChildren<Renderer>(true))
+            {
+                if (r.enabled)
+                    _thirdPersonHiddenRenderers.Add(r);
                 r.enabled = false;
+            }
 
             Transform cam = pmc.PlayerCamera;
             // The parent and local pose must be saved before detaching, because after
@@ -163,6 +168,11 @@ public partial class DevModMenu : MultiplayerBehaviour
         // This is cleared even when there is no camera, so the next BeginThirdPersonView captures
         // a fresh parent.
         _thirdPersonCamSavedParent = null;
+
+        foreach (Renderer r in _thirdPersonHiddenRenderers)
+            if (r != null)
+                r.enabled = true;
+        _thirdPersonHiddenRenderers.Clear();
 
         if (tpc != null)
         {
