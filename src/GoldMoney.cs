@@ -38,8 +38,11 @@ public static class GoldMoney
         var s = text.Trim().Replace(',', '.');
         if (!decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal d)) return false;
         if (d <= 0m) return false;
+        if (d > int.MaxValue) return false;
         // Rounds half away from zero: "0.005" gives 1 cent, while "0.004" gives 0 and is rejected.
-        cents = (int)Math.Round(d * 100m, MidpointRounding.AwayFromZero);
+        var rounded = Math.Round(d * 100m, MidpointRounding.AwayFromZero);
+        if (rounded > int.MaxValue) return false;
+        cents = (int)rounded;
         return cents > 0;
     }
 
