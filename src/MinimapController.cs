@@ -48,8 +48,10 @@ public class MinimapController : MonoBehaviour
 
     private void Update()
     {
+        var present = new HashSet<MultiplayerPlayer>();
         foreach (var player in MultiplayerNetwork.playerList)
         {
+            present.Add(player);
             if (!playerIcons.ContainsKey(player))
             {
                 AddPlayerIcon(player);
@@ -77,6 +79,20 @@ public class MinimapController : MonoBehaviour
                     playerIcons[player].GetComponent<Image>().color = Color.red;
                 }
             }
+        }
+
+        var gone = new List<MultiplayerPlayer>();
+        foreach (var key in playerIcons.Keys)
+        {
+            if (!present.Contains(key))
+            {
+                gone.Add(key);
+            }
+        }
+        foreach (var key in gone)
+        {
+            Destroy(playerIcons[key]);
+            playerIcons.Remove(key);
         }
     }
 }
