@@ -202,14 +202,17 @@ public class ProfilerInitializer : MonoBehaviour
             // Обязательно добавляем в DontDestroyOnLoad
             DontDestroyOnLoad(profilerObj);
             // DontDestroyOnLoad applies only to root objects, so the canvas is kept across scenes
-            // only when it has no parent.
-            if (canvas.transform.parent == null)
+            // only when it was created here and has no parent.
+            if (canvas.gameObject == canvasObj && canvas.transform.parent == null)
             {
                 DontDestroyOnLoad(canvas.gameObject);
             }
             
             // Устанавливаем высокий sorting order для отображения поверх всего
-            canvas.sortingOrder = 9999;
+            if (canvas.gameObject == canvasObj)
+            {
+                canvas.sortingOrder = 9999;
+            }
             
             Debug.Log("✅ ResourceProfiler инициализирован полностью!");
             Debug.Log("✅ Профайлер добавлен в DontDestroyOnLoad");
