@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// 6 индивидуальных ячеек. Каждая — отдельный InputField (char limit 1).
+/// 6 индивидуальных ячеек. Каждая — отдельный InputField (без лимита символов).
 /// Ввод идёт прямо в ячейки с автопереходом к следующей; вставка нескольких
 /// цифр раскладывается по ячейкам.
 /// </summary>
@@ -40,7 +40,7 @@ public class SixDigitCodeInput : MonoBehaviour
             // Copied per iteration so each listener captures its own cell, not the final loop
             // value.
             int index = i;
-            digits[i].characterLimit = 1;
+            digits[i].characterLimit = 0;
             digits[i].contentType = InputField.ContentType.IntegerNumber;
             digits[i].onValueChanged.AddListener(v => OnDigitChanged(index, v));
             digits[i].onEndEdit.AddListener(_ => OnDigitEndEdit(index));
