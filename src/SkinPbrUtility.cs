@@ -186,9 +186,9 @@ public static class SkinPbrUtility
                 if (material.HasProperty("_Metallic"))
                     material.SetFloat("_Metallic", 0f);
                 if (material.HasProperty("_Glossiness"))
-                    material.SetFloat("_Glossiness", qualityIndex >= 2 ? 1f : 0f);
+                    material.SetFloat("_Glossiness", qualityIndex >= 2 ? material.GetFloat("_Glossiness") : 0f);
                 if (material.HasProperty("_Smoothness"))
-                    material.SetFloat("_Smoothness", qualityIndex >= 2 ? 1f : 0f);
+                    material.SetFloat("_Smoothness", qualityIndex >= 2 ? material.GetFloat("_Smoothness") : 0f);
             }
         }
     }
