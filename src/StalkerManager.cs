@@ -928,12 +928,14 @@ public class StalkerManager : MonoBehaviour
         {
             if (GetTileActiveCheckSecondsLeft() > 0.05f)
             {
-                _tileHazardsDisableAt = Mathf.Max(
-                    _tileHazardsDisableAt,
+                _tileHazardsEnableAt = Mathf.Max(
+                    _tileHazardsEnableAt,
                     Time.unscaledTime + Stage3TileRespawnGraceSec);
                 return;
             }
-            _tileHazardsEnableAt = Time.unscaledTime + Stage3TileRespawnGraceSec;
+            _tileHazardsEnableAt = Mathf.Max(
+                _tileHazardsEnableAt,
+                Time.unscaledTime + Stage3TileRespawnGraceSec);
         }
     }
 
