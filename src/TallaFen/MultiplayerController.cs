@@ -376,7 +376,7 @@ namespace TallaFen
                 /// <summary>
                 /// 获取流是否还有更多数据可供读取。
                 /// </summary>
-                public bool HasMore => !this.write && this.readData != null && this.currentItem < this.readData.Length;
+                public bool HasMore => !this.write && this.readData != null && this.currentItemBase + this.currentItem < this.readData.Length;
 
                 /// <summary>
                 /// 从流中读取下一个数据项。
@@ -391,8 +391,12 @@ namespace TallaFen
                     }
                     // There is no bounds check here, so callers should test HasMore first. Each
                     // call advances the position by one.
-                    object result = this.readData[this.currentItem];
+                    object result = this.readData[this.currentItemBase + this.currentItem];
                     this.currentItem += 1;
+                    if (this.currentItem == 0)
+                    {
+                        this.currentItemBase += 256;
+                    }
                     return result;
                 }
 
@@ -409,7 +413,7 @@ namespace TallaFen
                     }
                     // This reads the same slot that the next ReceiveNext returns, without
                     // advancing. It has the same precondition as ReceiveNext.
-                    return this.readData[this.currentItem];
+                    return this.readData[this.currentItemBase + this.currentItem];
                 }
 
                 /// <summary>
@@ -613,10 +617,11 @@ namespace TallaFen
                 private List<object> writeData;
                 private object[] readData;
                 /// <summary>
-                /// The read position is a byte, so it only holds 0 to 255. ReceiveNext and PeekNext
-                /// index readData with it directly.
+                /// The low byte of the read position. ReceiveNext and PeekNext index readData with
+                /// currentItemBase plus this value.
                 /// </summary>
                 internal byte currentItem;
+                private int currentItemBase;
             }
 
             /// <summary>
