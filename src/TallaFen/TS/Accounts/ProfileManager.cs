@@ -830,6 +830,12 @@ public class ProfileManager : MonoBehaviour
             }
         }
 
+        if (userId != SessionManager.UserId)
+        {
+            Debug.Log($"[PROFILE] Игнорирую устаревший ответ профиля userId={userId}; текущая сессия={SessionManager.UserId}");
+            yield break;
+        }
+
         try
         {
             PlayerProfile profile = JsonUtility.FromJson<PlayerProfile>(jsonResponse);
