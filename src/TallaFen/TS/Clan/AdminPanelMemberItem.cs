@@ -305,7 +305,7 @@ namespace TallaFen.TS.Clan
             Texture2D texture = null;
             yield return UnifiedImageCache.DownloadUrlCoroutine(url, "avatar_", t => texture = t);
 
-            if (avatarImage == null) yield break;
+            if (avatarImage == null || memberData == null || memberData.avatar_url != url) yield break;
 
             if (texture != null)
             {
