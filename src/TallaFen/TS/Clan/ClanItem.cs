@@ -234,11 +234,12 @@ namespace TallaFen.TS.Clan
                 userInClan = !string.IsNullOrEmpty(UI.Menu.Instance.CurrentClanId);
             }
             // This sets the final button state. If the user is in a clan, the button is disabled
-            // with the in-clan text whatever the clan type. Otherwise the state follows the type,
+            // with the in-clan text whatever the clan type. Otherwise a sent application keeps the
+            // button disabled with the sent text, else the state follows the type,
             // and an unknown type gives a disabled button with empty text.
             if (joinOrApplyButton != null && joinOrApplyButtonText != null)
             {
-                if (!userInClan)
+                if (!userInClan && !appSent)
                 {
                     // обычная логика
                     switch (clan.type)
@@ -260,6 +261,11 @@ namespace TallaFen.TS.Clan
                             joinOrApplyButtonText.text = "";
                             break;
                     }
+                }
+                else if (!userInClan)
+                {
+                    joinOrApplyButton.interactable = false;
+                    joinOrApplyButtonText.text = UI.GameLocalization.Translate("Заявка отправлена");
                 }
                 else
                 {
