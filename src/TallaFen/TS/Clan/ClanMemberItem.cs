@@ -203,6 +203,7 @@ namespace TallaFen.TS.Clan
         {
             int newIndex = 0;
             int childCount = parent.childCount;
+            int myIndex = transform.GetSiblingIndex();
             int myPriority = GetStatusPriority(myStatus);
             
             PlayerStatusManager manager = ResolveStatusManager();
@@ -222,11 +223,11 @@ namespace TallaFen.TS.Clan
                     
                     if (myPriority < otherPriority)
                     {
-                        return i;
+                        return i > myIndex ? i - 1 : i;
                     }
                 }
                 
-                newIndex = i + 1;
+                newIndex = i > myIndex ? i : i + 1;
             }
             
             return newIndex;
