@@ -138,7 +138,7 @@ namespace TallaFen.TS.Controls
         private bool _syncingCustomizationSliders = false;
         private bool _pendingControlsSceneBind;
         /// <summary>
-        /// The size range 64–256 is shared by the slider, saving, loading and applying.
+        /// The size range 64–256 is shared by the slider and by applying a size.
         /// </summary>
         private static float MinButtonSize => 64f;
         private static float MaxButtonSize => 256f;
@@ -229,6 +229,12 @@ namespace TallaFen.TS.Controls
                 // the mouse.
                 zoneUpDownButton.onClick.AddListener(() =>
                 {
+                    // Resizing starts only while the pointer is still held down.
+                    bool held = InputSystemCompat.GetMouseButton(0) ||
+                                (InputSystemCompat.touchCount > 0 &&
+                                 InputSystemCompat.GetTouch(0).phase != UnityEngine.TouchPhase.Ended &&
+                                 InputSystemCompat.GetTouch(0).phase != UnityEngine.TouchPhase.Canceled);
+                    if (!held) return;
                     Vector2 p = InputSystemCompat.mousePosition;
                     if (InputSystemCompat.touchCount > 0) p = InputSystemCompat.GetTouch(0).position;
                     OnZoneUpDownButtonDown(p);
@@ -2031,7 +2037,7 @@ namespace TallaFen.TS.Controls
 
         /// <summary>
         /// Only keys that exist are applied. Position needs both _x and _y, and size needs both _w
-        /// and _h. Size is clamped to 64–256 and alpha to 0–1.
+        /// and _h. Size is applied as saved and alpha is clamped to 0–1.
         /// </summary>
         public void LoadPositions()
         {
@@ -2051,8 +2057,8 @@ namespace TallaFen.TS.Controls
 
                 if (PlayerPrefs.HasKey(keyBase + "_w") && PlayerPrefs.HasKey(keyBase + "_h"))
                 {
-                    float w = Mathf.Clamp(PlayerPrefs.GetFloat(keyBase + "_w"), MinButtonSize, MaxButtonSize);
-                    float h = Mathf.Clamp(PlayerPrefs.GetFloat(keyBase + "_h"), MinButtonSize, MaxButtonSize);
+                    float w = PlayerPrefs.GetFloat(keyBase + "_w");
+                    float h = PlayerPrefs.GetFloat(keyBase + "_h");
                     btn.sizeDelta = new Vector2(w, h);
                 }
 
