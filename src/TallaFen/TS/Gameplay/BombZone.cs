@@ -71,7 +71,7 @@ namespace TallaFen.TS.Gameplay
 
         /// <summary>
         /// Ordered approach waypoint along the design path (later points = closer to site).
-        /// Starting at the slot's waypoint, returns the first one not yet reached from <paramref name="fromWorld"/>.
+        /// Starting at the slot's waypoint, returns the first one not yet reached or passed from <paramref name="fromWorld"/>.
         /// </summary>
         public bool TryGetBotApproachWaypoint(Vector3 fromWorld, int slot, out Vector3 worldPoint)
         {
@@ -89,7 +89,7 @@ namespace TallaFen.TS.Gameplay
             // index are checked last.
             int startIndex = Mathf.Abs(slot) % n;
 
-            // First waypoint not yet reached (walk path toward site in authored order).
+            // First waypoint not yet reached or passed (walk path toward site in authored order).
             for (int i = 0; i < n; i++)
             {
                 int idx = (startIndex + i) % n;
@@ -104,6 +104,15 @@ namespace TallaFen.TS.Gameplay
 
                 if ((fromWorld - navHit.position).sqrMagnitude <= arriveSqr)
                     continue;
+
+                // Already past this waypoint: closer to the following one than this waypoint is.
+                if (idx + 1 < n)
+                {
+                    Transform next = botApproachWaypoints[idx + 1];
+                    if (next != null &&
+                        (fromWorld - next.position).sqrMagnitude < (navHit.position - next.position).sqrMagnitude)
+                        continue;
+                }
 
                 worldPoint = navHit.position;
                 return true;
