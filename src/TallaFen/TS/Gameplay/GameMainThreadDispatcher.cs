@@ -40,15 +40,21 @@ namespace TallaFen.TS.Gameplay
 
         void Update()
         {
-            // The Monitor lock is reentrant. An action that enqueues more work runs that work in
-            // the same frame, because Count is checked again.
+            // Only the actions queued before this frame's run are executed, and each runs outside
+            // the lock. An action that enqueues more work runs that work on a later frame.
+            int count;
             lock (_executionQueue)
             {
-                while (_executionQueue.Count > 0)
+                count = _executionQueue.Count;
+            }
+            for (int i = 0; i < count; i++)
+            {
+                Action action;
+                lock (_executionQueue)
                 {
-                    Action action = _executionQueue.Dequeue();
-                    action.Invoke();
+                    action = _executionQueue.Dequeue();
                 }
+                action.Invoke();
             }
         }
     }
