@@ -59,7 +59,7 @@ namespace TallaFen.TS.Gameplay
 
             RoomOptions roomOptions = new RoomOptions
             {
-                MaxPlayers = (byte)Mathf.Max(2, Mathf.Min(MaxPendingKillfeedEntries, SafeJsonInt(data["maxPlayers"], 16))),
+                MaxPlayers = (byte)Mathf.Max(2, Mathf.Min(byte.MaxValue, SafeJsonInt(data["maxPlayers"], 16))),
                 IsVisible = data["isVisible"] == null || (bool)data["isVisible"],
                 IsOpen = data["isOpen"] == null || (bool)data["isOpen"],
                 PublishUserId = true
