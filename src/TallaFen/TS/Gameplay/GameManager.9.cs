@@ -684,7 +684,7 @@ namespace TallaFen.TS.Gameplay
                     continue;
                 }
 
-                if (isPlayerCamera && camRoot.parent == null)
+                if (isPlayerCamera && camRoot.GetComponent<NetworkView>() == null)
                 {
                     if (keepUnder == null || !cam.transform.IsChildOf(keepUnder))
                     {
