@@ -550,7 +550,8 @@ namespace TallaFen.TS.Gameplay
 
             Debug.Log($"{LogTag} OnTriggerExit other={other.name} hazard={_instanceTag}");
 
-            if (TryResolveLocalPlayer(other, out var stats, "exit", out _))
+            bool resolvedExit = TryResolveLocalPlayer(other, out var stats, "exit", out string exitFailReason);
+            if (resolvedExit || (stats != null && exitFailReason.StartsWith("dead")))
             {
                 // Removing the throttle entry on exit means re-entering can be hit again
                 // immediately through Stay.
