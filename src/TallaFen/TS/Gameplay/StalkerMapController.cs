@@ -184,8 +184,11 @@ namespace TallaFen.TS.Gameplay {
             } else {
                 // Without an open marker, the open point is the closed point moved by distance
                 // along the axis. Example: distance 3 with ParentLeft is closedLocal + 3 *
-                // (-parent.right).
-                lp.openLocal = lp.closedLocal + GetAxisVector(axis, door) * distance;
+                // (-parent.right), taken into the parent's local space.
+                Vector3 axisDir = GetAxisVector(axis, door);
+                if (door.parent != null)
+                    axisDir = door.parent.InverseTransformDirection(axisDir);
+                lp.openLocal = lp.closedLocal + axisDir * distance;
                 lp.openLocalRot = lp.closedLocalRot;
             }
 
@@ -671,8 +674,14 @@ namespace TallaFen.TS.Gameplay {
                 i++;
                 if (spawn == null)
                     continue;
+                CharacterController cc = ps.GetComponent<CharacterController>();
+                bool ccWasEnabled = cc != null && cc.enabled;
+                if (ccWasEnabled)
+                    cc.enabled = false;
                 ps.transform.position = spawn.position;
                 ps.transform.rotation = spawn.rotation;
+                if (ccWasEnabled)
+                    cc.enabled = true;
             }
         }
 
