@@ -264,9 +264,9 @@ namespace TallaFen.TS.Gameplay
                         main.enabled = true;
                         if (SetColliderAsPhantomTrigger(main))
                         {
-                            StalkerTriggerRelay rel =
-                                main.GetComponent<StalkerTriggerRelay>()
-                                ?? main.gameObject.AddComponent<StalkerTriggerRelay>();
+                            StalkerTriggerRelay rel = main.GetComponent<StalkerTriggerRelay>();
+                            if (rel == null)
+                                rel = main.gameObject.AddComponent<StalkerTriggerRelay>();
                             rel.Bind(this, row, col);
                             return 1;
                         }
@@ -321,7 +321,9 @@ namespace TallaFen.TS.Gameplay
                 go.transform.SetParent(r.transform, false);
             go.SetActive(true);
 
-            BoxCollider box = go.GetComponent<BoxCollider>() ?? go.AddComponent<BoxCollider>();
+            BoxCollider box = go.GetComponent<BoxCollider>();
+            if (box == null)
+                box = go.AddComponent<BoxCollider>();
             FitBoxColliderToRenderer(box, r);
             box.isTrigger = true;
             box.enabled = true;
@@ -341,8 +343,9 @@ namespace TallaFen.TS.Gameplay
                     primary.isTrigger = true;
             }
 
-            StalkerTriggerRelay rel = go.GetComponent<StalkerTriggerRelay>()
-                                      ?? go.AddComponent<StalkerTriggerRelay>();
+            StalkerTriggerRelay rel = go.GetComponent<StalkerTriggerRelay>();
+            if (rel == null)
+                rel = go.AddComponent<StalkerTriggerRelay>();
             rel.Bind(this, row, col);
             return box;
         }
