@@ -169,7 +169,13 @@ namespace TallaFen.TS.Gameplay
             StalkerTileRoundState.ReportStage3TileCountToServer();
         }
 
-        private void OnDisable() => All.Remove(this);
+        private void OnDisable()
+        {
+            All.Remove(this);
+            RebuildIndices();
+            RefreshColors();
+            StalkerTileRoundState.ReportStage3TileCountToServer();
+        }
 
         private static bool IsActiveRenderer(Renderer r)
         {
