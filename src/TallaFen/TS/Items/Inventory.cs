@@ -1522,7 +1522,7 @@ namespace TallaFen.TS.Items
                 Debug.LogWarning($"[Inventory] ⚠️ Кейс с id={caseID} не найден!");
             }
 
-            StartCoroutine(RemoveCaseCoroutine(caseID));
+            StartCoroutine(RemoveCaseOnServerCoroutine(caseID));
         }
 
         /// <summary>Только локально (например с сервера после открытия) — без запроса /cases/remove.</summary>
@@ -2694,10 +2694,19 @@ namespace TallaFen.TS.Items
                 // The timestamp moves only after a successful response, so failed loads do not
                 // start the cooldown.
                 lastFullInventoryLoadTime = Time.realtimeSinceStartup;
+                if (clearFirst)
+                    StartCoroutine(LoadEquippedSkinsFromServerCoroutine());
             }
             finally
             {
                 inventoryServerLoadInFlight = false;
+                if (clearFirst)
+                {
+                    if (autoRefreshCurrencyCoroutine == null)
+                        autoRefreshCurrencyCoroutine = StartCoroutine(AutoRefreshCurrency());
+                    if (autoRefreshSkinsCoroutine == null)
+                        autoRefreshSkinsCoroutine = StartCoroutine(AutoRefreshEquippedSkins());
+                }
                 if (inventoryReloadQueued)
                 {
                     bool forceQueued = inventoryReloadQueuedForce;
