@@ -14,6 +14,8 @@ namespace TallaFen.TS.Items
 {
     public partial class InventoryController : MonoBehaviour
     {
+        private int sellerOffersFetchGeneration;
+
         #region Private Methods
 
         /// <summary>
@@ -230,6 +232,11 @@ namespace TallaFen.TS.Items
             RectTransform rectTransform = dialog.GetComponent<RectTransform>();
             if (rectTransform == null)
                 yield break;
+
+            rectTransform.localScale = Vector3.one;
+            CanvasGroup canvasGroup = dialog.GetComponent<CanvasGroup>();
+            if (canvasGroup != null)
+                canvasGroup.alpha = 1f;
 
             // The dialog's current position is kept as the target, and it starts from the parent's
             // width, just off the right edge. This assumes the parent is a RectTransform.
@@ -650,13 +657,14 @@ namespace TallaFen.TS.Items
             {
                 // A negative id cannot be queried, so the dialog shows the empty state without a
                 // request.
+                sellerOffersFetchGeneration++;
                 DisplaySellerOffers(new TallaFen.TS.Trading.SellerOffer[0], totalCount: 0, minPrice: 0, resetList: true);
                 yield break;
             }
 
-            // Only one fetch runs at a time. A call made while a fetch is in flight, including a
-            // reset for a new item, is dropped, not queued.
-            if (sellerOffersFetchLoading)
+            // Only one page fetch runs at a time. A page call made while a fetch is in flight is
+            // dropped, not queued; a reset starts anew and the older result is discarded.
+            if (sellerOffersFetchLoading && !reset)
             {
                 yield break;
             }
@@ -669,6 +677,7 @@ namespace TallaFen.TS.Items
             sellerOffersFetchLoading = true;
             if (reset)
             {
+                sellerOffersFetchGeneration++;
                 sellerOffersFetchOffset = 0;
                 sellerOffersFetchHasMore = true;
                 sellerOffersPaged.Clear();
@@ -677,11 +686,17 @@ namespace TallaFen.TS.Items
                 sellerOffersScrollHooked = false;
             }
 
+            int fetchGeneration = sellerOffersFetchGeneration;
             string url = $"{loadSellerOffersUrl}?item_id={item.itemId}&offset={sellerOffersFetchOffset}&limit={ListPageSize}";
 
             using (UnityWebRequest www = CreateMarketApiRequest(url, "GET", null))
             {
                 yield return www.SendWebRequest();
+
+                if (fetchGeneration != sellerOffersFetchGeneration)
+                {
+                    yield break;
+                }
 
                 if (www.result == UnityWebRequest.Result.Success)
                 {
