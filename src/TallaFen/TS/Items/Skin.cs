@@ -77,6 +77,7 @@ namespace TallaFen.TS.Items
                 smoothness = smoothness,
                 occlusionStrength = occlusionStrength,
                 lightReactiveSaturation = lightReactiveSaturation,
+                worldPrefab = worldPrefab,
                 rarity = rarity,
                 collectionName = collectionName,
                 collectionIcon = collectionIcon,
