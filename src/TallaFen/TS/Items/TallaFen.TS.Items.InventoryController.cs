@@ -249,6 +249,7 @@ namespace TallaFen.TS.Items
             if (reset)
             {
                 ResetMarketplacePagination();
+                marketplaceFetchLoading = true;
                 foreach (Transform child in marketplaceItemsContent)
                 {
                     if (child.gameObject != tradeItemViewPrefab) Destroy(child.gameObject);
