@@ -330,6 +330,7 @@ namespace TallaFen.TS.Multiplayer
 
             // Redraws after both requests. The default background is reapplied only if no server
             // background was selected.
+            if (this == null) yield break;
             UpdateUI();
             Debug.Log($"[LobbyMember] ✅ Загрузка данных завершена для {memberNickname} (ID: {memberId})");
         }
