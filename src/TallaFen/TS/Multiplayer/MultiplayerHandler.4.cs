@@ -368,9 +368,17 @@ namespace TallaFen.TS.Multiplayer
                 }
             }
             
-            // A new instance always replaces any allPlayers entry. Only the nickname carries over
-            // from the earlier one, and none of its other custom properties do.
-            MultiplayerPlayer newPlayer = new MultiplayerPlayer(playerId, nickname, isLocal: false);
+            // An existing allPlayers entry is reused with its custom properties, and a new instance
+            // is created only when there is none.
+            MultiplayerPlayer newPlayer = existingPlayer;
+            if (newPlayer == null)
+            {
+                newPlayer = new MultiplayerPlayer(playerId, nickname, isLocal: false);
+            }
+            else
+            {
+                newPlayer.NickName = nickname;
+            }
             newPlayer.UserId = userId; // Устанавливаем UserId из сообщения
             
             // ✅ КРИТИЧНО: Добавляем игрока в allPlayers И в room.Players
