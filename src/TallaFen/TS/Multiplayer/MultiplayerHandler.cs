@@ -385,9 +385,9 @@ namespace TallaFen.TS.Multiplayer
             if (_pendingRPCsUntilGameReady.Count == 0) return;
 
             int flushed = 0;
-            // The loop walks backward so RemoveAt does not skip entries. When several RPCs become
-            // ready together, the most recently queued one runs first.
-            for (int i = _pendingRPCsUntilGameReady.Count - 1; i >= 0; i--)
+            // The loop walks forward and steps back after RemoveAt so no entry is skipped. When
+            // several RPCs become ready together, the oldest queued one runs first.
+            for (int i = 0; i < _pendingRPCsUntilGameReady.Count; i++)
             {
                 JObject rpc = _pendingRPCsUntilGameReady[i];
                 string method = rpc?["method"]?.ToString();
@@ -399,6 +399,7 @@ namespace TallaFen.TS.Multiplayer
                 // The RPC is removed before it is handled, so one that throws is logged and not
                 // retried.
                 _pendingRPCsUntilGameReady.RemoveAt(i);
+                i--;
 
                 try
                 {
@@ -673,6 +674,7 @@ namespace TallaFen.TS.Multiplayer
                 return;
 
             // Check every player except self and dead or missing bots
+            bool missingOverLimit = false;
             foreach (var kvp in MultiplayerNetwork.room.Players)
             {
                 int playerId = kvp.Key;
@@ -724,13 +726,17 @@ namespace TallaFen.TS.Multiplayer
                         // still under the attempt limit.
                         return;
                     }
+                    missingOverLimit = true;
                 }
             }
 
-            // This is reached only when no request was sent in this pass, and it clears the
-            // missing-player tracking.
-            _lastMissingPlayerId = -1;
-            _resyncAttemptsForPlayer = 0;
+            // This is reached only when no request was sent in this pass. It clears the
+            // missing-player tracking only when no player is still missing past the limit.
+            if (!missingOverLimit)
+            {
+                _lastMissingPlayerId = -1;
+                _resyncAttemptsForPlayer = 0;
+            }
         }
 
         private static void ResetResyncWatchdogState()
