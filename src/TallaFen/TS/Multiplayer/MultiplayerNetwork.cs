@@ -145,6 +145,7 @@ namespace TallaFen.TS.Multiplayer
         private static bool _testServerModeCached = false;
         private static bool _testServerModeEnabled = false;
         private static IGameTransport _hookedServer;
+        private static IGameTransport _connectReadyServer;
 
         public static void LoadServerSettings()
         {
@@ -203,6 +204,7 @@ namespace TallaFen.TS.Multiplayer
             // the transport is ready to send.
             connected = true;
             UnityEngine.Debug.Log("[MultiplayerNetwork] Initialized via WebSocket. Player: " + player.NickName + " (ID: " + player.ID + ")");
+            if (connecting) ConnectUsingSettings(gameVersion);
         }
 
         /// <summary>
@@ -247,9 +249,21 @@ namespace TallaFen.TS.Multiplayer
                 connected = false;
                 // The state change and callbacks are deferred until the transport reports it is
                 // ready.
-                _server.AddConnectionReadyHandler(delegate (bool success, string msg)
+                if (ReferenceEquals(_connectReadyServer, _server)) return true;
+                IGameTransport readyServer = _server;
+                _connectReadyServer = readyServer;
+                // The handler stays on the transport; only the one of the pending connect acts,
+                // once.
+                readyServer.AddConnectionReadyHandler(delegate (bool success, string msg)
                 {
+                    if (!ReferenceEquals(_connectReadyServer, readyServer)) return;
+                    _connectReadyServer = null;
                     connecting = false;
+                    if (!success)
+                    {
+                        UnityEngine.Debug.LogWarning("[MultiplayerNetwork] Connection failed: " + msg);
+                        return;
+                    }
                     connected = true;
                     insideLobby = true;
                     // Callbacks fire in this order: OnConnectedToServer, OnConnectedToMaster, then
