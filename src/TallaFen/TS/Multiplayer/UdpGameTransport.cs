@@ -337,6 +337,8 @@ namespace TallaFen.TS.Multiplayer
                 if (serializeProcessed >= MaxUdpSerializeMessagesPerFrame) break;
                 if (_udpSerializeInbox.TryRemove(serializeEntry.Key, out JObject receive))
                 {
+                    if (_udpGameMode)
+                        _lastUdpGameResponseRealtime = Time.realtimeSinceStartup;
                     InvokeReceivedHandlers("gn_serialize", receive);
                     serializeProcessed++;
                 }
@@ -809,6 +811,8 @@ namespace TallaFen.TS.Multiplayer
         private void UdpReceiveLoop()
         {
             IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
+            // This thread serves only the socket it was started for.
+            var ownClient = _udpClient;
 
             // UDP меджик = "ST"; 12-байтный UDP-ата: seq(4)+t(8).
             // JSON пакет: 8 байт заголовок + до 60KB payload.
@@ -822,7 +826,7 @@ namespace TallaFen.TS.Multiplayer
                 // Read once per pass because StopUdpPing can set _udpClient to null from another
                 // thread.
                 var client = _udpClient;   // сокет мог закрыться — читаем across race
-                if (client == null) break;
+                if (client == null || client != ownClient) break;
 
                 try
                 {
