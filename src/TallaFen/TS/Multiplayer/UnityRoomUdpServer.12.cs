@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TallaFen.TS.Gameplay;
@@ -14,6 +15,9 @@ namespace TallaFen.TS.Multiplayer
 {
     public sealed partial class UnityRoomUdpServer : MonoBehaviour
     {
+        private readonly ConditionalWeakTable<Room, StrongBox<int>> _sentBotCounts =
+            new ConditionalWeakTable<Room, StrongBox<int>>();
+
         private void TickTdmBots()
         {
             foreach (Room room in _rooms.Values)
@@ -639,12 +643,14 @@ namespace TallaFen.TS.Multiplayer
             int expectedBots = desiredTeams != null
                 ? desiredTeams.Count
                 : botsEnabled ? Mathf.Clamp(room.Properties["bot_count"]?.Value<int>() ?? 3, 1, 12) : 0;
-            // The effective count is written back and broadcast only when it differs, so clients
-            // see the capped number. Later ticks then start from this value rather than the
-            // original request.
-            if (room.Properties["bot_count"]?.Value<int>() != expectedBots)
+            // The effective count is broadcast only when it differs from the last one sent, so
+            // clients see the capped number. The stored request is kept, so later ticks still
+            // start from the original request.
+            StrongBox<int> sentBots = _sentBotCounts.GetValue(
+                room, r => new StrongBox<int>(r.Properties["bot_count"]?.Value<int>() ?? -1));
+            if (sentBots.Value != expectedBots)
             {
-                room.Properties["bot_count"] = expectedBots;
+                sentBots.Value = expectedBots;
                 Broadcast(room, new JObject
                 {
                     ["type"] = "gn_room_props_changed",
