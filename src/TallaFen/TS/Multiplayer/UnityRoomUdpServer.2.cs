@@ -111,6 +111,10 @@ namespace TallaFen.TS.Multiplayer
             if (client.Room != null)
                 LeaveRoom(client);
 
+            // Leaving can empty and remove this very room; joining it again puts it back.
+            if (!_rooms.ContainsKey(name))
+                _rooms.Add(name, room);
+
             if (room.Players.Count >= room.MaxPlayers)
             {
                 SendJoinFailed(client, "Room full");
