@@ -156,22 +156,24 @@ namespace TallaFen.TS.Multiplayer
             }
             else
             {
-                // For other collider types, the whole ray is cast again and the first later hit on
+                // For other collider types, the ray is cast back from its far end and the hit on
                 // the same collider is taken as the exit.
+                Vector3 farPoint = rayOrigin + direction.normalized * range;
                 RaycastHit[] throughHits = Physics.RaycastAll(
-                    rayOrigin, direction, range, ~0, QueryTriggerInteraction.Ignore);
+                    farPoint, -direction, range, ~0, QueryTriggerInteraction.Ignore);
                 // RaycastAll returns hits in no set order. Sorting makes the first match the
                 // nearest one past the entry.
-                Array.Sort(throughHits, (left, right) => left.distance.CompareTo(right.distance));
+                Array.Sort(throughHits, (left, right) => right.distance.CompareTo(left.distance));
 
                 for (int index = 0; index < throughHits.Length; index++)
                 {
                     // This skips the entry hit itself and anything within 2 cm of it.
+                    float throughDistance = range - throughHits[index].distance;
                     if (throughHits[index].collider != hit.collider ||
-                        throughHits[index].distance <= hit.distance + 0.02f)
+                        throughDistance <= hit.distance + 0.02f)
                         continue;
 
-                    exitPoint = rayOrigin + direction * (throughHits[index].distance + 0.01f);
+                    exitPoint = rayOrigin + direction * (throughDistance + 0.01f);
                     found = true;
                     break;
                 }
