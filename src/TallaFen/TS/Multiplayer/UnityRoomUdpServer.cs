@@ -302,7 +302,7 @@ namespace TallaFen.TS.Multiplayer
                 var message = JObject.Parse(Encoding.UTF8.GetString(data, 8, (int)length));
                 ProcessMessage(messageClient, message);
             }
-            catch (JsonException exception)
+            catch (Exception exception) when (exception is JsonException || exception is InvalidCastException || exception is FormatException || exception is OverflowException || exception is ArgumentException)
             {
                 Debug.LogWarning($"[UnityRoomServer] Ignored invalid JSON from {endpoint}: {exception.Message}");
             }
