@@ -1547,9 +1547,13 @@ namespace TallaFen.TS.Player
         {
             if (PlayerInventory[WeaponSlot] != null)
             {
+                GameObject removed = PlayerInventory[WeaponSlot];
+                bool keepCurrentActive = CurrentWeapon != null && CurrentWeapon != removed && CurrentWeapon.activeSelf;
                 DisableAllWeapons();
-                Destroy(PlayerInventory[WeaponSlot]);
-                PlayerInventory.RemoveAt(WeaponSlot);
+                Destroy(removed);
+                PlayerInventory.Remove(removed);
+                if (keepCurrentActive)
+                    CurrentWeapon.SetActive(true);
             }
         }
 
@@ -1646,10 +1650,10 @@ namespace TallaFen.TS.Player
             // Деактивируем все (уничтоженные слоты удаляются из инвентаря)
             DisableAllWeapons();
 
-            CurrentWeaponInt = WeaponSlot;
-            // The slot is read after DisableAllWeapons, which can delete null entries. An index
-            // taken before the call refers to the list as it stood then.
-            CurrentWeapon = PlayerInventory[WeaponSlot];
+            // DisableAllWeapons can delete null entries, so the target captured before the call
+            // is used and its index is looked up again.
+            CurrentWeaponInt = PlayerInventory.IndexOf(targetWeaponObj);
+            CurrentWeapon = targetWeaponObj;
 
             PlayerWeapon newPW = CurrentWeapon.GetComponent<PlayerWeapon>();
             if (newPW != null)
@@ -1827,7 +1831,7 @@ namespace TallaFen.TS.Player
             // A model-changing skin destroys the given object and instantiates a replacement under
             // WeaponHolder. The replacement is appended to the end of PlayerInventory and becomes
             // CurrentWeapon even when the given weapon was not current. Only WeaponID, the
-            // definition and HasAuthoritativeSkinState are carried over here.
+            // definition, HasAuthoritativeSkinState and the skin id are carried over here.
             if (resolvedSkin.changeModel && resolvedSkin.customModelPrefab != null)
             {
                 Destroy(weapon);
@@ -1845,12 +1849,11 @@ namespace TallaFen.TS.Player
                         ? gm.AllGameWeapons[weaponId] : null;
                     newPW.InitializeWeaponMetadata(weaponId, weaponDef);
                     newPW.HasAuthoritativeSkinState = pw != null && pw.HasAuthoritativeSkinState;
+                    newPW.CurrentWeaponSkinID = skinID;
                 }
 
                 CurrentWeapon = newWeapon;
                 PlayerInventory.Add(newWeapon);
-
-                ApplySkinToWeapon(newWeapon, skinID);
             }
             else
             {
