@@ -333,6 +333,7 @@ namespace TallaFen.TS.Profile
             displayedMediaUserId = -1;
             if (mediaBadgeImage != null) mediaBadgeImage.gameObject.SetActive(false);
             _mediaChannelUrl = "";
+            _loadedOwnClanAvatarUrl = "";
             // Own weapon stats are restored from the last own load, without a new request. They
             // render now if visible, or on the next show through the dirty flags.
             displayedWeaponStats = ownWeaponStats;
@@ -873,12 +874,16 @@ namespace TallaFen.TS.Profile
 
         private IEnumerator LoadFriendClanFallbackCoroutine(int userId)
         {
+            int expectedLoadSerial = profileLoadSerial;
             WWWForm form = new WWWForm();
             form.AddField("userId", userId);
 
             using (var www = UnityWebRequest.Post(serverUrl + "get_user_clan.php", form))
             {
                 yield return www.SendWebRequest();
+
+                if (profileLoadSerial != expectedLoadSerial || !IsViewingFriend || viewingFriendId != userId)
+                    yield break;
 
                 if (www.result != UnityWebRequest.Result.Success)
                     yield break;
@@ -1364,12 +1369,13 @@ namespace TallaFen.TS.Profile
             while (weaponStatRows.Count < sourceCount)
             {
                 if (weaponStatisticPrefab == null) break;
+                int rowsBefore = weaponStatRows.Count;
                 GameObject row = Instantiate(weaponStatisticPrefab, weaponStatsView);
                 row.name = $"WeaponStatistic_{weaponStatRows.Count + 1}";
                 AddWeaponStatRow(row);
-                // The loop stops when the very first clone fails to bind. That leaves no rows to
-                // show and no reason to keep instantiating.
-                if (weaponStatRows.Count < sourceCount && weaponStatRows.Count == 0) break;
+                // The loop stops when a clone fails to bind. Further clones of the same
+                // template would fail too, so there is no reason to keep instantiating.
+                if (weaponStatRows.Count <= rowsBefore) break;
             }
 
             // If the template is missing, fewer rows exist than entries, and the lowest-ranked
@@ -1444,7 +1450,7 @@ namespace TallaFen.TS.Profile
 
         private void RenderPlayerStats()
         {
-            if (!IsContentVisible) return;
+            if (!IsContentVisible || IsViewingFriend) return;
 
             if (killsText != null) killsText.text = kills.ToString();
             if (deathsText != null) deathsText.text = deaths.ToString();
