@@ -110,7 +110,7 @@ namespace TallaFen.TS.Services
             var host = (uri.Host ?? string.Empty).ToLowerInvariant();
             var path = (uri.AbsolutePath ?? string.Empty).Trim('/').ToLowerInvariant();
 
-            Debug.Log($"[DeepLinkHandler] Received deep link: {url} (host={host}, path={path})");
+            Debug.Log($"[DeepLinkHandler] Received deep link: {uri.GetLeftPart(UriPartial.Path)} (host={host}, path={path})");
 
             if (host == "payment" && path == "success")
             {
