@@ -23,6 +23,8 @@ namespace TallaFen.TS.Services
 
 
 
+        private static ServiceManager persistent;
+
         /// <summary>
         /// get always points to the newest instance, while only the first instance is marked
         /// DontDestroyOnLoad.
@@ -33,6 +35,7 @@ namespace TallaFen.TS.Services
             {
                 instanceExists = true;
                 DontDestroyOnLoad(gameObject);
+                persistent = this;
             }
             get = this;
 
@@ -50,14 +53,18 @@ namespace TallaFen.TS.Services
         }
 
         /// <summary>
-        /// Only the instance held in get clears the static state, but every instance shuts down
-        /// both transports.
+        /// A later instance held in get hands get back to the persistent one; only the persistent
+        /// instance clears the flag. Every instance shuts down both transports.
         /// </summary>
         private void OnDestroy()
         {
             if (get == this)
             {
-                get = null;
+                get = persistent != this ? persistent : null;
+            }
+            if (persistent == this)
+            {
+                persistent = null;
                 instanceExists = false;
             }
             UdpGameTransport.DestroyWS();
