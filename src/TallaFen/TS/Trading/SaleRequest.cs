@@ -146,7 +146,7 @@ namespace TallaFen.TS.Trading
             
             // The image is checked again because the download spans frames, and the object may
             // have been destroyed meanwhile.
-            if (tex != null && sellerIconImage != null)
+            if (tex != null && sellerIconImage != null && loadedAvatarUrl == url)
             {
                 sellerIconImage.sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.one * 0.5f);
             }
