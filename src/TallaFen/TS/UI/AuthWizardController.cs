@@ -397,6 +397,15 @@ namespace TallaFen.TS.UI
             // leaves no stale button for RefreshCooldownButtons to relabel.
             _rightCooldownButton = null;
             var btn = SpawnExtraButtonReturn($"ПОДОЖДИТЕ {Mathf.CeilToInt(sec)}", null);
+            // The button stays non-interactable until RefreshCooldownButtons enables it at expiry.
+            if (btn != null)
+                btn.onClick.AddListener(() =>
+                {
+                    if (_flow == Flow.Register && _registerLinkSent)
+                        StartCoroutine(SendRegisterLinkRoutine());
+                    else
+                        OnLoginByCodeClicked();
+                });
             _rightCooldownButton = btn;
             // Forces the next RefreshCooldownButtons to repaint, since it skips repeated seconds.
             _lastCooldownDisplaySecond = -1;
