@@ -27,6 +27,8 @@ namespace TallaFen.TS.UI
         private JArray latestQuestStates;
         private bool hasLatestQuestState;
         private JObject battlePassCatalog;
+        private int latestServerStars;
+        private bool hasLatestServerStars;
         /// <summary>
         /// One segment per star. Segment i is lit when i &lt; stars.
         /// </summary>
@@ -225,6 +227,8 @@ namespace TallaFen.TS.UI
             }
 
             EnsureCurrencyIcons();
+            if (hasLatestServerStars)
+                SetServerState(latestServerStars, goldPassUnlocked);
             Refresh();
             BattlePassPanelController controller = UnityEngine.Object.FindFirstObjectByType<
                 BattlePassPanelController>(FindObjectsInactive.Include);
@@ -466,6 +470,7 @@ namespace TallaFen.TS.UI
             // the last level.
             nextLevel = Mathf.Max(2, level);
             earnedStars = Mathf.Clamp(stars, 0, StarsPerLevel);
+            hasLatestServerStars = false;
             nextReward = freeReward;
             nextGoldReward = goldReward;
             goldPassUnlocked = hasGoldPass;
@@ -585,6 +590,8 @@ namespace TallaFen.TS.UI
             // The cap is one star short of the last level's total, so the bar never rolls over to
             // 0/10 at the end. With 50 levels on one page, 499 stars gives NextLevel 51,
             // CurrentLevel 50 and 9/10 shown.
+            latestServerStars = totalStars;
+            hasLatestServerStars = true;
             int maxStars = Mathf.Max(0, TotalPassLevels * StarsPerLevel - 1);
             int clampedStars = Mathf.Clamp(totalStars, 0, maxStars);
             // Stars are turned into a level by counting completed levels from level 1. For
