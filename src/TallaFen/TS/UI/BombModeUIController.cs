@@ -761,8 +761,9 @@ namespace TallaFen.TS.UI
             if (hud == null || !IsLive(hud.PlayerHUDPanel) || !hud.PlayerHUDPanel.activeSelf)
                 return;
             if (_playerHudRootCg == null)
-                _playerHudRootCg = hud.PlayerHUDPanel.GetComponent<CanvasGroup>()
-                                   ?? hud.PlayerHUDPanel.AddComponent<CanvasGroup>();
+                _playerHudRootCg = hud.PlayerHUDPanel.GetComponent<CanvasGroup>();
+            if (_playerHudRootCg == null)
+                _playerHudRootCg = hud.PlayerHUDPanel.AddComponent<CanvasGroup>();
         }
 
         /// <summary>
@@ -1113,6 +1114,7 @@ namespace TallaFen.TS.UI
         private float _bombOrbitAngle;
         private Camera _bombOrbitCamera;
         private GameObject _bombOrbitCameraGo;
+        private readonly List<Camera> _bombOrbitDisabledCameras = new List<Camera>(16);
         private bool _spectatorBombFallback;
 
         [Tooltip("Секунды после смерти тиммейта перед переключением на другого.")]
@@ -1301,6 +1303,9 @@ namespace TallaFen.TS.UI
                 _spectatorSwitchRoutine = null;
             }
             RestoreSpectatorTargetVisuals(_spectatorVisualTarget);
+            // The orbit gives back the cameras it switched off first, so the teammate's weapon
+            // cameras among them are switched off again below.
+            DestroyBombOrbitCamera();
             DeactivateSpectatorViewCamera();
 
             DetachSpectatorCamera();
@@ -2552,6 +2557,12 @@ namespace TallaFen.TS.UI
         {
             if (_bombOrbitCameraGo != null)
                 Object.Destroy(_bombOrbitCameraGo);
+            for (int i = 0; i < _bombOrbitDisabledCameras.Count; i++)
+            {
+                if (_bombOrbitDisabledCameras[i] != null)
+                    _bombOrbitDisabledCameras[i].enabled = true;
+            }
+            _bombOrbitDisabledCameras.Clear();
             _bombOrbitCamera = null;
             _bombOrbitCameraGo = null;
         }
@@ -2590,11 +2601,14 @@ namespace TallaFen.TS.UI
             if (_bombOrbitCameraGo.GetComponent<AudioListener>() == null)
                 _bombOrbitCameraGo.AddComponent<AudioListener>();
 
-            // Every other camera is disabled so only the orbit camera renders.
+            // Every other enabled camera is recorded and disabled so only the orbit camera renders.
             foreach (Camera other in Camera.allCameras)
             {
                 if (other == null || other == _bombOrbitCamera)
                     continue;
+                if (!other.enabled)
+                    continue;
+                _bombOrbitDisabledCameras.Add(other);
                 other.enabled = false;
             }
             _bombOrbitCamera.enabled = true;
@@ -3420,8 +3434,8 @@ namespace TallaFen.TS.UI
         {
             if (!CanSyncBombHud())
                 return;
-            // The money check uses a case-sensitive substring on the load name.
-            bool isBomb = GameManager.instance.CurrentGameType.GameTypeLoadName.Contains("BM");
+            // The money check uses a case-insensitive substring on the load name.
+            bool isBomb = GameManager.instance.CurrentGameType.GameTypeLoadName.IndexOf("BM", System.StringComparison.OrdinalIgnoreCase) >= 0;
             string ph = BombManager.Instance != null ? BombManager.Instance.ServerPhase ?? "" : "";
             bool showMoney = isBomb && !ShouldHideMoneyView(ph);
 
