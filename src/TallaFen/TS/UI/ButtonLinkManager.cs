@@ -221,14 +221,24 @@ namespace TallaFen.TS.UI
         public void NextPanel()
         {
             // Manual switching does not wrap at either end.
-            if (currentIndex < panels.Length - 1)
+            if (!isAnimating && currentIndex < panels.Length - 1)
                 StartCoroutine(AnimateToPanel(currentIndex + 1, -1));
         }
 
         public void PrevPanel()
         {
-            if (currentIndex > 0)
+            if (!isAnimating && currentIndex > 0)
                 StartCoroutine(AnimateToPanel(currentIndex - 1, +1));
+        }
+
+        private void OnEnable()
+        {
+            // A fade cut short by deactivation is settled on the current panel when shown again.
+            if (isAnimating)
+            {
+                isAnimating = false;
+                ShowPanel(currentIndex);
+            }
         }
 
         // Моментально отображает панель index, остальные скрыты
