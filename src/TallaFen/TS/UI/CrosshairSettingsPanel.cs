@@ -80,7 +80,8 @@ namespace TallaFen.TS.UI
         private DynamicCrosshair colorPreview;
         /// <summary>
         /// The hue the palette texture and hue slider are drawn from. It is rewritten from the
-        /// draft colour whenever that colour parses, and kept otherwise.
+        /// draft colour when that colour parses (in the draft preview, only when the colour has
+        /// saturation and brightness), and kept otherwise.
         /// </summary>
         private float paletteHue;
         private bool initialized;
@@ -550,9 +551,12 @@ namespace TallaFen.TS.UI
             Color color;
             if (ColorUtility.TryParseHtmlString(style.HexColor, out color))
             {
+                float hue;
                 float saturation;
                 float value;
-                Color.RGBToHSV(color, out paletteHue, out saturation, out value);
+                Color.RGBToHSV(color, out hue, out saturation, out value);
+                if (saturation > 0f && value > 0f)
+                    paletteHue = hue;
             }
             SyncColorInputsAndSliders();
             UpdateColorPalette();
