@@ -146,6 +146,7 @@ namespace  TallaFen.TS.UI
         public void ClearForAccountSwitch()
         {
             _loadedForUserId = 0;
+            _accountGeneration++;
             // -999 guarantees the next load is outside the 60 s window. Example: at unscaledTime
             // 5, 5 - (-999) = 1004 > 60.
             _lastLoadTime = -999f;
@@ -694,6 +695,7 @@ namespace  TallaFen.TS.UI
 
         private bool _loadInProgress;
         private int _loadedForUserId;
+        private int _accountGeneration;
         private float _lastLoadTime = -999f;
 
         private Dictionary<int, Texture2D> avatarCache = new Dictionary<int, Texture2D>();
@@ -804,10 +806,16 @@ namespace  TallaFen.TS.UI
                 HashSet<int> friendIdsAtLoadStart = new HashSet<int>(
                     currentFriends.Where(friend => friend != null).Select(friend => friend.id));
 
+                int accountGeneration = _accountGeneration;
                 string friendsUrl = $"{ApiBaseUrl}/api/friends";
                 using (UnityWebRequest www = SessionManager.CreateAuthenticatedApiRequest(friendsUrl, "GET", currentUserId))
                 {
                     yield return www.SendWebRequest();
+                    if (accountGeneration != _accountGeneration)
+                    {
+                        yield break;
+                    }
+
                     if (www.result != UnityWebRequest.Result.Success)
                     {
                         Debug.LogError($"Ошибка загрузки списка друзей: {www.error}");
