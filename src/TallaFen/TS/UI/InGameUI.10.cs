@@ -639,7 +639,7 @@ namespace TallaFen.TS.UI
             float elapsed = 0f;
             while (elapsed < fadeOutDuration)
             {
-                elapsed += Time.deltaTime;
+                elapsed += Time.unscaledDeltaTime;
                 canvasGroup.alpha = Mathf.Lerp(1f, 0f, elapsed / fadeOutDuration);
                 yield return null;
             }
