@@ -529,7 +529,7 @@ namespace TallaFen.TS.UI
             }
 
             // Both teams populated: join the smaller one. Equal counts, say red 2 and blue 2,
-            // assign nobody and return. Red 3, blue 2 joins blue.
+            // join red. Red 3, blue 2 joins blue.
             if (MultiplayerTeams.PlayersPerTeam[MultiplayerTeams.Team.red].Count != 0 &&
                 MultiplayerTeams.PlayersPerTeam[MultiplayerTeams.Team.blue].Count != 0)
             {
@@ -539,8 +539,7 @@ namespace TallaFen.TS.UI
                     instance.SendTeamSelection(MultiplayerTeams.Team.blue.ToString());
                     GameManager.instance.SpawnPlayer(MultiplayerTeams.Team.blue.ToString());
                 }
-
-                if (MultiplayerTeams.PlayersPerTeam[MultiplayerTeams.Team.blue].Count >
+                else if (MultiplayerTeams.PlayersPerTeam[MultiplayerTeams.Team.blue].Count >=
                     MultiplayerTeams.PlayersPerTeam[MultiplayerTeams.Team.red].Count)
                 {
                     instance.SendTeamSelection(MultiplayerTeams.Team.red.ToString());
