@@ -724,12 +724,11 @@ namespace TallaFen.TS.UI
             if (ChatPanelSimple == null || !ChatPanelSimple.activeInHierarchy || chatSimpleObjects.Count == 0)
                 return;
 
-            // The simple rows are matched to the newest history entries by position. For example,
-            // with 12 entries and 5 rows, rows 0–4 get entries 7–11.
-            int historyStart = Mathf.Max(0, chatHistory.Count - chatSimpleObjects.Count);
+            // Each simple row is matched to the oldest history entry that refers to that row, which
+            // is the entry that created it.
             for (int j = 0; j < chatSimpleObjects.Count; j++)
             {
-                int histIndex = historyStart + j;
+                int histIndex = chatHistory.FindIndex(m => m.uiObjectSimple != null && m.uiObjectSimple == chatSimpleObjects[j]);
                 if (histIndex < 0 || histIndex >= chatHistory.Count)
                     continue;
 
