@@ -36,6 +36,7 @@ namespace TallaFen.TS.UI
         /// </summary>
         private int panelSerial;
         private Texture2D portraitTexture;
+        private float portraitHideTime;
         private MonoBehaviour coroutineHost;
 
         /// <summary>
@@ -259,6 +260,7 @@ namespace TallaFen.TS.UI
             // First sibling is drawn first, so the portrait sits behind the panel's other
             // elements.
             deathPortraitImage.transform.SetAsFirstSibling();
+            portraitHideTime = Time.time + 3f;
             portraitHideRoutine = StartPanelCoroutine(HideDeathPortraitAfterDelay(3f));
         }
 
@@ -648,6 +650,20 @@ namespace TallaFen.TS.UI
         private void StopPanelCoroutine(Coroutine routine)
         {
             (coroutineHost != null ? coroutineHost : this).StopCoroutine(routine);
+        }
+
+        private void OnEnable()
+        {
+            // Without a host, deactivation ended the portrait timer; resume it with the time left.
+            if (coroutineHost != null || portraitTexture == null)
+                return;
+
+            portraitHideRoutine = null;
+            float remaining = portraitHideTime - Time.time;
+            if (remaining <= 0f)
+                HideDeathPortraitImmediate();
+            else
+                portraitHideRoutine = StartPanelCoroutine(HideDeathPortraitAfterDelay(remaining));
         }
 
         private void OnDestroy()
