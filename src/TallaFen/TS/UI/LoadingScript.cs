@@ -819,7 +819,8 @@ namespace TallaFen.TS.UI
             using (UnityWebRequest www = UnityWebRequest.Post("https://game.example/TS/validate_session.php", form))
             {
                 yield return www.SendWebRequest();
-                if (www.result == UnityWebRequest.Result.Success && www.downloadHandler.text.Contains("valid"))
+                if (www.result == UnityWebRequest.Result.Success && www.downloadHandler.text.Contains("valid") &&
+                    !www.downloadHandler.text.Contains("invalid"))
                 {
                     SetInfoText("Вход выполнен. Загрузка...");
                     SetProgress(0.95f);
