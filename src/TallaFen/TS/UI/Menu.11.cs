@@ -143,10 +143,20 @@ namespace TallaFen.TS.UI
                 yield return null;
             }
 
-            // A timeout only logs here. Nothing after this undoes the join UI prepared above.
+            // A timeout cancels the pending join, undoes the join UI prepared above and shows an error.
             if (!MultiplayerNetwork.inRoom)
             {
                 Debug.LogError($"[Servers] Нет gn_joined_room за {22f}s — room={room.Name}");
+                GameManager.instance?.CancelRoomJoinAttempt();
+                if (GameManager.instance != null)
+                {
+                    GameManager.instance.Ingame = false;
+                    if (GameManager.instance.LoadingScreenPanel != null)
+                    {
+                        GameManager.instance.LoadingScreenPanel.SetActive(false);
+                    }
+                }
+                ShowOperationError("Сервер", "Сервер не подтвердил вход в комнату. Попробуйте снова.");
             }
         }
 
