@@ -305,8 +305,9 @@ namespace TallaFen.TS.UI
             mmOpts.CustomRoomProperties.Add("sl", scoreLimit);
             mmOpts.CustomRoomProperties.Add("maxveh", GameManager.instance.MaxVehicles);
             mmOpts.CustomRoomProperties.Add("match_id", roomName);
-            mmOpts.CustomRoomProperties.Add("mm_casual", true);
-            mmOpts.CustomRoomProperties.Add("mm_competitive", false);
+            bool mmCasual = data["casual"]?.Value<bool>() ?? isCasualMatchmakingFlow;
+            mmOpts.CustomRoomProperties.Add("mm_casual", mmCasual);
+            mmOpts.CustomRoomProperties.Add("mm_competitive", !mmCasual);
             mmOpts.CustomRoomProperties.Add("creator_id", ProfileManager.instance.userId.ToString());
             mmOpts.CustomRoomProperties.Add("bots", false);
             mmOpts.CustomRoomProperties.Add("bot_count", 0);
