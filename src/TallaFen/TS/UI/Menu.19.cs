@@ -399,6 +399,13 @@ namespace TallaFen.TS.UI
                     return;
                 }
 
+                if (!MultiplayerNetwork.connected)
+                {
+                    Debug.LogError("❌ Game Server (Photon) не подключён — невозможно войти в комнату лобби!");
+                    isMatchTransitionStarted = false;
+                    return;
+                }
+
                 // ✅ CHECK 4: Set game state
                 GameManager.instance.CurrentMap = selectedMapSettings;
                 GameManager.instance.Ingame = true;
@@ -482,23 +489,20 @@ namespace TallaFen.TS.UI
                 // These keys are exposed in the room list to clients outside the room.
                 roomOptions.CustomRoomPropertiesForLobby = new[] { "map", "mapIndex", "mid", "gm", "sl", "tl", "lobbyType", "bots", "bot_count" };
 
-                if (!MultiplayerNetwork.connected)
-                {
-                    Debug.LogError("❌ Game Server (Photon) не подключён — невозможно войти в комнату лобби!");
-                    isMatchTransitionStarted = false;
-                    return;
-                }
-
                 Debug.Log($"🎮 Подключаемся к Photon-комнате: {roomNameForPhoton} (карта: {map}, режим: {gmLoadName})");
 
                 // ✅ Remember the requested room name
                 GameManager.instance?.SetRequestedRoomName(roomNameForPhoton);
 
-                // A false return lowers the flag so Play can start the transition again.
+                // A false return lowers the flag, undoes the join UI and shows the lobby again, so
+                // Play can start the transition again.
                 if (!MultiplayerNetwork.JoinOrCreateRoom(roomNameForPhoton, roomOptions, null))
                 {
                     Debug.LogError("❌ JoinOrCreateRoom вернул false");
                     isMatchTransitionStarted = false;
+                    GameManager.instance.CancelRoomJoinAttempt();
+                    GameManager.instance.Ingame = false;
+                    ShowLobbyPanel();
                 }
             }
             catch (Exception e)
