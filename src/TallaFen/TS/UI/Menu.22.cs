@@ -208,7 +208,7 @@ namespace TallaFen.TS.UI
             privateMessageLoadsInProgress.Add(chatUserId);
             int cachedAtStart = allMessagesCache.TryGetValue(chatUserId, out List<Message> cachedBefore) ? cachedBefore.Count : 0;
 
-            UnityWebRequest www = UnityWebRequest.Post("https://tallafen.ru/TS/get_messages.php", form);
+            using UnityWebRequest www = UnityWebRequest.Post("https://tallafen.ru/TS/get_messages.php", form);
             yield return www.SendWebRequest();
 
 
@@ -224,7 +224,22 @@ namespace TallaFen.TS.UI
                     if (allMessagesCache.TryGetValue(chatUserId, out List<Message> cachedNow))
                         messagesToUse.AddRange(cachedNow.Skip(cachedAtStart).Where(m => !messagesToUse.Any(f => f.sender_id == m.sender_id && f.content == m.content)));
                     bool isOpenChatNow = IsPrivateChatVisible(chatUserId);
-                    if (isOpenChatNow)
+                    bool keptOlderMessages = false;
+                    if (isOpenChatNow && privateMessagesFetchOffset > 0 && messagesToUse.Count > 0 && allMessagesCache.TryGetValue(chatUserId, out List<Message> cachedMessages) && cachedMessages != null)
+                    {
+                        Message firstFetched = messagesToUse[0];
+                        int firstIndex = cachedMessages.FindIndex(m => m != null && m.sender_id == firstFetched.sender_id && m.date == firstFetched.date && m.content == firstFetched.content);
+                        if (firstIndex > 0)
+                        {
+                            messagesToUse.InsertRange(0, cachedMessages.GetRange(0, firstIndex));
+                            keptOlderMessages = true;
+                        }
+                        else
+                        {
+                            privateMessagesFetchOffset = 0;
+                        }
+                    }
+                    if (isOpenChatNow && !keptOlderMessages)
                     {
                         privateMessagesFetchHasMore = messageList != null && messageList.hasMore;
                     }
@@ -241,7 +256,7 @@ namespace TallaFen.TS.UI
                         if (DateTime.TryParse(lastMsg.date, out DateTime lastMsgTime))
                         {
 
-                            TimeZoneInfo moscowTimeInfo = TimeZoneInfo.FindSystemTimeZoneById("Russian Standard Time");
+                            TimeZoneInfo moscowTimeInfo = FindMoscowTimeZone();
                             DateTime lastMsgTimeLocal = TimeZoneInfo.ConvertTime(lastMsgTime, moscowTimeInfo, TimeZoneInfo.Local);
 
                             bool isNewMessage = false;
@@ -292,6 +307,18 @@ namespace TallaFen.TS.UI
             else
             {
                 Debug.LogWarning("[Menu] LoadPrivateMessagesForUserCoroutine FAILED for userId=" + chatUserId + ": " + www.error);
+            }
+        }
+
+        private static TimeZoneInfo FindMoscowTimeZone()
+        {
+            try
+            {
+                return TimeZoneInfo.FindSystemTimeZoneById("Russian Standard Time");
+            }
+            catch (TimeZoneNotFoundException)
+            {
+                return TimeZoneInfo.FindSystemTimeZoneById("Europe/Moscow");
             }
         }
 
