@@ -361,7 +361,7 @@ namespace TallaFen.TS.UI
 
             // Глобальный чат: опрашиваем только offset=0 (свежие сообщения), без пагинации истории здесь
             string url = string.Format("https://tallafen.ru/TS/get_global_messages.php?offset=0&limit={0}", globalChatLimit);
-            UnityWebRequest www = UnityWebRequest.Get(url);
+            using UnityWebRequest www = UnityWebRequest.Get(url);
             yield return www.SendWebRequest();
             globalChatFetchLoading = false;
             if (www.result != UnityWebRequest.Result.Success) yield break;
@@ -511,7 +511,7 @@ namespace TallaFen.TS.UI
                 if (currentChatTabIndex != 2) continue; // не проверять и не показывать «Вы заблокированы» при открытии чатов
                 if (ProfileManager.instance == null || ProfileManager.instance.userId <= 0) continue;
                 string url = "https://tallafen.ru/TS/can_send_global_message.php?user_id=" + ProfileManager.instance.userId;
-                var www = UnityWebRequest.Get(url);
+                using var www = UnityWebRequest.Get(url);
                 yield return www.SendWebRequest();
 
                 if (www.result == UnityWebRequest.Result.Success)
