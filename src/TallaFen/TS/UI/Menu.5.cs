@@ -688,6 +688,8 @@ private void CloseSidebarForBattlePass()
         sidebarBindings.PanelRoot.SetActive(false);
 }
 
+private Coroutine _clanTabSlideInCoroutine;
+
 // Обработчик нажатия на кнопку вкладки Clan
 private void OnClanButtonClicked()
 {
@@ -717,10 +719,11 @@ private void OnClanButtonClicked()
             // Спрятать за пределы слева
             clanRect.anchoredPosition = new Vector2(-Screen.width, clanRect.anchoredPosition.y);
             clanTabController.SetActive(true);
-            // This stops every coroutine started on this component, not only an earlier slide-in.
+            // This stops only an earlier slide-in, leaving other coroutines on this component running.
             // The membership refresh is started afterwards so it is not cut off.
-            StopAllCoroutines();
-            StartCoroutine(AnimateClanPanelIn(clanRect));
+            if (_clanTabSlideInCoroutine != null)
+                StopCoroutine(_clanTabSlideInCoroutine);
+            _clanTabSlideInCoroutine = StartCoroutine(AnimateClanPanelIn(clanRect));
         }
         else
         {
