@@ -286,7 +286,7 @@ namespace TallaFen.TS.UI
         
         private IEnumerator MatchConfirmationCountdown()
         {
-            int timeLeft = GLOBAL_CHAT_POOL_SIZE;
+            int timeLeft = 20;
             while (timeLeft > 0)
             {
                 yield return new WaitForSeconds(1f);
