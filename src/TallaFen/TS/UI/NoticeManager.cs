@@ -678,6 +678,7 @@ namespace TallaFen.TS.UI
                         yield break;
                     }
 
+                    PlayerStatusManager.Instance?.HideWaitOverlay();
                     ShowUpdatePanel("Автор", fallbackName, "Не удалось загрузить данные канала", "Закрыть", "", true,
                         null, null);
                     yield break;
@@ -701,6 +702,7 @@ namespace TallaFen.TS.UI
                         yield break;
                     }
 
+                    PlayerStatusManager.Instance?.HideWaitOverlay();
                     ShowUpdatePanel("Автор", fallbackName, "Данные канала недоступны", "Закрыть", "", true,
                         null, null);
                     yield break;
@@ -1036,7 +1038,9 @@ namespace TallaFen.TS.UI
                 return;
 
             // Outline is white at 40% alpha, offset by 0.2 units on both axes.
-            var outline = item.GetComponent<Outline>() ?? item.AddComponent<Outline>();
+            var outline = item.GetComponent<Outline>();
+            if (outline == null)
+                outline = item.AddComponent<Outline>();
             outline.effectColor = new Color(1f, 1f, 1f, 0.4f);
             outline.effectDistance = new Vector2(0.2f, 0.2f);
         }
