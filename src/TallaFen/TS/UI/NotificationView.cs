@@ -87,6 +87,7 @@ namespace TallaFen.TS.UI
                 if (hideCoroutine != null) StopCoroutine(hideCoroutine);
                 if (autoHideCoroutine != null) StopCoroutine(autoHideCoroutine);
             }
+            if (hideCoroutine != null) StopCoroutine(hideCoroutine);
 
             // Устанавливаем данные
             if (avatarStatusImage != null && statusSprite != null)
