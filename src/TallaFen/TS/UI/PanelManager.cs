@@ -93,7 +93,11 @@ namespace TallaFen.TS.UI
         {
             foreach (Transform child in parent)
             {
-                var cg = child.gameObject.GetComponent<CanvasGroup>() ?? child.gameObject.AddComponent<CanvasGroup>();
+                var cg = child.gameObject.GetComponent<CanvasGroup>();
+                if (cg == null)
+                {
+                    cg = child.gameObject.AddComponent<CanvasGroup>();
+                }
                 list.Add(cg);
                 GetAllChildCanvasGroups(child, list);
             }
@@ -223,7 +227,11 @@ namespace TallaFen.TS.UI
                 {
                     foreach (var subPanel in panelInfo.subPanels)
                     {
-                        var subCanvasGroup = subPanel.GetComponent<CanvasGroup>() ?? subPanel.AddComponent<CanvasGroup>();
+                        var subCanvasGroup = subPanel.GetComponent<CanvasGroup>();
+                        if (subCanvasGroup == null)
+                        {
+                            subCanvasGroup = subPanel.AddComponent<CanvasGroup>();
+                        }
                         var coroutine = StartCoroutine(FadePanel(subCanvasGroup, isTargetPanel ? 1f : 0f, isTargetPanel));
                         activeCoroutines.Add(coroutine);
                     }
@@ -233,7 +241,11 @@ namespace TallaFen.TS.UI
                 {
                     foreach (var excludedPanel in panelInfo.excludedPanels)
                     {
-                        var excludedCanvasGroup = excludedPanel.GetComponent<CanvasGroup>() ?? excludedPanel.AddComponent<CanvasGroup>();
+                        var excludedCanvasGroup = excludedPanel.GetComponent<CanvasGroup>();
+                        if (excludedCanvasGroup == null)
+                        {
+                            excludedCanvasGroup = excludedPanel.AddComponent<CanvasGroup>();
+                        }
                         var coroutine = StartCoroutine(FadePanel(excludedCanvasGroup, 0f, false));
                         activeCoroutines.Add(coroutine);
                     }
@@ -297,14 +309,22 @@ namespace TallaFen.TS.UI
 
             if (commonPanel != null)
             {
-                CanvasGroup commonCanvasGroup = commonPanel.GetComponent<CanvasGroup>() ?? commonPanel.AddComponent<CanvasGroup>();
+                CanvasGroup commonCanvasGroup = commonPanel.GetComponent<CanvasGroup>();
+                if (commonCanvasGroup == null)
+                {
+                    commonCanvasGroup = commonPanel.AddComponent<CanvasGroup>();
+                }
                 StartCoroutine(FadePanel(commonCanvasGroup, 1f, true));
                 StartCoroutine(FadeAllChildren(commonPanel.transform, 1f, true));
             }
 
             if (commonPanel2 != null)
             {
-                CanvasGroup commonCanvasGroup2 = commonPanel2.GetComponent<CanvasGroup>() ?? commonPanel2.AddComponent<CanvasGroup>();
+                CanvasGroup commonCanvasGroup2 = commonPanel2.GetComponent<CanvasGroup>();
+                if (commonCanvasGroup2 == null)
+                {
+                    commonCanvasGroup2 = commonPanel2.AddComponent<CanvasGroup>();
+                }
                 StartCoroutine(FadePanel(commonCanvasGroup2, 1f, true));
                 StartCoroutine(FadeAllChildren(commonPanel2.transform, 1f, true));
             }
@@ -330,7 +350,11 @@ namespace TallaFen.TS.UI
                 {
                     foreach (var subPanel in panelInfo.subPanels)
                     {
-                        var subCanvasGroup = subPanel.GetComponent<CanvasGroup>() ?? subPanel.AddComponent<CanvasGroup>();
+                        var subCanvasGroup = subPanel.GetComponent<CanvasGroup>();
+                        if (subCanvasGroup == null)
+                        {
+                            subCanvasGroup = subPanel.AddComponent<CanvasGroup>();
+                        }
                         var subCoroutine = StartCoroutine(FadePanel(subCanvasGroup, 0f, false));
                         activeCoroutines.Add(subCoroutine);
                     }
@@ -340,7 +364,11 @@ namespace TallaFen.TS.UI
                 {
                     foreach (var excludedPanel in panelInfo.excludedPanels)
                     {
-                        var excludedCanvasGroup = excludedPanel.GetComponent<CanvasGroup>() ?? excludedPanel.AddComponent<CanvasGroup>();
+                        var excludedCanvasGroup = excludedPanel.GetComponent<CanvasGroup>();
+                        if (excludedCanvasGroup == null)
+                        {
+                            excludedCanvasGroup = excludedPanel.AddComponent<CanvasGroup>();
+                        }
                         var excludedCoroutine = StartCoroutine(FadePanel(excludedCanvasGroup, 0f, false));
                         activeCoroutines.Add(excludedCoroutine);
                     }
