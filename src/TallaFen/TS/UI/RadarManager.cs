@@ -2272,10 +2272,10 @@ namespace TallaFen.TS.UI
                 rtMarker.anchoredPosition = pos2;
 
                 float worldFacingYaw = GetPlayerRadarFacingYaw(playerObj);
-                // The full map is never rotated, so there a marker takes only its negated facing,
-                // the same as the local marker and the vision cones.
-                float playerMapYawZ = isFullMapMode ? 0f : GetMapMarkerRotationZ(localPlayerYaw);
-                float targetMapYawZ = isFullMapMode ? -GetMapMarkerRotationZ(worldFacingYaw) : GetMapMarkerRotationZ(worldFacingYaw);
+                // On both maps a marker takes its negated facing in the map frame, the same as
+                // the local marker and the vision cones; the minimap's own rotation turns it.
+                float playerMapYawZ = 0f;
+                float targetMapYawZ = -GetMapMarkerRotationZ(worldFacingYaw);
                 float zRot = targetMapYawZ - playerMapYawZ;
                 rtMarker.localRotation = Quaternion.Euler(0f, 0f, zRot);
 
