@@ -28,6 +28,7 @@ namespace TallaFen.TS.UI
         private string boundAvatarUrl;
         private Coroutine profileLoadCoroutine;
         private int loadedProfileUserId;
+        private TeamPlayerProfile loadedProfile;
 
         [Serializable]
         private sealed class TeamPlayerProfile
@@ -81,7 +82,17 @@ namespace TallaFen.TS.UI
 
             // Avoid refetching the same profile over and over.
             if (loadedProfileUserId == boundUserId && boundUserId > 0)
+            {
+                if (loadedProfile != null)
+                {
+                    if (nicknameText != null && !string.IsNullOrEmpty(loadedProfile.nickname))
+                        nicknameText.text = loadedProfile.nickname;
+
+                    if (mediaCheckmarkImage != null)
+                        mediaCheckmarkImage.gameObject.SetActive(loadedProfile.is_media == 1);
+                }
                 return;
+            }
 
             // Only one load may write to this item, so the previous one is stopped.
             if (profileLoadCoroutine != null)
@@ -90,6 +101,7 @@ namespace TallaFen.TS.UI
             // This is set before the load finishes, so rebinding the same user never retries a
             // failed or partial load. Only Clear resets it.
             loadedProfileUserId = boundUserId;
+            loadedProfile = null;
             profileLoadCoroutine = StartCoroutine(LoadProfileAssetsCoroutine());
         }
 
@@ -103,6 +115,7 @@ namespace TallaFen.TS.UI
             boundAvatarVersion = 0;
             boundAvatarUrl = string.Empty;
             loadedProfileUserId = 0;
+            loadedProfile = null;
 
             if (nicknameText != null)
                 nicknameText.text = string.Empty;
@@ -198,6 +211,8 @@ namespace TallaFen.TS.UI
 
                     if (profile != null)
                     {
+                        loadedProfile = profile;
+
                         if (nicknameText != null && !string.IsNullOrEmpty(profile.nickname))
                             nicknameText.text = profile.nickname;
 
