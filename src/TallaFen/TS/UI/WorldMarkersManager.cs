@@ -421,12 +421,18 @@ namespace TallaFen.TS.UI
 									distance = drawDist,
 									weaponId = pickup.WeaponId,
 									weaponClass = pickup.WeaponClass,
-									highlightWeapon = (pickup.DropId == nearestDropId && dist < 3f)
+									highlightWeapon = false
 								};
 							}
 						}
 					}
 				}
+			}
+			WorldMarkersManager.MarkerTarget nearestTarget;
+			if (nearestDropId != null && nearestDistSqr < 3f && this._weaponTargets.TryGetValue(nearestDropId, out nearestTarget))
+			{
+				nearestTarget.highlightWeapon = true;
+				this._weaponTargets[nearestDropId] = nearestTarget;
 			}
 		}
 
