@@ -82,6 +82,7 @@ public class TrainingMode : MonoBehaviour {
 	private Coroutine movementCoroutine = null;
 	private AudioSource audioSource;
 	private bool isCountingDown = false;
+	private int mannequinSerial = 0;
 
 	public NetworkView trainingPhotonView;
 
@@ -110,6 +111,7 @@ public class TrainingMode : MonoBehaviour {
 	private void Update() {
 		if (isTrainingActive) {
 			UpdateUI();
+			UpdateStaticTargets();
 		}
 	}
 
@@ -144,7 +146,7 @@ public class TrainingMode : MonoBehaviour {
 		
 		yield return null;
 		
-		if (isTrainingActive) {
+		if (isTrainingActive && MultiplayerNetwork.player.IsMasterClient) {
 			SpawnStaticTarget();
 		}
 	}
@@ -746,9 +748,9 @@ public class TrainingMode : MonoBehaviour {
 	}
 
 	private void SetMannequinLayer(GameObject mannequin, string layerName) {
-		// Every clone gets this same fixed name. The damage, destroy and position RPCs look
+		// Each clone gets a numbered name in spawn order. The damage, destroy and position RPCs look
 		// targets up by name.
-		mannequin.name = "DummyCharacter_Training";
+		mannequin.name = "DummyCharacter_Training_" + (mannequinSerial++);
 		SetLayerRecursive(mannequin.transform, layerName);
 	}
 
@@ -1241,8 +1243,10 @@ public class TrainingMode : MonoBehaviour {
 			Debug.Log($"[Training] Armor absorbed damage! Armor now: {target.armor}, Damage reduced by 50% to: {damage}");
 		}
 
-		// Apply remaining damage to health
-		target.health -= damage;
+		// Apply remaining damage to health (over the network RPC_DamageTarget applies it)
+		if (trainingPhotonView == null || trainingPhotonView.viewID <= 0) {
+			target.health -= damage;
+		}
 		totalDamageDealt += damage;
 
 		Debug.Log($"[Training] Damage: {damage}, Health: {target.health}/{target.maxHealth}, Total dealt: {totalDamageDealt}");
@@ -1303,7 +1307,7 @@ public class TrainingMode : MonoBehaviour {
 
 			// Immediately spawn new MOVING target (replacement, not countdown)
 			// This creates an infinite cycle: destroy -> spawn new -> destroy -> spawn new
-			if (target.type == TargetType.Moving && isTrainingActive) {
+			if (target.type == TargetType.Moving && isTrainingActive && MultiplayerNetwork.player.IsMasterClient) {
 				SpawnMovingTarget(); // Directly spawn the next one
 			}
 
