@@ -352,7 +352,7 @@ public class WeaponDropManager : MonoBehaviour
         PlayerMovementController pmc = pmcOverride ?? GetLocalMovement();
         if (GameManager.instance == null || pmc == null) return;
         // When the network player is unknown, the team check is skipped rather than failing.
-        if (MultiplayerNetwork.player != null && MultiplayerNetwork.player.GetTeam() != MultiplayerTeams.Team.red)
+        if (pmcOverride == null && MultiplayerNetwork.player != null && MultiplayerNetwork.player.GetTeam() != MultiplayerTeams.Team.red)
             return;
 
         int bombId = GameManager.instance.BombWeaponID;
