@@ -91,6 +91,7 @@ public static class WeaponFireAcoustics
         float downDist = RayDistance(pos, Vector3.down, maxRay, mask);
         for (int i = 0; i < ExtraProbeDirs.Length; i++)
         {
+            if (ExtraProbeDirs[i] == Vector3.down) continue;
             float d = RayDistance(pos, ExtraProbeDirs[i], maxRay, mask);
             if (d < nearestWallDist) nearestWallDist = d;
         }
