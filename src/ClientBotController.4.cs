@@ -770,12 +770,12 @@ public partial class ClientBotController : MonoBehaviour
     {
         goal = SnapGoalToNavMesh(goal);
         Vector3 steer = GetNavMeshMovePoint(goal);
-        // A zero steer point means no nav steering was found. The goal is retried from a wider
-        // navmesh sample.
+        // A zero steer point means no nav steering was found. A goal that snapped to the navmesh
+        // is retried from a wider navmesh sample.
         if (steer.sqrMagnitude > 0.01f)
             return steer;
 
-        if (NavMesh.SamplePosition(goal, out NavMeshHit snap, NavSampleRadiusWide(), NavFilterAllAreas()))
+        if (goal.sqrMagnitude > 0.01f && NavMesh.SamplePosition(goal, out NavMeshHit snap, NavSampleRadiusWide(), NavFilterAllAreas()))
         {
             steer = GetNavMeshMovePoint(snap.position);
             if (steer.sqrMagnitude > 0.01f)
