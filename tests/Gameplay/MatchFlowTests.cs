@@ -152,8 +152,13 @@ namespace TallaFen.Tests.Gameplay
 
             Assert.Equal("3", range.ScoreText.text);
             Transform dummy = null;
-            Assert.True(EngineLoop.RunUntil(() => (dummy = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
-                .FirstOrDefault(t => t.name == "DummyCharacter_Training" && t.gameObject.activeInHierarchy)) != null, 20f));
+            Transform StandingDummy() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .FirstOrDefault(t => t.name.StartsWith("DummyCharacter_Training") && t.gameObject.activeInHierarchy);
+            Assert.True(EngineLoop.RunUntil(() => (dummy = StandingDummy()) != null, 20f));
+
+            // Left unshot, the static target stands for its respawn time (easy: 4 s), then another one takes its place.
+            Transform first = dummy;
+            Assert.True(EngineLoop.RunUntil(() => first == null && (dummy = StandingDummy()) != null, 20f));
 
             // The shots that hit the standing target count the rifle's damage on the board.
             TurnTo(dummy.position);
