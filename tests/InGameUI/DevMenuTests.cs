@@ -153,6 +153,26 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
+        public void SpamDropThrowsWeaponsOnlyWhileGIsHeld()
+        {
+            InMatch.Join(fixture, 5);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            PressF6();
+            GUIUser.Click("Дроп");
+            GUIUser.Click("Авто-спам дроп оружия");
+            Assert.True(EngineLoop.RunUntil(() => DevModMenu.KeepInventoryOnDrop, 5f));
+            PressF6();
+
+            bool Dropped() { lock (other.Received) return other.Received.Any(m => (string)m["type"] == "gn_weapon_dropped"); }
+            Assert.False(EngineLoop.RunUntil(Dropped, 2f));
+            Keyboard keyboard = Keyboard.current = new Keyboard();
+            keyboard.Press(Key.A + 6);
+            Assert.True(EngineLoop.RunUntil(Dropped, 5f));
+            Keyboard.current = null;
+        }
+
+        [Fact]
         public void SavedNickColourIsPublishedAndTheMenuPlaysTheOwnBackdropVideo()
         {
             PlayerPrefs.SetString("DevModMenuConfig", "{\"nickColor\":\"FF0000\"}");
