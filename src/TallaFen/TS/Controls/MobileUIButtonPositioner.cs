@@ -5,14 +5,11 @@ namespace TallaFen.TS.Controls
 {
     /// <summary>
     /// Applies the mobile HUD layout that MobileUIButtonEditor.SavePositions stores: per control
-    /// name the keys _x/_y (position), _w/_h (size, 64–256) and _a (alpha of its Image). Only keys
-    /// that exist are applied, so an unsaved control keeps the scene's layout.
+    /// name the keys _x/_y (position), _w/_h (size, applied as saved) and _a (alpha of its Image).
+    /// Only keys that exist are applied, so an unsaved control keeps the scene's layout.
     /// </summary>
     public static class MobileUIButtonPositioner
     {
-        private const float MinButtonSize = 64f;
-        private const float MaxButtonSize = 256f;
-
         public static void ApplyPositionsTo(FixedButton[] buttons)
         {
             if (buttons == null)
@@ -33,8 +30,7 @@ namespace TallaFen.TS.Controls
                 rt.anchoredPosition = new Vector2(PlayerPrefs.GetFloat(keyBase + "_x"), PlayerPrefs.GetFloat(keyBase + "_y"));
             if (PlayerPrefs.HasKey(keyBase + "_w") && PlayerPrefs.HasKey(keyBase + "_h"))
             {
-                rt.sizeDelta = new Vector2(Mathf.Clamp(PlayerPrefs.GetFloat(keyBase + "_w"), MinButtonSize, MaxButtonSize),
-                    Mathf.Clamp(PlayerPrefs.GetFloat(keyBase + "_h"), MinButtonSize, MaxButtonSize));
+                rt.sizeDelta = new Vector2(PlayerPrefs.GetFloat(keyBase + "_w"), PlayerPrefs.GetFloat(keyBase + "_h"));
             }
             Image image = rt.GetComponent<Image>();
             if (image != null && PlayerPrefs.HasKey(keyBase + "_a"))
