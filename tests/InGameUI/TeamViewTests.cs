@@ -52,6 +52,29 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
+        public void OfTwoWeaponsDroppedInReachOnlyTheNearestIsHighlighted()
+        {
+            InMatch.Join(fixture);
+            var stats = InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            var markers = WorldMarkersManager.FindInMarkersScene();
+
+            // The other player throws two rifles in front of the player, the farther one first.
+            foreach (float ahead in new[] { 2.5f, 1.5f })
+            {
+                Vector3 at = stats.transform.position + stats.transform.forward * ahead;
+                other.Send(new JObject { ["type"] = "gn_weapon_drop", ["dropId"] = "drop_" + ahead, ["weaponId"] = 1, ["weaponClass"] = "Rifle",
+                    ["ammoLeft"] = 30, ["clips"] = 2, ["skinId"] = -1, ["worldPos"] = new JObject { ["x"] = at.x, ["y"] = at.y, ["z"] = at.z },
+                    ["worldRot"] = new JObject { ["x"] = 0f, ["y"] = 0f, ["z"] = 0f }, ["initialVelocity"] = new JObject { ["x"] = 0f, ["y"] = 0f, ["z"] = 0f } });
+                Assert.True(EngineLoop.RunUntil(() => markers.GetComponentsInChildren<WeaponMarkerView>().Length == (ahead > 2f ? 1 : 2), 5f), "no marker of the drop");
+            }
+
+            EngineLoop.RunFrames(10);
+            var tints = markers.GetComponentsInChildren<WeaponMarkerView>().Select(v => v.GetComponentInChildren<UnityEngine.UI.Image>().color);
+            Assert.Equal(2, tints.Distinct().Count());
+        }
+
+        [Fact]
         public void RadarTellsTheTeamAboutASpottedEnemyAndOpensTheFullMap()
         {
             InMatch.Join(fixture);
