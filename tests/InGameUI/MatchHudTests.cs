@@ -292,6 +292,20 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
+        public void TheAutoButtonJoinsRedWhenTheTeamsAreEven()
+        {
+            InMatch.Join(fixture);
+            new Peer(fixture, "red");
+            new Peer(fixture, "blue");
+            Assert.True(EngineLoop.RunUntil(() => GameManager.instance.CanSpawn, 5f), "spawning not open");
+
+            InMatch.Button(Ui.instance.TDMSpawnMenu, "AutoAssignButton").onClick.Invoke();
+
+            Assert.True(EngineLoop.RunUntil(() => GameManager.instance.IsAlive, 5f), "not spawned");
+            Assert.Equal(MultiplayerTeams.Team.red, MultiplayerNetwork.player.GetTeam());
+        }
+
+        [Fact]
         public void TheDeathmatchSpawnMenusButtonSpawnsWithoutATeam()
         {
             InMatch.Join(fixture, 0, "DM");
