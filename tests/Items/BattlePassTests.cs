@@ -28,9 +28,9 @@ namespace TallaFen.Tests.Items
         private T Field<T>(string name) =>
             (T)typeof(BattlePassPanelController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel);
 
-        private User Open(int stars, bool goldPass = false)
+        private User Open(int stars, bool goldPass = false, User user = null)
         {
-            User user = ItemsWorld.NewUser(fixture, 0);
+            user ??= ItemsWorld.NewUser(fixture, 0);
             user.BattlePassStars = stars;
             user.HasGoldPass = goldPass;
             user.QuestProgress["daily_kills"] = 10;
@@ -71,6 +71,29 @@ namespace TallaFen.Tests.Items
             Assert.Equal(42, user.BattlePassStars);
             Assert.Contains("daily_kills", user.QuestsClaimed);
             Assert.False(kills.claimButton.interactable);
+        }
+
+        [Fact]
+        public void A_skin_won_by_a_claimed_quest_leaves_the_equipped_skin_on()
+        {
+            User user = ItemsWorld.NewUser(fixture, 0, 0);
+            user.Equipped[1] = user.Skins[0].InstanceId; // the AK-47 (weapon 1) wears its Redline
+            JObject catalog = (JObject)fixture.Store.BattlePassConfig.DeepClone();
+            ((JArray)fixture.Store.BattlePassConfig["freeRewardRules"]).Insert(0, JObject.Parse("{ 'type': 'skin', 'level': 4, 'skinTemplateIds': [1] }"));
+            try
+            {
+                Open(37, user: user);
+                Field<Button>("tasksTabButton").onClick.Invoke();
+                EngineLoop.RunFrames(3);
+                Object.FindObjectsByType<BattlePassTaskItemUI>(FindObjectsSortMode.None).Single(c => c.name == "BattlePassQuest_daily_kills").claimButton.onClick.Invoke();
+                Assert.True(EngineLoop.RunUntil(() => Inventory.instance.skinsInInventory.Count == 2, 20));
+            }
+            finally
+            {
+                fixture.Store.BattlePassConfig = catalog;
+            }
+            InventoryItemUI redline = InventoryTests.OpenInventory().Single(c => c.Skin_Name.text == "AK-47 \"Redline\"");
+            Assert.True(EngineLoop.RunUntil(() => redline.EquippedMarker.activeSelf, 10));
         }
 
         [Fact]
