@@ -71,6 +71,20 @@ namespace TallaFen.Tests.Items
         }
     
         [Fact]
+        public void An_item_opened_right_after_another_shows_its_own_offers()
+        {
+            ItemsWorld.OtherSellerLists(fixture, 1, 70);
+            ItemsWorld.OtherSellerLists(fixture, 0, 50);
+            ItemsWorld.Start(fixture, 0);
+            OpenMarket();
+            Cards().Single(c => c.itemNameText.text == "AK-47 \"Frost\"").buyButton.onClick.Invoke();
+            panel.tradeDialogCloseButton.onClick.Invoke();
+            OpenOffers("AK-47 \"Redline\"");
+            EngineLoop.RunFrames(30);
+            Assert.Equal(new[] { GoldMoney.FormatMarket(50) }, Object.FindObjectsByType<SaleRequest>(FindObjectsSortMode.None).Select(o => o.priceText.text));
+        }
+
+        [Fact]
         public void Buying_an_offer_passes_the_servers_funds_check_and_moves_skin_and_gold()
         {
             int listing = ItemsWorld.OtherSellerLists(fixture, 1, 70);
