@@ -1207,12 +1207,16 @@ namespace TallaFen.TS.UI
         {
             if (statisticsTab != null && statisticsTabCanvasGroup == null)
             {
-                statisticsTabCanvasGroup = statisticsTab.GetComponent<CanvasGroup>() ?? statisticsTab.AddComponent<CanvasGroup>();
+                statisticsTabCanvasGroup = statisticsTab.GetComponent<CanvasGroup>();
+                if (statisticsTabCanvasGroup == null)
+                    statisticsTabCanvasGroup = statisticsTab.AddComponent<CanvasGroup>();
             }
 
             if (resultsTab != null && resultsTabCanvasGroup == null)
             {
-                resultsTabCanvasGroup = resultsTab.GetComponent<CanvasGroup>() ?? resultsTab.AddComponent<CanvasGroup>();
+                resultsTabCanvasGroup = resultsTab.GetComponent<CanvasGroup>();
+                if (resultsTabCanvasGroup == null)
+                    resultsTabCanvasGroup = resultsTab.AddComponent<CanvasGroup>();
             }
         }
 
