@@ -779,7 +779,9 @@ namespace TallaFen.TS.UI
             {
                 // The CanvasGroup is looked up once and cached. One is added if the panel has
                 // none.
-                _playerHudCombatCanvasGroup = PlayerHUDPanel.GetComponent<CanvasGroup>() ?? PlayerHUDPanel.AddComponent<CanvasGroup>();
+                _playerHudCombatCanvasGroup = PlayerHUDPanel.GetComponent<CanvasGroup>();
+                if (_playerHudCombatCanvasGroup == null)
+                    _playerHudCombatCanvasGroup = PlayerHUDPanel.AddComponent<CanvasGroup>();
             }
 
             return _playerHudCombatCanvasGroup;
