@@ -148,7 +148,9 @@ namespace TallaFen.TS.UI
                 item.SetActiveChatHighlight(privateChatHighlightedUserId > 0 && card.playerId == privateChatHighlightedUserId);
 
                 int peerId = card.playerId;
-                Button button = cardObject.GetComponent<Button>() ?? cardObject.AddComponent<Button>();
+                Button button = cardObject.GetComponent<Button>();
+                if (button == null)
+                    button = cardObject.AddComponent<Button>();
                 button.onClick.AddListener(() => OpenPrivateChatWith(peerId));
 
                 if (privateChatAvatarCache.TryGetValue(peerId, out Sprite avatar) && avatar != null)
