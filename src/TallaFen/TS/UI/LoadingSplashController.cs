@@ -249,12 +249,14 @@ namespace TallaFen.TS.UI
             {
                 target.SetActive(visible);
                 if (splashCanvasGroup == null)
-                    splashCanvasGroup = target.GetComponent<CanvasGroup>()
-                        ?? target.AddComponent<CanvasGroup>();
+                    splashCanvasGroup = target.GetComponent<CanvasGroup>();
+                if (splashCanvasGroup == null)
+                    splashCanvasGroup = target.AddComponent<CanvasGroup>();
             }
             if (splashCanvasGroup == null && target != null)
-                splashCanvasGroup = target.GetComponent<CanvasGroup>()
-                    ?? target.AddComponent<CanvasGroup>();
+                splashCanvasGroup = target.GetComponent<CanvasGroup>();
+            if (splashCanvasGroup == null && target != null)
+                splashCanvasGroup = target.AddComponent<CanvasGroup>();
             if (splashCanvasGroup == null) return;
             splashCanvasGroup.alpha = visible ? 1f : 0f;
             // The splash never takes input or blocks raycasts.
