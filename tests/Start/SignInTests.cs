@@ -137,6 +137,11 @@ namespace TallaFen.Tests.Start
             Client.Type(wizard, "email", user.Email);
             Client.Click(wizard, 1);
             Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(user.Email) != null, 20f));
+            // Once the send cooldown is over, the code step's second button sends a new code.
+            var first = fixture.Store.LastMailTo(user.Email);
+            EngineLoop.RunFrames(200, 0.33f);
+            Client.Click(wizard, 1);
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(user.Email) != first, 20f));
             Client.Type(wizard, "logincode", fixture.Store.LastMailTo(user.Email).Code);
             Client.Click(wizard, 0);
             Assert.True(Client.InMenu());
