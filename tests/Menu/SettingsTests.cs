@@ -64,5 +64,23 @@ namespace TallaFen.Tests.MenuSocial
             Assert.Equal((1f, 1f), (menu.masterVolumeSlider.value, AudioListener.volume));
             Assert.False(PlayerPrefs.HasKey("MasterVolume"));
         }
+
+        [Fact]
+        public void TheHueSliderKeepsItsHueOnAWhiteCrosshair()
+        {
+            MenuUi menu = MenuClient.SignedIn(fixture, out _);
+            var crosshair = Object.FindFirstObjectByType<CrosshairSettingsPanel>();
+            Object.FindFirstObjectByType<MenuSidebarBindings>().SettingsControllerButton.onClick.Invoke();
+            MenuClient.Until(() => menu.CurrentPanel == menu.settingsController && !menu.IsUiAnimating, "settings not opened");
+            MenuClient.Get<Button>(crosshair, "openColorEditorButton").onClick.Invoke();
+            InputField hex = MenuClient.Get<InputField>(crosshair, "hexInput");
+            hex.text = "FFFFFFFF";
+            hex.onEndEdit.Invoke(hex.text);
+
+            Slider hue = MenuClient.Get<Slider>(crosshair, "hueSlider");
+            float half = Mathf.Lerp(hue.minValue, hue.maxValue, 0.5f);
+            hue.value = half;
+            Assert.Equal(half, hue.value, 3);
+        }
     }
 }
