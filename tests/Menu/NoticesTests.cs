@@ -45,6 +45,19 @@ namespace TallaFen.Tests.MenuSocial
         }
 
         [Fact]
+        public void OpeningTheClansWhileAPromoCodeIsSentStillShowsItsAnswer()
+        {
+            User me = MenuClient.NewUser(fixture);
+            Client.LaunchInMenu(fixture, me);
+            MenuUi.Instance.promoCodeInput.text = "CLAN" + me.Id;
+            MenuUi.Instance.promoCodeActivateButton.onClick.Invoke();
+            UnityEngine.Object.FindFirstObjectByType<MenuSidebarBindings>().ClanControllerButton.onClick.Invoke();
+            NoticeManager notices = NoticeManager.Instance;
+            MenuClient.Until(() => notices.error_title_txt.text == "Промокод", "no notice shown");
+            Assert.True(MenuUi.Instance.promoCodeActivateButton.interactable);
+        }
+
+        [Fact]
         public void MediaBadgeOpensTheAuthorsCardFromTheChannelService()
         {
             User me = MenuClient.NewUser(fixture), author = MenuClient.NewUser(fixture);
