@@ -451,13 +451,18 @@ namespace TallaFen.TS.Player
             go.SetActive(true);
             GrenadeWorldBehaviour world = go.GetComponent<GrenadeWorldBehaviour>();
             world?.EnableThrownWorldCollisions();
-            ThrownGrenade grenade = go.GetComponent<ThrownGrenade>() ?? go.AddComponent<ThrownGrenade>();
+            ThrownGrenade grenade = go.GetComponent<ThrownGrenade>();
+            if (grenade == null)
+                grenade = go.AddComponent<ThrownGrenade>();
             grenade.Init(kind, throwerPhotonId, authority, syncId, weaponId,
                 world != null && kind != GrenadeKind.Smoke ? world.FuseSeconds : kind == GrenadeKind.Smoke ? 2f : GrenadeFuseSeconds);
             grenade.ApplyThrownWorldScale(world != null ? world.ThrownWorldScale : 1f);
             grenade.ApplySkinTemplateId(skinTemplateId);
             ThrownGrenadeRegistry.Register(grenade);
-            (go.GetComponent<GrenadeTrajectory>() ?? go.AddComponent<GrenadeTrajectory>()).Configure(grenade.Kind);
+            GrenadeTrajectory trajectory = go.GetComponent<GrenadeTrajectory>();
+            if (trajectory == null)
+                trajectory = go.AddComponent<GrenadeTrajectory>();
+            trajectory.Configure(grenade.Kind);
             PlayerThirdPersonController.IgnoreGrenadeCollisions(go);
             GrenadeThrowPhysics.ApplyToRigidbody(go.GetComponent<Rigidbody>(), force);
             // HE and flash go off after their fuse on the authority; smoke times itself on the floor.
