@@ -509,7 +509,9 @@ namespace TallaFen.TS.UI
                 }
                 else
                 {
-                    Button cardButton = card.GetComponent<Button>() ?? card.gameObject.AddComponent<Button>();
+                    Button cardButton = card.GetComponent<Button>();
+                    if (cardButton == null)
+                        cardButton = card.gameObject.AddComponent<Button>();
                     cardButton.onClick.RemoveAllListeners();
                     cardButton.onClick.AddListener(() => OpenPrivateChatFromFriendSearch(capturedId));
                 }
