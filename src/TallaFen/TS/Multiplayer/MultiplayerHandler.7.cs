@@ -18,9 +18,9 @@ namespace TallaFen.TS.Multiplayer
             if (_pendingRPCs.Count == 0)
                 return;
 
-            // Iterates backwards because RemovePendingRpcMessage shrinks _pendingRPCs inside the
-            // loop, and removing at or after index i leaves the indices still to visit valid.
-            for (int i = _pendingRPCs.Count - 1; i >= 0; i--)
+            // Iterates forward, oldest first, and steps back after RemovePendingRpcMessage shrinks
+            // _pendingRPCs inside the loop, so no entry is skipped.
+            for (int i = 0; i < _pendingRPCs.Count; i++)
             {
                 JObject msg = _pendingRPCs[i];
                 string method = msg["method"]?.ToString();
@@ -50,6 +50,7 @@ namespace TallaFen.TS.Multiplayer
                 // Removal happens only after ExecuteRPC returns, so a message whose view or game
                 // state is not ready stays queued for a later pass.
                 RemovePendingRpcMessage(msg);
+                i--;
             }
         }
 
@@ -197,7 +198,8 @@ namespace TallaFen.TS.Multiplayer
             if (_pendingRPCs.Count == 0 || SP == null)
                 return;
 
-            for (int i = _pendingRPCs.Count - 1; i >= 0; i--)
+            // Oldest first; the index steps back after each removal.
+            for (int i = 0; i < _pendingRPCs.Count; i++)
             {
                 var msg = _pendingRPCs[i];
                 string method = msg["method"]?.ToString();
@@ -206,6 +208,7 @@ namespace TallaFen.TS.Multiplayer
                 if (TryExecuteOwnerlessRpc(method, paramArr))
                 {
                     RemovePendingRpcMessage(msg);
+                    i--;
                     continue;
                 }
 
@@ -230,13 +233,17 @@ namespace TallaFen.TS.Multiplayer
                     // Removed even when execution throws, so a failing message is not retried on
                     // every purge.
                     RemovePendingRpcMessage(msg);
+                    i--;
                     continue;
                 }
 
                 // Without force, unresolved messages stay queued. With force, only those whose
                 // viewId is non-zero and not in _views are dropped.
                 if (force && viewId != 0 && !_views.ContainsKey(viewId))
+                {
                     RemovePendingRpcMessage(msg);
+                    i--;
+                }
             }
         }
 
