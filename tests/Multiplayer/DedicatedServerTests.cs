@@ -62,6 +62,13 @@ namespace TallaFen.Tests.Multiplayer
             b.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = "bm_public_sand_yards_2" });
             Assert.Equal("BM", (string)b.WaitFor("gn_joined_room", m => (string)m["roomName"] != "duel")["roomProperties"]["gm"]);
             b.WaitFor("gn_bm_state");
+
+            // Joining again the room one is alone in keeps it open to others.
+            a.Received.Clear();
+            a.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = "duel" });
+            a.WaitFor("gn_joined_room", m => !(bool)m["isCreator"]);
+            c.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = "duel" });
+            Assert.Equal(2, ((JArray)c.WaitFor("gn_joined_room")["playerList"]).Count);
         }
 
         [Fact]
@@ -84,6 +91,14 @@ namespace TallaFen.Tests.Multiplayer
             }
             Assert.Contains(bots, b => (string)b["botTeam"] == "red");
             Assert.Contains(bots, b => (string)b["botTeam"] == "blue");
+
+            // A second player takes a bot's seat, and the bot comes back when he leaves.
+            Peer second = Player();
+            second.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = "tdm_public_sand_yards" });
+            a.WaitFor("gn_room_props_changed", m => (int?)m["props"]?["bot_count"] == 8);
+            a.Received.Clear();
+            second.Send(new JObject { ["type"] = "gn_leave_room" });
+            a.WaitFor("gn_room_props_changed", m => (int?)m["props"]?["bot_count"] == 9);
         }
 
         [Fact]
