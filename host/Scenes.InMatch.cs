@@ -51,7 +51,7 @@ namespace TallaFen.Host
             pause.ChangeTeamButton.onClick.AddPersistentListener(ui, nameof(InGameUI.ChangeTeam));
             SceneButton(pause.MainPanel.transform, "LeaveButton").onClick.AddPersistentListener(ui, nameof(InGameUI.LeaveGame));
             // The sidebar's main button also shows the battle pass panel (stored hidden) and quest list, which the pause
-            // hides when it opens and closes and keeps with the main panel over an overlay (InGameUI.6.cs:816-857).
+            // hides when it opens and closes and keeps with the main panel over an overlay (InGameUI.KillfeedAndPauseSidebar.cs:816-857).
             pause.MainPauseButton.onClick.AddPersistentListener(ui.GetComponent<BattlePassInGameQuestListUI>(), nameof(BattlePassInGameQuestListUI.Show));
             pause.MainPauseButton.onClick.AddPersistentListener(pause.BattlePassPanel, nameof(GameObject.SetActive), true);
             pause.BattlePassPanel.SetActive(false);

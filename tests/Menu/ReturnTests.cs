@@ -50,7 +50,7 @@ namespace TallaFen.Tests.MenuSocial
                 Application.logMessageReceived -= log;
             }
             // Left: the social socket's first, secure address (the stand-in serves plain ws) and the equipped-skins refresh that
-            // the map's load starts on the inventory, which the menu's tree hides during a match (GameManager.12.cs:633).
+            // the map's load starts on the inventory, which the menu's tree hides during a match (GameManager.MapLoad.cs:633).
             Assert.Empty(errors.Where(e => !e.Contains("wss://") && !e.Contains("WebSocket operation was canceled")
                 && e != "Coroutine couldn't be started because the game object 'Inventory' is inactive!"));
             Assert.Empty(EngineLoop.Exceptions);
