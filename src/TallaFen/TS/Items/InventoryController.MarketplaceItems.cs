@@ -151,8 +151,7 @@ namespace TallaFen.TS.Items
         private ScrollRect ResolveScrollRect(Transform content)
         {
             if (content == null) return null;
-            ScrollRect sr = content.GetComponentInParent<ScrollRect>();
-            return sr;
+            return content.GetComponentInParent<ScrollRect>();
         }
 
         /// <summary>Показать начало списка (верх колонки) — актуально для горизонтального скролла.</summary>

@@ -75,8 +75,7 @@ namespace TallaFen.TS.Services
             string path = System.IO.Path.Combine(Application.persistentDataPath, "com.Tallafen.TacticalShooter", "files", folder_name);
             if (Directory.Exists(path) == false) return null;
 
-            string text = System.IO.File.ReadAllText(Path.Combine(path, filename));
-            return text;
+            return System.IO.File.ReadAllText(Path.Combine(path, filename));
         }
     }
 }
