@@ -185,7 +185,7 @@ public class PlayerStatusManager : MonoBehaviour
     [NonSerialized]
     public string gameUdpHost = "203.0.113.10";
     [NonSerialized]
-    public int gameUdpPort = 8882;
+    public int gameUdpPort = UdpGameTransport.DefaultGameUdpPort;
     [NonSerialized]
     public string donationServerUrl = "ws://203.0.113.10:8890";
     public Color onlineColor = DefaultOnlineColor;
@@ -541,7 +541,7 @@ public class PlayerStatusManager : MonoBehaviour
         gameServerUrl = "wss://vps.game-backend.example:8891";
         legacyGameServerUrl = "wss://203.0.113.10:8891";
         gameUdpHost = MultiplayerSettings.ServerHost("203.0.113.10");
-        gameUdpPort = 8882;
+        gameUdpPort = UdpGameTransport.DefaultGameUdpPort;
         donationServerUrl = "ws://" + MultiplayerSettings.ServerHost("203.0.113.10") + ":8890";
     }
 
