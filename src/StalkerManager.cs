@@ -926,13 +926,6 @@ public class StalkerManager : MonoBehaviour
         }
         if (IsStage3Active())
         {
-            if (GetTileActiveCheckSecondsLeft() > 0.05f)
-            {
-                _tileHazardsEnableAt = Mathf.Max(
-                    _tileHazardsEnableAt,
-                    Time.unscaledTime + Stage3TileRespawnGraceSec);
-                return;
-            }
             _tileHazardsEnableAt = Mathf.Max(
                 _tileHazardsEnableAt,
                 Time.unscaledTime + Stage3TileRespawnGraceSec);

@@ -2274,9 +2274,7 @@ namespace TallaFen.TS.UI
                 float worldFacingYaw = GetPlayerRadarFacingYaw(playerObj);
                 // On both maps a marker takes its negated facing in the map frame, the same as
                 // the local marker and the vision cones; the minimap's own rotation turns it.
-                float playerMapYawZ = 0f;
-                float targetMapYawZ = -GetMapMarkerRotationZ(worldFacingYaw);
-                float zRot = targetMapYawZ - playerMapYawZ;
+                float zRot = -GetMapMarkerRotationZ(worldFacingYaw);
                 rtMarker.localRotation = Quaternion.Euler(0f, 0f, zRot);
 
                 Color c = Color.white;
