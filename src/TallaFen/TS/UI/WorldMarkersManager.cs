@@ -388,7 +388,7 @@ namespace TallaFen.TS.UI
 				WeaponDropManager.Instance.CopyActiveDrops(this._dropBuffer);
 			}
 			string nearestDropId = null;
-			float nearestDistSqr = float.MaxValue;
+			float nearestDist = float.MaxValue;
 			// Pickup range and the nearest-drop choice are measured from the local player's
 			// position, not the camera. Line of sight is cast from a point 1.1 m above it.
 			Vector3 localPos = this.GetLocalMarkerOrigin();
@@ -400,9 +400,9 @@ namespace TallaFen.TS.UI
 					float dist = Vector3.Distance(localPos, pickup.transform.position);
 					if (!(dist > this._weaponMarkerMaxDistance))
 					{
-						if (dist < nearestDistSqr)
+						if (dist < nearestDist)
 						{
-							nearestDistSqr = dist;
+							nearestDist = dist;
 							nearestDropId = pickup.DropId;
 						}
 						Vector3 pickupWorld = pickup.transform.position + Vector3.up * this._weaponMarkerOffsetY;
@@ -429,7 +429,7 @@ namespace TallaFen.TS.UI
 				}
 			}
 			WorldMarkersManager.MarkerTarget nearestTarget;
-			if (nearestDropId != null && nearestDistSqr < 3f && this._weaponTargets.TryGetValue(nearestDropId, out nearestTarget))
+			if (nearestDropId != null && nearestDist < 3f && this._weaponTargets.TryGetValue(nearestDropId, out nearestTarget))
 			{
 				nearestTarget.highlightWeapon = true;
 				this._weaponTargets[nearestDropId] = nearestTarget;
