@@ -126,6 +126,27 @@ namespace TallaFen.Tests.Multiplayer
         }
 
         [Fact]
+        public void APlayersIdIsTakenOverOnlyWithASessionOfHis()
+        {
+            Peer a = Player(), other = Player();
+            a.Send(new JObject { ["type"] = "gn_create_room", ["roomName"] = "seat_" + a.User.Id, ["maxPlayers"] = 4 });
+            a.WaitFor("gn_joined_room");
+
+            // A client with the player's stored id but without his session keeps its own; the player keeps his seat.
+            other.Received.Clear();
+            other.Send(new JObject { ["type"] = "register_player", ["userId"] = a.User.Id, ["nickname"] = a.User.Nickname });
+            Assert.Equal("error", (string)other.WaitFor("register_player_response")["status"]);
+            other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = "seat_" + a.User.Id });
+            JArray players = (JArray)other.WaitFor("gn_joined_room")["playerList"];
+            Assert.Equal(new[] { a.User.Id, other.User.Id }, players.Select(p => (int)p["id"]).OrderBy(id => id == other.User.Id));
+
+            // The player signed in again: his new session's client takes his id over.
+            Peer again = Peer.Game(_fixture, a.User, MultiplayerSettings.LoadFromResources().TestServerUdpPort);
+            Assert.Equal("success", (string)again.WaitFor("register_player_response")["status"]);
+            a.WaitFor("gn_left_room");
+        }
+
+        [Fact]
         public void DevStatusAndDevActionsAreAuthorisedByTheDevAuthService()
         {
             Peer admin = Player(adminLevel: 2), plain = Player();

@@ -558,7 +558,7 @@ namespace TallaFen.TS.Multiplayer
             }
         }
 
-        private void RegisterPlayer(Client client, JObject message)
+        private void RegisterPlayer(Client client, JObject message, bool sessionProven = false)
         {
             string userId = message["userId"]?.ToString();
             if (string.IsNullOrWhiteSpace(userId))
@@ -572,6 +572,15 @@ namespace TallaFen.TS.Multiplayer
                 return;
             }
 
+            // Another client holds this user id: a sender with the same session takes it over (a new endpoint),
+            // one with another session only once the authorization service proves it (the player signed in again).
+            string sessionToken = message["sessionToken"]?.Value<string>() ?? message["token"]?.Value<string>();
+            if (!sessionProven && _clientsByUser.TryGetValue(userId, out var holder) && holder != client && holder.SessionToken != sessionToken)
+            {
+                StartCoroutine(RegisterProvenSession(client, message, new Client { UserId = userId, SessionToken = sessionToken }));
+                return;
+            }
+
             if (client.UserId != null)
                 _clientsByUser.Remove(client.UserId);
 
@@ -579,7 +588,7 @@ namespace TallaFen.TS.Multiplayer
                 LeaveRoom(existing, true);
 
             client.UserId = userId;
-            client.SessionToken = message["sessionToken"]?.Value<string>() ?? message["token"]?.Value<string>();
+            client.SessionToken = sessionToken;
             client.Nickname = message["nickname"]?.Value<string>() ?? "";
             _clientsByUser[userId] = client;
 
@@ -591,6 +600,23 @@ namespace TallaFen.TS.Multiplayer
                 ["timestamp"] = DateTime.UtcNow.ToString("o")
             });
             Debug.Log($"[UnityRoomServer] Registered user {userId} ({client.Nickname})");
+        }
+
+        private IEnumerator RegisterProvenSession(Client client, JObject message, Client claim)
+        {
+            bool proven = false;
+            yield return StartCoroutine(RequestTrustedDevLevel(claim, "dev_status", (ok, level) => proven = ok));
+            if (proven)
+            {
+                RegisterPlayer(client, message, true);
+                yield break;
+            }
+            SendJson(client, new JObject
+            {
+                ["type"] = "register_player_response",
+                ["status"] = "error",
+                ["message"] = "Invalid session"
+            });
         }
     }
 }
