@@ -38,6 +38,23 @@ namespace TallaFen.Tests.Multiplayer
         }
 
         [Fact]
+        public void ASocialSocketDropInARoomKeepsTheGameServerLink()
+        {
+            PlayerStatusManager psm = Net.SignIn(_fixture, out User me);
+            MultiplayerNetwork.CreateRoom("drop_" + me.Id, new RoomOptions { MaxPlayers = 2 }, null);
+            Net.Until(() => MultiplayerNetwork.inRoom, "not in the room");
+            UdpGameTransport game = psm.gameServerClient;
+
+            UdpGameTransport dropped = psm.webSocketClient;
+            dropped.DestroyWS();
+            Net.Until(() => psm.webSocketClient != dropped && psm.webSocketClient?.IsReadyToSend == true, "no reconnect");
+            EngineLoop.RunFrames(10, 0.1f);
+            Assert.Same(game, psm.gameServerClient);
+            Assert.True(game.IsReadyToSend);
+            Assert.True(MultiplayerNetwork.inRoom);
+        }
+
+        [Fact]
         public void StatusesOfWatchedFriendsFollowTheSocialSocket()
         {
             PlayerStatusManager psm = Net.SignIn(_fixture, out User me);

@@ -1422,7 +1422,8 @@ public class PlayerStatusManager : MonoBehaviour
             }
         });
 
-        ConnectGameServer();
+        if (gameServerClient == null || !gameServerClient.IsReadyToSend)
+            ConnectGameServer();
         ConnectDonationServer();
 
         if (Menu.Instance != null)
@@ -2536,7 +2537,7 @@ void OnWebSocketMessage(string messageType, JObject data)
             webSocketClient = null;
             isInitialized = false;
         }
-        if (gameServerClient != null) { gameServerClient.DestroyWS(); gameServerClient = null; }
+        if (gameServerClient != null && !gameServerClient.IsReadyToSend) { gameServerClient.DestroyWS(); gameServerClient = null; }
         if (donationServerClient != null) { donationServerClient.DestroyWS(); donationServerClient = null; }
 
         ConnectToPhotonChat();
