@@ -137,6 +137,25 @@ namespace TallaFen.Tests.MenuSocial
         }
 
         [Fact]
+        public void ApplicationsLoadAgainAfterThePanelIsHiddenDuringALoad()
+        {
+            User me = MenuClient.NewUser(fixture), applicant = MenuClient.NewUser(fixture);
+            Clan clan = MenuClient.AddClan(fixture, me);
+            lock (fixture.Store.Sync)
+                fixture.Store.ClanApplications.Add(new StandIn.Servers.ClanApplication { Id = clan.Id, ClanId = clan.Id, UserId = applicant.Id, Status = "pending" });
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            MenuClient.Until(() => menu.CurrentClanId == clan.Id.ToString() && menu.CurrentUserClanRole == "admin", "membership not loaded");
+            ClanController clans = Clans;
+            Button requestsTab = MenuClient.Get<Button>(clans, "requestsTabButton");
+            requestsTab.onClick.Invoke();
+            // The clan panel is hidden while the applications load, then shown again.
+            clans.gameObject.SetActive(false);
+            clans.gameObject.SetActive(true);
+            requestsTab.onClick.Invoke();
+            MenuClient.Until(() => Object.FindObjectsByType<ApplicationItem>(FindObjectsSortMode.None).Any(), "applications not loaded again");
+        }
+
+        [Fact]
         public void ClanListPanelSearchesAndRefreshesFromTheServer()
         {
             User owner = MenuClient.NewUser(fixture);

@@ -833,7 +833,8 @@ public class ClanController : MonoBehaviour
         }
 
         // Set only after the precondition checks, so an early exit never leaves the flag stuck.
-        // The finally block clears it on every exit.
+        // The finally block clears it on every exit; OnDisable clears it when deactivating this
+        // object stops the load, which skips the finally block.
         _applicationsLoadInProgress = true;
         try
         {
@@ -1489,6 +1490,18 @@ public class ClanController : MonoBehaviour
         if (host == null)
             return null;
         return host.StartCoroutine(routine);
+    }
+
+    /// <summary>
+    /// Deactivating this object stops the coroutines running on it without their finally blocks or
+    /// the lines after their requests, so the loading flags they set are cleared here.
+    /// </summary>
+    private void OnDisable()
+    {
+        _applicationsLoadInProgress = false;
+        _membersFetchLoading = false;
+        _profileFetchLoading = false;
+        _createInProgress = false;
     }
 
     public static ClanController Resolve()
