@@ -62,8 +62,36 @@ namespace TallaFen.Tests.MenuSocial
             string name = Unique("Renamed", 12);
             clans.nameClanField.text = name;
             clans.actionClanButton.onClick.Invoke();
-            MenuClient.Until(() => clan.Name == name, "clan not renamed");
+            MenuClient.Until(() => clan.Name == name && !clans.clanCreateController.activeSelf, "clan not renamed");
             Assert.Equal(0, me.Gold);
+        }
+
+        [Fact]
+        public void RenameToATakenNameShowsTheErrorAndCostsNoGold()
+        {
+            User me = MenuClient.NewUser(fixture);
+            me.Gold = 500;
+            Clan clan = MenuClient.AddClan(fixture, me), other = MenuClient.AddClan(fixture, MenuClient.NewUser(fixture));
+            string name = clan.Name;
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            MenuClient.Until(() => menu.CurrentClanId == clan.Id.ToString() && menu.CurrentUserClanRole == "admin", "membership not loaded");
+            ClanController clans = Clans;
+            clans.clanNameText.GetComponent<Button>().onClick.Invoke();
+            MenuClient.Until(() => clans.clanCreateController.activeSelf && clans.actionClanButton.interactable, "rename panel not opened");
+            clans.nameClanField.text = other.Name;
+            clans.actionClanButton.onClick.Invoke();
+            MenuClient.Until(() => clans.actionClanButton.interactable, "rename not finished");
+            Assert.Equal("Клан с таким названием уже есть", clans.nameClanErrorText.text);
+            Assert.True(clans.clanCreateController.activeSelf);
+            Assert.Equal(500, me.Gold);
+
+            // Without enough gold, a rename to an untaken name is undone.
+            me.Gold = 100;
+            clans.nameClanField.text = Unique("Renamed", 12);
+            clans.actionClanButton.onClick.Invoke();
+            MenuClient.Until(() => clans.actionClanButton.interactable, "rename not finished");
+            Assert.Equal(name, clan.Name);
+            Assert.Equal(100, me.Gold);
         }
 
         [Theory]

@@ -1139,7 +1139,7 @@ public class ClanController : MonoBehaviour
     /// <summary>
     /// Корутина для обновления информации о клане
     /// </summary>
-    private System.Collections.IEnumerator UpdateClanDetailsCoroutine(string newTag, string newName)
+    private System.Collections.IEnumerator UpdateClanDetailsCoroutine(string newTag, string newName, Action<bool, string> onDone = null)
     {
         if (_menu == null || string.IsNullOrEmpty(_menu.CurrentClanId))
             yield break;
@@ -1157,7 +1157,7 @@ public class ClanController : MonoBehaviour
         {
             yield return www.SendWebRequest();
 
-            if (www.result != UnityWebRequest.Result.Success) yield break;
+            if (www.result != UnityWebRequest.Result.Success) { onDone?.Invoke(false, www.error); yield break; }
             ServerResponse response = JsonUtility.FromJson<ServerResponse>(www.downloadHandler.text);
             // The header changes only on a "success" reply; otherwise the old tag and name stay on
             // screen.
@@ -1168,6 +1168,7 @@ public class ClanController : MonoBehaviour
                 if (clanNameText != null)
                     clanNameText.text = newName;
             }
+            onDone?.Invoke(response != null && response.status == "success", response?.message);
         }
     }
 
@@ -1904,10 +1905,29 @@ public class ClanController : MonoBehaviour
         }
 
         Debug.Log($"[ClanRename] старт, cost={ClanCreationCost}G");
+        string oldTag = clanTagText != null ? clanTagText.text : "";
+        string oldName = clanNameText != null ? clanNameText.text : "";
+        bool renamed = false;
+        string renameError = null;
+        // Renaming costs the same gold as creating a clan. The details are updated first, so a
+        // rejected name or tag costs no gold; the gold is then spent over HTTP, and if that fails
+        // the old tag and name are put back.
+        yield return UpdateClanDetailsCoroutine(tagField.text.Trim(), nameClanField.text.Trim(), (ok, msg) =>
+        {
+            renamed = ok;
+            renameError = msg;
+        });
+
+        if (!renamed)
+        {
+            ShowCreateError(TranslateCreateClanError(renameError));
+            if (actionClanButton != null)
+                actionClanButton.interactable = true;
+            yield break;
+        }
+
         bool goldSpent = false;
         string spendError = null;
-        // Renaming costs the same gold as creating a clan. The gold is spent over HTTP before the
-        // details are updated.
         yield return SpendGoldWithSession(ClanCreationCost, (ok, err) =>
         {
             goldSpent = ok;
@@ -1917,14 +1937,14 @@ public class ClanController : MonoBehaviour
         if (!goldSpent)
         {
             Debug.LogError("[ClanRename] spend_gold FAILED: " + spendError);
+            yield return UpdateClanDetailsCoroutine(oldTag, oldName);
             if (actionClanButton != null)
                 actionClanButton.interactable = true;
             yield break;
         }
 
-        Debug.Log("[ClanRename] голда списана, обновляем клан");
-        yield return UpdateClanDetailsCoroutine(tagField.text.Trim(), nameClanField.text.Trim());
-        // The panel closes once the update request ends, whatever its result.
+        Debug.Log("[ClanRename] клан обновлён, голда списана");
+        // The panel closes once the rename is paid for.
         HideCreatePanel();
         if (actionClanButton != null)
             actionClanButton.interactable = true;
