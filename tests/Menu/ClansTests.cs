@@ -62,8 +62,36 @@ namespace TallaFen.Tests.MenuSocial
             string name = Unique("Renamed", 12);
             clans.nameClanField.text = name;
             clans.actionClanButton.onClick.Invoke();
-            MenuClient.Until(() => clan.Name == name, "clan not renamed");
+            MenuClient.Until(() => clan.Name == name && !clans.clanCreateController.activeSelf, "clan not renamed");
             Assert.Equal(0, me.Gold);
+        }
+
+        [Fact]
+        public void RenameToATakenNameShowsTheErrorAndCostsNoGold()
+        {
+            User me = MenuClient.NewUser(fixture);
+            me.Gold = 500;
+            Clan clan = MenuClient.AddClan(fixture, me), other = MenuClient.AddClan(fixture, MenuClient.NewUser(fixture));
+            string name = clan.Name;
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            MenuClient.Until(() => menu.CurrentClanId == clan.Id.ToString() && menu.CurrentUserClanRole == "admin", "membership not loaded");
+            ClanController clans = Clans;
+            clans.clanNameText.GetComponent<Button>().onClick.Invoke();
+            MenuClient.Until(() => clans.clanCreateController.activeSelf && clans.actionClanButton.interactable, "rename panel not opened");
+            clans.nameClanField.text = other.Name;
+            clans.actionClanButton.onClick.Invoke();
+            MenuClient.Until(() => clans.actionClanButton.interactable, "rename not finished");
+            Assert.Equal("Клан с таким названием уже есть", clans.nameClanErrorText.text);
+            Assert.True(clans.clanCreateController.activeSelf);
+            Assert.Equal(500, me.Gold);
+
+            // Without enough gold, a rename to an untaken name is undone.
+            me.Gold = 100;
+            clans.nameClanField.text = Unique("Renamed", 12);
+            clans.actionClanButton.onClick.Invoke();
+            MenuClient.Until(() => clans.actionClanButton.interactable, "rename not finished");
+            Assert.Equal(name, clan.Name);
+            Assert.Equal(100, me.Gold);
         }
 
         [Theory]
@@ -134,6 +162,25 @@ namespace TallaFen.Tests.MenuSocial
             MenuClient.Until(() => menu.CurrentUserClanRole == "officer", "own role not refreshed");
             clans.leaveClanButton.onClick.Invoke();
             MenuClient.Until(() => clan.Members.All(m => m.UserId != me.Id) && string.IsNullOrEmpty(menu.CurrentClanId), "clan not left");
+        }
+
+        [Fact]
+        public void ApplicationsLoadAgainAfterThePanelIsHiddenDuringALoad()
+        {
+            User me = MenuClient.NewUser(fixture), applicant = MenuClient.NewUser(fixture);
+            Clan clan = MenuClient.AddClan(fixture, me);
+            lock (fixture.Store.Sync)
+                fixture.Store.ClanApplications.Add(new StandIn.Servers.ClanApplication { Id = clan.Id, ClanId = clan.Id, UserId = applicant.Id, Status = "pending" });
+            MenuUi menu = MenuClient.SignedIn(fixture, me);
+            MenuClient.Until(() => menu.CurrentClanId == clan.Id.ToString() && menu.CurrentUserClanRole == "admin", "membership not loaded");
+            ClanController clans = Clans;
+            Button requestsTab = MenuClient.Get<Button>(clans, "requestsTabButton");
+            requestsTab.onClick.Invoke();
+            // The clan panel is hidden while the applications load, then shown again.
+            clans.gameObject.SetActive(false);
+            clans.gameObject.SetActive(true);
+            requestsTab.onClick.Invoke();
+            MenuClient.Until(() => Object.FindObjectsByType<ApplicationItem>(FindObjectsSortMode.None).Any(), "applications not loaded again");
         }
 
         [Fact]
