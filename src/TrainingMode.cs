@@ -740,10 +740,12 @@ public class TrainingMode : MonoBehaviour {
 	}
 
 	private void SpawnStaticTarget() {
+		// The master rolls the position and sends it, so every client places the target at the same spot
+		Vector3 spawnPosition = GetRandomSpawnPosition();
 		if (trainingPhotonView != null && trainingPhotonView.viewID > 0) {
-			trainingPhotonView.RPC("RPC_SpawnStaticTarget", NetworkTargets.AllBuffered);
+			trainingPhotonView.RPC("RPC_SpawnStaticTarget", NetworkTargets.AllBuffered, spawnPosition);
 		} else {
-			RPC_SpawnStaticTarget();
+			RPC_SpawnStaticTarget(spawnPosition);
 		}
 	}
 
@@ -762,7 +764,7 @@ public class TrainingMode : MonoBehaviour {
 	}
 
 	[NetworkRpc]
-	private void RPC_SpawnStaticTarget() {
+	private void RPC_SpawnStaticTarget(Vector3 spawnPosition) {
 		Debug.Log("[Training] *** SPAWN STATIC TARGET CALLED ***");
 
 		if (MannequinPrefab == null || DummyParent == null) {
@@ -776,8 +778,7 @@ public class TrainingMode : MonoBehaviour {
 			Debug.Log("[Training] Original prefab hidden");
 		}
 
-		// Get random spawn position and fix Y to 1
-		Vector3 spawnPosition = GetRandomSpawnPosition();
+		// Fix Y of the sent spawn position to 1
 		spawnPosition.y = 1f;
 
 		// Create mannequin with -90° rotation on Y axis (facing left)
@@ -817,15 +818,17 @@ public class TrainingMode : MonoBehaviour {
 	}
 
 	private void SpawnMovingTarget() {
+		// The master rolls the position and sends it, so every client places the target at the same spot
+		Vector3 spawnPosition = GetRandomSpawnPosition();
 		if (trainingPhotonView != null && trainingPhotonView.viewID > 0) {
-			trainingPhotonView.RPC("RPC_SpawnMovingTarget", NetworkTargets.AllBuffered);
+			trainingPhotonView.RPC("RPC_SpawnMovingTarget", NetworkTargets.AllBuffered, spawnPosition);
 		} else {
-			RPC_SpawnMovingTarget();
+			RPC_SpawnMovingTarget(spawnPosition);
 		}
 	}
 
 	[NetworkRpc]
-	private void RPC_SpawnMovingTarget() {
+	private void RPC_SpawnMovingTarget(Vector3 spawnPosition) {
 		Debug.Log("[Training] *** SPAWN MOVING TARGET CALLED ***");
 
 		if (MannequinPrefab == null || DummyParent == null) {
@@ -839,8 +842,7 @@ public class TrainingMode : MonoBehaviour {
 			Debug.Log("[Training] Original prefab hidden");
 		}
 
-		// Get random spawn position and fix Y to 1
-		Vector3 spawnPosition = GetRandomSpawnPosition();
+		// Fix Y of the sent spawn position to 1
 		spawnPosition.y = 1f;
 
 		// Create mannequin with -90° rotation on Y axis (facing left)

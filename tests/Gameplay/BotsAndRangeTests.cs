@@ -111,5 +111,25 @@ namespace TallaFen.Tests.Gameplay
             Assert.True(Tick(ct, ct.transform.position).haltMovement);
             Assert.NotNull(server.WaitFor("gn_bomb_defuse_start"));
         }
+
+        [Fact]
+        public void TrainingRange_AnotherPlayerPlacesTheTargetWhereTheMasterDoes()
+        {
+            // The range's board holds a scene view, so its calls reach the room's other player.
+            Match.Join(_fixture, "TDM");
+            TrainingMode range = UnityEngine.Object.FindAnyObjectByType<TrainingMode>();
+            range.trainingPhotonView.viewID = 990;
+            Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
+            other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            other.WaitFor("gn_joined_room");
+
+            // The master starts training; after the countdown the other player is told where the static target stands.
+            range.ToggleTraining();
+            JObject spawn = other.WaitFor("gn_rpc", m => (string)m["method"] == "RPC_SpawnStaticTarget");
+            Vector3 at = (Vector3)MultiplayerStream.DeserializeValue(((JArray)spawn["params"]).Single());
+            Transform dummy = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Single(t => t.name.StartsWith("DummyCharacter_Training") && t.gameObject.activeInHierarchy);
+            Assert.Equal(new Vector3(at.x, 1f, at.z), dummy.position);
+        }
     }
 }
