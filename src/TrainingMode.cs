@@ -1015,7 +1015,7 @@ public class TrainingMode : MonoBehaviour {
 
 					// Sync across network every few frames (only from Master to avoid spam)
 					if (Time.frameCount % 5 == 0 && trainingPhotonView != null && trainingPhotonView.viewID > 0 && MultiplayerNetwork.player.IsMasterClient) {
-						trainingPhotonView.RPC("RPC_UpdateMannequinPosition", NetworkTargets.AllBuffered, target.mannequin.name, newPos);
+						trainingPhotonView.RPC("RPC_UpdateMannequinPosition", NetworkTargets.Others, target.mannequin.name, newPos);
 					}
 				} else {
 					// Hit boundary, reverse direction

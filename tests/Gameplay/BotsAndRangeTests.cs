@@ -131,5 +131,27 @@ namespace TallaFen.Tests.Gameplay
                 .Single(t => t.name.StartsWith("DummyCharacter_Training") && t.gameObject.activeInHierarchy);
             Assert.Equal(new Vector3(at.x, 1f, at.z), dummy.position);
         }
+
+        [Fact]
+        public void TrainingRange_MovingTargetsPositionsReachALaterPlayerWithoutPilingUpInTheRoomsBuffer()
+        {
+            Match.Join(_fixture, "TDM");
+            TrainingMode range = UnityEngine.Object.FindAnyObjectByType<TrainingMode>();
+            range.trainingPhotonView.viewID = 990;
+            range.MovingTargetButton.GetComponent<TrainingButton>().OnHit();
+            range.ToggleTraining();
+            // The master's moving targets walk and their positions are sent for a while.
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Count(t => t.name.StartsWith("DummyCharacter_Training") && t.gameObject.activeInHierarchy) == range.MaxMovingTargets, 20f));
+            EngineLoop.RunFrames(30);
+
+            // A player who joins now gets the spawns from the room's buffer, not every position sent so far, and then the live positions.
+            Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
+            other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
+            JArray buffered = (JArray)other.WaitFor("gn_buffered_rpcs")["rpcs"];
+            Assert.Contains(buffered, r => (string)r["method"] == "RPC_SpawnMovingTarget");
+            Assert.DoesNotContain(buffered, r => (string)r["method"] == "RPC_UpdateMannequinPosition");
+            other.WaitFor("gn_rpc", m => (string)m["method"] == "RPC_UpdateMannequinPosition");
+        }
     }
 }
