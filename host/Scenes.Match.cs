@@ -27,7 +27,7 @@ namespace TallaFen.Host
                 new[] { "UnityEngine.Camera" },
                 new[] { "UnityEngine.BoxCollider" },
                 new[] { "UnityEngine.BoxCollider" },
-                new[] { "TrainingMode", "UnityEngine.Canvas" },
+                new[] { "TrainingMode", "UnityEngine.Canvas", "TallaFen.TS.Multiplayer.NetworkView" },
                 new[] { "TallaFen.TS.Gameplay.BmTeamSpawnZone" },
                 new[] { "TallaFen.TS.Gameplay.BmTeamSpawnZone" },
                 new[] { "TallaFen.TS.Gameplay.BmBuyZone" },
@@ -277,6 +277,7 @@ namespace TallaFen.Host
             range.name = "TrainingRange";
             range.transform.position = new Vector3(-15f, 1.6f, -20f);
             range.transform.localScale = Vector3.one * 0.01f;
+            range.GetComponent<NetworkView>().viewID = 2; // the board's scene view, after the GameManager's (1)
             Button[] row = { range.StaticTargetButton, range.MovingTargetButton, range.ArmorButton, range.EasyButton, range.MediumButton, range.HardButton };
             for (int i = 0; i < row.Length; i++)
             {

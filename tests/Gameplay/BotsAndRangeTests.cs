@@ -115,10 +115,8 @@ namespace TallaFen.Tests.Gameplay
         [Fact]
         public void TrainingRange_AnotherPlayerPlacesTheTargetWhereTheMasterDoes()
         {
-            // The range's board holds a scene view, so its calls reach the room's other player.
             Match.Join(_fixture, "TDM");
             TrainingMode range = UnityEngine.Object.FindAnyObjectByType<TrainingMode>();
-            range.trainingPhotonView.viewID = 990;
             Peer other = Peer.Game(_fixture, Net.NewUser(_fixture));
             other.Send(new JObject { ["type"] = "gn_join_room", ["roomName"] = MultiplayerNetwork.room.Name });
             other.WaitFor("gn_joined_room");
@@ -137,7 +135,6 @@ namespace TallaFen.Tests.Gameplay
         {
             Match.Join(_fixture, "TDM");
             TrainingMode range = UnityEngine.Object.FindAnyObjectByType<TrainingMode>();
-            range.trainingPhotonView.viewID = 990;
             range.MovingTargetButton.GetComponent<TrainingButton>().OnHit();
             range.ToggleTraining();
             // The master's moving targets walk and their positions are sent for a while.
