@@ -135,6 +135,21 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
+        public void TheRoomShowsADevChatLineOnlyFromAPlayerWithTheLevel()
+        {
+            InMatch.Join(fixture, 5);
+            var other = new Peer(fixture, "blue");
+            var view = TallaFen.TS.Gameplay.GameManager.instance.GameManagerPhotonView;
+            string Chat() => string.Join("|", TallaFen.TS.UI.InGameUI.instance.GetGlobalChatHistoryLines());
+
+            other.Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = view.viewID, ["method"] = "RPC_DevBroadcastChat", ["target"] = "All", ["buffered"] = false,
+                ["senderId"] = other.User.Id, ["params"] = new JArray("hello from a player", false) });
+            Assert.False(EngineLoop.RunUntil(() => Chat().Contains("hello from a player"), 2f));
+            view.RPC("RPC_DevBroadcastChat", NetworkTargets.All, "hello from the dev", false);
+            Assert.Contains("hello from the dev", Chat());
+        }
+
+        [Fact]
         public void SpeedBoostWorksOnlyWhileTheServerGrantsTheLevel()
         {
             var user = InMatch.Join(fixture, 4);

@@ -454,9 +454,10 @@ namespace TallaFen.TS.Gameplay
         }
 
         [NetworkRpc]
-        public void RPC_DevBroadcastChat(string richText, bool asSystem)
+        public void RPC_DevBroadcastChat(string richText, bool asSystem, NetworkMessageInfo info)
         {
-            if (InGameUI.instance == null || string.IsNullOrEmpty(richText))
+            // Shown only from a sender with the admin level that the developer menu's room chat needs (5).
+            if (InGameUI.instance == null || string.IsNullOrEmpty(richText) || DevModAccess.GetPlayerAdminLevel(info.sender) < 5)
                 return;
             if (asSystem)
             {
