@@ -4,9 +4,10 @@ public partial class DevModMenu : TallaFen.TS.Multiplayer.MultiplayerBehaviour
 {
 /// <summary>
 /// Runs the permission gate first, so nothing below, including the chat buttons, draws or acts
-/// without the "drop" permission.
+/// without the "drop" permission. Called on every GUI pass so the chat buttons stay laid out and
+/// clickable; the weapon is dropped only on the pass where drop is true (the drop button's click).
 /// </summary>
-private void DropEquippedOnce()
+private void DropEquippedOnce(bool drop)
 {
 if (!DevModAccess.Gate("drop")) return;
 
@@ -45,6 +46,7 @@ DevModMenuActions.SendRoomChat(
 "system",
 true);
 GUILayout.EndHorizontal();
+if (!drop) return;
 
 // A negative result from ResolveDropSkinForWeapon means no drop skin was found, so the template of
 // the equipped skin is used instead.

@@ -363,8 +363,7 @@ public partial class DevModMenu : MultiplayerBehaviour
         });
         DrawCheckToggle("Дроп из списка (оружие+скин)", () => _spamDropFromList, v => _spamDropFromList = v);
 
-        if (GUILayout.Button("Дроп текущего оружия", _btnStyle, GUILayout.Height(44f)))
-            DropEquippedOnce();
+        DropEquippedOnce(GUILayout.Button("Дроп текущего оружия", _btnStyle, GUILayout.Height(44f)));
 
         if (DevModAccess.HasFeature("fast_plant") &&
             GUILayout.Button("Быстрая установка C4", _btnStyle, GUILayout.Height(44f)))

@@ -188,6 +188,23 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
+        public void TheDropTabsChatPresetsCanBeClickedAndItsDropButtonDropsOnce()
+        {
+            InMatch.Join(fixture, 5);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            PressF6();
+            GUIUser.Click("Дроп");
+            GUIUser.Click("GG");
+            GUIUser.Click("Дроп текущего оружия");
+
+            other.WaitFor("dev_mod_action", m => (string)m["action"] == "room_chat" && ((string)m["text"]).StartsWith("GG."));
+            other.WaitFor("gn_weapon_dropped");
+            EngineLoop.RunFrames(30);
+            lock (other.Received) Assert.Single(other.Received, m => (string)m["type"] == "gn_weapon_dropped");
+        }
+
+        [Fact]
         public void SavedNickColourIsPublishedAndTheMenuPlaysTheOwnBackdropVideo()
         {
             PlayerPrefs.SetString("DevModMenuConfig", "{\"nickColor\":\"FF0000\"}");
