@@ -135,6 +135,21 @@ namespace TallaFen.Tests.InGameUI
         }
 
         [Fact]
+        public void TheRoomShowsADevChatLineOnlyFromAPlayerWithTheLevel()
+        {
+            InMatch.Join(fixture, 5);
+            var other = new Peer(fixture, "blue");
+            var view = TallaFen.TS.Gameplay.GameManager.instance.GameManagerPhotonView;
+            string Chat() => string.Join("|", TallaFen.TS.UI.InGameUI.instance.GetGlobalChatHistoryLines());
+
+            other.Send(new JObject { ["type"] = "gn_rpc", ["viewId"] = view.viewID, ["method"] = "RPC_DevBroadcastChat", ["target"] = "All", ["buffered"] = false,
+                ["senderId"] = other.User.Id, ["params"] = new JArray("hello from a player", false) });
+            Assert.False(EngineLoop.RunUntil(() => Chat().Contains("hello from a player"), 2f));
+            view.RPC("RPC_DevBroadcastChat", NetworkTargets.All, "hello from the dev", false);
+            Assert.Contains("hello from the dev", Chat());
+        }
+
+        [Fact]
         public void SpeedBoostWorksOnlyWhileTheServerGrantsTheLevel()
         {
             var user = InMatch.Join(fixture, 4);
@@ -170,6 +185,23 @@ namespace TallaFen.Tests.InGameUI
             keyboard.Press(Key.A + 6);
             Assert.True(EngineLoop.RunUntil(Dropped, 5f));
             Keyboard.current = null;
+        }
+
+        [Fact]
+        public void TheDropTabsChatPresetsCanBeClickedAndItsDropButtonDropsOnce()
+        {
+            InMatch.Join(fixture, 5);
+            InMatch.Spawn();
+            var other = new Peer(fixture, "blue");
+            PressF6();
+            GUIUser.Click("Дроп");
+            GUIUser.Click("GG");
+            GUIUser.Click("Дроп текущего оружия");
+
+            other.WaitFor("dev_mod_action", m => (string)m["action"] == "room_chat" && ((string)m["text"]).StartsWith("GG."));
+            other.WaitFor("gn_weapon_dropped");
+            EngineLoop.RunFrames(30);
+            lock (other.Received) Assert.Single(other.Received, m => (string)m["type"] == "gn_weapon_dropped");
         }
 
         [Fact]
