@@ -47,9 +47,8 @@ public static class DeviceLogger
         if (interceptUnityLogs)
         {
             _interceptUnityLogs = true;
-            Application.logMessageReceived += OnUnityLog;
-            // With both events subscribed, a message raised on the main thread reaches OnUnityLog
-            // once for each event.
+            // The threaded event alone carries every message, from the main thread and from
+            // others, so each one is written once.
             Application.logMessageReceivedThreaded += OnUnityLog;
         }
 

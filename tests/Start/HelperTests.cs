@@ -59,9 +59,11 @@ namespace TallaFen.Tests.Start
         {
             Assert.True(Client.SignInShown(Client.Launch()));
             Debug.Log("[TDM] noise");
+            Debug.Log("[Helper] written once");
             string log = File.ReadAllText(Path.Combine(Application.persistentDataPath, "game_log.txt"));
             Assert.Contains("[LOG]   [Session]", log);
             Assert.DoesNotContain("[TDM] noise", log);
+            Assert.Single(log.Split('\n'), line => line.EndsWith("[LOG]   [Helper] written once"));
         }
 
         [Fact]
