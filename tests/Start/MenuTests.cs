@@ -119,6 +119,12 @@ namespace TallaFen.Tests.Start
                 && ranks.duoCurrentRankText.text == "Ваше звание: Платина", 20f));
             Assert.Equal("Макс. MMR: 1300", ranks.mmMaxMMRText.text);
             Assert.Equal(2222, PlayerPrefs.GetInt("DuoMMR"));
+
+            lock (fixture.Store.Sync)
+                user.MmMmr = 1750;
+            ranks.StartCoroutine(ranks.LoadUserMMR(user.Id, false));
+            Assert.True(EngineLoop.RunUntil(() => ranks.mmCurrentRankText.text == "Ваше звание: Золото", 20f));
+            Assert.Equal("Макс. MMR: 1800", ranks.mmMaxMMRText.text);
         }
 
         [Theory]

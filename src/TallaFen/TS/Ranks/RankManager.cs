@@ -170,19 +170,20 @@ namespace TallaFen.TS.Ranks
                         if (isDuo)
                         {
                             // Current MMR goes through UpdateMMR, which saves it only when it
-                            // changed. Max and min are always overwritten and saved.
-                            UpdateMMR(responseData.current_mmr, isDuo: true);
+                            // changed. Max and min are always overwritten and saved, and are set
+                            // first so that the redraw in UpdateMMR shows them.
                             duoMaxMMR = responseData.max_mmr;
                             duoMinMMR = responseData.min_mmr;
+                            UpdateMMR(responseData.current_mmr, isDuo: true);
 
                             PlayerPrefs.SetInt("DuoMaxMMR", duoMaxMMR);
                             PlayerPrefs.SetInt("DuoMinMMR", duoMinMMR);
                         }
                         else
                         {
-                            UpdateMMR(responseData.current_mmr, isDuo: false);
                             mmMaxMMR = responseData.max_mmr;
                             mmMinMMR = responseData.min_mmr;
+                            UpdateMMR(responseData.current_mmr, isDuo: false);
 
                             PlayerPrefs.SetInt("PlayerMaxMMR", mmMaxMMR);
                             PlayerPrefs.SetInt("PlayerMinMMR", mmMinMMR);
