@@ -100,15 +100,19 @@ namespace TallaFen.Tests.Multiplayer
             Peer early = Peer.Game(_fixture, Net.NewUser(_fixture));
             early.Send(new JObject { ["type"] = "gn_create_room", ["roomName"] = _room, ["maxPlayers"] = 4 });
             early.WaitFor("gn_joined_room");
-            early.Send(new JObject { ["type"] = "gn_instantiate", ["prefab"] = "MpCrate", ["viewId"] = 9001, ["pos"] = new JArray(1, 2, 3), ["rot"] = new JArray(0, 0, 0, 1) });
+            early.Send(new JObject { ["type"] = "gn_instantiate", ["prefab"] = "MpCrate", ["viewId"] = 9001, ["pos"] = new JArray(1, 2, 3), ["rot"] = new JArray(0, 0, 0, 1),
+                ["instantiationData"] = new JArray(MultiplayerStream.SerializeValue("crate")) });
             JoinOrCreate();
             Net.Until(() => NetworkView.Find(9001) is NetworkView crate && crate != null
                 && crate.transform.position == new Vector3(1, 2, 3) && crate.ownerId == early.User.Id,
                 "late join did not spawn the early player's object", early);
+            Assert.Equal(new object[] { "crate" }, NetworkView.Find(9001).instantiationData);
 
             GameObject mine = MultiplayerNetwork.Instantiate("MpCrate", new Vector3(4, 0, 0), Quaternion.identity, 0);
             int viewId = mine.GetComponent<NetworkView>().viewID;
             early.WaitFor("gn_instantiate", m => (int)m["viewId"] == viewId);
+            int sceneViewId = MultiplayerNetwork.InstantiateSceneObject("MpCrate", Vector3.zero, Quaternion.identity, 0, new object[] { "prop" }).GetComponent<NetworkView>().viewID;
+            early.WaitFor("gn_instantiate", m => (int)m["viewId"] == sceneViewId && m["instantiationData"] is JArray data && (string)MultiplayerStream.DeserializeValue(data[0]) == "prop");
             Peer late = JoinPeer();
             late.WaitFor("gn_instantiate", m => (int)m["viewId"] == viewId && (int)m["ownerId"] == _me.Id);
 

@@ -186,6 +186,7 @@ namespace TallaFen.TS.Multiplayer
             }
             nvComp.viewID = viewId;
             nvComp.ownerId = ownerId;
+            nvComp.instantiationData = msg["instantiationData"] is JArray instantiationData ? DeserializeRPCParams(instantiationData) : null;
             JArray subViewIds = msg["subViewIds"] as JArray;
             if (subViewIds != null && subViewIds.Count > 0)
             {

@@ -635,6 +635,7 @@ namespace TallaFen.TS.Multiplayer
                 ["group"] = group,
                 ["pos"] = posArr,
                 ["rot"] = rotArr,
+                ["instantiationData"] = data != null ? new Newtonsoft.Json.Linq.JArray(data.Select(MultiplayerStream.SerializeValue)) : null,
             });
 
             // Panggil OnNetworkInstantiate langsung — server tidak echo ke pengirim.
