@@ -141,7 +141,8 @@ namespace TallaFen.Tests.Start
             var first = fixture.Store.LastMailTo(user.Email);
             EngineLoop.RunFrames(200, 0.33f);
             Client.Click(wizard, 1);
-            Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(user.Email) != first, 20f));
+            // The code is typed once the wizard has the answer: while a request is out, it takes no click.
+            Assert.True(EngineLoop.RunUntil(() => fixture.Store.LastMailTo(user.Email) != first && !Client.Field<bool>(wizard, "_busy"), 20f));
             Client.Type(wizard, "logincode", fixture.Store.LastMailTo(user.Email).Code);
             Client.Click(wizard, 0);
             Assert.True(Client.InMenu());
